@@ -1,0 +1,15 @@
+using Codice.Client.Common;
+
+namespace Codice.Client.Api
+{
+    /// <summary>
+    /// Creates a new SpecResolver for each request for a resolver.
+    /// </summary>
+    public class SpecResolverFactory : ISpecResolverFactory
+    {
+        public IObjectSpecResolver GetSpecResolver()
+        {
+            return new SpecResolver();
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using Codice.CM.Common;
+using Codice.Client.Commands;
+
+namespace Codice.Client.Cm.Commands
+{
+    /// <summary>
+    /// Replies to a merge request comment. Only the help text and the usage event name differ from
+    /// CommentReplyCmd.
+    /// </summary>
+    class MergeRequestCommentReplyCmd : CommentReplyCmd
+    {
+        protected override string FeatureUseEvent { get { return "reply merge request comment"; } }
+
+        protected override string DoGetDescription()
+        {
+            return CmHelpLocalization.GetString(
+                "CMD_DESCRIPTION_MERGEREQUEST_COMMENT_REPLY");
+        }
+
+        protected override string DoGetUsage()
+        {
+            return CmHelpLocalization.GetString(
+                "CMD_USAGE_MERGEREQUEST_COMMENT_REPLY");
+        }
+
+        protected override string DoGetHelp()
+        {
+            return CmHelpLocalization.GetString(
+                "CMD_HELP_MERGEREQUEST_COMMENT_REPLY");
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+using Codice.CM.Common.Ser;
+
+namespace Codice.CM.Common
+{
+    [Serializable]
+    public class CloudStorageConfiguration
+    {
+        public string Credentials;
+        public string Container;
+        public bool IsEncrytionNeeded;
+    }
+}

@@ -1,0 +1,7 @@
+namespace Codice.CM.Common
+{
+    public class SamlSignOnInfo
+    {
+        public string SignOnUrl;
+    }
+}

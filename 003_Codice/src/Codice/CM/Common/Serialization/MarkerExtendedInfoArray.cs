@@ -1,0 +1,52 @@
+using System;
+using System.Collections;
+
+using Codice.CM.Common.Serialization;
+
+namespace Codice.CM.Common.Serialization
+{
+    internal class MarkerExtendedInfoArray : RepObjectInfoArray<MarkerExtendedInfo>
+    {
+        internal MarkerExtendedInfoArray(IList data) : base(data)
+        {
+        }
+
+        protected override void SerializeRepObjectInfoElement(
+            PlasticBinaryWriter bw,
+            SerializedObjectManager serializator,
+            MarkerExtendedInfo markerExtendedInfo)
+        {
+            // Writes nothing for a null element, yet the count already included it; the reader
+            // still expects a full record per counted element.
+            if (markerExtendedInfo == null)
+                return;
+
+            serializator.SerializeMarkerInfo(markerExtendedInfo, bw);
+
+            // A null branch name goes out as empty and so comes back as empty, not null.
+            bw.WriteString(markerExtendedInfo.BranchName ?? String.Empty);
+            bw.WriteInt64(markerExtendedInfo.BranchId);
+        }
+
+        protected override MarkerExtendedInfo DeserializeRepObjectInfoElement(
+            PlasticBinaryReader br,
+            SerializedObjectManager serializator)
+        {
+            MarkerExtendedInfo result = new MarkerExtendedInfo();
+
+            // Must mirror SerializeMarkerInfo field for field, followed by name then id in write
+            // order.
+            serializator.DeserializeMarkerInfoFields(result, br);
+
+            result.BranchName = br.ReadString();
+            result.BranchId = br.ReadInt64();
+
+            return result;
+        }
+
+        protected override string Name
+        {
+            get { return "MarkerExtendedInfoArray"; }
+        }
+    }
+}

@@ -1,0 +1,49 @@
+using System;
+
+using Codice.CM.Common;
+using Codice.CM.Common.Tree;
+using Codice.Client.Commands.Tree;
+
+namespace Codice.Client.BaseCommands.Import
+{
+    internal static class ImportFillCheckinDataFields
+    {
+        /// <summary>
+        /// Leaves take their type and protection from the node. Any node with children is marked as
+        /// a directory.
+        /// </summary>
+        internal static void Fill(TreeChangedNode node)
+        {
+            if (node == null)
+                return;
+
+            if (node.CheckinData == null)
+                node.CheckinData = new CheckinItemData();
+
+            if (!node.HasChildren)
+            {
+                if (node.RevInfo != null)
+                    node.CheckinData.Type = node.RevInfo.Type;
+
+                if (node.ItemFSProtection == UNDEFINED_FSP)
+                    return;
+
+                // The decimal digits are read back as octal. For example, a stored 755 becomes
+                // 493. A digit 8 or 9 throws.
+                int octalProtection = Convert.ToInt32(node.ItemFSProtection.ToString(), OCTAL_BASE);
+
+                node.CheckinData.ItemFSProtection = octalProtection;
+                return;
+            }
+
+            node.CheckinData.Type = EnumRevisionType.enDirectory;
+            foreach (TreeChangedNode childNode in node.Children)
+            {
+                Fill(childNode);
+            }
+        }
+
+        const int UNDEFINED_FSP = -1;
+        const int OCTAL_BASE = 8;
+    }
+}

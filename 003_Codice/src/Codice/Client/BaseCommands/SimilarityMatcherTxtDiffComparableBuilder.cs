@@ -1,0 +1,27 @@
+using Codice.CM.Client.Differences;
+
+namespace Codice.Client.BaseCommands
+{
+    internal class SimilarityMatcherTxtDiffComparableBuilder
+    {
+        internal SimilarityMatcherTxtDiffComparableBuilder(bool bIgnoreEolAndWhitespaces)
+        {
+            // EOL differences are always ignored. The flag decides whether whitespace is ignored
+            // too.
+            mComparisonMethod = bIgnoreEolAndWhitespaces ?
+                ComparisonMethodTypes.WhitespaceAndEolIgnore : ComparisonMethodTypes.EolIgnore;
+        }
+
+        internal TextFile BuildDiffComparable(string path)
+        {
+            return new TextFile(path, mComparisonMethod, mEncodingProvider.GetEncoding(path));
+        }
+
+        ComparisonMethodTypes mComparisonMethod;
+        /// <summary>
+        /// One provider per builder, so encodings are cached across every file this builder
+        /// compares.
+        /// </summary>
+        CachedEncodingProvider mEncodingProvider = new CachedEncodingProvider();
+    }
+}

@@ -1,0 +1,12 @@
+using Codice.CM.Common;
+
+namespace Codice.Client.Common
+{
+    public class AttributeSpec : RepObjectSpec
+    {
+        /// <summary>
+        /// Attribute name within the repository.
+        /// </summary>
+        public string Name;
+    }
+}

@@ -1,0 +1,9 @@
+using Codice.Client.Common;
+
+namespace Codice.Client.Common
+{
+    public class ServerProfileData
+    {
+        public ServerProfile[] Profiles;
+    }
+}

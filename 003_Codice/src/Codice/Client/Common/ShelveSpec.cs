@@ -1,0 +1,12 @@
+using Codice.CM.Common;
+
+namespace Codice.Client.Common
+{
+    public class ShelveSpec : RepObjectSpec
+    {
+        /// <summary>
+        /// Shelve number within the repository.
+        /// </summary>
+        public long shNumber;
+    }
+}

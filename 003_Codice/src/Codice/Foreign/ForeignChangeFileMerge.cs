@@ -1,0 +1,23 @@
+using System;
+
+namespace Codice.Foreign
+{
+    /// <summary>
+    /// File merged from another path at a given source revision.
+    /// </summary>
+    public class ForeignChangeFileMerge : ForeignChangeCopy
+    {
+        public ForeignChangeFileMerge(
+            string path,
+            string mergefrom_path,
+            int mergefrom_rev)
+            : base(path, mergefrom_path, mergefrom_rev)
+        {
+        }
+
+        public override ForeignChangeType Type
+        {
+            get { return ForeignChangeType.MergeFile; }
+        }
+    }
+}

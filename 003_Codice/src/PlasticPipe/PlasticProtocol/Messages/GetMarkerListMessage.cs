@@ -1,0 +1,29 @@
+using System;
+
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+
+namespace PlasticPipe.PlasticProtocol.Messages
+{
+    public class GetMarkerListMessage : INetworkMessage
+    {
+        public byte Version = 0;
+        public RepId RepId;
+
+        public GetMarkerListMessage()
+        {
+        }
+
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+            SerializedObjectManager.SerializeRepId(RepId, writer);
+        }
+
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
+            RepId = SerializedObjectManager.DeserializeRepId(reader);
+        }
+    }
+}

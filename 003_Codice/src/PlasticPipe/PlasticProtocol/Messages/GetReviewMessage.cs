@@ -1,0 +1,29 @@
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+
+namespace PlasticPipe.PlasticProtocol.Messages
+{
+    /// <summary>
+    /// Fetches one review by repository id and a 64-bit review id.
+    /// </summary>
+    public class GetReviewMessage : INetworkMessage
+    {
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+            SerializedObjectManager.SerializeRepId(RepId, writer);
+            writer.WriteInt64(ReviewId);
+        }
+
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            // Only version 0 is accepted, and the 64-bit id is read after the repository id.
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
+            RepId = SerializedObjectManager.DeserializeRepId(reader);
+            ReviewId = reader.ReadInt64();
+        }
+        public RepId RepId;
+        public long ReviewId;
+        public byte Version = 0;
+    }
+}

@@ -1,0 +1,27 @@
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+
+namespace PlasticPipe.PlasticProtocol.Messages
+{
+    public class GetWorkspaceShareMessage : INetworkMessage
+    {
+        public byte Version = Version00;
+
+        public RepId RepId;
+
+        /// <summary>
+        /// Wire format: the version byte followed by the RepId whose share is requested.
+        /// </summary>
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+            SerializedObjectManager.SerializeRepId(RepId, writer);
+        }
+
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
+            RepId = SerializedObjectManager.DeserializeRepId(reader);
+        }
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+
+namespace PlasticPipe.PlasticProtocol.Messages
+{
+    /// <summary>
+    /// Asks whether a branch is empty, identified by repository and branch id.
+    /// </summary>
+    public class IsBranchEmptyMessage : INetworkMessage
+    {
+        public byte Version = 0;
+        public RepId RepId;
+        public long BranchId;
+
+        public void Serialize(PlasticBinaryWriter writer)
+        {
+            MethodVersion.Serialize(writer, Version);
+            SerializedObjectManager.SerializeRepId(RepId, writer);
+            writer.WriteInt64(BranchId);
+        }
+
+        public void Deserialize(PlasticBinaryReader reader)
+        {
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
+            RepId = SerializedObjectManager.DeserializeRepId(reader);
+            BranchId = reader.ReadInt64();
+        }
+    }
+}

@@ -1,0 +1,158 @@
+using System.Collections.Generic;
+
+using Antlr.Runtime;
+
+/// <summary>
+/// Wraps an ANTLR token stream so that tokens whose type was passed to Hide are skipped by forward
+/// lookahead, while everything else is forwarded unchanged.
+/// </summary>
+public class TokenStreamWithHiddenTokens : ITokenStream, IIntStream
+{
+    internal TokenStreamWithHiddenTokens(ITokenStream innerStream)
+    {
+        mInnerStream = innerStream;
+    }
+
+    internal void Hide(int tokenId)
+    {
+        mHiddenTokenIds.Add(tokenId);
+    }
+
+    internal List<IToken> GetHiddenTokensAfter(IToken token)
+    {
+        List<IToken> result = new List<IToken>();
+
+        // Collects the run of hidden tokens that directly follows the given token and stops at the
+        // first token whose type is not hidden. That token is not included.
+        while (GetNextHiddenToken(ref token))
+        {
+            result.Add(token);
+        }
+
+        return result;
+    }
+
+    bool GetNextHiddenToken(ref IToken token)
+    {
+        // A null token means start from the beginning, so the first token read is index 0.
+        int tokenIndex = token == null ? -1 : token.TokenIndex;
+
+        token = mInnerStream.Get(tokenIndex + 1);
+
+        return mHiddenTokenIds.Contains(token.Type);
+    }
+
+    int ITokenStream.Range
+    {
+        get { return mInnerStream.Range; }
+    }
+
+    ITokenSource ITokenStream.TokenSource
+    {
+        get { return mInnerStream.TokenSource; }
+    }
+
+    int IIntStream.Index
+    {
+        get { return ((IIntStream)mInnerStream).Index; }
+    }
+
+    int IIntStream.Count
+    {
+        get { return ((IIntStream)mInnerStream).Count; }
+    }
+
+    string IIntStream.SourceName
+    {
+        get { return ((IIntStream)mInnerStream).SourceName; }
+    }
+
+    void IIntStream.Consume()
+    {
+        ((IIntStream)mInnerStream).Consume();
+    }
+
+    IToken ITokenStream.Get(int i)
+    {
+        return mInnerStream.Get(i);
+    }
+
+    int IIntStream.LA(int i)
+    {
+        // Negative offsets look back at tokens already consumed, so hidden tokens are not skipped
+        // there.
+        if (i < 0)
+            return ((IIntStream)mInnerStream).LA(i);
+
+        // Hidden tokens at the lookahead position are consumed from the inner stream. Asking for
+        // lookahead therefore advances the stream past them for good.
+        while (true)
+        {
+            int tokenType = ((IIntStream)mInnerStream).LA(i);
+
+            if (!mHiddenTokenIds.Contains(tokenType))
+                return tokenType;
+
+            ((IIntStream)mInnerStream).Consume();
+        }
+    }
+
+    IToken ITokenStream.LT(int k)
+    {
+        if (k < 0)
+            return mInnerStream.LT(k);
+
+        // Same skipping as LA. The hidden tokens are consumed, not only stepped over.
+        while (true)
+        {
+            IToken token = mInnerStream.LT(k);
+
+            if (!mHiddenTokenIds.Contains(token.Type))
+                return token;
+
+            ((IIntStream)mInnerStream).Consume();
+        }
+    }
+
+    int IIntStream.Mark()
+    {
+        return ((IIntStream)mInnerStream).Mark();
+    }
+
+    void IIntStream.Release(int marker)
+    {
+        ((IIntStream)mInnerStream).Release(marker);
+    }
+
+    void IIntStream.Rewind(int marker)
+    {
+        ((IIntStream)mInnerStream).Rewind(marker);
+    }
+
+    void IIntStream.Rewind()
+    {
+        ((IIntStream)mInnerStream).Rewind();
+    }
+
+    void IIntStream.Seek(int index)
+    {
+        ((IIntStream)mInnerStream).Seek(index);
+    }
+
+    string ITokenStream.ToString(int start, int stop)
+    {
+        return mInnerStream.ToString(start, stop);
+    }
+
+    string ITokenStream.ToString(IToken start, IToken stop)
+    {
+        return mInnerStream.ToString(start, stop);
+    }
+
+    ITokenStream mInnerStream;
+    /// <summary>
+    /// A list is used, so calling Hide twice with the same id keeps a duplicate. Lookups are linear
+    /// in the number of hidden ids.
+    /// </summary>
+    List<int> mHiddenTokenIds = new List<int>();
+}
