@@ -1,0 +1,6 @@
+namespace GuiTest.Interfaces.Diff
+{
+    public interface ITesteableDiffControl
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace GuiTest.Interfaces.Plastic
+{
+    public interface ITesteableToolsView
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace GuiTest.Interfaces.Plastic
+{
+    public interface ITesteableWindowHandler
+    {
+        ITesteableSwitcherWindow GetTesteableSwitcher();
+    }
+}
