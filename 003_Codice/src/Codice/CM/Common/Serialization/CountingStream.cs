@@ -1,0 +1,84 @@
+using System.IO;
+
+namespace Codice.CM.Common.Serialization
+{
+    /// <summary>
+    /// Hands every call on to an inner stream and counts the bytes read from and written to it,
+    /// for PlasticBinaryReader.GetReadBytes and PlasticBinaryWriter.GetWrittenBytes.
+    /// </summary>
+    internal class CountingStream : Stream
+    {
+        internal CountingStream(Stream inner)
+        {
+            mInner = inner;
+        }
+
+        internal Stream Inner { get { return mInner; } }
+        internal long ReadBytes { get { return mReadBytes; } }
+        internal long WrittenBytes { get { return mWrittenBytes; } }
+
+        public override bool CanRead { get { return mInner.CanRead; } }
+        public override bool CanSeek { get { return mInner.CanSeek; } }
+        public override bool CanWrite { get { return mInner.CanWrite; } }
+        public override long Length { get { return mInner.Length; } }
+
+        public override long Position
+        {
+            get { return mInner.Position; }
+            set { mInner.Position = value; }
+        }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            int read = mInner.Read(buffer, offset, count);
+            mReadBytes += read;
+            return read;
+        }
+
+        public override int ReadByte()
+        {
+            int b = mInner.ReadByte();
+            if (b != -1)
+                mReadBytes++;
+            return b;
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            mInner.Write(buffer, offset, count);
+            mWrittenBytes += count;
+        }
+
+        public override void WriteByte(byte value)
+        {
+            mInner.WriteByte(value);
+            mWrittenBytes++;
+        }
+
+        public override void Flush()
+        {
+            mInner.Flush();
+        }
+
+        public override long Seek(long offset, SeekOrigin origin)
+        {
+            return mInner.Seek(offset, origin);
+        }
+
+        public override void SetLength(long value)
+        {
+            mInner.SetLength(value);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                mInner.Dispose();
+            base.Dispose(disposing);
+        }
+
+        readonly Stream mInner;
+        long mReadBytes;
+        long mWrittenBytes;
+    }
+}
