@@ -1,5 +1,3 @@
-using PlasticPipe.Enum;
-
 namespace PlasticPipe.PlasticProtocol.Messages
 {
     /// <summary>

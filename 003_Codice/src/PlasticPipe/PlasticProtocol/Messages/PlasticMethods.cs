@@ -1,241 +1,295 @@
-using System;
-using System.Collections.Generic;
-
-using Codice.CM.Common;
-using Codice.CM.Common.Serialization;
-using PlasticPipe.PlasticProtocol;
-using PlasticPipe.PlasticProtocol.Serialization.Exceptions;
-using PlasticPipe.PlasticProtocol.Server.Stubs;
-using PlasticPipe.PlasticProtocol.Messages.Serialization;
-
-using Codice.LogWrapper;
-
 namespace PlasticPipe.PlasticProtocol.Messages
 {
-    public class CreateAttributeMessage : INetworkMessage
+    /// <summary>
+    /// Method ids of the protocol (sent as a ushort from protocol version 1). Each server stub claims
+    /// a contiguous range (MethodRange Begin..End), so the methods of one stub stand together: the
+    /// protocol-0 methods in their PlasticMethodsVersion0 order, each stub's later methods at the end of
+    /// its block, before its End. Unknow is a placeholder that no stub handles.
+    /// </summary>
+    public enum PlasticMethods : ushort
     {
-        public RepId RepId;
-        public AttributeInfo AttributeInfo;
-
-        public void Serialize(PlasticBinaryWriter writer)
-        {
-            MethodVersion.Serialize(writer, Version);
-            SerializedObjectManager.SerializeRepId(RepId, writer);
-            ObjectSerialization.SerializeSingleAttributeInfo(AttributeInfo, writer);
-        }
-
-        public void Deserialize(PlasticBinaryReader reader)
-        {
-            Version = MethodVersion.DeserializeCheckVersionZero(reader);
-            RepId = SerializedObjectManager.DeserializeRepId(reader);
-            AttributeInfo = ObjectSerialization.DeserializeSingleAttributeInfo(reader);
-        }
-
-        public byte Version = 0;
-    }
-
-    public class DeleteAttributeMessage : INetworkMessage
-    {
-        public RepId RepId;
-        public long AttributeId;
-
-        public void Serialize(PlasticBinaryWriter writer)
-        {
-            MethodVersion.Serialize(writer, Version);
-            SerializedObjectManager.SerializeRepId(RepId, writer);
-            writer.WriteInt64(AttributeId);
-        }
-
-        public void Deserialize(PlasticBinaryReader reader)
-        {
-            Version = MethodVersion.DeserializeCheckVersionZero(reader);
-            RepId = SerializedObjectManager.DeserializeRepId(reader);
-            AttributeId = reader.ReadInt64();
-        }
-
-        public byte Version = 0;
-    }
-
-    public class RenameAttributeMessage : INetworkMessage
-    {
-        public RepId RepId;
-        public long AttributeId;
-        public string NewName;
-
-        public void Serialize(PlasticBinaryWriter writer)
-        {
-            MethodVersion.Serialize(writer, Version);
-            SerializedObjectManager.SerializeRepId(RepId, writer);
-
-            writer.WriteInt64(AttributeId);
-            writer.WriteString(NewName);
-        }
-
-        public void Deserialize(PlasticBinaryReader reader)
-        {
-            Version = MethodVersion.DeserializeCheckVersionZero(reader);
-            RepId = SerializedObjectManager.DeserializeRepId(reader);
-
-            AttributeId = reader.ReadInt64();
-            NewName = reader.ReadString();
-        }
-
-        public byte Version = 0;
-    }
-
-    public class AddAttributesToObjectsMessage : INetworkMessage
-    {
-        public RepId RepId;
-        public long AttributeId;
-        public long[] ObjectIds;
-        public string[] AttributeValues;
-
-        public void Serialize(PlasticBinaryWriter writer)
-        {
-            MethodVersion.Serialize(writer, Version);
-            SerializedObjectManager.SerializeRepId(RepId, writer);
-
-            writer.WriteInt64(AttributeId);
-
-            writer.WriteInt32(ObjectIds.Length);
-            foreach (long objectId in ObjectIds)
-            {
-                writer.WriteInt64(objectId);
-            }
-
-            writer.WriteInt32(AttributeValues.Length);
-            foreach (string attributeValue in AttributeValues)
-            {
-                writer.WriteString(attributeValue);
-            }
-        }
-
-        public void Deserialize(PlasticBinaryReader reader)
-        {
-            Version = MethodVersion.DeserializeCheckVersionZero(reader);
-            RepId = SerializedObjectManager.DeserializeRepId(reader);
-
-            AttributeId = reader.ReadInt64();
-
-            int nObjectIds = reader.ReadInt32();
-            ObjectIds = new long[nObjectIds];
-            for (int i = 0; i < nObjectIds; i++)
-            {
-                ObjectIds[i] = reader.ReadInt64();
-            }
-
-            nObjectIds = reader.ReadInt32();
-            AttributeValues = new string[nObjectIds];
-            for (int i = 0; i < nObjectIds; i++)
-            {
-                AttributeValues[i] = reader.ReadString();
-            }
-        }
-
-        public byte Version = 0;
-    }
-
-    public class DeleteAttributeFromObjectMessage : INetworkMessage
-    {
-        public RepId RepId;
-        public long ObjectId;
-        public long AttributeId;
-
-        public void Serialize(PlasticBinaryWriter writer)
-        {
-            MethodVersion.Serialize(writer, Version);
-            SerializedObjectManager.SerializeRepId(RepId, writer);
-
-            writer.WriteInt64(ObjectId);
-            writer.WriteInt64(AttributeId);
-        }
-
-        public void Deserialize(PlasticBinaryReader reader)
-        {
-            Version = MethodVersion.DeserializeCheckVersionZero(reader);
-            RepId = SerializedObjectManager.DeserializeRepId(reader);
-
-            ObjectId = reader.ReadInt64();
-            AttributeId = reader.ReadInt64();
-        }
-
-        public byte Version = 0;
-    }
-
-    public class GetAttributeInfoMessage : INetworkMessage
-    {
-        public RepId RepId;
-        public long AttributeId;
-
-        public void Serialize(PlasticBinaryWriter writer)
-        {
-            MethodVersion.Serialize(writer, Version);
-            SerializedObjectManager.SerializeRepId(RepId, writer);
-            writer.WriteInt64(AttributeId);
-        }
-
-        public void Deserialize(PlasticBinaryReader reader)
-        {
-            Version = MethodVersion.DeserializeCheckVersionZero(reader);
-            RepId = SerializedObjectManager.DeserializeRepId(reader);
-            AttributeId = reader.ReadInt64();
-        }
-
-        public byte Version = 0;
-    }
-
-    public class GetAttributeInfoByNameMessage : INetworkMessage
-    {
-        public RepId RepId;
-        public string AttributeName;
-
-        public void Serialize(PlasticBinaryWriter writer)
-        {
-            MethodVersion.Serialize(writer, Version);
-            SerializedObjectManager.SerializeRepId(RepId, writer);
-            writer.WriteString(AttributeName);
-        }
-
-        public void Deserialize(PlasticBinaryReader reader)
-        {
-            Version = MethodVersion.DeserializeCheckVersionZero(reader);
-            RepId = SerializedObjectManager.DeserializeRepId(reader);
-            AttributeName = reader.ReadString();
-        }
-
-        public byte Version = 0;
-    }
-
-    public class GetAttributeRealizationForObjectsMessage : INetworkMessage
-    {
-        public RepId RepId;
-        public System.Collections.IList ObjectIds;
-
-        public void Serialize(PlasticBinaryWriter writer)
-        {
-            MethodVersion.Serialize(writer, Version);
-            SerializedObjectManager.SerializeRepId(RepId, writer);
-
-            writer.WriteInt32(ObjectIds.Count);
-            foreach (long objectId in ObjectIds)
-            {
-                writer.WriteInt64(objectId);
-            }
-        }
-
-        public void Deserialize(PlasticBinaryReader reader)
-        {
-            Version = MethodVersion.DeserializeCheckVersionZero(reader);
-            RepId = SerializedObjectManager.DeserializeRepId(reader);
-
-            int nObjectIds = reader.ReadInt32();
-            ObjectIds = new List<long>(nObjectIds);
-            for (int i = 0; i < nObjectIds; i++)
-            {
-                ObjectIds.Add(reader.ReadInt64());
-            }
-        }
-
-        public byte Version = 0;
+        ChangeInCallContext,
+        InternalUnknownYet,
+        Internal,
+        InternalReadOnly,
+        CheckRepositoryExists,
+        CreateRepository,
+        CreateRepositoryWithGuid,
+        AddRepository,
+        DeleteRepository,
+        RenameRepository,
+        GetRepositoryList,
+        GetRepositoryInfoByRepId,
+        GetRepositoryInfoByName,
+        RepCommitTransaction,
+        RepRollbackTransaction,
+        GetRepositoryServerInfo,
+        CheckRepositoryServerDB,
+        CheckRepositoryDB,
+        CheckConnection,
+        GetWorkingMode,
+        CheckConnectionToRepository,
+        GetRepositoryInfoByGuid,
+        GetRepositoryHashingAlgorithm,
+        SetRepositoryHashingAlgorithm,
+        CreateBranch,
+        CreateBranchWithUtcTicks,
+        CheckBranchExists,
+        DeleteBranch,
+        RenameBranch,
+        GetBranchInfoByGuid,
+        GetBranchInfoById,
+        GetBranchInfos,
+        GetBranchInfoByName,
+        GetBranchList,
+        GetMainBranch,
+        UpdateBranchHead,
+        IsBranchEmpty,
+        HideBranches,
+        UnhideBranches,
+        CreateTrigger,
+        DeleteTrigger,
+        UpdateTrigger,
+        GetTrigger,
+        GetTriggerList,
+        GetFullTriggerList,
+        ExecuteAfterTrigger,
+        GetLinkInfo,
+        GetLinkInfoByName,
+        GetLinkList,
+        CreateAttribute,
+        DeleteAttribute,
+        RenameAttribute,
+        AddAttributesToObjects,
+        DeleteAttributeFromObject,
+        GetAttributeInfo,
+        GetAttributeInfoByName,
+        GetAttributeRealizationForObjects,
+        GetAttributeRealizationForObjectsByAttName,
+        GetValuesForAttribute,
+        GetServerInstanceId,
+        GetUtcTimestamp,
+        NetworkBenchmarkDownload,
+        NetworkBenchmarckUpload,
+        GetLiceseData,
+        UpdateLicense,
+        SetServerEncryption,
+        InstallServerCertificate,
+        ExecuteAdminCommand,
+        GetWebadminPortAndProtocol,
+        GetCustomClientMessage,
+        CheckMarkerExists,
+        CreateMarker,
+        CreateMarkerWithUtcTimeTicks,
+        DeleteMarker,
+        RenameMarker,
+        MarkChangeset,
+        GetMarkerInfo,
+        GetMarkerInfoByName,
+        GetMarkerList,
+        Unlock,
+        ListLocks,
+        CreateReview,
+        DeleteReview,
+        EditReview,
+        CreateComment,
+        DeleteComment,
+        EditComment,
+        CreateCodeReviewComment,
+        CreateCodeReviewCommentReply,
+        SetCodeReviewCommentAppliedInChangeset,
+        EditReviewTitle,
+        EditMergeRequestStatus,
+        GetReviewers,
+        GetReviewsByTypeId,
+        AddReviewer,
+        RemoveReviewer,
+        UpdateReviewer,
+        GetReviewInfo,
+        EditMergeRequestDestinationBranch,
+        GetRevisionInfo,
+        GetRevisionsInfo,
+        GetObjectData,
+        GetObjectsData,
+        SetObjectData,
+        SetObjectsData,
+        RemoveFilesData,
+        GetRevisionChildren,
+        TryCheckIn,
+        CheckIn,
+        CheckInChangedTree,
+        GetRevisionHistory,
+        GetRevisionTree,
+        GetItemInfo,
+        GetLastItemNames,
+        ChangeRevisionType,
+        GetBranchExplorer,
+        ExecuteSimpleQuery,
+        ExecuteSimpleQueries,
+        ExecuteQuery,
+        ResolveRevSpec,
+        UpdateObject,
+        GetChangesetInfoByNumber,
+        GetChangesetsInfoByNumber,
+        GetChangesetInfoByGuid,
+        CalculateMerge,
+        MergeTo,
+        GetAnnotate,
+        GetAnnotateGraphForBranchDifferences,
+        GetAnnotateGraphForChangesetDifferences,
+        ArchiveData,
+        UnarchiveData,
+        GetFirstChangesetOnBranch,
+        GetParentChangesetForBranch,
+        GetLastChangesetOnBranch,
+        GetNewestChangesetForRepository,
+        GetChangesetTree,
+        GetChangesetCloakedTree,
+        GetLastChangesetTreeOnBranch,
+        GetLastChangesetCloakedTreeOnBranch,
+        GetChangesetTreeForRevision,
+        GetChangesetTreeForRevisionByRevSpec,
+        GetChangesetCloakedTreeForRevisionByRevSpec,
+        GetPartialChangesetTree,
+        GetNewRepositoryIds,
+        Diff,
+        DiffWithChanges,
+        SubtreeDiff,
+        MoveChangeset,
+        DeleteChangeset,
+        ResetRepositoryDateIfEmpty,
+        GetChangesetsInfoByGuid,
+        GetNotMergedHeadsOnBranch,
+        GetUnlinkedFromBaseChangesets,
+        GetMergeLinks,
+        GetChangesetTreeForVirtualRevision,
+        GetObjectGuids,
+        GetLockRule,
+        AddLockRule,
+        LockItems,
+        EditLockedItems,
+        GetRevisionMerges,
+        ListBindingsFiles,
+        DownloadBindingsFiles,
+        UploadBindingsFile,
+        RegisterPurgeRequest,
+        GetPurgeReport,
+        TryExecutePurge,
+        GetPurgeHistory,
+        TryUnregisterPurgeRequest,
+        SetObjectsDataPacket,
+        SetPermissions,
+        RemovePermissions,
+        CalculateAcl,
+        RemoveInheritance,
+        AddInheritance,
+        ReplaceInheritance,
+        SetOwner,
+        GetOwner,
+        GetSecurityMembers,
+        GetUsers,
+        GetGroups,
+        GetGroupSecurityMembers,
+        GetSecurityMemberFromName,
+        GetActiveUsers,
+        GetInactiveUsers,
+        GetMaxUsersNumber,
+        ActivateUser,
+        IsAdministrator,
+        DeactivateUser,
+        ChangeUserPassword,
+        GetOidcSignInUrl,
+        GetSeid,
+        GetNameFromSeid,
+        GetSeidFromName,
+        CreateSecuredPath,
+        UpdateSecuredPath,
+        GetSecuredPaths,
+        GetSecuredPath,
+        DeleteSecuredPath,
+        GetAllSecuredPaths,
+        GetSamlSignOnInfo,
+        GetNamesFromSeids,
+        CreateAccessToken,
+        ListAccessTokens,
+        RevokeAccessToken,
+        RevealAccessToken,
+        GetLastTreesSecurityModifiedTime,
+        AddSeidsToAccessTokenAllowlist,
+        RemoveSeidsFromAccessTokenAllowlist,
+        GetAccessTokenAllowlist,
+        GetObjectsDataFromCacheHandler,
+        Cancel,
+        ContactServer,
+        FilterBranchesCandidates,
+        Finish,
+        GetBranchesCandidates,
+        GetBranchesHeads,
+        GetChangesetsOnBranch,
+        GetExistingCsets,
+        GetNewObjectsInfo,
+        GetObjectGuid,
+        GetObjectIdsFromGuids,
+        GetPackage,
+        GetPendingChangesets,
+        GetPushedFileRevisions,
+        GetPushedFiles,
+        GetReplicationSourcesForObjects,
+        GetReplicationSyncStatus,
+        GetStatus,
+        ImportPackage,
+        KeepTransactionAlive,
+        ReplicationSetObjectData,
+        ResolveChangeset,
+        RestoreTransactionAlive,
+        SendPackage,
+        StartFetch,
+        StartGetPackage,
+        StartImportPackage,
+        StartPush,
+        GetMaxPackageVersionSupported,
+        FwdContactServer,
+        FwdInstallServerCertificate,
+        FwdSetServerEncryption,
+        FwdTryRepCommitTransaction,
+        FwdTryRepRollbackTransaction,
+        FwdTryGetChangesetInfoByNumber,
+        FwdTryExecuteAfterTrigger,
+        FwdTryImportPackage,
+        FwdTryGetBigPackage,
+        FwdTrySendBigPackage,
+        FwdTryReplicationSetObjectData,
+        FwdTryGetStatus,
+        FwdTryCancel,
+        FwdTryFinish,
+        CreateCloudWorkspace,
+        DeleteCloudWorkspace,
+        ListCloudWorkspaces,
+        GetCloudWorkspaceShares,
+        GetCloudWorkspaceShare,
+        ShareCloudWorkspace,
+        CreateBelbenexConnection,
+        DeleteBelbenexConnection,
+        UpdateBelbenexConnectionLocation,
+        GetBelbenexConnections,
+        GetBelbenexConnectionMetadata,
+        UpdateBelbenexConnectionMetadata,
+        DeleteCloudWorkspaceShare,
+        GetKeyValues,
+        GetValuesData,
+        GetNewValueIds,
+        SetValuesData,
+        SetKeyValues,
+        DeleteKeys,
+        SetKeyValuesWithData,
+        GetKeyValuesWithData,
+        CreateRepositorySubscription,
+        GetRepositorySubscription,
+        UpdateRepositorySubscription,
+        GetReviewSubscription,
+        GetAllReviewSubscriptions,
+        CreateReviewSubscription,
+        UpdateReviewSubscription,
+        Unknow
     }
 }
