@@ -6,8 +6,8 @@ using System.Collections.Generic;
 
 using Codice.LogWrapper;
 using Codice.CM.Common.Serialization;
-using PlasticPipe.PlasticProtocol.Client.StartSsl;
-using PlasticPipe.PlasticProtocol.Client.CapabilityNegotiation;
+using static PlasticPipe.PlasticProtocol.Client.StartSsl;
+using static PlasticPipe.PlasticProtocol.Client.CapabilityNegotiation;
 
 namespace PlasticPipe.Client
 {

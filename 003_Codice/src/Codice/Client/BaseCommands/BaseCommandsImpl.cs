@@ -10,7 +10,7 @@ using Codice.Client.BaseCommands.Config.Diff;
 using Codice.Client.BaseCommands.Download;
 using Codice.Client.BaseCommands.History;
 using Codice.Client.BaseCommands.Merge;
-using Codice.Client.BaseCommands.Trigger;
+using static Codice.Client.BaseCommands.Trigger;
 using Codice.Client.Commands;
 using Codice.Client.Commands.CheckIn;
 using Codice.Client.GameUI.Checkin;

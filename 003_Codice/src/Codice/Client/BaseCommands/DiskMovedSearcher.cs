@@ -4,7 +4,7 @@ using System.IO;
 using Codice.Client.Commands.WkTree;
 using Codice.Client.Common;
 using Codice.Client.Common.Encryption;
-using Codice.Client.Common.FsReader;
+using static Codice.Client.Common.FsReader;
 using Codice.Client.Common.IgnoreRules;
 using Codice.Client.Commands;
 using Codice.CM.Common;

@@ -9,7 +9,7 @@ using Codice.CM.Common.Merge;
 using Codice.CM.Common.Workspaces;
 using Codice.Utils;
 
-using MethodVersion = PlasticPipe.PlasticProtocol.Messages.Serialization.MethodVersion;
+using MethodVersion = PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 namespace PlasticPipe.PlasticProtocol.Messages
 {

@@ -30,7 +30,7 @@ using Codice.Client.Common.Connection;
 using Codice.Client.Common.Threading;
 using Codice.Client.Common.Xlinks;
 
-using Codice.Client.BaseCommands.Merge.ApplyMergeOperations.ClassifyFilesModifiedOnSource;
+using static Codice.Client.BaseCommands.Merge.ApplyMergeOperations.ClassifyFilesModifiedOnSource;
 using Codice.Client.BaseCommands.Merge.ApplyMergeOperations.CreateOperations;
 
 using Codice.CM.Common.Serialization;

@@ -4,18 +4,18 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 
-using PlasticPipe.PlasticProtocol.Client.CapabilityNegotiation;
-using PlasticPipe.PlasticProtocol.Client.StartSsl;
+using static PlasticPipe.PlasticProtocol.Client.CapabilityNegotiation;
+using static PlasticPipe.PlasticProtocol.Client.StartSsl;
 
 using Codice.Client.BaseCommands.Import;
-using Codice.Client.BaseCommands.Import.Commit;
+using static Codice.Client.BaseCommands.Import.Commit;
 using Codice.Client.BaseCommands.Sync.Storage;
 using Codice.Client.Commands.Tree;
 using Codice.Client.Common;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.Serialization.PlasticBinaryReader;
+using static Codice.CM.Common.Serialization.PlasticBinaryReader;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
 using Codice.Foreign;

@@ -10,7 +10,7 @@ using Codice.CM.Interfaces;
 
 using PlasticPipe.PlasticProtocol.Client;
 using PlasticPipe.PlasticProtocol.Messages;
-using PlasticPipe.PlasticProtocol.Messages.MethodVersion;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 using PlasticGuid = System.Guid;
 

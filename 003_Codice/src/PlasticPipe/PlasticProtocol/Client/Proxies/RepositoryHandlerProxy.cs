@@ -3,7 +3,7 @@ using System.Net.NetworkInformation;
 using System.Collections;
 
 using PlasticPipe.PlasticProtocol.Messages;
-using PlasticPipe.PlasticProtocol.Messages.MethodVersion;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 using Codice.CM.Common;
 using Codice.CM.Interfaces;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 using PlasticPipe.PlasticProtocol.Messages;
-using PlasticPipe.PlasticProtocol.Messages.MethodVersion;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 using Codice.CM.Common;
 using Codice.CM.Interfaces;

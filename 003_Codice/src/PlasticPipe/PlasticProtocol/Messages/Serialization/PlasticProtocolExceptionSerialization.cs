@@ -1,6 +1,6 @@
 using System;
 
-using MethodVersion;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;

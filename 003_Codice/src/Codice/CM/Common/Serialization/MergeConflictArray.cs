@@ -1,0 +1,49 @@
+using System.Collections;
+
+using Codice.CM.Common.Merge;
+
+namespace Codice.CM.Common.Serialization
+{
+    /// <summary>
+    /// List of merge conflicts as the merge results and their serialization carry it.
+    /// </summary>
+    public class MergeConflictArray : IEnumerable
+    {
+        public MergeConflictArray()
+            : this(new ArrayList())
+        {
+        }
+
+        public MergeConflictArray(ArrayList data)
+        {
+            mData = data;
+        }
+
+        public ArrayList Data { get { return mData; } }
+
+        public int Count { get { return mData.Count; } }
+
+        public MergeConflict this[int index]
+        {
+            get { return (MergeConflict)mData[index]; }
+            set { mData[index] = value; }
+        }
+
+        public void Add(MergeConflict conflict)
+        {
+            mData.Add(conflict);
+        }
+
+        public MergeConflictArray Clone()
+        {
+            return new MergeConflictArray(new ArrayList(mData));
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            return mData.GetEnumerator();
+        }
+
+        readonly ArrayList mData;
+    }
+}

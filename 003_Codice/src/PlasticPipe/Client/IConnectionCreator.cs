@@ -1,0 +1,11 @@
+namespace PlasticPipe.Client
+{
+    public interface IConnectionCreator
+    {
+        IClientConnection CreateConnection(
+            PlasticServer plasticServer,
+            HostConnectionPool pool,
+            int connTimeoutMillisec,
+            bool bCheckSslCertificateRevocation);
+    }
+}

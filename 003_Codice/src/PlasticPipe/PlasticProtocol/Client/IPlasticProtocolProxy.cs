@@ -1,0 +1,7 @@
+namespace PlasticPipe.PlasticProtocol.Client
+{
+    public interface IPlasticProtocolProxy
+    {
+        IInvokeMethod GetInvokeMethod();
+    }
+}

@@ -1,0 +1,13 @@
+namespace PlasticPipe.PlasticProtocol.Messages
+{
+    public interface ICallCtxMsgObjCreator
+    {
+        ICmCallContextMessage CreateCtxMsg();
+
+        ITransactionCtxChange CreateTransCtxChangeMsg();
+
+        ISecCtxChange CreateSecurityCtxChangeMsg();
+
+        ICredsCtxChange CreateCredsCtxChangeMsg();
+    }
+}

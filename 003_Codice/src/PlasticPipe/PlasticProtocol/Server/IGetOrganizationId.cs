@@ -1,0 +1,7 @@
+namespace PlasticPipe.PlasticProtocol.Server
+{
+    public interface IGetOrganizationId
+    {
+        uint Get(string organization);
+    }
+}
