@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading;
 
-using Codice.Diagnostic;
 
 namespace Codice.Utils
 {

@@ -1,6 +1,5 @@
 using System.Threading;
 
-using Codice.Diagnostic;
 
 namespace Codice.Utils
 {

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 
 using PlasticPipe.Client;
-using ClientTransport;
+using static PlasticPipe.PlasticProtocol.Client.ClientTransport;
 using PlasticPipe.PlasticProtocol.Messages;
 using PlasticPipe.PlasticProtocol.Lz4;
 using Codice.LogWrapper;

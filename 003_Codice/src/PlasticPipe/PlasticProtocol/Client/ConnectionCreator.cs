@@ -4,7 +4,6 @@ using Codice.LogWrapper;
 
 using PlasticPipe.Client;
 using PlasticPipe.Udt;
-using PlasticPipe.IO;
 using System.Net.Sockets;
 
 namespace PlasticPipe.PlasticProtocol.Client

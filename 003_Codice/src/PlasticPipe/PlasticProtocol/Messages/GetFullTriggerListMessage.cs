@@ -4,7 +4,6 @@ using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 
 using Codice.Utils;
-using Codice.Utils.IO;
 
 namespace PlasticPipe.PlasticProtocol.Messages
 {

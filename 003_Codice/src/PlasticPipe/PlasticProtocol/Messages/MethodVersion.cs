@@ -1,6 +1,5 @@
 using System;
 
-using ProtocolStrings;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using Codice.CM.Common;
 using Codice.LogWrapper;
-using Codice.Threading;
 
 namespace Codice.CM.Common.Serialization
 {

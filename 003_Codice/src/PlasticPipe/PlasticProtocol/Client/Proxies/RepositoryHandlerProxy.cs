@@ -35,6 +35,14 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             return aux.Response;
         }
 
+        /// <summary>
+        /// The protocol has no method to undelete a repository.
+        /// </summary>
+        RepositoryInfo IRepositoryHandler.UndeleteRepository(Guid guid, string newName)
+        {
+            throw new NotSupportedException();
+        }
+
         RepositoryInfo IRepositoryHandler.CreateRepository(string repositoryName, RepositoryType type)
         {
             CreateRepositoryMessage message = new CreateRepositoryMessage();

@@ -17,7 +17,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
     public class ReviewHandlerProxy : IReviewHandler, IPlasticProtocolProxy
     {
         public ReviewHandlerProxy(
-            Server.PlasticServer server,
+            PlasticServer server,
             IInvokeMethod invokeMethod)
         {
             mServer = server;
@@ -585,7 +585,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             return mInvokeMethod;
         }
 
-        Server.PlasticServer mServer;
+        PlasticServer mServer;
         IInvokeMethod mInvokeMethod;
     }
 }

@@ -29,6 +29,14 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
         }
 
         /// <summary>
+        /// The protocol has no method to check one permission.
+        /// </summary>
+        bool ISecurityHandler.CheckPermission(ObjectInfo obj, SEID seid, Permissions permissions)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
         /// All four permission sets travel together in one message, so each call sends the full
         /// grant, deny and override state for this SEID on obj.
         /// </summary>

@@ -3,7 +3,6 @@ using System;
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
 using PlasticPipe.PlasticProtocol.Messages;
-using PlasticPipe.Client.Proxies;
 
 namespace PlasticPipe.PlasticProtocol.Client.Proxies
 {

@@ -7,9 +7,6 @@ using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Update;
 
 using Codice.Utils.Buffers;
-using Codice.Utils.IO;
-using Codice.Utils.Messaging;
-using Codice.Utils.Net;
 
 namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 {

@@ -5,7 +5,6 @@ using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 
 using Codice.Utils.Buffers;
-using Codice.Utils.IO;
 
 namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 {

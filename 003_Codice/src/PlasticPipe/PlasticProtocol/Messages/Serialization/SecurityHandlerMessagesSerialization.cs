@@ -4,7 +4,6 @@ using System.Linq;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.Serialization.PacketFilters;
 
 namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 {

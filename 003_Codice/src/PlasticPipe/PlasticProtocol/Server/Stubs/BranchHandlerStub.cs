@@ -4,9 +4,7 @@ using Codice.CM.Common;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
-using Codice.Logging;
 using Codice.Utils;
-using PlasticPipe.PlasticProtocol.Exceptions;
 using PlasticPipe.PlasticProtocol.Messages;
 
 namespace PlasticPipe.PlasticProtocol.Server.Stubs

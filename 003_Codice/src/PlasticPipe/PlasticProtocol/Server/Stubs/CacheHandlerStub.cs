@@ -3,7 +3,6 @@ using Codice.CM.Common.Mount;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
 using Codice.Utils;
-using PlasticPipe.PlasticProtocol.Exceptions;
 using PlasticPipe.PlasticProtocol.Messages;
 
 namespace PlasticPipe.PlasticProtocol.Server.Stubs

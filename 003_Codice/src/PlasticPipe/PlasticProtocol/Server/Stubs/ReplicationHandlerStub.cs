@@ -9,7 +9,6 @@ using Codice.CM.Interfaces;
 
 using PlasticPipe.PlasticProtocol;
 using PlasticPipe.PlasticProtocol.Messages;
-using PlasticPipe.Versioning;
 using PlasticPipe.Server;
 
 namespace PlasticPipe.PlasticProtocol.Server.Stubs

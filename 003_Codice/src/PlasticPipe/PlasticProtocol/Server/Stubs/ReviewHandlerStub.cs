@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Codice.Logger;
 
 using PlasticPipe.PlasticProtocol.Messages;
 using Codice.CM.Common;

@@ -1,0 +1,48 @@
+using System.Collections.Generic;
+
+namespace Codice.Utils
+{
+    /// <summary>
+    /// The key=value entries of one [section] of a ConfigurationFile, in file order.
+    /// </summary>
+    public class ConfigurationSection
+    {
+        public ConfigurationSection(string name)
+        {
+            mName = name;
+        }
+
+        public string Name { get { return mName; } }
+
+        public List<KeyValuePair<string, string>> Entries { get { return mEntries; } }
+
+        public string GetValue(string key)
+        {
+            foreach (KeyValuePair<string, string> entry in mEntries)
+            {
+                if (entry.Key == key)
+                    return entry.Value;
+            }
+
+            return null;
+        }
+
+        public void SetValue(string key, string value)
+        {
+            for (int i = 0; i < mEntries.Count; i++)
+            {
+                if (mEntries[i].Key != key)
+                    continue;
+
+                mEntries[i] = new KeyValuePair<string, string>(key, value);
+                return;
+            }
+
+            mEntries.Add(new KeyValuePair<string, string>(key, value));
+        }
+
+        readonly string mName;
+        readonly List<KeyValuePair<string, string>> mEntries =
+            new List<KeyValuePair<string, string>>();
+    }
+}

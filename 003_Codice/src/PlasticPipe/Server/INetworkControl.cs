@@ -1,0 +1,11 @@
+namespace PlasticPipe.Server
+{
+    public interface INetworkControl
+    {
+        void PauseAccept();
+
+        void RestartAccept();
+
+        void Stop();
+    }
+}
