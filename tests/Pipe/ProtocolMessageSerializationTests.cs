@@ -1,0 +1,66 @@
+using System.IO;
+using System.Text;
+
+using Codice.CM.Common.Serialization;
+using PlasticPipe.PlasticProtocol.Messages;
+using Xunit;
+
+namespace Codice.Tests.Pipe
+{
+    public class ProtocolMessageSerializationTests
+    {
+        [Fact]
+        public void StringArrayResponseRoundTripsAndIsReadableByBinaryReader()
+        {
+            StringArrayResponseMessage sent = new StringArrayResponseMessage();
+            sent.Response = new string[] { "main", "", "/main/tâsk" };
+
+            MemoryStream stream = new MemoryStream();
+            PlasticBinaryWriter writer = new PlasticBinaryWriter(stream);
+            ((INetworkMessage)sent).Serialize(writer);
+            writer.Flush();
+            Assert.Equal(stream.Length, writer.GetWrittenBytes());
+
+            stream.Position = 0;
+            PlasticBinaryReader reader = new PlasticBinaryReader(stream);
+            StringArrayResponseMessage received = new StringArrayResponseMessage();
+            ((INetworkMessage)received).Deserialize(reader);
+            Assert.Equal(sent.Response, received.Response);
+            Assert.Equal(stream.Length, reader.GetReadBytes());
+
+            stream.Position = 0;
+            BinaryReader plain = new BinaryReader(stream, Encoding.UTF8);
+            Assert.Equal(0, plain.ReadByte());
+            Assert.Equal(3, plain.ReadInt32());
+            Assert.Equal("main", plain.ReadString());
+        }
+
+        [Fact]
+        public void NewerMessageVersionIsRejected()
+        {
+            MemoryStream stream = new MemoryStream(new byte[] { 1, 0, 0, 0, 0 });
+
+            MethodVersion.MethodVersionNotSupportedException ex = Assert.Throws<
+                MethodVersion.MethodVersionNotSupportedException>(() =>
+                    ((INetworkMessage)new StringArrayResponseMessage()).Deserialize(
+                        new PlasticBinaryReader(stream)));
+            Assert.Equal(1, ex.VersionNotSupported);
+        }
+
+        [Fact]
+        public void EveryVersion0MethodConvertsBothWays()
+        {
+            foreach (PlasticMethodsVersion0 v0 in System.Enum.GetValues<PlasticMethodsVersion0>())
+            {
+                if (v0 == PlasticMethodsVersion0.NotFoundBecauseBadConversion)
+                    continue;
+
+                Assert.True(ConvertPlasticMethods.TryFromVersion0(v0, out PlasticMethods method));
+                Assert.True(ConvertPlasticMethods.TryToVersion0(method, out PlasticMethodsVersion0 back));
+                Assert.Equal(v0, back);
+            }
+
+            Assert.False(ConvertPlasticMethods.TryToVersion0(PlasticMethods.Unknow, out _));
+        }
+    }
+}
