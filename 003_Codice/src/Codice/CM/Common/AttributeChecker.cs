@@ -8,6 +8,8 @@ using Codice.Client.Common;
 
 namespace Codice.CM.Common
 {
+    using Client = Codice.Client;
+
     /// <summary>
     /// Validates and converts the raw value of each find-query condition. Each checker either
     /// throws a CmException that names the value, field and query, or sets SolvedValue for the

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Codice.CM.Common.Mom;
-using Codice.CM.Common.Ser;
 
 namespace Codice.CM.Common
 {

@@ -1,6 +1,5 @@
 using System;
 
-using Codice.CM.Common.Ser;
 
 namespace Codice.CM.Common
 {

@@ -1,6 +1,5 @@
 using System;
 
-using Codice.CM.Common.Ser;
 using Codice.Utils;
 
 namespace Codice.CM.Common

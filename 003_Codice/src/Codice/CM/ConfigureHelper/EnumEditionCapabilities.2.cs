@@ -28,6 +28,10 @@ namespace Codice.CM.ConfigureHelper
         SqlLite              =     512,
         SqlServer            =    1024,
         Replication          =    2048,
-        MySql                =    4096
+        MySql                =    4096,
+        /// <summary>
+        /// Not among the capabilities that EditionManager.FixCapabilities enables.
+        /// </summary>
+        ShowSelectorV3       =    8192
     }
 }

@@ -9,6 +9,8 @@ using Codice.CM.Common.Tree;
 using Codice.CM.Common.Tree.Partial;
 using Codice.Utils;
 
+using Purge = Codice.CM.Common.Purge;
+
 namespace Codice.CM.Interfaces
 {
     /// <summary>

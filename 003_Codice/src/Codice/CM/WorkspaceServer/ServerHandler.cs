@@ -6,7 +6,6 @@ using Codice.Client.Common;
 using Codice.Client.Common.EventTracking;
 using Codice.Client.Common.Servers;
 using Codice.CM.Common;
-using Codice.CM.Common.Log;
 using Codice.CM.Interfaces;
 using Codice.LogWrapper;
 

@@ -1,7 +1,6 @@
 using System;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Log;
 using Codice.CM.Interfaces;
 
 using Codice.Client.Commands;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Codice.Client.Commands;
 using Codice.Client.Common;
 using Codice.CM.Common;
-using Codice.CM.Common.Log;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Tree;
 

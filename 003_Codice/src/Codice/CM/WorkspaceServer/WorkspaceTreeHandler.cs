@@ -12,6 +12,8 @@ using Codice.CM.WorkspaceServer.Tree;
 
 namespace Codice.CM.WorkspaceServer
 {
+    using Client = Codice.Client;
+
     /// <summary>
     /// Used to encapsulate server object handler from clients (real or simulated for testing purposes)
     /// </summary>

@@ -8,7 +8,6 @@ using Codice.Client.Common;
 using Codice.Client.Common.EventTracking;
 using Codice.Client.Common.Servers;
 using Codice.CM.Common;
-using Codice.CM.Common.Log;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Tree;
 using Codice.LogWrapper;

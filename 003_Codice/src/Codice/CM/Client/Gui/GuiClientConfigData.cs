@@ -8,8 +8,6 @@ using Codice.LogWrapper;
 
 namespace Codice.CM.Client.Gui
 {
-    public delegate void GuiConfigurationPropertyChangedDelegate(GuiConfigurationProperty property, object newValue);
-
     /// <summary>
     /// Preferences persisted by XmlSerializer: every public field and public read/write property
     /// becomes an XML element, so renaming one orphans the value stored under the old name in

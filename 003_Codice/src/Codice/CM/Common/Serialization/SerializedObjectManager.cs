@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Codice.CM.Common.Info;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
 using Codice.Utils;

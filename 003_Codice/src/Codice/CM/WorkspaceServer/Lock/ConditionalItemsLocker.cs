@@ -16,6 +16,7 @@ namespace Codice.CM.WorkspaceServer.Lock
     using Codice.CM.Interfaces;
     using Codice.CM.WorkspaceServer.Tree;
     using log4net;
+    using Client = Codice.Client;
 
     internal static class ConditionalItemsLocker
     {

@@ -18,11 +18,10 @@ using Codice.CM.Common.Mount;
 using Codice.CM.Common.Tree;
 using Codice.CM.Common.Tree.Partial;
 using Codice.CM.Common.Xlinks;
-using Codice.CM.WorkspaceServer.DataStore.Tree;
 using Codice.LogWrapper;
 using Codice.Utils;
 
-using SelectorSolver = Codice.CM.WorkspaceServer.Xlinks.SelectorSolver;
+using SelectorSolver = Codice.CM.WorkspaceServer.SelectorSolver;
 using XlinkNode = Codice.Client.Commands.WkTree.XlinkWorkspaceTreeNode;
 using WkTreeNode = Codice.Client.Commands.WkTree.WorkspaceTreeNode;
 using CmPath = Codice.CM.Common.CmPath;

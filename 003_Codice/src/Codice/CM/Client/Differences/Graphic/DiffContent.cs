@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using Codice.Utils;
-using Codice.Diff;
 
 namespace Codice.CM.Client.Differences.Graphic
 {

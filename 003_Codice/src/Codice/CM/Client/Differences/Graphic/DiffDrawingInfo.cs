@@ -1,4 +1,3 @@
-using Codice.CM.Client.Differences.Conflict;
 
 
 namespace Codice.CM.Client.Differences.Graphic

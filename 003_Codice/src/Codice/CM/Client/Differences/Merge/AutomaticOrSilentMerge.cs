@@ -1,4 +1,3 @@
-using Codice.Notification;
 
 namespace Codice.CM.Client.Differences.Merge
 {

@@ -1,6 +1,5 @@
 using System.Text;
 
-using Codice.Notification;
 
 namespace Codice.CM.Client.Differences.Merge
 {

@@ -1,7 +1,5 @@
 using System;
 
-using Codice.CM.Client.Differences.Conflict;
-using Codice.Diff;
 
 namespace Codice.CM.Client.Differences.Merge
 {

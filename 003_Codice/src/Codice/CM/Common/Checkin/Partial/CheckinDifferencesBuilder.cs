@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Checkin.Partial;
 using Codice.CM.Common.Merge;
-using Codice.CM.Common.Merge.Difference;
+using static Codice.CM.Common.Merge.Difference;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Tree;
 

@@ -4,7 +4,8 @@ using System.Collections.Generic;
 using Codice.CM.Common.Checkin.Partial;
 using Codice.CM.Common.Checkin.Partial.DifferencesApplier;
 using Codice.CM.Common.Checkin.Partial.TreeOperations;
-using Codice.CM.Common.Merge.Difference;
+using static Codice.CM.Common.Merge.Difference;
+using Codice.CM.Common.Mount;
 using Codice.CM.Common.Partial;
 using Codice.CM.Common.Tree;
 

@@ -7,7 +7,6 @@ using Codice.Client.BaseCommands;
 using Codice.Client.Commands;
 using Codice.Client.Common;
 using Codice.CM.Common;
-using Codice.CM.Common.Info;
 using Codice.CM.Common.Mount;
 
 namespace Codice.CM.WorkspaceServer.DataStore.ChangeList

@@ -12,6 +12,8 @@ using Newtonsoft.Json;
 
 namespace Codice.CM.WorkspaceServer.DataStore.IncomingChanges
 {
+    using Client = Codice.Client;
+
     /// <summary>
     /// Stores the state of incoming changes in the workspace file plastic.incomingchangesprogress.
     /// The file doubles as the in-progress marker and as the store for the pending file conflicts

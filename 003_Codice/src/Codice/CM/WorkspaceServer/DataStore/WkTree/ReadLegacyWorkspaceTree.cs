@@ -10,7 +10,6 @@ using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Tree;
 using Codice.Utils;
-using CodiceLib;
 
 namespace Codice.CM.WorkspaceServer.DataStore.WkTree
 {

@@ -169,12 +169,12 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
             offset += 40;
             var xlink = new ClientXlink();
 
-            xlink.GUID = BuildGuid(rawXlinkInfo.Guid.FixedElement);
+            xlink.GUID = BuildGuid(rawXlinkInfo.Guid);
             xlink.Name = name;
             // RootIndex points into the xlink roots section, which is null when the header has no
             // such section.
             xlink.Root = xlinkRoots[(int)rawXlinkInfo.RootIndex];
-            xlink.ChangesetGuid = BuildGuid(rawXlinkInfo.ChangesetGuid.FixedElement);
+            xlink.ChangesetGuid = BuildGuid(rawXlinkInfo.ChangesetGuid);
             xlink.ChangesetId = rawXlinkInfo.ChangesetId;
             xlink.RepSpec = repSpec;
             xlink.RelativeRepository = rawXlinkInfo.RelativeRepository;
@@ -197,8 +197,8 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
                 offset += 33;
 
                 var rule = new ExpansionRule();
-                rule.Branch = BuildGuid(rawRule.BranchGuid.FixedElement);
-                rule.TargetBranch = BuildGuid(rawRule.TargeBranchGuid.FixedElement);
+                rule.Branch = BuildGuid(rawRule.BranchGuid);
+                rule.TargetBranch = BuildGuid(rawRule.TargeBranchGuid);
                 rule.bIsUserDefined = rawRule.IsUserDefined;
 
                 xlink.ExpansionRules.Add(rule);
@@ -466,7 +466,7 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
                 return new FileLocalInfo(
                     new DateTime(rawInfo.DateTimeUtcTicks, DateTimeKind.Utc),
                     rawInfo.Size,
-                    GetHashFromBytePtrWithAlgorithm(rawInfo.Hash.FixedElement, rawInfo.HashAlgorithm, 20));
+                    GetHashFromBytePtrWithAlgorithm(rawInfo.Hash, rawInfo.HashAlgorithm, 20));
             }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -545,12 +545,12 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
                 result.ParentId = node.RevisionParentId;
                 result.Size = node.RevisionSize;
                 result.Type = (EnumRevisionType)node.RevisionType;
-                result.Hash = GetHashFromBytePtrWithAlgorithm(node.RevisionHash.FixedElement, node.RevisionHashAlgorithm, 20);
+                result.Hash = GetHashFromBytePtrWithAlgorithm(node.RevisionHash, node.RevisionHashAlgorithm, 20);
                 result.Changeset = node.RevisionChangesetId;
                 result.BranchId = node.RevisionBranchId;
                 result.UtcTimeStamp = new DateTime(node.RevisionDateTimeUtcTicks, DateTimeKind.Utc);
                 result.Owner = seids[(int)node.RevisionSeidDataIndex];
-                result.GUID = RowGuid.FromRowField(node.RevisionGuid.FixedElement);
+                result.GUID = RowGuid.FromRowField(node.RevisionGuid);
 
                 return result;
             }
@@ -781,7 +781,7 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
                 return new FileLocalInfo(
                     new DateTime(rawInfo.DateTimeUtcTicks, DateTimeKind.Utc),
                     rawInfo.Size,
-                    GetHashFromBytePtrWithAlgorithm(rawInfo.Hash.FixedElement, rawInfo.HashAlgorithm, 32));
+                    GetHashFromBytePtrWithAlgorithm(rawInfo.Hash, rawInfo.HashAlgorithm, 32));
             }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -860,12 +860,12 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
                 result.ParentId = node.RevisionParentId;
                 result.Size = node.RevisionSize;
                 result.Type = (EnumRevisionType)node.RevisionType;
-                result.Hash = GetHashFromBytePtrWithAlgorithm(node.RevisionHash.FixedElement, node.RevisionHashAlgorithm, 32);
+                result.Hash = GetHashFromBytePtrWithAlgorithm(node.RevisionHash, node.RevisionHashAlgorithm, 32);
                 result.Changeset = node.RevisionChangesetId;
                 result.BranchId = node.RevisionBranchId;
                 result.UtcTimeStamp = new DateTime(node.RevisionDateTimeUtcTicks, DateTimeKind.Utc);
                 result.Owner = seids[(int)node.RevisionSeidDataIndex];
-                result.GUID = RowGuid.FromRowField(node.RevisionGuid.FixedElement);
+                result.GUID = RowGuid.FromRowField(node.RevisionGuid);
 
                 return result;
             }
@@ -1094,7 +1094,7 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
                 return new FileLocalInfo(
                     new DateTime(rawInfo.DateTimeUtcTicks, DateTimeKind.Utc),
                     rawInfo.Size,
-                    GetHashFromBytePtr(rawInfo.Hash.FixedElement));
+                    GetHashFromBytePtr(rawInfo.Hash));
             }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -1173,7 +1173,7 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
                 result.ParentId = node.RevisionParentId;
                 result.Size = node.RevisionSize;
                 result.Type = (EnumRevisionType)node.RevisionType;
-                result.Hash = GetHashFromBytePtr(node.RevisionHash.FixedElement);
+                result.Hash = GetHashFromBytePtr(node.RevisionHash);
                 result.Changeset = node.RevisionChangesetId;
                 result.BranchId = node.RevisionBranchId;
                 result.UtcTimeStamp = new DateTime(node.RevisionDateTimeUtcTicks, DateTimeKind.Utc);

@@ -10,7 +10,6 @@ using Codice.Client.Commands.WkTree;
 using Codice.Client.Commands.Xlinks;
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
-using Codice.CM.WorkspaceServer.DataStore.Xlink;
 
 namespace Codice.CM.WorkspaceServer.DataStore.WkTree
 {

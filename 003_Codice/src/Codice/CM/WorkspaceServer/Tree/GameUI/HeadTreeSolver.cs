@@ -9,6 +9,8 @@ using Codice.Client.Common.GameUI;
 
 namespace Codice.CM.WorkspaceServer.Tree.GameUI
 {
+    using Client = Codice.Client;
+
     /// <summary>
     /// Loaded tree plus the xlinks found while expanding it, with any resolution error per xlink.
     /// </summary>

@@ -1,0 +1,29 @@
+using System.Runtime.InteropServices;
+
+namespace Codice.CM.WorkspaceServer.DataStore.WkTree
+{
+    /// <summary>
+    /// A workspace tree row of version 10: adds the hash algorithm and the revision GUID.
+    /// Packed with no padding: the struct's 87 bytes are the stored row.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public unsafe struct RawWorkspaceTreeNodeV10
+    {
+        public byte Type;
+        public int NameIndex;
+        public int FsProtection;
+        public ushort RepositoryIndex;
+        public int RevisionId;
+        public int RevisionParentId;
+        public int RevisionItemId;
+        public byte RevisionType;
+        public long RevisionSize;
+        public long RevisionDateTimeUtcTicks;
+        public int RevisionChangesetId;
+        public int RevisionBranchId;
+        public ushort RevisionSeidDataIndex;
+        public byte RevisionHashAlgorithm;
+        public fixed byte RevisionHash[20];
+        public fixed byte RevisionGuid[16];
+    }
+}
