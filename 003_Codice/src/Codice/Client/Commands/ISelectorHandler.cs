@@ -53,7 +53,7 @@ namespace Codice.Client.Commands
         /// Same as above but for a given selector rather than the workspace's current one.
         /// </summary>
         TreeContent GetWorkspaceSelectorCloakedContent(WorkspaceInfo wkInfo,
-            Selectors.WorkspaceSelector selector,
+            WorkspaceSelector selector,
             string cmPath,
             SelectorFlags flags,
             ICloakedRulesLoader cloakedRulesLoader);

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using Codice.Client.Common.Connection;
-using Codice.Client.Common.Connection.GetCredentials;
+using static Codice.Client.Common.Connection.GetCredentials;
 using Codice.Client.Common.Connection.ServerAlias;
 using Codice.Client.Common.WebApi;
 using Codice.CM.Common;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 
 using Codice.CM.Common;
-using Codice.Console;
 
 namespace Codice.Client.Common
 {

@@ -4,7 +4,7 @@ using System.Net.Sockets;
 
 using Codice.CM.Common;
 
-using PlasticPipe.PlasticProtocol.Messages.MethodVersion;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 namespace Codice.Client.Common
 {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.Utils;
-using Codice.Client.Common.PathsComparer;
 
 namespace Codice.Client.Common
 {

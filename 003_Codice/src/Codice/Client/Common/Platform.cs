@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Codice.CM.Common;
-using Codice.CM.Common.Helpers;
 using Codice.CM.ConfigureHelper;
 using Codice.LogWrapper;
 using Codice.Utils;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System;
 
 using Codice.CM.Common;
+using static Codice.CM.Common.AttributeChecker;
 using Codice.CM.Interfaces;
 using Codice.Client.Commands;
 using Codice.Client.Commands.WkTree;
@@ -47,6 +48,11 @@ namespace Codice.Client.Common
                 return ((ObjectInRepInfo)specific).Id;
 
             throw new CmClientException("INCORRECTSPEC", string.Empty); //$NON-NLS-1$
+        }
+
+        long IObjectSpecResolver.GetObjectId(ObjectSpec spec)
+        {
+            return GetObjectIdFromSpec(spec);
         }
 
         /// <summary>

@@ -4,7 +4,6 @@ using Codice.Client.Commands.Tree;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Serialization;
 
-using Codice.CM.Common.Xlinks;
 
 namespace Codice.Client.Common
 {

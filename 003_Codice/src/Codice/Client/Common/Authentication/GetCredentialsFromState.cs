@@ -1,5 +1,6 @@
 using System;
 using Codice.Client.Common.WebApi;
+using Codice.Client.Common.WebApi.Responses;
 using Codice.CM.Common;
 
 namespace Codice.Client.Common.Authentication
@@ -44,6 +45,23 @@ namespace Codice.Client.Common.Authentication
                 mState = state;
                 mRestApi = restApi;
             }
+
+            bool IGetCredentialsFromState.TryGetFromState(out Credentials credentials)
+            {
+                credentials = null;
+
+                OAuthTokenResponse response = mRestApi.GetOAuthToken(
+                    mServer, mState.ToString());
+
+                if (response == null || response.Error != null ||
+                    string.IsNullOrEmpty(response.AccessToken))
+                    return false;
+
+                credentials = new Credentials(
+                    new SEID(response.User, false, response.AccessToken),
+                    SEIDWorkingMode.SSOWorkingMode);
+                return true;
+            }
         }
 
         /// <summary>
@@ -63,6 +81,14 @@ namespace Codice.Client.Common.Authentication
                 mServer = server;
                 mState = state;
                 mSeidWorkingMode = seidWorkingMode;
+            }
+
+            bool IGetCredentialsFromState.TryGetFromState(out Credentials credentials)
+            {
+                // The server bound the sign-in to the state: it stands as the token.
+                credentials = new Credentials(
+                    new SEID(null, false, mState.ToString()), mSeidWorkingMode);
+                return true;
             }
         }
     }

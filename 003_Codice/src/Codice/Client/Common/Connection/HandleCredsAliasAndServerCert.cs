@@ -3,10 +3,9 @@ using PlasticPipe;
 using Codice.CM.Common;
 using Codice.LogWrapper;
 using Codice.CM.SEIDInfo;
-using Codice.CM.Common.Tokens;
 using Codice.Client.Common.Connection.ServerAlias;
 
-using GetCredentials;
+using static Codice.Client.Common.Connection.GetCredentials;
 
 namespace Codice.Client.Common.Connection
 {

@@ -8,7 +8,7 @@ using Codice.CM.Common;
 using Codice.LogWrapper;
 using Codice.Utils;
 
-using GetCredentials;
+using static Codice.Client.Common.Connection.GetCredentials;
 
 namespace Codice.Client.Common.Connection
 {

@@ -10,7 +10,7 @@ using Codice.LogWrapper;
 using Codice.Utils;
 using Codice.CM.Common;
 using Codice.Client.Common.Connection.ServerAlias;
-using GetCredentials;
+using static Codice.Client.Common.Connection.GetCredentials;
 
 namespace Codice.Client.Common.Connection
 {

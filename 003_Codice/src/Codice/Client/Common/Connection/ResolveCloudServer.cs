@@ -6,7 +6,7 @@ using PlasticPipe.PlasticProtocol.Client;
 using Codice.CM.Common;
 using Codice.CM.Common.CloudRegion;
 using Codice.LogWrapper;
-using GetCredentials;
+using static Codice.Client.Common.Connection.GetCredentials;
 
 namespace Codice.Client.Common.Connection
 {

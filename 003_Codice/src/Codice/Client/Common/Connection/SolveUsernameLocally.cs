@@ -5,8 +5,7 @@ using PlasticPipe;
 
 using Codice.CM.Common;
 using Codice.CM.SEIDInfo;
-using Codice.CM.WorkspaceServer.Symlinks;
-using GetCredentials;
+using static Codice.Client.Common.Connection.GetCredentials;
 
 namespace Codice.Client.Common.Connection
 {

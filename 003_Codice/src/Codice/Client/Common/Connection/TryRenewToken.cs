@@ -1,6 +1,6 @@
 using PlasticPipe;
 using Codice.CM.Common;
-using GetCredentials;
+using static Codice.Client.Common.Connection.GetCredentials;
 
 namespace Codice.Client.Common.Connection
 {

@@ -2,7 +2,7 @@ using PlasticPipe;
 
 using Codice.CM.Common;
 using Codice.CM.SEIDInfo;
-using GetCredentials;
+using static Codice.Client.Common.Connection.GetCredentials;
 
 namespace Codice.Client.Common.Connection
 {

@@ -1,5 +1,4 @@
 using Codice.Client.Common;
-using Codice.Client.CloudEdition.Encryption;
 using Codice.LogWrapper;
 using Codice.CM.Common;
 using Codice.CM.Interfaces;

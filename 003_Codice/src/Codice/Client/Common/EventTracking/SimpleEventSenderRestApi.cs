@@ -9,7 +9,7 @@ using Codice.LogWrapper;
 using Codice.Client.Common.WebApi;
 
 using CodiceApp.EventTracking;
-using CodiceApp.EventTracking.EventSender;
+using static CodiceApp.EventTracking.EventSender;
 
 namespace Codice.Client.Common.EventTracking
 {

@@ -11,7 +11,6 @@ using Codice.CM.Common;
 using Codice.CM.Common.Checkin.Partial;
 using Codice.CM.Common.Tree;
 using Codice.CM.WorkspaceServer.DataStore.Configuration;
-using PlasticGui;
 
 namespace Codice.Client.GameUI.Checkin
 {

@@ -12,10 +12,8 @@ using Codice.Client.BaseCommands;
 using Codice.Client.Common;
 using Codice.Client.Common.Threading;
 using Codice.Client.GameUI.Checkin.SameData;
-using Codice.CM.Common.Checkin.Partial.Trees;
 using Codice.CM.WorkspaceServer;
 using Codice.CM.WorkspaceServer.Tree.GameUI.Checkin;
-using PlasticGui;
 using Codice.LogWrapper;
 
 namespace Codice.Client.GameUI.Checkin

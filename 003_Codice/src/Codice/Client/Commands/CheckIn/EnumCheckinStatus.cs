@@ -1,0 +1,8 @@
+namespace Codice.Client.Commands.CheckIn
+{
+    public enum EnumCheckinStatus
+    {
+        Started,
+        WaitingForUpload
+    }
+}

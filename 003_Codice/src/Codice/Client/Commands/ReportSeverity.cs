@@ -1,0 +1,8 @@
+namespace Codice.Client.Commands
+{
+    public enum ReportSeverity
+    {
+        Warning,
+        Error
+    }
+}

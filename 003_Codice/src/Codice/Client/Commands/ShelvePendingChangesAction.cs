@@ -1,0 +1,9 @@
+namespace Codice.Client.Commands
+{
+    public enum ShelvePendingChangesAction
+    {
+        Cancel,
+        Shelve,
+        ShelveAndBring
+    }
+}

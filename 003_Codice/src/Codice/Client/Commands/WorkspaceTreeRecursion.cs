@@ -1,0 +1,10 @@
+namespace Codice.Client.Commands
+{
+    public enum WorkspaceTreeRecursion
+    {
+        None,
+        OnlyChildren,
+        DirectChildrenOnly,
+        All
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Codice.Client.Common.Authentication
+{
+    public interface IGetAuthProviders
+    {
+        List<AuthProvider> Get();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Codice.Client.Common.FsNodeReaders
+{
+    public interface INewChangesInWk
+    {
+        bool Detected();
+    }
+}

@@ -1,0 +1,8 @@
+namespace Codice.Client.Common.FsNodeReaders
+{
+    public interface ITestingWatcherFsReader
+    {
+        void Start();
+        void WaitForPendingEvents();
+    }
+}

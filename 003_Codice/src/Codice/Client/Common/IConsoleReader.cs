@@ -1,0 +1,9 @@
+namespace Codice.Client.Common
+{
+    public interface IConsoleReader
+    {
+        string ReadLine();
+        void CheckInputsConsumed();
+        void Close();
+    }
+}

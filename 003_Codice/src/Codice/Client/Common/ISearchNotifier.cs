@@ -1,0 +1,8 @@
+namespace Codice.Client.Common
+{
+    public interface ISearchNotifier
+    {
+        bool IsCancelled();
+        void NotifySearchResult(SearchResult searchResult);
+    }
+}

@@ -1,0 +1,8 @@
+namespace Codice.Client.Common
+{
+    public interface ISolveSymlinks
+    {
+        bool IsSymlink(string path);
+        string GetSymlinkTarget(string path);
+    }
+}

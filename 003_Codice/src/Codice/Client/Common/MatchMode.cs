@@ -1,0 +1,9 @@
+namespace Codice.Client.Common
+{
+    public enum MatchMode
+    {
+        Default,
+        Exact,
+        Extension
+    }
+}

@@ -1,0 +1,7 @@
+namespace Codice.Client.Common
+{
+    public enum ProfileConnectionType
+    {
+        OnDemand
+    }
+}

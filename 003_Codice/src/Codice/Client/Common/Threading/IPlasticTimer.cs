@@ -1,0 +1,8 @@
+namespace Codice.Client.Common.Threading
+{
+    public interface IPlasticTimer
+    {
+        void Start();
+        void Stop();
+    }
+}

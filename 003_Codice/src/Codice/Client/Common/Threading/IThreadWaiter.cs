@@ -1,0 +1,11 @@
+using System;
+
+namespace Codice.Client.Common.Threading
+{
+    public interface IThreadWaiter
+    {
+        Exception Exception { get; }
+
+        void Execute(Action threadOperationDelegate, Action afterOperationDelegate);
+    }
+}

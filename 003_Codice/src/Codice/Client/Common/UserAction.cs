@@ -1,0 +1,10 @@
+namespace Codice.Client.Common
+{
+    public enum UserAction
+    {
+        None,
+        Shelve,
+        Warn,
+        Fail
+    }
+}

@@ -1,0 +1,7 @@
+namespace Codice.Client.GameUI.Checkin
+{
+    public interface IPartialCheckinOperation
+    {
+        void UpdateCurrentUploadBlock();
+    }
+}

@@ -1,0 +1,9 @@
+namespace CodiceApp.EventTracking
+{
+    public enum EventPlatform
+    {
+        Windows,
+        Mac,
+        Linux
+    }
+}

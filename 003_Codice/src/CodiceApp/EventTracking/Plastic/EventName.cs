@@ -1,0 +1,14 @@
+namespace CodiceApp.EventTracking.Plastic
+{
+    public enum EventName : short
+    {
+        PlasticPing,
+        PlasticException,
+        PlasticFeatureUse,
+        PlasticConfigureIssueTracker,
+        PlasticTextFileConflict,
+        PlasticBinaryFileConflict,
+        PlasticSemanticFileConflict,
+        PlasticDirectoryConflict
+    }
+}

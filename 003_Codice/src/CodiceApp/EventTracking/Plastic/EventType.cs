@@ -1,0 +1,9 @@
+namespace CodiceApp.EventTracking.Plastic
+{
+    public enum EventType : short
+    {
+        Use,
+        Exception,
+        Ping
+    }
+}
