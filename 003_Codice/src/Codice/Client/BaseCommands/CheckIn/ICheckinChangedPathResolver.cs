@@ -1,0 +1,9 @@
+using Codice.Client.Commands.Tree;
+
+namespace Codice.Client.BaseCommands.CheckIn
+{
+    public interface ICheckinChangedPathResolver
+    {
+        string GetClientPath(TreeChangedNode chg);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Codice.Client.BaseCommands
+{
+    public interface IHiddenChangesFilter
+    {
+        bool IsHiddenChanged(string fullPath);
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace Codice.Client.BaseCommands
+{
+    public interface IIssueTrackerExtension
+    {
+        List<string> GetBranchPrefixes();
+
+        string GetConfiguredUser();
+    }
+}
