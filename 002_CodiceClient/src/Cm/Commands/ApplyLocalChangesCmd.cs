@@ -108,7 +108,7 @@ namespace Codice.Client.Cm.Commands
             if (ChangeTypesOperator.IsEmpty(result.TypesToApply))
                 result.TypesToApply = DEFAULT_TYPES_TO_APPLY;
 
-            result.Operation = DependenciesOperation.APPLY;
+            result.Operation = DependenciesOperation.ApplyLocalChanges;
             return result;
         }
 

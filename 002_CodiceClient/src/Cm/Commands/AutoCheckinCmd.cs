@@ -192,7 +192,7 @@ namespace Codice.Client.Cm.Commands
                     applyOpt.MatchingOptions.bTxtMatchingOnlySameExtension = false;
                     applyOpt.MatchingOptions.bBinMatchingOnlySameExtension = false;
                     applyOpt.TypesToApply = ChangeTypes.Changed | ChangeTypes.Moved | ChangeTypes.Private | ChangeTypes.LockedPrivate;
-                    applyOpt.Operation = DependenciesOperation.Add;
+                    applyOpt.Operation = DependenciesOperation.Checkin;
 
                     List<string> paths;
                     List<ItemError> comments;

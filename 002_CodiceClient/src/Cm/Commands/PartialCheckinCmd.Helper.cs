@@ -36,7 +36,7 @@ namespace Codice.Client.Cm.Commands
             if (cla["--ignorefailed"] != null)
                 options.bIgnoreFailedCOs = true;
 
-            options.Operation = DependenciesOperation.Update;
+            options.Operation = DependenciesOperation.Checkin;
             options.bProcessSymlinks = processSymlinks;
 
             return options;

@@ -114,7 +114,7 @@ namespace Codice.Client.Cm.Commands
             Codice.Client.BaseCommands.ApplyLocalChangesOptions localChangesOptions =
                 ApplyLocalChangesCmd.GetApplyLocalChangesOptions(cla);
 
-            localChangesOptions.Operation = DependenciesOperation.Checkout;
+            localChangesOptions.Operation = DependenciesOperation.Shelve;
             // Failed locks are ignored so shelving can go ahead, and the affected paths are
             // collected from the lock errors.
             localChangesOptions.bIgnoreFailedLocks = true;

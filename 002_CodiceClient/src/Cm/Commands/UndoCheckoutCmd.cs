@@ -268,7 +268,7 @@ namespace Codice.Client.Cm.Commands
 
             // These options are always marked as an undo, whatever the caller passed.
             options.bTmpChangesToUndo = true;
-            options.Operation = DependenciesOperation.Undo;
+            options.Operation = DependenciesOperation.UndoCheckout;
 
             return options;
         }

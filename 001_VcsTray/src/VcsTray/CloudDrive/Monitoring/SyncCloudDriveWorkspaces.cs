@@ -545,7 +545,7 @@ namespace VcsTray.CloudDrive.Monitoring
                 new ApplyLocalChangesOptions();
             applyLocalChangesOptions.bIncludeDependencies = true;
             applyLocalChangesOptions.bIgnoreFailedCOs = true;
-            applyLocalChangesOptions.Operation = DependenciesOperation.CO;
+            applyLocalChangesOptions.Operation = DependenciesOperation.Checkin;
             // Added items are not in this mask.
             applyLocalChangesOptions.TypesToApply = ChangeTypes.Changed | ChangeTypes.Moved | ChangeTypes.Deleted;
             applyLocalChangesOptions.MatchingOptions = new MovedMatchingOptions();

@@ -51,7 +51,7 @@ namespace Codice.Client.BaseCommands
         {
             if (filterType == FilterTypes.Cloaked)
                 return "cloaked.conf";
-            if (filterType == FilterTypes.Ignored)
+            if (filterType == FilterTypes.Ignore)
                 return "ignore.conf";
             if (filterType == FilterTypes.HiddenChanges)
             {
@@ -206,7 +206,7 @@ namespace Codice.Client.BaseCommands
         /// </summary>
         static string GetFolderForFilterMode(FilterMode mode, WorkspaceInfo wkInfo)
         {
-            if (mode == FilterMode.CurrentWorkspace)
+            if (mode == FilterMode.Workspace)
             {
                 CmAssert.AssertIsNotNull(wkInfo);
                 return wkInfo.ClientPath;

@@ -89,7 +89,7 @@ namespace Codice.Client.BaseCommands.Changelist
 
             SetPersistence(clist, persistence);
 
-            if (action == EditChangelistAction.Rename)
+            if (action == EditChangelistAction.ModifyName)
             {
                 CheckChangelistName(newValueArg);
 
@@ -110,8 +110,8 @@ namespace Codice.Client.BaseCommands.Changelist
             }
             else
             {
-                // Any action other than Rename or Description only saves the persistence change.
-                if (action == EditChangelistAction.Description)
+                // Any action other than ModifyName or ModifyDescription only saves the persistence change.
+                if (action == EditChangelistAction.ModifyDescription)
                     clist.ChangeListInfo.Description = newValueArg == null ?
                         string.Empty : newValueArg;
 
@@ -156,9 +156,9 @@ namespace Codice.Client.BaseCommands.Changelist
         void SetPersistence(
             ChangeListStoreInfo clistInfo, Persistence persistence)
         {
-            // Unchanged keeps the stored flag; any value that is neither Unchanged nor Persistent
+            // NotDefined keeps the stored flag; any value that is neither NotDefined nor Persistent
             // makes the list non-persistent.
-            if (persistence == Persistence.Unchanged)
+            if (persistence == Persistence.NotDefined)
                 return;
 
             if (persistence == Persistence.Persistent)

@@ -1,0 +1,10 @@
+namespace Codice.Client.BaseCommands.BranchExplorer
+{
+    public enum ContributorRole
+    {
+        None,
+        Source,
+        Destination,
+        Base
+    }
+}

@@ -1,0 +1,9 @@
+namespace Codice.Client.BaseCommands.BranchExplorer.Layout
+{
+    public enum ChangesetColorMode
+    {
+        None,
+        ByUser,
+        ByReplicationSource
+    }
+}

@@ -1,0 +1,32 @@
+namespace Codice.Client.BaseCommands.BranchExplorer.Layout
+{
+    public enum DisplayOption
+    {
+        PersistOptions,
+        SinceTimeType,
+        StartDate,
+        EndDate,
+        EndDateEnabled,
+        ChangesetColorMode,
+        LayoutMode,
+        BranchLevel,
+        OnlyRelevantChangesets,
+        OnlyPendingToMergeBranches,
+        RelatedBranches,
+        HiddenBranches,
+        Branches,
+        FullBranchNames,
+        MergeLinks,
+        ChangesetComments,
+        ChangesetNumbers,
+        CrossBranchChangesetLinks,
+        DisplayDAGMergeLinks,
+        EditionMode,
+        Labels,
+        RelayoutMode,
+        ShowExcludedReplicationSources,
+        ShowLegend,
+        ShowParentToChildArrows,
+        TaskInfo
+    }
+}

@@ -1,0 +1,8 @@
+namespace Codice.Client.BaseCommands.BranchExplorer.Layout
+{
+    public enum LayoutMode
+    {
+        Horizontal,
+        Vertical
+    }
+}

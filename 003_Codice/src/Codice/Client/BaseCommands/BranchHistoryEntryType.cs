@@ -1,0 +1,11 @@
+namespace Codice.Client.BaseCommands
+{
+    public enum BranchHistoryEntryType
+    {
+        Creation,
+        CreationPoint,
+        MergeFrom,
+        MergeTo,
+        RebaseFrom
+    }
+}

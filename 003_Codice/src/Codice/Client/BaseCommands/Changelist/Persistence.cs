@@ -1,0 +1,9 @@
+namespace Codice.Client.BaseCommands.Changelist
+{
+    public enum Persistence
+    {
+        NotDefined,
+        Persistent,
+        NotPersistent
+    }
+}

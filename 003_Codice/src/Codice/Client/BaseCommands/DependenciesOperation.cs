@@ -1,0 +1,10 @@
+namespace Codice.Client.BaseCommands
+{
+    public enum DependenciesOperation
+    {
+        ApplyLocalChanges,
+        Checkin,
+        Shelve,
+        UndoCheckout
+    }
+}

@@ -1,0 +1,10 @@
+namespace Codice.Client.BaseCommands
+{
+    public enum LocalChangesApplierMode
+    {
+        Standard,
+        TmChangesToUndo,
+        IgnoreFailedCOs,
+        IgnoreFailedLocks
+    }
+}

@@ -1,0 +1,15 @@
+namespace Codice.Client.BaseCommands
+{
+    /// <summary>
+    /// Progress of an update as its notifier reports it: files and bytes to update and updated.
+    /// </summary>
+    public class UpdateOperationStatus
+    {
+        public long TotalFiles;
+        public long UpdatedFiles;
+        public long TotalSize;
+        public long UpdatedSize;
+        public bool IsCalculating;
+        public bool IsFinished;
+    }
+}

@@ -1,0 +1,11 @@
+namespace Codice.Client.BaseCommands
+{
+    public enum WorkspaceCommandType
+    {
+        Any,
+        Standard,
+        Partial,
+        Undo,
+        Label
+    }
+}
