@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using Codice.Client.BaseCommands.Changelist.Service;
 using Codice.Client.Commands;
 using Codice.Client.Commands.Tree;
 using Codice.Client.Commands.WkTree;

@@ -9,7 +9,6 @@ using Codice.CM.Client.Differences;
 using Codice.CM.Client.Differences.Merge;
 using Codice.CM.Common.Merge;
 using Codice.CM.WorkspaceServer.Tree;
-using Codice.Client.Common.Checkin;
 
 namespace Codice.Client.BaseCommands
 {

@@ -5,7 +5,6 @@ using System.IO;
 
 using Codice.Client.Commands;
 using Codice.Client.Common;
-using Codice.Client.BaseCommands.Compression;
 using Codice.Utils;
 
 

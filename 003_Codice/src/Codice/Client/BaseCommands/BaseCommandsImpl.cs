@@ -6,11 +6,9 @@ using System.IO;
 using Codice.Client.BaseCommands.Acl;
 using Codice.Client.BaseCommands.CheckIn;
 using Codice.Client.BaseCommands.Config;
-using Codice.Client.BaseCommands.Config.Diff;
 using Codice.Client.BaseCommands.Download;
-using Codice.Client.BaseCommands.History;
 using Codice.Client.BaseCommands.Merge;
-using Codice.Client.BaseCommands.Trigger;
+using static Codice.Client.BaseCommands.Trigger;
 using Codice.Client.Commands;
 using Codice.Client.Commands.CheckIn;
 using Codice.Client.GameUI.Checkin;
@@ -20,12 +18,6 @@ using Codice.Client.Commands.Xlinks;
 using Codice.Client.Common;
 using Codice.Client.Common.Connection;
 using Codice.Client.BaseCommands.Ls;
-using Codice.Client.BaseCommands.Merge.Partial;
-using Codice.Client.BaseCommands.Update.Partial;
-using Codice.Client.BaseCommands.Informes;
-using Codice.Client.BaseCommands.CheckinPolicy;
-using Codice.Client.Commands.Tasks;
-using Codice.Client.Commands.Mount;
 using Codice.Client.BaseCommands.Find;
 
 using Codice.CM.Triggers;
@@ -43,7 +35,6 @@ using Codice.CM.Interfaces;
 using Codice.Utils;
 
 using ChangesetPartialResult=Codice.CM.Common.Changeset.ChangesetPartialResult;
-using Codice.Client.BaseCommands.Stat;
 
 namespace Codice.Client.BaseCommands
 {

@@ -7,7 +7,6 @@ using Codice.Client.BaseCommands.BranchExplorer;
 using Codice.Client.BaseCommands.BranchExplorer.ExplorerData;
 using Codice.Client.BaseCommands.BranchExplorer.ExplorerTree;
 using Codice.Client.BaseCommands.BranchExplorer.Layout;
-using Codice.Client.BaseCommands.GluonWorkspaces;
 using Codice.Client.BaseCommands.LayoutFilters;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;

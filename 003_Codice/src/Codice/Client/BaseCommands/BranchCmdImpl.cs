@@ -7,7 +7,6 @@ using Codice.Client.Commands.WkTree;
 using Codice.Client.Common;
 using Codice.Client.Common.EventTracking;
 using Codice.Client.Common.Locks;
-using Codice.Client.Commands.Selector;
 using Codice.Client.Common.FsNodeReaders;
 using Codice.CM.Common;
 using Codice.CM.Common.Selectors;

@@ -6,7 +6,6 @@ using Codice.Client.BaseCommands.Download;
 using Codice.Client.Commands;
 using Codice.Client.Common;
 using Codice.CM.Common;
-using Codice.CM.Common.Time;
 using Codice.CM.Interfaces;
 using Codice.Utils;
 

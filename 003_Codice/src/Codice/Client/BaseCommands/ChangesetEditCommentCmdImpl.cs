@@ -1,6 +1,5 @@
 using Codice.CM.Client.Gui;
 using Codice.CM.Common;
-using Codice.Client.BaseCommands.CheckIn.CodeReview;
 using Codice.Client.Commands;
 using Codice.Client.Common;
 

@@ -11,7 +11,6 @@ using Codice.Client.Common;
 using Codice.Client.Commands;
 using Codice.Client.Commands.WkTree;
 using Codice.Client.Common.GameUI;
-using Codice.Client.Common.Progress;
 using Codice.Client.Common.Threading;
 using Codice.LogWrapper;
 

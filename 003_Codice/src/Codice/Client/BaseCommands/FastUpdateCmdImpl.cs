@@ -8,7 +8,6 @@ using Codice.CM.Interfaces;
 using Codice.CM.WorkspaceServer;
 using Codice.Client.BaseCommands.Config;
 using Codice.Client.BaseCommands.Merge;
-using Codice.Client.BaseCommands.ResolveMounts;
 using Codice.Client.BaseCommands.Update;
 using Codice.Client.BaseCommands.Triggers;
 

@@ -1,6 +1,5 @@
 using System;
 
-using Codice.Client.Common.CheckOnDisk.Utils;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.WorkspaceServer;

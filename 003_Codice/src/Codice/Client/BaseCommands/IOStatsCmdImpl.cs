@@ -6,7 +6,6 @@ using Codice.CM.Common;
 using Codice.Client.BaseCommands.Download;
 using Codice.Client.Commands;
 using Codice.CM.Common.Serialization;
-using Codice.CM.Common.Repository;
 using Codice.CM.Interfaces;
 using Codice.CM.WorkspaceServer;
 using Codice.Utils;

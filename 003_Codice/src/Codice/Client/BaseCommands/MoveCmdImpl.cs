@@ -6,14 +6,11 @@ using Codice.Client.Common;
 using Codice.Client.Common.EventTracking;
 using Codice.Client.BaseCommands.Config;
 using Codice.Client.Commands.WkTree;
-using Codice.Client.BaseCommands.UVCFileUpdater;
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
 using Codice.CM.WorkspaceServer;
 using Codice.CM.WorkspaceServer.DataStore;
 using Codice.CM.Interfaces;
-using Codice.CM.Interfaces.UpdateInProgressWriter;
-using Codice.CM.WorkspaceServer.Sandbox;
 using Codice.CM.Common.Mount;
 
 

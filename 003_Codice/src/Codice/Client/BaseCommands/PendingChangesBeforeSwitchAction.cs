@@ -6,7 +6,6 @@ using BaseResources = Codice.Client.Resources;
 using Codice.CM.WorkspaceServer;
 
 using Codice.Client.Common;
-using Codice.Client.BaseCommands.TriggerExecution;
 
 namespace Codice.Client.BaseCommands
 {

@@ -10,7 +10,6 @@ using Codice.CM.Common.Serialization;
 using Codice.Client.Commands;
 using Codice.Client.Commands.Merge;
 using Codice.Client.Commands.WkTree;
-using Codice.Client.BaseCommands.Merge.Resolve;
 
 namespace Codice.Client.BaseCommands
 {

@@ -5,7 +5,6 @@ using Codice.CM.Common.Merge;
 
 using Codice.Client.Commands;
 using Codice.Client.Commands.Merge;
-using Codice.Client.BaseCommands.Merge.Resolve;
 
 namespace Codice.Client.BaseCommands
 {

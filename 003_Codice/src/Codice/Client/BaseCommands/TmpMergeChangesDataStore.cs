@@ -4,7 +4,6 @@ using Codice.CM.Common;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Merge;
 
-using Codice.Client.IO;
 using Codice.Client.Commands.Merge;
 
 namespace Codice.Client.BaseCommands

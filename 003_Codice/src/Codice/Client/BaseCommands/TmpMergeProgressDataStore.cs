@@ -5,7 +5,6 @@ using Codice.CM.Common.Mount;
 using Codice.CM.Common.Merge;
 
 using Codice.Client.Commands.Merge;
-using Codice.Client.Commands.Checkin.Status;
 
 namespace Codice.Client.BaseCommands
 {

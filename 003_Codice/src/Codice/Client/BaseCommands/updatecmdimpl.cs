@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 
 using Codice.Client.BaseCommands;
-using Codice.Client.BaseCommands.CheckChanged;
 using Codice.Client.BaseCommands.Config;
 using Codice.Client.BaseCommands.Merge;
 using Codice.Client.BaseCommands.Triggers;

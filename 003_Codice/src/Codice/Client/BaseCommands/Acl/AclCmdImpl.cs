@@ -1,7 +1,5 @@
 using Codice.CM.Common;
-using Codice.CM.Common.Util;
 using Codice.CM.Interfaces;
-using Codice.CM.Interfaces.Admin;
 using Codice.Client.Commands;
 using Codice.Client.Common;
 using System;

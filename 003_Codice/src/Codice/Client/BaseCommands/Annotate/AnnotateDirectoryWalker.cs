@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Codice.CM.Interfaces;
 using Codice.CM.Common;
 using Codice.Client.Commands;
-using Codice.Client.Common.FsNodes;
 using Codice.Client.BaseCommands.Differences;
 
 namespace Codice.Client.BaseCommands.Annotate

@@ -4,7 +4,6 @@ using Codice.Client.Common;
 using Codice.Client.Commands;
 using Codice.Client.Commands.WkTree;
 using Codice.CM.Common;
-using Codice.CM.Common.Info;
 using Codice.CM.Common.Mount;
 using Codice.CM.WorkspaceServer.DataStore.ChangeList;
 

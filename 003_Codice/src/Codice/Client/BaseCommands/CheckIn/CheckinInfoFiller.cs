@@ -8,7 +8,6 @@ using Codice.Client.Commands.WkTree;
 using Codice.Client.Commands;
 using Codice.Client.Common;
 using Codice.CM.Common;
-using Codice.CM.Common.IO;
 using Codice.Client.BaseCommands.Unix;
 using Codice.LogWrapper;
 using Codice.Utils;

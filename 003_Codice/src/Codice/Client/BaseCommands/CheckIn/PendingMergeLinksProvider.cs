@@ -5,7 +5,6 @@ using Codice.CM.Common;
 using Codice.Client.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Mount;
-using Codice.CM.Common.NotificationMessage;
 using Codice.Utils;
 
 namespace Codice.Client.BaseCommands.CheckIn

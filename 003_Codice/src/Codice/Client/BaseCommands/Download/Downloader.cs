@@ -1,4 +1,3 @@
-using Codice.Client.BaseCommands.Download.Strategy;
 using Codice.Client.Common;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 
 using Codice.Client.BaseCommands.Config;
-using Codice.Client.BaseCommands.WkTree;
 using Codice.Client.Commands;
 using Codice.Client.Commands.WkTree;
 using Codice.Client.Commands.Xlinks;

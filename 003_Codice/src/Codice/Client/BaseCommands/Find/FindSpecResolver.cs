@@ -1,6 +1,6 @@
 using Codice.Client.Common;
 using Codice.CM.Common;
-using Codice.CM.Common.AttributeChecker;
+using static Codice.CM.Common.AttributeChecker;
 
 namespace Codice.Client.BaseCommands.Find
 {

@@ -4,7 +4,6 @@ using System.Linq;
 
 using Codice.CM.Common;
 using Codice.Client.BaseCommands.BranchExplorer;
-using Codice.Client.BaseCommands.FindView.Models;
 
 namespace Codice.Client.BaseCommands.LayoutFilters
 {

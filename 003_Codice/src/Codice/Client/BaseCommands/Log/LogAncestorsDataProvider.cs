@@ -9,7 +9,6 @@ using Codice.Client.BaseCommands.BranchExplorer;
 using Codice.Client.Commands;
 using Codice.Client.Common;
 using Codice.Client.Commands.WkTree;
-using Codice.Client.Common.Bundles;
 
 using Codice.CM.Common.Tree;
 

@@ -1,8 +1,7 @@
-using Codice.Client.Common.Bundles;
 
 using System.Xml.Serialization;
 using Codice.CM.Common.Tree;
-using Codice.CM.Common.Merge.Difference;
+using static Codice.CM.Common.Merge.Difference;
 
 namespace Codice.Client.BaseCommands.Log
 {

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 
-using Codice.Client.BaseCommands.Xlink;
 using Codice.Client.Commands.Merge;
 using Codice.CM.Common;
 using Codice.CM.Common.Mount;

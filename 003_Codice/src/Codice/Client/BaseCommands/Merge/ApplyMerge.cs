@@ -30,19 +30,14 @@ using Codice.Client.Common.Connection;
 using Codice.Client.Common.Threading;
 using Codice.Client.Common.Xlinks;
 
-using Codice.Client.BaseCommands.Merge.ApplyMergeOperations.ClassifyFilesModifiedOnSource;
-using Codice.Client.BaseCommands.Merge.ApplyMergeOperations.CreateOperations;
+using static Codice.Client.BaseCommands.Merge.ApplyMergeOperations.ClassifyFilesModifiedOnSource;
 
 using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
 
-using Codice.CM.Common.Xlinks;
 using Codice.CM.WorkspaceServer;
-using Codice.CM.WorkspaceServer.DataStore.CommitGraph;
 using Codice.CM.WorkspaceServer.DataStore.IncomingChanges;
 using Codice.CM.WorkspaceServer.DataStore.Merge;
-using Codice.CM.WorkspaceServer.DataStore.Partial;
-using Codice.CM.WorkspaceServer.Network;
 using Codice.CM.WorkspaceServer.Tree;
 using IncomingChangesUpdated = Codice.CM.WorkspaceServer.DataStore.IncomingChanges.StoreIncomingChanges.Progress;
 using FileConflicts = Codice.CM.WorkspaceServer.DataStore.IncomingChanges.StoreIncomingChanges.FileConflicts;

@@ -1,7 +1,7 @@
 using System.IO;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Merge.ConflictPath;
+using static Codice.CM.Common.Merge.ConflictPath;
 
 using Codice.Client.Commands;
 

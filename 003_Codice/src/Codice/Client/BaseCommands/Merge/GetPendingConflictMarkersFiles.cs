@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
 
-using Codice.CM.Client.MacroReplacers;
 using Codice.CM.Common;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Tree;

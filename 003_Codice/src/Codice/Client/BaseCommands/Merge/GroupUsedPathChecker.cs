@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using Codice.CM.Common.Merge.ConflictPath;
+using static Codice.CM.Common.Merge.ConflictPath;
 
 using Codice.Client.Common;
 

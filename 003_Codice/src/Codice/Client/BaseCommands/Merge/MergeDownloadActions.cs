@@ -5,9 +5,7 @@ using Codice.CM.Common;
 
 using Codice.Client.BaseCommands.Download;
 using Codice.Client.Commands.WkTree;
-using Codice.Client.Common.ExtendedAttributes;
 using Codice.Client.Common.Threading;
-using Codice.Client.Common.Serverpath;
 
 namespace Codice.Client.BaseCommands.Merge
 {

@@ -1,6 +1,5 @@
 using Codice.Client.BaseCommands.Download;
 using Codice.Client.Commands.WkTree;
-using Codice.Client.Common.Serverpath;
 using Codice.CM.Common;
 using Codice.Utils;
 

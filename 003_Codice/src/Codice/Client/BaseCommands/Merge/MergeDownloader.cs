@@ -2,7 +2,6 @@ using Codice.Client.BaseCommands.Download;
 
 using Codice.Client.Commands.WkTree;
 using Codice.Client.Common;
-using Codice.Client.Common.Serverpath;
 using Codice.Client.Common.Threading;
 
 using Codice.CM.Common;

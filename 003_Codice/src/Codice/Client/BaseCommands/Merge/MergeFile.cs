@@ -10,10 +10,7 @@ using Codice.LogWrapper;
 using Codice.Client.Commands;
 using Codice.Client.Common;
 using Codice.Utils;
-using Codice.Client.BaseCommands.Cache;
-using Codice.Client.BaseCommands.TrackEvent;
 using Codice.CM.Client.Differences.Merge;
-using Codice.Client.Common.Merge;
 using Codice.CM.Client.Differences;
 
 namespace Codice.Client.BaseCommands.Merge

@@ -12,7 +12,6 @@ using Codice.Client.Common.Xlinks;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Mount;
-using Codice.CM.Common.Xlink;
 using Codice.CM.Common.Tree;
 
 namespace Codice.Client.BaseCommands.Merge

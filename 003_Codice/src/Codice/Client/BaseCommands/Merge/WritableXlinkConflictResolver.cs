@@ -6,7 +6,6 @@ using Codice.CM.Common.Tree;
 
 using Codice.Client.BaseCommands.Update;
 using Codice.Client.Commands;
-using Codice.Client.Commands.Diff;
 using Codice.Client.Commands.Merge;
 using Codice.Client.Commands.Tree;
 using Codice.Client.Commands.Xlinks;

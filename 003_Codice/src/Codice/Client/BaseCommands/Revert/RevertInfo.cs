@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using Codice.Client.BaseCommands.BranchExplorer;
-using Codice.Client.BaseCommands.CheckIn.Locks;
 using Codice.Client.Commands.WkTree;
 using Codice.Client.Commands.Xlinks;
 using Codice.CM.Common;

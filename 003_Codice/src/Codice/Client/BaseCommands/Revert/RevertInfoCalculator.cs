@@ -7,7 +7,6 @@ using Codice.CM.Common;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Tree;
 using Codice.CM.Interfaces;
-using Codice.Client.BaseCommands.CheckIn.Locks;
 using Codice.Client.Commands.WkTree;
 using Codice.Client.Commands.Xlinks;
 using Codice.Client.Common;

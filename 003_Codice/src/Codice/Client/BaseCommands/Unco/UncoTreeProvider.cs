@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using Codice.Client.Commands;
-using Codice.Client.Commands.Mount;
 using Codice.CM.Interfaces;
 using Codice.Client.Common;
 using Codice.Client.Common.Cloaked;

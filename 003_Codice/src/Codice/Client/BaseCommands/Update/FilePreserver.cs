@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.Client.BaseCommands.ReadOnly;
 using Codice.Client.Commands;
 using Codice.Client.Commands.WkTree;
 using Codice.Client.Common;

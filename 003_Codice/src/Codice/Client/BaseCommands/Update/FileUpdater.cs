@@ -5,7 +5,6 @@ using System.IO;
 using Codice.CM.Common;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Tree;
-using Codice.Client.BaseCommands.Update.Timestamp;
 using Codice.Client.Commands;
 using Codice.Client.Commands.WkTree;
 using Codice.Client.Common;

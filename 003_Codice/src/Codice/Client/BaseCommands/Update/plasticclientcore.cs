@@ -344,7 +344,6 @@ namespace Codice.Client.BaseCommands.Update
     using Codice.CM.Common.Tree;
 
     using Codice.Client.Common;
-    using Codice.Client.Common.Config;
 
     public static class AreCompatibleTypes
     {

@@ -6,7 +6,6 @@ using Codice.CM.Interfaces;
 using Codice.CM.Common;
 using Codice.Client.Commands;
 using Codice.Client.Common;
-using Codice.Client.BaseCommands.Events;
 using Codice.Utils.Buffers;
 
 namespace Codice.Client.BaseCommands.Upload

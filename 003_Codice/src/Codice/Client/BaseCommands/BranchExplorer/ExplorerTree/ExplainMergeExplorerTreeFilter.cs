@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 
 using Codice.Client.BaseCommands.BranchExplorer.ExplorerData;
-using Codice.Client.BaseCommands.BranchExplorer.ExplorerData.BrExTreeBuilder.BrExFilter;
+using static Codice.Client.BaseCommands.BranchExplorer.ExplorerData.BrExTreeBuilder.BrExFilter;
 
 using Codice.CM.Common;
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 
 using Codice.CM.Common;
-using Codice.Client.BaseCommands.BranchExplorer.ExplorerData.BrExTreeBuilder;
+using static Codice.Client.BaseCommands.BranchExplorer.ExplorerData.BrExTreeBuilder;
 using Codice.Client.BaseCommands.BranchExplorer.ExplorerTree;
 using Codice.Client.Common;
 

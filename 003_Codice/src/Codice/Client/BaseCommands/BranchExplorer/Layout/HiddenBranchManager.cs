@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using Codice.Client.BaseCommands.BranchExplorer.ExplorerData.BrExTreeBuilder.BrExFilter;
+using static Codice.Client.BaseCommands.BranchExplorer.ExplorerData.BrExTreeBuilder.BrExFilter;
 
 namespace Codice.Client.BaseCommands.BranchExplorer.Layout
 {

@@ -15,7 +15,7 @@ using Codice.Client.Common;
 using Codice.Client.Common.WkTree;
 using Codice.Client.Common.Xlinks;
 
-using ApplyMerge;
+using static Codice.Client.BaseCommands.Merge.ApplyMerge;
 
 namespace Codice.Client.BaseCommands.Merge.ApplyMergeOperations
 {
