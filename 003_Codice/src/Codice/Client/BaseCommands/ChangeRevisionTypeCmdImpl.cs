@@ -4,7 +4,6 @@ using Codice.CM.Common;
 using Codice.CM.Interfaces;
 using Codice.Client.Commands;
 using Codice.Client.Common;
-using MacOS;
 
 namespace Codice.Client.BaseCommands
 {

@@ -2,7 +2,6 @@ using System;
 
 using Codice.CM.Common;
 using Codice.Client.Commands;
-using MacOS;
 
 namespace Codice.Client.BaseCommands
 {

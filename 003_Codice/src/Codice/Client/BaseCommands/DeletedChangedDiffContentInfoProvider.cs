@@ -1,5 +1,6 @@
 using Codice.CM.Client.Differences;
 using Codice.Client.Common.EventTracking;
+using Codice.Client.BaseCommands.Upload;
 
 namespace Codice.Client.BaseCommands
 {

@@ -1,6 +1,7 @@
 using Codice.Client.Commands.Merge;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
+using Codice.CM.Common.Serialization;
 
 namespace Codice.Client.BaseCommands
 {
@@ -39,12 +40,18 @@ namespace Codice.Client.BaseCommands
         public MergeSource XlinkMergeSource
         {
             get { return mMergeSource; }
+            set { mMergeSource = value; }
         }
 
         public MergeResult XlinkMergeResult
         {
             get { return mMergeResult; }
+            set { mMergeResult = value; }
         }
+
+        public MergeResult XlinkMergeSubSetResult { get; set; }
+
+        public MergeConflictArray ResolvedConflicts { get; set; }
 
         bool mbIsRepositoryChanged = false;
 

@@ -15,6 +15,7 @@ using Codice.CM.Interfaces;
 using Codice.CM.WorkspaceServer;
 using Codice.Utils;
 using Codice.Client.Common;
+using Codice.Client.Commands.Merge;
 
 namespace Codice.Client.BaseCommands
 {

@@ -6,6 +6,7 @@ using Codice.CM.WorkspaceServer;
 using Codice.Client.BaseCommands.Merge;
 using Codice.Client.Commands;
 using Codice.Utils;
+using Codice.Client.Commands.WkTree;
 
 namespace Codice.Client.BaseCommands
 {

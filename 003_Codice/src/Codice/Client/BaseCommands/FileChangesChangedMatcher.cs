@@ -9,6 +9,7 @@ using Codice.Utils;
 using Codice.Utils.Buffers;
 
 using Codice.LogWrapper;
+using Codice.Client.BaseCommands.Upload;
 
 namespace Codice.Client.BaseCommands
 {

@@ -2,7 +2,6 @@ using Codice.Client.Commands;
 using Codice.Client.Commands.WkTree;
 using Codice.CM.Common;
 using Codice.CM.Common.Selectors;
-using BaseResources = Codice.Client.Resources;
 using Codice.CM.WorkspaceServer;
 
 using Codice.Client.Common;

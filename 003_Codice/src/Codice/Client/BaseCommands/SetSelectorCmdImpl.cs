@@ -4,7 +4,6 @@ using System.IO;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Selectors;
-using BaseResources = Codice.Client.Resources;
 using Codice.CM.Common.Mount;
 using Codice.CM.WorkspaceServer;
 using Codice.Client.Common;

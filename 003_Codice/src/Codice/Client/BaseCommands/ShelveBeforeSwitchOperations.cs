@@ -5,7 +5,6 @@ using Codice.Client.Commands.CheckIn;
 using Codice.Client.BaseCommands.CheckIn;
 using Codice.Client.BaseCommands.Merge;
 using Codice.CM.Common;
-using PlasticClientResources = Codice.Client.Resources;
 using Codice.Client.Common;
 
 namespace Codice.Client.BaseCommands

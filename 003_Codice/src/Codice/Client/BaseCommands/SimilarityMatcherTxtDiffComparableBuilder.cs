@@ -1,4 +1,5 @@
 using Codice.CM.Client.Differences;
+using Codice.Client.BaseCommands.Upload;
 
 namespace Codice.Client.BaseCommands
 {

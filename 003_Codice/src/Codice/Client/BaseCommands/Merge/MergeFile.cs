@@ -12,6 +12,7 @@ using Codice.Client.Common;
 using Codice.Utils;
 using Codice.CM.Client.Differences.Merge;
 using Codice.CM.Client.Differences;
+using FileConflict = Codice.CM.Common.Merge.FileConflict;
 
 namespace Codice.Client.BaseCommands.Merge
 {

@@ -7,6 +7,7 @@ using Codice.Client.Commands.WkTree;
 using Codice.Client.Common;
 using Codice.LogWrapper;
 using Codice.Utils;
+using Codice.CM.Common.Tree;
 
 namespace Codice.Client.BaseCommands.Update
 {

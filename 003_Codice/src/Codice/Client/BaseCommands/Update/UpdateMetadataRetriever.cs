@@ -8,6 +8,7 @@ using Codice.Client.Common.WkTree;
 using Codice.CM.Common;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Selectors;
+using Codice.Client.Commands.WkTree;
 using TreeNode = Codice.CM.Common.Tree.TreeNode;
 
 namespace Codice.Client.BaseCommands.Update

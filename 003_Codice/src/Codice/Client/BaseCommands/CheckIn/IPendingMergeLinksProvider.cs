@@ -1,0 +1,6 @@
+namespace Codice.Client.BaseCommands.CheckIn
+{
+    public interface IPendingMergeLinksProvider
+    {
+    }
+}

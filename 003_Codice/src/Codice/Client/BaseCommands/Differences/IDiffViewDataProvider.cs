@@ -1,0 +1,6 @@
+namespace Codice.Client.BaseCommands.Differences
+{
+    public interface IDiffViewDataProvider
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Codice.Client.BaseCommands
+{
+    public interface IBranchNameResolver
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using Codice.CM.Common;
+
+namespace Codice.Client.BaseCommands
+{
+    public interface ICalculateShelvedChanges
+    {
+        ShelvedChangesInfo GetShelvedChanges(WorkspaceInfo wkInfo);
+    }
+}
