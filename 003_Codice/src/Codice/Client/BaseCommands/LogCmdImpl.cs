@@ -78,12 +78,12 @@ namespace Codice.Client.BaseCommands
         }
 
         /// <summary>
-        /// The Ancestors option picks the ancestor provider; otherwise plain changeset listing is
+        /// The OnlyISeeAncestors option picks the ancestor provider; otherwise plain changeset listing is
         /// used.
         /// </summary>
         LogDataProvider GetDataProvider(LogOptions options)
         {
-            if (LogOptionsChecker.IsOptionEnabled(LogOptions.Ancestors, options))
+            if (LogOptionsChecker.IsOptionEnabled(LogOptions.OnlyISeeAncestors, options))
                 return new LogAncestorsDataProvider(mWkInfo, mRepInfo);
 
             return new LogChangesetsDataProvider(mWkInfo, mRepInfo);

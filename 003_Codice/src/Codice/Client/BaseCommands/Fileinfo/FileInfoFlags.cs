@@ -6,11 +6,9 @@ namespace Codice.Client.BaseCommands.Fileinfo
     public enum FileInfoFlags
     {
         None = 0,
-        Status = 1 << 0,
-        WortStatus = 1 << 1,
-        Locking = 1 << 2,
-        HeadChangeset = 1 << 3,
-        LockInfo = 1 << 4,
-        HeadRevisionInfo = 1 << 5
+        Locking = 1 << 0,
+        HeadChangeset = 1 << 1,
+        Status = 1 << 2,
+        WortStatus = 1 << 3
     }
 }

@@ -4,12 +4,12 @@ namespace Codice.Client.BaseCommands.Fileinfo
     {
         internal static bool IsLockInfoEnabled(FileInfoFlags mode)
         {
-            return IsEnabled(mode, FileInfoFlags.LockInfo);
+            return IsEnabled(mode, FileInfoFlags.Locking);
         }
 
         internal static bool IsHeadRevisionInfoEnabled(FileInfoFlags mode)
         {
-            return IsEnabled(mode, FileInfoFlags.HeadRevisionInfo);
+            return IsEnabled(mode, FileInfoFlags.HeadChangeset);
         }
 
         /// <summary>

@@ -10,13 +10,11 @@ namespace Codice.Client.BaseCommands.Log
     public enum LogOptions
     {
         None = 0,
-        AllBranches = 1 << 0,
-        Ancestors = 1 << 1,
-        FromTheBeginning = 1 << 2,
-        SkipChanges = 1 << 3,
-        Reverse = 1 << 4,
-        OnlyISeeAncestors = 1 << 5,
-        NoMerges = 1 << 6,
-        NoBranch = 1 << 7
+        NoBranch = 1 << 0,
+        OnlyISeeAncestors = 1 << 1,
+        NoMerges = 1 << 2,
+        Reverse = 1 << 3,
+        FromTheBeginning = 1 << 4,
+        SkipChanges = 1 << 5
     }
 }

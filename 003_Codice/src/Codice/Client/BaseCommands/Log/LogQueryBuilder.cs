@@ -108,8 +108,8 @@ namespace Codice.Client.BaseCommands.Log
         {
             // The ancestor walk needs changesets on every branch, so the branch restriction is
             // dropped in that mode.
-            return !LogOptionsChecker.IsOptionEnabled(LogOptions.AllBranches, options) &&
-                !LogOptionsChecker.IsOptionEnabled(LogOptions.Ancestors, options);
+            return !LogOptionsChecker.IsOptionEnabled(LogOptions.NoBranch, options) &&
+                !LogOptionsChecker.IsOptionEnabled(LogOptions.OnlyISeeAncestors, options);
         }
 
         bool OnlyToChangeset(ChangesetInfo fromCs, ChangesetInfo toCs, LogOptions options)
