@@ -2,11 +2,9 @@ using Codice.Client.Commands;
 using Codice.Client.Commands.WkTree;
 using Codice.CM.Common;
 using Codice.CM.Common.Selectors;
-using BaseResources = Codice.Client.Resources;
 using Codice.CM.WorkspaceServer;
 
 using Codice.Client.Common;
-using Codice.Client.BaseCommands.TriggerExecution;
 
 namespace Codice.Client.BaseCommands
 {

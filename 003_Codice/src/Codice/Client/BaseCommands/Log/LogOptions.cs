@@ -1,4 +1,3 @@
-using Codice.Client.Common.Bundles;
 
 using System.Xml.Serialization;
 using Codice.CM.Common.Tree;
