@@ -1,6 +1,6 @@
 using Codice.CM.Common.Tree;
 using Codice.Client.BaseCommands.Import;
-using Codice.Client.BaseCommands.Import.Commit;
+using static Codice.Client.BaseCommands.Import.Commit;
 
 namespace Codice.Client.BaseCommands
 {

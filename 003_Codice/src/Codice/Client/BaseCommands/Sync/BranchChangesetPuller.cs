@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 using Codice.Client.BaseCommands.Import;
-using Codice.Client.BaseCommands.Import.Commit;
+using static Codice.Client.BaseCommands.Import.Commit;
 using Codice.Client.BaseCommands.Sync.Storage;
 using Codice.Client.BaseCommands.Triggers;
 using Codice.Client.Common;

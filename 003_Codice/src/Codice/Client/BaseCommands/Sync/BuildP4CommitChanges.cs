@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Codice.Client.BaseCommands.Import.Commit;
+using static Codice.Client.BaseCommands.Import.Commit;
 using Codice.Client.BaseCommands.Sync.Storage;
 using Codice.Foreign;
 using Codice.Foreign.P4;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using Codice.Client.BaseCommands.Import.Commit;
+using static Codice.Client.BaseCommands.Import.Commit;
 using Codice.Client.Common;
 
 namespace Codice.Client.BaseCommands.Sync

@@ -2,7 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 
 using Codice.Client.BaseCommands.Import;
-using Codice.Client.BaseCommands.Import.Commit;
+using static Codice.Client.BaseCommands.Import.Commit;
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
 using Codice.Utils;

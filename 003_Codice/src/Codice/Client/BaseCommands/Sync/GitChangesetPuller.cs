@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Codice.Client.BaseCommands.Import;
-using Codice.Client.BaseCommands.Import.Commit;
+using static Codice.Client.BaseCommands.Import.Commit;
 using Codice.Client.BaseCommands.Sync.Pull;
 using Codice.Client.BaseCommands.Sync.Pull.Data;
 using Codice.Client.BaseCommands.Sync.Pull.Trees;

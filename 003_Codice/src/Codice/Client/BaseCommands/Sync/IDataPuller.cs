@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-using Codice.Client.BaseCommands.Import.Commit;
+using static Codice.Client.BaseCommands.Import.Commit;
 using Codice.Foreign;
 
 namespace Codice.Client.BaseCommands.Sync

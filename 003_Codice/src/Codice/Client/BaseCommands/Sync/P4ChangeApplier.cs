@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Codice.Client.BaseCommands.Import;
-using Codice.Client.BaseCommands.Import.Commit;
+using static Codice.Client.BaseCommands.Import.Commit;
 using Codice.Client.BaseCommands.Sync.Storage;
 using Codice.Client.Common;
 using Codice.Client.Common.Tree;

@@ -4,11 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 
-using PlasticPipe.PlasticProtocol.Client.CapabilityNegotiation;
-using PlasticPipe.PlasticProtocol.Client.StartSsl;
+using static PlasticPipe.PlasticProtocol.Client.CapabilityNegotiation;
+using static PlasticPipe.PlasticProtocol.Client.StartSsl;
 
 using Codice.Client.BaseCommands.Import;
-using Codice.Client.BaseCommands.Import.Commit;
+using static Codice.Client.BaseCommands.Import.Commit;
 using Codice.Client.BaseCommands.Sync.Storage;
 using Codice.Client.Commands.Tree;
 using Codice.Client.Common;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 
-using Codice.Client.BaseCommands.Import.Commit;
+using static Codice.Client.BaseCommands.Import.Commit;
 using Codice.Foreign;
 using Codice.Foreign.P4.Tasks.CommandLine;
 

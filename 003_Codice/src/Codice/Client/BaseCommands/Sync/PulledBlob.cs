@@ -1,4 +1,4 @@
-using Codice.Client.BaseCommands.Import.Commit;
+using static Codice.Client.BaseCommands.Import.Commit;
 using Codice.CM.Common;
 
 namespace Codice.Client.BaseCommands.Sync

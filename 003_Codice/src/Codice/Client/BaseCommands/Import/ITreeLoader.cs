@@ -1,0 +1,9 @@
+using Codice.CM.Common.Tree;
+
+namespace Codice.Client.BaseCommands.Import
+{
+    public interface ITreeLoader
+    {
+        TreeNode LoadTree(long csId);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Codice.Foreign
+{
+    public interface IRepositoryPuller
+    {
+        ForeignReferences GetRepositoryReferences();
+    }
+}

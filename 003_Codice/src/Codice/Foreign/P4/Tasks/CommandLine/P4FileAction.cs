@@ -1,0 +1,39 @@
+namespace Codice.Foreign.P4.Tasks.CommandLine
+{
+    public enum P4FileAction
+    {
+        None,
+        Add,
+        Branch,
+        Edit,
+        Integrate,
+        Delete,
+        DeleteFrom,
+        DeleteInto,
+        Sync,
+        Updated,
+        Added,
+        AddInto,
+        Refreshed,
+        Ignored,
+        IgnoredBy,
+        Abandoned,
+        EditIgnored,
+        Move,
+        MoveAdd,
+        MoveDelete,
+        MovedFrom,
+        MovedInto,
+        CopyFrom,
+        CopyInto,
+        MergeFrom,
+        MergeInto,
+        EditFrom,
+        EditInto,
+        Purge,
+        Import,
+        BranchFrom,
+        BranchInto,
+        Reverted
+    }
+}

@@ -1,0 +1,16 @@
+namespace Codice.Foreign
+{
+    public enum SyncStatus
+    {
+        Nothing,
+        Pull,
+        Push,
+        PullAndPush,
+        Conflict,
+        MultipleHeads,
+        TagBranch,
+        RemoteDeleted,
+        ExcludedBranch,
+        Failed
+    }
+}
