@@ -8,7 +8,7 @@ namespace Codice.Foreign
     /// </summary>
     public class CommitWalker
     {
-        internal CommitWalker(LibGit2Sharp.ObjectDatabase database)
+        internal CommitWalker(LibGit2Sharp.PackDatabase database)
         {
             mAdapter = new LigGit2ObjectsAdapter(
                 database);

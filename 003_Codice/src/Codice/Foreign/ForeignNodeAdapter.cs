@@ -215,7 +215,7 @@ namespace Codice.Foreign
                     result = TreeForeignNode.Mode.NonExecutableFile;
                     return true;
 
-                case LibGit2Sharp.Mode.NonExecutableGroupWritable:
+                case LibGit2Sharp.Mode.NonExecutableGroupWritableFile:
                     result = TreeForeignNode.Mode.NonExecutableGroupWritableFile;
                     return true;
 

@@ -4,9 +4,9 @@ namespace Codice.Foreign
 {
     public partial class GitPackage
     {
-        internal LibGit2Sharp.Remote GitRemote { get { return mReferences.GitRemote; } }
+        internal LibGit2Sharp.RemoteConnection GitRemote { get { return mReferences.GitRemote; } }
 
-        public GitPackage(LibGit2Sharp.ObjectDatabase database)
+        public GitPackage(LibGit2Sharp.PackDatabase database)
         {
             mDatabase = database;
             mStatusContainer = new StatusContainer();
@@ -27,7 +27,7 @@ namespace Codice.Foreign
             mReferences.Initialize();
         }
 
-        internal void SetDatabase(LibGit2Sharp.ObjectDatabase database)
+        internal void SetDatabase(LibGit2Sharp.PackDatabase database)
         {
             mDatabase = database;
         }
@@ -237,7 +237,7 @@ namespace Codice.Foreign
         }
 
         GitReferences mReferences;
-        LibGit2Sharp.ObjectDatabase mDatabase;
+        LibGit2Sharp.PackDatabase mDatabase;
 
         ReferenceMapper mReferenceMapping;
         StatusContainer mStatusContainer;

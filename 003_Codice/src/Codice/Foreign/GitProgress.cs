@@ -5,7 +5,7 @@ namespace Codice.Foreign
     /// </summary>
     internal class DownloadPackageProgress : SyncPhase.IStatusProvider
     {
-        internal DownloadPackageProgress(LibGit2Sharp.Remote remote)
+        internal DownloadPackageProgress(LibGit2Sharp.RemoteConnection remote)
         {
             mRemote = remote;
         }
@@ -20,12 +20,12 @@ namespace Codice.Foreign
             return mRemote.Stats.ReceivedObjectCount;
         }
 
-        LibGit2Sharp.Remote mRemote;
+        LibGit2Sharp.RemoteConnection mRemote;
     }
 
     internal class CreatePackageProgress : SyncPhase.IStatusProvider
     {
-        internal CreatePackageProgress(LibGit2Sharp.PackBuilder packBuilder)
+        internal CreatePackageProgress(LibGit2Sharp.ExportPackBuilder packBuilder)
         {
             mPackBuilder = packBuilder;
             // The total is read once when the object is created.
@@ -42,7 +42,7 @@ namespace Codice.Foreign
             return mPackBuilder.Written;
         }
 
-        LibGit2Sharp.PackBuilder mPackBuilder;
+        LibGit2Sharp.ExportPackBuilder mPackBuilder;
         long mTotal;
     }
 
@@ -51,7 +51,7 @@ namespace Codice.Foreign
     /// </summary>
     internal class UploadPackageProgress : SyncPhase.IStatusProvider
     {
-        internal UploadPackageProgress(LibGit2Sharp.Remote remote)
+        internal UploadPackageProgress(LibGit2Sharp.RemoteConnection remote)
         {
             mRemote = remote;
         }
@@ -66,6 +66,6 @@ namespace Codice.Foreign
             return mRemote.Bytes;
         }
 
-        LibGit2Sharp.Remote mRemote;
+        LibGit2Sharp.RemoteConnection mRemote;
     }
 }

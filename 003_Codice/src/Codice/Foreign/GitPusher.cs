@@ -8,6 +8,8 @@ using LibGit2Sharp;
 using PlasticClientCore;
 
 using Codice.Foreign.Git.Lfs;
+using Remote = LibGit2Sharp.RemoteConnection;
+using PushUpdate = LibGit2Sharp.RemoteRefUpdate;
 
 namespace Codice.Foreign {
     /// <summary>

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 
 using LibGit2Sharp;
 using LibGit2Sharp.Core;
+using Remote = LibGit2Sharp.RemoteConnection;
 
 namespace Codice.Foreign
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 
 using LibGit2Sharp;
+using ObjectDatabase = LibGit2Sharp.PackDatabase;
 
 namespace Codice.Foreign
 {

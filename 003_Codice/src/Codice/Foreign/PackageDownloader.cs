@@ -7,6 +7,7 @@ using LibGit2Sharp;
 using LibGit2Sharp.Core;
 
 using PlasticClientCore;
+using Remote = LibGit2Sharp.RemoteConnection;
 
 namespace Codice.Foreign
 {

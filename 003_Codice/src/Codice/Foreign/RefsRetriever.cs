@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 
 using LibGit2Sharp;
+using Remote = LibGit2Sharp.RemoteConnection;
 
 namespace Codice.Foreign
 {

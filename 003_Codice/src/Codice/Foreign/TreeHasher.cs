@@ -7,6 +7,7 @@ using LibGit2Sharp;
 
 using Codice.LogWrapper;
 using Codice.Foreign.Git.Lfs;
+using PackBuilder = LibGit2Sharp.ExportPackBuilder;
 
 namespace Codice.Foreign
 {
