@@ -1,4 +1,3 @@
-using Codice.Foreign.Git.Commands;
 using Codice.LogWrapper;
 
 namespace Codice.Foreign

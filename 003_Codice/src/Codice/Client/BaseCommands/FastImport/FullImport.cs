@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 
 using Codice.CM.Common;
-using Codice.CM.Common.FsNodeReaders;
-using Codice.CM.Common.FsNodeReaders.Watcher;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Tree;
@@ -12,11 +10,9 @@ using Codice.CM.Common.Tree.Partial;
 using Codice.CM.Interfaces;
 using Codice.Client.BaseCommands.BranchExplorer;
 using Codice.Client.BaseCommands.Import;
-using Codice.Client.BaseCommands.TubeClient;
 
 using Codice.Client.Commands;
 using Codice.Client.Common;
-using Codice.Client.IPlasticWebAPI;
 using Codice.LogWrapper;
 using Codice.Utils;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using Codice.CM.Common;
-using Codice.CM.Common.DataSync;
 using Codice.CM.Common.Replication;
 using Codice.CM.Interfaces;
 using Codice.Client.Commands;

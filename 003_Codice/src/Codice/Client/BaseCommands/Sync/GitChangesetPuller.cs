@@ -15,7 +15,6 @@ using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Tree;
 using Codice.Foreign;
 using Codice.Foreign.Git.Lfs;
-using Codice.Foreign.XLinks.Translators;
 using Codice.LogWrapper;
 using Codice.Utils;
 

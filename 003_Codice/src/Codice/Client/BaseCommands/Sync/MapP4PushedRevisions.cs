@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
-using Codice.Client.Common.IgnoreFiles;
 using Codice.Client.BaseCommands.Sync.Storage;
 using Codice.Foreign.P4;
 using Codice.Foreign.P4.Tasks.CommandLine;

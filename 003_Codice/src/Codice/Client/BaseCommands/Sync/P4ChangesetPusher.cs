@@ -4,7 +4,6 @@ using System.IO;
 using System.Net.Http;
 
 using Codice.CM.Common;
-using Codice.Client.BaseCommands.Filesystem;
 using Codice.Client.BaseCommands.Download;
 using Codice.LogWrapper;
 using Codice.Client.BaseCommands.Sync.Storage;
@@ -15,12 +14,8 @@ using Codice.Client.Common.FsNodeReaders;
 using Codice.Foreign;
 using Codice.Foreign.P4;
 using Codice.Foreign.P4.Tasks.CommandLine;
-using Codice.Foreign.P4.Tasks.CommandLine.Data;
 using Codice.Utils;
-using Codice.Client.BaseCommands.Sync.Data;
-using Codice.Client.BaseCommands.Sync.Processor;
 using Codice.CM.Interfaces;
-using Codice.Foreign.Service;
 
 namespace Codice.Client.BaseCommands.Sync
 {

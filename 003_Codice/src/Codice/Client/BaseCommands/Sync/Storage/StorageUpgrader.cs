@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Codice.Client.BaseCommands.Sync.Settings.Git;
-using Codice.Client.BaseCommands.Sync.Migrations;
 using Codice.Client.Common;
 using Codice.CM.Common;
 using Codice.CM.Interfaces;

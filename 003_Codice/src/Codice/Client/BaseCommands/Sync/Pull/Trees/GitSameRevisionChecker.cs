@@ -1,6 +1,5 @@
 using Codice.LogWrapper;
 using Codice.Client.BaseCommands.Sync.Xlinks.Git.Translators;
-using Codice.Client.BaseCommands.Sync.Pull.Xlinks;
 using Codice.Foreign;
 
 namespace Codice.Client.BaseCommands.Sync.Pull.Trees

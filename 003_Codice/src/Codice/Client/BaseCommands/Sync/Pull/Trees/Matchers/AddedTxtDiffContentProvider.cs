@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using Codice.Client.Commands.Tree;
 using Codice.CM.Client.Differences;
 using Codice.Client.BaseCommands.Sync.Pull.Data;
+using Codice.Client.BaseCommands.Upload;
 
-using PlasticDiffComparableBuilder = Codice.LibDiff.DiffComparableBuilder;
 
 namespace Codice.Client.BaseCommands.Sync.Pull.Trees.Matchers
 {

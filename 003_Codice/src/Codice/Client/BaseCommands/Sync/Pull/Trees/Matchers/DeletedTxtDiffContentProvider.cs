@@ -2,7 +2,6 @@ using Codice.Client.Commands.Tree;
 using Codice.CM.Client.Differences;
 using Codice.Client.BaseCommands.Sync.Pull.Data;
 
-using PlasticDiffComparableBuilder = Codice.LibDiff.DiffComparableBuilder;
 
 namespace Codice.Client.BaseCommands.Sync.Pull.Trees.Matchers
 {
