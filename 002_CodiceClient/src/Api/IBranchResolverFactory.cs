@@ -1,0 +1,9 @@
+using Codice.Client.Common;
+
+namespace Codice.Client.Api
+{
+    public interface IBranchResolverFactory
+    {
+        IBranchResolver GetBranchResolver();
+    }
+}

@@ -1,0 +1,8 @@
+namespace Codice.Client.Api.Operations
+{
+    public enum OperationType
+    {
+        Update,
+        Checkin
+    }
+}

@@ -1,0 +1,9 @@
+namespace Codice.Client.Cm.Commands.Ls
+{
+    internal enum LsDisplayItemStatus
+    {
+        Controlled,
+        Private,
+        NotLoaded
+    }
+}
