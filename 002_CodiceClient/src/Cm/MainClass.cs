@@ -20,7 +20,7 @@ using Codice.Client.Cm.WebApi;
 using Codice.Client.Commands.Checkout;
 using Codice.Client.BaseCommands.CheckIn.AtomicMode;
 using Codice.Client.Common.BackgroundOperations;
-using Codice.Client.Common.Connection.AskCredentialsToUser;
+using static Codice.Client.Common.Connection.AskCredentialsToUser;
 using Codice.Client.Common.FsNodeReaders;
 using Codice.Client.Commands;
 using Codice.Client.Commands.WkTree;

@@ -5,7 +5,7 @@ using Codice.Client.Commands;
 using Codice.CM.Client.Differences;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
-using Codice.CM.Common.Merge.Difference;
+using static Codice.CM.Common.Merge.Difference;
 
 namespace Codice.Client.Api.Model
 {

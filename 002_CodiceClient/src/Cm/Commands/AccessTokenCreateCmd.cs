@@ -4,7 +4,7 @@ using Codice.Client.BaseCommands;
 using Codice.Client.Common;
 using Codice.Client.Commands;
 using Codice.CM.Common;
-using PlasticPipe.PlasticProtocol.Messages.MethodVersion;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 namespace Codice.Client.Cm.Commands
 {

@@ -8,7 +8,7 @@ using Codice.Client.Common.TreeGrouping;
 using Codice.Client.Commands.Mount;
 
 using Codice.Client.BaseCommands;
-using Codice.Client.BaseCommands.Checkin.Progress;
+using Codice.Client.BaseCommands.CheckIn.Progress;
 using Codice.Client.GameUI.Checkin;
 using Codice.Client.BaseCommands.CheckIn;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.AttributeChecker;
+using static Codice.CM.Common.AttributeChecker;
 using Codice.CM.Common.Purge;
 using Codice.CM.Interfaces;
 using Codice.Client.BaseCommands;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 using Codice.Client.BaseCommands;
 using Codice.Client.BaseCommands.Changelist;
-using Codice.Client.BaseCommands.SearchChanges;
+using static Codice.Client.BaseCommands.SearchChanges;
 using Codice.Client.BaseCommands.WkStatus.Printers;
 using Codice.Client.Commands;
 using Codice.Client.Commands.Merge;

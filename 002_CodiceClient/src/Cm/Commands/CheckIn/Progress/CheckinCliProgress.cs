@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 
-using Codice.Client.BaseCommands.BuildProgressSpeedAndRemainingTime;
+using static Codice.Client.BaseCommands.BuildProgressSpeedAndRemainingTime;
 using Codice.Client.BaseCommands.CheckIn.Progress;
 using Codice.Client.Commands;
 using Codice.Client.Commands.CheckIn;
