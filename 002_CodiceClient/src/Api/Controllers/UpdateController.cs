@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Mvc;
 using Codice.Client.Api.Attributes;
 using Codice.Client.Api.Model;
 using Codice.Client.Api.Operations;
-using Codice.Client.Api.Utils;
 using Codice.Client.Common;
 using Codice.CM.Common;
 

@@ -6,7 +6,6 @@ using Codice.CM.Common;
 using Codice.Client.Commands;
 using Codice.Client.BaseCommands;
 using Codice.Client.Common;
-using Codice.Client.Common.UnityOrg;
 
 namespace Codice.Client.Cm.Commands
 {

@@ -7,7 +7,6 @@ using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Interfaces;
 using Codice.CM.WorkspaceServer;
-using Codice.CM.Common.Tasks;
 using Codice.Client.BaseCommands;
 using Codice.Client.BaseCommands.Archive;
 using Codice.Client.BaseCommands.Download;

@@ -1,7 +1,6 @@
 using Codice.Client.Commands;
 using Codice.Client.BaseCommands;
 using Codice.Client.Common;
-using Codice.Client.Common.ConnectionCache;
 
 namespace Codice.Client.Cm.Commands
 {

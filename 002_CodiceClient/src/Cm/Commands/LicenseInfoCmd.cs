@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Codice.Client.BaseCommands;
-using Codice.Client.BaseCommands.Users;
 using Codice.Client.Common;
 using Codice.CM.Common;
 using Codice.LogWrapper;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Codice.Client.BaseCommands;
-using Codice.Client.BaseCommands.Switch;
 using Codice.Client.Commands;
 using Codice.Client.Common;
 

@@ -4,7 +4,6 @@ using System.IO;
 using Codice;
 using Codice.Client.BaseCommands;
 using Codice.Client.BaseCommands.BranchExplorer;
-using Codice.Client.BaseCommands.Undo;
 using Codice.Client.Commands;
 using Codice.Client.Common;
 using Codice.Client.Common.FsNodeReaders;

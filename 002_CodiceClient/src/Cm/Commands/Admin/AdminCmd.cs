@@ -1,7 +1,6 @@
 using Codice.CM.Common;
 using Codice.Client.Common;
 using Codice.Client.Commands;
-using Codice.Client.Commands.Admin;
 using SpecificConnection = Codice.Client.Common.CmConnection;
 
 namespace Codice.Client.Cm.Commands.Admin

@@ -1,7 +1,6 @@
 using System;
 
 using Codice.Client.Commands;
-using Codice.Client.Commands.Admin;
 using Codice.Client.Common;
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
