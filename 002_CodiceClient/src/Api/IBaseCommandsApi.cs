@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Codice.Client.Api.Model;
 using Codice.Client.Api.Operations;
 using Codice.Client.BaseCommands;
+using Codice.Client.Commands;
 using Codice.Client.Common;
 using Codice.CM.Common;
 
