@@ -482,7 +482,7 @@ namespace VcsTray.Vfs.AlnoVex.Shared
 			await client.ConnectAsync(m_Settings.Host, m_Settings.Port);
 			mPort = m_Settings.Port;
 			await HandleClientHandshake(client.GetStream(), m_Settings.HandshakeName, token).ConfigureAwait(false);
-			return new TransactionSession(client, m_SessionCT.Token);
+			return new TransactionSession(client, m_SessionCT.Token, DataflowBlock.NullTarget<NewTransactionRequest>());
 		}
 
 		private async Task HandleClientHandshake(Stream stream , string handshakeName , CancellationToken token)
@@ -540,88 +540,6 @@ namespace VcsTray.Vfs.AlnoVex.Shared
 			m_SessionCT.Cancel();
 			await Task.WhenAny(m_ControlTask);
 			m_ControlTask = null;
-		}
-	}
-	public class TransactionHandler
-	{
-		public ITargetBlock<NewTransactionRequest> IncomingTransactions
-		{
-			get { return m_TransactionQueue; }
-		}
-
-		public delegate Task HandlerDelegate(IRPCTransaction tx, CancellationToken token);
-		Dictionary<string, HandlerDelegate> m_Handlers = new Dictionary<string, HandlerDelegate>();
-		BufferBlock<NewTransactionRequest> m_TransactionQueue = new BufferBlock<NewTransactionRequest>();
-
-
-		/// <summary>
-		/// Looks up the handler by the first message's protobuf type name. It completes the
-		/// transaction unless the handler already did, or sends an error if it throws.
-		/// </summary>
-		private async Task HandleTransaction(NewTransactionRequest txRequest , CancellationToken token)
-		{
-
-			try
-			{
-
-				string messageType = Any.GetTypeName(txRequest.FirstMessage.TypeUrl);
-				HandlerDelegate callback;
-				if (!m_Handlers.TryGetValue(messageType, out callback))
-				{
-					throw new Exception("Could not create transaction for message type: " + messageType);
-				}
-
-				await callback(txRequest.Tx, token);
-
-				if (!txRequest.Tx.HasCompleted)
-					await txRequest.Tx.SendAsync(new Command_TransactionComplete());
-			}
-			catch (Exception ex)
-			{
-				if (txRequest.Tx.HasCompleted)
-					return;
-
-				Rpc.Error err = new Rpc.Error();
-				err.Details = "Unhandled exception: " + ex.Message;
-				err.Code = Rpc.Error.Types.ErrorCode.Error;
-
-				try
-				{
-					await txRequest.Tx.SendAsync(err);
-				}
-				catch (OperationCanceledException)
-				{
-				}
-				catch (ObjectDisposedException)
-				{
-				}
-			}
-		}
-		public async Task BeginExecute(CancellationToken token)
-		{
-			try
-			{
-				while (!token.IsCancellationRequested)
-				{
-					NewTransactionRequest txRequest = await m_TransactionQueue.ReceiveAsync(token);
-					// Transactions run one at a time; handlers receive CancellationToken.None, so
-					// stopping the loop does not cancel a handler that is already running.
-					await HandleTransaction(txRequest, CancellationToken.None);
-				}
-			}
-			catch (OperationCanceledException opC)
-			{
-				if (opC.CancellationToken == token)
-					return;
-			}
-		}
-
-		public void AddHandler<T>(HandlerDelegate handler , bool isBackgroundTask = false) where T : IMessage, new()
-		{
-			// The key is the CLR full type name, which must match the protobuf type name in the
-			// first message for dispatch to work. Adding the same type twice throws;
-			// isBackgroundTask is ignored.
-			m_Handlers.Add(typeof(T).ToString(), handler);
 		}
 	}
 }

@@ -1,0 +1,7 @@
+namespace VcsTray.Vfs.AlnoVex.Logging
+{
+    public interface ILogger
+    {
+        void Log(LogEntry entry);
+    }
+}

@@ -1,0 +1,9 @@
+namespace VcsTray.Vfs.AlnoVex.Shared
+{
+    public enum ConnectionState
+    {
+        Disconnected,
+        Connecting,
+        Connected
+    }
+}
