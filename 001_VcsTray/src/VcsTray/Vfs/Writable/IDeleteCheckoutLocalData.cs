@@ -1,0 +1,7 @@
+namespace VcsTray.Vfs.Writable
+{
+    internal interface IDeleteCheckoutLocalData
+    {
+        void Delete(ulong nodeId);
+    }
+}

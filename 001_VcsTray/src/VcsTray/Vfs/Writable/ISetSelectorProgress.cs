@@ -1,0 +1,8 @@
+namespace VcsTray.Vfs.Writable
+{
+    internal interface ISetSelectorProgress
+    {
+        void SetInProgress();
+        void SetAsFinished();
+    }
+}
