@@ -1,6 +1,6 @@
 using AppUiFramework;
 using AppUiFramework.Theme;
-using AppUiFramework.Theme.TraceTimer;
+using static AppUiFramework.Theme.TraceTimer;
 using AppUiFramework.Threading;
 
 using Avalonia;

@@ -6,7 +6,7 @@ using System.Linq;
 
 using Codice.CM.Common;
 using Codice.Client.BaseCommands;
-using Codice.Client.BaseCommands.BuildProgressSpeedAndRemainingTime;
+using static Codice.Client.BaseCommands.BuildProgressSpeedAndRemainingTime;
 using Codice.Client.Common;
 using Codice.Client.GameUI.Checkin;
 

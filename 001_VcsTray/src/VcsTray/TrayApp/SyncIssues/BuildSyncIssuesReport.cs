@@ -3,7 +3,7 @@ using System.IO;
 using System.Text;
 
 using PlasticGui;
-using VcsTray.CloudDrive.SyncStatus;
+using static VcsTray.CloudDrive.SyncStatus;
 using Codice.Client.Common;
 using Codice.CM.Common;
 

@@ -13,7 +13,7 @@ using AppUiFramework.ControlBuilder;
 using AppUiFramework.Theme;
 using AppUiFramework.Exceptions;
 using Codice.Client.Common.Threading;
-using VcsTray.CloudDrive.SyncStatus;
+using static VcsTray.CloudDrive.SyncStatus;
 
 namespace VcsTray.TrayApp.SyncIssues
 {
