@@ -7,7 +7,7 @@ using Codice.Client.Common.EventTracking;
 using Codice.Utils;
 
 using PlasticGui.EventTracking;
-using PlasticGui.UnityUrl;
+using static PlasticGui.UnityUrl;
 
 using System;
 using System.Collections.Generic;

@@ -17,7 +17,7 @@ using Codice.CM.Common.Workspaces;
 using Codice.CM.Common.Organizations;
 using Codice.Utils;
 
-using CloudDriveLink;
+using static VcsTray.CloudDrive.CloudDriveLink;
 
 using PlasticGui.EventTracking;
 

@@ -1,0 +1,17 @@
+using Codice.Client.Common.EventTracking;
+
+using CodiceApp.EventTracking;
+
+namespace PlasticGui.EventTracking
+{
+    /// <summary>
+    /// The organization that GUI events are tracked against when no repository is at hand.
+    /// </summary>
+    public static class GetEventCloudOrganization
+    {
+        public static EventCloudOrganizationInfo Default()
+        {
+            return GetCloudOrganization.FromDefaultServer();
+        }
+    }
+}
