@@ -37,7 +37,7 @@ namespace Codice.Utils
         /// </summary>
         public static bool TestExecutable(string[] command, string path)
         {
-            var process = Diagnostic.ProcessWithAsyncReader.GetCommonProcess(command, path);
+            var process = ProcessWithAsyncReader.GetCommonProcess(command, path);
 
             try
             {

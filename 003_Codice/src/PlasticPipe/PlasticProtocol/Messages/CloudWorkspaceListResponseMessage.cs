@@ -6,6 +6,7 @@ using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Workspaces;
 
 using PlasticPipe.PlasticProtocol.Messages.Serialization;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 namespace PlasticPipe.PlasticProtocol.Messages
 {

@@ -1,4 +1,5 @@
 using Codice.CM.Common.Serialization;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 namespace PlasticPipe.PlasticProtocol.Messages
 {

@@ -1,6 +1,7 @@
 using System;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 namespace PlasticPipe.PlasticProtocol.Messages
 {

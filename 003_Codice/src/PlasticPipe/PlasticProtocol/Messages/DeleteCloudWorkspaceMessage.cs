@@ -1,5 +1,6 @@
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 namespace PlasticPipe.PlasticProtocol.Messages
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using PlasticPipe.PlasticProtocol.Messages.Serialization;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 namespace PlasticPipe.PlasticProtocol.Messages
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 namespace PlasticPipe.PlasticProtocol.Messages
 {

@@ -1,5 +1,6 @@
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Workspaces;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 namespace PlasticPipe.PlasticProtocol.Messages
 {

@@ -1,6 +1,5 @@
 using System;
 
-
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 
@@ -8,6 +7,12 @@ namespace PlasticPipe.PlasticProtocol.Messages
 {
     public static class MethodVersion
     {
+        public const byte ZERO = 0;
+
+        public const byte Version00 = 0;
+        public const byte Version01 = 1;
+        public const byte Version02 = 2;
+
         public static void Serialize(PlasticBinaryWriter writer, byte version)
         {
             writer.WriteByte(version);

@@ -33,6 +33,23 @@ namespace PlasticPipe.PlasticProtocol.Messages
             FileTypes = DeserializePurgeFileTypeRequest(reader);
         }
 
+        static void SerializePurgeFileTypeRequest(
+            List<PurgeFileTypeRequest> fileTypes, PlasticBinaryWriter writer)
+        {
+            if (fileTypes == null)
+            {
+                writer.WriteInt32(-1);
+                return;
+            }
+
+            writer.WriteInt32(fileTypes.Count);
+            foreach (PurgeFileTypeRequest fileType in fileTypes)
+            {
+                writer.WriteString(fileType.Extension);
+                writer.WriteInt64(fileType.BeforeDateUtc.Ticks);
+            }
+        }
+
         /// <summary>
         /// A count of -1 means the list was null. Each entry is an extension string followed by UTC
         /// ticks; the ticks are read as Utc whatever kind the value had when written.

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Workspaces;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 namespace PlasticPipe.PlasticProtocol.Messages
 {

@@ -1,6 +1,7 @@
 using Codice.CM.Common;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Workspaces;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 namespace PlasticPipe.PlasticProtocol.Messages
 {

@@ -1,3 +1,5 @@
+using System.Runtime.Serialization;
+
 using Codice.LogWrapper;
 
 namespace Codice.CM.Common.Serialization
@@ -7,6 +9,14 @@ namespace Codice.CM.Common.Serialization
     /// </summary>
     public abstract class SerializationBase
     {
+        protected SerializationBase()
+        {
+        }
+
+        protected SerializationBase(SerializationInfo info, StreamingContext context)
+        {
+        }
+
         /// <summary>
         /// Serialize the object to the given writer.
         /// </summary>
@@ -22,6 +32,8 @@ namespace Codice.CM.Common.Serialization
         /// <summary>
         /// Shared by every subclass so all timings go to the one "Serialization" logger.
         /// </summary>
+        protected bool mbSerializeOnSink = true;
+
         protected static readonly ILog mLog = LogManager.GetLogger("Serialization");
     }
 }
