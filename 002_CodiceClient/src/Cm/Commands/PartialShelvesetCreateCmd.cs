@@ -4,11 +4,10 @@ using System.Linq;
 
 using Codice.Client.Commands;
 using Codice.Client.Common;
-using Codice.Client.Common.TreeGrouping;
 using Codice.Client.Commands.Mount;
 
 using Codice.Client.BaseCommands;
-using Codice.Client.BaseCommands.Checkin.Progress;
+using Codice.Client.BaseCommands.CheckIn.Progress;
 using Codice.Client.GameUI.Checkin;
 using Codice.Client.BaseCommands.CheckIn;
 

@@ -5,7 +5,6 @@ using Codice.Client.Commands.WkTree;
 using Codice.Client.Common;
 using Codice.Client.Common.Encryption;
 using static Codice.Client.Common.FsReader;
-using Codice.Client.Common.IgnoreRules;
 using Codice.Client.Commands;
 using Codice.CM.Common;
 using Codice.Utils;

@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.Client.BaseCommands.ReadOnly;
 using Codice.Client.Commands;
 using Codice.Client.Commands.WkTree;
 using Codice.Client.Common;
 using Codice.LogWrapper;
 using Codice.Utils;
+using Codice.CM.Common.Tree;
 
 namespace Codice.Client.BaseCommands.Update
 {

@@ -5,6 +5,7 @@ using Codice.CM.Common.Checkin.Partial;
 using Codice.CM.Common.Checkin.Partial.DifferencesApplier;
 using Codice.CM.Common.Checkin.Partial.TreeOperations;
 using static Codice.CM.Common.Merge.Difference;
+using Codice.CM.Common.Mount;
 using Codice.CM.Common.Partial;
 using Codice.CM.Common.Tree;
 
