@@ -1,7 +1,6 @@
 using System;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Exceptions;
 using Codice.CM.Common.Serialization;
 
 using PlasticPipe.PlasticProtocol.Messages;

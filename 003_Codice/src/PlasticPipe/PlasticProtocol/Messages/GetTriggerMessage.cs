@@ -1,5 +1,4 @@
 using Codice.CM.Common;
-using Codice.CM.Common.Exceptions;
 using Codice.CM.Common.Serialization;
 
 using PlasticPipe.PlasticProtocol.Messages.Serialization;

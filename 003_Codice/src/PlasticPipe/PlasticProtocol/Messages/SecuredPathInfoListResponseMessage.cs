@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Exceptions;
 using Codice.CM.Common.Serialization;
 
 using PlasticPipe.PlasticProtocol.Messages;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Exceptions;
 using Codice.CM.Common.Serialization;
 
 using PlasticPipe.PlasticProtocol.Messages;
