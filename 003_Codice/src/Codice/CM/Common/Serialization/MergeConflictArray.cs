@@ -7,7 +7,7 @@ namespace Codice.CM.Common.Serialization
     /// <summary>
     /// List of merge conflicts as the merge results and their serialization carry it.
     /// </summary>
-    public class MergeConflictArray : IEnumerable
+    public class MergeConflictArray : ICollection
     {
         public MergeConflictArray()
             : this(new ArrayList())
@@ -37,6 +37,15 @@ namespace Codice.CM.Common.Serialization
         public MergeConflictArray Clone()
         {
             return new MergeConflictArray(new ArrayList(mData));
+        }
+
+        public bool IsSynchronized { get { return mData.IsSynchronized; } }
+
+        public object SyncRoot { get { return mData.SyncRoot; } }
+
+        public void CopyTo(System.Array array, int index)
+        {
+            mData.CopyTo(array, index);
         }
 
         public IEnumerator GetEnumerator()

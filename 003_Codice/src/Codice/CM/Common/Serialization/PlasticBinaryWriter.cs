@@ -44,6 +44,11 @@ namespace Codice.CM.Common.Serialization
             Write(buffer);
         }
 
+        public void WriteBytes(System.ReadOnlySpan<byte> buffer)
+        {
+            Write(buffer);
+        }
+
         public void WriteBytes(byte[] buffer, int index, int count)
         {
             Write(buffer, index, count);
