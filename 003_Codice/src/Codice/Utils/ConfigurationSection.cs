@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace Codice.Utils
@@ -39,6 +40,24 @@ namespace Codice.Utils
             }
 
             mEntries.Add(new KeyValuePair<string, string>(key, value));
+        }
+
+        /// <summary>
+        /// Splits the 16 bytes of a Guid into two longs (first and last 8 bytes).
+        /// </summary>
+        public static void GuidToLongs(Guid guid, out long first, out long second)
+        {
+            byte[] bytes = guid.ToByteArray();
+            first = BitConverter.ToInt64(bytes, 0);
+            second = BitConverter.ToInt64(bytes, 8);
+        }
+
+        public static Guid GuidFromLongs(long first, long second)
+        {
+            byte[] bytes = new byte[16];
+            BitConverter.GetBytes(first).CopyTo(bytes, 0);
+            BitConverter.GetBytes(second).CopyTo(bytes, 8);
+            return new Guid(bytes);
         }
 
         readonly string mName;

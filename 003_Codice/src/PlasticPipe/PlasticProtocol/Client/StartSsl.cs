@@ -43,7 +43,7 @@ namespace PlasticPipe.PlasticProtocol.Client
                 // The inner stream stays open, so if negotiation fails the caller still owns and
                 // can close it.
                 return ConnectClientSsl.Connect(st,
-                    server.Host, leaveInnerStreamOpen:true, bCheckCertificateRevocation);
+                    server.Host, leaveStreamOpen:true, bCheckCertificateRevocation);
             }
             catch (CmServerCertificateException)
             {

@@ -24,7 +24,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
                 MergeSource,
                 Version >= 2,
                 Version >= 3,
-                Version < 3 ? SerializeHashInfo.Options.String : SerializeHashInfo.Options.Binary,
+                Version < 3 ? SerializeHashInfo.Options.None : SerializeHashInfo.Options.UseBinary,
                 writer);
 
             // Written last; Deserialize reads it after MergeSource for the same reason.
@@ -39,7 +39,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             MergeSource = SerializeMergeSource.Deserialize(
                 Version >= 2,
                 Version >= 3,
-                Version < 3 ? SerializeHashInfo.Options.String : SerializeHashInfo.Options.Binary,
+                Version < 3 ? SerializeHashInfo.Options.None : SerializeHashInfo.Options.UseBinary,
                 reader);
 
             // Versions 1 and 2 both map to response version 1. Only version 3 and above read the

@@ -513,7 +513,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
                     Version >= 2,
                     (Version < 2) ?
                         SerializeHashInfo.Options.None :
-                        SerializeHashInfo.Options.CalculateString).Serialize(writer);
+                        SerializeHashInfo.Options.None).Serialize(writer);
             }
 
             writer.WriteBool(DstChangedTree != null);
@@ -527,7 +527,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
                     Version >= 2,
                     Version < 2 ?
                         SerializeHashInfo.Options.None :
-                        SerializeHashInfo.Options.CalculateString).Serialize(writer);
+                        SerializeHashInfo.Options.None).Serialize(writer);
             }
 
             // A version 0 message stops after the trees, with no cloaked-info flag at all.
@@ -572,7 +572,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
                         Version >= 2,
                         Version < 2 ?
                             SerializeHashInfo.Options.None :
-                            SerializeHashInfo.Options.CalculateString);
+                            SerializeHashInfo.Options.None);
 
                 serializedTreeChangedNode.Deserialize(reader);
 
@@ -588,7 +588,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
                         Version >= 2,
                         Version < 2 ?
                             SerializeHashInfo.Options.None :
-                            SerializeHashInfo.Options.CalculateString);
+                            SerializeHashInfo.Options.None);
 
                 serializedTreeChangedNode.Deserialize(reader);
 

@@ -39,7 +39,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
                 // RepId.Invalid and a null tree are placeholders; Deserialize fills Data from the
                 // stream.
                 SerializedTreeChangedNode serializedTree = new SerializedTreeChangedNode(
-                    RepId.Invalid, null, true, Version >= BINARY_HASH_RESPONSE_SUPPORT_VERSION, Version < BINARY_HASH_RESPONSE_SUPPORT_VERSION ? SerializeHashInfo.Options.String : SerializeHashInfo.Options.Binary);
+                    RepId.Invalid, null, true, Version >= BINARY_HASH_RESPONSE_SUPPORT_VERSION, Version < BINARY_HASH_RESPONSE_SUPPORT_VERSION ? SerializeHashInfo.Options.None : SerializeHashInfo.Options.UseBinary);
 
                 serializedTree.Deserialize(reader);
                 ChangedTree = serializedTree.Data;
@@ -82,7 +82,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             {
                 SerializedTreeChangedNode serializedTree = new SerializedTreeChangedNode(
                     this.RepId, this.ChangedTree, true, 
-                    Version >= BINARY_HASH_RESPONSE_SUPPORT_VERSION, Version < BINARY_HASH_RESPONSE_SUPPORT_VERSION ? SerializeHashInfo.Options.String : SerializeHashInfo.Options.Binary);
+                    Version >= BINARY_HASH_RESPONSE_SUPPORT_VERSION, Version < BINARY_HASH_RESPONSE_SUPPORT_VERSION ? SerializeHashInfo.Options.None : SerializeHashInfo.Options.UseBinary);
                 
                 serializedTree.Serialize(writer);
             }

@@ -24,7 +24,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
             ObjectSerialization.SerializeSingleRevisionInfo(
                 RevisionInfo, 
-                Version < 1 ? SerializeHashInfo.Options.String : SerializeHashInfo.Options.Binary,
+                Version < 1 ? SerializeHashInfo.Options.None : SerializeHashInfo.Options.UseBinary,
                 writer);
 
             // Version 0 also writes CheckedOut separately after the revision.
@@ -38,7 +38,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             MaxResponseVersion = Version >= 1 ? reader.ReadByte() : (byte)0;
 
             RevisionInfo = ObjectSerialization.DeserializeSingleRevisionInfo(
-                Version < 1 ? SerializeHashInfo.Options.String : SerializeHashInfo.Options.Binary, 
+                Version < 1 ? SerializeHashInfo.Options.None : SerializeHashInfo.Options.UseBinary, 
                 reader);
 
             // The version 0 checked-out flag is read and discarded to keep the stream aligned.

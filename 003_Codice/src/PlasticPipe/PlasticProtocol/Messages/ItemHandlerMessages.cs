@@ -470,7 +470,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
         static SerializeHashInfo.Options GetHashOptions(byte version)
         {
             return version >= 2
-                ? SerializeHashInfo.Options.BinaryHash
+                ? SerializeHashInfo.Options.UseBinary
                 : SerializeHashInfo.Options.None;
         }
 

@@ -45,7 +45,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
                 MergeSource, 
                 Version >= 2, 
                 Version >= 4, 
-                Version < 4 ? SerializeHashInfo.Options.String : SerializeHashInfo.Options.Binary,
+                Version < 4 ? SerializeHashInfo.Options.None : SerializeHashInfo.Options.UseBinary,
                 writer);
 
             // Clears wkChanges after writing, so the caller's object is left with no working
@@ -90,7 +90,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             MergeSource = SerializeMergeSource.Deserialize(
                 issueLastByte, 
                 onlyItemNames,
-                Version < 4 ? SerializeHashInfo.Options.String : SerializeHashInfo.Options.Binary,
+                Version < 4 ? SerializeHashInfo.Options.None : SerializeHashInfo.Options.UseBinary,
                 reader);
 
             // Must mirror the writer: the fake wkChanges is read and then removed before use.

@@ -365,6 +365,20 @@ namespace PlasticPipe.PlasticProtocol.Messages
             return DeserializeCommonFields(path, targetServer, reader);
         }
 
+        static void SerializeCommonFields(
+            BelbenexConnectionInfo connection, PlasticBinaryWriter writer)
+        {
+            SerializedObjectManager.SerializeGUID(connection.Id, writer);
+            writer.WriteString(connection.Name);
+            SerializedObjectManager.SerializeRepId(connection.TargetRepId, writer);
+            writer.WriteInt32(connection.TargetId);
+            writer.WriteByte((byte)connection.TargetType);
+            writer.WriteInt32(connection.LoadedChangesetId);
+            writer.WriteByte((byte)connection.WorkspaceType);
+            writer.WriteInt32(connection.MetadataId);
+            writer.WriteInt64(connection.LastWriteTimeUtc.Ticks);
+        }
+
         /// <summary>
         /// The constructor arguments are evaluated left to right, which fixes the wire order. GUID,
         /// name, RepId, int, target type byte, int, workspace type byte, int and UTC ticks must

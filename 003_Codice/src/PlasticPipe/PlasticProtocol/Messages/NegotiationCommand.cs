@@ -16,7 +16,10 @@ namespace PlasticPipe.PlasticProtocol.Messages
             ServerActivateRetryWrite,
             ClientPleaseStartLz4,
             Ok,
-            NegotiateProtocolVersion
+            NegotiateProtocolVersion,
+            // The client's answer to ClientPleaseStartLz4 once its LZ4 stream is stacked; the
+            // server reads it as 7.
+            LZ4PlasticProtocolActivated = Ok
         }
 
         public static bool IsDone(byte command)

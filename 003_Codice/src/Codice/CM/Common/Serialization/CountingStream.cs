@@ -1,10 +1,13 @@
+using System.Collections.Generic;
 using System.IO;
 
 namespace Codice.CM.Common.Serialization
 {
     /// <summary>
     /// Hands every call on to an inner stream and counts the bytes read from and written to it,
-    /// for PlasticBinaryReader.GetReadBytes and PlasticBinaryWriter.GetWrittenBytes.
+    /// for PlasticBinaryReader.GetReadBytes and PlasticBinaryWriter.GetWrittenBytes. Bytes pushed
+    /// back with AddPeekByte are read again first (and not counted twice); a read that finds the
+    /// inner stream ended throws PlasticBinaryReader.EofException.
     /// </summary>
     internal class CountingStream : Stream
     {
@@ -28,18 +31,42 @@ namespace Codice.CM.Common.Serialization
             set { mInner.Position = value; }
         }
 
+        internal void AddPeekByte(byte b)
+        {
+            mPeekBytes.Enqueue(b);
+        }
+
         public override int Read(byte[] buffer, int offset, int count)
         {
+            if (count == 0)
+                return 0;
+
+            if (mPeekBytes.Count > 0)
+            {
+                int peeked = 0;
+                while (peeked < count && mPeekBytes.Count > 0)
+                    buffer[offset + peeked++] = mPeekBytes.Dequeue();
+                return peeked;
+            }
+
             int read = mInner.Read(buffer, offset, count);
+            if (read == 0)
+                throw new PlasticBinaryReader.EofException();
+
             mReadBytes += read;
             return read;
         }
 
         public override int ReadByte()
         {
+            if (mPeekBytes.Count > 0)
+                return mPeekBytes.Dequeue();
+
             int b = mInner.ReadByte();
-            if (b != -1)
-                mReadBytes++;
+            if (b == -1)
+                throw new PlasticBinaryReader.EofException();
+
+            mReadBytes++;
             return b;
         }
 
@@ -78,6 +105,7 @@ namespace Codice.CM.Common.Serialization
         }
 
         readonly Stream mInner;
+        readonly Queue<byte> mPeekBytes = new Queue<byte>();
         long mReadBytes;
         long mWrittenBytes;
     }

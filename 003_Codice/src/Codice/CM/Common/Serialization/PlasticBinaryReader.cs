@@ -13,6 +13,21 @@ namespace Codice.CM.Common.Serialization
         {
         }
 
+        /// <summary>
+        /// Thrown when the stream ends before the bytes being read.
+        /// </summary>
+        public class EofException : EndOfStreamException
+        {
+        }
+
+        /// <summary>
+        /// Pushes back a byte already taken off the stream, so that the next read returns it.
+        /// </summary>
+        public void AddPeekByte(byte b)
+        {
+            ((CountingStream)BaseStream).AddPeekByte(b);
+        }
+
         public Stream GetInnerStream()
         {
             return ((CountingStream)BaseStream).Inner;

@@ -9,9 +9,21 @@ namespace Codice.CM.Common.Serialization
     /// </summary>
     public class PlasticBinaryWriter : BinaryWriter
     {
+        public const int LENGTH_UINT64 = sizeof(ulong);
+
         public PlasticBinaryWriter(Stream stream)
-            : base(new CountingStream(stream), Encoding.UTF8)
+            : this(stream, Encoding.UTF8)
         {
+        }
+
+        public PlasticBinaryWriter(Stream stream, Encoding encoding)
+            : base(new CountingStream(stream), encoding)
+        {
+        }
+
+        public void CloseFile()
+        {
+            Close();
         }
 
         public Stream GetInnerStream()

@@ -128,10 +128,10 @@ namespace Codice.CM.Common.Serialization.Replication
             RevisionInfo result = mSerMgr.DeserializeRevisionInfo(
                 false, // includeGuid
                 mPackageVersion < 1 ?
-                    SerializeHashInfo.Options.UseText : SerializeHashInfo.Options.UseBinary,
+                    SerializeHashInfo.Options.None : SerializeHashInfo.Options.UseBinary,
                 mReader);
             result.RepId = mRepSource.RepId;
-            if (result.Type != RevType.Directory)
+            if (result.Type != EnumRevisionType.enDirectory)
                 return result;
 
             uint childrenCount = ReadCount();
