@@ -6,6 +6,8 @@ using System.Collections.Generic;
 using Codice.Client.BaseCommands;
 using Codice.Client.Common;
 
+using StatusType = Codice.CM.Common.CodeReviewStatus;
+
 namespace Codice.CM.Common
 {
     using Client = Codice.Client;

@@ -7,6 +7,8 @@ namespace Codice.CM.Common
     {
         Unknown,
         Binary,
-        Text
+        Text,
+
+        PlainText = Text
     }
 }

@@ -20,6 +20,13 @@ namespace Codice.CM.Common
 
         UserIsOwner = 128,
 
-        UserSubscribedManually = 255
+        UserSubscribedManually = 255,
+
+        // The short names the review e-mail trigger reads the subscribers' reasons with.
+        Commented = UserCommentedInReview,
+        Mentioned = UserMentionedInReview,
+        Reviewer = UserIsReviewer,
+        Author = UserIsOwner,
+        Subscribed = UserSubscribedManually
     }
 }

@@ -529,7 +529,7 @@ namespace Codice.CM.ConfigureHelper
             if (!CheckParameter("language", language))
                 return false;
 
-            string[] cultureIDs = Localization.GetAvailableCultures();
+            List<string> cultureIDs = Localization.GetAvailableCultures();
             foreach (var cultureID in cultureIDs)
                 if (Localization.GetCultureId(cultureID).ToLower()
                     .Equals(language.ToLower()))

@@ -134,7 +134,7 @@ namespace Codice.CM.License
             + "<PgenCounter>Ahg=</PgenCounter>"
             + "</DSAKeyValue>";
 
-        private static readonly ILog mLog = LogManager.GetLogger(typeof(LicenseReader));
+        private static readonly ILog mLog = LogManager.GetLogger("LicenseReader");
 
         static byte[] SignatureHash(byte[] data)
         {

@@ -562,6 +562,6 @@ namespace  Codice.CM.SEIDInfo
 
         string mDomainController = null;
 
-        static readonly ILog log = LogManager.GetLogger(typeof(NetWorkAPI));
+        static readonly ILog log = LogManager.GetLogger("NetWorkAPI");
     }
 }

@@ -273,7 +273,7 @@ namespace Codice.CM.Triggers
                 "<hr><p>" + GetSafeCommentText(commentValue, mentioned) + "</p>" : string.Empty;
 
             IEnumerable<string> reviewersElements = reviewersEmail
-                .Select(reviewer => "<li>" + HttpEncoder.HtmlEncode(reviewer) + "</li>");
+                .Select(reviewer => "<li>" + WebUtility.HtmlEncode(reviewer) + "</li>");
 
             string reviewersSection = reviewersEmail.Length != 0 ?
                 "<hr><p><b>Reviewers:</b><br><ul>\r\n" + string.Join(string.Empty, reviewersElements) + "\r\n</ul></p>"
@@ -838,7 +838,7 @@ $@"<p>
 $@"<p>
     <b>@{WebUtility.HtmlEncode(message.Author)}</b> changed the destination branch of the merge request
     <a href=""{message.DashboardLink}"">#{reviewId}</a> {reviewTitle}
-    to <b>{HttpEncoder.HtmlEncode(newDestinationBranchName)}</b>
+    to <b>{WebUtility.HtmlEncode(newDestinationBranchName)}</b>
 </p>",
                     message.DashboardLink,
                     message.DesktopHttpLink,

@@ -512,6 +512,40 @@ namespace Codice.CM.Triggers
             return Convert.ToHexString(bytes).ToLowerInvariant();
         }
 
+        /// <summary>
+        /// Waits the backoff of the attempt, or the server's Retry-After when that is longer.
+        /// </summary>
+        static Task DelayAsync(
+            int attempt, TimeSpan retryAfter, Func<int, TimeSpan> getAttemptBackoff)
+        {
+            TimeSpan backoff = getAttemptBackoff(attempt);
+            return Task.Delay(retryAfter > backoff ? retryAfter : backoff);
+        }
+
+        static class Policy
+        {
+            /// <summary>
+            /// The wait the response's Retry-After header asks for (a delay or a date); zero when
+            /// it has none or the date has passed.
+            /// </summary>
+            internal static TimeSpan GetRetryAfter(HttpResponseMessage response)
+            {
+                RetryConditionHeaderValue retryAfter = response.Headers.RetryAfter;
+
+                if (retryAfter == null)
+                    return TimeSpan.Zero;
+
+                if (retryAfter.Delta.HasValue)
+                    return retryAfter.Delta.Value;
+
+                if (!retryAfter.Date.HasValue)
+                    return TimeSpan.Zero;
+
+                TimeSpan untilDate = retryAfter.Date.Value - DateTimeOffset.UtcNow;
+                return untilDate > TimeSpan.Zero ? untilDate : TimeSpan.Zero;
+            }
+        }
+
         internal WebTriggerClient(
             HttpClient httpClient,
             FlexibleBufferPool bufferPool,

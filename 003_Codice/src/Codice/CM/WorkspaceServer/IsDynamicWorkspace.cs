@@ -11,7 +11,7 @@ namespace Codice.CM.WorkspaceServer
     {
         public static bool Check(WorkspaceInfo wkInfo)
         {
-            string dynamicControlFile = WorkspaceConfigFile.GetPlasticWkConfigFile(
+            string dynamicControlFile = WorkspaceConfigFile.GetWkConfigFile(
                 wkInfo, DYNAMIC_CONTROL_FILE);
             return File.Exists(dynamicControlFile);
         }

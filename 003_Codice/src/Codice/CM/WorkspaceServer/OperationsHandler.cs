@@ -25,6 +25,8 @@ using Codice.CM.WorkspaceServer.DataStore.Merge;
 using Codice.CM.WorkspaceServer.DataStore.IncomingChanges;
 using Codice.LogWrapper;
 
+using WkTree = Codice.Client.Commands.WkTree;
+
 namespace Codice.CM.WorkspaceServer
 {
 

@@ -17,7 +17,7 @@ namespace Codice.CM.WorkspaceServer
 
             for (int i = 0; i < paths.Count; i++)
             {
-                WorkspaceInfo wkInfo = WorkspaceCache.Get().FindWorkspaceForPath(paths[i]);
+                WorkspaceInfo wkInfo = WorkspaceHandler.Get().GetWorkspaceFromPath(paths[i]);
                 CmAssert.CheckCmNull(wkInfo, "ISNOT_WK", paths[i]);
 
                 if (singleWkInfo == null)

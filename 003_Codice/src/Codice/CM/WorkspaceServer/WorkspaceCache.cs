@@ -316,6 +316,17 @@ namespace Codice.CM.WorkspaceServer
             WorkspaceTreeCache.RemoveWorkspaceTree(wkInfo);
         }
 
+        static WorkspaceInfo FindById(System.Guid wkId, List<WorkspaceInfo> workspaces)
+        {
+            foreach (WorkspaceInfo wkInfo in workspaces)
+            {
+                if (wkInfo.Id == wkId)
+                    return wkInfo;
+            }
+
+            return null;
+        }
+
         /// <summary>
         /// bForced or a null list reloads unconditionally; otherwise the file is reread only when
         /// its stamp differs from the last one seen.

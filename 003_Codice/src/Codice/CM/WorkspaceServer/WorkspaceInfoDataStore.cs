@@ -28,6 +28,16 @@ namespace Codice.CM.WorkspaceServer
             }
         }
 
+        /// <summary>
+        /// Writes the lines TryReadWorkspaceInfo reads: name, workspace GUID and type.
+        /// </summary>
+        static void WriteWorkspaceInfo(TextWriter writer, WorkspaceInfo wkInfo)
+        {
+            writer.WriteLine(wkInfo.Name);
+            writer.WriteLine(wkInfo.Id.ToString());
+            writer.WriteLine(wkInfo.Type.ToString());
+        }
+
         internal static WorkspaceInfo ReadWorkspaceInfoFromMetadataFolder(
             string folder,
             string wkPath)

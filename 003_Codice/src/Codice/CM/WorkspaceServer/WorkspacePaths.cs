@@ -56,7 +56,7 @@ namespace Codice.CM.WorkspaceServer
             foreach (string path in paths)
             {
                 // Paths outside every workspace become ISNOT_WK errors and are skipped.
-                WorkspaceInfo wkInfo = WorkspaceCache.Get().FindWorkspaceForPath(path);
+                WorkspaceInfo wkInfo = WorkspaceHandler.Get().GetWorkspaceFromPath(path);
 
                 if (wkInfo == null)
                 {

@@ -297,7 +297,7 @@ namespace Codice.CM.WorkspaceServer
 
                 // An xlink that points to the same repository as a mount point above it would nest
                 // that repository inside itself.
-                if (!mountPoint.MountPath.IsParentOf(xlinkCmPath))
+                if (!PathHelper.IsParentOf(mountPoint.MountPath, xlinkCmPath))
                     continue;
 
                 throw new RepositoryLoadedInsideItselfException(

@@ -3,8 +3,6 @@ using System;
 using System.IO;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Checkin.Partial.Comments;
-using Codice.CM.Common.Checkin.Partial.Comments.IssueTracker;
 using Codice.CM.Common.Serialization.Replication;
 using Codice.CM.Common.Tree;
 using Codice.LogWrapper;

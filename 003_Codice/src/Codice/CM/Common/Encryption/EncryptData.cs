@@ -8,7 +8,7 @@ namespace Codice.CM.Common.Encryption
         public static void EncryptUsingBufferPool(ref byte[] dataBuffer, ref int dataLength,
             IDataEncryptor encryptor, FlexibleBufferPool bufferPool)
         {
-            byte[] encryptedDataBuffer = bufferPool.TakeBuffer(
+            byte[] encryptedDataBuffer = bufferPool.TakeBufferUsingConfiguredWaitTime(
                 AesEncryptionService.CalculateEncryptedSize(dataLength));
 
             try
@@ -41,7 +41,7 @@ namespace Codice.CM.Common.Encryption
                 // data into a new buffer with that buffer size.
                 bufferPool.ReturnBuffer(dataBuffer);
                 // Here a buffer is taken from the shared pool rather than from bufferPool.
-                dataBuffer = FlexibleBufferPool.Shared.TakeBuffer(dataLength);
+                dataBuffer = FlexibleBufferPool.Shared.TakeBufferUsingConfiguredWaitTime(dataLength);
                 Buffer.BlockCopy(encryptedDataBuffer, 0, dataBuffer, 0, dataLength);
                 bufferPool.ReturnBuffer(encryptedDataBuffer);
             }

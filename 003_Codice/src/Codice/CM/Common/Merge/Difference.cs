@@ -19,6 +19,10 @@ namespace Codice.CM.Common.Merge
             Deleted = 1,
             Moved = 2,
             Changed = 3,
+
+            ADDED = Added,
+            DELETED = Deleted,
+            CHANGED = Changed,
         }
 
         /// <summary>

@@ -9,6 +9,7 @@ namespace Codice.CM.Common.Tree
         /// Byte-sized; Normal is zero and is the default.
         /// </summary>
         Normal,
+        None = Normal,
         Added,
         Deleted,
         MovedSrc,

@@ -1,9 +1,7 @@
 using Codice.Client.Commands.Tree;
 using Codice.Client.Commands.WkTree;
-using Codice.Client.Commands.WkTree.Logic;
 using Codice.Client.Commands.Xlinks;
 using Codice.CM.Common;
-using Codice.CM.Common.Xlinks;
 using Codice.CM.WorkspaceServer;
 using Codice.LogWrapper;
 using System;

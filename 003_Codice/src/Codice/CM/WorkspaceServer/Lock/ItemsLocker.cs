@@ -74,7 +74,7 @@ namespace Codice.CM.WorkspaceServer.Lock
 
             // GetLockInfo can return null when nothing needs locking, and this call does not check
             // for it.
-            LockItems(wkInfo, lockInfo, LockOptions.Conflict);
+            LockItems(wkInfo, lockInfo, LockOptions.FileConflict);
         }
 
         /// <summary>

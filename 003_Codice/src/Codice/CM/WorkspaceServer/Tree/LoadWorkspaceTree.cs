@@ -12,6 +12,8 @@ using GameXlink = Codice.CM.Common.Tree.Xlink;
 
 namespace Codice.CM.WorkspaceServer.Tree
 {
+    using Client = Codice.Client;
+
     public static class LoadWorkspaceTree
     {
         /// <summary>

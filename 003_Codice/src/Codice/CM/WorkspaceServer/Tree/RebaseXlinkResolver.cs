@@ -111,7 +111,7 @@ namespace Codice.CM.WorkspaceServer.Tree
             destRevSpec.cmPath = xlink.Root;
             destRevSpec.repSpec = xlink.RepSpec;
 
-            RepositorySpecResolver resolver =
+            IRepositorySpecResolver resolver =
                 RepositorySpecResolverProvider.Get();
 
             RepositoryInfo repInfo = resolver.GetRepInfo(xlink.RepSpec);

@@ -217,5 +217,9 @@ namespace Codice.CM.WorkspaceServer.Tree
             // is never changed to its parent.
             return bReturnOriginalParent ? node.Parent : node;
         }
+
+        readonly WorkspaceInfo mWkInfo;
+        WorkspaceTreeNode mRootNode;
+        readonly string mPathStrSeparator;
     }
 }

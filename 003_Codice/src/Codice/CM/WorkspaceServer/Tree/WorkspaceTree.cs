@@ -4,20 +4,17 @@ using System.IO;
 
 using Codice.Client.Common;
 using Codice.Client.Common.FsNodeReaders;
-using Codice.Client.Common.Serialization;
 using Codice.Client.Common.Threading;
 using Codice.Client.Common.WkTree;
 using Codice.Client.Commands;
 using Codice.Client.Commands.Tree;
 using Codice.Client.Commands.WkTree;
-using Codice.Client.Commands.WkTree.CheckIn;
 using Codice.Client.Commands.Xlinks;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Tree;
 using Codice.CM.Common.Tree.Partial;
-using Codice.CM.Common.Xlinks;
 using Codice.LogWrapper;
 using Codice.Utils;
 

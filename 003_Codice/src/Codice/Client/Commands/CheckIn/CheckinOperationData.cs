@@ -1,7 +1,6 @@
 using Codice.CM.Common;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Merge;
-using Codice.CM.Common.UpdateClient;
 using Codice.CM.Common.Tree;
 using Codice.Client.Commands.Tree;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.UpdateClient;
 using Codice.Client.Commands.Tree;
 using Codice.Client.Commands.WkTree;
 using Codice.Client.Commands.Xlinks;

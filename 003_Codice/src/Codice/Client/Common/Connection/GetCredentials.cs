@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
-using Codice.CM.Common.Partners;
 using Codice.CM.SEIDInfo;
 using Codice.LogWrapper;
 using PlasticPipe;

@@ -45,7 +45,7 @@ namespace Codice.CM.Common.Checkin.Partial
                     continue;
                 }
 
-                foreach (var child in current.Children)
+                foreach (T child in current.Children)
                     nodes.Enqueue(child);
             }
         }

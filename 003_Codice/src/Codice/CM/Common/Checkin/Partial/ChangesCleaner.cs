@@ -79,7 +79,7 @@ namespace Codice.CM.Common.Checkin.Partial
                     continue;
                 }
 
-                foreach (var child in current.Node.Children)
+                foreach (T child in current.Node.Children)
                     nodes.Enqueue(new NodeWithParent<T>(child, current.Node));
             }
 
@@ -195,7 +195,7 @@ namespace Codice.CM.Common.Checkin.Partial
                     continue;
                 }
 
-                foreach (var child in current.Node.Children)
+                foreach (T child in current.Node.Children)
                 {
                     if (!child.Deleted)
                         continue;

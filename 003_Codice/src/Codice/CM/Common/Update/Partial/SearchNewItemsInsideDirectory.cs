@@ -205,7 +205,7 @@ namespace Codice.CM.Common.Update.Partial
                     headNode.ItemFSProtection,
                     cmPath,
                     headParent.RevInfo.ItemId,
-                    Difference.DiffNodeStatus.None));
+                    Difference.DiffNodeStatus.Added));
             }
             else
             {
@@ -214,7 +214,7 @@ namespace Codice.CM.Common.Update.Partial
                     headNode.ItemFSProtection,
                     parentMount.GetRelativeCmPath(mount.MountPath),
                     headParent.RevInfo.ItemId,
-                    Difference.DiffNodeStatus.None);
+                    Difference.DiffNodeStatus.Added);
 
                 diff.SetRevisionInfo(headNode.RevInfo);
 

@@ -28,6 +28,13 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
         public const byte REVISION_INFO_UPGRADE_VERSION = 10;
         public const byte HASH_INFO_32_BYTES_VERSION = 11;
         public const byte CURRENT_VERSION = 11;
+
+        // Names the legacy writer and the updater use for the same versions; 8 is the newest
+        // version of the legacy (serialized) format.
+        public const byte VERSION_08 = 8;
+        public const byte VERSION_09 = INITIAL_UPGRADE_VERSION;
+        public const byte VERSION_10 = REVISION_INFO_UPGRADE_VERSION;
+        public const byte VERSION_11 = HASH_INFO_32_BYTES_VERSION;
         public const int TREE_HEADER_SIZE = 24;
 
         public static void Write(WorkspaceTreeNode wkTree, long loadedChangesetId, FileStream file, byte[] dataBuffer, byte version)
@@ -146,6 +153,52 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
             // buffer is still written from offset 0 and can overrun it. Callers must size the
             // buffer above their largest record.
             return usedSize > 0 && usedSize + neededSize > maxSize;
+        }
+
+        unsafe delegate void NodeWriter(WorkspaceTreeNode wkNode, byte* dataPtr, byte[] dataBuffer, ref int dataOffset,
+            RepositoryIndex repositoryIndex, NameIndex nameIndex,
+            ShortStringIndex seidDataIndex, ShortStringIndex xlinkRootIndex, FileStream file);
+
+        /// <summary>
+        /// Writes the rows breadth-first, as ReadWorkspaceTree reads them: the root, then the
+        /// children of each parent as one block, the parents taken in the order they were
+        /// written. Before each node, nodeSizeToReserve bytes are made room for (0 when writeNode
+        /// checks it itself).
+        /// </summary>
+        static unsafe int WriteTreeNodesBreadthFirst(
+            NodeWriter writeNode,
+            int nodeSizeToReserve,
+            WorkspaceTreeNode wkTree,
+            byte[] dataBuffer, int dataOffset,
+            RepositoryIndex repositoryIndex, NameIndex nameIndex,
+            ShortStringIndex seidDataIndex, ShortStringIndex xlinkRootIndex,
+            FileStream file)
+        {
+            List<WorkspaceTreeNode> nodes = new List<WorkspaceTreeNode>();
+            nodes.Add(wkTree);
+
+            for (int i = 0; i < nodes.Count; i++)
+            {
+                if (nodes[i].Children != null)
+                    nodes.AddRange(nodes[i].Children);
+            }
+
+            fixed (byte* dataPtr = dataBuffer)
+            {
+                foreach (WorkspaceTreeNode node in nodes)
+                {
+                    if (NeedFlushDataToFile(dataOffset, dataBuffer.Length, nodeSizeToReserve))
+                    {
+                        file.Write(dataBuffer, 0, dataOffset);
+                        dataOffset = 0;
+                    }
+
+                    writeNode(node, dataPtr, dataBuffer, ref dataOffset,
+                        repositoryIndex, nameIndex, seidDataIndex, xlinkRootIndex, file);
+                }
+            }
+
+            return dataOffset;
         }
 
         /*
@@ -473,6 +526,18 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
 
         public static partial class Version10
         {
+            static unsafe int WriteTreeNodes(
+                WorkspaceTreeNode wkTree,
+                byte[] dataBuffer, int dataOffset,
+                RepositoryIndex repositoryIndex, NameIndex nameIndex,
+                ShortStringIndex seidDataIndex, ShortStringIndex xlinkRootIndex,
+                FileStream file)
+            {
+                return WriteTreeNodesBreadthFirst(
+                    WriteNode, 0, wkTree, dataBuffer, dataOffset,
+                    repositoryIndex, nameIndex, seidDataIndex, xlinkRootIndex, file);
+            }
+
             /* 
              * Building and storage functions specific to base version 10, involving the following
              * functionality:
@@ -626,6 +691,18 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
 
         public static partial class Version11
         {
+            static unsafe int WriteTreeNodes(
+                WorkspaceTreeNode wkTree,
+                byte[] dataBuffer, int dataOffset,
+                RepositoryIndex repositoryIndex, NameIndex nameIndex,
+                ShortStringIndex seidDataIndex, ShortStringIndex xlinkRootIndex,
+                FileStream file)
+            {
+                return WriteTreeNodesBreadthFirst(
+                    WriteNode, 0, wkTree, dataBuffer, dataOffset,
+                    repositoryIndex, nameIndex, seidDataIndex, xlinkRootIndex, file);
+            }
+
             /* 
              * Building and storage functions specific to base version 11, involving the following functionality:
              *  - Filelocalinfo format (under RawFileInfo):
@@ -768,6 +845,18 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
 
         public static partial class Version9
         {
+            static unsafe int WriteTreeNodes(
+                WorkspaceTreeNode wkTree,
+                byte[] dataBuffer, int dataOffset,
+                RepositoryIndex repositoryIndex, NameIndex nameIndex,
+                ShortStringIndex seidDataIndex, ShortStringIndex xlinkRootIndex,
+                FileStream file)
+            {
+                return WriteTreeNodesBreadthFirst(
+                    WriteNode, 70 + 36, wkTree, dataBuffer, dataOffset,
+                    repositoryIndex, nameIndex, seidDataIndex, xlinkRootIndex, file);
+            }
+
             /* 
              * Building and storage functions specific to base version 9 and later, involving the following functionality: 
              *  - Headers structure

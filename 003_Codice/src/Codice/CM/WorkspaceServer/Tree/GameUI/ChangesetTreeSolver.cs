@@ -9,6 +9,8 @@ using Codice.CM.WorkspaceServer.Tree.GameUI.HeadTree;
 
 namespace Codice.CM.WorkspaceServer.Tree.GameUI
 {
+    using Client = Codice.Client;
+
     public class ChangesetTreeSolver
     {
         /// <summary>

@@ -1,6 +1,6 @@
 using System;
 
-namespace Codice.CM.WorkspaceServer.WorkspaceLocks
+namespace Codice.CM.WorkspaceServer
 {
     /// <summary>
     /// Kinds of workspace lock a thread can hold at once; combined as flags.
