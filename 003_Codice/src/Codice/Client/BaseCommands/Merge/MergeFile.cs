@@ -10,11 +10,9 @@ using Codice.LogWrapper;
 using Codice.Client.Commands;
 using Codice.Client.Common;
 using Codice.Utils;
-using Codice.Client.BaseCommands.Cache;
-using Codice.Client.BaseCommands.TrackEvent;
 using Codice.CM.Client.Differences.Merge;
-using Codice.Client.Common.Merge;
 using Codice.CM.Client.Differences;
+using FileConflict = Codice.CM.Common.Merge.FileConflict;
 
 namespace Codice.Client.BaseCommands.Merge
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 using PlasticPipe.PlasticProtocol.Messages;
-using PlasticPipe.PlasticProtocol.Messages.MethodVersion;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
@@ -17,7 +17,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
     public class ReviewHandlerProxy : IReviewHandler, IPlasticProtocolProxy
     {
         public ReviewHandlerProxy(
-            Server.PlasticServer server,
+            PlasticServer server,
             IInvokeMethod invokeMethod)
         {
             mServer = server;
@@ -585,7 +585,7 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             return mInvokeMethod;
         }
 
-        Server.PlasticServer mServer;
+        PlasticServer mServer;
         IInvokeMethod mInvokeMethod;
     }
 }
