@@ -1,12 +1,12 @@
 using System;
 
-using Codice.Client.Common.CheckOnDisk.Utils;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.WorkspaceServer;
 using Codice.Client.BaseCommands.Merge;
 using Codice.Client.Commands;
 using Codice.Utils;
+using Codice.Client.Commands.WkTree;
 
 namespace Codice.Client.BaseCommands
 {

@@ -4,13 +4,10 @@ using System.IO;
 
 using Codice.CM.Common;
 using Codice.CM.Common.Selectors;
-using BaseResources = Codice.Client.Resources;
 using Codice.CM.Common.Mount;
 using Codice.CM.WorkspaceServer;
 using Codice.Client.Common;
-using Codice.Client.BaseCommands.TriggerExecution;
 using Codice.Client.BaseCommands.Triggers;
-using Codice.Client.BaseCommands.Update.Builders;
 using Codice.Client.Commands;
 using Codice.Client.Commands.WkTree;
 using Codice.LogWrapper;

@@ -3,7 +3,7 @@ using System.Net.NetworkInformation;
 using System.Collections;
 
 using PlasticPipe.PlasticProtocol.Messages;
-using PlasticPipe.PlasticProtocol.Messages.MethodVersion;
+using static PlasticPipe.PlasticProtocol.Messages.MethodVersion;
 
 using Codice.CM.Common;
 using Codice.CM.Interfaces;
@@ -33,6 +33,14 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
                 message, aux);
 
             return aux.Response;
+        }
+
+        /// <summary>
+        /// The protocol has no method to undelete a repository.
+        /// </summary>
+        RepositoryInfo IRepositoryHandler.UndeleteRepository(Guid guid, string newName)
+        {
+            throw new NotSupportedException();
         }
 
         RepositoryInfo IRepositoryHandler.CreateRepository(string repositoryName, RepositoryType type)
