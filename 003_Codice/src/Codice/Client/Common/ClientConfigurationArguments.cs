@@ -187,7 +187,7 @@ namespace Codice.Client.Common
 
             try
             {
-                CloudRegion.CloudOrganizationRegion region;
+                CM.Common.CloudRegion.CloudOrganizationRegion region;
                 CmConnection.Get().TryGetCloudOrganizationRegionUsingCredentials(
                     server, string.Empty, token, out region);
 

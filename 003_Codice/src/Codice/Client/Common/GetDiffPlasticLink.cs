@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Web;
 
 using Codice.CM.Common;
 using Codice.Utils;

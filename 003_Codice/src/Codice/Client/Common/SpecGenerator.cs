@@ -129,7 +129,7 @@ namespace Codice.Client.Common
             string repSpec = string.Empty;
 
             if (!RevSpecParser.TryParse(specToParse,
-                out body, out brName, out lbName, out csNumber, out repSpec))
+                ref body, ref brName, ref lbName, ref csNumber, ref repSpec))
             {
                 return null;
             }
@@ -534,7 +534,7 @@ namespace Codice.Client.Common
 
         public void ExceptIncorrectSpec(string spec)
         {
-            throw new CmClientException(CmClientException.ErrorCode.INCORRECTSPEC, spec);
+            throw new CmClientException("INCORRECTSPEC", spec);
         }
         
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -105,7 +105,7 @@ namespace Codice.Client.Common.Connection
             if (!ClientConfig.IsWebUI() &&
                 doInvokeMode == DoInvokeMode.Normal)
             {
-                invokerCreds = GetCredentials.GetCredentials.Get(
+                invokerCreds = GetCredentials.Get(
                     serverToAuthenticate,
                     loginInfo,
                     getCredentials,
@@ -443,7 +443,7 @@ namespace Codice.Client.Common.Connection
             if (!MustRenewCredentialsUsingExpiredToken(creds.Mode))
             {
                 authTokenCache.InvalidateToken(serverToAuthenticate.OriginalUrl, creds.User.Data);
-                newCredentials = GetCredentials.GetCredentials.Get(
+                newCredentials = GetCredentials.Get(
                     serverToAuthenticate,
                     loginInfo,
                     getCredentials,
@@ -483,7 +483,7 @@ namespace Codice.Client.Common.Connection
                 {
                     // At this point we rely on the pseudo-SSO of LDAP to get new valid credentials to ask the 
                     // server for a new token.
-                    newCredentials = GetCredentials.GetCredentials.Get(
+                    newCredentials = GetCredentials.Get(
                         serverToAuthenticate,
                         loginInfo, getCredentials,
                         authTokenCache, profileManager);

@@ -48,7 +48,7 @@ namespace Codice.Client.Common.Connection
             // The buffer is sized for the largest possible decode of the header, and may be larger
             // than that; only decodedCount bytes are parsed.
             int maxHeaderSize = System.Buffers.Text.Base64.GetMaxDecodedFromUtf8Length(jwtHeaderBase64.Length);
-            byte[] base64DecodeBuffer = FlexibleBufferPool.Shared.TakeBuffer(maxHeaderSize);
+            byte[] base64DecodeBuffer = FlexibleBufferPool.Shared.TakeBufferUsingConfiguredWaitTime(maxHeaderSize);
 
             try
             {

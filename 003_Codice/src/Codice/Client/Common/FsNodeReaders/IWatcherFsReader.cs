@@ -2,7 +2,7 @@ using System;
 
 namespace Codice.Client.Common.FsNodeReaders
 {
-    public interface IWatcherFsReader
+    public interface IWatcherFsReader : FsReader.IFsNodeReader
     {
         void Shutdown();
         void Close();

@@ -20,5 +20,6 @@ namespace Codice.Client.Common.WebApi
         OAuthTokenResponse GetOAuthToken(string cloudServer, string sessionId);
         NewVersionResponse GetNewVersion(string currentVersion, Edition edition);
         WebResponse GetWebResponse(string uri);
+        string GetDefaultCloudAlias();
     }
 }

@@ -410,7 +410,7 @@ namespace Codice.Client.GameUI.Explorer
             
             // A missing RevInfo counts as a directory here. However, the IsChanged call above
             // already dereferences RevInfo.
-            bool bIsFile = node.RevInfo != null && node.RevInfo.Type != RevisionType.Directory;
+            bool bIsFile = node.RevInfo != null && node.RevInfo.Type != EnumRevisionType.enDirectory;
 
             if (bIsFile)
             {

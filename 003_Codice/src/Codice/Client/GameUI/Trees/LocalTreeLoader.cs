@@ -1,6 +1,7 @@
 using Codice.Client.Common.GameUI;
 using Codice.CM.Common;
 using Codice.CM.Common.Tree;
+using Codice.CM.WorkspaceServer.Tree;
 using Codice.CM.WorkspaceServer.Tree.GameUI;
 
 namespace Codice.Client.GameUI.Trees
