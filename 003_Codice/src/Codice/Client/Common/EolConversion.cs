@@ -1,0 +1,11 @@
+namespace Codice.Client.Common
+{
+    public enum EolConversion
+    {
+        None,
+        Auto,
+        LF,
+        CRLF,
+        CR
+    }
+}
