@@ -113,7 +113,8 @@ namespace Codice.Client.BaseCommands
             // Fields are read in the order WriteFileLocalInfo writes them: ticks, hash, size. Note
             // that the constructor takes size before hash.
             DateTime utcTimestamp = new DateTime(reader.ReadInt64(), DateTimeKind.Utc);
-            string hash = reader.ReadString();
+            HashInfo hash = SerializeHashInfo.Deserialize(
+                SerializeHashInfo.Options.UseBinary, reader);
             long size = reader.ReadInt64();
             return new FileLocalInfo(utcTimestamp, size, hash);
         }

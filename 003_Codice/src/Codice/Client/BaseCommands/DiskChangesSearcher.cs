@@ -12,6 +12,7 @@ using Codice.Client.Commands.Tree;
 using Codice.Client.Commands.WkTree;
 using Codice.Client.BaseCommands.Config;
 using Codice.CM.Common;
+using Mount = Codice.CM.Common.Mount;
 
 using ISearchChanges = Codice.Client.BaseCommands.SearchChanges.ISearchChanges;
 using RecursionDepth = Codice.Client.BaseCommands.SearchChanges.RecursionDepth;

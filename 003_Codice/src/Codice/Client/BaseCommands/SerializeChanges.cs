@@ -107,10 +107,8 @@ namespace Codice.Client.BaseCommands
         static void WriteFileLocalInfo(PlasticBinaryWriter writer, FileLocalInfo localInfo)
         {
             writer.WriteInt64(localInfo.UtcTimestamp.Ticks);
-            // A null hash is written as an empty string, so after a round trip the hash is never
-            // null.
-            string hash = localInfo.Hash != null ? localInfo.Hash : string.Empty;
-            writer.WriteString(hash);
+            SerializeHashInfo.Serialize(
+                localInfo.Hash, SerializeHashInfo.Options.UseBinary, writer);
             writer.WriteInt64(localInfo.Size);
         }
 

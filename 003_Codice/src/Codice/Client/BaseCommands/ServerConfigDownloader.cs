@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Codice.Client.Common;
 
 namespace Codice.Client.BaseCommands
 {
@@ -252,7 +253,8 @@ namespace Codice.Client.BaseCommands
             string serverConfigWkPath, string server, string repoName)
         {
             string selector = SelectorBuilder.GetSampleSelector(
-                string.Format("{0}@{1}", repoName, server));
+                string.Format("{0}@{1}", repoName, server),
+                CmConnection.Get().UnityOrgResolver);
 
             new MkWkCmdImpl(null).MkWorkspace(
                 serverConfigWkPath,

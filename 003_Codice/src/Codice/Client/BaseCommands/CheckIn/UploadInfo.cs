@@ -24,6 +24,14 @@ namespace Codice.Client.BaseCommands.CheckIn
             }
         }
 
+        public void StopUploadTimer()
+        {
+            lock (mLock)
+            {
+                mUploadTime = DateTime.Now - mUploadStartTime;
+            }
+        }
+
         public void SetCurrentRepositoryUploader(FileUploader uploader)
         {
             lock (mLock)
@@ -77,6 +85,7 @@ namespace Codice.Client.BaseCommands.CheckIn
         long mTotalSize;
         long mUploadedSize;
         DateTime mUploadStartTime;
+        TimeSpan mUploadTime;
         FileUploader mCurrentUploader;
         readonly object mLock = new object();
     }

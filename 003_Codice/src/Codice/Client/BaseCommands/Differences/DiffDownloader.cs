@@ -9,6 +9,7 @@ using Codice.CM.Common.Merge;
 using Codice.CM.Interfaces;
 
 using Codice.Client.Commands;
+using Mount = Codice.CM.Common.Mount;
 
 namespace Codice.Client.BaseCommands.Differences
 {

@@ -497,7 +497,8 @@ namespace Codice.Client.BaseCommands.BranchExplorer.ExplorerData
                     GetGuidFromLongs(
                         DataSetReader.GetLong("GUIDHIGH", row),
                         DataSetReader.GetLong("GUIDLOW", row)),
-                    (long)row["CSETID"]);
+                    (long)row["CSETID"],
+                    null);
 
                 return label;
             }
