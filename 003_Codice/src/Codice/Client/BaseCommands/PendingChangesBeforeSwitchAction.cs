@@ -5,6 +5,7 @@ using Codice.CM.Common.Selectors;
 using Codice.CM.WorkspaceServer;
 
 using Codice.Client.Common;
+using Codice.Client.Commands.Tree;
 
 namespace Codice.Client.BaseCommands
 {
@@ -388,7 +389,7 @@ namespace Codice.Client.BaseCommands
         {
             // Any changes tree, even an empty one, counts as having controlled changes; only null
             // means none.
-            ChangesTree wkChanges = BaseCommandsImpl.GetChangesTree(wkInfo);
+            TreeChangedNode wkChanges = BaseCommandsImpl.GetChangesTree(wkInfo);
             return wkChanges != null;
         }
 

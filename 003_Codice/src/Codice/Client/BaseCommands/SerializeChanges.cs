@@ -104,6 +104,20 @@ namespace Codice.Client.BaseCommands
             }
         }
 
+        /// <summary>
+        /// Writes the fields in the order DeserializeChanges.DeserializeFsNode reads them.
+        /// </summary>
+        static void SerializeFsNode(PlasticBinaryWriter writer, FsNode fsNode)
+        {
+            writer.WriteBool(fsNode.ReadOnly);
+            writer.WriteBool(fsNode.IsDir);
+            writer.WriteInt64(fsNode.LastModifiedUtc.Ticks);
+            writer.WriteString(fsNode.Name);
+            writer.WriteInt64(fsNode.Size);
+            writer.WriteInt32(fsNode.Protection);
+            writer.WriteBool(fsNode.IsSymlink);
+        }
+
         static void WriteFileLocalInfo(PlasticBinaryWriter writer, FileLocalInfo localInfo)
         {
             writer.WriteInt64(localInfo.UtcTimestamp.Ticks);

@@ -13,6 +13,7 @@ using Codice.Client.Commands.WkTree;
 using Codice.LogWrapper;
 using Codice.Client.Common.WkTree;
 using System.Linq;
+using Codice.Client.Commands.Tree;
 
 namespace Codice.Client.BaseCommands
 {
@@ -344,7 +345,7 @@ namespace Codice.Client.BaseCommands
 
         static bool HasControlledChanges(WorkspaceInfo wkInfo)
         {
-            ChangesTree wkChanges = BaseCommandsImpl.GetChangesTree(wkInfo);
+            TreeChangedNode wkChanges = BaseCommandsImpl.GetChangesTree(wkInfo);
             return wkChanges != null;
         }
 
