@@ -57,8 +57,7 @@ namespace LibGit2Sharp
                         continue;
 
                     mRefs.Add(new PktRef(
-                        StripPeeled(reference.CanonicalName),
-                        new ObjectId(reference.TargetIdentifier)));
+                        reference.CanonicalName, new ObjectId(reference.TargetIdentifier)));
                 }
             }
             catch (LibGit2SharpException ex)
@@ -107,7 +106,8 @@ namespace LibGit2Sharp
                     options.OnProgress = OnProgress;
                     options.OnTransferProgress = OnTransferProgress;
 
-                    Commands.Fetch(repository, mUrl,
+                    repository.Network.Remotes.Add(REMOTE_NAME, mUrl);
+                    Commands.Fetch(repository, REMOTE_NAME,
                         mRefSpecs.Select(r => "+" + r + ":" + r), options, null);
 
                     List<ObjectId> objects = GetObjectsToPack(repository);
@@ -128,17 +128,17 @@ namespace LibGit2Sharp
             Repository repository = packBuilder.Repository;
             UpdateErrors = new Dictionary<string, string>();
 
+            Remote remote = repository.Network.Remotes[REMOTE_NAME] ??
+                repository.Network.Remotes.Add(REMOTE_NAME, mUrl);
+
             FetchOptions fetchOptions = new FetchOptions();
             fetchOptions.CredentialsProvider = GetCredentialsHandler();
-            Commands.Fetch(repository, mUrl,
+            Commands.Fetch(repository, REMOTE_NAME,
                 new string[] { "+refs/heads/*:refs/remotes/" + REMOTE_NAME + "/*" },
                 fetchOptions, null);
 
             foreach (RemoteRefUpdate update in updates)
                 repository.Refs.Add(update.Refname, update.Id, true);
-
-            Remote remote = repository.Network.Remotes[REMOTE_NAME] ??
-                repository.Network.Remotes.Add(REMOTE_NAME, mUrl);
 
             PushOptions options = new PushOptions();
             options.CredentialsProvider = GetCredentialsHandler();
@@ -313,12 +313,6 @@ namespace LibGit2Sharp
             };
         }
 
-        static string StripPeeled(string name)
-        {
-            return name.EndsWith(PEELED_SUFFIX, StringComparison.Ordinal) ?
-                name.Substring(0, name.Length - PEELED_SUFFIX.Length) : name;
-        }
-
         static bool IsAuthenticationError(LibGit2SharpException ex)
         {
             string message = ex.Message.ToLowerInvariant();
@@ -330,7 +324,6 @@ namespace LibGit2Sharp
         readonly string[] mRefSpecs;
         List<PktRef> mRefs;
 
-        const string PEELED_SUFFIX = "^{}";
         const string REMOTE_NAME = "sync";
     }
 }

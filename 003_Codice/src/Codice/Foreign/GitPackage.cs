@@ -178,6 +178,15 @@ namespace Codice.Foreign
             return GetObject<LibGit2Sharp.TagAnnotation>(sha, LibGit2Sharp.GitObjectType.Tag);
         }
 
+        T GetObject<T>(string sha, LibGit2Sharp.GitObjectType type)
+            where T : LibGit2Sharp.GitObject
+        {
+            if (sha == null || sha == ForeignRevision.NO_REVISION)
+                return null;
+
+            return mDatabase.Lookup(new LibGit2Sharp.ObjectId(sha), type) as T;
+        }
+
         internal LibGit2Sharp.Blob GetBlob(string sha)
         {
             if (sha == null || sha == ForeignRevision.NO_REVISION)
