@@ -74,7 +74,19 @@ namespace Codice.Client.BaseCommands.FastImport
         }
 
         /// <summary>
-        /// A path may be quoted, with \" and \\ escaped inside the quotes.
+        /// The last path of a line: quoted, or else the rest of the line, spaces and all.
+        /// </summary>
+        protected static string ReadLastPath(string text, int pos)
+        {
+            if (text[pos] == '"')
+                return ReadPath(text, ref pos);
+
+            return text.Substring(pos);
+        }
+
+        /// <summary>
+        /// A path may be quoted, with \" and \\ escaped inside the quotes; unquoted, it ends at
+        /// the next space.
         /// </summary>
         protected static string ReadPath(string text, ref int pos)
         {

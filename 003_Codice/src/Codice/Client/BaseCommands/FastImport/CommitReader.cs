@@ -197,21 +197,21 @@ namespace Codice.Client.BaseCommands.FastImport
 
                 case 'D':
                     Commit.Deleted deleted = new Commit.Deleted();
-                    deleted.Path = ReadPath(line, ref pos);
+                    deleted.Path = ReadLastPath(line, pos);
                     commit.AddChange(deleted);
                     return true;
 
                 case 'R':
                     Commit.Renamed renamed = new Commit.Renamed();
                     renamed.SrcPath = ReadPath(line, ref pos);
-                    renamed.DstPath = ReadPath(line, ref pos);
+                    renamed.DstPath = ReadLastPath(line, pos);
                     commit.AddChange(renamed);
                     return true;
 
                 case 'C':
                     ImportCommit.Copied copied = new ImportCommit.Copied();
                     copied.SrcPath = ReadPath(line, ref pos);
-                    copied.DstPath = ReadPath(line, ref pos);
+                    copied.DstPath = ReadLastPath(line, pos);
                     commit.AddChange(copied);
                     return true;
             }
@@ -237,7 +237,7 @@ namespace Codice.Client.BaseCommands.FastImport
 
             ImportCommit.ModifiedContent result = new ImportCommit.ModifiedContent();
             result.Chmod = Convert.ToInt32(mode, 8);
-            result.Path = ReadPath(line, ref pos);
+            result.Path = ReadLastPath(line, pos);
             result.Blob = BlobCollection.NO_DATA_BLOB;
 
             if (!dataRef.StartsWith(":"))
