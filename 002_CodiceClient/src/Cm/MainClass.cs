@@ -15,7 +15,6 @@ using Codice.Client.Common;
 using Codice.Client.BaseCommands;
 using Codice.Client.BaseCommands.Autocompletion;
 using Codice.Client.Cm.Commands;
-using Codice.Client.BaseCommands.CheckIn.AtomicMode;
 using static Codice.Client.Common.Connection.AskCredentialsToUser;
 using Codice.Client.Common.FsNodeReaders;
 using Codice.Client.Commands;
