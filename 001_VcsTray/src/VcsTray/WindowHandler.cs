@@ -13,7 +13,7 @@ using AppUiFramework.Theme;
 using PlasticAvalonia;
 
 using PlasticGui.NewVersion;
-using PlasticGui.NewVersion.NewVersionUpdater;
+using static PlasticGui.NewVersion.NewVersionUpdater;
 
 using PlasticAvalonia.NewVersion;
 using VcsTray.CloudDrive;
