@@ -10,7 +10,7 @@ namespace AppUiFramework.Theme
         public enum Name
         {
             Background,
-            BROWSER,
+            BROWSER_PANEL_BACKGROUND,
             DynamicEnabledIcon,
             DynamicIcon,
             EmptyStateImageFill,
@@ -37,11 +37,10 @@ namespace AppUiFramework.Theme
                 case Name.WindowBackground:
                     return Brush(dark ? "#202020" : "#FFFFFF");
                 case Name.GenericPanelBackground:
+                case Name.BROWSER_PANEL_BACKGROUND:
                     return Brush(dark ? "#2B2B2B" : "#F3F3F3");
                 case Name.InputBackground:
                     return Brush(dark ? "#2D2D2D" : "#FFFFFF");
-                case Name.BROWSER:
-                    return Brush(dark ? "#4CA0E0" : "#0067C0");
                 case Name.DynamicEnabledIcon:
                 case Name.InteractableActiveBorderColour:
                     return Brush(dark ? "#60CDFF" : "#005FB8");

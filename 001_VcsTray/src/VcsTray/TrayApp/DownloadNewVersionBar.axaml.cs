@@ -12,7 +12,7 @@ using Codice.Client.Common.EventTracking;
 using PlasticGui.NewVersion;
 
 using AppUiFramework;
-using AppUiFramework.ControlBuilder;
+using static AppUiFramework.ControlBuilder;
 using AppUiFramework.Theme;
 using AppUiFramework.Exceptions;
 

@@ -10,7 +10,7 @@ using Avalonia.Layout;
 using AvaloniaEdit.Utils;
 
 using AppUiFramework;
-using AppUiFramework.ControlBuilder;
+using static AppUiFramework.ControlBuilder;
 using AppUiFramework.Exceptions;
 using AppUiFramework.DataGrid;
 using AppUiFramework.DataGrid.Tree;

@@ -10,7 +10,7 @@ using PlasticGui;
 using PlasticGui.Help;
 
 using AppUiFramework;
-using AppUiFramework.ControlBuilder;
+using static AppUiFramework.ControlBuilder;
 using Avalonia.Layout;
 using System;
 using System.Collections.Generic;

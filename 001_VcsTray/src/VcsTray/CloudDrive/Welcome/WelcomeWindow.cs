@@ -16,7 +16,7 @@ using Codice.CM.Common;
 using PlasticGui;
 using AppUiFramework;
 using AppUiFramework.Theme;
-using AppUiFramework.ControlBuilder;
+using static AppUiFramework.ControlBuilder;
 using AppUiFramework.Exceptions;
 
 using PlasticAvalonia.Home.Repositories.Accounts.CreateAccount;

@@ -9,7 +9,7 @@ using PlasticGui.WorkspaceWindow;
 using VcsTray.CloudDrive;
 
 using AppUiFramework;
-using AppUiFramework.ControlBuilder;
+using static AppUiFramework.ControlBuilder;
 using AppUiFramework.Exceptions;
 using AppUiFramework.Theme;
 using AppUiFramework.Threading;

@@ -8,7 +8,7 @@ using Avalonia.Media;
 
 using Codice.CM.Common;
 using AppUiFramework;
-using AppUiFramework.ControlBuilder;
+using static AppUiFramework.ControlBuilder;
 using AppUiFramework.Theme;
 
 namespace VcsTray.TrayApp.SyncIssues

@@ -9,7 +9,7 @@ using Avalonia.Media;
 using Codice.CM.Common;
 using PlasticGui;
 using AppUiFramework;
-using AppUiFramework.ControlBuilder;
+using static AppUiFramework.ControlBuilder;
 using AppUiFramework.Theme;
 using AppUiFramework.Exceptions;
 using Codice.Client.Common.Threading;

@@ -4,7 +4,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 
 using AppUiFramework;
-using AppUiFramework.ControlBuilder;
+using static AppUiFramework.ControlBuilder;
 using AppUiFramework.Exceptions;
 using AppUiFramework.Menu;
 using AppUiFramework.Theme;

@@ -5,7 +5,7 @@ using Avalonia.Input.Platform;
 using Avalonia.Layout;
 
 using AppUiFramework;
-using AppUiFramework.ControlBuilder;
+using static AppUiFramework.ControlBuilder;
 using AppUiFramework.Theme;
 
 using PlasticGui;

@@ -5,7 +5,7 @@ using AppUiFramework;
 using AppUiFramework.Controls;
 using AppUiFramework.Exceptions;
 using AppUiFramework.Views;
-using AppUiFramework.ControlBuilder;
+using static AppUiFramework.ControlBuilder;
 using AppUiFramework.Resources.ImageAssets;
 using AppUiFramework.Theme;
 

@@ -10,7 +10,7 @@ using Avalonia.Interactivity;
 using AppUiFramework;
 using AppUiFramework.Exceptions;
 using AppUiFramework.Theme;
-using AppUiFramework.ControlBuilder;
+using static AppUiFramework.ControlBuilder;
 
 using Codice.LogWrapper;
 

@@ -7,7 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 
 using AppUiFramework;
-using AppUiFramework.ControlBuilder;
+using static AppUiFramework.ControlBuilder;
 using AppUiFramework.Theme;
 
 using Codice.LogWrapper;

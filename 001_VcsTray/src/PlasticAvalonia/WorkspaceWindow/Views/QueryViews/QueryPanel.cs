@@ -2,7 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 
 using AppUiFramework;
-using AppUiFramework.ControlBuilder;
+using static AppUiFramework.ControlBuilder;
 using AppUiFramework.Controls;
 using AppUiFramework.Exceptions;
 using AppUiFramework.Threading;
