@@ -1,0 +1,9 @@
+namespace AppUiFramework
+{
+    public enum DialogResult
+    {
+        None,
+        Ok,
+        Cancel
+    }
+}
