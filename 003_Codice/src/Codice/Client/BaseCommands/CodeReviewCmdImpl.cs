@@ -7,6 +7,7 @@ using Codice.Client.Common;
 
 using Codice.CM.Common;
 using System;
+using PlasticServiceReview = Codice.CM.Interfaces.IReviewHandler;
 
 namespace Codice.Client.BaseCommands
 {
