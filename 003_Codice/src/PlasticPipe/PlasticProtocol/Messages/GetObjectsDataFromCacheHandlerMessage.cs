@@ -30,7 +30,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             {
                 RepositoryInfo repInfo = new RepositoryInfo(RepId,
                     "not_empty_needed_but_not_used", Server, Guid.Empty,
-                    RepositoryType.Big, null);
+                    RepositoryType.Unknown, null);
 
                 Serialization.ObjectSerialization.SerializeRepositoryInfo(
                     repInfo, false, writer);

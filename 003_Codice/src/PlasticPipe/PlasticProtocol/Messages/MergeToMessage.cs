@@ -67,7 +67,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             var wkRevision = new RevisionInfo();
             // The 128-bit GUID is split into two longs stored in the revision's Id and ItemId.
             ConfigurationSection.GuidToLongs(triggersGuid, out wkRevision.Id, out wkRevision.ItemId);
-            mergeSource.wkChanges = new ChangedNode("", wkRevision, TreeNodeStatus.Unchanged);
+            mergeSource.wkChanges = new ChangedNode("", wkRevision, TreeNodeStatus.Normal);
         }
 
         public void Deserialize(PlasticBinaryReader reader)

@@ -24,7 +24,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             // is left out. Both sides must compute these flags from Version identically.
             SerializePushedFileList(
                 PushedFiles, Version >= (byte)MethodVersionVersion.Two,
-                Version < (byte)MethodVersionVersion.Two ? SerializeHashInfo.Options.ForceHashV1 :
+                Version < (byte)MethodVersionVersion.Two ? SerializeHashInfo.Options.None :
                 SerializeHashInfo.Options.None,
                 writer);
         }
@@ -36,7 +36,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
             PushedFiles = DeserializePushedFileList(
                 Version >= (byte)MethodVersionVersion.Two,
                 Version < (byte)MethodVersionVersion.Two ?
-                    SerializeHashInfo.Options.ForceHashV1 : SerializeHashInfo.Options.None,
+                    SerializeHashInfo.Options.None : SerializeHashInfo.Options.None,
                 reader);
         }
     }

@@ -823,8 +823,8 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             string internalServerName = reader.ReadString();
             Guid guid = SerializedObjectManager.DeserializeGUID(reader);
 
-            // If the type was not sent, the repository falls back to Default.
-            RepositoryType repType = RepositoryType.Default;
+            // If the type was not sent, the repository falls back to VCS.
+            RepositoryType repType = RepositoryType.VCS;
 
             if (bDeserializeRepositoryType)
                 repType = (RepositoryType)reader.ReadByte();

@@ -45,9 +45,9 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             result.Owner = SerializedSecurityObjectManager.DeserializeSEID(reader);
 
             // The repository type byte is present only when both sides agree on it. When it is
-            // absent, Undefined is used.
+            // absent, Unknown is used.
             result.RepositoryType = bReadRepositoryType ?
-                (RepositoryType)reader.ReadByte() : RepositoryType.Undefined;
+                (RepositoryType)reader.ReadByte() : RepositoryType.Unknown;
 
             return result;
         }
@@ -205,7 +205,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 result.Owner = new SEID(reader.ReadInt16().ToString(), false);
 
                 result.RepositoryType = bReadRepositoryType ?
-                    (RepositoryType)reader.ReadByte() : RepositoryType.Undefined;
+                    (RepositoryType)reader.ReadByte() : RepositoryType.Unknown;
 
                 resultObjects.Add(result);
             }
@@ -257,10 +257,10 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             {
                 switch(type)
                 {
-                    case EnumTriggerType.CheckinInBranch:
-                    case EnumTriggerType.CheckinInRepository:
+                    case (EnumTriggerType)0: // CheckinInBranch
+                    case (EnumTriggerType)1: // CheckinInRepository
                         return (int)type;
-                    case EnumTriggerType.Locking:
+                    case (EnumTriggerType)2: // Locking
                         return (int)type + 1;
                 }
 
