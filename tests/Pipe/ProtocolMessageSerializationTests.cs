@@ -2,6 +2,7 @@ using System.IO;
 using System.Text;
 
 using Codice.CM.Common.Serialization;
+using Codice.Utils;
 using PlasticPipe.PlasticProtocol.Messages;
 using Xunit;
 
@@ -45,6 +46,21 @@ namespace Codice.Tests.Pipe
                     ((INetworkMessage)new StringArrayResponseMessage()).Deserialize(
                         new PlasticBinaryReader(stream)));
             Assert.Equal(1, ex.VersionNotSupported);
+        }
+
+        [Fact]
+        public void GitBlobOidHashesTheBlobHeaderAndTheContent()
+        {
+            byte[] content = Encoding.ASCII.GetBytes("hello\n");
+
+            Assert.Equal(
+                "ce013625030ba8dba906f756967f9e9ca394464a",
+                System.Convert.ToHexStringLower(CryptoServices.ComputeHash(
+                    HashAlgorithmType.GitSha1Oid, content)));
+            Assert.Equal(
+                "ce013625030ba8dba906f756967f9e9ca394464a",
+                System.Convert.ToHexStringLower(CryptoServices.ComputeHash(
+                    HashAlgorithmType.GitSha1Oid, new MemoryStream(content))));
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using PlasticPipe.PlasticProtocol.Server;
 using PlasticPipe.PlasticProtocol.Server.Stubs;
 using PlasticPipe.PlasticProtocol.Messages;
 
+using Codice.Accelerator.Interfaces;
 using Codice.CM.Interfaces;
 
 using Codice.LogWrapper;
@@ -77,6 +78,9 @@ namespace PlasticPipe.PlasticProtocol.Server.Stubs
                 case "CloudWorkspaceHandler":
                     mStubs.Add(new CloudWorkspaceHandlerStub(
                         (IServerCloudWorkspaceHandler)handler, getOrganizationId));
+                    break;
+                case "KeyValueHandler":
+                    mStubs.Add(new KeyValueHandlerStub(handler as IKeyValueHandler));
                     break;
                 case "SubscriptionHandler":
                     mStubs.Add(new SubscriptionHandlerStub(
