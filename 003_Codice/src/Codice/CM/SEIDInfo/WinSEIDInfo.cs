@@ -1,5 +1,4 @@
 using System.Security.Principal;
-using Codice.Utils.SEID;
 
 namespace Codice.CM.SEIDInfo
 {

@@ -1,6 +1,5 @@
 using System.Text;
 
-using Codice.Diagnostics;
 using Codice.Utils;
 
 namespace Codice.CM.Client.Differences

@@ -1,5 +1,4 @@
 using PlasticPipe;
-using PlasticPipe.Serialization;
 
 using Codice.CM.Common;
 using Codice.Utils;

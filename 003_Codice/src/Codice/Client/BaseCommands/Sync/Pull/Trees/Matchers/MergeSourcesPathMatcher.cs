@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Codice.CM.Common.Tree;
 using Codice.CM.Common.Tree.Partial;
 using Codice.Client.Commands.Tree;
-using PathHelper = Codice.Utils.PathHelper;
+using PathHelper = Codice.Client.Common.PathHelper;
 
 namespace Codice.Client.BaseCommands.Sync.Pull.Trees.Matchers
 {
