@@ -605,15 +605,15 @@ namespace Codice.CM.Common
             switch (theValue)
             {
                 case "bin":
-                    val.SolvedValue = (int)RevisionType.BinType;
+                    val.SolvedValue = (int)EnumRevisionType.enBinaryFile;
                     break;
 
                 case "txt":
-                    val.SolvedValue = (int)RevisionType.TxtType;
+                    val.SolvedValue = (int)EnumRevisionType.enTextFile;
                     break;
 
                 case "dir":
-                    val.SolvedValue = (int)RevisionType.DirType;
+                    val.SolvedValue = (int)EnumRevisionType.enDirectory;
                     break;
 
                 default:

@@ -22,7 +22,16 @@ namespace Codice.CM.Common
             None = 0,
             UseBinary = 1,
             FailIfXxHash128OrNewer = 2,
-            FailIfSha256OrNewer = 4
+            FailIfSha256OrNewer = 4,
+
+            // Names the protocol messages use for the same forms: the Base64 string form, the
+            // binary form, and the legacy (MD5 or SHA-1 only) hashes of older peers.
+            String = None,
+            UseText = None,
+            CalculateString = None,
+            Binary = UseBinary,
+            BinaryHash = UseBinary,
+            ForceHashV1 = FailIfXxHash128OrNewer
         }
 
         public static void Serialize(HashInfo hashInfo, Options options, PlasticBinaryWriter writer)

@@ -1084,7 +1084,7 @@ namespace Codice.CM.WorkspaceServer
             }
 
             // Children on xlinks are big numbers, skip them
-            if (node.RevInfo.Type != Client.Commands.WkTree.WorkspaceTreeNodeRevisionInfo.NodeType.Directory)
+            if (node.RevInfo.Type != EnumRevisionType.enDirectory)
                 return;
 
             if (!node.HasChildren)
@@ -1174,7 +1174,7 @@ namespace Codice.CM.WorkspaceServer
                     Client.Commands.WktreeNodeStatus.Checkedout : Client.Commands.WktreeNodeStatus.Checkedin;
 
                 // xlink checkouts do not count as such
-                if (wkNode.RevInfo.Type != Client.Commands.WkTree.WorkspaceTreeNodeRevisionInfo.NodeType.Directory &&
+                if (wkNode.RevInfo.Type != EnumRevisionType.enDirectory &&
                     status == Client.Commands.WktreeNodeStatus.Checkedout)
                     return status;
 

@@ -334,7 +334,7 @@ namespace Codice.CM.WorkspaceServer.DataStore.IncomingChanges
                                 -1,
                                 conflict.Path,
                                 conflict.ParentItemId,
-                                Difference.DiffNodeStatus.Copied,
+                                Difference.DiffNodeStatus.Changed,
                                 baseRevInfo,
                                 -1);
 
@@ -343,7 +343,7 @@ namespace Codice.CM.WorkspaceServer.DataStore.IncomingChanges
                                 -1,
                                 conflict.Path,
                                 conflict.ParentItemId,
-                                Difference.DiffNodeStatus.Copied,
+                                Difference.DiffNodeStatus.Changed,
                                 baseRevInfo,
                                 -1);
 
