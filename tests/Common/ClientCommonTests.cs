@@ -1,0 +1,130 @@
+using System;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+
+using Codice.Client.Common;
+using Codice.Client.Common.Authentication;
+using Codice.Client.Common.Threading;
+using Codice.Client.Common.WebApi;
+using Codice.Client.Common.WebApi.Responses;
+using Codice.CM.Common;
+using Xunit;
+
+namespace Codice.Tests.Common
+{
+    public class ClientCommonTests
+    {
+        [Fact]
+        public void EncodingIsTakenFromTheByteOrderMarkFirst()
+        {
+            Assert.Equal(EncodingType.Utf32LittleEndian,
+                EncodingManager.GetEncodingType(new byte[] { 0xFF, 0xFE, 0x00, 0x00, 0x41 }));
+            Assert.Equal(EncodingType.Utf16LittleEndian,
+                EncodingManager.GetEncodingType(new byte[] { 0xFF, 0xFE, 0x41, 0x00 }));
+            Assert.Equal(EncodingType.Utf8WithBom,
+                EncodingManager.GetEncodingType(new byte[] { 0xEF, 0xBB, 0xBF, 0x41 }));
+            Assert.Equal(EncodingType.Utf8,
+                EncodingManager.GetEncodingType(new byte[] { 0x41, 0xC3, 0xA1 }));
+            Assert.Equal(EncodingType.None,
+                EncodingManager.GetEncodingType(new byte[] { 0x41, 0xC3, 0x41 }));
+        }
+
+        [Fact]
+        public void WaiterRunsTheAfterOperationOnceWithTheOperationException()
+        {
+            ThreadWaiterBuilder.Initialize(new TaskTimerBuilder());
+            try
+            {
+                IThreadWaiter waiter = ThreadWaiter.GetWaiter();
+                ManualResetEventSlim done = new ManualResetEventSlim();
+                int afterCalls = 0;
+                Exception seen = null;
+
+                waiter.Execute(
+                    delegate { Thread.Sleep(50); throw new InvalidOperationException("boom"); },
+                    delegate { Interlocked.Increment(ref afterCalls); seen = waiter.Exception; done.Set(); });
+
+                Assert.True(done.Wait(5000));
+                Thread.Sleep(100);
+                Assert.Equal(1, afterCalls);
+                Assert.Equal("boom", seen.Message);
+            }
+            finally
+            {
+                ThreadWaiterBuilder.Reset();
+            }
+        }
+
+        [Fact]
+        public void CloudSignInGivesCredentialsOnlyOnceTheTokenIsThere()
+        {
+            RestApiProxy.Response = new OAuthTokenResponse { Error = new ErrorResponse.ErrorFields() };
+            IPlasticWebRestApi restApi = DispatchProxy.Create<IPlasticWebRestApi, RestApiProxy>();
+            IGetCredentialsFromState fromState = GetCredentialsFromState.Build(
+                "org@cloud", Guid.NewGuid(), SEIDWorkingMode.SSOWorkingMode, restApi);
+
+            Credentials credentials;
+            Assert.False(fromState.TryGetFromState(out credentials));
+
+            RestApiProxy.Response = new OAuthTokenResponse { User = "ana", AccessToken = "tk" };
+            Assert.True(fromState.TryGetFromState(out credentials));
+            Assert.Equal("ana", credentials.User.Data);
+            Assert.Equal(SEIDWorkingMode.SSOWorkingMode, credentials.Mode);
+        }
+
+        public class RestApiProxy : DispatchProxy
+        {
+            internal static OAuthTokenResponse Response;
+
+            protected override object Invoke(MethodInfo targetMethod, object[] args)
+            {
+                return targetMethod.Name == "GetOAuthToken" ? Response : null;
+            }
+        }
+
+        class TaskTimerBuilder : IPlasticTimerBuilder
+        {
+            public IPlasticTimer Get(bool bModalMode, ThreadWaiter.TimerTick tick)
+            {
+                return new TaskTimer(10, tick);
+            }
+
+            public IPlasticTimer Get(bool bModalMode, int interval, ThreadWaiter.TimerTick tick)
+            {
+                return new TaskTimer(interval, tick);
+            }
+        }
+
+        class TaskTimer : IPlasticTimer
+        {
+            internal TaskTimer(int interval, ThreadWaiter.TimerTick tick)
+            {
+                mInterval = interval;
+                mTick = tick;
+            }
+
+            public void Start()
+            {
+                Task.Run(async () =>
+                {
+                    while (!mbStopped)
+                    {
+                        await Task.Delay(mInterval);
+                        if (!mbStopped)
+                            mTick();
+                    }
+                });
+            }
+
+            public void Stop()
+            {
+                mbStopped = true;
+            }
+
+            volatile bool mbStopped;
+            readonly int mInterval;
+            readonly ThreadWaiter.TimerTick mTick;
+        }
+    }
+}
