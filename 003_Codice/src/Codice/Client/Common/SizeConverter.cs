@@ -1,42 +1,28 @@
-using System.Globalization;
+using System;
 
 namespace Codice.Client.Common
 {
     /// <summary>
-    /// Turns a byte count into a size in the largest unit (bytes, KB, MB, GB, TB, powers of 1024)
-    /// that keeps it at one or more.
+    /// Turns byte counts into sizes in the largest unit (1024 based) under which they are at
+    /// least 1, and into text with the unit's name.
     /// </summary>
     public static class SizeConverter
     {
         public enum EnumUnitSize
         {
             sizeBytes,
-            sizeKB,
-            sizeMB,
-            sizeGB,
-            sizeTB
-        }
-
-        public static string ConvertToSizeString(long size)
-        {
-            EnumUnitSize unit = GetSuitableUnit(size);
-            return ConvertToSizeString_NoUnit(size, unit) + " " + GetUnitString(unit);
-        }
-
-        public static string ConvertToSizeString_NoUnit(long size, EnumUnitSize unit)
-        {
-            if (unit == EnumUnitSize.sizeBytes)
-                return size.ToString(CultureInfo.CurrentCulture);
-
-            return ConvertToSize(size, unit).ToString("#0.00", CultureInfo.CurrentCulture);
+            sizeKb,
+            sizeMb,
+            sizeGb,
+            sizeTb
         }
 
         public static EnumUnitSize GetSuitableUnit(long size)
         {
             EnumUnitSize unit = EnumUnitSize.sizeBytes;
-            double value = size < 0 ? -(double)size : size;
+            double value = Math.Abs((double)size);
 
-            while (value >= 1024 && unit < EnumUnitSize.sizeTB)
+            while (value >= 1024 && unit < EnumUnitSize.sizeTb)
             {
                 value /= 1024;
                 unit++;
@@ -47,29 +33,36 @@ namespace Codice.Client.Common
 
         public static float ConvertToSize(long size, EnumUnitSize unit)
         {
-            double value = size;
-
-            for (int i = 0; i < (int)unit; i++)
-                value /= 1024;
-
-            return (float)value;
+            return (float)(size / Math.Pow(1024, (int)unit));
         }
 
         public static string GetUnitString(EnumUnitSize unit)
         {
             switch (unit)
             {
-                case EnumUnitSize.sizeKB:
-                    return "KB";
-                case EnumUnitSize.sizeMB:
-                    return "MB";
-                case EnumUnitSize.sizeGB:
-                    return "GB";
-                case EnumUnitSize.sizeTB:
-                    return "TB";
-                default:
-                    return "bytes";
+                case EnumUnitSize.sizeKb: return "KB";
+                case EnumUnitSize.sizeMb: return "MB";
+                case EnumUnitSize.sizeGb: return "GB";
+                case EnumUnitSize.sizeTb: return "TB";
+                default: return "bytes";
             }
+        }
+
+        public static string ConvertToSizeString_NoUnit(long size, EnumUnitSize unit)
+        {
+            return ConvertToSizeString_NoUnit(
+                size, unit, unit == EnumUnitSize.sizeBytes ? "{0}" : "{0:#0.00}");
+        }
+
+        public static string ConvertToSizeString_NoUnit(long size, EnumUnitSize unit, string format)
+        {
+            return string.Format(format, ConvertToSize(size, unit));
+        }
+
+        public static string ConvertToSizeString(long size)
+        {
+            EnumUnitSize unit = GetSuitableUnit(size);
+            return ConvertToSizeString_NoUnit(size, unit) + " " + GetUnitString(unit);
         }
     }
 }
