@@ -374,7 +374,7 @@ namespace Codice.Client.Common
             SEID UserInfo.IUserInfoRetriever.GetCurrentUser()
             {
                 SEID seid = mLdapServices.GetCurrentSEID(
-                    getfromserver: true);
+                    bForceReload: true);
 
                 if (seid == null || string.IsNullOrEmpty(seid.Data))
                     throw new CmException(
@@ -415,7 +415,7 @@ namespace Codice.Client.Common
             /// </summary>
             Credentials GetCurrentCredentials()
             {
-                return new Credentials(mLdapServices.GetCurrentSEID(getfromserver: false),
+                return new Credentials(mLdapServices.GetCurrentSEID(bForceReload: false),
                     SEIDWorkingMode.LDAPWorkingMode);
             }
 

@@ -12,6 +12,7 @@ using Codice.Client.Common;
 using Codice.Client.Common.GameUI;
 using Codice.Client.GameUI.Checkin.FsFillers;
 using Codice.Client.GameUI.Trees;
+using Codice.Client.IssueTracker;
 using Codice.CM.Common;
 using Codice.CM.Common.Checkin.Partial;
 using Codice.CM.Common.Mount;

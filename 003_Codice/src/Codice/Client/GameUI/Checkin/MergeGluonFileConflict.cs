@@ -100,7 +100,7 @@ namespace Codice.Client.GameUI.Checkin
             // A merge contributor must be a checked-out revision. A file that is not checked out
             // yet gets a checked-out revision built for the merge.
             RevisionInfo contributorRev = wkNode.RevInfo.CheckedOut ?
-                wkNode.RevInfo : ApplyMergeOperations.CheckoutFileConflicts.CheckoutRevisionForMerge(wkNode.RevInfo);
+                wkNode.RevInfo : BaseCommands.Merge.ApplyMergeOperations.CheckoutFileConflicts.CheckoutRevisionForMerge(wkNode.RevInfo);
 
             ContributorFileDownloader downloader = new ContributorFileDownloader(
                 conflict.Mount.RepSpec.Server,

@@ -8,6 +8,7 @@ using Codice.Client.BaseCommands;
 using Codice.Client.Common;
 using Codice.Client.Common.WkTree;
 using Codice.Client.Commands;
+using Codice.Client.Commands.WkTree;
 using Codice.Client.Commands.Xlinks;
 using Codice.Utils;
 
