@@ -6,6 +6,7 @@ using Codice.CM.WorkspaceServer.DataStore;
 using Codice.CM.WorkspaceServer.Tree.GameUI.Checkin;
 using Codice.LogWrapper;
 using Codice.Client.BaseCommands.BranchExplorer;
+using Codice.Client.BaseCommands.CheckIn.Progress;
 using Codice.Client.BaseCommands.Merge;
 using Codice.Client.Commands.CheckIn;
 using Codice.Client.Commands.Tree;
