@@ -34,8 +34,6 @@ using Codice.CM.Interfaces;
 
 using Codice.Utils;
 
-using ChangesetPartialResult=Codice.CM.Common.Changeset.ChangesetPartialResult;
-
 namespace Codice.Client.BaseCommands
 {
     ///<summary>

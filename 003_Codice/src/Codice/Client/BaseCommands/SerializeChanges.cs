@@ -5,6 +5,7 @@ using System.IO;
 using Codice.Client.BaseCommands;
 using Codice.Client.Commands;
 using Codice.Client.Commands.Xlinks;
+using Codice.Client.Common;
 using Codice.CM.Common;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Serialization;

@@ -20,7 +20,7 @@ using Codice.CM.Common.Selectors;
 using Codice.CM.WorkspaceServer;
 using Codice.LogWrapper;
 using Codice.Utils;
-using UpdateProgress = Codice.Client.Common.EventTracking.UpdateProgress;
+using UpdateProgress = Codice.Client.BaseCommands.UpdateProgress;
 
 namespace Codice.Client.BaseCommands
 {

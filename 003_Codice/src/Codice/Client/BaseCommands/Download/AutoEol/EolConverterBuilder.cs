@@ -216,13 +216,13 @@ namespace Codice.Client.BaseCommands.Download.AutoEol
                 //can change the content based upon its position
                 switch (ch)
                 {
-                    case CARRIAGE_RETURN:
+                    case CRASCII:
                         // Remembers the CR so an LF right after it is dropped instead of producing
                         // a second line ending.
                         mbConsumeNextCharIfLineFeed = true;
                         writer.Write(mNewEol, 0, mNewEol.Length);
                         break;
-                    case LINE_FEED:
+                    case LFASCII:
                         if (mbConsumeNextCharIfLineFeed)
                         {
                             mbConsumeNextCharIfLineFeed = false;
@@ -257,11 +257,11 @@ namespace Codice.Client.BaseCommands.Download.AutoEol
             switch (conversion)
             {
                 case EolConversion.CR:
-                    return new byte[] { CARRIAGE_RETURN };
+                    return new byte[] { CRASCII };
                 case EolConversion.LF:
-                    return new byte[] { LINE_FEED };
+                    return new byte[] { LFASCII };
                 case EolConversion.CRLF:
-                    return new byte[] { CARRIAGE_RETURN, LINE_FEED };
+                    return new byte[] { CRASCII, LFASCII };
                 case EolConversion.Auto:
                     // Auto uses the line ending of the platform running the client.
                     return System.Text.Encoding.UTF8.GetBytes(
@@ -271,8 +271,8 @@ namespace Codice.Client.BaseCommands.Download.AutoEol
             throw BuildNotSupportedConversion(conversion);
         }
 
-        internal const byte CARRIAGE_RETURN = 0x0D;
-        internal const byte LINE_FEED = 0x0A;
+        internal const byte CRASCII = 0x0D;
+        internal const byte LFASCII = 0x0A;
         byte[] mNewEol;
         bool mbConsumeNextCharIfLineFeed = false;
     }
