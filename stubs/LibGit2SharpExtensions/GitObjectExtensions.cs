@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 
 namespace LibGit2Sharp
 {
@@ -31,6 +32,11 @@ namespace LibGit2Sharp
             public Stream ContentStream
             {
                 get { return blob.GetContentStream(); }
+            }
+
+            public string ContentAsUtf8()
+            {
+                return blob.GetContentText(Encoding.UTF8);
             }
         }
 

@@ -10,7 +10,7 @@ namespace Codice.Foreign
     {
         internal static void Check()
         {
-            ProcessResult r = CmdRunner.ExecuteCommandWithResult("p4", "-V");
+            ProcessResult r = CmdRunner.ExecuteCommandWithResult(new string[] { "p4", "-V" });
 
             if (!string.IsNullOrEmpty(r.Error))
                 throw new CmException("P4_EXECUTABLE_DOES_NOT_EXIST");

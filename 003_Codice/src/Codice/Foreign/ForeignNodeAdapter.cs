@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 
 using Codice.LogWrapper;
+using LibGit2Sharp;
 
 namespace Codice.Foreign
 {

@@ -12,6 +12,7 @@ using Codice.Foreign.Git.Lfs;
 
 using IBlob = LibGit2Sharp.Blob;
 using GitCommitH = LibGit2Sharp.Commit;
+using Submodule = Codice.Foreign.Git.Submodules.Submodule;
 using ObjectDatabase = LibGit2Sharp.PackDatabase;
 
 namespace Codice.Foreign

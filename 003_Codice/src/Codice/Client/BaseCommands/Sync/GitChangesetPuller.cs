@@ -17,6 +17,7 @@ using Codice.Foreign;
 using Codice.Foreign.Git.Lfs;
 using Codice.LogWrapper;
 using Codice.Utils;
+using MergeType = Codice.CM.Common.MergeType;
 
 namespace Codice.Client.BaseCommands.Sync
 {

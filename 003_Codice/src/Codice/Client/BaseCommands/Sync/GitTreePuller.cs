@@ -285,7 +285,7 @@ namespace Codice.Client.BaseCommands.Sync
 
                     // A parent with any changed child is marked checked out so the change is
                     // applied below it.
-                    if (plasticChgChild.Status != ChangeStatus.NONE)
+                    if (plasticChgChild.Status != TreeNodeStatus.None)
                         dirInfo.PlasticChangedNode.CheckedOut = true;
                 }
 

@@ -49,9 +49,9 @@ namespace Codice.Client.BaseCommands.Sync.Storage
 
             public byte[] Read(BinaryReader reader, out int value)
             {
-                // Keys are read with a fixed length; written keys must be GIT_SHA_LENGTH bytes to
+                // Keys are read with a fixed length; written keys must be RAW_SIZE bytes to
                 // keep records aligned.
-                byte[] key = reader.ReadBytes(ShaConverter.GIT_SHA_LENGTH);
+                byte[] key = reader.ReadBytes(ShaConverter.RAW_SIZE);
                 value = reader.ReadInt32();
                 return key;
             }

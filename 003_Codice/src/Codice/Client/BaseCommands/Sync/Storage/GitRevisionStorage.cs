@@ -92,7 +92,7 @@ namespace Codice.Client.BaseCommands.Sync.Storage
             return mIdShaStorage.CacheCount > MAX_LOADED_MAPPINGS;
         }
 
-        readonly byte[] mConversionBuffer = new byte[ShaConverter.GIT_SHA_LENGTH];
+        readonly byte[] mConversionBuffer = new byte[ShaConverter.RAW_SIZE];
 
         readonly Dictionary<long, object> mMissingRevsIds = new Dictionary<long, object>();
         readonly Dictionary<string, object> mMissingShas = new Dictionary<string, object>();

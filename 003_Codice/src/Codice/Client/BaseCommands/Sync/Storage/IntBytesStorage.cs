@@ -54,8 +54,8 @@ namespace Codice.Client.BaseCommands.Sync.Storage
             {
                 int key = reader.ReadInt32();
                 // Values are read with a fixed length, so every written value must be exactly
-                // GIT_SHA_LENGTH bytes or later records misalign.
-                value = reader.ReadBytes(ShaConverter.GIT_SHA_LENGTH);
+                // RAW_SIZE bytes or later records misalign.
+                value = reader.ReadBytes(ShaConverter.RAW_SIZE);
                 return key;
             }
 

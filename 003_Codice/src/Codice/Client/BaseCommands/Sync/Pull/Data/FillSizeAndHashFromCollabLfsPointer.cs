@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 
 using Codice.Client.BaseCommands.Sync.Pull.Trees;
+using Codice.CM.Common;
 using Codice.LogWrapper;
 using Codice.Utils;
 using Codice.Utils.Buffers;
@@ -33,7 +34,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Data
             try
             {
                 // Items that already have a hash are left untouched.
-                if (!String.IsNullOrEmpty(ciData.Hash))
+                if (!ciData.Hash.IsEmpty)
                     return;
 
                 if (String.IsNullOrEmpty(ciData.DiskPath))
@@ -90,7 +91,8 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Data
                 // A missing size line leaves an empty string, and Parse throws on it. The catch
                 // block logs the file content and rethrows.
                 ciData.Size = Int64.Parse(size);
-                ciData.Hash = ConvertHexToBase64(oidMd5);
+                ciData.Hash = new HashInfo(
+                    HashAlgorithmType.Md5, Convert.FromBase64String(ConvertHexToBase64(oidMd5)));
             }
             catch (Exception ex)
             {

@@ -66,7 +66,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees
         public TreeChangedNode BuildChangedXlinkNode(
             TreeForeignXlink gitNode, Xlink xlink)
         {
-            TreeChangedNode result = new TreeChangedNode(gitNode.Name, null, TreeNodeStatus.Changed);
+            TreeChangedNode result = new TreeChangedNode(gitNode.Name, null, TreeNodeStatus.Normal);
             result.CheckedOut = true;
             result.Xlink = mXlinkTranslator.GetEditedXlink(gitNode, xlink);
 
@@ -118,7 +118,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees
         public TreeChangedNode BuildChangedFsProtectionOnlyNode(
             TreeForeignNode gitNode, RevisionInfo revInfo)
         {
-            TreeChangedNode result = new TreeChangedNode(gitNode.Name, revInfo, TreeNodeStatus.Changed);
+            TreeChangedNode result = new TreeChangedNode(gitNode.Name, revInfo, TreeNodeStatus.Normal);
             result.CheckedOut = true;
             result.ItemFSProtection = GitFsProtectionConverter.
                 GetFsProtection(gitNode.Type);
@@ -135,7 +135,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees
             TreeForeignNode gitNode, RevisionInfo revInfo)
         {
             TreeChangedNode result = new TreeChangedNode(
-                gitNode.Name, revInfo, TreeNodeStatus.Changed);
+                gitNode.Name, revInfo, TreeNodeStatus.Normal);
 
             if (gitNode.IsDirectory)
             {
@@ -267,10 +267,10 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees
             // we also need to create the origin node.
 
             TreeChangedNode deletedNode = new TreeChangedNode(
-                deleted.Name, deleted.RevInfo, TreeNodeStatus.MovedFrom);
+                deleted.Name, deleted.RevInfo, TreeNodeStatus.MovedSrc);
 
             TreeChangedNode copiedNode = new TreeChangedNode(
-                copied.Name, deleted.RevInfo, TreeNodeStatus.MovedTo);
+                copied.Name, deleted.RevInfo, TreeNodeStatus.MovedDst);
 
             copiedNode.CheckedOut = copied.CheckedOut;
             copiedNode.ItemFSProtection = copied.ItemFSProtection;
@@ -326,10 +326,10 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees
             // we also need to create the origin node.
 
             TreeChangedNode deletedNode = new TreeChangedNode(
-                deleted.Name, deleted.RevInfo, TreeNodeStatus.MovedFrom);
+                deleted.Name, deleted.RevInfo, TreeNodeStatus.MovedSrc);
 
             TreeChangedNode addedNode = new TreeChangedNode(
-                added.Name, deleted.RevInfo, TreeNodeStatus.MovedTo);
+                added.Name, deleted.RevInfo, TreeNodeStatus.MovedDst);
 
             // Directories are always checked out. Files are checked out only when content or
             // permissions changed.
@@ -393,7 +393,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees
             src.Parent.RemoveChild(src);
 
             TreeChangedNode result = new TreeChangedNode(
-                dst.Name, dst.RevInfo, TreeNodeStatus.Changed);
+                dst.Name, dst.RevInfo, TreeNodeStatus.Normal);
             result.CheckedOut = dst.CheckedOut;
             result.ItemFSProtection = dst.ItemFSProtection;
             result.CheckinData = dst.CheckinData;
