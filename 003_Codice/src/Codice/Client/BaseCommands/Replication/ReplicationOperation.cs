@@ -185,9 +185,9 @@ namespace Codice.Client.BaseCommands.Replication
                 {
                     string unit = "%";
 
-                    // Stages ordered before PushingStartAttributes report a count of objects, and
+                    // Stages ordered before PushingAttributes report a count of objects, and
                     // later stages report a percentage.
-                    if (status.Status < EnumReplicationStatus.PushingStartAttributes)
+                    if (status.Status < EnumReplicationStatus.PushingAttributes)
                         unit = "objects";
 
                     string msg = string.Format("{0}. {1} {2}",
