@@ -28,7 +28,6 @@ using Codice.CM.Common.Merge;
 using Codice.LogWrapper;
 using Codice.CM.Common.Update;
 using Codice.Client.BaseCommands.Changelist;
-using Codice.Client.Common.Serialization;
 using Codice.Utils;
 
 

@@ -6,7 +6,6 @@ using Codice.Client.Common;
 using Codice.Client.Common.Connection;
 using Codice.Client.Common.EventTracking;
 using Codice.Client.BaseCommands;
-using Codice.Client.BaseCommands.EventTracking;
 using System.Collections.Generic;
 using Codice.Client.Common.Threading;
 

@@ -5,7 +5,6 @@ using Codice.Client.BaseCommands;
 using Codice.Client.Commands.WkTree;
 using Codice.Client.Common;
 using Codice.Client.Common.EventTracking;
-using Codice.Client.BaseCommands.EventTracking;
 
 using Codice.CM.Common;
 using Codice.Client.Commands;

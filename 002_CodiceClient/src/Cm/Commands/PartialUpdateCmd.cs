@@ -9,7 +9,6 @@ using Codice.Client.GameUI.Update;
 
 using Codice.CM.Common;
 using Codice.Client.BaseCommands.Update;
-using Codice.Client.Common.Update;
 using Codice.CM.Common.Update.Partial;
 using Codice.CM.Common.Merge;
 using System.Text;
