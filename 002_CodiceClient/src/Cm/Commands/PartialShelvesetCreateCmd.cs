@@ -4,7 +4,6 @@ using System.Linq;
 
 using Codice.Client.Commands;
 using Codice.Client.Common;
-using Codice.Client.Commands.Mount;
 
 using Codice.Client.BaseCommands;
 using Codice.Client.BaseCommands.CheckIn.Progress;
