@@ -781,6 +781,12 @@ namespace Codice.Client.Cm.Commands
                 "api", cmApiCmd);
             cmApiCmdWithName.CommandType = CommandType.Automation;
             cmApiCmdWithName.RegisterCommand(ref commands);
+
+            ICommand getLanguageCmd = new GetLanguageCmd();
+            CommandWithName getLanguageCmdWithName = new CommandWithName(
+                "getlanguage", getLanguageCmd);
+            getLanguageCmdWithName.IsVisible = false;
+            getLanguageCmdWithName.RegisterCommand(ref commands);
         }
     }
 }
