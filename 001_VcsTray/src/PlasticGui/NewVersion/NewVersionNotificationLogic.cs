@@ -35,7 +35,7 @@ namespace PlasticGui.NewVersion
 
         public interface IDownloadNewVersionBar
         {
-            bool IsVisible { get; }
+            bool IsVisible { get; set; }
             void ShowError(string text);
             void UpdateProgressText(string progressText, bool isFinishedDownloading);
             void UpdateProgressPercentage(int progressPercentage);

@@ -9,7 +9,7 @@ using Codice.Client.Common.Authentication;
 using AppUiFramework;
 using AppUiFramework.Exceptions;
 
-namespace PlasticAvalonia.Home.Repositories.Accounts
+namespace PlasticAvalonia.Home.Repositories.Accounts.CreateAccount
 {
     /// <summary>
     /// The button that signs in with one authentication provider; it hands the sign-in to its
