@@ -17,7 +17,7 @@ using PlasticGui.EventTracking;
 using PlasticGui.WorkspaceWindow;
 using VcsTray.CloudDrive;
 using VcsTray.Vfs;
-using PlasticGui.Plastic;
+using static PlasticGui.Plastic;
 using VcsTray.CloudDrive.Monitoring;
 using System.Collections.Concurrent;
 using static VcsTray.TrayApp.Activity.ActivityDialog;

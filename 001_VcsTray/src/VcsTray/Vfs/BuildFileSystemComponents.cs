@@ -16,6 +16,7 @@ using VcsTray.Vfs.Ml;
 using VcsTray.Vfs.Writable;
 using VcsTray.Vfs.Writable.SharedCache;
 using VcsTray.Vfs.Writable.Tree;
+using WorkspaceContent = VcsTray.Vfs.Writable.Tree.WorkspaceContent;
 using VcsTray.Vfs.Writable.Virtual;
 
 namespace VcsTray.Vfs

@@ -10,6 +10,7 @@ using Codice.Client.Commands.Tree;
 using Codice.Client.Commands.WkTree;
 
 using VcsTray.Vfs.Writable.Tree;
+using WorkspaceContent = VcsTray.Vfs.Writable.Tree.WorkspaceContent;
 
 using TreeNode = Codice.CM.Common.Tree.TreeNode;
 

@@ -13,6 +13,7 @@ using Codice.Utils.Buffers;
 using Codice.Utils.FileSystem;
 
 using VcsTray.Vfs.Writable.Tree;
+using WorkspaceContent = VcsTray.Vfs.Writable.Tree.WorkspaceContent;
 using VcsTray.Vfs.Writable.WkTree;
 
 namespace VcsTray.Vfs.Writable.Virtual

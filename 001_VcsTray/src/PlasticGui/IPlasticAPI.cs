@@ -1,0 +1,22 @@
+using Codice.CM.Common;
+
+namespace PlasticGui
+{
+    /// <summary>
+    /// What the GUI asks of the client core: user names, servers, workspaces' repositories and
+    /// connection checks.
+    /// </summary>
+    public interface IPlasticAPI
+    {
+        /// <summary>
+        /// The name of the user on the server, or the raw identity when it cannot be resolved.
+        /// </summary>
+        string GetUserName(string server, SEID seid);
+
+        string ResolveServerFromUserInput(string server);
+
+        RepositorySpec GetRepositorySpec(WorkspaceInfo wkInfo);
+
+        bool CheckServerConnection(string server);
+    }
+}

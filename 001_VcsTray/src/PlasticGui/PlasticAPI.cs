@@ -1,0 +1,47 @@
+using System;
+
+using Codice.Client.Common;
+using Codice.CM.Common;
+using Codice.LogWrapper;
+
+namespace PlasticGui
+{
+    /// <summary>
+    /// IPlasticAPI on top of the client's connection to its servers (CmConnection).
+    /// </summary>
+    public class PlasticAPI : IPlasticAPI
+    {
+        string IPlasticAPI.GetUserName(string server, SEID seid)
+        {
+            try
+            {
+                return UserInfo.Get().GetNameFromSeidOnServer(server, seid);
+            }
+            catch (Exception ex)
+            {
+                mLog.DebugFormat("Cannot resolve the user name of '{0}': {1}", seid.Data, ex.Message);
+                return seid.Data;
+            }
+        }
+
+        string IPlasticAPI.ResolveServerFromUserInput(string server)
+        {
+            return ResolveServer.FromUserInput(server, CmConnection.Get().UnityOrgResolver);
+        }
+
+        RepositorySpec IPlasticAPI.GetRepositorySpec(WorkspaceInfo wkInfo)
+        {
+            Codice.Client.Commands.ISelectorHandler selectorHandler =
+                CmConnection.Get().GetSelectorHandler();
+
+            return selectorHandler.GetTargetRepSpec(selectorHandler.GetSelector(wkInfo, false));
+        }
+
+        bool IPlasticAPI.CheckServerConnection(string server)
+        {
+            return CmConnection.Get().GetRepositoryHandler(server).CheckConnection();
+        }
+
+        static readonly ILog mLog = LogManager.GetLogger("PlasticAPI");
+    }
+}
