@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 using Codice.CM.Common;
 
 namespace PlasticGui
@@ -18,5 +20,12 @@ namespace PlasticGui
         RepositorySpec GetRepositorySpec(WorkspaceInfo wkInfo);
 
         bool CheckServerConnection(string server);
+
+        void SaveToken(string server, string user, string token, string seidData);
+
+        /// <summary>
+        /// Remembers which organization id each slug names, pair by pair.
+        /// </summary>
+        void AddUnityOrganizationSlugs(IList<string> genesisOrgIds, IList<string> slugs);
     }
 }

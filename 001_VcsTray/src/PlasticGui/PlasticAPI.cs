@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 using Codice.Client.Common;
 using Codice.CM.Common;
@@ -40,6 +41,16 @@ namespace PlasticGui
         bool IPlasticAPI.CheckServerConnection(string server)
         {
             return CmConnection.Get().GetRepositoryHandler(server).CheckConnection();
+        }
+
+        void IPlasticAPI.SaveToken(string server, string user, string token, string seidData)
+        {
+            CmConnection.Get().SaveAccessToken(server, user, token, seidData);
+        }
+
+        void IPlasticAPI.AddUnityOrganizationSlugs(IList<string> genesisOrgIds, IList<string> slugs)
+        {
+            CmConnection.Get().UnityOrgCache.AddEntries(genesisOrgIds, slugs);
         }
 
         static readonly ILog mLog = LogManager.GetLogger("PlasticAPI");

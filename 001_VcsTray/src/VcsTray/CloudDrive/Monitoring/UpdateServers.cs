@@ -14,8 +14,6 @@ using Codice.LogWrapper;
 using PlasticGui;
 using PlasticPipe;
 
-using VcsTray.CloudDrive.Synchronization;
-
 namespace VcsTray.CloudDrive.Monitoring
 {
     internal static partial class UpdateServers
