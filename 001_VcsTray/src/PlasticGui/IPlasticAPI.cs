@@ -19,6 +19,10 @@ namespace PlasticGui
 
         RepositorySpec GetRepositorySpec(WorkspaceInfo wkInfo);
 
+        IList<RepositoryInfo> GetAllRepositories(string server, bool filterDeleted);
+
+        WorkspaceInfo[] GetAllWorkspacesArray();
+
         bool CheckServerConnection(string server);
 
         void SaveToken(string server, string user, string token, string seidData);

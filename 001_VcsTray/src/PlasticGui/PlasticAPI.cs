@@ -38,6 +38,36 @@ namespace PlasticGui
             return selectorHandler.GetTargetRepSpec(selectorHandler.GetSelector(wkInfo, false));
         }
 
+        /// <summary>
+        /// The repositories of the server, each tagged with the server it was listed from.
+        /// </summary>
+        IList<RepositoryInfo> IPlasticAPI.GetAllRepositories(string server, bool filterDeleted)
+        {
+            List<RepositoryInfo> result = new List<RepositoryInfo>();
+
+            RepositoryInfo[] repositories =
+                CmConnection.Get().GetRepositoryHandler(server).GetRepositoryList(RepositoryType.VCS);
+
+            if (repositories == null)
+                return result;
+
+            foreach (RepositoryInfo repository in repositories)
+            {
+                if (filterDeleted && RepositoryInfo.IsDeleted(repository))
+                    continue;
+
+                repository.SetExplicitResolvedServer(server);
+                result.Add(repository);
+            }
+
+            return result;
+        }
+
+        WorkspaceInfo[] IPlasticAPI.GetAllWorkspacesArray()
+        {
+            return CmConnection.Get().GetWorkspaceHandler().GetWorkspaceList();
+        }
+
         bool IPlasticAPI.CheckServerConnection(string server)
         {
             return CmConnection.Get().GetRepositoryHandler(server).CheckConnection();

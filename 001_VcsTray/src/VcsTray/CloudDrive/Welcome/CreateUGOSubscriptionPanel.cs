@@ -18,7 +18,6 @@ using Codice.Client.Common.WebApi.Responses;
 
 using PlasticAvalonia.Ui;
 using PlasticGui;
-using PlasticGui.Configuration.CloudEdition.Welcome;
 
 using VcsTray.CloudDrive.Welcome.Operations;
 
