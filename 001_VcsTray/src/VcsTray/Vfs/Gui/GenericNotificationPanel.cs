@@ -4,9 +4,7 @@ using System.Text;
 using AppUiFramework;
 using AppUiFramework.Controls;
 using AppUiFramework.Exceptions;
-using AppUiFramework.Views;
 using static AppUiFramework.ControlBuilder;
-using AppUiFramework.Resources.ImageAssets;
 using AppUiFramework.Theme;
 
 using Avalonia;
