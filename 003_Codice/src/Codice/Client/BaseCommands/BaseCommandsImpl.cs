@@ -34,6 +34,8 @@ using Codice.CM.Interfaces;
 
 using Codice.Utils;
 
+using CheckinOperation = Codice.Client.BaseCommands.CheckIn.CheckinOperation;
+
 namespace Codice.Client.BaseCommands
 {
     ///<summary>
