@@ -55,7 +55,7 @@ namespace Codice.Client.BaseCommands
         MountPointWithPath ControlledChangesSearcher<WorkspaceTreeNode>.IAdaptTreeNode.GetMountPointForPath(
             string path, TreeChangedNode chgNode, WorkspaceTreeNode wkNode, MountPointWithPath parentMount)
         {
-            return SearchChanges.GetMountPoint(path, chgNode, wkNode, parentMount, mTreeHandler, mWkInfo);
+            return SearchChanges.UnsafeWorkspaceGetMountPoint(path, chgNode, wkNode, parentMount, mTreeHandler, mWkInfo);
         }
 
         string ControlledChangesSearcher<WorkspaceTreeNode>.IAdaptTreeNode.GetName(WorkspaceTreeNode node)

@@ -363,6 +363,16 @@ namespace Codice.Client.BaseCommands
         }
 
         /// <summary>
+        /// The MD5 of a file's content as a hexadecimal string, to tell whether two files hold the
+        /// same content.
+        /// </summary>
+        public static string CalcHashCode(string path)
+        {
+            HashInfo hash = CalcFileHashInfo(path, false, HashAlgorithmType.Md5);
+            return System.Convert.ToHexString(hash.Hash);
+        }
+
+        /// <summary>
         /// Failures are logged and answered with the current local time, so the caller always gets
         /// a value.
         /// </summary>

@@ -147,7 +147,7 @@ namespace Codice.Client.BaseCommands
             {
                 long time_1 = Environment.TickCount;
 
-                ILogger log = LogManager.GetLogger("daylights");
+                ILog log = LogManager.GetLogger("daylights");
                 log.DebugFormat("The file utc date for {0} is {1:yyyy/MM/dd hh:mm:ss.FFF} ({1:O}).", path, System.IO.File.GetLastWriteTimeUtc(path));
                 log.DebugFormat("The file local date for {0} is {1:yyyy/MM/dd hh:mm:ss.FFF} ({1:O}).", path, System.IO.File.GetLastWriteTime(path));
 
@@ -191,7 +191,7 @@ namespace Codice.Client.BaseCommands
             long time_5 = Environment.TickCount;
 
             FsReader reader = new FsReader();
-            IList<FsNode> fsNodes = reader.GetNodes(path);
+            IReadOnlyList<FsNode> fsNodes = reader.GetNodes(path);
 
             mTimer.fsNodesTime += (Environment.TickCount - time_5);
 
@@ -298,7 +298,7 @@ namespace Codice.Client.BaseCommands
                 return null;
 
             if ((flags & GetStatusModifiers.WithIgnoredInfo) == GetStatusModifiers.WithIgnoredInfo)
-                ignored.AddWkPath(wkInfo.ClientPath);
+                ignored.AddWk(wkInfo);
 
             return wkInfo;
         }
@@ -455,7 +455,7 @@ namespace Codice.Client.BaseCommands
                 if (wkTreeNode.RevInfo.Type == Codice.CM.Common.RevisionType.Dir)
                     return false;
 
-                return ChangedFileChecker.IsChanged(wkTreeNode.LocalInfo, path, false);
+                return ChangedFileChecker.IsChanged(wkTreeNode.LocalInfo, path, false, false);
             }
             finally
             {

@@ -389,7 +389,7 @@ namespace Codice.Client.BaseCommands.Merge
                     foreach (FileConflict processedFileConflict in result.ProcessedFileConflicts)
                         FileConflicts.RemoveFileConflict(
                             mWkInfo, fileConflictsPerMount.MountId,
-                            processedFileConflict.GetDstItemId());
+                            (long)processedFileConflict.GetDstItemId());
 
                     if (result.Exception != null)
                         throw result.Exception;
@@ -1042,7 +1042,7 @@ namespace Codice.Client.BaseCommands.Merge
                 HashSet<long> fileConflictsIds = new HashSet<long>();
 
                 foreach (FileConflict conflict in conflicts)
-                    fileConflictsIds.Add(conflict.GetDstItemId());
+                    fileConflictsIds.Add((long)conflict.GetDstItemId());
 
                 return fileConflictsIds;
             }

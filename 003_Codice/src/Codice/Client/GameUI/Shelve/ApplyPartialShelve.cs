@@ -296,8 +296,8 @@ namespace Codice.Client.GameUI.Shelve
                 CopyOperationsApplier.MergeDownloadOptions options =
                     CopyOperationsApplier.MergeDownloadOptions.AllowOverwrite
                     | (bDontCheckout
-                        ? CopyOperationsApplier.MergeDownloadOptions.NoWorkspaceCheckout
-                        : CopyOperationsApplier.MergeDownloadOptions.WorkspaceCheckout);
+                        ? CopyOperationsApplier.MergeDownloadOptions.DontCheckout
+                        : CopyOperationsApplier.MergeDownloadOptions.None);
 
                 // A single change goes through the same copy path as the batched additions, as a
                 // one-item list.

@@ -553,7 +553,9 @@ namespace Codice.Client.BaseCommands.Merge.ApplyMergeOperations
             KeepLocalContentAndCheckout = 4,
             ForceLock = 8,
             DontCheckout = 16,
-            DontCheckoutIfLocked = 32
+            DontCheckoutIfLocked = 32,
+            ForceMergeGui = 64,
+            Writable = 128
         }
     }
 

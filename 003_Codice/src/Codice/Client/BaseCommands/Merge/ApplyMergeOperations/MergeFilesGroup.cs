@@ -95,7 +95,7 @@ namespace Codice.Client.BaseCommands.Merge.ApplyMergeOperations
             string extension = Path.GetExtension(conflicts[0].Path);
 
             ContributorFileDownloader downloader = new ContributorFileDownloader(
-                mItemHandler, mRepSpec, extension);
+                mRepSpec.Server, extension, mItemHandler);
 
             foreach (FileConflictWithPath conflictPath in conflicts)
             {

@@ -8,7 +8,7 @@ namespace Codice.Client.BaseCommands.WkStatus.Printers
         /// In local time: the date of the item on disk; for an item missing on disk, the date of
         /// its revision, or of the path itself when it has none.
         /// </summary>
-        static DateTime GetLastWriteTime(ChangeInfo changeInfo)
+        internal static DateTime GetLastWriteTime(ChangeInfo changeInfo)
         {
             if (!changeInfo.LocalInfo.IsMissing)
                 return changeInfo.LocalInfo.LastModifiedUtc.ToLocalTime();
