@@ -17,7 +17,7 @@ namespace Codice.Utils
         public void Load()
         {
             mSections.Clear();
-            ConfigurationSection current = GetOrAddSection(string.Empty);
+            ConfigurationSection current = GetSection(string.Empty);
 
             foreach (string rawLine in File.ReadAllLines(mPath))
             {
@@ -28,7 +28,7 @@ namespace Codice.Utils
 
                 if (line.StartsWith("[") && line.EndsWith("]"))
                 {
-                    current = GetOrAddSection(line.Substring(1, line.Length - 2).Trim());
+                    current = GetSection(line.Substring(1, line.Length - 2).Trim());
                     continue;
                 }
 
@@ -36,7 +36,7 @@ namespace Codice.Utils
                 if (separator < 0)
                     continue;
 
-                current.SetValue(
+                current.SetString(
                     line.Substring(0, separator).Trim(),
                     line.Substring(separator + 1).Trim());
             }
@@ -63,16 +63,30 @@ namespace Codice.Utils
 
         public string GetEntryValue(string section, string key)
         {
-            ConfigurationSection result = GetSection(section);
-            return result == null ? null : result.GetValue(key);
+            ConfigurationSection result = FindSection(section);
+            return result == null ? null : result.GetString(key);
         }
 
         public void SetEntryValue(string section, string key, string value)
         {
-            GetOrAddSection(section).SetValue(key, value);
+            GetSection(section).SetString(key, value);
         }
 
+        /// <summary>
+        /// A section that the file does not hold yet is added, empty.
+        /// </summary>
         public ConfigurationSection GetSection(string section)
+        {
+            ConfigurationSection result = FindSection(section);
+            if (result != null)
+                return result;
+
+            result = new ConfigurationSection(section);
+            mSections.Add(result);
+            return result;
+        }
+
+        ConfigurationSection FindSection(string section)
         {
             foreach (ConfigurationSection candidate in mSections)
             {
@@ -81,17 +95,6 @@ namespace Codice.Utils
             }
 
             return null;
-        }
-
-        ConfigurationSection GetOrAddSection(string section)
-        {
-            ConfigurationSection result = GetSection(section);
-            if (result != null)
-                return result;
-
-            result = new ConfigurationSection(section);
-            mSections.Add(result);
-            return result;
         }
 
         readonly string mPath;

@@ -17,7 +17,13 @@ namespace Codice.Utils
 
         public List<KeyValuePair<string, string>> Entries { get { return mEntries; } }
 
-        public string GetValue(string key)
+        public string GetString(string key, string defaultValue)
+        {
+            string result = GetString(key);
+            return result == null ? defaultValue : result;
+        }
+
+        public string GetString(string key)
         {
             foreach (KeyValuePair<string, string> entry in mEntries)
             {
@@ -28,7 +34,7 @@ namespace Codice.Utils
             return null;
         }
 
-        public void SetValue(string key, string value)
+        public void SetString(string key, string value)
         {
             for (int i = 0; i < mEntries.Count; i++)
             {

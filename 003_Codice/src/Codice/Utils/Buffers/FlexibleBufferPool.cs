@@ -123,6 +123,11 @@ namespace Codice.Utils.Buffers
             return TakeBuffer(size, UNCONFIGURED_WAIT_TIME);
         }
 
+        public byte[] TakeBuffer(int size)
+        {
+            return TakeBufferUsingConfiguredWaitTime(size);
+        }
+
         public byte[] TakeBuffer(int size, int waitTime)
         {
             // Oversize requests get an exact-size array; ReturnBuffer later ignores it because it

@@ -36,6 +36,23 @@ namespace Codice.CM.Common.Serialization
             mPeekBytes.Enqueue(b);
         }
 
+        /// <summary>
+        /// The next byte without taking it off the stream, or -1 at its end.
+        /// </summary>
+        internal int PeekByte()
+        {
+            if (mPeekBytes.Count > 0)
+                return mPeekBytes.Peek();
+
+            int b = mInner.ReadByte();
+            if (b == -1)
+                return -1;
+
+            mReadBytes++;
+            mPeekBytes.Enqueue((byte)b);
+            return b;
+        }
+
         public override int Read(byte[] buffer, int offset, int count)
         {
             if (count == 0)

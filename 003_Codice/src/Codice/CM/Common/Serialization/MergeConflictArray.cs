@@ -7,7 +7,7 @@ namespace Codice.CM.Common.Serialization
     /// <summary>
     /// List of merge conflicts as the merge results and their serialization carry it.
     /// </summary>
-    public class MergeConflictArray : ICollection
+    public class MergeConflictArray : IList
     {
         public MergeConflictArray()
             : this(new ArrayList())
@@ -29,9 +29,30 @@ namespace Codice.CM.Common.Serialization
             set { mData[index] = value; }
         }
 
+        object IList.this[int index]
+        {
+            get { return mData[index]; }
+            set { mData[index] = value; }
+        }
+
         public void Add(MergeConflict conflict)
         {
             mData.Add(conflict);
+        }
+
+        int IList.Add(object value)
+        {
+            return mData.Add(value);
+        }
+
+        public void RemoveAt(int index)
+        {
+            mData.RemoveAt(index);
+        }
+
+        public void Clear()
+        {
+            mData.Clear();
         }
 
         public MergeConflictArray Clone()
@@ -39,18 +60,42 @@ namespace Codice.CM.Common.Serialization
             return new MergeConflictArray(new ArrayList(mData));
         }
 
-        public bool IsSynchronized { get { return mData.IsSynchronized; } }
-
-        public object SyncRoot { get { return mData.SyncRoot; } }
-
-        public void CopyTo(System.Array array, int index)
-        {
-            mData.CopyTo(array, index);
-        }
-
         public IEnumerator GetEnumerator()
         {
             return mData.GetEnumerator();
+        }
+
+        bool IList.Contains(object value)
+        {
+            return mData.Contains(value);
+        }
+
+        int IList.IndexOf(object value)
+        {
+            return mData.IndexOf(value);
+        }
+
+        void IList.Insert(int index, object value)
+        {
+            mData.Insert(index, value);
+        }
+
+        void IList.Remove(object value)
+        {
+            mData.Remove(value);
+        }
+
+        bool IList.IsReadOnly { get { return false; } }
+
+        bool IList.IsFixedSize { get { return false; } }
+
+        bool ICollection.IsSynchronized { get { return mData.IsSynchronized; } }
+
+        object ICollection.SyncRoot { get { return mData.SyncRoot; } }
+
+        void ICollection.CopyTo(System.Array array, int index)
+        {
+            mData.CopyTo(array, index);
         }
 
         readonly ArrayList mData;

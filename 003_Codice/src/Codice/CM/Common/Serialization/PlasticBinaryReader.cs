@@ -9,7 +9,12 @@ namespace Codice.CM.Common.Serialization
     public class PlasticBinaryReader : BinaryReader
     {
         public PlasticBinaryReader(Stream stream)
-            : base(new CountingStream(stream), Encoding.UTF8)
+            : this(stream, Encoding.UTF8)
+        {
+        }
+
+        public PlasticBinaryReader(Stream stream, Encoding encoding)
+            : base(new CountingStream(stream), encoding)
         {
         }
 
@@ -26,6 +31,11 @@ namespace Codice.CM.Common.Serialization
         public void AddPeekByte(byte b)
         {
             ((CountingStream)BaseStream).AddPeekByte(b);
+        }
+
+        public int PeekByte()
+        {
+            return ((CountingStream)BaseStream).PeekByte();
         }
 
         public Stream GetInnerStream()

@@ -170,7 +170,7 @@ namespace Codice.CM.WorkspaceServer.Tree
 
             var span = path.AsSpan();
 
-            foreach (var token in Codice.Utils.MemoryExtensions.Split(span, '/')) {
+            foreach (var token in System.MemoryExtensions.Split(span, '/')) {
                 if (token.GetOffsetAndLength(path.Length).Length == 0)
                     continue;
 

@@ -185,7 +185,7 @@ namespace Codice.CM.Common.Checkin.Partial.TreeOperations
 
             T node = mChgTree;
 
-            foreach (Range range in Codice.Utils.MemoryExtensions.Split(cmPath, '/'))
+            foreach (Range range in System.MemoryExtensions.Split(cmPath, '/'))
             {
                 // The first element is the empty string before the leading separator
                 if (range.End.Value == 0)
