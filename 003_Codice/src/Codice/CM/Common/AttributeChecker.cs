@@ -6,6 +6,8 @@ using System.Collections.Generic;
 using Codice.Client.BaseCommands;
 using Codice.Client.Common;
 
+using StatusType = Codice.CM.Common.CodeReviewStatus;
+
 namespace Codice.CM.Common
 {
     using Client = Codice.Client;
@@ -603,15 +605,15 @@ namespace Codice.CM.Common
             switch (theValue)
             {
                 case "bin":
-                    val.SolvedValue = (int)RevisionType.BinType;
+                    val.SolvedValue = (int)EnumRevisionType.enBinaryFile;
                     break;
 
                 case "txt":
-                    val.SolvedValue = (int)RevisionType.TxtType;
+                    val.SolvedValue = (int)EnumRevisionType.enTextFile;
                     break;
 
                 case "dir":
-                    val.SolvedValue = (int)RevisionType.DirType;
+                    val.SolvedValue = (int)EnumRevisionType.enDirectory;
                     break;
 
                 default:

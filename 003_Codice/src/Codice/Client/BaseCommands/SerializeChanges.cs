@@ -5,6 +5,7 @@ using System.IO;
 using Codice.Client.BaseCommands;
 using Codice.Client.Commands;
 using Codice.Client.Commands.Xlinks;
+using Codice.Client.Common;
 using Codice.CM.Common;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Serialization;
@@ -104,13 +105,25 @@ namespace Codice.Client.BaseCommands
             }
         }
 
+        /// <summary>
+        /// Writes the fields in the order DeserializeChanges.DeserializeFsNode reads them.
+        /// </summary>
+        static void SerializeFsNode(PlasticBinaryWriter writer, FsNode fsNode)
+        {
+            writer.WriteBool(fsNode.ReadOnly);
+            writer.WriteBool(fsNode.IsDir);
+            writer.WriteInt64(fsNode.LastModifiedUtc.Ticks);
+            writer.WriteString(fsNode.Name);
+            writer.WriteInt64(fsNode.Size);
+            writer.WriteInt32(fsNode.Protection);
+            writer.WriteBool(fsNode.IsSymlink);
+        }
+
         static void WriteFileLocalInfo(PlasticBinaryWriter writer, FileLocalInfo localInfo)
         {
             writer.WriteInt64(localInfo.UtcTimestamp.Ticks);
-            // A null hash is written as an empty string, so after a round trip the hash is never
-            // null.
-            string hash = localInfo.Hash != null ? localInfo.Hash : string.Empty;
-            writer.WriteString(hash);
+            SerializeHashInfo.Serialize(
+                localInfo.Hash, SerializeHashInfo.Options.UseBinary, writer);
             writer.WriteInt64(localInfo.Size);
         }
 
