@@ -45,6 +45,11 @@ namespace Codice.CM.Common.Serialization
             return mData.Add(value);
         }
 
+        public void AddRange(ICollection conflicts)
+        {
+            mData.AddRange(conflicts);
+        }
+
         public void RemoveAt(int index)
         {
             mData.RemoveAt(index);
