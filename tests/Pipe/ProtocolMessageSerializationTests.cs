@@ -37,6 +37,21 @@ namespace Codice.Tests.Pipe
         }
 
         [Fact]
+        public void PushedBackBytesAreReadFirstAndTheStreamEndThrowsEof()
+        {
+            PlasticBinaryReader reader = new PlasticBinaryReader(new MemoryStream(new byte[] { 1, 2 }));
+
+            Assert.Equal(1, reader.PeekByte());
+            Assert.Equal(1, reader.ReadByte());
+            reader.AddPeekByte(9);
+            Assert.Equal(9, reader.ReadByte());
+            Assert.Equal(2, reader.ReadByte());
+            Assert.Equal(-1, reader.PeekByte());
+            Assert.Throws<PlasticBinaryReader.EofException>(() => reader.ReadInt32());
+            Assert.Equal(2, reader.GetReadBytes());
+        }
+
+        [Fact]
         public void NewerMessageVersionIsRejected()
         {
             MemoryStream stream = new MemoryStream(new byte[] { 1, 0, 0, 0, 0 });
