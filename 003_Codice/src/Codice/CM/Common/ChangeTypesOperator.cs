@@ -1,11 +1,11 @@
 namespace Codice.CM.Common
 {
     /// <summary>
-    /// Bit-set helpers for ChangeTypes flag values.
+    /// Bit-set helpers for ChangeTypes flag values; callers also use them as extension methods.
     /// </summary>
-    public class ChangeTypesOperator
+    public static class ChangeTypesOperator
     {
-        public static bool IsEmpty(ChangeTypes types)
+        public static bool IsEmpty(this ChangeTypes types)
         {
             return types == ChangeTypes.None;
         }
@@ -15,12 +15,12 @@ namespace Codice.CM.Common
             return types == matchTo;
         }
 
-        public static bool AreAllSet(ChangeTypes types, ChangeTypes matchTo)
+        public static bool AreAllSet(this ChangeTypes types, ChangeTypes matchTo)
         {
             return (types & matchTo) == matchTo;
         }
 
-        public static bool ContainsAny(ChangeTypes types, ChangeTypes matchTo)
+        public static bool ContainsAny(this ChangeTypes types, ChangeTypes matchTo)
         {
             return (types & matchTo) != 0;
         }
@@ -38,7 +38,7 @@ namespace Codice.CM.Common
             return types1 & types2;
         }
 
-        public static ChangeTypes RemoveTypes(ChangeTypes types, ChangeTypes typesToRemove)
+        public static ChangeTypes RemoveTypes(this ChangeTypes types, ChangeTypes typesToRemove)
         {
             return types & ~typesToRemove;
         }

@@ -10,6 +10,9 @@ namespace Codice.CM.Common
     {
         None = 0,
         SkipCheckMergeNeeded = 1 << 0,
-        ForceUpdateHead = 1 << 1
+        ForceUpdateHead = 1 << 1,
+        // An imported check-in also records its merge links and its moves.
+        CreateMerge = 1 << 2,
+        CreateMovedInfo = 1 << 3
     }
 }

@@ -7,6 +7,9 @@ namespace Codice.CM.Common
     /// </summary>
     public static class CmPath
     {
+        public const string CmPathSeparator = "/";
+        public const char CmPathSeparatorAsChar = '/';
+
         public static string GetParentStr(ReadOnlySpan<char> path)
         {
             return new string(GetParent(path));

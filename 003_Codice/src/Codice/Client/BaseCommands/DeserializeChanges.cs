@@ -86,11 +86,11 @@ namespace Codice.Client.BaseCommands
             }
 
             if (reader.ReadBoolean())
-                result.RevInfo = RevisionInfoDataStore.ReadRevisionInfo(
+                result.RevInfo = RevisionInfoDataStore.ReadRevisionInfoV8AndPrevious(
                     reader, null, null, seids, true);
 
             if (reader.ReadBoolean())
-                result.ReplacedRevInfo = RevisionInfoDataStore.ReadRevisionInfo(
+                result.ReplacedRevInfo = RevisionInfoDataStore.ReadRevisionInfoV8AndPrevious(
                     reader, null, null, seids, true);
 
             // The main mount index must be valid. Only the xlink parent mount uses -1 to mean

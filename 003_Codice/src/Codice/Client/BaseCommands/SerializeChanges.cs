@@ -78,7 +78,7 @@ namespace Codice.Client.BaseCommands
             writer.WriteBool(bHasRevInfo);
             if (bHasRevInfo)
             {
-                RevisionInfoDataStore.WriteRevisionInfo(
+                RevisionInfoDataStore.WriteRevisionInfoV8AndPrevious(
                     writer, change.RevInfo, seids, true);
             }
 
@@ -86,7 +86,7 @@ namespace Codice.Client.BaseCommands
             writer.WriteBool(bHasReplaceRevInfo);
             if (bHasReplaceRevInfo)
             {
-                RevisionInfoDataStore.WriteRevisionInfo(
+                RevisionInfoDataStore.WriteRevisionInfoV8AndPrevious(
                     writer, change.ReplacedRevInfo, seids, true);
             }
 
