@@ -9,7 +9,6 @@ using TransactionManager = Codice.CM.WorkspaceServer.TransactionManager;
 
 using RepositorySpecResolverProvider = Codice.Client.Common.RepositorySpecResolverProvider;
 using CmClientException = Codice.Client.Common.CmClientException;
-using WorkspaceTreeNodeOperations = Codice.Client.Common.WkTree.WorkspaceTreeNodeOperations;
 using WorkspaceNodeBuilder = Codice.Client.Common.WkTree.WorkspaceNodeBuilder;
 using RevisionTreeRetriever = Codice.Client.Common.RevisionTreeRetriever;
 using XlinkTreeNode = Codice.CM.Common.Tree.XlinkTreeNode;

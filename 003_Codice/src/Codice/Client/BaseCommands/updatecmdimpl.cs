@@ -20,7 +20,6 @@ using Codice.CM.Common.Selectors;
 using Codice.CM.WorkspaceServer;
 using Codice.LogWrapper;
 using Codice.Utils;
-using UpdateProgress = Codice.Client.Common.EventTracking.UpdateProgress;
 
 namespace Codice.Client.BaseCommands
 {
