@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+
+using Codice.CM.Common;
+
+namespace PlasticGui
+{
+    /// <summary>
+    /// What the GUI asks of the client core: user names, servers, workspaces' repositories and
+    /// connection checks.
+    /// </summary>
+    public interface IPlasticAPI
+    {
+        /// <summary>
+        /// The name of the user on the server, or the raw identity when it cannot be resolved.
+        /// </summary>
+        string GetUserName(string server, SEID seid);
+
+        string ResolveServerFromUserInput(string server);
+
+        RepositorySpec GetRepositorySpec(WorkspaceInfo wkInfo);
+
+        IList<RepositoryInfo> GetAllRepositories(string server, bool filterDeleted);
+
+        WorkspaceInfo[] GetAllWorkspacesArray();
+
+        bool CheckServerConnection(string server);
+
+        void SaveToken(string server, string user, string token, string seidData);
+
+        /// <summary>
+        /// Remembers which organization id each slug names, pair by pair.
+        /// </summary>
+        void AddUnityOrganizationSlugs(IList<string> genesisOrgIds, IList<string> slugs);
+    }
+}
