@@ -11,16 +11,12 @@ using System.Threading.Tasks.Dataflow;
 using Fsp;
 using Fsp.Interop;
 
-using Codice.Circular.Exceptions;
 using Codice.Client.Commands;
 using Codice.CM.Client.Differences;
 using Codice.CM.Common;
-using Codice.CM.Common.Differences;
 using Codice.CM.Common.Fuse;
 using Codice.LogWrapper;
 using Codice.Utils;
-
-using GluonGui.WorkspaceWindow.Diff;
 
 using PlasticGui.WorkspaceWindow;
 
