@@ -30,6 +30,6 @@ namespace PlasticGui
         /// <summary>
         /// Remembers which organization id each slug names, pair by pair.
         /// </summary>
-        void AddUnityOrganizationSlugs(IList<string> genesisOrgIds, IList<string> slugs);
+        void AddOrganizationSlugs(IList<string> genesisOrgIds, IList<string> slugs);
     }
 }

@@ -78,7 +78,7 @@ namespace PlasticGui
             CmConnection.Get().SaveAccessToken(server, user, token, seidData);
         }
 
-        void IPlasticAPI.AddUnityOrganizationSlugs(IList<string> genesisOrgIds, IList<string> slugs)
+        void IPlasticAPI.AddOrganizationSlugs(IList<string> genesisOrgIds, IList<string> slugs)
         {
             CmConnection.Get().UnityOrgCache.AddEntries(genesisOrgIds, slugs);
         }

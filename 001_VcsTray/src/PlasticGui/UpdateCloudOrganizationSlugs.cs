@@ -5,8 +5,8 @@ using Codice.Client.Common.WebApi.Responses;
 namespace PlasticGui
 {
     /// <summary>
-    /// Keeps the slugs of the user's organizations of the unity kind, as the web API lists them,
-    /// so their servers can be named by slug.
+    /// Keeps the slugs of the user's organizations of the kind named by slug, as the web API
+    /// lists them, so their servers can be named by slug.
     /// </summary>
     public static class UpdateCloudOrganizationSlugs
     {
@@ -34,7 +34,7 @@ namespace PlasticGui
             if (genesisOrgIds.Count == 0)
                 return;
 
-            api.AddUnityOrganizationSlugs(genesisOrgIds, slugs);
+            api.AddOrganizationSlugs(genesisOrgIds, slugs);
         }
     }
 }
