@@ -22,6 +22,7 @@ using AppUiFramework.Exceptions;
 using PlasticAvalonia.Home.Repositories.Accounts.CreateAccount;
 
 using VcsTray.CloudDrive.Welcome.Operations;
+using OAuthSignIn = VcsTray.CloudDrive.Welcome.Operations.OAuthSignIn;
 using VcsTray;
 using VcsTray.TrayApp;
 
