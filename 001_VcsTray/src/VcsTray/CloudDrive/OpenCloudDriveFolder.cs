@@ -14,7 +14,6 @@ using Codice.Client.Common.EventTracking;
 using Codice.CM.Common;
 using Codice.CM.Common.Workspaces;
 
-using Codice.CM.Common.Organizations;
 using Codice.Utils;
 
 using static VcsTray.CloudDrive.CloudDriveLink;

@@ -5,12 +5,10 @@ using System.IO;
 using Codice.Client.BaseCommands;
 using Codice.Client.Commands;
 using Codice.Client.Common;
-using Codice.Client.WorkspaceWrite;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.LogWrapper;
 using Codice.Utils;
-using CodiceFileUtils = Codice.Utils.FileUtils;
 
 using Codice.CM.WorkspaceServer;
 

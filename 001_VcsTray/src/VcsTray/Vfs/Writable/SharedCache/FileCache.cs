@@ -7,7 +7,6 @@ using Codice;
 using Codice.LogWrapper;
 using Codice.CM.Common;
 using Codice.CM.PlasticCacheServer;
-using Codice.CM.PlasticCacheServer.CacheCleanup;
 using Codice.CM.Server;
 
 namespace VcsTray.Vfs.Writable.SharedCache

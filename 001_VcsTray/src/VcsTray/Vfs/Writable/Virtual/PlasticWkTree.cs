@@ -10,7 +10,6 @@ using Codice.CM.Common;
 using Codice.CM.WorkspaceServer;
 using Codice.Utils;
 using Codice.Utils.Buffers;
-using Codice.Utils.FileSystem;
 
 using VcsTray.Vfs.Writable.Tree;
 using WorkspaceContent = VcsTray.Vfs.Writable.Tree.WorkspaceContent;

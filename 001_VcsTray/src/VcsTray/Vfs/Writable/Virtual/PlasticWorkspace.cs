@@ -4,7 +4,6 @@ using System.Security.AccessControl;
 using System.Threading;
 
 using Codice.CM.Common;
-using Codice.Utils.FileSystem;
 using VcsTray.Vfs.Writable.Tree;
 
 namespace VcsTray.Vfs.Writable.Virtual

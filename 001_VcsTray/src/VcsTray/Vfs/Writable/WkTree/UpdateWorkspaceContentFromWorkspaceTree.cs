@@ -11,7 +11,7 @@ using Codice.Client.Commands;
 using Codice.Client.Commands.WkTree;
 using Codice.Client.Commands.Xlinks;
 
-using GetFileAttributes = Codice.Client.BaseCommands.GetFileAttributes;
+using GetFileAttributes = VcsTray.Vfs.Writable.GetFileAttributes;
 
 namespace VcsTray.Vfs.Writable.WkTree
 {
