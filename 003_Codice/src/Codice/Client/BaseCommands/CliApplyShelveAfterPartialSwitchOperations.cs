@@ -35,7 +35,7 @@ namespace Codice.Client.BaseCommands
             MergeResolutionOptions mergeOptions =
                 new MergeResolutionOptions(
                     "Forced",
-                    MergeContributorType.Destination,
+                    MergeContributorType.KeepDestination,
                     false, false);
 
             List<ErrorMessage> errors = cmdImpl.Apply(

@@ -350,7 +350,7 @@ namespace Codice.Client.BaseCommands
                     mount.GetRelativeCmPath(cmPath),
                     GetParentItemIdFromCmPath(
                         wkInfo, cmPath, existingPathsItemIdCache, treeHandler),
-                    Difference.DiffNodeStatus.Removed);
+                    Difference.DiffNodeStatus.Deleted);
             }
 
             return new DiffChanged(
@@ -359,7 +359,7 @@ namespace Codice.Client.BaseCommands
                 mount.GetRelativeCmPath(cmPath),
                 GetParentItemIdFromCmPath(
                     wkInfo, cmPath, existingPathsItemIdCache, treeHandler),
-                Difference.DiffNodeStatus.Removed);
+                Difference.DiffNodeStatus.Deleted);
         }
 
         static DiffChanged ConvertChange(

@@ -390,7 +390,7 @@ namespace Codice.Client.BaseCommands
                 Merge.FsLock.DetectFileSystemLocks.Check(
                     updInfo.WkInfo, mount, result.Result, null,
                     //apply incoming remote changes == client changed nodes are ignored
-                    new MergeResolutionOptions(null, MergeContributorType.Client, false, false),
+                    new MergeResolutionOptions(null, MergeContributorType.KeepSource, false, false),
                     CmConnection.Get().GetWorkspaceTreeHandler());
 
                 if (IsCancelled())

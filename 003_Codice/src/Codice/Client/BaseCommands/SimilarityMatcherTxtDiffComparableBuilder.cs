@@ -10,7 +10,7 @@ namespace Codice.Client.BaseCommands
             // EOL differences are always ignored. The flag decides whether whitespace is ignored
             // too.
             mComparisonMethod = bIgnoreEolAndWhitespaces ?
-                ComparisonMethodTypes.WhitespaceAndEolIgnore : ComparisonMethodTypes.EolIgnore;
+                ComparisonMethodTypes.IgnoreEolWhiteSpaces : ComparisonMethodTypes.IgnoreEol;
         }
 
         internal TextFile BuildDiffComparable(string path)

@@ -216,7 +216,7 @@ namespace Codice.Client.BaseCommands
                 return UncoStatus.Pending;
 
             // directory already shown as checked out xlink
-            if (child.Xlinked && UndoCheckOut.IsXlinkEdited.Check(
+            if (child.Xlinked && Codice.CM.Common.UndoCheckOut.IsXlinkEdited.Check(
                     childPath, child.Xlink, getWorksapceXlink))
                 return UncoStatus.Pending;
 

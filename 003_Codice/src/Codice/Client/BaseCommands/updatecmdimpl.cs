@@ -696,7 +696,7 @@ namespace Codice.Client.BaseCommands
                 WorkspaceTreeNode node = mUpdateData.WkTree.GetNodeForPath(path);
 
                 if (node != null && node.RevInfo != null)
-                    return node.RevInfo.Type != EntryType.Directory;
+                    return node.RevInfo.Type != EnumRevisionType.enDirectory;
             }
 
             FsNode fsNode = new FsReader().GetFsNodeFromPath(path);

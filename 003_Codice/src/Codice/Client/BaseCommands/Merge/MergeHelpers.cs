@@ -642,31 +642,31 @@ namespace Codice.Client.BaseCommands.Merge
         public void ReplacedItem(object item, long revisionId)
         {
             mMergeChanges.Add(new MergeChange(
-                item, revisionId, MergeChangeType.ObjectReplaced));
+                item, revisionId, MergeChangeType.Replaced));
         }
 
         public void MergedItem(object item, long revisionId)
         {
             mMergeChanges.Add(new MergeChange(
-                item, revisionId, MergeChangeType.Merge));
+                item, revisionId, MergeChangeType.Merged));
         }
 
         public void MovedItem(object item, long revisionId)
         {
             mMergeChanges.Add(new MergeChange(
-                item, revisionId, MergeChangeType.Move));
+                item, revisionId, MergeChangeType.Moved));
         }
 
         public void DeletedItem(object item, long revisionId)
         {
             mMergeChanges.Add(new MergeChange(
-                item, revisionId, MergeChangeType.DeleteContent));
+                item, revisionId, MergeChangeType.Deleted));
         }
 
         public void AddedItem(Guid guid)
         {
             mMergeChanges.Add(new MergeChange(
-                guid, MergeChangeType.Add));
+                guid, MergeChangeType.Added));
         }
 
         internal void ModifiedXlinks(IList<ClientXlink> clientXlinks)
@@ -677,7 +677,7 @@ namespace Codice.Client.BaseCommands.Merge
             foreach(var xlink in clientXlinks)
             {
                 // Xlinks don't have a revid or an itemId, and
-                // ObjectReplaced just needs the GUID to be tracked
+                // Replaced just needs the GUID to be tracked
                 ReplacedItem(xlink.GUID, -1);
             }
         }

@@ -60,7 +60,7 @@ namespace Codice.Client.BaseCommands.WkStatus.Printers
             PerformanceThreshold.StatusThreshold perfThreshold =
                 PerformanceThreshold.GetPerformanceThresholdForStatus(output.StatusResult);
 
-            if (perfThreshold != PerformanceThreshold.StatusThreshold.None)
+            if (perfThreshold != PerformanceThreshold.StatusThreshold.Ok)
                 PrintPerformanceThresholdInformation.Print(perfThreshold, output.StatusResult, mNotifier);
         }
 
