@@ -478,7 +478,8 @@ namespace Codice.Client.BaseCommands
             AddCmdImpl addCmd = new AddCmdImpl(mCmdNotifier);
 
             addCmd.SetFormatStrings(outputFormat, resultFormat);
-            return addCmd.Add(wkInfo, paths, options, out checkouts);
+            checkouts = null;
+            return addCmd.Add(wkInfo, paths, options, ref checkouts);
         }
 
         /// <summary>
