@@ -36,9 +36,9 @@ namespace Codice.Client.Common
             if (type != EnumTriggerType.security)
                 return false;
 
-            // A security trigger must end up with subtype none, so any other event type is
-            // rejected.
-            if (subtype != EnumTriggerEventType.none)
+            // A security trigger must end up with the subtype it was rewritten with above, so any
+            // other event type is rejected.
+            if (subtype != EnumTriggerEventType.after)
                 throw new CmException("TRIGGER_NOT_EXISTS");
 
             return true;

@@ -24,8 +24,8 @@ namespace Codice.Client.Common.Tree
             out TreeChangedNode src,
             out TreeChangedNode dst)
         {
-            src = new TreeChangedNode(node.Name, node.RevInfo, TreeNodeStatus.Renamed);
-            dst = new TreeChangedNode(dstName, node.RevInfo, TreeNodeStatus.Loaded);
+            src = new TreeChangedNode(node.Name, node.RevInfo, TreeNodeStatus.MovedSrc);
+            dst = new TreeChangedNode(dstName, node.RevInfo, TreeNodeStatus.MovedDst);
 
             src.SetMoveReference(dst);
             dst.SetMoveReference(src);

@@ -95,7 +95,7 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
             {
                 // Closing the reader here also ends the stream passed in, whether it was the
                 // memory stream or the file stream.
-                reader.Close(true);
+                reader.Close();
             }
         }
 
