@@ -22,6 +22,8 @@ namespace Codice.Tests.Common
                 EncodingManager.GetEncodingType(new byte[] { 0xFF, 0xFE, 0x00, 0x00, 0x41 }));
             Assert.Equal(EncodingType.Utf16LittleEndian,
                 EncodingManager.GetEncodingType(new byte[] { 0xFF, 0xFE, 0x41, 0x00 }));
+            Assert.Equal(EncodingType.Utf16LittleEndian,
+                EncodingManager.GetEncodingType(new byte[] { 0xFF, 0xFE, 0x00 }));
             Assert.Equal(EncodingType.Utf8WithBom,
                 EncodingManager.GetEncodingType(new byte[] { 0xEF, 0xBB, 0xBF, 0x41 }));
             Assert.Equal(EncodingType.Utf8,

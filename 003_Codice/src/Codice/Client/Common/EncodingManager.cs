@@ -433,9 +433,9 @@ namespace Codice.Client.Common
             }
 
             // 4 bytes
-            if (IsUtf32LittleEndianBOM(data))
+            if (dataLength >= 4 && IsUtf32LittleEndianBOM(data))
                 return EncodingType.Utf32LittleEndian;
-            if (IsUtf32BigEndianBOM(data))
+            if (dataLength >= 4 && IsUtf32BigEndianBOM(data))
                 return EncodingType.Utf32BigEndian;
 
             // 2 bytes or more
@@ -447,7 +447,7 @@ namespace Codice.Client.Common
             // 3 bytes or more
             if (IsUtf8BOM(data))
                 return EncodingType.Utf8WithBom;
-            if (IsUtf7BOM(data))
+            if (dataLength >= 4 && IsUtf7BOM(data))
                 return EncodingType.Utf7;
 
             // too far we are
