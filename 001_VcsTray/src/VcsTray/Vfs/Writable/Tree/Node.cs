@@ -147,7 +147,7 @@ namespace VcsTray.Vfs.Writable.Tree
         {
             // A checked-in file revision is shown read-only. Checked-out revisions and directories
             // keep the attributes they were given.
-            if (revInfo != null && revInfo.CheckedOut && revInfo.Type != EnumRevisionType.Directory)
+            if (revInfo != null && revInfo.CheckedOut && revInfo.Type != EnumRevisionType.enDirectory)
             {
                 attr |= FileAttributes.ReadOnly;
             }
@@ -156,7 +156,7 @@ namespace VcsTray.Vfs.Writable.Tree
             mFileInfo = BuildFileInfo(attr, now, fileSize, CalculateAllocationSize(fileSize));
 
             FileLocalInfo localInfo = null;
-            if (revInfo != null && revInfo.Type != EnumRevisionType.Directory)
+            if (revInfo != null && revInfo.Type != EnumRevisionType.enDirectory)
             {
                 localInfo = new FileLocalInfo(now.ToUniversalTime(), size, revInfo.Hash);
             }
@@ -263,7 +263,7 @@ namespace VcsTray.Vfs.Writable.Tree
             if (controlled == null)
                 return false;
 
-            if (controlled.RevInfo.Type == EnumRevisionType.Directory)
+            if (controlled.RevInfo.Type == EnumRevisionType.enDirectory)
                 return false;
 
             return !controlled.IsCheckedOut;
@@ -592,7 +592,7 @@ namespace VcsTray.Vfs.Writable.Tree
             if (controlled == null ||
                 controlled.RevInfo == null ||
                 controlled.RevInfo.CheckedOut ||
-                controlled.RevInfo.Type == EnumRevisionType.Directory)
+                controlled.RevInfo.Type == EnumRevisionType.enDirectory)
             {
                 return HashInfo.Empty;
             }
@@ -917,7 +917,7 @@ namespace VcsTray.Vfs.Writable.Tree
 
         static HashInfo GetFileHashFromRevision(RevisionInfo rev)
         {
-            return rev == null || rev.CheckedOut || rev.Type == EnumRevisionType.Directory ?
+            return rev == null || rev.CheckedOut || rev.Type == EnumRevisionType.enDirectory ?
                 HashInfo.Empty : rev.Hash;
         }
 
