@@ -22,6 +22,42 @@ namespace AppUiFramework
                 panel.Children.Add((Control)center);
         }
 
+        /// <summary>
+        /// As above; the order names how the parts are stacked when they overlap (for example a
+        /// top panel whose shadow falls on the center): CenterVerticalsHorizonals draws the center
+        /// lowest, the top and bottom parts over it and the left and right parts uppermost.
+        /// Layout is the same in every order: top and bottom take the whole width.
+        /// </summary>
+        public static void AddChildren(
+            this DockPanel panel,
+            object top, object left, object center, object right, object bottom,
+            DockPanelChildrenOrder order)
+        {
+            AddChildren(panel, top, left, center, right, bottom);
+
+            if (order != DockPanelChildrenOrder.CenterVerticalsHorizonals)
+                return;
+
+            SetZIndex(center, 0);
+            SetZIndex(top, 1);
+            SetZIndex(bottom, 1);
+            SetZIndex(left, 2);
+            SetZIndex(right, 2);
+        }
+
+        static void SetZIndex(object controls, int zIndex)
+        {
+            if (controls == null)
+                return;
+
+            Control[] array = controls as Control[];
+            if (array == null)
+                array = new Control[] { (Control)controls };
+
+            foreach (Control control in array)
+                control.ZIndex = zIndex;
+        }
+
         static void Add(DockPanel panel, object controls, Dock dock)
         {
             if (controls == null)
@@ -37,5 +73,12 @@ namespace AppUiFramework
                 panel.Children.Add(control);
             }
         }
+    }
+
+    public enum DockPanelChildrenOrder
+    {
+        // Children in the order they are added: verticals, horizontals, center last.
+        Default,
+        CenterVerticalsHorizonals
     }
 }
