@@ -31,5 +31,14 @@ namespace PlasticGui
         /// Remembers which organization id each slug names, pair by pair.
         /// </summary>
         void AddOrganizationSlugs(IList<string> genesisOrgIds, IList<string> slugs);
+
+        RepositoryInfo GetRepositoryInfo(string server, string repositoryName);
+
+        /// <summary>
+        /// The users of the server whose names match the pattern (empty: all of them).
+        /// </summary>
+        SecurityMember[] GetUsers(string server, string pattern);
+
+        SEID GetSEIDFromName(string server, string name, bool isGroup);
     }
 }

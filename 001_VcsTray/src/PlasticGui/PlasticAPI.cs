@@ -83,6 +83,21 @@ namespace PlasticGui
             CmConnection.Get().UnityOrgCache.AddEntries(genesisOrgIds, slugs);
         }
 
+        RepositoryInfo IPlasticAPI.GetRepositoryInfo(string server, string repositoryName)
+        {
+            return CmConnection.Get().GetRepositoryHandler(server).GetRepositoryInfo(repositoryName);
+        }
+
+        SecurityMember[] IPlasticAPI.GetUsers(string server, string pattern)
+        {
+            return CmConnection.Get().GetSecurityHandler(server).GetUsers(pattern);
+        }
+
+        SEID IPlasticAPI.GetSEIDFromName(string server, string name, bool isGroup)
+        {
+            return CmConnection.Get().GetSecurityHandler(server).GetSEIDFromName(name, isGroup);
+        }
+
         static readonly ILog mLog = LogManager.GetLogger("PlasticAPI");
     }
 }

@@ -175,6 +175,7 @@ namespace PlasticGui
             LblExecute,
             LblQuery,
             LoadingMainBranch,
+            LoadingUsers,
             LocateBranchEntryPrompt,
             LoginGettingAccountInformation,
             LoginPreparingCreateWorkspace,
@@ -287,6 +288,9 @@ namespace PlasticGui
             SelectAllShortcutLinux,
             SelectAllShortcutOSX,
             SelectAllShortcutWindows,
+            SelectButton,
+            SelectCollaboratorExplanation,
+            SelectCollaboratorTitle,
             SelectRepositoryLabel,
             SetAsDefaultQuery,
             ShowBranchExplorerShortcutLinux,
@@ -363,6 +367,7 @@ namespace PlasticGui
             UndoShortcutOSX,
             UndoShortcutWindows,
             UploadedIssue,
+            UsersFilterWatermark,
             VcsTrayCreateCloudWorkspaceStepCheckExistsAlready,
             VcsTrayCreateCloudWorkspaceStepCreating,
             VcsTrayCreateCloudWorkspaceStepLinking,
@@ -386,7 +391,7 @@ namespace PlasticGui
             ZoomResetMacOSShortcut,
             ZoomResetNumPadMacOSShortcut,
             ZoomResetNumPadShortcut,
-            ZoomResetShortcut
+            ZoomResetShortcut,
         }
     }
 }
