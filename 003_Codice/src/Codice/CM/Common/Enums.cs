@@ -35,6 +35,7 @@ namespace Codice.CM.Common
         enTextFile,
         enBinaryFile,
         enSymLink,
+        enNone,
     }
 
 

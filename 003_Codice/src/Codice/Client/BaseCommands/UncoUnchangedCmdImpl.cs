@@ -230,7 +230,7 @@ namespace Codice.Client.BaseCommands
         /// </summary>
         static bool IsChangedCheckout(WorkspaceInfo wkInfo, ChangeInfo changed)
         {
-            if (changed.RevInfo.Type != RevisionInfo.RevisionType.Directory)
+            if (changed.RevInfo.Type != EnumRevisionType.enDirectory)
             {
                 return ChangedFileChecker.IsChangedFsNode(
                     changed.WkLocalInfo,

@@ -4,7 +4,8 @@ namespace Codice.CM.Client.Differences
     {
         Added,
         Removed,
-        Replaced
+        Replaced,
+        Unchanged
     }
 
     public enum FileConflictTypes

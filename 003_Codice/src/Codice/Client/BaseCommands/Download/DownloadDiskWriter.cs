@@ -402,7 +402,7 @@ namespace Codice.Client.BaseCommands.Download
                     // segments can arrive in any order. Other files append, with bLastSegment
                     // marking the end.
                     info.bWritten = info.IsBigFile ?
-                        writer.WritePartialOnOffset((long)numSegment * BaseConstants.MAX_FRAGMET_SIZE, data, dataLen) :
+                        writer.WritePartialOnOffset((long)numSegment * BaseServices.MAX_FRAGMET_SIZE, data, dataLen) :
                         writer.Append(data, dataLen, bLastSegment);
                 }
                 finally
@@ -416,7 +416,7 @@ namespace Codice.Client.BaseCommands.Download
                 // plus 2.
                 if (bWriteSymlinkUnicodeBom && info.bCalculateFileInfo)
                 {
-                    info.SetLocalFileHash(FileInfoOperation.CalcHashInfo(
+                    info.SetLocalFileHash(BaseServices.CalcHashInfo(
                         info.outputfile, false, info.HashInfo.HashAlgorithm));
 
                     info.SetLocalFileSize(SymlinkUnicodeBom.Length + dataLen);

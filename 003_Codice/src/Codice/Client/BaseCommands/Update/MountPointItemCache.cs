@@ -73,7 +73,8 @@ namespace Codice.Client.BaseCommands.Update
                     new object[] { itemPath, itemOverwritePath });
 
                 // Anything that is not a plain file is reported as a directory.
-                bool bIsDirectory = (node.RevInfo.Type != RevisionInfo.FileType.File);
+                bool bIsDirectory = (node.RevInfo.Type != EnumRevisionType.enTextFile &&
+                    node.RevInfo.Type != EnumRevisionType.enBinaryFile);
 
                 mUpdateData.Report.AddErrorLine(
                     BuildUpdateReport.ExceptionError(

@@ -14,5 +14,6 @@ namespace Codice.Client.Commands.Merge
         MergeResult XlinkMergeResult { get; set; }
         MergeResult XlinkMergeSubSetResult { get; set; }
         MergeConflictArray ResolvedConflicts { get; set; }
+        bool IsCopyMerge { get; }
     }
 }
