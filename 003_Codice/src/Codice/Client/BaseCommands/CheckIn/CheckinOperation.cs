@@ -53,6 +53,15 @@ namespace Codice.Client.BaseCommands.CheckIn
         {
             mStatus = EnumCheckinStatus.Started;
 
+            // A directory given to check in stands for the changes below it.
+            if (CheckinGenericOperation.IsFlagActive(
+                    checkinParams.flags, CheckinFlags.CheckinDirectoryChildren) &&
+                !CheckinGenericOperation.IsFlagActive(
+                    checkinParams.flags, CheckinFlags.CheckinNotRecursive))
+            {
+                checkinParams.flags |= CheckinFlags.Recurse;
+            }
+
             bool bShelve = CheckinGenericOperation.IsFlagActive(
                 checkinParams.flags, CheckinFlags.Shelve);
             bool bRunTriggers = !CheckinGenericOperation.IsFlagActive(
