@@ -31,7 +31,13 @@ namespace Codice.CM.Common
             CalculateString = None,
             Binary = UseBinary,
             BinaryHash = UseBinary,
-            ForceHashV1 = FailIfXxHash128OrNewer
+            ForceHashV1 = FailIfXxHash128OrNewer,
+
+            // Names the tray's workspace content file (001 Node.cs) uses: contents up to
+            // version 3 stored the string form, later ones the binary form that carries the
+            // hash algorithm byte.
+            Default = None,
+            ExtendedRevisionType = UseBinary
         }
 
         public static void Serialize(HashInfo hashInfo, Options options, PlasticBinaryWriter writer)
