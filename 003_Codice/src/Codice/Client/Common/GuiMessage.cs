@@ -1,6 +1,5 @@
 using System;
 
-using Codice.Client.Common.Locks;
 using Codice.CM.Common;
 
 namespace Codice.Client.Common
