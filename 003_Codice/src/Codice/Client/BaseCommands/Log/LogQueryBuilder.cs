@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 
+using Codice.Client.Common;
 using Codice.CM.Common;
 
 namespace Codice.Client.BaseCommands.Log
