@@ -85,7 +85,7 @@ namespace Codice.CM.Common.Serialization
             mData.Insert(index, value);
         }
 
-        void IList.Remove(object value)
+        public void Remove(object value)
         {
             mData.Remove(value);
         }

@@ -6,6 +6,7 @@ using Codice.CM.Common.Serialization;
 using Codice.Client.Common;
 using Codice.Utils;
 using Codice.Utils.Buffers;
+using static Codice.Client.BaseCommands.BaseServices;
 
 namespace Codice.Client.BaseCommands.Download
 {
@@ -402,7 +403,7 @@ namespace Codice.Client.BaseCommands.Download
                     // segments can arrive in any order. Other files append, with bLastSegment
                     // marking the end.
                     info.bWritten = info.IsBigFile ?
-                        writer.WritePartialOnOffset((long)numSegment * BaseConstants.MAX_FRAGMET_SIZE, data, dataLen) :
+                        writer.WritePartialOnOffset((long)numSegment * BaseServices.MAX_FRAGMET_SIZE, data, dataLen) :
                         writer.Append(data, dataLen, bLastSegment);
                 }
                 finally
@@ -416,7 +417,7 @@ namespace Codice.Client.BaseCommands.Download
                 // plus 2.
                 if (bWriteSymlinkUnicodeBom && info.bCalculateFileInfo)
                 {
-                    info.SetLocalFileHash(FileInfoOperation.CalcHashInfo(
+                    info.SetLocalFileHash(BaseServices.CalcHashInfo(
                         info.outputfile, false, info.HashInfo.HashAlgorithm));
 
                     info.SetLocalFileSize(SymlinkUnicodeBom.Length + dataLen);

@@ -259,7 +259,7 @@ namespace Codice.Client.BaseCommands.Merge
         /// </summary>
         static bool ShouldRunUpdateTriggers(MergeResult mergeResult)
         {
-            return mergeResult.ResultStatus == MergeResultStatus.Ok &&
+            return mergeResult.ResultStatus == MergeResultStatus.AncestorCalculated &&
                    mergeResult.AncestorCsetIds != null &&
                    mergeResult.AncestorCsetIds.Length != 0;
         }
@@ -1146,7 +1146,7 @@ namespace Codice.Client.BaseCommands.Merge
 
                     DiffChanged diff = new DiffChanged(
                         dstTreeNode.RevInfo, fileConflict.Src.ItemFSProtection, wkPath,
-                        wkTreeNode.RevInfo.ItemId, Difference.DiffNodeStatus.Conflicted);
+                        wkTreeNode.RevInfo.ItemId, Difference.DiffNodeStatus.Changed);
 
                     return new FileConflict(fileConflict.Src, diff);
                 }

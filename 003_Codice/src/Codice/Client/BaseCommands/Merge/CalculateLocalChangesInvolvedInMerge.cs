@@ -24,7 +24,7 @@ namespace Codice.Client.BaseCommands.Merge
             if (localChanges == null || localChanges.Count == 0)
                 return involvedChanges;
 
-            if (mergeResult.ResultStatus != MergeResult.Status.Success)
+            if (mergeResult.ResultStatus != MergeResultStatus.AncestorCalculated)
                 return involvedChanges;
 
             if (mergeResult.ResultConflicts == null ||

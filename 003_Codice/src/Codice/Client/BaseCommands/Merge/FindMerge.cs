@@ -9,6 +9,8 @@ using Codice.CM.Common.Tree;
 using Codice.Client.Commands;
 using Codice.Client.Commands.Merge;
 using Codice.Client.Commands.Tree;
+using Codice.Client.Common;
+using Codice.Client.GameUI.Merge;
 
 namespace Codice.Client.BaseCommands.Merge
 {

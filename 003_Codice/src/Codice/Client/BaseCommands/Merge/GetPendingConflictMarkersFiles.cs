@@ -31,7 +31,7 @@ namespace Codice.Client.BaseCommands.Merge
             if (pendingConflictsByMount.Count == 0)
                 return result;
 
-            List<MountPointWithPath> mountPoints =
+            IList<MountPointWithPath> mountPoints =
                 WorkspaceTreeCache.GetWorkspaceTree(wkInfo).GetMountPoints();
 
             foreach (MountPointWithPath mount in mountPoints)

@@ -1,4 +1,5 @@
 using Codice.CM.Common;
+using Codice.Client.GameUI.Merge;
 
 using Codice.Utils;
 

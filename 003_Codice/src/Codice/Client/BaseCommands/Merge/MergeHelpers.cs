@@ -642,31 +642,31 @@ namespace Codice.Client.BaseCommands.Merge
         public void ReplacedItem(object item, long revisionId)
         {
             mMergeChanges.Add(new MergeChange(
-                item, revisionId, MergeChangeType.ObjectReplaced));
+                item, revisionId, MergeChangeType.Replaced));
         }
 
         public void MergedItem(object item, long revisionId)
         {
             mMergeChanges.Add(new MergeChange(
-                item, revisionId, MergeChangeType.Merge));
+                item, revisionId, MergeChangeType.Merged));
         }
 
         public void MovedItem(object item, long revisionId)
         {
             mMergeChanges.Add(new MergeChange(
-                item, revisionId, MergeChangeType.Move));
+                item, revisionId, MergeChangeType.Moved));
         }
 
         public void DeletedItem(object item, long revisionId)
         {
             mMergeChanges.Add(new MergeChange(
-                item, revisionId, MergeChangeType.DeleteContent));
+                item, revisionId, MergeChangeType.Deleted));
         }
 
         public void AddedItem(Guid guid)
         {
             mMergeChanges.Add(new MergeChange(
-                guid, MergeChangeType.Add));
+                guid, MergeChangeType.Added));
         }
 
         internal void ModifiedXlinks(IList<ClientXlink> clientXlinks)

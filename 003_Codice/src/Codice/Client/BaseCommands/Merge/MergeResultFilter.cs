@@ -8,6 +8,7 @@ using Codice.CM.Common.Serialization;
 
 using Codice.Client.Commands.Merge;
 using Codice.Client.Common;
+using Codice.Client.GameUI.Merge;
 
 namespace Codice.Client.BaseCommands.Merge
 {

@@ -59,7 +59,7 @@ namespace Codice.Client.BaseCommands.Merge
             if (itemsToUnload.Count == 0)
                 return;
 
-            WorkspaceTreeNode mountNode = wkTreeHandler.GetMountPointFromId(
+            MountPointWithPath mountNode = wkTreeHandler.GetMountPointFromId(
                 wkInfo, mount.Id, false);
 
             if (mountNode == null)
@@ -142,7 +142,7 @@ namespace Codice.Client.BaseCommands.Merge
                     || conflict.HasDestinationResolution())
                     continue;
 
-                if (conflict.SrcDiff.Status != (Difference.Types.Status.Added))
+                if (conflict.SrcDiff.Status != (Difference.DiffNodeStatus.Added))
                     continue;
 
                 result.Add(conflict.SrcDiff);

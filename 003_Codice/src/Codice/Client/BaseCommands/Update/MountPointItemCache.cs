@@ -72,8 +72,7 @@ namespace Codice.Client.BaseCommands.Update
                     "DUPLICATED_ITEM_ON_WK",
                     new object[] { itemPath, itemOverwritePath });
 
-                // Anything that is not a plain file is reported as a directory.
-                bool bIsDirectory = (node.RevInfo.Type != RevisionInfo.FileType.File);
+                bool bIsDirectory = (node.RevInfo.Type == EnumRevisionType.enDirectory);
 
                 mUpdateData.Report.AddErrorLine(
                     BuildUpdateReport.ExceptionError(

@@ -357,8 +357,8 @@ namespace Codice.Client.BaseCommands.Update
             if (rev1.Type == rev2.Type)
                 return true;
 
-            // Any type change into a directory, or out of enNone, is incompatible.
-            if (rev1.Type == EnumRevisionType.enNone ||
+            // Any type change into or out of a directory is incompatible.
+            if (rev1.Type == EnumRevisionType.enDirectory ||
                 rev2.Type == EnumRevisionType.enDirectory)
             {
                 return false;

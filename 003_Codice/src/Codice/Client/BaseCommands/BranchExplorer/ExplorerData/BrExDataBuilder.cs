@@ -423,7 +423,9 @@ namespace Codice.Client.BaseCommands.BranchExplorer.ExplorerData
                     GetHierarchyLevel(name),
                     GetBranchName.FromFullBranchName(name),
                     DataSetReader.GetLong("BRPARENT", row),
-                    DataSetReader.GetLong("HEADCS", row));
+                    DataSetReader.GetLong("HEADCS", row),
+                    null,
+                    false);
 
                 return branch;
             }
@@ -460,7 +462,7 @@ namespace Codice.Client.BaseCommands.BranchExplorer.ExplorerData
                     DataSetReader.GetDate("DTIMESTAMP", row),
                     repInfo,
                     DataSetReader.GetLong("FIDBRANCH", row),
-                    new SEID(DataSetReader.GetString("SEIDDATA", row)),
+                    new SEID(DataSetReader.GetString("SEIDDATA", row), false),
                     DataSetReader.GetLong("IPARENTID", row));
 
                 return changeset;

@@ -628,7 +628,7 @@ namespace Codice.Client.BaseCommands.BranchExplorer.ExplorerTree
                 // The rebuilt source info carries only name and server; its id and guid are fixed
                 // invalid or empty values.
                 RepositoryInfo srcInfo =  new RepositoryInfo(RepId.Invalid,
-                    originalName, originalServer, Guid.Empty, RepositoryType.Distributed);
+                    originalName, originalServer, Guid.Empty, RepositoryType.VCS);
 
                 BrExObject.ObjSerializationBuilder.FillBrExObject(
                     output,

@@ -291,7 +291,7 @@ namespace Codice.Client.BaseCommands.Merge.ApplyMergeOperations
             if (node.RevInfo == null)
                 return new Dictionary<object, object>();
 
-            if (node.RevInfo.Type != RevisionInfoType.DirectoryGuid)
+            if (node.RevInfo.Type != EnumRevisionType.enDirectory)
                 return new Dictionary<object, object>();
 
             return treeHandler.GetLoadedItems(wkInfo, mount);
@@ -384,7 +384,7 @@ namespace Codice.Client.BaseCommands.Merge.ApplyMergeOperations
 
             // A directory rebuilt from its parent revision still has to be checked out so its
             // restored contents show up as changes.
-            if (revInfoToDownload.Type != RevisionInfoType.DirectoryGuid)
+            if (revInfoToDownload.Type != EnumRevisionType.enDirectory)
                 return;
 
             AddPathToCheckout(path, info);

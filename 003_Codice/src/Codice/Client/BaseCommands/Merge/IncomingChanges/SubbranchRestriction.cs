@@ -10,7 +10,7 @@ namespace Codice.Client.BaseCommands.Merge.IncomingChanges
             if (result == null)
                 return;
 
-            if (result.ResultStatus != MergeResultStatus.Ok)
+            if (result.ResultStatus != MergeResultStatus.AncestorCalculated)
                 return;
 
             // Accepted only when there is exactly one common ancestor and it is the destination

@@ -180,7 +180,7 @@ namespace Codice.Client.BaseCommands.Merge.MergeTo
                 -1,
                 copied.Path,
                 copied.ParentItemId,
-                Difference.DiffNodeStatus.Modified);
+                Difference.DiffNodeStatus.Changed);
 
             IntermediateFileConflict result = new IntermediateFileConflict(copied, modifiedResult);
 
@@ -217,7 +217,7 @@ namespace Codice.Client.BaseCommands.Merge.MergeTo
                 if (!IsShelveFileRevision(fileConflict.Src.RevInfo))
                     continue;
 
-                copiedToPromote.Add(fileConflict.Src);
+                copiedToPromote.Add((DiffChanged)fileConflict.Src);
             }
         }
 

@@ -39,7 +39,7 @@ namespace Codice.Client.BaseCommands.Merge.MergeTo
                     conflict.Dst.ItemFSProtection,
                     conflict.Dst.Path,
                     conflict.Dst.ParentItemId,
-                    Difference.DiffNodeStatus.Modified,
+                    Difference.DiffNodeStatus.Changed,
                     conflict.Dst.Xlink,
                     conflict.Dst.BaseItemFSProtection);
             }
@@ -66,7 +66,7 @@ namespace Codice.Client.BaseCommands.Merge.MergeTo
                 conflict.Src.ItemFSProtection,
                 conflict.Src.Path,
                 conflict.Src.ParentItemId,
-                Difference.DiffNodeStatus.Modified,
+                Difference.DiffNodeStatus.Changed,
                 conflict.Src.Xlink,
                 conflict.Src.BaseItemFSProtection);
         }
