@@ -6,6 +6,7 @@ using Codice.CM.Common.Serialization;
 using Codice.Client.Common;
 using Codice.Utils;
 using Codice.Utils.Buffers;
+using static Codice.Client.BaseCommands.BaseServices;
 
 namespace Codice.Client.BaseCommands.Download
 {
