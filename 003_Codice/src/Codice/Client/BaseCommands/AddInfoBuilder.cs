@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 
+using Codice.Client.BaseCommands.Config;
 using Codice.Client.Commands;
 using Codice.Client.Common;
 using Codice.CM.Common;

@@ -1,6 +1,7 @@
 using Codice.Client.BaseCommands.Merge;
 using Codice.CM.Common;
 using Codice.Client.Common;
+using Codice.Client.GameUI.Merge;
 
 namespace Codice.Client.BaseCommands
 {

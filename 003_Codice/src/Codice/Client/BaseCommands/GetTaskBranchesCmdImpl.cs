@@ -73,7 +73,7 @@ namespace Codice.Client.BaseCommands
 
                 foreach (BranchInfo br in branches)
                 {
-                    string branchName = Codice.Client.Common.GetBranchName.FromFullBranchName(br.Name).ToLower();
+                    string branchName = Codice.Client.GetBranchName.FromFullBranchName(br.Name).ToLower();
                     // The name is lower-cased before this check, so a prefix holding upper-case
                     // letters never matches.
                     if(!branchName.StartsWith(taskPrefix))

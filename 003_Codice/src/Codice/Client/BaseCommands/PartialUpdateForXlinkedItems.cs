@@ -15,6 +15,7 @@ using Codice.CM.Common.Update.Partial;
 using Codice.CM.Interfaces;
 using Codice.CM.WorkspaceServer;
 using Codice.CM.WorkspaceServer.DataStore.Configuration;
+using Codice.CM.WorkspaceServer.Tree;
 using Codice.CM.WorkspaceServer.Tree.GameUI;
 
 namespace Codice.Client.BaseCommands

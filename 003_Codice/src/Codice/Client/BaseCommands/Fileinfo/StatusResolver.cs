@@ -1,3 +1,4 @@
+using Codice.Client.Commands;
 using Codice.Client.Commands.Tree;
 using Codice.Client.Common;
 using Codice.CM.Common;
