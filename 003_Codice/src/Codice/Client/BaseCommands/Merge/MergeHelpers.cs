@@ -677,7 +677,7 @@ namespace Codice.Client.BaseCommands.Merge
             foreach(var xlink in clientXlinks)
             {
                 // Xlinks don't have a revid or an itemId, and
-                // ObjectReplaced just needs the GUID to be tracked
+                // Replaced just needs the GUID to be tracked
                 ReplacedItem(xlink.GUID, -1);
             }
         }

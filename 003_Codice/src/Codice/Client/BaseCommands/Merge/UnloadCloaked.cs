@@ -142,7 +142,7 @@ namespace Codice.Client.BaseCommands.Merge
                     || conflict.HasDestinationResolution())
                     continue;
 
-                if (conflict.SrcDiff.Status != (Difference.DiffNodeStatus.Added))
+                if (conflict.SrcDiff.Status != Difference.DiffNodeStatus.Added)
                     continue;
 
                 result.Add(conflict.SrcDiff);

@@ -72,7 +72,9 @@ namespace Codice.Client.BaseCommands.Update
                     "DUPLICATED_ITEM_ON_WK",
                     new object[] { itemPath, itemOverwritePath });
 
-                bool bIsDirectory = (node.RevInfo.Type == EnumRevisionType.enDirectory);
+                // Anything that is not a plain file is reported as a directory.
+                bool bIsDirectory = (node.RevInfo.Type != EnumRevisionType.enTextFile &&
+                    node.RevInfo.Type != EnumRevisionType.enBinaryFile);
 
                 mUpdateData.Report.AddErrorLine(
                     BuildUpdateReport.ExceptionError(
