@@ -622,7 +622,7 @@ namespace Codice.Client.Cm.Commands
 
             foreach (var lockInfo in locks)
             {
-                BaseCommandsLocalization.Name statusName = lockInfo.Status == LockInfo.LockStatus.Unlocked
+                BaseCommandsLocalization.Name statusName = lockInfo.Status == LockInfo.LockStatus.Retained
                     ? BaseCommandsLocalization.Name.SMART_LOCK_STATUS_UNLOCKED
                     : BaseCommandsLocalization.Name.SMART_LOCK_STATUS_LOCKED;
 

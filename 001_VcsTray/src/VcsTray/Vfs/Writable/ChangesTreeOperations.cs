@@ -86,7 +86,7 @@ namespace VcsTray.Vfs.Writable
             TreeChangedNode result = new TreeChangedNode(
                 node.Name,
                 controlled == null ? null : controlled.RevInfo,
-                TreeNodeStatus.Unknown);
+                TreeNodeStatus.Normal);
 
             if (controlled != null && controlled.Xlink != null)
                 result.Xlink = controlled.Xlink;

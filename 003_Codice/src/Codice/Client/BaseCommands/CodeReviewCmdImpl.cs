@@ -98,9 +98,9 @@ namespace Codice.Client.BaseCommands
             //...and then we add the new one
             rh.AddReviewer(repInfo.Id, reviewId, newAssignee);
 
-            // A newly added reviewer is left without a status update when the new status is
-            // Unassigned.
-            if (newStatus != CodeReviewStatus.Unassigned)
+            // A newly added reviewer is left without a status update when no status was given
+            // (zero, the initial UnderReview).
+            if (newStatus != CodeReviewStatus.UnderReview)
             {
                 //finally update the status of the new reviewer, if needed
                 rh.LegacyUpdateReviewer(

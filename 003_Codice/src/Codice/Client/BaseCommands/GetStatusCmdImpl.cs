@@ -452,7 +452,7 @@ namespace Codice.Client.BaseCommands
                 if ((flags & GetStatusModifiers.WithChangedInfo) != GetStatusModifiers.WithChangedInfo)
                     return false;
 
-                if (wkTreeNode.RevInfo.Type == Codice.CM.Common.RevisionType.Dir)
+                if (wkTreeNode.RevInfo.Type == Codice.CM.Common.EnumRevisionType.enDirectory)
                     return false;
 
                 return ChangedFileChecker.IsChanged(wkTreeNode.LocalInfo, path, false, false);
