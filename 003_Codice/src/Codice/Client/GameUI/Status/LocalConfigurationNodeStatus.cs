@@ -66,9 +66,9 @@ namespace Codice.Client.GameUI.Status
 
         internal void AddLockInfo(LockInfo.LockStatus lockStatus, string lockOwnerName)
         {
-            // Only a lock sealed to the current user sets Locked; every other lock status sets
-            // Retained, and the owner name is kept either way.
-            mStatus |= ((lockStatus == LockInfo.LockStatus.SealedToMe) ?
+            // A Locked lock sets Locked, a Retained one sets Retained; the owner name is kept
+            // either way.
+            mStatus |= ((lockStatus == LockInfo.LockStatus.Locked) ?
                 Statuses.Locked : Statuses.Retained);
             mLockOwnerName = lockOwnerName;
         }
