@@ -1,4 +1,4 @@
-namespace Codice.Client.Common
+namespace Codice.Client
 {
     /// <summary>
     /// The short name of a branch: the last part of its full name ("/main/task001" gives
