@@ -235,12 +235,12 @@ namespace VcsTray.CloudDrive
         /// </summary>
         internal struct UploadStatus
         {
-            internal readonly CheckinOperation CheckinOperation;
+            internal readonly IPartialCheckinOperation CheckinOperation;
             internal readonly CheckinProgress CheckinProgress;
             internal readonly ProgressData ProgressData;
 
             internal UploadStatus(
-                CheckinOperation checkinOperation, 
+                IPartialCheckinOperation checkinOperation, 
                 CheckinProgress checkinProgress, 
                 ProgressData progressData)
             {
@@ -375,7 +375,7 @@ namespace VcsTray.CloudDrive
                 }
             }
 
-            internal void SetUploadingStage(CheckinOperation checkinOperation, CheckinProgress checkinProgress)
+            internal void SetUploadingStage(IPartialCheckinOperation checkinOperation, CheckinProgress checkinProgress)
             {
                 lock (mSyncLock)
                 {
