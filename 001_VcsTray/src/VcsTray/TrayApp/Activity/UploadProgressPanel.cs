@@ -126,15 +126,15 @@ namespace VcsTray.TrayApp.Activity
         {
             switch (status)
             {
-                case CheckinProgress.CheckinStatus.Waiting:
+                case CheckinProgress.CheckinStatus.Starting:
                     return "Waiting to sync";
-                case CheckinProgress.CheckinStatus.ProcessingResolvedLocks:
+                case CheckinProgress.CheckinStatus.RestoringFilePermissions:
                     return "Uploading";
-                case CheckinProgress.CheckinStatus.Checkin:
+                case CheckinProgress.CheckinStatus.Confirming:
                     return "Uploading";
                 case CheckinProgress.CheckinStatus.Uploading:
                     return "Uploading";
-                case CheckinProgress.CheckinStatus.Completed:
+                case CheckinProgress.CheckinStatus.Finished:
                     return "Upload completed";
                 default:
                     return string.Empty;
