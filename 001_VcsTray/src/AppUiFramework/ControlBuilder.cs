@@ -69,7 +69,21 @@ namespace AppUiFramework
                 return result;
             }
 
+            public static TextBlock CreateBoldTextBlock(string text)
+            {
+                TextBlock result = CreateTextBlock(text);
+                result.FontWeight = FontWeight.Bold;
+                return result;
+            }
+
+            public static void AddH4Class(TextBlock textBlock)
+            {
+                textBlock.Classes.Add("h4");
+                textBlock.FontSize = H4_FONT_SIZE;
+            }
+
             const double TITLE_FONT_SIZE = 18;
+            const double H4_FONT_SIZE = 16;
             const double EMPTY_STATE_FONT_SIZE = 16;
         }
 
@@ -204,9 +218,9 @@ namespace AppUiFramework
 
         public static class Separators
         {
-            public static Control CreateHorizontalSeparator()
+            public static Panel CreateHorizontalSeparator()
             {
-                Border result = new Border();
+                Panel result = new Panel();
                 result.Height = 1;
                 result.Margin = new Thickness(0, 5);
                 result.Background = ThemeBrushes.GetBrush(ThemeBrushes.Name.GrayLight);

@@ -4,7 +4,7 @@ namespace AppUiFramework.Theme
     {
         public enum Name
         {
-            Footer,
+            Footer1,
             SmallDetail,
             StatusText
         }
@@ -15,7 +15,7 @@ namespace AppUiFramework.Theme
             {
                 case Name.StatusText:
                     return 14;
-                case Name.Footer:
+                case Name.Footer1:
                     return 12;
                 default:
                     return 11;

@@ -1,17 +1,18 @@
 using System;
+using System.Threading.Tasks;
 
 using Avalonia.Threading;
 
 namespace AppUiFramework.Threading
 {
     /// <summary>
-    /// Queues work on the UI thread.
+    /// Queues work on the UI thread; the task ends when the work has run there.
     /// </summary>
     public static class PlasticDispatcher
     {
-        public static void InvokeAsync(Action action)
+        public static Task InvokeAsync(Action action)
         {
-            Dispatcher.UIThread.Post(action);
+            return Dispatcher.UIThread.InvokeAsync(action).GetTask();
         }
     }
 }

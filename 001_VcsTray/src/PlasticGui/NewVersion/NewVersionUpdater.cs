@@ -19,6 +19,8 @@ namespace PlasticGui.NewVersion
         {
             event Action NewVersionFound;
 
+            void Start();
+
             /// <summary>
             /// The newest version found, or null while the running one is the newest.
             /// </summary>

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Codice.Client.Commands.Merge;
+using Codice.Client.Common;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Mount;
