@@ -21,7 +21,14 @@ namespace Codice.Client.BaseCommands
             FailBecauseOfPendingChanges,
             WarnAboutPendingChanges,
             AskToShelvePendingChanges,
-            AskToShelveOrBringPendingChanges
+            AskToShelveOrBringPendingChanges,
+
+            // The names the command line reads the same actions by.
+            SwitchAllowed = Continue,
+            PendingChangesFound = WarnAboutPendingChanges,
+            PendingChangesError = FailBecauseOfPendingChanges,
+            PendingChangesFoundOnMountPoints = AskToShelvePendingChanges,
+            PendingChangesFoundOnMountPointsButCanBringChanges = AskToShelveOrBringPendingChanges
         }
 
         /// <summary>
