@@ -88,7 +88,7 @@ namespace Codice.Client.Cm.Commands
             // the remaining positions line up as source and destination.
             if (options.SourceBranch == "hydrate")
             {
-                options.FetchOptions |= FetchOptions.HydrationData;
+                options.FetchOptions |= FetchOptions.Hydrate;
                 options.SourceBranch = cla.ReadArgument();
             }
 
@@ -126,7 +126,7 @@ namespace Codice.Client.Cm.Commands
                 cla["--trtable"]);
 
             if (cla["--nodata"] != null)
-                options.FetchOptions |= FetchOptions.Metadata;
+                options.FetchOptions |= FetchOptions.NoData;
 
             options.IsPreview = cla["--preview"] != null;
 

@@ -101,7 +101,7 @@ namespace Codice.Client.Cm.Commands
             // ACLs are always included, since "--noacl" is not in the supported list. Check is
             // expected to reject that flag before it is read here.
             if (cla["--noacl"] == null)
-                options.FetchOptions |= FetchOptions.Acls;
+                options.FetchOptions |= FetchOptions.FetchAcls;
 
             options.IsPreview = cla["--preview"] != null;
 

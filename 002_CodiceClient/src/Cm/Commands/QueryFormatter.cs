@@ -87,7 +87,7 @@ namespace Codice.Client.Cm.Commands
                 new List<string> { 
                     "id", "comment", "date", "owner", "name", "parent", "repository", "repname", "repserver", "type", "changeset", "guid" });
 
-            mFormatters.Add(EnumQueryObjectType.Label,
+            mFormatters.Add(EnumQueryObjectType.Marker,
                 new List<string> { 
                     "id", "comment", "date", "owner", "name", "changeset", "repository", "repname", "repserver", "branch", "branchid" });
 
@@ -137,7 +137,7 @@ namespace Codice.Client.Cm.Commands
                     "id", "repid", "repository", "repname", "repserver",
                     "comment", "date", "owner" });
 
-            mFormatters.Add(EnumQueryObjectType.MovedRealization,
+            mFormatters.Add(EnumQueryObjectType.MoveRealization,
                 new List<string> { 
                     "id", "repid", "repository", "repname", "repserver", "owner", "itemid",
                     "srcbranch", "srcdirrevid", "srcchangeset",
@@ -194,7 +194,7 @@ namespace Codice.Client.Cm.Commands
                     return REVISION_FORMAT;
                 case EnumQueryObjectType.Branch:
                     return BRANCH_FORMAT;
-                case EnumQueryObjectType.Label:
+                case EnumQueryObjectType.Marker:
                     return MARKER_FORMAT;
                 case EnumQueryObjectType.Link:
                     return LINKENTITY_FORMAT;
@@ -214,7 +214,7 @@ namespace Codice.Client.Cm.Commands
                     return ATTRIBUTE_FORMAT;
                 case EnumQueryObjectType.RemovedRealization:
                     return REMOVEDREALIZATION_FORMAT;
-                case EnumQueryObjectType.MovedRealization:
+                case EnumQueryObjectType.MoveRealization:
                     return MOVEDREALIZATION_FORMAT;
                 case EnumQueryObjectType.ReplicationSource:
                     return REPLICATION_SOURCE_FORMAT;
@@ -269,7 +269,7 @@ namespace Codice.Client.Cm.Commands
                 case EnumQueryObjectType.Branch:
                     formatter = new BranchFormatter(repInfo, result, mFields, mDateFormat);
                     break;
-                case EnumQueryObjectType.Label:
+                case EnumQueryObjectType.Marker:
                     formatter = new MarkerFormatter(repInfo, result, mFields, mDateFormat);
                     break;
                 case EnumQueryObjectType.Link:
@@ -299,7 +299,7 @@ namespace Codice.Client.Cm.Commands
                 case EnumQueryObjectType.RemovedRealization:
                     formatter = new RemovedRealizationFormater(repInfo, wkInfo, result, mFields, mDateFormat);
                     break;
-                case EnumQueryObjectType.MovedRealization:
+                case EnumQueryObjectType.MoveRealization:
                     formatter = new MoveRealizationFormater(repInfo, wkInfo, result, mFields, mDateFormat);
                     break;
                 case EnumQueryObjectType.ReplicationSource:

@@ -89,7 +89,7 @@ namespace Codice.Client.Cm.Commands
             options.SourceBranch = cla.ReadArgument();
             if (options.SourceBranch == "hydrate")
             {
-                options.FetchOptions |= FetchOptions.HydrationData;
+                options.FetchOptions |= FetchOptions.Hydrate;
                 options.SourceBranch = cla.ReadArgument();
             }
 
@@ -121,10 +121,10 @@ namespace Codice.Client.Cm.Commands
             options.Password = cla["--password"];
 
             if (cla["--noacl"] == null)
-                options.FetchOptions |= FetchOptions.Acls;
+                options.FetchOptions |= FetchOptions.FetchAcls;
 
             if (cla["--nodata"] != null)
-                options.FetchOptions |= FetchOptions.Metadata;
+                options.FetchOptions |= FetchOptions.NoData;
 
             options.IsClone = cla["--clone"] != null;
             options.IsPreview = cla["--preview"] != null;

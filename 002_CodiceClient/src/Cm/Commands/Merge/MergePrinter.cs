@@ -365,10 +365,10 @@ namespace Codice.Client.Cm.Commands.Merge
         /// </summary>
         static string GetUnresolvedReason(EnumRevisionType fileType)
         {
-            if (fileType == EnumRevisionType.EnumRevisionType_SymbolicLink)
+            if (fileType == EnumRevisionType.enSymLink)
                 return UNRESOLVED_SYMLINK;
 
-            if (fileType == EnumRevisionType.EnumRevisionType_Directory)
+            if (fileType == EnumRevisionType.enDirectory)
                 return UNRESOLVED_RECURSIVE;
 
             return UNRESOLVED_BINARY;

@@ -884,6 +884,9 @@ namespace Codice.CM.Common
     [Serializable]
     public class ObjectInfo
     {
+        // The id of an object not yet stored (the default id of RepObjectInfo).
+        public const long NewItemId = -1;
+
         public SEID Owner;
 
         /// <summary>
@@ -1180,6 +1183,10 @@ namespace Codice.CM.Common
     [Serializable]
     public class ChangesetInfo : RepObjectInfo
     {
+        // A branch without changesets yet, and a changeset that could not be found.
+        public const long UNASSIGNED_CHANGESET = -1;
+        public const long INVALID_CHANGESET_ID = -1;
+
         public ChangesetInfo() { }
 
         public long ChangesetId;
