@@ -185,10 +185,10 @@ namespace Codice.Client.Cm.Commands
                 switch (optionValue.Trim())
                 {
                     case "asc":
-                        sortType = OrderType.ByDateAsc;
+                        sortType = OrderType.Asc;
                         break;
                     case "desc":
-                        sortType = OrderType.ByDateDesc;
+                        sortType = OrderType.Desc;
                         break;
                     default:
                         errorMessage = GetInvalidValueForOptionError("--sort", optionValue);

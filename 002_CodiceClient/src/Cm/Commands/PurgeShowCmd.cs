@@ -190,7 +190,7 @@ namespace Codice.Client.Cm.Commands
                 Server = server,
                 PurgeId = purgeId,
                 Options = isVerbose ?
-                    (PurgeReportOptions.Items | PurgeReportOptions.Revisions) :
+                    (PurgeReportOptions.IncludeItems | PurgeReportOptions.IncludeRevisions) :
                     PurgeReportOptions.None
             };
 

@@ -250,7 +250,7 @@ namespace Codice.Client.Cm.Commands.Merge
             if (strategyArg.Equals("MANUAL", System.StringComparison.InvariantCultureIgnoreCase))
                 return MergeStrategy.Manual;
             if (strategyArg.Equals("WEIGHT", System.StringComparison.InvariantCultureIgnoreCase))
-                return MergeStrategy.WEIGHT;
+                return MergeStrategy.Weight;
             return MergeStrategy.NOFASTFORWARD;
         }
     }
