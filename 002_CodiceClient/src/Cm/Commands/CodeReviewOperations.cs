@@ -372,7 +372,7 @@ namespace Codice.Client.Cm.Commands
             foreach (SEID reviewerSeidOnServer in reviewerSeidsOnServer)
             {
                 codeReviewCmdImpl.UpdateReviewer(
-                    repInfo, reviewInfo.Id, reviewerSeidOnServer, CodeReviewStatus.NotStarted, null);
+                    repInfo, reviewInfo.Id, reviewerSeidOnServer, CodeReviewStatus.UnderReview, null);
             }
         }
 
@@ -871,14 +871,14 @@ namespace Codice.Client.Cm.Commands
         }
 
         /// <summary>
-        /// Empty input defaults to InProgress. The zero value is rejected even if typed by name or
+        /// Empty input defaults to Open. The zero value is rejected even if typed by name or
         /// as "0", because zero means "no change" to callers. Enum.TryParse also accepts numeric
         /// strings, so any non-zero number, even undefined, passes.
         /// </summary>
         static MergeRequestStatus GetMergeRequestStatus(string value)
         {
             if (string.IsNullOrEmpty(value))
-                return MergeRequestStatus.InProgress;
+                return MergeRequestStatus.Open;
 
             MergeRequestStatus status;
             if (Enum.TryParse(value, true, out status) && status != 0)

@@ -100,20 +100,20 @@ namespace Codice.Client.Cm.Commands
             userPerms.UserName = AclSeidName.GetPrintableSeidName(
                 server, entry.Seid);
 
-            if (entry.Perm.Granted != Permissions.None)
+            if (entry.Perm.Granted != 0)
                 userPerms.Allowed = GetString(
                     ClientPermissions.GetPermissionNames(entry.Perm.Granted));
 
-            if (entry.Perm.Denied != Permissions.None)
+            if (entry.Perm.Denied != 0)
                 userPerms.Denied = GetString(
                     ClientPermissions.GetPermissionNames(entry.Perm.Denied));
 
-            if (entry.Perm.OverrideGranted != Permissions.None)
+            if (entry.Perm.OverrideGranted != 0)
                 userPerms.OverrideAllowed = GetString(
                     ClientPermissions.GetPermissionNames(
                         entry.Perm.OverrideGranted));
 
-            if (entry.Perm.OverrideDenied != Permissions.None)
+            if (entry.Perm.OverrideDenied != 0)
                 userPerms.OverrideDenied = GetString(
                     ClientPermissions.GetPermissionNames(
                         entry.Perm.OverrideDenied));
