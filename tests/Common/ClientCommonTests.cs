@@ -30,6 +30,12 @@ namespace Codice.Tests.Common
                 EncodingManager.GetEncodingType(new byte[] { 0x41, 0xC3, 0xA1 }));
             Assert.Equal(EncodingType.None,
                 EncodingManager.GetEncodingType(new byte[] { 0x41, 0xC3, 0x41 }));
+            Assert.Equal(EncodingType.Utf7,
+                EncodingManager.GetEncodingType(new byte[] { 0x2B, 0x2F, 0x76, 0x38, 0x41 }));
+            Assert.Equal(EncodingType.None,
+                EncodingManager.GetEncodingType(new byte[] { 0x2B, 0x2F, 0x78, 0x38, 0x41 }));
+            Assert.Equal(EncodingType.None,
+                EncodingManager.GetEncodingType(new byte[] { 0x2B, 0x2F, 0x76 }));
         }
 
         [Fact]

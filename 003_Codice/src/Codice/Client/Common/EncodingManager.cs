@@ -423,11 +423,9 @@ namespace Codice.Client.Common
                     return EncodingType.Utf16LittleEndian;
             }
 
-            // 3 bytes
+            // 3 bytes (the UTF-7 mark takes 4)
             if (dataLength == 3)
             {
-                if (IsUtf7BOM(data))
-                    return EncodingType.Utf7;
                 if (IsUtf8BOM(data))
                     return EncodingType.Utf8WithBom;
             }
@@ -455,14 +453,14 @@ namespace Codice.Client.Common
         }
 
         /// <summary>
-        /// Matches a leading 2B with UTF-7 tail bytes; the fourth byte must be 38, 39, 2B or 2F.
+        /// Matches 2B 2F 76 followed by 38, 39, 2B or 2F.
         /// </summary>
         static bool IsUtf7BOM(byte[] data)
         {
             if (data[0] != 0x2B)
                 return false;
 
-            if (data[1] != 0x2F && data[2] != 0x76)
+            if (data[1] != 0x2F || data[2] != 0x76)
                 return false;
 
             return data[3] == 0x38 ||
