@@ -264,8 +264,7 @@ namespace Codice.Client.Common.FsNodeReaders
 
         static FsNode BuildFsNode(string name, ref Stat stat)
         {
-            // Here the node is visible when the UW mode bit is clear. The Mac reader uses the
-            // opposite test.
+            // Read-only when the owner-write (UW) mode bit is clear.
             bool bIsVisible = !stat.HasFlagEnabled(Mode.UW);
 
             return new FsNode(

@@ -35,9 +35,8 @@ namespace Codice.Client.Common.FsNodeReaders
                 if (child.IsDirectory && WkChecker.IsWkConfigDir(child.Name))
                     continue;
 
-                // Here the node is visible when the UW bit is set, which is the inverse of the
-                // Linux fts reader.
-                bool bIsVisible = (child.Mode & (int)Mode.UW) == (int)Mode.UW;
+                // Read-only when the owner-write (UW) bit is clear, as in the Linux fts reader.
+                bool bIsVisible = (child.Mode & (int)Mode.UW) != (int)Mode.UW;
 
                 // Names are normalized to the decomposed Unicode form (FormD) before they are
                 // compared or cached.
