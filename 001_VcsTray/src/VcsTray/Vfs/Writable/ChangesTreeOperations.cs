@@ -36,7 +36,7 @@ namespace VcsTray.Vfs.Writable
             mContent.InitializeChangesTree(null);
         }
 
-        protected internal override TreeChangedNode GetCurrentChangesTree()
+        protected override TreeChangedNode GetCurrentChangesTree()
         {
             if (!mContent.HasChangesTree())
                 mContent.InitializeChangesTree(
@@ -86,7 +86,7 @@ namespace VcsTray.Vfs.Writable
             TreeChangedNode result = new TreeChangedNode(
                 node.Name,
                 controlled == null ? null : controlled.RevInfo,
-                TreeNodeStatus.Unknown);
+                TreeNodeStatus.Normal);
 
             if (controlled != null && controlled.Xlink != null)
                 result.Xlink = controlled.Xlink;

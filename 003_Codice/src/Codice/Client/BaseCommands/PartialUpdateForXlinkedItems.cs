@@ -16,6 +16,7 @@ using Codice.CM.Interfaces;
 using Codice.CM.WorkspaceServer;
 using Codice.CM.WorkspaceServer.DataStore.Configuration;
 using Codice.CM.WorkspaceServer.Tree.GameUI;
+using Codice.CM.WorkspaceServer.Tree;
 
 namespace Codice.Client.BaseCommands
 {

@@ -66,8 +66,8 @@ namespace Codice.Client.GameUI.Status
 
         internal void AddLockInfo(LockInfo.LockStatus lockStatus, string lockOwnerName)
         {
-            // A Locked lock sets Locked, a Retained one sets Retained; the owner name is kept
-            // either way.
+            // Only a held lock sets Locked; every other lock status sets Retained, and the owner
+            // name is kept either way.
             mStatus |= ((lockStatus == LockInfo.LockStatus.Locked) ?
                 Statuses.Locked : Statuses.Retained);
             mLockOwnerName = lockOwnerName;
