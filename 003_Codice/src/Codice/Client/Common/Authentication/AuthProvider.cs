@@ -13,7 +13,7 @@ namespace Codice.Client.Common.Authentication
     /// </summary>
     public class AuthProvider
     {
-        public enum ProviderType { Email, UnityId, Google, SSO, OpenID }
+        public enum ProviderType { Email, UnityId, Google, SSO, OpenID, BasicOnPremise }
 
         public readonly string Server;
         public readonly ProviderType Type;

@@ -18,7 +18,8 @@ namespace Codice.Client.Common.Connection
         public enum Reason
         {
             ConnectToServer,
-            ResolveCloudRegion
+            ResolveCloudRegion,
+            InvalidCredentials
         }
 
         /// <summary>
