@@ -111,6 +111,6 @@ namespace VcsTray.Vfs
         /// </summary>
         static short GetShort(string[] args, int index) { return index < args.Length ? short.Parse(args[index]) : short.Parse(null); }
 
-        static Guid GetGuid(string[] args, int index) { return index < args.Length ? Guid.Parse(args[index]) : Guid.Parse(null); }
+        static Guid GetGuid(string[] args, int index) { return index < args.Length ? Guid.Parse(args[index]) : Guid.Parse((string)null); }
     }
 }
