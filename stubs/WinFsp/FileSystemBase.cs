@@ -37,6 +37,15 @@ namespace Fsp
         /// Maps a Win32 error code to an NTSTATUS in the way Windows does for codes with no
         /// NTSTATUS of their own: facility Win32, severity error.
         /// </summary>
+        /// <summary>
+        /// The process that made the operation being served. Nothing is ever mounted by this
+        /// stand-in, so no operation is served: 0.
+        /// </summary>
+        public static Int32 GetOperationProcessId()
+        {
+            return 0;
+        }
+
         public static Int32 NtStatusFromWin32(UInt32 error)
         {
             if (error == 0)

@@ -64,7 +64,7 @@ namespace VcsTray.CloudDrive.Welcome
                 GetCredentialsFromState.Build(
                     string.Empty,
                     currentSessionId,
-                    Codice.CM.Common.SEIDWorkingMode.BELBENEX,
+                    Codice.CM.Common.SEIDWorkingMode.SSOWorkingMode,
                     restApi));
 
             mSignInWithUnityButton.Margin = new Avalonia.Thickness(0, 15);

@@ -18,12 +18,12 @@ public class SaveConfiguration : ISaveConfiguration
 
     void ISaveConfiguration.WriteToProfilesConf(string server, string user)
     {
-        ProfilesConfig.SaveProfile(server, SEIDWorkingMode.OAuthType, user, string.Empty);
+        ProfilesConfig.SaveProfile(server, SEIDWorkingMode.SSOWorkingMode, user, string.Empty);
     }
 
     void ISaveConfiguration.WriteToClientConf(string server, string user)
     {
         ConfigurationActions.SaveClientConfig(
-            server, SEIDWorkingMode.OAuthType, user, string.Empty);
+            server, SEIDWorkingMode.SSOWorkingMode, user, string.Empty);
     }
 }

@@ -7,5 +7,10 @@ namespace Codice.Client.Common.Threading
         Exception Exception { get; }
 
         void Execute(Action threadOperationDelegate, Action afterOperationDelegate);
+
+        void Execute(
+            Action threadOperationDelegate,
+            Action afterOperationDelegate,
+            Action uiOperationDelegate);
     }
 }

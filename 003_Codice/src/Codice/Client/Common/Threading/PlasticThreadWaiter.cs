@@ -7,7 +7,8 @@ namespace Codice.Client.Common.Threading
 {
     /// <summary>
     /// Runs an operation on a background thread; the after-operation runs on a tick of the timer
-    /// once the thread ends (with no timer builder: on the calling thread, after the operation).
+    /// once the thread ends (with no timer builder: on the calling thread, after the operation);
+    /// the UI operation, if given, runs on each tick while the thread still works.
     /// </summary>
     internal class PlasticThreadWaiter : IThreadWaiter
     {
@@ -31,6 +32,14 @@ namespace Codice.Client.Common.Threading
 
         public void Execute(Action threadOperationDelegate, Action afterOperationDelegate)
         {
+            Execute(threadOperationDelegate, afterOperationDelegate, null);
+        }
+
+        public void Execute(
+            Action threadOperationDelegate,
+            Action afterOperationDelegate,
+            Action uiOperationDelegate)
+        {
             if (mTimerBuilder == null)
             {
                 Run(threadOperationDelegate);
@@ -39,6 +48,7 @@ namespace Codice.Client.Common.Threading
             }
 
             mAfterOperationDelegate = afterOperationDelegate;
+            mUiOperationDelegate = uiOperationDelegate;
             mThread = new Thread(() => Run(threadOperationDelegate));
             mThread.IsBackground = true;
             mTimer = mTimerBuilder.Get(mbModalMode, mTimerIntervalMilliseconds, OnTimerTick);
@@ -63,7 +73,11 @@ namespace Codice.Client.Common.Threading
         void OnTimerTick()
         {
             if (mThread.IsAlive)
+            {
+                if (mUiOperationDelegate != null)
+                    mUiOperationDelegate();
                 return;
+            }
 
             if (Interlocked.Exchange(ref mFinished, 1) == 1)
                 return;
@@ -75,6 +89,7 @@ namespace Codice.Client.Common.Threading
         Thread mThread;
         IPlasticTimer mTimer;
         Action mAfterOperationDelegate;
+        Action mUiOperationDelegate;
         volatile Exception mException;
         int mFinished;
 
