@@ -26,6 +26,5 @@ namespace Codice.CM.Common
         HiddenChanged = 8192,
         UpToDate = 16384,
         MovedSrc = 32768,
-        SimpleCopied = 65536,   /* Copied with no other change */
     }
 }

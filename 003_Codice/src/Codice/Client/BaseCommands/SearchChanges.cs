@@ -226,7 +226,7 @@ namespace Codice.Client.BaseCommands
                         return types;
 
                     case TreeNodeStatus.Copied:
-                        types |= chgNode.SimpleCopied ? ChangeTypes.SimpleCopied : ChangeTypes.Copied;
+                        types |= ChangeTypes.Copied;
                         break;
 
                     case TreeNodeStatus.Deleted:

@@ -8,6 +8,7 @@ using Codice.CM.Common;
 using Codice.CM.Common.WebApi;
 
 using PlasticGui;
+using PlasticGui.Configuration.TeamEdition;
 
 namespace VcsTray.CloudDrive.Welcome.Operations
 {
@@ -128,7 +129,7 @@ namespace VcsTray.CloudDrive.Welcome.Operations
                     // it throws, nothing is saved.
                     ProfilesConfig.SaveProfile(
                         cloudServer,
-                        SEIDWorkingMode.WK_CLOUD,
+                        SEIDWorkingMode.SSOWorkingMode,
                         data.User,
                         data.PlasticToken);
 
