@@ -4,6 +4,7 @@ using Codice.Client.BaseCommands;
 using Codice.Client.Commands;
 using Codice.Client.Common;
 using Codice.CM.Common;
+using static Codice.CM.Common.AttributeChecker;
 
 namespace Codice.Client.Api
 {

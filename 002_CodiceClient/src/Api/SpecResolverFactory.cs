@@ -1,4 +1,5 @@
 using Codice.Client.Common;
+using static Codice.CM.Common.AttributeChecker;
 
 namespace Codice.Client.Api
 {

@@ -14,5 +14,9 @@ namespace Codice.Client.Cm
         string GetUsage(CommandLineArguments cla);
 
         string GetHelp(CommandLineArguments cla);
+
+        void SetConsolePrinter(IConsolePrinter printer);
+
+        void SetConsoleReader(IConsoleReader reader);
     }
 }

@@ -110,7 +110,7 @@ namespace Codice.Client.Cm
 
                     // On failure the error text is filled through the ref argument and the process
                     // exits with 1 before any command runs.
-                    if (!CommandLineArguments.TryApplyClientConfigurationArguments(cla, ref error))
+                    if (!CommandLineArguments.TryApplyClientConfigurationArguments(cla, out error))
                     {
                         Console.Error.WriteLine("Error: " + error);
                         return 1;

@@ -249,7 +249,7 @@ namespace Codice.Client.Cm
 
                     string clientConfigurationError = string.Empty;
                     if (bIsCommandThatRequiresClientConfigured &&
-                        !CommandLineArguments.TryApplyClientConfigurationArguments(commandArgs, ref clientConfigurationError))
+                        !CommandLineArguments.TryApplyClientConfigurationArguments(commandArgs, out clientConfigurationError))
                     {
                         printer.WriteErrorLine(clientConfigurationError);
                     }

@@ -70,7 +70,7 @@ namespace Codice.Client.Cm.Commands
             TimeSpan lifetime = new TimeSpan();
 
             // A lifetime that does not parse, such as "abc", prints usage and exits with 1.
-            if (!UnixSuffixTimeSpan.TryParse(strLifetime, ref lifetime))
+            if (!UnixSuffixTimeSpan.TryParse(strLifetime, out lifetime))
             {
                 notifier.NotifyError(GetUsage(cla));
                 return 1;
@@ -100,7 +100,7 @@ namespace Codice.Client.Cm.Commands
                 RenderAccessTokenInfo.NeedsToSolveOwner(outputFormat))
             {
                 if (!UserInfo.Get().TryGetNameFromSeidOnServer(
-                        serverName, token.Owner, ref ownerName))
+                        serverName, token.Owner, out ownerName))
                 {
                     // If the owner cannot be resolved, the raw SEID data is shown instead of a
                     // name.

@@ -55,7 +55,7 @@ namespace Codice.Client.Cm.Commands
 
             // Text that is not a GUID prints usage and exits with 1 before the server is
             // contacted.
-            if (!GuidNet35.TryParse(strId, ref id))
+            if (!GuidNet35.TryParse(strId, out id))
             {
                 notifier.NotifyError(GetUsage(cla));
                 return 1;

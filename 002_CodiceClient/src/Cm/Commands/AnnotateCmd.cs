@@ -62,7 +62,7 @@ namespace Codice.Client.Cm.Commands
             RepositorySpec repSpec = null;
             RevisionInfo spec = null;
             AnnotateCmdImpl.SolveAnnotateSpec(
-                sFilePath, sFilePath, UnityOrgResolver, ref spec, ref repSpec);
+                sFilePath, sFilePath, UnityOrgResolver, out spec, out repSpec);
 
             List<AnnotateInfo> linesInfo;
 

@@ -81,7 +81,7 @@ namespace Codice.Client.Cm.Commands
             // instead of failing.
             ComparisonMethodTypes comparisonMethodTypes = default(ComparisonMethodTypes);
             // ignore invalid string, as we always use it with a default
-            ComparisonMethod.TryGetTypeFromString(ignore, ref comparisonMethodTypes);
+            ComparisonMethod.TryGetTypeFromString(ignore, out comparisonMethodTypes);
 
             DiffMetricsData diffMetrics =
                 diffMetricsCmd.ObtainDiffMetricsFromSpecs(

@@ -46,7 +46,7 @@ namespace Codice.Client.Cm.Commands
             if (!CheckCommandOptions.Check(cla, optionsList, out error))
             {
                 notifier.NotifyError(error);
-                return ERR_EXIT_CODE;
+                return ExitCode.CommandFailed;
             }
 
             // Placeholder {0} is the path and {1} is the numeric status. The default format prints
@@ -86,7 +86,7 @@ namespace Codice.Client.Cm.Commands
 
             findChangedCmd.FindChanged(wkInfo, path, modifiers);
 
-            return OK_EXIT_CODE;
+            return ExitCode.Success;
         }
 
         /// <summary>

@@ -41,7 +41,7 @@ namespace Codice.Client.Cm.Commands
             if (!CheckCommandOptions.Check(cla, optionsList, out error))
             {
                 notifier.NotifyError(error);
-                return ERR_EXIT_CODE;
+                return ExitCode.CommandFailed;
             }
 
             // Format placeholders in order: {0} date, {1} owner, {2} workspace spec, {3} client
@@ -65,7 +65,7 @@ namespace Codice.Client.Cm.Commands
 
             FindCheckedoutCmdImpl findCheckedOut = new FindCheckedoutCmdImpl(notifier);
             findCheckedOut.FindCheckedout(wkInfo, pathFilter);
-            return OK_EXIT_CODE;
+            return ExitCode.Success;
         }
 
         protected override void DoDisplayObject(object obj)

@@ -41,7 +41,7 @@ namespace Codice.Client.Cm.Commands
             if (!CheckCommandOptions.Check(cla, optionsList, out error))
             {
                 notifier.NotifyError(error);
-                return ERR_EXIT_CODE;
+                return ExitCode.CommandFailed;
             }
 
             string path = cla.ReadArgument();
@@ -65,7 +65,7 @@ namespace Codice.Client.Cm.Commands
                 cla["--exclusions"] != null, 
                 true);
 
-            return OK_EXIT_CODE;
+            return ExitCode.Success;
         }
 
         public FindPrivateCmd()

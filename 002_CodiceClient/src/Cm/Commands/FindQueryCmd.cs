@@ -49,7 +49,7 @@ namespace Codice.Client.Cm.Commands
             if (!CheckCommandOptions.Check(cla, optionsList, out error))
             {
                 notifier.NotifyError(error);
-                return ERR_EXIT_CODE;
+                return ExitCode.CommandFailed;
             }
 
             string format = cla["--format"];
@@ -95,7 +95,7 @@ namespace Codice.Client.Cm.Commands
             if (cla.ArgumentReadCount() == 0)
             {
                 notifier.NotifyError(GetUsage(cla));
-                return ERR_EXIT_CODE;
+                return ExitCode.CommandFailed;
             }
 
             int iInitTicks = Environment.TickCount;
@@ -162,7 +162,7 @@ namespace Codice.Client.Cm.Commands
             // The total is skipped when it is disabled or when output went to a file, so the file
             // contains only results.
             if (!noQueryTotal || xmlFile != null)
-                return OK_EXIT_CODE;
+                return ExitCode.Success;
 
             notifier.NotifyMessage(string.Empty);
             notifier.NotifyMessage(
@@ -171,7 +171,7 @@ namespace Codice.Client.Cm.Commands
                     BaseCommandsLocalization.GetString(
                         BaseCommandsLocalization.Name.TotalQueryResults),
                     objectCount));
-            return OK_EXIT_CODE;
+            return ExitCode.Success;
         }
 
         /// <summary>

@@ -56,7 +56,7 @@ namespace Codice.Client.Cm.Commands
             string unityId = null;
             string region = null;
             if (!CmConnection.Get().TryGetCloudOrganizationConfig(
-                server, ref orgName, ref orgType, ref unityId, ref region))
+                server, out orgName, out orgType, out unityId, out region))
             {
                 notifier.NotifyError(
                     string.Format(BaseCommandsLocalization.GetString(

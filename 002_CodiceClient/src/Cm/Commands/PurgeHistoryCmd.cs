@@ -166,21 +166,21 @@ namespace Codice.Client.Cm.Commands
             // optionValue is reused across the option lookups. Each TryGetOption writes to it only
             // when the option is present, and each read is guarded by that result.
             string optionValue = null;
-            if (cla.TryGetOption("--skip", ref optionValue)
+            if (cla.TryGetOption("--skip", out optionValue)
                 && (!int.TryParse(optionValue, out start) || start < 0))
             {
                 errorMessage = GetInvalidValueForOptionError("--skip", optionValue);
                 return false;
             }
 
-            if (cla.TryGetOption("--limit", ref optionValue)
+            if (cla.TryGetOption("--limit", out optionValue)
                 && (!int.TryParse(optionValue, out limit) || limit < 0))
             {
                 errorMessage = GetInvalidValueForOptionError("--limit", optionValue);
                 return false;
             }
 
-            if (cla.TryGetOption("--sort", ref optionValue))
+            if (cla.TryGetOption("--sort", out optionValue))
             {
                 switch (optionValue.Trim())
                 {
@@ -199,7 +199,7 @@ namespace Codice.Client.Cm.Commands
             bool isVerbose = cla.ContainsOption("--verbose");
 
             string server = null;
-            if (!cla.TryGetOption("--server", ref server)
+            if (!cla.TryGetOption("--server", out server)
                 && !TryGetPurgeServer.TryGet(out server))
             {
                 errorMessage = BaseCommandsLocalization.GetString(

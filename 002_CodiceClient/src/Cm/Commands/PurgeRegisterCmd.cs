@@ -161,7 +161,7 @@ namespace Codice.Client.Cm.Commands
             // to the workspace repository.
             string repository = null;
             RepositoryInfo repInfo = null;
-            if (cla.TryGetOption("--repository", ref repository))
+            if (cla.TryGetOption("--repository", out repository))
             {
                 repInfo = GetRepositoryInfoFromSpec(
                     repository, unityOrgResolver);

@@ -129,7 +129,7 @@ namespace Codice.Client.Cm.Commands
             }
 
             string server = null;
-            if (!cla.TryGetOption("--server", ref server)
+            if (!cla.TryGetOption("--server", out server)
                 && !TryGetPurgeServer.TryGet(out server))
             {
                 errorMessage = BaseCommandsLocalization.GetString(

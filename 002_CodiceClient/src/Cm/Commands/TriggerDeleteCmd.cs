@@ -61,7 +61,7 @@ namespace Codice.Client.Cm.Commands
             triggerInfo.Position = TriggerCreateCmd.CheckValidPosition(strInputPosition);
 
             if (!TriggerTypeParser.Parse(
-                strInputTriggerType, ref triggerInfo.Type, ref triggerInfo.EventType))
+                strInputTriggerType, out triggerInfo.Type, out triggerInfo.EventType))
             {
                 notifier.NotifyError(BaseCommandsLocalization.GetString(
                     BaseCommandsLocalization.Name.InternalTypeNameNotFound, strInputTriggerType));

@@ -61,7 +61,7 @@ namespace Codice.Client.Cm.Commands
 
             EnumTriggerType triggerType = default;
             EnumTriggerEventType triggerEventType = default;
-            if (!TriggerTypeParser.Parse(sTriggerType, ref triggerType, ref triggerEventType))
+            if (!TriggerTypeParser.Parse(sTriggerType, out triggerType, out triggerEventType))
             {
                 notifier.NotifyError(BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.ERROR_CHECKING_TRIGGERS, sTriggerType));
                 return 1;

@@ -900,6 +900,8 @@ namespace Codice.CM.Common
         public interface IObjectSpecResolver
         {
             long GetObjectId(ObjectSpec spec);
+
+            ObjectInfo GetObjectInfoFromSpec(ObjectSpec spec);
         }
     }
 }

@@ -19,6 +19,11 @@ namespace Codice.Client.BaseCommands.Find
             return mResolver.GetObjectIdFromSpec(spec);
         }
 
+        ObjectInfo IObjectSpecResolver.GetObjectInfoFromSpec(ObjectSpec spec)
+        {
+            return mResolver.GetObjectInfoFromSpec(spec);
+        }
+
         readonly SpecResolver mResolver;
     }
 }
