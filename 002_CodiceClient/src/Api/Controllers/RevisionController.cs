@@ -72,7 +72,7 @@ namespace Codice.Client.Api.Controllers
         /// </summary>
         static string GetMimeType(EnumRevisionType revisionType)
         {
-            return revisionType == EnumRevisionType.eRevisionType_Text ?
+            return revisionType == EnumRevisionType.enTextFile ?
                 "text/plain" : "application/octet-stream";
         }
 

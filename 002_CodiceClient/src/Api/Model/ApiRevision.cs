@@ -68,10 +68,10 @@ namespace Codice.Client.Api.Model
         {
             switch (type)
             {
-                case Codice.CM.Common.EnumRevisionType.eChfsBinary: return "binary";
-                case Codice.CM.Common.EnumRevisionType.eChfsDirectory: return "directory";
-                case Codice.CM.Common.EnumRevisionType.eChfsText: return "text";
-                case Codice.CM.Common.EnumRevisionType.eChfsSymlink: return "symlink";
+                case Codice.CM.Common.EnumRevisionType.enBinaryFile: return "binary";
+                case Codice.CM.Common.EnumRevisionType.enDirectory: return "directory";
+                case Codice.CM.Common.EnumRevisionType.enTextFile: return "text";
+                case Codice.CM.Common.EnumRevisionType.enSymLink: return "symlink";
                 default: return "unknown";
             }
         }

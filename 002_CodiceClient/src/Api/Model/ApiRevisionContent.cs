@@ -32,14 +32,14 @@ namespace Codice.Client.Api.Model
             // Binary and text both report as "file"; the text/binary split is only in ApiRevision.
             switch (revInfo.Type)
             {
-                case Codice.CM.Common.EnumRevisionType.eChfsBinary:
-                case Codice.CM.Common.EnumRevisionType.eChfsText:
+                case Codice.CM.Common.EnumRevisionType.enBinaryFile:
+                case Codice.CM.Common.EnumRevisionType.enTextFile:
                     Type = REVTYPE_FILE;
                     break;
-                case Codice.CM.Common.EnumRevisionType.eChfsSymlink:
+                case Codice.CM.Common.EnumRevisionType.enSymLink:
                     Type = REVTYPE_SYMLINK;
                     break;
-                case Codice.CM.Common.EnumRevisionType.eChfsDirectory:
+                case Codice.CM.Common.EnumRevisionType.enDirectory:
                     Type = REVTYPE_DIR;
                     break;
                 default:
@@ -150,7 +150,7 @@ namespace Codice.Client.Api.Model
             {
                 Type = REVTYPE_UNKNOWN;
             }
-            else if (node.RevInfo.Type == EnumRevisionType.eChfsSymlink)
+            else if (node.RevInfo.Type == EnumRevisionType.enSymLink)
             {
                 BuildFromSymlink(path, node);
             }

@@ -51,7 +51,7 @@ namespace Codice.Client.Cm.Commands
             // table output.
             AccessTokenListCmd.List(
                 serverName,
-                ListAccessTokensOptions.ListAll,
+                ListAccessTokensOptions.AllUsers,
                 cla["--format"],
                 cla["--dateformat"] ?? 
                     ClientConfig.Get().GetClientConfigData().OutputDateFormat,

@@ -50,7 +50,7 @@ namespace Codice.Client.Cm.Commands
 
             List(
                 serverName,
-                ListAccessTokensOptions.NotListAll,
+                ListAccessTokensOptions.OnlyCurrentUser,
                 cla["--format"],
                 cla["--dateformat"] ??
                     ClientConfig.Get().GetClientConfigData().OutputDateFormat,

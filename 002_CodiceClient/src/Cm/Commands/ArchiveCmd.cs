@@ -234,7 +234,7 @@ namespace Codice.Client.Cm.Commands
                 // test, so a spec that resolves to something other than a revision throws there.
                 RevisionInfo revInfo = oInfo as RevisionInfo;
 
-                if (revInfo.Type == EnumRevisionType.Directory)
+                if (revInfo.Type == EnumRevisionType.enDirectory)
                 {
                     throw new CmClientException("CANT_ARCHIVE_DIRECTORY", strSpec);
                 }
@@ -311,7 +311,7 @@ namespace Codice.Client.Cm.Commands
                             entry.ExternalData, ref file, entry.Spec, request);
 
                         ObjectDataInfo data = new ObjectDataInfo();
-                        data.bBinary = entry.RevInfo.Type == EnumRevisionType.Binary;
+                        data.bBinary = entry.RevInfo.Type == EnumRevisionType.enBinaryFile;
                         data.bLastSegment = file.bLastSegment;
                         data.CompressionType = (EnumCompressionType)file.compression;
                         data.DataType = EnumDataType.Block;

@@ -50,7 +50,7 @@ namespace Codice.Client.Cm.Commands
             DeleteBranchOptions deleteOptions = new DeleteBranchOptions();
 
             if (cla["--delete-changesets"] != null)
-                deleteOptions |= DeleteBranchOptions.DeleteChangesets;
+                deleteOptions |= DeleteBranchOptions.IncludeChangesets;
 
             string brSpecText;
             // Each spec is resolved separately, so specs naming different repositories can be

@@ -1,6 +1,7 @@
 using Codice.Client.Commands;
 using Codice.Client.BaseCommands;
 using Codice.Client.Common;
+using Codice.CM.Common;
 
 namespace Codice.Client.Cm.Commands
 {

@@ -9,7 +9,7 @@ namespace Codice.Client.Cm.Commands
     {
         internal static bool IsReadyToRun(PurgeStatus status)
         {
-            return status == PurgeStatus.ReadyToRun;
+            return status == PurgeStatus.ReadyToPurge;
         }
 
         /// <summary>
@@ -19,7 +19,7 @@ namespace Codice.Client.Cm.Commands
         internal static bool CanBeDeleted(PurgeStatus status)
         {
             return status == PurgeStatus.Unknown ||
-                   status == PurgeStatus.ReadyToRun ||
+                   status == PurgeStatus.ReadyToPurge ||
                    status == PurgeStatus.UnregisterFailed;
         }
     }

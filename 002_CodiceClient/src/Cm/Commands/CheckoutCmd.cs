@@ -58,10 +58,10 @@ namespace Codice.Client.Cm.Commands
             CheckoutModifiers modifiers = CheckoutModifiers.None;
 
             if (cla["--symlink"] != null)
-                modifiers |= CheckoutModifiers.Symlinks;
+                modifiers |= CheckoutModifiers.ProcessSymlinks;
 
             if (cla["--ignorefailed"] != null)
-                modifiers |= CheckoutModifiers.IgnoreFailedChanges;
+                modifiers |= CheckoutModifiers.IgnoreFailed;
 
             // Silent mode nulls the format, which makes PrintCheckouts print nothing; errors are
             // still reported.
@@ -104,7 +104,7 @@ namespace Codice.Client.Cm.Commands
                 // This flag is never set by Execute, so cloaked paths are filtered out unless a
                 // caller passes it.
                 bool processCloaked = (options & CheckoutModifiers.ProcessCloaked) != 0;
-                bool ignoreFailedChanges = (options & CheckoutModifiers.IgnoreFailedChanges) != 0;
+                bool ignoreFailedChanges = (options & CheckoutModifiers.IgnoreFailed) != 0;
 
                 List<string> checkouts = CheckoutCmdImpl.CheckInput(
                     itemNames, options, skippedErrors);

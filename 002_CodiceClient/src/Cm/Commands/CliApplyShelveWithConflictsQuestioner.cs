@@ -42,10 +42,10 @@ namespace Codice.Client.Cm.Commands
             // picked explicitly.
             var answer = mUserAnswer.Ask(message,
                 UserMultipleChoiceAnswer.Answer<Commands.ApplyShelveWithConflictsAction>.Build(
-                    Commands.ApplyShelveWithConflictsAction.PrintConflicts,
+                    Commands.ApplyShelveWithConflictsAction.ViewConflicts,
                     L10N.Name.ApplyShelvesetPrintConflictsOption),
                 UserMultipleChoiceAnswer.Answer<Commands.ApplyShelveWithConflictsAction>.Build(
-                    Commands.ApplyShelveWithConflictsAction.Apply,
+                    Commands.ApplyShelveWithConflictsAction.ApplyShelve,
                     L10N.Name.ApplyShelvesetApplyOption),
                 UserMultipleChoiceAnswer.Answer<Commands.ApplyShelveWithConflictsAction>.BuildDefault(
                     Commands.ApplyShelveWithConflictsAction.Cancel,

@@ -246,13 +246,13 @@ namespace Codice.Client.Cm.Commands
 
             switch (diff.RevInfo.Type)
             {
-                case EnumRevisionType.enDir:
+                case EnumRevisionType.enDirectory:
                     return "D";
                 case EnumRevisionType.enSymLink:
                     return "B";
-                case EnumRevisionType.enFile:
+                case EnumRevisionType.enTextFile:
                     return "F";
-                case EnumRevisionType.enBin:
+                case EnumRevisionType.enBinaryFile:
                     return "S";
             }
 

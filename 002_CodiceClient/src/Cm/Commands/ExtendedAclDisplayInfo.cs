@@ -100,20 +100,20 @@ namespace Codice.Client.Cm.Commands
             userPerms.UserName = AclSeidName.GetPrintableSeidName(
                 server, entry.Seid);
 
-            if (entry.Perm.Granted != Permissions.None)
+            if (entry.Perm.Granted != Permissions.NO_PERMISSIONS)
                 userPerms.Allowed = GetString(
                     ClientPermissions.GetPermissionNames(entry.Perm.Granted));
 
-            if (entry.Perm.Denied != Permissions.None)
+            if (entry.Perm.Denied != Permissions.NO_PERMISSIONS)
                 userPerms.Denied = GetString(
                     ClientPermissions.GetPermissionNames(entry.Perm.Denied));
 
-            if (entry.Perm.OverrideGranted != Permissions.None)
+            if (entry.Perm.OverrideGranted != Permissions.NO_PERMISSIONS)
                 userPerms.OverrideAllowed = GetString(
                     ClientPermissions.GetPermissionNames(
                         entry.Perm.OverrideGranted));
 
-            if (entry.Perm.OverrideDenied != Permissions.None)
+            if (entry.Perm.OverrideDenied != Permissions.NO_PERMISSIONS)
                 userPerms.OverrideDenied = GetString(
                     ClientPermissions.GetPermissionNames(
                         entry.Perm.OverrideDenied));

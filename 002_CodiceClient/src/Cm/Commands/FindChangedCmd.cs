@@ -66,7 +66,7 @@ namespace Codice.Client.Cm.Commands
 
             if (cla.IsRecursive())
             {
-                modifiers |= FindChangedModifiers.Recursive;
+                modifiers |= FindChangedModifiers.RecurseInfinite;
             }
 
             if (cla["--checkcontent"] != null)

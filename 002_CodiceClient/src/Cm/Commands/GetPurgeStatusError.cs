@@ -33,7 +33,7 @@ namespace Codice.Client.Cm.Commands
         {
             switch (status)
             {
-                case PurgeStatus.PurgeInProgress:
+                case PurgeStatus.Purging:
                     return BaseCommandsLocalization.Name.RepositoryCannotBePurgedWhilePurging;
                 case PurgeStatus.MigrationInProgress:
                 case PurgeStatus.ReplicaMigrationInProgress:

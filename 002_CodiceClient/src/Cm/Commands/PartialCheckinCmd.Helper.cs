@@ -294,7 +294,7 @@ namespace Codice.Client.Cm.Commands
 
                 MergeGluonFileConflict.Merge(
                     wkInfo,
-                    MergeContributorType.Source,
+                    MergeContributorType.KeepSource,
                     fileConflict,
                     fileConflictWkPath,
                     conflictsFileTypeChecker,

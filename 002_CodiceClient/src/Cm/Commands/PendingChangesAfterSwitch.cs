@@ -46,7 +46,7 @@ namespace Codice.Client.Cm.Commands
 
             // PrintConflicts only shows the conflicts and then asks again, so the loop ends only
             // on Apply or Cancel.
-            while (action == Commands.ApplyShelveWithConflictsAction.PrintConflicts)
+            while (action == Commands.ApplyShelveWithConflictsAction.ViewConflicts)
             {
                 operations.PrintConflicts();
 

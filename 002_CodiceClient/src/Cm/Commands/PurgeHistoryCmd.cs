@@ -97,7 +97,7 @@ namespace Codice.Client.Cm.Commands
                     purge.Status >= PurgeStatus.Queued ?
                         "Purge start date: " + purge.StartUtcTimeStamp.ToLocalTime().ToString() + Environment.NewLine :
                         string.Empty,
-                    purge.Status == PurgeStatus.Done ?
+                    purge.Status == PurgeStatus.PurgeCompleted ?
                         "Purge end date: " + purge.EndUtcTimeStamp.ToLocalTime().ToString() + Environment.NewLine :
                         string.Empty,
                     totalNumRevisions,
@@ -185,10 +185,10 @@ namespace Codice.Client.Cm.Commands
                 switch (optionValue.Trim())
                 {
                     case "asc":
-                        sortType = OrderType.ByDateAsc;
+                        sortType = OrderType.Asc;
                         break;
                     case "desc":
-                        sortType = OrderType.ByDateDesc;
+                        sortType = OrderType.Desc;
                         break;
                     default:
                         errorMessage = GetInvalidValueForOptionError("--sort", optionValue);
@@ -215,7 +215,7 @@ namespace Codice.Client.Cm.Commands
                 Start = start,
                 Limit = limit,
                 SortType = sortType,
-                Options = isVerbose ? PurgeHistoryOptions.None : PurgeHistoryOptions.OnlyPurgeDetails,
+                Options = isVerbose ? PurgeHistoryOptions.None : PurgeHistoryOptions.ReturnOnlyIdAndStatusFields,
                 IsVerbose = isVerbose
             };
 

@@ -85,7 +85,7 @@ namespace Codice.Client.Cm.Commands
                 report.RepositoryName,
                 UserInfo.Get().GetNameFromSeidOnServer(arguments.Server, report.Owner),
                 report.Status,
-                report.Status == PurgeStatus.Done ?
+                report.Status == PurgeStatus.PurgeCompleted ?
                     "Completion date: " + report.FinishedUtcTimeStamp.ToLocalTime().ToString() + Environment.NewLine :
                     string.Empty,
                 totalNumRevisions,
@@ -190,7 +190,7 @@ namespace Codice.Client.Cm.Commands
                 Server = server,
                 PurgeId = purgeId,
                 Options = isVerbose ?
-                    (PurgeReportOptions.Items | PurgeReportOptions.Revisions) :
+                    (PurgeReportOptions.IncludeItems | PurgeReportOptions.IncludeRevisions) :
                     PurgeReportOptions.None
             };
 

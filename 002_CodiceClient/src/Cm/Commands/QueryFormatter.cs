@@ -87,7 +87,7 @@ namespace Codice.Client.Cm.Commands
                 new List<string> { 
                     "id", "comment", "date", "owner", "name", "parent", "repository", "repname", "repserver", "type", "changeset", "guid" });
 
-            mFormatters.Add(EnumQueryObjectType.Label,
+            mFormatters.Add(EnumQueryObjectType.Marker,
                 new List<string> { 
                     "id", "comment", "date", "owner", "name", "changeset", "repository", "repname", "repserver", "branch", "branchid" });
 
@@ -111,7 +111,7 @@ namespace Codice.Client.Cm.Commands
                 new List<string> { 
                     "name", "code", "group" });
 
-            mFormatters.Add(EnumQueryObjectType.ItemLink,
+            mFormatters.Add(EnumQueryObjectType.LinkEntity,
                 new List<string> { 
                     "id", "comment", "date", "owner", "type", 
                     "srcid", "srccomment", "srcdate", "srcowner", "srcrepid", "srcrepname", "srcrepserver",
@@ -125,7 +125,7 @@ namespace Codice.Client.Cm.Commands
                     "baseid", "basecomment", "basedate", "baseowner", "basechangeset", "basebranch",
                     "src", "dst" });
 
-            mFormatters.Add(EnumQueryObjectType.AttributeDescriptorResult,
+            mFormatters.Add(EnumQueryObjectType.AttributeEntity,
                 new List<string> { 
                     "id", "comment", "date", "owner", "type", 
                     "srcid", "srccomment", "srcdate", "srcowner", "srcrepid", "srcrepname", "srcrepserver",
@@ -137,7 +137,7 @@ namespace Codice.Client.Cm.Commands
                     "id", "repid", "repository", "repname", "repserver",
                     "comment", "date", "owner" });
 
-            mFormatters.Add(EnumQueryObjectType.MovedRealization,
+            mFormatters.Add(EnumQueryObjectType.MoveRealization,
                 new List<string> { 
                     "id", "repid", "repository", "repname", "repserver", "owner", "itemid",
                     "srcbranch", "srcdirrevid", "srcchangeset",
@@ -194,7 +194,7 @@ namespace Codice.Client.Cm.Commands
                     return REVISION_FORMAT;
                 case EnumQueryObjectType.Branch:
                     return BRANCH_FORMAT;
-                case EnumQueryObjectType.Label:
+                case EnumQueryObjectType.Marker:
                     return MARKER_FORMAT;
                 case EnumQueryObjectType.Link:
                     return LINKENTITY_FORMAT;
@@ -206,15 +206,15 @@ namespace Codice.Client.Cm.Commands
                     return SHELVE_FORMAT;
                 case EnumQueryObjectType.User:
                     return USER_FORMAT;
-                case EnumQueryObjectType.ItemLink:
+                case EnumQueryObjectType.LinkEntity:
                     return LINK_FORMAT;
                 case EnumQueryObjectType.Merge:
                     return MERGE_FORMAT;
-                case EnumQueryObjectType.AttributeDescriptorResult:
+                case EnumQueryObjectType.AttributeEntity:
                     return ATTRIBUTE_FORMAT;
                 case EnumQueryObjectType.RemovedRealization:
                     return REMOVEDREALIZATION_FORMAT;
-                case EnumQueryObjectType.MovedRealization:
+                case EnumQueryObjectType.MoveRealization:
                     return MOVEDREALIZATION_FORMAT;
                 case EnumQueryObjectType.ReplicationSource:
                     return REPLICATION_SOURCE_FORMAT;
@@ -269,7 +269,7 @@ namespace Codice.Client.Cm.Commands
                 case EnumQueryObjectType.Branch:
                     formatter = new BranchFormatter(repInfo, result, mFields, mDateFormat);
                     break;
-                case EnumQueryObjectType.Label:
+                case EnumQueryObjectType.Marker:
                     formatter = new MarkerFormatter(repInfo, result, mFields, mDateFormat);
                     break;
                 case EnumQueryObjectType.Link:
@@ -287,19 +287,19 @@ namespace Codice.Client.Cm.Commands
                 case EnumQueryObjectType.User:
                     formatter = new UserFormatter(result, mFields);
                     break;
-                case EnumQueryObjectType.ItemLink:
+                case EnumQueryObjectType.LinkEntity:
                     formatter = new LinkFormatter(repInfo, result, mFields, mDateFormat);
                     break;
                 case EnumQueryObjectType.Merge:
                     formatter = new MergeFormatter(repInfo, result, mFields, mDateFormat);
                     break;
-                case EnumQueryObjectType.AttributeDescriptorResult:
+                case EnumQueryObjectType.AttributeEntity:
                     formatter =  new AttributeFormatter(repInfo, result, mFields, mDateFormat);
                     break;
                 case EnumQueryObjectType.RemovedRealization:
                     formatter = new RemovedRealizationFormater(repInfo, wkInfo, result, mFields, mDateFormat);
                     break;
-                case EnumQueryObjectType.MovedRealization:
+                case EnumQueryObjectType.MoveRealization:
                     formatter = new MoveRealizationFormater(repInfo, wkInfo, result, mFields, mDateFormat);
                     break;
                 case EnumQueryObjectType.ReplicationSource:

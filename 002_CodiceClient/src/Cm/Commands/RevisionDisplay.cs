@@ -193,7 +193,7 @@ namespace Codice.Client.Cm.Commands
             display.CreationDate = XmlOutputSerializer.DateToString(repObj.LocalTimeStamp);
             // The owner is resolved against the server in repSpec, so each row built here makes a
             // server lookup.
-            display.Owner = new UserInfo().GetNameFromSeidOnServer(repSpec.Server, repObj.Owner);
+            display.Owner = UserInfo.Get().GetNameFromSeidOnServer(repSpec.Server, repObj.Owner);
             display.Comment = repObj.Comment;
             display.Repository = repSpec.Name;
             display.Server = repSpec.Server;

@@ -61,7 +61,7 @@ namespace Codice.Client.Cm.Commands
 
             // Files are removed from disk unless --nodisk is given.
             if (cla["--nodisk"] == null)
-                deleteOptions |= DeleteModifiers.DeleteFromDisk;
+                deleteOptions |= DeleteModifiers.DeleteOnDisk;
 
             if (cla["--coparent"] != null)
                 deleteOptions |= DeleteModifiers.AddDeltaToCoParent;

@@ -285,7 +285,7 @@ namespace Codice.Client.Cm.Commands
             List<ClientDiff> diffs = diffChangeset.Diff(
                 defaultRepInfo, srcCsetId, dstCsetId,
                 mFlags.ForApplying ?
-                    DiffModifiers.BuildForApplying :
+                    DiffModifiers.ReturnForApplying :
                     DiffModifiers.None);
 
             if (brInfo != null && mFlags.HasToCleanDifferences)

@@ -90,12 +90,12 @@ namespace Codice.Client.Cm.Commands
 
         void LoadValidNoAnswers()
         {
-            mValidNoAnswers = LoadValidAnswers(MessageId.VALID_NO_ANSWERS);
+            mValidNoAnswers = LoadValidAnswers(MessageId.NoValidAnswers);
         }
 
         void LoadValidYesAnswers()
         {
-            mValidYesAnswers = LoadValidAnswers(MessageId.VALID_YES_ANSWERS);
+            mValidYesAnswers = LoadValidAnswers(MessageId.YesValidAnswers);
         }
 
         IList<string> LoadValidAnswers(

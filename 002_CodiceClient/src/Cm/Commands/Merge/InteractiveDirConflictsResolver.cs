@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 using Codice.Client.BaseCommands;
 using Codice.Client.BaseCommands.Merge;
+using Codice.Client.GameUI.Merge;
 using Codice.Client.Commands;
 using Codice.Client.Commands.Merge;
 using Codice.Client.Common;
@@ -291,13 +292,13 @@ namespace Codice.Client.Cm.Commands.Merge
         {
             MergeContributorType resolutionType = mConfigurator.GetResolutionType(conflict);
 
-            if (resolutionType == MergeContributorType.Source)
+            if (resolutionType == MergeContributorType.KeepSource)
             {
                 (conflict as IKeepSrcDstResolution).KeepSource();
                 return true;
             }
 
-            if (resolutionType == MergeContributorType.Destination)
+            if (resolutionType == MergeContributorType.KeepDestination)
             {
                 (conflict as IKeepSrcDstResolution).KeepDestination();
                 return true;

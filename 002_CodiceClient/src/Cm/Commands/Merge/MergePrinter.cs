@@ -6,6 +6,7 @@ using Codice.CM.Common.Mount;
 
 using Codice.Client.BaseCommands;
 using Codice.Client.BaseCommands.Merge;
+using Codice.Client.GameUI.Merge;
 using Codice.Client.Common;
 using Codice.Client.Common.Xlinks;
 using Codice.Client.Commands;
@@ -95,19 +96,19 @@ namespace Codice.Client.Cm.Commands.Merge
                 // ALREADY_CONNECTED, so callers can't tell them apart from this output.
                 case MergeResultStatus.ALREADY_MERGED:
                 case MergeResultStatus.ALREADY_MERGED_CHECKIN_REQUIRED:
-                case MergeResultStatus.MERGE_NOT_REQUIRED:
+                case MergeResultStatus.MergeNotNeeded:
                     PrintStatus(
                         STATUS_ALREADY_CONNECTED,
                         L10N.GetString(L10N.Name.MergeResultOnlyAlreadyMerged));
                     break;
 
-                case MergeResultStatus.REPOSITORIES_NOT_CONNECTED:
+                case MergeResultStatus.NotConnected:
                     PrintStatus(
                         STATUS_NOT_CONNECTED,
                         L10N.GetString(L10N.Name.MergeResultOnlyRepositoriesNotConnected));
                     break;
 
-                case MergeResultStatus.INVALID_INTERVAL:
+                case MergeResultStatus.InvalidInterval:
                     PrintStatus(
                         STATUS_INVALID_INTERVAL,
                         L10N.GetString(L10N.Name.InvalidSpecifiedInterval));
@@ -365,10 +366,10 @@ namespace Codice.Client.Cm.Commands.Merge
         /// </summary>
         static string GetUnresolvedReason(EnumRevisionType fileType)
         {
-            if (fileType == EnumRevisionType.EnumRevisionType_SymbolicLink)
+            if (fileType == EnumRevisionType.enSymLink)
                 return UNRESOLVED_SYMLINK;
 
-            if (fileType == EnumRevisionType.EnumRevisionType_Directory)
+            if (fileType == EnumRevisionType.enDirectory)
                 return UNRESOLVED_RECURSIVE;
 
             return UNRESOLVED_BINARY;

@@ -65,7 +65,7 @@ namespace Codice.Client.Cm.Commands.Merge
         /// FROM for keep-source, TO for keep-destination, NONE otherwise; the two flags cannot both
         /// be set.
         /// </summary>
-        public MergeContributorType contributor = MergeContributorType.NONE;
+        public MergeContributorType contributor = MergeContributorType.None;
 
         public string destination = null;
         public bool bSkipPromotedCheck = false;

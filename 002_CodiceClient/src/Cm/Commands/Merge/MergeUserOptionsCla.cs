@@ -116,7 +116,7 @@ namespace Codice.Client.Cm.Commands.Merge
 
             result.mergeResolutionType = cla["--mergetype"];
 
-            result.contributor = MergeContributorType.NONE;
+            result.contributor = MergeContributorType.None;
 
             result.strategy = ParseMergeStrategy(cla["--strategy"]);
 
@@ -183,12 +183,12 @@ namespace Codice.Client.Cm.Commands.Merge
 
             // An empty ancestor with the MANUAL strategy is rejected. A null ancestor is not.
             if (result.ancestor == string.Empty &&
-                result.strategy == MergeStrategy.MANUAL)
+                result.strategy == MergeStrategy.Manual)
                 return null;
 
             // With any non-MANUAL strategy, a given ancestor makes this an interval cherry-pick.
             if (result.ancestor != null &&
-                result.strategy != MergeStrategy.MANUAL)
+                result.strategy != MergeStrategy.Manual)
             {
                 result.bCherryPicking = true;
                 result.bInterval = true;
@@ -248,9 +248,9 @@ namespace Codice.Client.Cm.Commands.Merge
             strategyArg = strategyArg.Trim();
 
             if (strategyArg.Equals("MANUAL", System.StringComparison.InvariantCultureIgnoreCase))
-                return MergeStrategy.MANUAL;
+                return MergeStrategy.Manual;
             if (strategyArg.Equals("WEIGHT", System.StringComparison.InvariantCultureIgnoreCase))
-                return MergeStrategy.WEIGHT;
+                return MergeStrategy.Weight;
             return MergeStrategy.NOFASTFORWARD;
         }
     }

@@ -884,6 +884,9 @@ namespace Codice.CM.Common
     [Serializable]
     public class ObjectInfo
     {
+        // The id of an object not yet stored, as the ids of ObjectInRepInfo start.
+        public const long NewItemId = -1;
+
         public SEID Owner;
 
         /// <summary>
@@ -1181,6 +1184,9 @@ namespace Codice.CM.Common
     public class ChangesetInfo : RepObjectInfo
     {
         public ChangesetInfo() { }
+
+        // The changeset of a branch that has none yet.
+        public const long UNASSIGNED_CHANGESET = -1;
 
         public long ChangesetId;
         public long BranchId;

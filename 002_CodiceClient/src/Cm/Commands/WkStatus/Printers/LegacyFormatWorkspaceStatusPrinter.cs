@@ -55,7 +55,7 @@ namespace Codice.Client.Cm.Commands.WkStatus.Printers
             PerformanceThreshold.StatusThreshold statusThreshold =
                 PerformanceThreshold.GetPerformanceThresholdForStatus(output.StatusResult);
 
-            if (statusThreshold != PerformanceThreshold.StatusThreshold.NoThreshold)
+            if (statusThreshold != PerformanceThreshold.StatusThreshold.Ok)
                 PrintPerformanceThresholdInformation.Print(
                     statusThreshold, output.StatusResult, mNotifier);
         }

@@ -63,7 +63,7 @@ namespace Codice.Client.Cm.Commands.WkStatus.Printers
                 PerformanceThreshold.GetPerformanceThresholdForStatus(
                     output.StatusResult);
 
-            if (threshold != PerformanceThreshold.StatusThreshold.NONE)
+            if (threshold != PerformanceThreshold.StatusThreshold.Ok)
                 PrintPerformanceThresholdInformation.Print(
                     threshold, output.StatusResult, mNotifier);
         }
