@@ -85,7 +85,7 @@ namespace Codice.Client.Cm.Commands
                 report.RepositoryName,
                 UserInfo.Get().GetNameFromSeidOnServer(arguments.Server, report.Owner),
                 report.Status,
-                report.Status == PurgeStatus.Done ?
+                report.Status == PurgeStatus.PurgeCompleted ?
                     "Completion date: " + report.FinishedUtcTimeStamp.ToLocalTime().ToString() + Environment.NewLine :
                     string.Empty,
                 totalNumRevisions,
@@ -175,7 +175,7 @@ namespace Codice.Client.Cm.Commands
 
             string server = null;
 
-            if (!cla.TryGetOption("--server", ref server)
+            if (!cla.TryGetOption("--server", out server)
                 && !TryGetPurgeServer.TryGet(out server))
             {
                 errorMessage = BaseCommandsLocalization.GetString(
