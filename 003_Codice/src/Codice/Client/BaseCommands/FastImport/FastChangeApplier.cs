@@ -425,7 +425,7 @@ namespace Codice.Client.BaseCommands.FastImport
                 return false;
 
             if (directoryInMerge.RevInfo.Type !=
-                Codice.CM.Common.EnumRevinfoType.REV_TYPE_DIR)
+                Codice.CM.Common.EnumRevisionType.enDirectory)
                 return false;
 
             if (IsItemAlreadyLoaded(directoryInMerge.RevInfo.ItemId))

@@ -24,7 +24,7 @@ namespace Codice.Client.BaseCommands.Import
             // revision, so SetServerTree must have been called before this.
             mRootChangesNode = null;
             mRootChangesNode = new TreeChangedNode(
-                mTreeRoot.Name, mTreeRoot.RevInfo, TreeNodeStatus.Unknown);
+                mTreeRoot.Name, mTreeRoot.RevInfo, TreeNodeStatus.Normal);
         }
 
         protected internal override TreeChangedNode GetCurrentChangesTree()
@@ -34,7 +34,7 @@ namespace Codice.Client.BaseCommands.Import
             if (mRootChangesNode == null)
             {
                 mRootChangesNode = new TreeChangedNode(
-                    mTreeRoot.Name, mTreeRoot.RevInfo, TreeNodeStatus.Unknown);
+                    mTreeRoot.Name, mTreeRoot.RevInfo, TreeNodeStatus.Normal);
             }
 
             return mRootChangesNode;
@@ -277,10 +277,10 @@ namespace Codice.Client.BaseCommands.Import
             TreeNode node = treeNode as TreeNode;
             CmAssert.AssertIsNotNull(node);
 
-            // New change nodes start as Unknown, meaning untouched and mirroring the base. Link
+            // New change nodes start as Normal, meaning untouched and mirroring the base. Link
             // data is copied because an xlink node carries no revision to identify it.
             TreeChangedNode result = new TreeChangedNode(
-                node.Name, node.RevInfo, TreeNodeStatus.Unknown);
+                node.Name, node.RevInfo, TreeNodeStatus.Normal);
 
             if (XlinkTreeNode.IsXlinkNode(node))
                 result.Xlink = XlinkTreeNode.GetXlink(node);

@@ -1,4 +1,5 @@
 using Codice.Client.Common;
+using Codice.CM.Common;
 using Codice.CM.Common.Tree;
 
 namespace Codice.Client.BaseCommands.Import

@@ -275,10 +275,9 @@ namespace Codice.Client.BaseCommands.Sync
 
             foreach (Difference diff in diffs)
             {
-                // Statuses such as added, deleted or moved are excluded; only None and Changed
-                // count as relevant.
-                if (diff.Status != Difference.DiffNodeStatus.None &&
-                    diff.Status != Difference.DiffNodeStatus.Changed)
+                // Statuses such as added, deleted or moved are excluded; only Changed counts as
+                // relevant.
+                if (diff.Status != Difference.DiffNodeStatus.Changed)
                 {
                     continue;
                 }
