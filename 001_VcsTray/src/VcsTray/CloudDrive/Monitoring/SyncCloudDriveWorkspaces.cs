@@ -12,7 +12,6 @@ using Codice.CM.Common.Update.Partial;
 using Codice.CM.WorkspaceServer.DataStore.Configuration;
 using Codice.CM.WorkspaceServer.Tree.GameUI;
 using Codice.Client.BaseCommands;
-using Codice.Client.BaseCommands.CheckIn;
 using Codice.Client.BaseCommands.Merge;
 using Codice.Client.BaseCommands.Triggers;
 using Codice.Client.Commands;
