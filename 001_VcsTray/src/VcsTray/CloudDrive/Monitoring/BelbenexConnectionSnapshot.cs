@@ -81,6 +81,24 @@ namespace VcsTray.CloudDrive.Monitoring
             }
 
             /// <summary>
+            /// Replaces any snapshot file of the workspace, so exactly one stays.
+            /// </summary>
+            internal static void Save(
+                WorkspaceInfo cloudDriveWk, BelbenexConnectionSnapshot snapshot)
+            {
+                string configPath = WorkspaceConfigFile.GetWkConfigPath(cloudDriveWk);
+
+                foreach (string oldSnapshot in Directory.GetFiles(
+                    configPath, $"{BELBENEX_CONNECTION_SNAPSHOT_FILE_PREFIX}*"))
+                {
+                    File.Delete(oldSnapshot);
+                }
+
+                SaveToFile(snapshot, System.IO.Path.Combine(
+                    configPath, BELBENEX_CONNECTION_SNAPSHOT_FILE_PREFIX + snapshot.Id));
+            }
+
+            /// <summary>
             /// The field order written here must match ReadFromFile exactly. New fields go at the
             /// end and require a VERSION bump.
             /// </summary>

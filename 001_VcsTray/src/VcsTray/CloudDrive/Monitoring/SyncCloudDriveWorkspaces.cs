@@ -296,9 +296,9 @@ namespace VcsTray.CloudDrive.Monitoring
             repInfo.SetExplicitResolvedServer(driveWkInfo.Server);
 
             CmConnection.Get().GetCloudDriveWorkspaceHandler()
-                .DeleteCloudDriveWorkspace(driveWkInfo.WorkspaceInfo, deleteSeidDir: false);
+                .DeleteCloudDriveWorkspace(driveWkInfo.WorkspaceInfo, bKeepMetadata: false);
             CmConnection.Get().GetCloudDriveWorkspaceHandler()
-                .CreateCloudDriveWorkspace(driveWkInfo.WorkspaceInfo, linkExistingDirOnDrive: false);
+                .CreateCloudDriveWorkspace(driveWkInfo.WorkspaceInfo, bSetDefaultSelector: false);
 
             // The new workspace is given a selector built from the repository name and server.
             string sampleSelector = SelectorBuilder.GetSampleSelector(repInfo.Name + "@" + repInfo.Server, null);
@@ -431,7 +431,7 @@ namespace VcsTray.CloudDrive.Monitoring
             outOfDateUpdate.Run(
                 outOfDateItems.GetOutOfDateItemsByMountList(PathHelper.GetPathSorter()),
                 outOfDateItems.GetFileConflicts(),
-                MergeContributorType.Incoming);
+                MergeContributorType.KeepSource);
         }
 
         static OutOfDateItems CalculateOutOfDateItems(
@@ -583,7 +583,7 @@ namespace VcsTray.CloudDrive.Monitoring
             // Check-ins are made with an empty comment.
             checkinOperation.Checkin(
                 new string[] { wkInfo.ClientPath },
-                commentText: "",
+                comment: "",
                 null,
                 true,
                 true,

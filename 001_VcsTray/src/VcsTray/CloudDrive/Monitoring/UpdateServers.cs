@@ -459,10 +459,9 @@ namespace VcsTray.CloudDrive.Monitoring
 
         static bool IsTokenNeeded(SEIDWorkingMode workingMode)
         {
-            return workingMode == SEIDWorkingMode.OAUTH_CODEGRANT_WK_AUTH_WORKING_MODE
-                || workingMode == SEIDWorkingMode.CLOUD_EDITION_AUTH_WORKING_MODE
-                || workingMode == SEIDWorkingMode.DEFAULTVALUE_WORKING_MODE
-                || workingMode == SEIDWorkingMode.SSO_WORKING_MODE;
+            return workingMode == SEIDWorkingMode.OIDCWorkingMode
+                || workingMode == SEIDWorkingMode.SAMLWorkingMode
+                || workingMode == SEIDWorkingMode.SSOWorkingMode;
         }
 
         /// <summary>

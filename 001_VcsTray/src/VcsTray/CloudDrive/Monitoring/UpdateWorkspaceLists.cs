@@ -590,7 +590,7 @@ namespace VcsTray.CloudDrive.Monitoring
             FullUpdateFlagStorage.Disable(driveWk.WorkspaceInfo);
 
             workspaceHandler.DeleteCloudDriveWorkspace(
-                driveWk.WorkspaceInfo, removeLocalWkDirectory: false);
+                driveWk.WorkspaceInfo, bKeepMetadata: false);
 
             SafeDirectoryDeleteRecursive.Delete(driveWk.WorkspaceInfo.ClientPath);
             TryDeleteEmtpyWorkspacePathHierachy(
@@ -695,7 +695,7 @@ namespace VcsTray.CloudDrive.Monitoring
                 .CreateCloudDriveWorkspace(wkInfo, false);
 
             string selectorString = SelectorBuilder.GetSampleSelector(
-                $"{repInfo.Name}@{repInfo.Server}");
+                $"{repInfo.Name}@{repInfo.Server}", null);
 
             CmConnection.Get().GetSelectorHandler().SetSelector(
                 wkInfo, selectorString);
