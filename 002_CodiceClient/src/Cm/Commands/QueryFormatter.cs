@@ -111,7 +111,7 @@ namespace Codice.Client.Cm.Commands
                 new List<string> { 
                     "name", "code", "group" });
 
-            mFormatters.Add(EnumQueryObjectType.ItemLink,
+            mFormatters.Add(EnumQueryObjectType.LinkEntity,
                 new List<string> { 
                     "id", "comment", "date", "owner", "type", 
                     "srcid", "srccomment", "srcdate", "srcowner", "srcrepid", "srcrepname", "srcrepserver",
@@ -125,7 +125,7 @@ namespace Codice.Client.Cm.Commands
                     "baseid", "basecomment", "basedate", "baseowner", "basechangeset", "basebranch",
                     "src", "dst" });
 
-            mFormatters.Add(EnumQueryObjectType.AttributeDescriptorResult,
+            mFormatters.Add(EnumQueryObjectType.AttributeEntity,
                 new List<string> { 
                     "id", "comment", "date", "owner", "type", 
                     "srcid", "srccomment", "srcdate", "srcowner", "srcrepid", "srcrepname", "srcrepserver",
@@ -206,11 +206,11 @@ namespace Codice.Client.Cm.Commands
                     return SHELVE_FORMAT;
                 case EnumQueryObjectType.User:
                     return USER_FORMAT;
-                case EnumQueryObjectType.ItemLink:
+                case EnumQueryObjectType.LinkEntity:
                     return LINK_FORMAT;
                 case EnumQueryObjectType.Merge:
                     return MERGE_FORMAT;
-                case EnumQueryObjectType.AttributeDescriptorResult:
+                case EnumQueryObjectType.AttributeEntity:
                     return ATTRIBUTE_FORMAT;
                 case EnumQueryObjectType.RemovedRealization:
                     return REMOVEDREALIZATION_FORMAT;
@@ -287,13 +287,13 @@ namespace Codice.Client.Cm.Commands
                 case EnumQueryObjectType.User:
                     formatter = new UserFormatter(result, mFields);
                     break;
-                case EnumQueryObjectType.ItemLink:
+                case EnumQueryObjectType.LinkEntity:
                     formatter = new LinkFormatter(repInfo, result, mFields, mDateFormat);
                     break;
                 case EnumQueryObjectType.Merge:
                     formatter = new MergeFormatter(repInfo, result, mFields, mDateFormat);
                     break;
-                case EnumQueryObjectType.AttributeDescriptorResult:
+                case EnumQueryObjectType.AttributeEntity:
                     formatter =  new AttributeFormatter(repInfo, result, mFields, mDateFormat);
                     break;
                 case EnumQueryObjectType.RemovedRealization:

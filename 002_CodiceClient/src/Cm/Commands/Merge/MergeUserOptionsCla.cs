@@ -116,7 +116,7 @@ namespace Codice.Client.Cm.Commands.Merge
 
             result.mergeResolutionType = cla["--mergetype"];
 
-            result.contributor = MergeContributorType.NONE;
+            result.contributor = MergeContributorType.None;
 
             result.strategy = ParseMergeStrategy(cla["--strategy"]);
 
