@@ -884,7 +884,7 @@ namespace Codice.CM.Common
     [Serializable]
     public class ObjectInfo
     {
-        // The id of an object not yet stored, as the ids of ObjectInRepInfo start.
+        // The id of an object not yet stored (the default id of RepObjectInfo).
         public const long NewItemId = -1;
 
         public SEID Owner;
@@ -1183,10 +1183,11 @@ namespace Codice.CM.Common
     [Serializable]
     public class ChangesetInfo : RepObjectInfo
     {
-        public ChangesetInfo() { }
-
-        // The changeset of a branch that has none yet.
+        // A branch without changesets yet, and a changeset that could not be found.
         public const long UNASSIGNED_CHANGESET = -1;
+        public const long INVALID_CHANGESET_ID = -1;
+
+        public ChangesetInfo() { }
 
         public long ChangesetId;
         public long BranchId;
