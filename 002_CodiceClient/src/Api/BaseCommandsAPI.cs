@@ -19,6 +19,8 @@ using Codice.CM.Common.Merge;
 using Codice.CM.Common.Mount;
 using Codice.CM.Common.Selectors;
 
+using CheckinData = Codice.Client.Api.Model.CheckinData;
+
 namespace Codice.Client.Api
 {
     public class BaseCommandsAPI : IBaseCommandsApi

@@ -60,6 +60,8 @@ namespace Codice.Client.Api
         ApiLabel CreateLabel(
             ApiNewLabel newLabel, string repName, IUnityOrgResolver unityOrgResolver);
 
+        ApiLabel RenameLabel(ApiLabel label, string newName);
+
         void RemoveLabel(ApiLabel label);
 
         List<ApiChangeset> GetAllChangesets(
@@ -136,6 +138,9 @@ namespace Codice.Client.Api
 
         List<ApiRevisionHistory> GetHistoryFromBranch(
             string path, string branchName, string repName, IUnityOrgResolver unityOrgResolver);
+
+        List<ApiRevisionHistory> GetHistoryFromLabel(
+            string path, string labelName, string repName, IUnityOrgResolver unityOrgResolver);
 
         ApiFileInfo GetFileInfo(string wkName, string filePath);
 
