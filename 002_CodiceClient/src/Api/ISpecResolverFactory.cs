@@ -4,6 +4,6 @@ namespace Codice.Client.Api
 {
     public interface ISpecResolverFactory
     {
-        IObjectSpecResolver GetSpecResolver();
+        SpecResolver GetSpecResolver();
     }
 }

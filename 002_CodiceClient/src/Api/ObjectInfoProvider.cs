@@ -286,7 +286,7 @@ namespace Codice.Client.Api
             if (revSpec == null)
                 return null;
 
-            IObjectSpecResolver specResolver = mSpecResolverFactory.GetSpecResolver();
+            SpecResolver specResolver = mSpecResolverFactory.GetSpecResolver();
 
             return specResolver.GetObjectInfoFromSpec(revSpec) as RevisionInfo;
         }

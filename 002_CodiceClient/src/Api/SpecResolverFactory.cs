@@ -7,7 +7,7 @@ namespace Codice.Client.Api
     /// </summary>
     public class SpecResolverFactory : ISpecResolverFactory
     {
-        public IObjectSpecResolver GetSpecResolver()
+        public SpecResolver GetSpecResolver()
         {
             return new SpecResolver();
         }
