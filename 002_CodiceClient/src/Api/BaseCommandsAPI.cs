@@ -674,9 +674,9 @@ namespace Codice.Client.Api
 
             revisionType = revInfo.Type;
 
-            // Revisions of type None have no content to download, so null is returned while the
+            // Revisions of type enNone have no content to download, so null is returned while the
             // out type still tells the caller why.
-            if (revInfo.Type == EnumRevisionType.None)
+            if (revInfo.Type == EnumRevisionType.enNone)
                 return null;
 
             return mContentDownloader.DownloadRevisionContentToFile(
@@ -815,8 +815,8 @@ namespace Codice.Client.Api
             string selectedPath = InputPathsNormalizer.BuildSelectedPathsList(
                 wkInfo.ClientPath, new string[] { path })[0];
 
-            // KeepLocal removes the item from version control but leaves the file on disk.
-            mBaseCommands.Delete(wkInfo, selectedPath, DeleteModifiers.KeepLocal);
+            // Without DeleteOnDisk this removes the item from version control but leaves the file on disk.
+            mBaseCommands.Delete(wkInfo, selectedPath, DeleteModifiers.None);
 
             return new List<string>(new string[] { selectedPath });
         }
@@ -1534,7 +1534,7 @@ namespace Codice.Client.Api
 
         /// <summary>
         /// Guards shared by update and every switch: each asks the pending-changes policy from the
-        /// client config what it would do, and throws unless the answer is None, so the API never
+        /// client config what it would do, and throws unless the answer is Continue, so the API never
         /// prompts or silently shelves or discards local work.
         /// </summary>
         private static class PendingChangesBeforeSwitchFromApi
@@ -1548,7 +1548,7 @@ namespace Codice.Client.Api
                     null,
                     null);
 
-                if (pendingChangesAction != PendingChangesBeforeSwitchAction.Action.None)
+                if (pendingChangesAction != PendingChangesBeforeSwitchAction.Action.Continue)
                 {
                     throw new PendingChangesException("CANNOT_UPDATE_WITH_PENDING_CHANGES");
                 }
@@ -1609,7 +1609,7 @@ namespace Codice.Client.Api
                     null
                 );
 
-                if (pendingChangesAction != PendingChangesBeforeSwitchAction.Action.None)
+                if (pendingChangesAction != PendingChangesBeforeSwitchAction.Action.Continue)
                 {
                     throw new PendingChangesException("CANNOT_SWITCH_WITH_PENDING_CHANGES");
                 }

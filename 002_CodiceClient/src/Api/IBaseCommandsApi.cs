@@ -60,6 +60,8 @@ namespace Codice.Client.Api
         ApiLabel CreateLabel(
             ApiNewLabel newLabel, string repName, IUnityOrgResolver unityOrgResolver);
 
+        ApiLabel RenameLabel(ApiLabel label, string newName);
+
         void RemoveLabel(ApiLabel label);
 
         List<ApiChangeset> GetAllChangesets(
@@ -102,6 +104,9 @@ namespace Codice.Client.Api
 
         ApiRevisionContent GetRevisionFromBranch(
             string path, string branchName, string repName, IUnityOrgResolver unityOrgResolver);
+
+        List<ApiRevisionHistory> GetHistoryFromLabel(
+            string path, string labelName, string repName, IUnityOrgResolver unityOrgResolver);
 
         ApiRevisionContent GetRevisionFromLabel(
             string path, string labelName, string repName, IUnityOrgResolver unityOrgResolver);

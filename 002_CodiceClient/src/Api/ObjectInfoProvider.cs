@@ -169,7 +169,7 @@ namespace Codice.Client.Api
         internal ChangesetInfo GetChangesetInfoFromShelveSpec(RepositoryInfo repInfo, long shelvesetId)
         {
             string shelveId = "sh:" + shelvesetId;
-            ShelveSpec shelveSpec = GetShelveSpec.Get(shelveId);
+            ShelveSpec shelveSpec = GetShelveSpec.Get(shelveId, null);
 
             if (shelveSpec.repSpec != null && !shelveSpec.repSpec.Equals(repInfo.GetRepSpec()))
                 throw new CmException("CANT_RESTORE_IN_DIFFERENT_REP");

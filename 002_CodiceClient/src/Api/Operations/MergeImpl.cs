@@ -110,9 +110,9 @@ namespace Codice.Client.Api.Operations
                 }
             }
 
-            // Only a merge that is starting marks unsolved conflicts as interactive.
+            // Only a merge that is starting is marked as such.
             if (startingMerge)
-                mergeSource.mergeOptions |= MergeOptions.InteractiveUnsolvedConflicts;
+                mergeSource.mergeOptions |= MergeOptions.StartingMerge;
 
             MergeResult mergeResult = FindMerge.FindWithSolvedConflicts(
                 wkInfo, mergeSource, mwp.Mount,
@@ -219,11 +219,11 @@ namespace Codice.Client.Api.Operations
         {
             ResultStatus = status;
 
-            // Resolved, NoChange and NoNeedToMerge count as completed. Every other status is
+            // AncestorCalculated, MergeNotNeededAlreadyConnected and MergeNotNeeded count as completed. Every other status is
             // reported as failed, with the enum name as the message.
-            if (status == MergeResultStatus.Resolved ||
-                status == MergeResultStatus.NoChange ||
-                status == MergeResultStatus.NoNeedToMerge)
+            if (status == MergeResultStatus.AncestorCalculated ||
+                status == MergeResultStatus.MergeNotNeededAlreadyConnected ||
+                status == MergeResultStatus.MergeNotNeeded)
             {
                 Status = COMPLETED_STATUS;
                 Message = string.Empty;
