@@ -105,6 +105,9 @@ namespace Codice.Client.Api
         ApiRevisionContent GetRevisionFromBranch(
             string path, string branchName, string repName, IUnityOrgResolver unityOrgResolver);
 
+        List<ApiRevisionHistory> GetHistoryFromLabel(
+            string path, string labelName, string repName, IUnityOrgResolver unityOrgResolver);
+
         ApiRevisionContent GetRevisionFromLabel(
             string path, string labelName, string repName, IUnityOrgResolver unityOrgResolver);
 

@@ -287,7 +287,7 @@ namespace Codice.Client.Api
             if (revSpec == null)
                 return null;
 
-            IObjectSpecResolver specResolver = mSpecResolverFactory.GetSpecResolver();
+            SpecResolver specResolver = mSpecResolverFactory.GetSpecResolver();
 
             return specResolver.GetObjectInfoFromSpec(revSpec) as RevisionInfo;
         }
