@@ -60,6 +60,8 @@ namespace Codice.Client.Api
         ApiLabel CreateLabel(
             ApiNewLabel newLabel, string repName, IUnityOrgResolver unityOrgResolver);
 
+        ApiLabel RenameLabel(ApiLabel label, string newName);
+
         void RemoveLabel(ApiLabel label);
 
         List<ApiChangeset> GetAllChangesets(
@@ -103,6 +105,9 @@ namespace Codice.Client.Api
         ApiRevisionContent GetRevisionFromBranch(
             string path, string branchName, string repName, IUnityOrgResolver unityOrgResolver);
 
+        List<ApiRevisionHistory> GetHistoryFromLabel(
+            string path, string labelName, string repName, IUnityOrgResolver unityOrgResolver);
+
         ApiRevisionContent GetRevisionFromLabel(
             string path, string labelName, string repName, IUnityOrgResolver unityOrgResolver);
 
@@ -136,6 +141,9 @@ namespace Codice.Client.Api
 
         List<ApiRevisionHistory> GetHistoryFromBranch(
             string path, string branchName, string repName, IUnityOrgResolver unityOrgResolver);
+
+        List<ApiRevisionHistory> GetHistoryFromLabel(
+            string path, string labelName, string repName, IUnityOrgResolver unityOrgResolver);
 
         ApiFileInfo GetFileInfo(string wkName, string filePath);
 

@@ -5,6 +5,6 @@ namespace Codice.Client.Api
 {
     public interface ISpecResolverFactory
     {
-        IObjectSpecResolver GetSpecResolver();
+        SpecResolver GetSpecResolver();
     }
 }

@@ -12,7 +12,6 @@ using Codice.CM.Common.Update.Partial;
 using Codice.CM.WorkspaceServer.DataStore.Configuration;
 using Codice.CM.WorkspaceServer.Tree.GameUI;
 using Codice.Client.BaseCommands;
-using Codice.Client.BaseCommands.CheckIn;
 using Codice.Client.BaseCommands.Merge;
 using Codice.Client.BaseCommands.Triggers;
 using Codice.Client.Commands;
@@ -297,9 +296,9 @@ namespace VcsTray.CloudDrive.Monitoring
             repInfo.SetExplicitResolvedServer(driveWkInfo.Server);
 
             CmConnection.Get().GetCloudDriveWorkspaceHandler()
-                .DeleteCloudDriveWorkspace(driveWkInfo.WorkspaceInfo, deleteSeidDir: false);
+                .DeleteCloudDriveWorkspace(driveWkInfo.WorkspaceInfo, bKeepMetadata: false);
             CmConnection.Get().GetCloudDriveWorkspaceHandler()
-                .CreateCloudDriveWorkspace(driveWkInfo.WorkspaceInfo, linkExistingDirOnDrive: false);
+                .CreateCloudDriveWorkspace(driveWkInfo.WorkspaceInfo, bSetDefaultSelector: false);
 
             // The new workspace is given a selector built from the repository name and server.
             string sampleSelector = SelectorBuilder.GetSampleSelector(repInfo.Name + "@" + repInfo.Server, null);
@@ -432,7 +431,7 @@ namespace VcsTray.CloudDrive.Monitoring
             outOfDateUpdate.Run(
                 outOfDateItems.GetOutOfDateItemsByMountList(PathHelper.GetPathSorter()),
                 outOfDateItems.GetFileConflicts(),
-                MergeContributorType.Incoming);
+                MergeContributorType.KeepSource);
         }
 
         static OutOfDateItems CalculateOutOfDateItems(
@@ -584,7 +583,7 @@ namespace VcsTray.CloudDrive.Monitoring
             // Check-ins are made with an empty comment.
             checkinOperation.Checkin(
                 new string[] { wkInfo.ClientPath },
-                commentText: "",
+                comment: "",
                 null,
                 true,
                 true,
