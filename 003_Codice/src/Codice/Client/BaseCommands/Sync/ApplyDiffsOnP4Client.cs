@@ -15,8 +15,9 @@ using Codice.LogWrapper;
 namespace Codice.Client.BaseCommands.Sync
 {
     /// <summary>
-    /// Opens the differences of a changeset on the p4 client (delete, move, edit, integrate, add)
-    /// and writes their content into the client root, ready to be submitted.
+    /// Opens the differences of a changeset on the p4 client (delete, move, edit, add; a changed
+    /// file merged from a revision already in p4 is integrated from it instead of edited) and
+    /// writes their content into the client root, ready to be submitted.
     /// </summary>
     internal static class ApplyDiffsOnP4Client
     {
@@ -55,6 +56,10 @@ namespace Codice.Client.BaseCommands.Sync
 
             foreach (Difference diff in diffResult.Diffs)
             {
+                // diffs of a pending merge may come without revision
+                if (diff.RevInfo == null)
+                    continue;
+
                 switch (diff.Status)
                 {
                     case Difference.DiffNodeStatus.Deleted:
@@ -145,15 +150,6 @@ namespace Codice.Client.BaseCommands.Sync
                     toEdit.Add(diff);
             }
 
-            List<Difference> toAdd = new List<Difference>();
-            foreach (Difference diff in added)
-            {
-                if (TryIntegrate(diff, p4BranchPath, p4ClientName, p4Params, reusedRevisions))
-                    contentsToWrite.Add(diff);
-                else
-                    toAdd.Add(diff);
-            }
-
             if (toEdit.Count > 0)
             {
                 List<string> editPaths = GetLocalPaths(p4ClientRootPath, toEdit);
@@ -168,7 +164,7 @@ namespace Codice.Client.BaseCommands.Sync
                 }
             }
 
-            contentsToWrite.AddRange(toAdd);
+            contentsToWrite.AddRange(added);
 
             foreach (Difference diff in contentsToWrite)
             {
@@ -183,16 +179,16 @@ namespace Codice.Client.BaseCommands.Sync
 
             downloader.DownloadAll();
 
-            bApplied |= contentsToWrite.Count > toAdd.Count;
+            bApplied |= contentsToWrite.Count > added.Count;
 
-            if (toAdd.Count == 0)
+            if (added.Count == 0)
                 return bApplied;
 
             if (!P4CommandLine.AddWithFailedPaths(
-                    GetLocalPaths(p4ClientRootPath, toAdd), p4ClientName, p4Params, out failedPaths))
+                    GetLocalPaths(p4ClientRootPath, added), p4ClientName, p4Params, out failedPaths))
                 ReportFailed(changesetId, failedPaths, "The file cannot be added in p4", report);
 
-            return bApplied || toAdd.Count > Count(failedPaths);
+            return bApplied || added.Count > Count(failedPaths);
         }
 
         static bool TryIntegrate(
