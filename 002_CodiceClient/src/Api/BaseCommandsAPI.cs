@@ -9,7 +9,6 @@ using Codice.Client.Api.Operations;
 using Codice.Client.BaseCommands;
 using Codice.Client.BaseCommands.Fileinfo;
 using Codice.Client.BaseCommands.CheckIn;
-using CheckinData = Codice.Client.Api.Model.CheckinData;
 using Codice.Client.BaseCommands.Merge;
 using Codice.Client.Commands;
 using Codice.Client.Commands.CheckIn;

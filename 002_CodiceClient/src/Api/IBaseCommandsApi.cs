@@ -142,9 +142,6 @@ namespace Codice.Client.Api
         List<ApiRevisionHistory> GetHistoryFromBranch(
             string path, string branchName, string repName, IUnityOrgResolver unityOrgResolver);
 
-        List<ApiRevisionHistory> GetHistoryFromLabel(
-            string path, string labelName, string repName, IUnityOrgResolver unityOrgResolver);
-
         ApiFileInfo GetFileInfo(string wkName, string filePath);
 
         ApplyShelvesetOperationResult ApplyShelveset(
