@@ -1549,7 +1549,7 @@ namespace Codice.Client.Api
                     null,
                     null);
 
-                if (pendingChangesAction != PendingChangesBeforeSwitchAction.Action.None)
+                if (pendingChangesAction != PendingChangesBeforeSwitchAction.Action.Continue)
                 {
                     throw new PendingChangesException("CANNOT_UPDATE_WITH_PENDING_CHANGES");
                 }
@@ -1610,7 +1610,7 @@ namespace Codice.Client.Api
                     null
                 );
 
-                if (pendingChangesAction != PendingChangesBeforeSwitchAction.Action.None)
+                if (pendingChangesAction != PendingChangesBeforeSwitchAction.Action.Continue)
                 {
                     throw new PendingChangesException("CANNOT_SWITCH_WITH_PENDING_CHANGES");
                 }

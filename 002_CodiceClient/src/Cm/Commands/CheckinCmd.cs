@@ -67,7 +67,7 @@ namespace Codice.Client.Cm.Commands
             bool bProcessSymlinks = cla["--symlink"] != null;
             bool bMergeIncoming = cla["--update"] != null;
             List<string> paths = CommandLinePaths.ReadAndFilterPaths(
-                cla, waitForStdInDisabled:bProcessSymlinks);
+                cla, bProcessSymlinks);
 
             bool bUseCurrentWorkspace = paths.Count == 0;
             WorkspaceInfo wkInfo;
@@ -187,7 +187,7 @@ namespace Codice.Client.Cm.Commands
 
             if (result.WkTreeNodes != null && result.WkTreeNodes.Length > 0)
                 OperationExtensionManager.Checkin(IssueTrackerExtensionCache.GetIssueTracker(
-                    GlobalConfig.Instance, result.wkInfo), result, comment, null, ref error);
+                    GlobalConfig.Instance, result.wkInfo), result, comment, null, out error);
 
             // The issue-tracker step reports problems through the shared error string; they are
             // written to stderr and do not change the exit code.

@@ -94,7 +94,7 @@ namespace Codice.Client.Cm.Commands
             List<ItemError> chkoutErrors = null;
             // Checkout errors collected here are later merged with the errors skipped during
             // check-in into a single report.
-            if (!partialCheckinCmdImpl.ApplyChanged(options, paths, ref chkoutErrors))
+            if (!partialCheckinCmdImpl.ApplyChanged(options, paths, out chkoutErrors))
                 return 1;
 
             PrintCheckinProgress printCheckinProgress = new PrintCheckinProgress();

@@ -86,7 +86,7 @@ namespace Codice.Client.Cm.Commands
             // progress output.
             if (!checkinCmdImpl.ApplyChanged(
                 options1, paths,
-                ref ignoredErrors))
+                out ignoredErrors))
                 return 1;
 
             PrintCheckinProgress printCheckinProgress = new PrintCheckinProgress();

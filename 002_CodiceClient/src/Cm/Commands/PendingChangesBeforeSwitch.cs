@@ -43,18 +43,18 @@ namespace Codice.Client.Cm.Commands
 
             switch (action)
             {
-                case PendingChangesBeforeSwitchAction.Action.SwitchAllowed:
+                case PendingChangesBeforeSwitchAction.Action.Continue:
                     return PendingChangesBeforeSwitchResult.SwitchAllowed;
-                case PendingChangesBeforeSwitchAction.Action.PendingChangesFound:
+                case PendingChangesBeforeSwitchAction.Action.FailBecauseOfPendingChanges:
                     // A partial switch never offers the continue question. Both found and error
                     // cases fail with CmClientException.
                     throw new CmClientException(
                         "CANNOT_SWITCH_WITH_PENDING_CHANGES");
-                case PendingChangesBeforeSwitchAction.Action.PendingChangesError:
+                case PendingChangesBeforeSwitchAction.Action.WarnAboutPendingChanges:
                     throw new CmClientException(
                         "CANNOT_SWITCH_WITH_PENDING_CHANGES");
-                case PendingChangesBeforeSwitchAction.Action.PendingChangesFoundOnMountPoints:
-                case PendingChangesBeforeSwitchAction.Action.PendingChangesFoundOnMountPointsButCanBringChanges:
+                case PendingChangesBeforeSwitchAction.Action.AskToShelvePendingChanges:
+                case PendingChangesBeforeSwitchAction.Action.AskToShelveOrBringPendingChanges:
                     return AskToShelvePendingChangesOnPartialWorkspace(
                         wkInfo, action);
                 default:
@@ -80,18 +80,18 @@ namespace Codice.Client.Cm.Commands
 
             switch (action)
             {
-                case PendingChangesBeforeSwitchAction.Action.SwitchAllowed:
+                case PendingChangesBeforeSwitchAction.Action.Continue:
                     return PendingChangesBeforeSwitchResult.SwitchAllowed;
-                case PendingChangesBeforeSwitchAction.Action.PendingChangesFound:
+                case PendingChangesBeforeSwitchAction.Action.FailBecauseOfPendingChanges:
                     // Found pending changes throw PendingChangesException, while an error in
                     // checking them lets the user decide whether to continue.
                     throw new PendingChangesException(
                         "CANNOT_SWITCH_WITH_PENDING_CHANGES");
-                case PendingChangesBeforeSwitchAction.Action.PendingChangesError:
+                case PendingChangesBeforeSwitchAction.Action.WarnAboutPendingChanges:
                     return WarnAboutPendingChanges(
                         "CANNOT_SWITCH_WITH_PENDING_CHANGES");
-                case PendingChangesBeforeSwitchAction.Action.PendingChangesFoundOnMountPoints:
-                case PendingChangesBeforeSwitchAction.Action.PendingChangesFoundOnMountPointsButCanBringChanges:
+                case PendingChangesBeforeSwitchAction.Action.AskToShelvePendingChanges:
+                case PendingChangesBeforeSwitchAction.Action.AskToShelveOrBringPendingChanges:
                     return AskToShelvePendingChangesOnCompleteWorkspace(
                         wkInfo, action, "CANNOT_SWITCH_WITH_PENDING_CHANGES");
                 default:
@@ -112,16 +112,16 @@ namespace Codice.Client.Cm.Commands
 
             switch (action)
             {
-                case PendingChangesBeforeSwitchAction.Action.SwitchAllowed:
+                case PendingChangesBeforeSwitchAction.Action.Continue:
                     return PendingChangesBeforeSwitchResult.SwitchAllowed;
-                case PendingChangesBeforeSwitchAction.Action.PendingChangesFound:
+                case PendingChangesBeforeSwitchAction.Action.FailBecauseOfPendingChanges:
                     throw new PendingChangesException(
                         "CANNOT_UPDATE_WITH_PENDING_CHANGES");
-                case PendingChangesBeforeSwitchAction.Action.PendingChangesError:
+                case PendingChangesBeforeSwitchAction.Action.WarnAboutPendingChanges:
                     return WarnAboutPendingChanges(
                         "CANNOT_UPDATE_WITH_PENDING_CHANGES");
-                case PendingChangesBeforeSwitchAction.Action.PendingChangesFoundOnMountPoints:
-                case PendingChangesBeforeSwitchAction.Action.PendingChangesFoundOnMountPointsButCanBringChanges:
+                case PendingChangesBeforeSwitchAction.Action.AskToShelvePendingChanges:
+                case PendingChangesBeforeSwitchAction.Action.AskToShelveOrBringPendingChanges:
                     return AskToShelvePendingChangesOnCompleteWorkspace(
                         wkInfo, action, "CANNOT_UPDATE_WITH_PENDING_CHANGES");
                 default:
@@ -184,7 +184,7 @@ namespace Codice.Client.Cm.Commands
             // ones deleted later for a plain Shelve.
             ShelvePendingChangesAction shelvePendingChangesAction =
                 mShelveQuestioner.ShelvePendingChanges(null, null,
-                    action == PendingChangesBeforeSwitchAction.Action.PendingChangesFoundOnMountPointsButCanBringChanges,
+                    action == PendingChangesBeforeSwitchAction.Action.AskToShelveOrBringPendingChanges,
                     shelvedChanges.ShelvedChanges.Count > 0);
 
             if (shelvePendingChangesAction == ShelvePendingChangesAction.Cancel)

@@ -80,7 +80,7 @@ namespace Codice.Client.Cm.Commands
             ReplicationCmdImpl.ReplicationOptions options =
                 new ReplicationCmdImpl.ReplicationOptions();
 
-            options.Operation = ReplicationCmdImpl.Operation.Import;
+            options.Operation = ReplicationCmdImpl.Operation.Pull;
             options.FetchOptions = FetchOptions.None;
 
             options.SourceBranch = cla.ReadArgument();

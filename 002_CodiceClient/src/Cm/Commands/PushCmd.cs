@@ -73,7 +73,7 @@ namespace Codice.Client.Cm.Commands
             ReplicationCmdImpl.ReplicationOptions options =
                 new ReplicationCmdImpl.ReplicationOptions();
 
-            options.Operation = ReplicationCmdImpl.Operation.Export;
+            options.Operation = ReplicationCmdImpl.Operation.Push;
             options.FetchOptions = FetchOptions.None;
 
             options.SourceBranch = cla.ReadArgument();

@@ -98,14 +98,14 @@ namespace Codice.Client.Cm.Commands
             if (cla["--package"] != null)
             {
                 options.PackagePath = cla["--package"];
-                options.Operation = ReplicationCmdImpl.Operation.Export;
+                options.Operation = ReplicationCmdImpl.Operation.Push;
             }
 
             // When both package flags are given, "--import" wins because it is applied last.
             if (cla["--import"] != null)
             {
                 options.PackagePath = cla["--import"];
-                options.Operation = ReplicationCmdImpl.Operation.Import;
+                options.Operation = ReplicationCmdImpl.Operation.Pull;
             }
 
             options.TranslationMode = SEIDTranslator.GetTranslationMode(
@@ -150,8 +150,8 @@ namespace Codice.Client.Cm.Commands
             if (options.PackagePath == null)
             {
                 options.Operation = cla["--push"] != null ?
-                    ReplicationCmdImpl.Operation.Export :
-                    ReplicationCmdImpl.Operation.Import;
+                    ReplicationCmdImpl.Operation.Push :
+                    ReplicationCmdImpl.Operation.Pull;
             }
 
             // No-data is only allowed for a direct import with no hydrate and no package. The
@@ -172,7 +172,7 @@ namespace Codice.Client.Cm.Commands
             {
                 // These hydrate rejections return null without their own message, so the caller
                 // shows only the usage text.
-                if (options.Operation == ReplicationCmdImpl.Operation.Export
+                if (options.Operation == ReplicationCmdImpl.Operation.Push
                     && options.PackagePath != null)
                 {
                     return null;
@@ -186,7 +186,7 @@ namespace Codice.Client.Cm.Commands
 
             if (options.PackagePath != null)
             {
-                if (options.Operation == ReplicationCmdImpl.Operation.Export)
+                if (options.Operation == ReplicationCmdImpl.Operation.Push)
                 {
                     string cSetIdText = cla["--changeset"];
                     // long.Parse throws on non-numeric changeset values instead of reporting them
@@ -224,7 +224,7 @@ namespace Codice.Client.Cm.Commands
             if (!options.IsNoData)
                 return true;
 
-            return options.Operation == ReplicationCmdImpl.Operation.Import
+            return options.Operation == ReplicationCmdImpl.Operation.Pull
                 && !options.IsHydrate && string.IsNullOrEmpty(options.PackagePath);
         }
     }
