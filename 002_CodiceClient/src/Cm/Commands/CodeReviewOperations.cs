@@ -222,7 +222,7 @@ namespace Codice.Client.Cm.Commands
 
             // Defaults for a non-inline review comment: no revision, location or changeset, each
             // sent as -1.
-            CodeReviewCommentType inlineCommentType = CodeReviewCommentType.Review;
+            CodeReviewCommentType inlineCommentType = CodeReviewCommentType.Comment;
             long revisionId = NO_REVISION_ID;
             string locationSpec = NO_LOCATION_SPEC;
             long changesetId = NO_CHANGESET_ID;
@@ -270,7 +270,7 @@ namespace Codice.Client.Cm.Commands
                 repInfo,
                 comInfo.Id,
                 comment,
-                bDiscard ? CodeReviewCommentType.RequestDiscard : CodeReviewCommentType.General);
+                bDiscard ? CodeReviewCommentType.Discarded : CodeReviewCommentType.Comment);
 
             return GetReviewCommentInfo(
                 codeReviewCmdImpl, baseCommands, repInfo, comInfo.ReviewId, commentId);
@@ -992,7 +992,7 @@ namespace Codice.Client.Cm.Commands
             "Under review", "Reviewed", "Rework required" });
 
         static readonly CodeReviewCommentType[] mInlineCommentTypes = new CodeReviewCommentType[] {
-            CodeReviewCommentType.Added, CodeReviewCommentType.Deleted, CodeReviewCommentType.General };
+            CodeReviewCommentType.Added, CodeReviewCommentType.Deleted, CodeReviewCommentType.Comment };
 
         const string CURRENT_USER_NAME = "me";
         const long NO_REVISION_ID = -1;

@@ -95,13 +95,13 @@ namespace Codice.Client.Cm.Commands
             string claSortFlag,
             bool bPrintSeid)
         {
-            notifier.NotifyMessage(string.Format(BaseCommandsLocalization.GetString("MSG_LICENSE_HEADER"), ResolveServer.ToDisplayString(server)));
+            notifier.NotifyMessage(string.Format(BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.LicenseInformation), ResolveServer.ToDisplayString(server)));
             notifier.NotifyMessage(string.Empty);
             // The activated count is always the number of active users, whatever --active or
             // --inactive filter is applied.
             PrintLicenseSummary(notifier, license, activeUsers.Length);
 
-            notifier.NotifyMessage(BaseCommandsLocalization.GetString("LicenseSummaryTableTitle.Heading3"));
+            notifier.NotifyMessage(BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.LicenseUsage));
             notifier.NotifyMessage(string.Empty);
 
             PrintLicenseUsage(notifier,
@@ -111,38 +111,38 @@ namespace Codice.Client.Cm.Commands
 
         static void PrintLicenseSummary(ICmdNotifier notifier, LicenseData license, int numActiveUsers)
         {
-            notifier.NotifyMessage(BaseCommandsLocalization.GetString("LicenseSummaryTitle.Heading3"));
+            notifier.NotifyMessage(BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.LicenseSummary));
             notifier.NotifyMessage(string.Empty);
 
-            bool hasSingleSeatLicense = license.IsEnabled(Features.FEATURE_LICENSE_SINGLE_SEAT);
+            bool hasSingleSeatLicense = license.IsEnabled(Features.UnlimitedUsers);
 
             string indentedLineFormat = "    {0}";
 
             string clientName = string.Format(
-                BaseCommandsLocalization.GetString("LICENSED_TO"), license.ClientName);
+                BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.LicensedTo), license.ClientName);
             notifier.NotifyMessage(string.Format(indentedLineFormat, clientName));
 
-            string expirationDate = license.LicenseType == EnumLicenseType.Perpetual ?
-                BaseCommandsLocalization.GetString("UNLIMITED") :
+            string expirationDate = license.LicenseType == EnumLicenseType.eltUnlimited ?
+                BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.Unlimited) :
                 license.ExpirationDate.ToString();
             expirationDate = string.Format(
-                BaseCommandsLocalization.GetString("EXPIRATION_DATE"), expirationDate);
+                BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.ExpirationDate), expirationDate);
             notifier.NotifyMessage(string.Format(indentedLineFormat, expirationDate));
 
             string edition = string.Format(
-                BaseCommandsLocalization.GetString("LICENSE_EDITION"),
+                BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.LicenseEdition),
                 LicenseEditionTypes.GetEditionString(license));
             notifier.NotifyMessage(string.Format(indentedLineFormat, edition));
 
             string userNumber = hasSingleSeatLicense ?
-                BaseCommandsLocalization.GetString("UNLIMITED") :
+                BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.Unlimited) :
                 license.UserNumber.ToString();
             userNumber = string.Format(
-                BaseCommandsLocalization.GetString("LICENSED_USERS"), userNumber);
+                BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.LicensedUsers), userNumber);
             notifier.NotifyMessage(string.Format(indentedLineFormat, userNumber));
 
             string currentUserNumber = string.Format(
-                BaseCommandsLocalization.GetString("ACTIVATED_USERS"), numActiveUsers);
+                BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.ActivatedUsers), numActiveUsers);
             notifier.NotifyMessage(string.Format(indentedLineFormat, currentUserNumber));
 
             // A single-seat license shows unlimited users, so no available count is printed for
@@ -156,7 +156,7 @@ namespace Codice.Client.Cm.Commands
             // The available count can go negative if there are more active users than licensed
             // seats.
             string availableUserNumber = string.Format(
-                BaseCommandsLocalization.GetString("AVAILABLE_USERS"),
+                BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.AvailableUsers),
                 license.UserNumber - numActiveUsers);
             notifier.NotifyMessage(string.Format(indentedLineFormat, availableUserNumber));
             notifier.NotifyMessage(string.Empty);
@@ -175,7 +175,7 @@ namespace Codice.Client.Cm.Commands
             // the table.
             if (activeUsers.Length + inactiveUsers.Length == 0)
             {
-                notifier.NotifyMessage(BaseCommandsLocalization.GetString("MSG_NO_USERS_LICENSED"));
+                notifier.NotifyMessage(BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.CmdNoLicensedUsers));
                 return;
             }
 
@@ -195,14 +195,14 @@ namespace Codice.Client.Cm.Commands
 
             if (printableSeids.Count == 0)
             {
-                notifier.NotifyMessage(BaseCommandsLocalization.GetString("MSG_NO_USERS_LICENSED"));
+                notifier.NotifyMessage(BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.CmdNoLicensedUsers));
                 return;
             }
 
             SortPrintableSeids(printableSeids, claSortFlag);
 
-            string seidStatusActive = BaseCommandsLocalization.GetString("ACTIVE");
-            string seidStatusInactive = BaseCommandsLocalization.GetString("INACTIVE");
+            string seidStatusActive = BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.ActiveKey);
+            string seidStatusInactive = BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.InactiveKey);
 
             // Max needs a non-empty list; the Count check above guarantees it.
             int longestUser = printableSeids.Max(s => s.User.Length);
@@ -224,9 +224,9 @@ namespace Codice.Client.Cm.Commands
 
             notifier.NotifyMessage(string.Format(
                 seidTableRowFormat,
-                BaseCommandsLocalization.GetString("USERNAME"),
-                BaseCommandsLocalization.GetString("SEID"),
-                BaseCommandsLocalization.GetString("STATUS")));
+                BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.UserKey),
+                BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.SeidKey),
+                BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.StatusKey)));
 
             // The dash line spans the same columns as the table, e.g. 8 + 3 + 8 = 19, plus 3 +
             // SEID width when the SEID column is printed.

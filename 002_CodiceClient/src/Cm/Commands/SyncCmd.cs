@@ -529,7 +529,7 @@ namespace Codice.Client.Cm.Commands
 
             if (cla["--author"] != null)
                 settings.OwnerType = Codice.Client.BaseCommands.Sync.
-                    SyncCommit.PlasticOwnerType.AuthorInCandidate;
+                    SyncCommit.PlasticOwnerType.Author;
 
             if (cla["--commentseparator"] != null)
                 settings.CommentSeparator = cla["--commentseparator"];

@@ -11,6 +11,9 @@ namespace Codice.Foreign
         TagBranch,
         RemoteDeleted,
         ExcludedBranch,
-        Failed
+        Failed,
+        Initializing,
+        DataTransfer,
+        InProgress
     }
 }

@@ -14,5 +14,7 @@ namespace Codice.CM.Common
         Timeline = 4, // Marks an event in the review's timeline (e.g. reset status)
         Script = 5, // Marks a comment for script-consumption. E.g. you could script to automarge a given branch against another (to automate code validation)
         Discarded = 6, // Marks a comment as discarded. We don't delete comments, we archive them to retain history
+        Added = 7, // Inline comment on an added line
+        Deleted = 8, // Inline comment on a deleted line
     }
 }

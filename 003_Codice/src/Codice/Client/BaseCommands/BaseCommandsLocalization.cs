@@ -586,6 +586,7 @@ namespace Codice.Client.BaseCommands
             Label,
             LicenseEdition,
             LicenseInformation,
+            LicenseSummary,
             LicenseUsage,
             LicensedTo,
             LicensedUsers,

@@ -16,5 +16,10 @@ namespace Codice.CM.Common.Purge
         PurgeCompleted = 5,
         PurgeFailed = 6,
         Deleting = 7,
+        Unknown = 8,
+        UnregisterFailed = 9,
+        MigrationInProgress = 10,
+        ReplicaMigrationInProgress = 11,
+        ObliterationInProgress = 12,
     }
 }
