@@ -51,11 +51,11 @@ namespace Codice.Client.Cm.Commands
 
             // --stats is the only option that sets a modifier; every other switch is passed to Run
             // directly.
-            FastImportCmdImpl.Options modifiers = FastImportCmdImpl.Options.None;
+            FastImportCmdImpl.Options modifiers = FastImportCmdImpl.Options.FullImport;
 
             if (cla["--stats"] != null)
             {
-                modifiers = FastImportCmdImpl.Options.ShowPerformance;
+                modifiers = FastImportCmdImpl.Options.PrintStats;
             }
 
             string repSpec = cla.ReadArgument();
