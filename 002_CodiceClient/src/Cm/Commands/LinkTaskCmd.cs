@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 
 using Codice.Client.BaseCommands;
+using Config = Codice.Client.BaseCommands.Config;
 using Codice.Client.Commands;
 using Codice.Client.Common;
 using Codice.Client.Common.Connection;

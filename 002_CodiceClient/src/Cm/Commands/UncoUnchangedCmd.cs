@@ -1,4 +1,5 @@
 using Codice.Client.BaseCommands;
+using Config = Codice.Client.BaseCommands.Config;
 using Codice.Client.Commands;
 using Codice.Client.Common;
 using Codice.CM.Common;
