@@ -410,7 +410,7 @@ namespace Codice.Client.Cm.Commands
             notifier.NotifyRawError(cmex.Message,
                 cmex.KeyMessage, cmex.Message, cmex.SrcCset, cmex.DstCset,
                 cmex.Mount.RepSpec.Name,
-                cmex.Mount.RepSpec.Server.ToDisplayString(),
+                ResolveServer.ToDisplayString(cmex.Mount.RepSpec.Server),
                 cmex.Mount.MountPath);
         }
 

@@ -314,7 +314,7 @@ namespace Codice.Client.Cm.Commands
             {
                 case DiffNodeStatus.Added: return "A";
                 case DiffNodeStatus.Changed: return "C";
-                case DiffNodeStatus.Changed: return "M";
+                case DiffNodeStatus.Moved: return "M";
                 case DiffNodeStatus.Deleted: return "D";
                 default: return string.Empty;
             }
@@ -326,7 +326,7 @@ namespace Codice.Client.Cm.Commands
             {
                 case DiffNodeStatus.Added: return BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.AddedItemType);
                 case DiffNodeStatus.Changed: return BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.ChangedItemType);
-                case DiffNodeStatus.Changed: return BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.ModifiedItemType);
+                case DiffNodeStatus.Moved: return BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.ModifiedItemType);
                 case DiffNodeStatus.Deleted: return BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.DeletedItemType);
                 default: return string.Empty;
             }
