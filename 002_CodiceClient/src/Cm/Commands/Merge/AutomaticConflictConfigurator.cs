@@ -49,12 +49,12 @@ namespace Codice.Client.Cm.Commands.Merge
 
             // Conflict kinds with no known key always fall back to asking the user.
             if (key == null)
-                return MergeContributorType.Question;
+                return MergeContributorType.None;
 
             if (mConflicts.TryGetValue(key, out resolution))
                 return (MergeContributorType)resolution;
 
-            return MergeContributorType.Question;
+            return MergeContributorType.None;
         }
 
         void Parse(string entries)
@@ -153,7 +153,7 @@ namespace Codice.Client.Cm.Commands.Merge
                 return (short)MergeContributorType.KeepDestination;
 
             // Any value other than src or dst means the user will be asked.
-            return (short)MergeContributorType.Question;
+            return (short)MergeContributorType.None;
         }
     }
 }

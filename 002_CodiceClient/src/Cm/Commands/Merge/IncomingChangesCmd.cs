@@ -63,7 +63,7 @@ namespace Codice.Client.Cm.Commands.Merge
             ICloakedRulesLoader cloakedRulesLoader = new CloakedRulesLoader(
                 GlobalConfig.Instance, wkInfo, true);
 
-            IncomingChanges.CheckCloakedChanges.Check(wkInfo);
+            Codice.Client.BaseCommands.Merge.IncomingChanges.CheckCloakedChanges.Check(wkInfo);
 
             MovedMatchingOptions movedMatching = DefaultMovedMatchingOptions.Build();
             ApplyWorkspaceLocalChanges.ResultForFindMerge applyResult =
