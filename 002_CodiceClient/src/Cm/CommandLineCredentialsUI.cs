@@ -18,7 +18,7 @@ namespace Codice.Client.Cm
         AskCredentialsToUser.IGui
     {
         /// <summary>
-        /// The three OAuth modes go through browser sign-in; every other mode falls back to a
+        /// The three SSO modes (cloud, OIDC, SAML) go through browser sign-in; every other mode falls back to a
         /// console user and password prompt.
         /// </summary>
         Codice.Client.Common.Connection.AskCredentialsToUser.DialogData
@@ -28,9 +28,9 @@ namespace Codice.Client.Cm
         {
             switch (seidWorkingMode)
             {
-                case SEIDWorkingMode.OAUTH_TO_ENTERPRISE:
-                case SEIDWorkingMode.OAUTH_TO_CLOUD_WITH_GITHUB_COM_FEDERATION:
-                case SEIDWorkingMode.OAUTH_TO_CLOUD_WITH_BITBUCKET_COM_FEDERATION:
+                case SEIDWorkingMode.SSOWorkingMode:
+                case SEIDWorkingMode.OIDCWorkingMode:
+                case SEIDWorkingMode.SAMLWorkingMode:
                     return AskForBrowserBasedAuthCredentials(
                         server,
                         seidWorkingMode,
@@ -109,7 +109,7 @@ namespace Codice.Client.Cm
             {
                 return AskForUserPasswordCredentials(
                     selectedProvider.Server,
-                    SEIDWorkingMode.ENTERPRISE_USER_PASSWORD);
+                    SEIDWorkingMode.UPWorkingMode);
             }
 
             IGetCredentialsFromState getCredentialsFromState = GetCredentialsFromState.Build(

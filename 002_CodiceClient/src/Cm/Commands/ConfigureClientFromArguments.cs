@@ -130,17 +130,16 @@ namespace Codice.Client.Cm.Commands
         }
 
         /// <summary>
-        /// Only the organization, Gluon and cloud working modes store an access token, and only
+        /// Only the token working modes (cloud SSO, OIDC, SAML) store an access token, and only
         /// when a token is given. The user name is passed as both the user and the display name.
         /// </summary>
         private static void SaveAccessTokenIfNecessary(SEIDWorkingMode workingMode, string server, string user, string token)
         {
             switch (workingMode)
             {
-                case SEIDWorkingMode.ORGAuth:
-                case SEIDWorkingMode.GluonAuth:
-                case SEIDWorkingMode.CloudEdition:
-                case SEIDWorkingMode.CloudWindowsAuth:
+                case SEIDWorkingMode.SSOWorkingMode:
+                case SEIDWorkingMode.OIDCWorkingMode:
+                case SEIDWorkingMode.SAMLWorkingMode:
                     break;
                 default:
                     return;
@@ -171,7 +170,7 @@ namespace Codice.Client.Cm.Commands
                 }
 
                 errorMessage = ConfigureHelperLocalization.GetString(
-                    ConfigureHelperLocalization.Name.MessageInvalidLanguage, language);
+                    ConfigureHelperLocalization.Name.InvalidLanguage, language);
                 return false;
             }
 
@@ -179,7 +178,7 @@ namespace Codice.Client.Cm.Commands
                 string workingMode, out SEIDWorkingMode cleanWorkingMode, out string errorMessage)
             {
                 // Set first because out parameters must be assigned before the early returns.
-                cleanWorkingMode = SEIDWorkingMode.SEIDAuth;
+                cleanWorkingMode = SEIDWorkingMode.NameWorkingMode;
 
                 if (!ParameterPresent(
                     "workingmode", workingMode, out errorMessage))
@@ -190,7 +189,7 @@ namespace Codice.Client.Cm.Commands
                     return true;
 
                 errorMessage = ConfigureHelperLocalization.GetString(
-                    ConfigureHelperLocalization.Name.MessageInvalidWorkingMode, workingMode);
+                    ConfigureHelperLocalization.Name.InvalidWorkingModeConf, workingMode);
                 return false;
             }
 
@@ -228,7 +227,7 @@ namespace Codice.Client.Cm.Commands
                     return true;
 
                 errorMessage = ConfigureHelperLocalization.GetString(
-                    ConfigureHelperLocalization.Name.MessageInvalidServer);
+                    ConfigureHelperLocalization.Name.InvalidValue);
                 return false;
             }
 
@@ -245,7 +244,7 @@ namespace Codice.Client.Cm.Commands
                 }
 
                 errorMessage = ConfigureHelperLocalization.GetString(
-                    ConfigureHelperLocalization.Name.MessageConfigureParameterNotPresent,
+                    ConfigureHelperLocalization.Name.ParameterNotPresent,
                     parameterName);
                 return false;
             }

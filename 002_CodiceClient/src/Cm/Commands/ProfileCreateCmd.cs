@@ -143,10 +143,10 @@ namespace Codice.Client.Cm.Commands
                         PlasticMethodExceptionHandling.GetCredentialsHandler(),
                         plasticServer,
                         workingMode,
-                        AskCredentialsToUser.Reason.None,
+                        AskCredentialsToUser.Reason.ConnectToServer,
                         CmConnection.Get(),
-                        ref username,
-                        ref password);
+                        out username,
+                        out password);
                 }
                 catch (CmException ex)
                 {
@@ -171,9 +171,8 @@ namespace Codice.Client.Cm.Commands
             // For token-based modes the secret comes from the credentials object; for password
             // mode it is the password typed at the prompt.
             string passwordOrToken = 
-                (credentials.Mode == SEIDWorkingMode.API_KEY_WEBTOKEN || 
-                    credentials.Mode == SEIDWorkingMode.UNITY_PLASTIC_GLUON_AUTH_MODE) || 
-                    credentials.Mode == SEIDWorkingMode.WEBTOKEN ||
+                (credentials.Mode == SEIDWorkingMode.OIDCWorkingMode || 
+                    credentials.Mode == SEIDWorkingMode.SAMLWorkingMode) || 
                     credentials.Mode == SEIDWorkingMode.SSOWorkingMode ?
                         credentials.User.Password : password;
 
@@ -210,9 +209,8 @@ namespace Codice.Client.Cm.Commands
 
             profileManager.SaveProfile(resultProfile);
 
-            if (workingMode == SEIDWorkingMode.API_KEY_WEBTOKEN
-                || workingMode == SEIDWorkingMode.UNITY_PLASTIC_GLUON_AUTH_MODE
-                || workingMode == SEIDWorkingMode.WEBTOKEN
+            if (workingMode == SEIDWorkingMode.OIDCWorkingMode
+                || workingMode == SEIDWorkingMode.SAMLWorkingMode
                 || workingMode == SEIDWorkingMode.SSOWorkingMode)
             {
                 CmConnection.Get().SaveAccessToken(server, username, passwordOrToken, seidData);
@@ -276,17 +274,17 @@ namespace Codice.Client.Cm.Commands
             }
             catch
             {
-                result = SEIDWorkingMode.NoMode;
+                result = SEIDWorkingMode.NameWorkingMode;
                 return false;
             }
         }
 
         static readonly SEIDWorkingMode[] SupportedWorkingModes = new[]
         {
-            SEIDWorkingMode.USE_PASSWORD_MODE,
-            SEIDWorkingMode.API_KEY_WEBTOKEN,
-            SEIDWorkingMode.UNITY_PLASTIC_GLUON_AUTH_MODE,
-            SEIDWorkingMode.WEBTOKEN
+            SEIDWorkingMode.UPWorkingMode,
+            SEIDWorkingMode.SSOWorkingMode,
+            SEIDWorkingMode.OIDCWorkingMode,
+            SEIDWorkingMode.SAMLWorkingMode
         };
     }
 }
