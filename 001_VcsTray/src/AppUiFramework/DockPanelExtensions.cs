@@ -45,6 +45,15 @@ namespace AppUiFramework
             SetZIndex(right, 2);
         }
 
+        /// <summary>
+        /// A header row: an optional top and the given controls docked left, nothing in the center.
+        /// </summary>
+        public static void AddChildren<T>(
+            this DockPanel panel, object top, T[] left) where T : Control
+        {
+            AddChildren(panel, top, left, null, null, null);
+        }
+
         static void SetZIndex(object controls, int zIndex)
         {
             if (controls == null)

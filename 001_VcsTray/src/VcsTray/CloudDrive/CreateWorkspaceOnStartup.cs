@@ -31,7 +31,7 @@ namespace VcsTray.CloudDrive
             CreateWorkspace.Data data = new CreateWorkspace.Data(
                 UserInfo.Get().GetCurrentUserName(),
                 ClientConfig.Get().GetWorkspaceServer(),
-                client: null, // CreateWorkspaceOnStartup creates a non-connected workspace
+                projectName: null, // CreateWorkspaceOnStartup creates a non-connected workspace
                 workspaceName,
                 tgt == null ? null : tgt.RepInfo,
                 tgt == null ? null : tgt.BranchInfo,
@@ -41,7 +41,7 @@ namespace VcsTray.CloudDrive
             // rethrown to the caller.
             CreateWorkspace.Run(data,
                 CmConnection.Get(),
-                server: null, // CreateWorkspaceOnStartup creates a non-connected workspace
+                saveConfiguration: null, // CreateWorkspaceOnStartup creates a non-connected workspace
                 new ProgressControls(),
                 new Notify(startupTimer, startCloudDriveAction));
         }

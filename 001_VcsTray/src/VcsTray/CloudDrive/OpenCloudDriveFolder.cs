@@ -18,6 +18,7 @@ using Codice.Utils;
 
 using static VcsTray.CloudDrive.CloudDriveLink;
 
+using PlasticGui;
 using PlasticGui.EventTracking;
 
 using VcsTray.CloudDrive.Monitoring;
@@ -79,15 +80,15 @@ namespace VcsTray.CloudDrive
 
                 // Matches the cached workspace by expected path, ignoring case, so a renamed or
                 // moved one misses here and falls through to the repository lookup.
-                DriveWorkspaceInfo driveWkInfo = serverInfo.WorkspacesByRepId.Values.FirstOrDefault(
+                DriveWorkspaceInfo cachedWkInfo = serverInfo.WorkspacesByRepId.Values.FirstOrDefault(
                     wk => wk.WorkspaceInfo.ClientPath.Equals(
                         workspacePath, StringComparison.OrdinalIgnoreCase));
 
-                if (driveWkInfo != null)
+                if (cachedWkInfo != null)
                 {
-                    FileSystemOperation.OpenInExplorer(driveWkInfo.WorkspaceInfo.ClientPath);
+                    FileSystemOperation.OpenInExplorer(cachedWkInfo.WorkspaceInfo.ClientPath);
                     await SyncCloudDriveWorkspaces.TrySync(
-                        serverInfo, driveWkInfo, syncStatus, workspacesSyncThrottle, cancellationToken);
+                        serverInfo, cachedWkInfo, syncStatus, workspacesSyncThrottle, cancellationToken);
                     return;
                 }
             }
@@ -165,7 +166,7 @@ namespace VcsTray.CloudDrive
             {
                 // Any exception, from the share lookup or the repository lookup, makes this return
                 // false with RepId.Invalid.
-                ICloudDriveWorkspaceHandler cloudWkHandler = CmConnection.Get()
+                Codice.CM.Interfaces.ICloudWorkspaceHandler cloudWkHandler = CmConnection.Get()
                     .GetCloudWorkspaceHandler(server);
 
                 WorkspaceShareInfo share = cloudWkHandler.GetWorkspaceSharesForCallingUser()

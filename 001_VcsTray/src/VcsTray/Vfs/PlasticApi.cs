@@ -204,7 +204,7 @@ namespace VcsTray.Vfs
                 new DiffChangesetCmdImpl(null);
 
             return cmdDiffChangeset.Diff(
-                repInfo, src, dst, DiffModifiers.NamesOnly);
+                repInfo, src, dst, DiffModifiers.ReturnForApplying);
         }
 
         internal void GetFile(RepositorySpec repSpec, RevisionInfo revInfo, string output)
@@ -316,11 +316,11 @@ namespace VcsTray.Vfs
                     ClientConfig.Init(mClientConfFile);
                 else ClientConfig.Get();
 
-                Localization.Init(ClientConfig.Get().GetLanguage());
+                Codice.CM.Common.Localization.Init(ClientConfig.Get().GetLanguage());
             }
             catch (Exception)
             {
-                Localization.Init(string.Empty);
+                Codice.CM.Common.Localization.Init(string.Empty);
                 throw;
             }
 

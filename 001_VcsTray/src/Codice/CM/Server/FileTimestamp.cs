@@ -100,7 +100,7 @@ namespace Codice.CM.Server
             }
             finally
             {
-                reader.Close(true);
+                reader.Close();
             }
         }
 

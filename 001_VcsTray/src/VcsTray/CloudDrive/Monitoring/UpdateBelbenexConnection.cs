@@ -59,7 +59,7 @@ namespace VcsTray.CloudDrive.Monitoring
                     serverBelbenexConnection.Path,
                     Path.DirectorySeparatorChar),
                 serverBelbenexConnection.Id,
-                WorkspaceInfo.WorkspaceType.Belbenex);
+                WorkspaceInfo.WorkspaceType.Standard);
 
             // The workspace file is rewritten only when name or path changed; otherwise the old
             // stamp is kept so a later local-change check still matches.
@@ -257,7 +257,7 @@ namespace VcsTray.CloudDrive.Monitoring
 
             // LoadedChangesetId is sent only for Branch workspaces; other types leave it at its
             // default.
-            if (localTrees.WorkspaceType == BelbenexConnectionWorkspaceType.Branch)
+            if (localTrees.WorkspaceType == BelbenexConnectionWorkspaceType.Standard)
                 belbenexConnectionMetadata.LoadedChangesetId = localTrees.LoadedChangesetId;
 
             belbenexConnectionMetadata.WorkspaceType = localTrees.WorkspaceType;

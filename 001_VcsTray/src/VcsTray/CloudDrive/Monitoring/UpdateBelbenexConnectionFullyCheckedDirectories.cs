@@ -25,7 +25,7 @@ namespace VcsTray.CloudDrive.Monitoring
 
             // The stale file is removed so a later local read cannot push folders for a Branch
             // workspace.
-            if (workspaceType == BelbenexConnectionWorkspaceType.Branch)
+            if (workspaceType == BelbenexConnectionWorkspaceType.Standard)
             {
                 if (File.Exists(fullyCheckedDirectoriesFilePath))
                     File.Delete(fullyCheckedDirectoriesFilePath);
@@ -44,7 +44,7 @@ namespace VcsTray.CloudDrive.Monitoring
             string belbenexWorkspacePath,
             BelbenexConnectionWorkspaceType workspaceType)
         {
-            if (workspaceType == BelbenexConnectionWorkspaceType.Branch)
+            if (workspaceType == BelbenexConnectionWorkspaceType.Standard)
                 return (null, null);
 
             string fullyCheckedDirectoriesFilePath = VcsWorkspaceFiles.

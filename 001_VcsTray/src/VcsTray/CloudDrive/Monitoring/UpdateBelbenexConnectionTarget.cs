@@ -132,7 +132,7 @@ namespace VcsTray.CloudDrive.Monitoring
         {
             SpecGenerator specGenerator = new();
             RepositorySpec repSpec = specGenerator.GenRepositorySpec(
-                isDirectory: false, repositorySelector.name, (IUnityOrgResolver)null);
+                bForcePreffix: false, repositorySelector.name, (IUnityOrgResolver)null);
 
             if (repSpec == null)
                 throw new Exception(

@@ -78,7 +78,7 @@ namespace VcsTray.CloudDrive.Monitoring
 
             // The full-update flag tells Partial from Sparse on read, since both store the same
             // sentinel changeset.
-            if (workspaceType == BelbenexConnectionWorkspaceType.Partial)
+            if (workspaceType == BelbenexConnectionWorkspaceType.PartialFullUpdate)
             {
                 FullUpdateFlagStorage.Enable(fullUpdateFlagFile, belbenexWkInfo.ClientPath);
             }
@@ -95,7 +95,7 @@ namespace VcsTray.CloudDrive.Monitoring
                 VcsWorkspaceFiles.GetChangedTreeFilePath(belbenexWkInfo.ClientPath),
                 VcsWorkspaceFiles.GetTmpFile(belbenexWkInfo.ClientPath),
                 VcsWorkspaceFiles.GetTmpFile(belbenexWkInfo.ClientPath),
-                workspaceType == BelbenexConnectionWorkspaceType.Full ? loadedChangesetId : PARTIAL_LOADED_CS,
+                workspaceType == BelbenexConnectionWorkspaceType.Standard ? loadedChangesetId : PARTIAL_LOADED_CS,
                 convertedTree,
                 convertedChangedTree,
                 new LocalItemIdSequencer(),
@@ -157,12 +157,12 @@ namespace VcsTray.CloudDrive.Monitoring
             string vcsWkPath)
         {
             if (loadedChangesetId != PARTIAL_LOADED_CS)
-                return BelbenexConnectionWorkspaceType.Full;
+                return BelbenexConnectionWorkspaceType.Standard;
 
             string fullUpdateFlagFile = VcsWorkspaceFiles.GetFullUpdateFlagFilePath(vcsWkPath);
             return !FullUpdateFlagStorage.IsEnabled(fullUpdateFlagFile) ?
-                BelbenexConnectionWorkspaceType.Sparse :
-                BelbenexConnectionWorkspaceType.Partial;
+                BelbenexConnectionWorkspaceType.Partial :
+                BelbenexConnectionWorkspaceType.PartialFullUpdate;
         }
     }
 }

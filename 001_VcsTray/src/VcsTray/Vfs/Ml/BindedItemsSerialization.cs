@@ -98,7 +98,7 @@ namespace VcsTray.Vfs.Ml
 
                 // Room for the Int32 pair count that is written after the table.
                 ulong reservedForSize = 4; // bindedItems.Count
-                ulong bytesBeforeBindings = (ulong)writer.Position + reservedForSize;
+                ulong bytesBeforeBindings = (ulong)writer.GetWrittenBytes() + reservedForSize;
 
                 if (bytesBeforeBindings > maxBytes)
                     throw new NotSupportedException("No space for bindings after the table.");
@@ -129,7 +129,7 @@ namespace VcsTray.Vfs.Ml
 
                 // Last check that the size estimate held, since the table's string length depends
                 // on the writer's encoding.
-                if ((ulong)writer.Position > maxBytes)
+                if ((ulong)writer.GetWrittenBytes() > maxBytes)
                     throw new InvalidOperationException("The serialized bindings file is greater than the size limit.");
 
                 serializedEntries = bindedItemsToSave;

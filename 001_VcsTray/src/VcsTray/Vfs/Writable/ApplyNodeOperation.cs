@@ -773,7 +773,7 @@ namespace VcsTray.Vfs.Writable
                     -1);
 
                 AddInfo addInfo = new AddInfo(
-                    nodeWithPath.Node.Name, EnumItemType.Directory, -1, EnumRevisionType.enDirectory);
+                    nodeWithPath.Node.Name, EnumItemType.enDirectory, -1, EnumRevisionType.enDirectory);
 
                 addInfo.RevInfo = revInfo;
 

@@ -36,7 +36,7 @@ namespace VcsTray.Vfs.Writable
             mContent.InitializeChangesTree(null);
         }
 
-        protected override TreeChangedNode GetCurrentChangesTree()
+        protected internal override TreeChangedNode GetCurrentChangesTree()
         {
             if (!mContent.HasChangesTree())
                 mContent.InitializeChangesTree(

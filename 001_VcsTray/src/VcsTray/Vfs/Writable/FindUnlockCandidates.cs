@@ -94,9 +94,9 @@ namespace VcsTray.Vfs.Writable
             {
                 TreeChangedNode chgNode = pendingNodes.Dequeue();
 
-                for (int i = 0; i < chgNode.Children.Count; i++)
+                for (int i = 0; i < chgNode.ChildrenCount; i++)
                 {
-                    TreeChangedNode chdNode = chgNode.Children[i];
+                    TreeChangedNode chdNode = chgNode.GetChildAt(i);
 
                     if (chdNode.Xlinked)
                     {

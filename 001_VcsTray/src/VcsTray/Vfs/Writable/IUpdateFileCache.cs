@@ -11,5 +11,6 @@ namespace VcsTray.Vfs.Writable
         ulong GetTotalSizeInBytes();
         bool ContainsRevision(string server, RepId repId, long revId);
         string GetRepositoryPath(string server, RepId repId);
+        string GetRevisionFileNameAndFolderName(long revId, out string revFolderName);
     }
 }

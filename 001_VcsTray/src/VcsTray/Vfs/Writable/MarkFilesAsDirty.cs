@@ -121,7 +121,7 @@ namespace VcsTray.Vfs.Writable
                                 markFilesAsDirtyOperations);
                             break;
 
-                        case Difference.DiffNodeStatus.MOVED:
+                        case Difference.DiffNodeStatus.Moved:
                             DiffMoved diffMoved = (DiffMoved)difference;
 
                             // Moved items are looked up by item id in the old tree; moved xlinks

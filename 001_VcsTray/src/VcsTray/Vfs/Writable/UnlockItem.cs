@@ -44,7 +44,7 @@ namespace VcsTray.Vfs.Writable
             // A null branch is sent as branch id -1.
             long brId = (currentBranch != null) ? currentBranch.Id : -1;
 
-            itemHandler.EditLockedItems(repInfo.Id, brId, items, wkId, EditLockType.CancelCheckout);
+            itemHandler.EditLockedItems(repInfo.Id, brId, items, wkId, EditLockType.Undo);
         }
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace VcsTray.Vfs.Writable
 
             // Unlike the single item case, this releases locks as a check-in, not a checkout
             // cancel.
-            itemHandler.EditLockedItems(repInfo.Id, brId, locks, wkId, EditLockType.CheckIn);
+            itemHandler.EditLockedItems(repInfo.Id, brId, locks, wkId, EditLockType.Checkin);
         }
 
         static LockRepItem[] GetLocks(

@@ -18,8 +18,8 @@ namespace VcsTray.Vfs.Writable
             CancellationToken token)
             : base(
                 downloaderThreadsCount,
-                skipCorruptedFiles: false,
-                skipUnauthorizedFiles: true,
+                bStopOnException: false,
+                bWriteSymlinks: true,
                 downloadActions: new UpdateFileDownloaderActions(fileCache))
         {
             // The cancellation token only raises a flag that the base downloader polls through

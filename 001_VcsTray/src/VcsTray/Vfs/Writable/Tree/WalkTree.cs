@@ -509,11 +509,11 @@ namespace VcsTray.Vfs.Writable.Tree
                 FileCache fileCache,
                 ref TreeSizes treeSizes)
             {
-                treeSizes.TotalSize += node.GetFileInfo().FileSize;
+                treeSizes.TotalSize += (long)node.GetFileInfo().FileSize;
 
                 if (!node.IsControlled())
                 {
-                    treeSizes.TotalPrivateSize += node.GetFileInfo().FileSize;
+                    treeSizes.TotalPrivateSize += (long)node.GetFileInfo().FileSize;
                     return;
                 }
 
@@ -521,7 +521,7 @@ namespace VcsTray.Vfs.Writable.Tree
 
                 if (controlled.IsCheckedOut)
                 {
-                    treeSizes.TotalPrivateSize += node.GetFileInfo().FileSize;
+                    treeSizes.TotalPrivateSize += (long)node.GetFileInfo().FileSize;
                     return;
                 }
 

@@ -48,6 +48,16 @@ namespace VcsTray.Vfs.Writable.Tree
             mSelector = selector;
         }
 
+        /// <summary>
+        /// A selector switch replaces the whole tree along with its changeset and selector.
+        /// </summary>
+        internal void Update(Node tree, long changesetId, string selector)
+        {
+            mTree = tree;
+            mChangesetId = changesetId;
+            mSelector = selector;
+        }
+
         internal byte GetWkTreeVersion()
         {
             return mWkTreeVersion;

@@ -102,7 +102,7 @@ namespace VcsTray.Vfs.Writable.Virtual
             {
                 writer.WriteLine(wkName);
                 writer.WriteLine(wkId);
-                writer.WriteLine(WorkspaceInfo.WorkspaceType.LocalWorkspace);
+                writer.WriteLine(WorkspaceInfo.WorkspaceType.Dynamic);
                 writer.Flush();
                 return fs.Length;
             }

@@ -47,6 +47,104 @@ namespace VcsTray.Vfs.Writable.WkTree
             }
         }
 
+        // Layout of the tree file, as 003's WorkspaceTreeDataStore writes it: the format version
+        // byte at offset 24, the first record right after it; a shorter file holds no tree.
+        private const int VERSION_OFFSET = 24;
+        private const int FIRST_RECORD_OFFSET = 25;
+        private const int FIRST_BLOCK_SIZE = 49;
+
+        /// <summary>
+        /// Reads the version of the tree file and applies its tree to wkContent: formats 9 to 11
+        /// through the buffer readers, older ones through the legacy stream reader.
+        /// </summary>
+        internal static unsafe void Update(
+            WorkspaceInfo wkInfo,
+            Tree.WorkspaceContent wkContent,
+            int contentSize,
+            FileStream file,
+            byte[] dataBuffer,
+            List<Tree.Node> nodesToUpdate,
+            List<Tree.Node> nodesToCleanup,
+            Dictionary<Tree.Node, Tree.Node> parentsCache,
+            IDeleteCheckoutLocalData deleteCheckoutData)
+        {
+            if (contentSize < FIRST_BLOCK_SIZE)
+                return;
+
+            int readFirstBlockSize = contentSize > dataBuffer.Length ? FIRST_BLOCK_SIZE : contentSize;
+            int dataSize = file.Read(dataBuffer, 0, readFirstBlockSize);
+            int dataOffset = FIRST_RECORD_OFFSET;
+
+            byte version = dataBuffer[VERSION_OFFSET];
+            WorkspaceTreeDataStore.CheckIsValidVersion(wkInfo, version);
+            wkContent.UpdateWkTreeVersion(version);
+
+            if (version < 9 || version > 11)
+            {
+                LegacyVersion.Update(
+                    wkContent, contentSize, file, dataBuffer, dataOffset, dataSize, version,
+                    nodesToUpdate, nodesToCleanup, parentsCache, deleteCheckoutData);
+                return;
+            }
+
+            fixed (byte* dataPtr = dataBuffer)
+            {
+                ReadWorkspaceTree.Headers headers = *((ReadWorkspaceTree.Headers*)(dataPtr + dataOffset));
+                wkContent.SetChangesetId(headers.LoadedChangesetId);
+
+                // The node rows end where the first trailing section starts.
+                int segmentOffsets = headers.TransformerRulesOffset == -1 ?
+                    headers.XlinkRootsOffset == -1 ? headers.NamesOffset : headers.XlinkRootsOffset :
+                    headers.TransformerRulesOffset;
+
+                dataOffset = segmentOffsets;
+                if (contentSize > dataSize)
+                {
+                    file.Position = segmentOffsets;
+                    dataSize = 0;
+                }
+
+                if (headers.TransformerRulesOffset != -1)
+                {
+                    CheckNoTransformerRules(
+                        dataPtr, dataBuffer, ref dataOffset, ref dataSize, file, contentSize);
+                }
+
+                List<string> xlinkRoots = headers.XlinkRootsOffset == -1 ?
+                    null :
+                    ReadWorkspaceTree.ReadStrings(
+                        headers.NamesOffset, dataPtr,
+                        dataBuffer, ref dataOffset, ref dataSize, file, contentSize);
+
+                List<string> names = ReadWorkspaceTree.ReadStrings(
+                    headers.RepositoryOffset, dataPtr,
+                    dataBuffer, ref dataOffset, ref dataSize, file, contentSize);
+
+                List<RawRepository> repositories = ReadWorkspaceTree.ReadRepositories(
+                    headers.SeidDataOffset, dataPtr,
+                    dataBuffer, ref dataOffset, ref dataSize, file, contentSize);
+
+                List<SEID> seids = ReadWorkspaceTree.ReadSeids(
+                    dataPtr, dataBuffer, ref dataOffset, ref dataSize, file, contentSize);
+
+                // Back to the node rows, right after the header.
+                dataOffset = FIRST_RECORD_OFFSET + ReadWorkspaceTree.Headers.SIZE;
+                if (contentSize > dataSize)
+                {
+                    file.Position = dataOffset;
+                    dataSize = 0;
+                }
+
+                UpdateTree(
+                    wkContent.GetTree(), dataPtr,
+                    dataBuffer, dataOffset, dataSize,
+                    file, segmentOffsets,
+                    seids, repositories, names, xlinkRoots,
+                    nodesToUpdate, nodesToCleanup, parentsCache, deleteCheckoutData,
+                    version);
+            }
+        }
+
         /// <summary>
         /// Dispatches on the binary format version. The buffer-based readers accept only 9, 10 and
         /// 11; any other version throws.
@@ -374,7 +472,7 @@ namespace VcsTray.Vfs.Writable.WkTree
                     NodeType wkNodeType = StorableNodeTranslator.GetNodeTypeFromName(wkNodeTypeName);
                     // The root record must be a directory, because the recursion below treats it
                     // as one.
-                    if (wkNodeType != NodeType.Directory)
+                    if (wkNodeType != NodeType.Normal)
                         throw new NotSupportedException(string.Format(
                             "Not supportted type {0} for root.", wkNodeType));
 
@@ -502,14 +600,14 @@ namespace VcsTray.Vfs.Writable.WkTree
 
                 ClientXlink xlink = null;
 
-                if (wkNodeType == NodeType.DirectoryXLink ||
-                    wkNodeType == NodeType.FileXLink)
+                if (wkNodeType == NodeType.ReadonlyXlink ||
+                    wkNodeType == NodeType.WritableXlink)
                 {
                     xlink = ReadLegacyWorkspaceTree.ReadXlink(
                         wkTreeReader, repSpecs, options);
 
                     // Only file xlinks are marked writable.
-                    xlink.Writable = wkNodeType == NodeType.FileXLink;
+                    xlink.Writable = wkNodeType == NodeType.WritableXlink;
                 }
 
                 UpdateWorkspaceContentFromWorkspaceTree.UpdateNodeControlledInfo(
@@ -660,11 +758,11 @@ namespace VcsTray.Vfs.Writable.WkTree
                         // once per update, and the cache must start without these nodes.
                         parentsCache.Add(child, parent.Parent);
 
-                        RawRepository rawRepository =
+                        RawRepository childRawRepository =
                             repositories[(int)rwkChild.RepositoryIndex];
 
-                        RevisionInfo revInfo = ReadWorkspaceTree.Version10.BuildRevisionInfo(
-                            rawRepository.Id, rwkChild, seids);
+                        RevisionInfo childRevInfo = ReadWorkspaceTree.Version10.BuildRevisionInfo(
+                            childRawRepository.Id, rwkChild, seids);
 
                         // File records carry local info and never have children, so no children
                         // count is read for them.
@@ -673,7 +771,7 @@ namespace VcsTray.Vfs.Writable.WkTree
                             FileLocalInfo fileLocalInfo = ReadWorkspaceTree.Version10.ReadFileLocalInfo(dataPtr, ref dataOffset);
 
                             UpdateNodeControlledInfo(
-                                child, bIsNew, rawRepository.Spec, revInfo,
+                                child, bIsNew, childRawRepository.Spec, childRevInfo,
                                 rwkChild.FsProtection, fileLocalInfo, null,
                                 nodesToUpdate,
                                 nodesToCleanup,
@@ -696,7 +794,7 @@ namespace VcsTray.Vfs.Writable.WkTree
                         if (rwkChild.Type == (byte)WkNodeType.Directory)
                         {
                             UpdateNodeControlledInfo(
-                                child, bIsNew, rawRepository.Spec, revInfo,
+                                child, bIsNew, childRawRepository.Spec, childRevInfo,
                                 rwkChild.FsProtection, null, null,
                                 nodesToUpdate,
                                 nodesToCleanup,
@@ -722,7 +820,7 @@ namespace VcsTray.Vfs.Writable.WkTree
                             rwkChild.Type == (byte)WkNodeType.FileXlink)
                         {
                             ClientXlink xlink = ReadWorkspaceTree.ReadXlink(
-                                rawRepository.Spec,
+                                childRawRepository.Spec,
                                 childName,
                                 rwkChild.Type == (byte)WkNodeType.FileXlink,
                                 dataPtr,
@@ -730,7 +828,7 @@ namespace VcsTray.Vfs.Writable.WkTree
                                 xlinkRoots);
 
                             UpdateNodeControlledInfo(
-                                child, bIsNew, rawRepository.Spec, revInfo,
+                                child, bIsNew, childRawRepository.Spec, childRevInfo,
                                 rwkChild.FsProtection, null, xlink,
                                 nodesToUpdate,
                                 nodesToCleanup,
@@ -879,18 +977,18 @@ namespace VcsTray.Vfs.Writable.WkTree
 
                         parentsCache.Add(child, parent.Parent);
 
-                        RawRepository rawRepository =
+                        RawRepository childRawRepository =
                             repositories[(int)rwkChild.RepositoryIndex];
 
-                        RevisionInfo revInfo = ReadWorkspaceTree.Version11.BuildRevisionInfo(
-                            rawRepository.Id, rwkChild, seids);
+                        RevisionInfo childRevInfo = ReadWorkspaceTree.Version11.BuildRevisionInfo(
+                            childRawRepository.Id, rwkChild, seids);
 
                         if (rwkChild.Type == (byte)WkNodeType.File)
                         {
                             FileLocalInfo fileLocalInfo = ReadWorkspaceTree.Version11.ReadFileLocalInfo(dataPtr, ref dataOffset);
 
                             UpdateNodeControlledInfo(
-                                child, bIsNew, rawRepository.Spec, revInfo,
+                                child, bIsNew, childRawRepository.Spec, childRevInfo,
                                 rwkChild.FsProtection, fileLocalInfo, null,
                                 nodesToUpdate,
                                 nodesToCleanup,
@@ -908,7 +1006,7 @@ namespace VcsTray.Vfs.Writable.WkTree
                         if (rwkChild.Type == (byte)WkNodeType.Directory)
                         {
                             UpdateNodeControlledInfo(
-                                child, bIsNew, rawRepository.Spec, revInfo,
+                                child, bIsNew, childRawRepository.Spec, childRevInfo,
                                 rwkChild.FsProtection, null, null,
                                 nodesToUpdate,
                                 nodesToCleanup,
@@ -931,7 +1029,7 @@ namespace VcsTray.Vfs.Writable.WkTree
                             rwkChild.Type == (byte)WkNodeType.FileXlink)
                         {
                             ClientXlink xlink = ReadWorkspaceTree.ReadXlink(
-                                rawRepository.Spec,
+                                childRawRepository.Spec,
                                 childName,
                                 rwkChild.Type == (byte)WkNodeType.FileXlink,
                                 dataPtr,
@@ -939,7 +1037,7 @@ namespace VcsTray.Vfs.Writable.WkTree
                                 xlinkRoots);
 
                             UpdateNodeControlledInfo(
-                                child, bIsNew, rawRepository.Spec, revInfo,
+                                child, bIsNew, childRawRepository.Spec, childRevInfo,
                                 rwkChild.FsProtection, null, xlink,
                                 nodesToUpdate,
                                 nodesToCleanup,
@@ -1083,18 +1181,18 @@ namespace VcsTray.Vfs.Writable.WkTree
 
                         parentsCache.Add(child, parent.Parent);
 
-                        RawRepository rawRepository =
+                        RawRepository childRawRepository =
                             repositories[(int)rwkChild.RepositoryIndex];
 
-                        RevisionInfo revInfo = ReadWorkspaceTree.Version9.BuildRevisionInfo(
-                            rawRepository.Id, rwkChild, seids);
+                        RevisionInfo childRevInfo = ReadWorkspaceTree.Version9.BuildRevisionInfo(
+                            childRawRepository.Id, rwkChild, seids);
 
                         if (rwkChild.Type == (byte)WkNodeType.File)
                         {
                             FileLocalInfo fileLocalInfo = ReadWorkspaceTree.Version9.ReadFileLocalInfo(dataPtr, ref dataOffset);
 
                             UpdateNodeControlledInfo(
-                                child, bIsNew, rawRepository.Spec, revInfo,
+                                child, bIsNew, childRawRepository.Spec, childRevInfo,
                                 rwkChild.FsProtection, fileLocalInfo, null,
                                 nodesToUpdate,
                                 nodesToCleanup,
@@ -1112,7 +1210,7 @@ namespace VcsTray.Vfs.Writable.WkTree
                         if (rwkChild.Type == (byte)WkNodeType.Directory)
                         {
                             UpdateNodeControlledInfo(
-                                child, bIsNew, rawRepository.Spec, revInfo,
+                                child, bIsNew, childRawRepository.Spec, childRevInfo,
                                 rwkChild.FsProtection, null, null,
                                 nodesToUpdate,
                                 nodesToCleanup,
@@ -1135,7 +1233,7 @@ namespace VcsTray.Vfs.Writable.WkTree
                             rwkChild.Type == (byte)WkNodeType.FileXlink)
                         {
                             ClientXlink xlink = ReadWorkspaceTree.ReadXlink(
-                                rawRepository.Spec,
+                                childRawRepository.Spec,
                                 childName,
                                 rwkChild.Type == (byte)WkNodeType.FileXlink,
                                 dataPtr,
@@ -1143,7 +1241,7 @@ namespace VcsTray.Vfs.Writable.WkTree
                                 xlinkRoots);
 
                             UpdateNodeControlledInfo(
-                                child, bIsNew, rawRepository.Spec, revInfo,
+                                child, bIsNew, childRawRepository.Spec, childRevInfo,
                                 rwkChild.FsProtection, null, xlink,
                                 nodesToUpdate,
                                 nodesToCleanup,
