@@ -36,9 +36,9 @@ namespace Codice.Client.Cm.Commands
                 return 1;
             }
 
-            // Password change only applies in the Plastic4 working mode; other modes throw before
+            // Password change only applies in the user and password working mode; other modes throw before
             // any prompt.
-            if (ClientConfig.Get().GetSEIDWorkingMode() != SEIDWorkingMode.Plastic4)
+            if (ClientConfig.Get().GetSEIDWorkingMode() != SEIDWorkingMode.UPWorkingMode)
                 throw new CmException("CHANGEPASSWORD_COMMAND_NOT_AVAILABLE");
 
             cmdNotifier.NotifyMessage(BaseCommandsLocalization.GetString(

@@ -71,7 +71,7 @@ namespace Codice.Client.Cm.Commands
             // applying does not ask for file-level input.
             MergeResolutionOptions options = new MergeResolutionOptions(
                 "Forced",
-                MergeContributorType.ParentAndOnlyChunksAuto,
+                MergeContributorType.MergeContributors,
                 false,
                 false);
 
@@ -83,7 +83,7 @@ namespace Codice.Client.Cm.Commands
                 apply, mMergeSource,
                 mergeResult, mMountPointWithPath,
                 mSolvedConflicts, options,
-                MergeFileCheckoutMode.Manual,
+                MergeFileCheckoutMode.None,
                 new List<string>(), errors);
 
             // The shelve is deleted only after a successful merge, so a failed apply leaves it

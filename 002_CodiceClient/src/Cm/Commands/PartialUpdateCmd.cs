@@ -172,7 +172,7 @@ namespace Codice.Client.Cm.Commands
                         WorkspacePath.GetWorkspacePathFromCmPath(
                                     wkPath, diff.SrcPath, System.IO.Path.DirectorySeparatorChar),
                                 diff.RevInfo,
-                                UpdatedItem.Type.MovedAndMerged));
+                                UpdatedItem.Type.Moved));
             }
 
             return result;

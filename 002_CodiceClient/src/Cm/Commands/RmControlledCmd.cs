@@ -64,7 +64,7 @@ namespace Codice.Client.Cm.Commands
                 deleteOptions |= DeleteModifiers.DeleteOnDisk;
 
             if (cla["--coparent"] != null)
-                deleteOptions |= DeleteModifiers.AddDeltaToCoParent;
+                deleteOptions |= DeleteModifiers.CheckOutParent;
 
             bool bItemDeleted = RemovePaths(notifier, cla.GetPathsFromArguments(),
                outputFormat, errorFormat, deleteOptions);

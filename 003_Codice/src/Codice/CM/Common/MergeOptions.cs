@@ -33,6 +33,9 @@ namespace Codice.CM.Common
         AllowInteractiveConflicts = 32768,
         IncomingChanges = 65536,
         InitializeTwoWaysMerge = 131072,
-        ServerXlinkResolution = 262144
+        ServerXlinkResolution = 262144,
+        InitializeMergeRelationship = 524288,
+        RecalculateMergeLinks = 1048576,
+        SkipAssistantDirectories = 536870912
     }
 }
