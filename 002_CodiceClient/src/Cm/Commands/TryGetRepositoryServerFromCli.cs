@@ -22,9 +22,9 @@ namespace Codice.Client.Cm.Commands
             out PlasticServer plasticServer,
             out SEIDWorkingMode seidWorkingMode)
         {
-            // Callers get Invalid and Classic whenever the method returns false.
+            // Callers get Invalid and NameWorkingMode whenever the method returns false.
             plasticServer = PlasticServer.Invalid;
-            seidWorkingMode = SEIDWorkingMode.Classic;
+            seidWorkingMode = SEIDWorkingMode.NameWorkingMode;
 
             while (true)
             {
@@ -107,7 +107,7 @@ namespace Codice.Client.Cm.Commands
             }
             catch
             {
-                workingMode = SEIDWorkingMode.Classic;
+                workingMode = SEIDWorkingMode.NameWorkingMode;
                 return false;
             }
         }
