@@ -227,7 +227,7 @@ namespace Codice.Client.Cm.Commands.WkStatus.Printers
 
             if (change.ChangeTypes.ContainsAny(ChangeTypes.LocallyMoved | ChangeTypes.Moved))
             {
-                // These two extra fields appear only for moved changes (the similarity and old path), so the number of
+                // These two extra fields appear only for moved changes, so the number of
                 // fields varies from line to line.
                 rawMessage.Add(change.SimilarityPerUnit.ToString("0.##%"));
                 rawMessage.Add(change.OldPath);
