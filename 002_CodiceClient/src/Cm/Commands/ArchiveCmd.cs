@@ -254,6 +254,38 @@ namespace Codice.Client.Cm.Commands
         }
 
         /// <summary>
+        /// Reads the first data segment of every revision: archived data holds the external data
+        /// info that UnarchiveData reads back, so it is kept on its entry; a revision whose data
+        /// is not archived throws.
+        /// </summary>
+        static void CheckDataIsArchived(RepositorySpec repSpec, List<ArchiveEntry> entries)
+        {
+            IItemHandler itemHandler = CmConnection.Get().GetItemHandler(
+                CmConnection.Get().GetDedicatedServer(repSpec.Server));
+
+            long[] revIds = GetRevIds(entries);
+
+            DataPacket packet = itemHandler.GetObjectsData(entries[0].RevInfo.RepId, revIds,
+                new EnumDataType[revIds.Length], new ulong[revIds.Length]);
+
+            PacketFileReader reader = packet.GetReader();
+
+            while (!reader.Eof())
+            {
+                PacketFileReader.FileData data = reader.ReadFileData();
+                ArchiveEntry entry = GetEntry(entries, data.objId);
+
+                if (entry == null)
+                    continue;
+
+                if (!data.IsArchivedData())
+                    throw new CmClientException("CANT_UNARCHIVE_NOT_ARCHIVED_REVISION", entry.Spec);
+
+                entry.ExternalData = ExternalDataInfo.FromByteArray(data.Data);
+            }
+        }
+
+        /// <summary>
         /// Linear search by revision id; returns null when no entry matches.
         /// </summary>
         static ArchiveEntry GetEntry(IList entries, long revId)
@@ -314,7 +346,7 @@ namespace Codice.Client.Cm.Commands
                         data.bBinary = entry.RevInfo.Type == EnumRevisionType.enBinaryFile;
                         data.bLastSegment = file.bLastSegment;
                         data.CompressionType = (EnumCompressionType)file.compression;
-                        data.DataType = EnumDataType.Block;
+                        data.DataType = EnumDataType.enData;
                         // A fresh array per segment because the shared buffer is overwritten by
                         // the next read.
                         data.Data = new byte[size];

@@ -16,12 +16,12 @@ namespace Codice.Client.Cm.Commands
 
         protected override string DoGetUsage()
         {
-            return UsageCopy.BrExUsage;
+            return CmHelpLocalization.GetString("CMD_USAGE_BREX");
         }
 
         protected override string DoGetHelp()
         {
-            return HelpCopy.BrExHelp;
+            return CmHelpLocalization.GetString("CMD_HELP_BREX");
         }
 
         /// <summary>

@@ -110,7 +110,7 @@ namespace Codice.Client.Cm.Commands
             PrintErrors(notifier, errors);
 
             var repList = repHandler.GetRepositoryList(
-                RepositoryType.Original);
+                RepositoryType.VCS);
 
             foreach (RepositoryInfo repInfo in repList)
                 CheckDbIntegrity(notifier, repInfo, repHandler);

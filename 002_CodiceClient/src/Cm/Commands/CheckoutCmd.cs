@@ -103,7 +103,7 @@ namespace Codice.Client.Cm.Commands
 
                 // This flag is never set by Execute, so cloaked paths are filtered out unless a
                 // caller passes it.
-                bool processCloaked = (options & CheckoutModifiers.ProcessCloaked) != 0;
+                bool processCloaked = (options & CheckoutModifiers.SkipCloakedCheck) != 0;
                 bool ignoreFailedChanges = (options & CheckoutModifiers.IgnoreFailed) != 0;
 
                 List<string> checkouts = CheckoutCmdImpl.CheckInput(

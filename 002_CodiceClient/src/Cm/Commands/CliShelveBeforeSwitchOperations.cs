@@ -39,7 +39,7 @@ namespace Codice.Client.Cm.Commands
             ApplyLocalChangesResult applyMovementsResult = BaseCommands.Merge.ApplyWorkspaceLocalChanges.ApplyForShelve(
                 wkInfo, DefaultMovedMatchingOptions.Build());
 
-            return BaseCommands.CheckIn.GetPathsNotCheckedOutWithLockErrors.Get(applyMovementsResult.IgnoredErrors);
+            return BaseCommands.GetPathsNotCheckedOutWithLockErrors.Get(applyMovementsResult.IgnoredErrors);
         }
 
         long Commands.IShelveBeforeSwitchOperations.ShelvePendingChanges(

@@ -266,6 +266,44 @@ namespace Codice.Client.Cm.Commands
             downloader.DownloadDifferences(diffs);
         }
 
+        /// <summary>
+        /// Picks the one selected diff of the result that the path names and diffs its base
+        /// revision against its revision; an added item is diffed as a single revision.
+        /// </summary>
+        static int FindAndDiffRevisions(
+            ICmdNotifier notifier,
+            CommandLineArguments cla,
+            string path,
+            WorkspaceInfo currentWkInfo,
+            TreeDiffer.Result result,
+            TreeDiffer.Flags flags)
+        {
+            System.Collections.Generic.List<Difference> matchingDiffs =
+                new System.Collections.Generic.List<Difference>();
+
+            foreach (ClientDiff clientDiff in result.Diffs)
+            {
+                if (IsValidStatus(clientDiff.Diff.Status, flags)
+                    && clientDiff.Diff.Path.EndsWith(path, System.StringComparison.Ordinal))
+                    matchingDiffs.Add(clientDiff.Diff);
+            }
+
+            Difference diff = GetUniqueDifference(path, matchingDiffs);
+
+            if (diff == null)
+            {
+                PrintNonUniquePathMessage(notifier, path, matchingDiffs);
+                return 1;
+            }
+
+            string repSpec = result.RepInfo.GetRepSpec().ToString();
+            string baseSpec = diff.Base == null ? null : SpecPreffix.REVID + diff.Base.Id + "@" + repSpec;
+            string revSpec = diff.RevInfo == null ? baseSpec : SpecPreffix.REVID + diff.RevInfo.Id + "@" + repSpec;
+
+            return DiffRevisions(
+                notifier, cla, baseSpec, revSpec, result.RepInfo, currentWkInfo);
+        }
+
         static int DiffRevisions(
             ICmdNotifier notifier,
             CommandLineArguments cla,

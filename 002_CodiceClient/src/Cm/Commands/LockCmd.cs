@@ -287,7 +287,7 @@ namespace Codice.Client.Cm.Commands
             // Without --anystatus only locks in the default status set are listed.
             ListLockOptions showOptions = cla["--anystatus"] != null
                 ? ListLockOptions.All
-                : ListLockOptions.OnlyLocale;
+                : ListLockOptions.OnlyLocked;
 
             string repository = cla["--repository"];
 
@@ -700,7 +700,7 @@ namespace Codice.Client.Cm.Commands
                     return new ResolveRepositoryName(cache);
                 }
 
-                RepositoryInfo[] repositories = repositoryHandler.GetRepositoryList(RepositoryType.Distributed);
+                RepositoryInfo[] repositories = repositoryHandler.GetRepositoryList(RepositoryType.VCS);
 
                 foreach (RepositoryInfo repoInfo in repositories)
                     cache.Add(repoInfo.Id, repoInfo.Name);

@@ -561,7 +561,7 @@ namespace Codice.Client.Cm.Commands
                 if (node.Children == null || node.ChildrenCount == 0)
                     return;
 
-                foreach (var child in node.Children)
+                foreach (TreeNode child in node.Children)
                 {
                     RepositorySpec currentRepSpec = repSpec;
 

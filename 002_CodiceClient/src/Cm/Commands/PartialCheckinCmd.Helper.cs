@@ -31,7 +31,7 @@ namespace Codice.Client.Cm.Commands
             var options = ApplyLocalChangesCmd.GetApplyLocalChangesOptions(cla);
 
             if (forceApplyLocallyChanged || cla["--applychanged"] != null)
-                options.TypesToApply |= ChangeTypes.LocallyChanged;
+                options.TypesToApply |= ChangeTypes.Changed;
 
             if (cla["--ignorefailed"] != null)
                 options.bIgnoreFailedCOs = true;

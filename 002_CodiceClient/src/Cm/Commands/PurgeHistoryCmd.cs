@@ -94,7 +94,7 @@ namespace Codice.Client.Cm.Commands
                     purge.RepositoryName,
                     UserInfo.Get().GetNameFromSeidOnServer(arguments.Server, purge.Owner),
                     purge.Status,
-                    purge.Status >= PurgeStatus.Queued ?
+                    purge.Status >= PurgeStatus.PurgeQueued ?
                         "Purge start date: " + purge.StartUtcTimeStamp.ToLocalTime().ToString() + Environment.NewLine :
                         string.Empty,
                     purge.Status == PurgeStatus.PurgeCompleted ?

@@ -48,7 +48,7 @@ namespace Codice.Client.Cm.Commands
             string repName = cla.ReadArgument();
             // Enum.Parse is case-insensitive here and throws on a value that is not a
             // RepositoryType member.
-            RepositoryType repType = !cla.ContainsOption("--type") ? RepositoryType.Normal : (RepositoryType)Enum.Parse(typeof(RepositoryType), cla["--type"], true);
+            RepositoryType repType = !cla.ContainsOption("--type") ? RepositoryType.VCS : (RepositoryType)Enum.Parse(typeof(RepositoryType), cla["--type"], true);
 
             // With no name given, the single argument is reparsed as a full repository spec, and
             // both its server and name are used.

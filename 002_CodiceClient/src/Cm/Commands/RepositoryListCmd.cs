@@ -46,7 +46,7 @@ namespace Codice.Client.Cm.Commands
             // the default output.
             bool bDefaultFormat = false;
             string repFormat = cla["--format"];
-            RepositoryType type = !cla.ContainsOption("--type") ? RepositoryType.Normal : GetRepositoryType(cla["--type"]);
+            RepositoryType type = !cla.ContainsOption("--type") ? RepositoryType.VCS : GetRepositoryType(cla["--type"]);
 
             if (repFormat == null)
             {
@@ -118,13 +118,13 @@ namespace Codice.Client.Cm.Commands
         }
 
         /// <summary>
-        /// "all" (any case) maps to Any; any other value must be a RepositoryType name or
+        /// "all" (any case) maps to Unknown, which lists every type; any other value must be a RepositoryType name or
         /// Enum.Parse throws.
         /// </summary>
         static RepositoryType GetRepositoryType(string type)
         {
             if ("all".Equals(type, StringComparison.OrdinalIgnoreCase))
-                return RepositoryType.Any;
+                return RepositoryType.Unknown;
 
             return (RepositoryType)Enum.Parse(typeof(RepositoryType), type, true);
         }

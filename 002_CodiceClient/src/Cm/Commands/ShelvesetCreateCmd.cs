@@ -141,7 +141,7 @@ namespace Codice.Client.Cm.Commands
 
             // The apply step may change the path list, so the updated list replaces the original.
             ciParams.paths = paths.ToArray();
-            localPathsToInclude = BaseCommands.CheckIn.GetPathsNotCheckedOutWithLockErrors.Get(lockErrors);
+            localPathsToInclude = BaseCommands.GetPathsNotCheckedOutWithLockErrors.Get(lockErrors);
             return true;
         }
 

@@ -81,10 +81,10 @@ namespace Codice.Client.Cm.Commands
                 return 1;
             }
 
-            // The repository type defaults to Plastic. The value is parsed case-insensitively, and
+            // The repository type defaults to VCS. The value is parsed case-insensitively, and
             // an unknown name makes Enum.Parse throw instead of returning an error code.
             triggerInfo.RepositoryType = !cla.ContainsOption("--repositorytype")
-                ? RepositoryType.Plastic
+                ? RepositoryType.VCS
                 : (RepositoryType)Enum.Parse(typeof(RepositoryType), cla["--repositorytype"], true);
             triggerInfo.Filter = strFilter != null ? strFilter : string.Empty;
 

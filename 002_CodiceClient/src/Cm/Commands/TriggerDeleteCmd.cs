@@ -68,9 +68,9 @@ namespace Codice.Client.Cm.Commands
                 return 1;
             }
 
-            // Same rule as create: Plastic by default, and the name is parsed case-insensitively.
+            // Same rule as create: VCS by default, and the name is parsed case-insensitively.
             triggerInfo.RepositoryType = !cla.ContainsOption("--repositorytype")
-                ? RepositoryType.Plastic
+                ? RepositoryType.VCS
                 : (RepositoryType)System.Enum.Parse(
                     typeof(RepositoryType), cla["--repositorytype"], true);
 

@@ -67,11 +67,11 @@ namespace Codice.Client.Cm.Commands
                 return 1;
             }
 
-            // Without "--repositorytype" the trigger is looked up as BranchPerTask. Enum.Parse
+            // Without "--repositorytype" the trigger is looked up as VCS. Enum.Parse
             // ignores case here and throws on an unknown name.
             RepositoryType repositoryType = !cla.ContainsOption(
                 "--repositorytype") ?
-                    RepositoryType.BranchPerTask :
+                    RepositoryType.VCS :
                     (RepositoryType)Enum.Parse(typeof(RepositoryType),
                         cla["--repositorytype"], true);
 

@@ -48,7 +48,7 @@ namespace Codice.Client.Cm.Commands
 
             RepositoryType repositoryType = !cla.ContainsOption(
                 "--repositorytype") ?
-                    RepositoryType.BranchPerTask :
+                    RepositoryType.VCS :
                     (RepositoryType)Enum.Parse(typeof(RepositoryType),
                         cla["--repositorytype"], true);
 

@@ -119,7 +119,7 @@ namespace Codice.Client.Cm.Commands
                 paths.Add(wkInfo.ClientPath);
                 modifier = UndoCheckoutModifiers.Keep | UndoCheckoutModifiers.Update;
                 applyLocalOptions.TypesToApply =
-                    ChangeTypes.Added | ChangeTypes.Changed | ChangeTypes.MovedAndChanged;
+                    ChangeTypes.Added | ChangeTypes.Changed | ChangeTypes.Moved;
             }
 
             return DoUndoCheckout(notifier, wkInfo, paths, modifier, applyLocalOptions) ? 0 : 1;

@@ -74,7 +74,7 @@ namespace Codice.Client.Cm.Commands
             if (parentRepInfo == null)
             {
                 notifier.NotifyError(CommonTypesLocalization.GetString(
-                    CommonTypesLocalization.Name.PathOutsideCmWkspace, userOptions.Path));
+                    CommonTypesLocalization.Name.ItempathNotInWk, userOptions.Path));
                 return 1;
             }
 

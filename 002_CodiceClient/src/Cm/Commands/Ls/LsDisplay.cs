@@ -90,6 +90,48 @@ namespace Codice.Client.Cm.Commands.Ls
             lsResult.Location = BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.DefaultLocation);
         }
 
+        /// <summary>
+        /// Fills the revision, branch and repository fields of a controlled item; its location is
+        /// the default one.
+        /// </summary>
+        void FillControlled(
+            LsDisplayObject displayObject,
+            LsDisplayGenericObject lsResult)
+        {
+            Codice.CM.Common.RevisionInfo revInfo = displayObject.RevInfo;
+
+            lsResult.Date = revInfo.LocalTimeStamp;
+            lsResult.Type = displayObject.Type ?? Codice.CM.Common.SEnumRevisionType.GetString(revInfo.Type);
+            lsResult.Size = revInfo.Size.ToString();
+            lsResult.FormattedSize = BaseServices.GetFileSizeStr(revInfo.Size);
+            lsResult.Changeset = revInfo.ChangesetToString();
+            lsResult.Checkout = revInfo.CheckedOut ? Codice.CM.Common.Constants.REVNO_CO : string.Empty;
+            lsResult.Location = BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.DefaultLocation);
+            lsResult.RevId = revInfo.Id.ToString();
+            lsResult.ParentRevId = revInfo.ParentId.ToString();
+            lsResult.ItemId = revInfo.ItemId.ToString();
+            lsResult.BrId = revInfo.BranchId.ToString();
+            lsResult.RepId = revInfo.RepId.ToString();
+            lsResult.Hash = revInfo.Hash.IsEmpty ? string.Empty : System.Convert.ToBase64String(revInfo.Hash.Hash);
+            lsResult.HashAlgorithm = revInfo.Hash.IsEmpty ? string.Empty : revInfo.Hash.HashAlgorithm.ToString();
+            lsResult.Guid = displayObject.Guid.ToString();
+            lsResult.ItemGuid = displayObject.ItemGuid.ToString();
+
+            if (displayObject.BrInfo != null)
+                lsResult.Branch = displayObject.BrInfo.BranchName;
+
+            if (displayObject.RepSpec != null)
+            {
+                lsResult.Repository = displayObject.RepSpec.Name;
+                lsResult.Server = displayObject.RepSpec.Server;
+                lsResult.Owner = Codice.Client.Common.UserInfo.Get().GetNameFromSeidOnServer(
+                    displayObject.RepSpec.Server, revInfo.Owner);
+            }
+
+            if (displayObject.SymlinkTarget != null)
+                lsResult.SymlinkTarget = " -> " + displayObject.SymlinkTarget;
+        }
+
         void FillPrivate(
             LsDisplayObject displayObject,
             LsDisplayGenericObject lsResult)

@@ -64,9 +64,9 @@ namespace Codice.Client.Cm.Commands.Ls
                 return;
             }
 
-            // Non-actual revisions keep the last path segment as their name, while actual ones are
+            // Non-directory revisions keep the last path segment as their name, while directories are
             // shown as ".".
-            if (root.RevInfo.Type != RevisionInfo.RevisionType.Actual)
+            if (root.RevInfo.Type != EnumRevisionType.enDirectory)
                 originalName = Path.GetFileName(path);
 
             string controlledPath = PrintControlledItem(path, root, originalName, fsNode);
@@ -105,12 +105,12 @@ namespace Codice.Client.Cm.Commands.Ls
         }
 
         /// <summary>
-        /// Non-actual nodes have no children to list. Children are sorted by name so output order
+        /// Non-directory nodes have no children to list. Children are sorted by name so output order
         /// does not depend on the order of the tree.
         /// </summary>
         void PrintControlleds(string path, WorkspaceTreeNode node, bool bRecurse)
         {
-            if (node.RevInfo.Type != RevisionInfo.RevisionType.Actual)
+            if (node.RevInfo.Type != EnumRevisionType.enDirectory)
                 return;
 
             // GetNodesHashed can return null, so an empty map is used instead, because entries are

@@ -36,6 +36,7 @@ namespace Codice.CM.Common
         enBinaryFile,
         enSymLink,
         enNone,
+        ePrivate,
     }
 
 

@@ -30,7 +30,7 @@ namespace Codice.Client.Commands
         None = 0,
         /// <summary>
         /// Each bit is unique: for example ProcessSymlinks | SkipLock equals 3. A new flag must use
-        /// the next free shift, 1 &lt;&lt; 7.
+        /// the next free shift, 1 &lt;&lt; 8.
         /// </summary>
         ProcessSymlinks = 1 << 0,
         SkipLock = 1 << 1,
@@ -42,6 +42,7 @@ namespace Codice.Client.Commands
         /// </summary>
         IgnoreFailed = 1 << 5,
         SkipTriggersExecution = 1 << 6,
+        IntelliCheckout = 1 << 7,
     }
 
     /// <summary>
