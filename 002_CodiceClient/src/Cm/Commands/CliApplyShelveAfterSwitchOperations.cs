@@ -67,11 +67,11 @@ namespace Codice.Client.Cm.Commands
             // must follow the interactive resolution.
             AssertNoPendingDirectoryConflicts.Check(mergeResult);
 
-            // Files are merged with forced options, taking parent and automatic chunks, so
+            // Files are merged with forced options, merging the contributors, so
             // applying does not ask for file-level input.
             MergeResolutionOptions options = new MergeResolutionOptions(
                 "Forced",
-                MergeContributorType.ParentAndOnlyChunksAuto,
+                MergeContributorType.MergeContributors,
                 false,
                 false);
 
@@ -83,7 +83,7 @@ namespace Codice.Client.Cm.Commands
                 apply, mMergeSource,
                 mergeResult, mMountPointWithPath,
                 mSolvedConflicts, options,
-                MergeFileCheckoutMode.Manual,
+                MergeFileCheckoutMode.None,
                 new List<string>(), errors);
 
             // The shelve is deleted only after a successful merge, so a failed apply leaves it

@@ -267,7 +267,7 @@ namespace Codice.Client.Cm.Commands {
           mount,
           solvedConflicts,
           GetMergeResolutionOptions(cla, null),
-          MergeFileCheckoutMode.CheckoutFiles,
+          MergeFileCheckoutMode.None,
           pathsToApply,
           new List<ItemError>());
 
@@ -596,7 +596,7 @@ namespace Codice.Client.Cm.Commands {
 
       foreach (FileConflict fileConflict in mergeResult.ResultConflicts.FileConflicts)
       {
-        if (itemsWithConflictMarkers.Contains(fileConflict.GetDstItemId()))
+        if (itemsWithConflictMarkers.Contains((long)fileConflict.GetDstItemId()))
           continue;
 
         // Outside an in-progress merge no unresolved file is reported.
@@ -680,8 +680,8 @@ namespace Codice.Client.Cm.Commands {
         solvedConflicts,
         resolutionOptions,
         bDontCheckout ?
-          MergeFileCheckoutMode.DoNotCheckoutFiles :
-          MergeFileCheckoutMode.CheckoutFilesByForcingDelete,
+          MergeFileCheckoutMode.DontCheckout :
+          MergeFileCheckoutMode.None,
         new List<string>(),
         errors);
 
@@ -723,7 +723,7 @@ namespace Codice.Client.Cm.Commands {
         mount,
         solvedConflicts,
         resolutionOptions,
-        MergeFileCheckoutMode.CheckoutFiles,
+        MergeFileCheckoutMode.None,
         null,
         new List<ItemError>());
     }

@@ -10,6 +10,7 @@ using Codice.Client.GameUI.Merge;
 using Codice.Client.Common;
 using Codice.Client.Common.Xlinks;
 using Codice.Client.Commands;
+using Codice.Client.Commands.Merge;
 
 using L10N = Codice.Client.BaseCommands.BaseCommandsLocalization;
 using Codice.Client.BaseCommands.Merge.Xml;
@@ -94,8 +95,8 @@ namespace Codice.Client.Cm.Commands.Merge
             {
                 // These three statuses all print the same already-merged text under
                 // ALREADY_CONNECTED, so callers can't tell them apart from this output.
-                case MergeResultStatus.ALREADY_MERGED:
-                case MergeResultStatus.ALREADY_MERGED_CHECKIN_REQUIRED:
+                case MergeResultStatus.MergeNotNeededAlreadyConnected:
+                case MergeResultStatus.AlreadySubtracted:
                 case MergeResultStatus.MergeNotNeeded:
                     PrintStatus(
                         STATUS_ALREADY_CONNECTED,
@@ -114,10 +115,10 @@ namespace Codice.Client.Cm.Commands.Merge
                         L10N.GetString(L10N.Name.InvalidSpecifiedInterval));
                     break;
 
-                // NONE and any unlisted status print NO_MERGES only when there are no conflicts;
+                // AncestorCalculated and any unlisted status print NO_MERGES only when there are no conflicts;
                 // otherwise the status line is skipped and the conflicts are left to
                 // PrintOperations.
-                case MergeResultStatus.NONE:
+                case MergeResultStatus.AncestorCalculated:
                     if (!MergeConflictsAre.Empty(merges))
                         return;
 
@@ -410,7 +411,7 @@ namespace Codice.Client.Cm.Commands.Merge
 
             combinedResults.Add(myResult);
 
-            foreach (var xlink in merges.ResultConflicts.WritableXlinkConflicts)
+            foreach (ClientWritableXlinkConflict xlink in merges.ResultConflicts.WritableXlinkConflicts)
             {
                 // Unresolved writable xlinks are not descended into, so their inner operations are
                 // not printed.

@@ -162,11 +162,11 @@ namespace Codice.Client.Cm.Commands.Merge
 
             if (result.bKeepSource)
             {
-                result.contributor = MergeContributorType.FROM;
+                result.contributor = MergeContributorType.KeepSource;
             }
             else if (result.bKeepDestination)
             {
-                result.contributor = MergeContributorType.TO;
+                result.contributor = MergeContributorType.KeepDestination;
             }
 
             if (result.mergeResolutionType == null ||
@@ -237,13 +237,13 @@ namespace Codice.Client.Cm.Commands.Merge
 
         /// <summary>
         /// Matching ignores case and surrounding spaces. Null, empty or unknown values all fall
-        /// back to NOFASTFORWARD, so a misspelt strategy gives no error.
+        /// back to Recursive, so a misspelt strategy gives no error.
         /// </summary>
         static MergeStrategy ParseMergeStrategy(string strategyArg)
         {
             if (strategyArg == null ||
                 strategyArg == string.Empty)
-                return MergeStrategy.NOFASTFORWARD;
+                return MergeStrategy.Recursive;
 
             strategyArg = strategyArg.Trim();
 
@@ -251,7 +251,7 @@ namespace Codice.Client.Cm.Commands.Merge
                 return MergeStrategy.Manual;
             if (strategyArg.Equals("WEIGHT", System.StringComparison.InvariantCultureIgnoreCase))
                 return MergeStrategy.Weight;
-            return MergeStrategy.NOFASTFORWARD;
+            return MergeStrategy.Recursive;
         }
     }
 }

@@ -28,6 +28,14 @@ namespace Codice.CM.Common
         CreateShelve = 16777216,
         SolveConflictsInServer = 67108864,
         SkipMergeRulesCheck = 134217728,
-        DontAllowMultipleHeads = 268435456
+        DontAllowMultipleHeads = 268435456,
+        MatchMovedFiles = 16384,
+        AllowInteractiveConflicts = 32768,
+        IncomingChanges = 65536,
+        InitializeTwoWaysMerge = 131072,
+        ServerXlinkResolution = 262144,
+        InitializeMergeRelationship = 524288,
+        RecalculateMergeLinks = 1048576,
+        SkipAssistantDirectories = 536870912
     }
 }

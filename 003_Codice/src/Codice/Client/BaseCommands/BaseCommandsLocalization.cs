@@ -586,6 +586,7 @@ namespace Codice.Client.BaseCommands
             Label,
             LicenseEdition,
             LicenseInformation,
+            LicenseSummary,
             LicenseUsage,
             LicensedTo,
             LicensedUsers,
@@ -1269,7 +1270,9 @@ namespace Codice.Client.BaseCommands
             ShelveOption,
             ShelveOrBringPendingChangesQuestionShelveAndBringOption,
             ShelveOverwriteOption,
-            SourceOperation
+            SourceOperation,
+            ErrorPathNotSpecifiedNoWk,
+            ErrorWkIsInPath
         }
 
         /// <summary>

@@ -70,7 +70,7 @@ namespace Codice.CM.Common.Serialization
             return mData.GetEnumerator();
         }
 
-        bool IList.Contains(object value)
+        public bool Contains(object value)
         {
             return mData.Contains(value);
         }
