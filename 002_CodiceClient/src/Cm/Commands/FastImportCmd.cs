@@ -116,7 +116,7 @@ namespace Codice.Client.Cm.Commands
             if (repository == null)
             {
                 RepositoryCmdImpl repImport = new RepositoryCmdImpl(notifier);
-                repository = repImport.CreateRepository(repSpecStruct, RepositoryType.Normal);
+                repository = repImport.CreateRepository(repSpecStruct, RepositoryType.VCS);
             }
 
             string separator = cla["--branchseparator"];

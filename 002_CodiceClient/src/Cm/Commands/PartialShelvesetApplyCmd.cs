@@ -88,7 +88,7 @@ namespace Codice.Client.Cm.Commands
         {
             var ret = new MergeResolutionOptions(
                 "forced",
-                MergeContributorType.Shelve,
+                MergeContributorType.KeepSource,
                 false, false);
 
             KnownCommandOptions.MergeEncoding.Read(ret, cla);
