@@ -67,7 +67,7 @@ namespace Codice.Client.Cm.Commands
             // must follow the interactive resolution.
             AssertNoPendingDirectoryConflicts.Check(mergeResult);
 
-            // Files are merged with forced options, taking parent and automatic chunks, so
+            // Files are merged with forced options, merging the contributors, so
             // applying does not ask for file-level input.
             MergeResolutionOptions options = new MergeResolutionOptions(
                 "Forced",

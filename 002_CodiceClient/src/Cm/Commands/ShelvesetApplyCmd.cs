@@ -160,7 +160,7 @@ namespace Codice.Client.Cm.Commands
             MergeResolutionOptions mergeResolutionOptions =
                 new MergeResolutionOptions(
                     "forced",
-                    MergeContributorType.Shelve,
+                    MergeContributorType.KeepSource,
                     false,
                     false);
 

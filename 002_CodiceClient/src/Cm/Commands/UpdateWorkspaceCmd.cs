@@ -304,7 +304,7 @@ namespace Codice.Client.Cm.Commands
             {
                 notifier.NotifyError(
                     BaseCommandsLocalization.GetString(
-                        MessageId.ERROR_PATH_NOT_SPECIFIED_NO_WK));
+                        MessageId.ErrorPathNotSpecifiedNoWk));
                 return 1;
             }
 
@@ -315,7 +315,7 @@ namespace Codice.Client.Cm.Commands
             if (wkInfo != null)
             {
                 notifier.NotifyError(BaseCommandsLocalization.GetString(
-                    MessageId.ERROR_WK_IS_IN_PATH));
+                    MessageId.ErrorWkIsInPath));
                 return 1;
             }
 

@@ -1270,7 +1270,9 @@ namespace Codice.Client.BaseCommands
             ShelveOption,
             ShelveOrBringPendingChangesQuestionShelveAndBringOption,
             ShelveOverwriteOption,
-            SourceOperation
+            SourceOperation,
+            ErrorPathNotSpecifiedNoWk,
+            ErrorWkIsInPath
         }
 
         /// <summary>
