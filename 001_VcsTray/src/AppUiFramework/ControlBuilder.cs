@@ -191,6 +191,14 @@ namespace AppUiFramework
                 result.BorderThickness = new Thickness(0);
                 return result;
             }
+
+            public static Controls.DropDownTextBox CreateDropDownTextBox(
+                string text, ContextMenu dropDown)
+            {
+                Controls.DropDownTextBox result = new Controls.DropDownTextBox(text, dropDown);
+                result.VerticalContentAlignment = VerticalAlignment.Center;
+                return result;
+            }
         }
 
         public static class ComboBoxes
