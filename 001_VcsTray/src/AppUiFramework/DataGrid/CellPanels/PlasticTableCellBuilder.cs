@@ -1,0 +1,28 @@
+// Written for 001 (VcsTray): the query views restyle realized cells in place when the highlighted
+// row changes; the first commit does not have the style-to-text mapping they use.
+using Avalonia.Media;
+
+using AppUiFramework.Theme;
+
+namespace AppUiFramework.DataGrid.CellPanels
+{
+    public static class PlasticTableCellBuilder
+    {
+        public static IBrush GetTextBlockForeground(PlasticTableCell.StyleType style)
+        {
+            if (style == PlasticTableCell.StyleType.Faded ||
+                style == PlasticTableCell.StyleType.Secondary)
+                return ThemeBrushes.GetBrush(ThemeBrushes.Name.GrayLight);
+
+            return ThemeBrushes.GetBrush(ThemeBrushes.Name.TextForeGround);
+        }
+
+        public static FontWeight GetTextBlockFontWeight(PlasticTableCell.StyleType style)
+        {
+            if (style == PlasticTableCell.StyleType.Bold)
+                return FontWeight.Bold;
+
+            return FontWeight.Normal;
+        }
+    }
+}

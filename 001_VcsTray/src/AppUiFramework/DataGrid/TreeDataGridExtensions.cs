@@ -1,0 +1,14 @@
+// Written for 001 (VcsTray): the query views read the object shown at a row of a TreeDataGrid;
+// the first commit does not have this helper.
+using Avalonia.Controls;
+
+namespace AppUiFramework.DataGrid
+{
+    public static class TreeDataGridExtensions
+    {
+        public static T GetNodeAtRow<T>(this TreeDataGrid tree, int rowIndex)
+        {
+            return (T)tree.Rows[rowIndex].Model;
+        }
+    }
+}

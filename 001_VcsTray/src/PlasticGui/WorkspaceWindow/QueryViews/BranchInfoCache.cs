@@ -1,0 +1,17 @@
+// Written for 001 (VcsTray): the query views show branch names of rows that only hold a branch
+// id; the first commit does not have this cache. It keeps the lookups of one BranchResolver.
+using Codice.Client.Common;
+using Codice.CM.Common;
+
+namespace PlasticGui.WorkspaceWindow.QueryViews
+{
+    public static class BranchInfoCache
+    {
+        public static BranchInfo GetBranch(RepositorySpec repSpec, long branchId)
+        {
+            return mResolver.GetBranchInfo(repSpec, branchId);
+        }
+
+        static readonly BranchResolver mResolver = new BranchResolver();
+    }
+}
