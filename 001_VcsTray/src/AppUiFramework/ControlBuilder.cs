@@ -98,6 +98,19 @@ namespace AppUiFramework
                 return result;
             }
 
+            /// <summary>
+            /// A button that shows only the image, with the text as its tooltip.
+            /// </summary>
+            public static Button CreateButton(IImage image, string tooltip, int width)
+            {
+                Button result = new Button();
+                result.Content = CreateSmallButtonImage(image);
+                result.Width = width;
+                result.Padding = new Thickness(0);
+                ToolTip.SetTip(result, tooltip);
+                return result;
+            }
+
             public static Button CreatePrimaryButton(string text)
             {
                 Button result = CreateButton(text);

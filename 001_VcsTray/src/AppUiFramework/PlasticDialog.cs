@@ -1,7 +1,11 @@
+using System.Threading;
+using System.Threading.Tasks;
+
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 
 using Codice.Utils;
 
@@ -11,7 +15,7 @@ namespace AppUiFramework
     /// The frame of the GUI's dialogs: an optional title on top, the components in the middle
     /// and a bar of buttons at the bottom, in the order the platform puts them.
     /// </summary>
-    public class PlasticDialog : Window
+    public class PlasticDialog : Window, IPlasticDialogCloser
     {
         public PlasticDialog()
         {
@@ -23,6 +27,11 @@ namespace AppUiFramework
             mTitle.Margin = ControlBuilder.Margin.DefaultBottom;
             DockPanel.SetDock(mTitle, Dock.Top);
 
+            mExplanation = ControlBuilder.TextBlocks.CreateMultilineTextBlock(string.Empty);
+            mExplanation.IsVisible = false;
+            mExplanation.Margin = ControlBuilder.Margin.DefaultBottom;
+            DockPanel.SetDock(mExplanation, Dock.Top);
+
             mButtons = new DockPanel();
             mButtons.Margin = ControlBuilder.Margin.DefaultTop;
             DockPanel.SetDock(mButtons, Dock.Bottom);
@@ -30,6 +39,7 @@ namespace AppUiFramework
             mRoot = new DockPanel();
             mRoot.Margin = new Thickness(DIALOG_MARGIN);
             mRoot.Children.Add(mTitle);
+            mRoot.Children.Add(mExplanation);
             mRoot.Children.Add(mButtons);
 
             Content = mRoot;
@@ -58,26 +68,77 @@ namespace AppUiFramework
             mTitle.IsVisible = !string.IsNullOrEmpty(title);
         }
 
-        protected void AddComponents(Control components)
+        /// <summary>
+        /// Shows the dialog modal to the owner and returns its result once it is closed, running
+        /// the UI loop meanwhile.
+        /// </summary>
+        public T ShowDialogSync<T>(Window owner)
         {
-            mRoot.Children.Add(components);
+            Task<T> dialogTask = ShowDialog<T>(owner);
+
+            CancellationTokenSource closed = new CancellationTokenSource();
+            dialogTask.ContinueWith(
+                (task) => closed.Cancel(), TaskScheduler.FromCurrentSynchronizationContext());
+
+            Dispatcher.UIThread.MainLoop(closed.Token);
+            return dialogTask.Result;
+        }
+
+        void IPlasticDialogCloser.CloseDialog()
+        {
+            Close(DialogResult.Ok);
+        }
+
+        protected void SetExplanation(string explanation)
+        {
+            mExplanation.Text = explanation;
+            mExplanation.IsVisible = !string.IsNullOrEmpty(explanation);
         }
 
         /// <summary>
-        /// leftControl, when given, sits at the left of the bar and the buttons at its right.
+        /// More than one component are stacked from top to bottom.
         /// </summary>
-        protected void AddButtons(Control leftControl, params Button[] buttons)
+        protected void AddComponents(params Control[] components)
         {
-            if (leftControl != null)
+            if (components.Length == 1)
             {
-                DockPanel.SetDock(leftControl, Dock.Left);
-                mButtons.Children.Add(leftControl);
+                mRoot.Children.Add(components[0]);
+                return;
             }
 
-            mButtons.Children.Add(EntriesPacker.CreateRightAlignedButtonsPanel(buttons));
+            mRoot.Children.Add(EntriesPacker.CreateVPanel(components));
+        }
+
+        /// <summary>
+        /// The panel sits at the left of the buttons bar.
+        /// </summary>
+        protected void AddLeftPanelInButtonsArea(Control leftPanel)
+        {
+            DockPanel.SetDock(leftPanel, Dock.Left);
+            mButtons.Children.Insert(0, leftPanel);
+        }
+
+        /// <summary>
+        /// The positive and negative buttons go in the platform's order; the extra one, when
+        /// given, goes before them. The extra one may be null, and so may one of the others.
+        /// </summary>
+        protected void AddButtons(Button positiveButton, Button negativeButton, Button extraButton = null)
+        {
+            StackPanel buttonsPanel = (StackPanel)EntriesPacker.CreateRightAlignedButtonsPanel();
+
+            if (extraButton != null)
+                buttonsPanel.Children.Add(extraButton);
+
+            if (positiveButton != null && negativeButton != null)
+                AddButtonsToPanelInSpecificOrder(buttonsPanel, negativeButton, positiveButton);
+            else
+                buttonsPanel.Children.Add(positiveButton ?? negativeButton);
+
+            mButtons.Children.Add(buttonsPanel);
         }
 
         readonly TextBlock mTitle;
+        readonly TextBlock mExplanation;
         readonly DockPanel mButtons;
         readonly DockPanel mRoot;
 

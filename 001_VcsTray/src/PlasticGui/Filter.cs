@@ -26,14 +26,20 @@ namespace PlasticGui
 
             foreach (string columnName in columnNames)
             {
-                string text = row.GetColumnText(columnName);
-
-                if (text != null &&
-                    text.IndexOf(mFilterText, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (IsMatch(row.GetColumnText(columnName)))
                     return true;
             }
 
             return false;
+        }
+
+        public bool IsMatch(string text)
+        {
+            if (string.IsNullOrEmpty(mFilterText))
+                return true;
+
+            return text != null &&
+                text.IndexOf(mFilterText, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         readonly string mFilterText;

@@ -112,6 +112,20 @@ namespace AppUiFramework.Exceptions
             control.SelectionChanged -= Unwrap(control, handler);
         }
 
+        public void SetSelectionChangedEvent(
+            ITreeSelectionModel selection,
+            EventHandler<TreeSelectionModelSelectionChangedEventArgs> handler)
+        {
+            selection.SelectionChanged += Wrap(selection, handler);
+        }
+
+        public void UnsetSelectionChangedEvent(
+            ITreeSelectionModel selection,
+            EventHandler<TreeSelectionModelSelectionChangedEventArgs> handler)
+        {
+            selection.SelectionChanged -= Unwrap(selection, handler);
+        }
+
         public void SetTemplateAppliedEvent(
             TemplatedControl control, EventHandler<TemplateAppliedEventArgs> handler)
         {

@@ -1,11 +1,15 @@
+using System;
+
 using Avalonia;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Styling;
 using Avalonia.Themes.Fluent;
 
 namespace AppUiFramework.Theme
 {
     /// <summary>
-    /// The application's look: the Fluent theme in its light or dark variant.
+    /// The application's look: the Fluent theme in its light or dark variant, with the look of
+    /// the tree data grids.
     /// </summary>
     public static class AppTheme
     {
@@ -25,7 +29,13 @@ namespace AppUiFramework.Theme
             span.Add("Add Fluent theme", () =>
             {
                 if (Application.Current.Styles.Count == 0)
+                {
                     Application.Current.Styles.Add(new FluentTheme());
+                    Application.Current.Styles.Add(new StyleInclude(new Uri(THEME_BASE_URI))
+                    {
+                        Source = new Uri(TREE_DATA_GRID_THEME_URI)
+                    });
+                }
             });
 
             span.Add("Set theme variant", () =>
@@ -40,5 +50,9 @@ namespace AppUiFramework.Theme
         }
 
         static Name mCurrent = Name.Light;
+
+        const string THEME_BASE_URI = "avares://VcsTray/";
+        const string TREE_DATA_GRID_THEME_URI =
+            "avares://Avalonia.Controls.TreeDataGrid/Themes/Fluent.axaml";
     }
 }

@@ -91,7 +91,7 @@ namespace PlasticAvalonia.WorkspaceWindow.Security
             cancelButton.IsCancel = true;
             cancelButton.Click += (sender, args) => Close();
 
-            AddButtons(null, mSelectButton, cancelButton);
+            AddButtons(mSelectButton, cancelButton);
         }
 
         void LoadUsers()

@@ -1,0 +1,8 @@
+namespace AppUiFramework.DataGrid
+{
+    public enum SelectionType
+    {
+        Single,
+        Multiple
+    }
+}

@@ -1,0 +1,92 @@
+using System.Collections.Generic;
+using System.Linq;
+
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+
+using AppUiFramework.DataGrid;
+using AppUiFramework.DataGrid.Tree;
+using Codice.CM.Common;
+using PlasticAvalonia.WorkspaceWindow.Views.QueryViews.Branches;
+using PlasticGui;
+using PlasticGui.WorkspaceWindow.QueryViews.Branches;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(Codice.Tests.Tray.BranchesTreeTests))]
+
+namespace Codice.Tests.Tray
+{
+    public class BranchesTreeTests
+    {
+        public static AppBuilder BuildAvaloniaApp()
+        {
+            return AppBuilder.Configure<Application>()
+                .UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        }
+
+        [AvaloniaFact]
+        public void BranchesHangFromTheirParentAndTheFilterKeepsTheRowsAboveAMatch()
+        {
+            List<BranchTreeNode> branches = new List<BranchTreeNode>
+            {
+                Branch(1, "/main"), Branch(2, "/main/task1"),
+                Branch(3, "/main/task1/fix"), Branch(4, "/other")
+            };
+
+            Assert.Equal(4, FillBranchesView.BuildNodes(
+                branches, FillBranchesView.ViewMode.List).Count);
+
+            List<BranchTreeNode> roots = FillBranchesView.BuildNodes(
+                branches, FillBranchesView.ViewMode.Tree);
+            Assert.Equal(
+                new[] { "/main", "/other" },
+                roots.Select(n => n.BranchInfo.Name).OrderBy(n => n));
+
+            // Built as the branches explorer dialog builds its tree.
+            FillBranchesView.ViewMode mode = FillBranchesView.ViewMode.Tree;
+            PlasticTree<BranchTreeNode> tree = new PlasticTree<BranchTreeNode>(
+                BranchesViewTreeDefinition.BuildColumns(false),
+                BranchesViewTreeDefinition.BuildCellRenderFunction(
+                    () => null, () => mode, () => false),
+                BranchesViewTreeDefinition.BuildSearchValueFunction(() => mode),
+                null,
+                null,
+                null,
+                new BranchesViewTreeDefinition.EqualityComparer(),
+                BranchesViewTreeDefinition.BuildColumnComparers(),
+                SelectionType.Multiple,
+                PlasticLocalization.GetString(PlasticLocalization.Name.NameTitle),
+                true,
+                "BranchesTable",
+                new Thickness(0));
+
+            Window window = new Window { Content = tree.Tree };
+            window.Show();
+
+            tree.Fill(roots);
+            tree.Filter(new Filter("fix"));
+            tree.ExpandAll();
+            window.UpdateLayout();
+            Assert.Equal(3, tree.Tree.Rows.Count);
+
+            // A node of another fill stands for the same branch.
+            tree.SelectNodes(new List<PlasticTreeNode> { Branch(3, "/main/task1/fix") });
+            Assert.True(tree.HasSelectedRows());
+            Assert.Equal(
+                "/main/task1/fix",
+                ((BranchTreeNode)tree.GetAllSelection().Single()).BranchInfo.Name);
+
+            tree.Dispose();
+            window.Close();
+        }
+
+        static BranchTreeNode Branch(long id, string name)
+        {
+            BranchInfo branch = new BranchInfo(name);
+            branch.Id = id;
+            return new BranchTreeNode(branch, RepositorySpec.Empty);
+        }
+    }
+}
