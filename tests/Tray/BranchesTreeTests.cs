@@ -1,16 +1,23 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 
 using AppUiFramework.DataGrid;
 using AppUiFramework.DataGrid.Tree;
+using AppUiFramework.Theme;
 using Codice.CM.Common;
+using PlasticAvalonia.WorkspaceWindow.ExplorerDialogs;
 using PlasticAvalonia.WorkspaceWindow.Views.QueryViews.Branches;
 using PlasticGui;
+using PlasticGui.Help;
 using PlasticGui.WorkspaceWindow.QueryViews.Branches;
 using Xunit;
 
@@ -62,6 +69,7 @@ namespace Codice.Tests.Tray
                 "BranchesTable",
                 new Thickness(0));
 
+            AppTheme.Initialize(false, TraceTimer.Create("Test"));
             Window window = new Window { Content = tree.Tree };
             window.Show();
 
@@ -70,6 +78,9 @@ namespace Codice.Tests.Tray
             tree.ExpandAll();
             window.UpdateLayout();
             Assert.Equal(3, tree.Tree.Rows.Count);
+            // As a tree, a row is named by the last part of its branch name.
+            Assert.Contains(
+                tree.Tree.GetVisualDescendants().OfType<TextBlock>(), (text) => text.Text == "fix");
 
             // A node of another fill stands for the same branch.
             tree.SelectNodes(new List<PlasticTreeNode> { Branch(3, "/main/task1/fix") });
@@ -82,10 +93,42 @@ namespace Codice.Tests.Tray
             window.Close();
         }
 
+        [AvaloniaFact]
+        public async Task DialogShowsWhyTheQueryFailedAndGivesNoBranch()
+        {
+            AppTheme.Initialize(false, TraceTimer.Create("Test"));
+            Window owner = new Window();
+            owner.Show();
+
+            // No server answers on port 1.
+            Task<BranchInfo> chosen = BranchesExplorerDialog.AskForBranchAsync(
+                owner, "find branch on repository 'rep@localhost:1'", new GuiHelpEvents());
+
+            Dispatcher.UIThread.RunJobs();
+            BranchesExplorerDialog dialog = (BranchesExplorerDialog)owner.OwnedWindows.Single();
+            for (int i = 0; i < 200 && !dialog.RefreshButton.IsEnabled; i++)
+            {
+                await Task.Delay(50);
+                Dispatcher.UIThread.RunJobs();
+            }
+
+            Assert.True(dialog.RefreshButton.IsEnabled);
+            Assert.False(dialog.OkButton.IsEnabled);
+            Color errorColor = ((ISolidColorBrush)ThemeBrushes.GetBrush(
+                ThemeBrushes.Name.ErrorForeground)).Color;
+            Assert.Contains(dialog.GetVisualDescendants().OfType<TextBlock>(),
+                (text) => !string.IsNullOrEmpty(text.Text) &&
+                    (text.Foreground as ISolidColorBrush)?.Color == errorColor);
+
+            dialog.Close();
+            Assert.Null(await chosen);
+        }
+
         static BranchTreeNode Branch(long id, string name)
         {
             BranchInfo branch = new BranchInfo(name);
             branch.Id = id;
+            branch.Owner = new SEID("alice", false);
             return new BranchTreeNode(branch, RepositorySpec.Empty);
         }
     }
