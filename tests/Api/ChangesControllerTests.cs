@@ -34,6 +34,11 @@ namespace Codice.Tests.Api
             Assert.Equal(400, bad.StatusCode);
             Assert.Equal("Invalid change type:  moved", ((ErrorResponse)bad.Value).Message);
             Assert.Null(recorder.LastArgs);
+
+            // Braces in what the user typed are no format items.
+            JsonResult braces = Assert.IsType<JsonResult>(controller.Get("wk", "{0}").Result);
+            Assert.Equal(400, braces.StatusCode);
+            Assert.Equal("Invalid change type: {0}", ((ErrorResponse)braces.Value).Message);
         }
 
         public class RecordingApi : DispatchProxy

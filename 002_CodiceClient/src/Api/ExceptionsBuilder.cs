@@ -38,9 +38,9 @@ namespace Codice.Client.Api
         static ActionResult BuildException(int statusCode, string message, params object[] args)
         {
             ErrorResponse error = new ErrorResponse();
-            // The message is a format string, so literal braces in it must be doubled or
-            // string.Format throws.
-            error.Message = string.Format(message, args);
+            // Only a message given with args is a format string; one without them may carry the
+            // user's input, braces included, and is kept as it is.
+            error.Message = args.Length == 0 ? message : string.Format(message, args);
             error.Code = statusCode;
 
             return new JsonResult(error) { StatusCode = statusCode };
