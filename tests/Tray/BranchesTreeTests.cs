@@ -75,15 +75,14 @@ namespace Codice.Tests.Tray
 
             tree.Fill(roots);
             tree.Filter(new Filter("fix"));
-            tree.ExpandAll();
+
+            // A node of another fill stands for the same branch; the rows above it open.
+            tree.SelectNodes(new List<PlasticTreeNode> { Branch(3, "/main/task1/fix") });
             window.UpdateLayout();
             Assert.Equal(3, tree.Tree.Rows.Count);
             // As a tree, a row is named by the last part of its branch name.
             Assert.Contains(
                 tree.Tree.GetVisualDescendants().OfType<TextBlock>(), (text) => text.Text == "fix");
-
-            // A node of another fill stands for the same branch.
-            tree.SelectNodes(new List<PlasticTreeNode> { Branch(3, "/main/task1/fix") });
             Assert.True(tree.HasSelectedRows());
             Assert.Equal(
                 "/main/task1/fix",

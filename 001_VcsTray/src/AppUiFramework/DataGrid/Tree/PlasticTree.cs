@@ -112,11 +112,6 @@ namespace AppUiFramework.DataGrid.Tree
             SelectNodes(nodes, mSource.Items, default(IndexPath));
         }
 
-        public void ExpandAll()
-        {
-            ExpandAll(mSource.Items, default(IndexPath));
-        }
-
         void SelectNodes(List<PlasticTreeNode> nodes, IEnumerable<T> shownNodes, IndexPath parent)
         {
             int index = 0;
@@ -133,21 +128,6 @@ namespace AppUiFramework.DataGrid.Tree
                 }
 
                 SelectNodes(nodes, GetShownChildren(node), path);
-            }
-        }
-
-        void ExpandAll(IEnumerable<T> shownNodes, IndexPath parent)
-        {
-            int index = 0;
-            foreach (T node in shownNodes)
-            {
-                IndexPath path = parent.Append(index++);
-
-                if (!HasShownChildren(node))
-                    continue;
-
-                mSource.Expand(path);
-                ExpandAll(GetShownChildren(node), path);
             }
         }
 

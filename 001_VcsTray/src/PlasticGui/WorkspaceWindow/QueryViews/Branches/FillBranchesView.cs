@@ -53,7 +53,8 @@ namespace PlasticGui.WorkspaceWindow.QueryViews.Branches
 
         /// <summary>
         /// repInfo, when given, is the only repository searched. The branches to select are
-        /// selected once the tree is filled, and afterFillAction runs then.
+        /// selected once the tree is filled, and afterFillAction runs then. clearFilter empties
+        /// the view's filter first.
         /// </summary>
         public void FillView(
             PlasticTree<BranchTreeNode> tree,
@@ -63,8 +64,11 @@ namespace PlasticGui.WorkspaceWindow.QueryViews.Branches
             List<PlasticTreeNode> nodesToSelect,
             Action afterFillAction,
             ViewMode viewMode,
-            bool expandAll)
+            bool clearFilter)
         {
+            if (clearFilter)
+                mGetFilter.Clear();
+
             progressControls.ShowProgress(
                 PlasticLocalization.GetString(PlasticLocalization.Name.LoadingBranches));
 
@@ -106,9 +110,6 @@ namespace PlasticGui.WorkspaceWindow.QueryViews.Branches
                     if (branchToSelect != null)
                         tree.SelectNodes(new List<PlasticTreeNode>
                             { new BranchTreeNode(branchToSelect, null) });
-
-                    if (expandAll)
-                        tree.ExpandAll();
 
                     if (afterFillAction != null)
                         afterFillAction();
