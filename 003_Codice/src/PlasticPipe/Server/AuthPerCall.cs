@@ -1,7 +1,12 @@
-// STAND-IN: the server's per-call authentication (checking the caller's credentials against the
-// server's users and groups) is not part of the first commit. Until it is, this stand-in refuses
-// every call that ConnectionFromClient asks it to authenticate: no call runs unauthenticated.
+// The server's per-call authentication: each call's credentials are checked against the users
+// that the server was started with (SetUsers: user name -> clear password). A user/password call
+// passes when the user is known and its one-way ciphered password matches; every other call is
+// refused. The pre-login calls that a client sends with an empty call context (GetSeid,
+// GetWorkingMode) run unauthenticated: their handlers check what they are sent.
+using System.Collections.Generic;
+
 using Codice.CM.Common;
+using Codice.Utils;
 
 using PlasticPipe.PlasticProtocol.Messages;
 
@@ -9,6 +14,11 @@ namespace PlasticPipe.Server
 {
     public static class AuthPerCall
     {
+        public static void SetUsers(IDictionary<string, string> usersAndPasswords)
+        {
+            mUsers = usersAndPasswords;
+        }
+
         public static bool RunPlasticProto(
             string organization,
             Credentials credentials,
@@ -16,8 +26,26 @@ namespace PlasticPipe.Server
             PlasticMethodCall methodCall,
             short clientFullVersion)
         {
-            throw new CmAuthenticationException(
-                "The server's per-call authentication is not available: call refused.");
+            if (method == PlasticMethods.GetSeid || method == PlasticMethods.GetWorkingMode)
+                return false;
+
+            if (credentials == null || credentials.User == null
+                || credentials.Mode != SEIDWorkingMode.UPWorkingMode)
+                throw new CmInvalidCredentialsException();
+
+            string password;
+            IDictionary<string, string> users = mUsers;
+            if (users == null || !users.TryGetValue(credentials.User.Data, out password))
+                throw new CmUserUnknownException(credentials.User.Data);
+
+            if (credentials.User.Password != CryptoServices.GetOneWayCipherPassword(password, false)
+                && credentials.User.Password != CryptoServices.GetOneWayCipherPassword(password, true))
+                throw new CmInvalidPasswordException();
+
+            methodCall.SetCurrentUserFromSeid(credentials.User);
+            return true;
         }
+
+        static IDictionary<string, string> mUsers;
     }
 }

@@ -1,0 +1,136 @@
+// STAND-IN: the repository server's AttributeHandler (IServerAttributeHandler) for the stand-in repository server
+// (stubs/RepositoryServer). Members that no job calls yet throw NotSupportedException naming
+// the method; an area implements a member in its own partial file and drops it here.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Codice.CM.Common;
+using Codice.CM.Interfaces;
+
+namespace Stubs.RepositoryServer
+{
+    partial class AttributeHandler : IServerAttributeHandler
+    {
+        public AttributeHandler(Store store)
+        {
+            mStore = store;
+        }
+
+        public AttributeInfo CreateAttribute(
+            uint orgId, RepId repId,
+            AttributeInfo attrInfo,
+            SEID author,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("CreateAttribute");
+        }
+
+        public void DeleteAttribute(
+            uint orgId, RepId repId,
+            long attributeId,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("DeleteAttribute");
+        }
+
+        public void RenameAttribute(
+            uint orgId,
+            RepId repId,
+            long attributeId,
+            string newName,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("RenameAttribute");
+        }
+
+        public void AddAttributesToObjects(
+            uint orgId,
+            RepId repId,
+            long attributeId,
+            long[] objectIds,
+            string[] attributeValues,
+            SEID author,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("AddAttributesToObjects");
+        }
+
+        public void DeleteAttributeFromObject(
+            uint orgId,
+            RepId repId,
+            long objectId,
+            long attributeId,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("DeleteAttributeFromObject");
+        }
+
+        public AttributeInfo GetAttributeInfo(
+            uint orgId,
+            RepId repId,
+            long attributeId,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetAttributeInfo");
+        }
+
+        public AttributeInfo GetAttributeInfoByName(
+            uint orgId,
+            RepId repId,
+            string attributeName,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetAttributeInfoByName");
+        }
+
+        public IList GetAttributeRealizationForObjects(
+            uint orgId,
+            RepId repId,
+            IList objIds,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetAttributeRealizationForObjects");
+        }
+
+        public IList<AttributeRealizationInfo> GetAttributeRealizationForObjects(
+            uint orgId,
+            RepId repId,
+            string attribute,
+            IList<long> objIds,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetAttributeRealizationForObjects");
+        }
+
+        public IList GetValuesForAttribute(
+            uint orgId,
+            RepId repId,
+            string attributeName,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetValuesForAttribute");
+        }
+
+        readonly Store mStore;
+    }
+}

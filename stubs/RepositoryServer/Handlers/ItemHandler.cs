@@ -1,0 +1,933 @@
+// STAND-IN: the repository server's ItemHandler (IServerItemHandler) for the stand-in repository server
+// (stubs/RepositoryServer). Members that no job calls yet throw NotSupportedException naming
+// the method; an area implements a member in its own partial file and drops it here.
+using System;
+using System.Collections.Generic;
+using Codice.CM.Common;
+using Codice.CM.Common.Serialization;
+using Codice.CM.Interfaces;
+
+namespace Stubs.RepositoryServer
+{
+    partial class ItemHandler : IServerItemHandler
+    {
+        public ItemHandler(Store store)
+        {
+            mStore = store;
+        }
+
+        public Codice.CM.Common.RevisionInfo GetRevisionInfo(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            long revisionId,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetRevisionInfo");
+        }
+
+        public List<Codice.CM.Common.RevisionInfo> GetRevisionsInfo(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            List<long> revisionIds,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetRevisionsInfo");
+        }
+
+        public Codice.CM.Common.Serialization.DataPacket GetObjectData(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 revId,
+            Codice.CM.Common.EnumDataType dataType,
+            UInt64 segment,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetObjectData");
+        }
+
+        public Codice.CM.Common.Serialization.DataPacket GetObjectsData(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64[] revIds,
+            Codice.CM.Common.EnumDataType[] types,
+            UInt64[] segments,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetObjectsData");
+        }
+
+        public void SetObjectData(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 revId,
+            Codice.CM.Common.BaseObjectDataInfo data,
+            UInt64 segment,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("SetObjectData");
+        }
+
+        public void SetObjectsData(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64[] revId,
+            Codice.CM.Common.BaseObjectDataInfo[] data,
+            UInt64[] segment,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("SetObjectsData");
+        }
+
+        public void SetObjectsDataPacket(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Codice.CM.Common.Serialization.DataPacket packet,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("SetObjectsDataPacket");
+        }
+
+        public void RemoveFilesData(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64[] revIds,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("RemoveFilesData");
+        }
+
+        public Codice.CM.Common.ChildItem[] GetRevisionChildren(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            long directoryRevisionId,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetRevisionChildren");
+        }
+
+        public Codice.CM.Common.Tree.CheckinException[] TryCheckInLegacyHashSupport(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 brId,
+            Codice.CM.Common.Tree.ChangedNode changedTree,
+            Codice.CM.Common.TryCheckinSource tryCiSource,
+            Codice.CM.Common.TryCheckinOptions options,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("TryCheckInLegacyHashSupport");
+        }
+
+        public Codice.CM.Common.Tree.CheckinException[] TryCheckIn(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 brId,
+            Codice.CM.Common.Tree.ChangedNode changedTree,
+            Codice.CM.Common.TryCheckinSource tryCiSource,
+            Codice.CM.Common.TryCheckinOptions options,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("TryCheckIn");
+        }
+
+        public Codice.CM.Common.CheckInResult CheckInLegacyHashSupport(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 brId,
+            Codice.CM.Common.Tree.ChangedNode changedTree,
+            Codice.CM.Common.CheckinSource ciSource,
+            Codice.CM.Common.CheckinOptions options,
+            Codice.CM.Common.SEID author,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("CheckInLegacyHashSupport");
+        }
+
+        public Codice.CM.Common.CheckInResult CheckIn(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 brId,
+            Codice.CM.Common.Tree.ChangedNode changedTree,
+            Codice.CM.Common.CheckinSource ciSource,
+            Codice.CM.Common.CheckinOptions options,
+            Codice.CM.Common.SEID author,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("CheckIn");
+        }
+
+        public Codice.CM.Common.CheckInResult CheckIn(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 brId,
+            Int64 rootRevId,
+            Codice.CM.Common.CheckinSource ciSource,
+            Codice.CM.Common.CheckinOptions options,
+            Codice.CM.Common.SEID author,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("CheckIn");
+        }
+
+        public Codice.CM.Common.HistoryBase[] GetRevisionHistory(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            long itemId,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetRevisionHistory");
+        }
+
+        public Codice.CM.Common.ItemInfo GetItemInfo(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            long itemId,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetItemInfo");
+        }
+
+        public String[] GetLastItemNames(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64[] itemIds,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetLastItemNames");
+        }
+
+        public void ChangeRevisionType(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            long itemId,
+            Codice.CM.Common.EnumRevisionType type,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("ChangeRevisionType");
+        }
+
+        public Codice.CM.Common.BranchExplorerData GetBranchExplorer(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            long utcStartTicks,
+            long utcEndTicks,
+            Codice.CM.Common.BranchExplorerOptions options,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetBranchExplorer");
+        }
+
+        public Object ExecuteSimpleQuery(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Codice.CM.Common.Query query,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("ExecuteSimpleQuery");
+        }
+
+        public Codice.CM.Common.QueryResultWithOffset ExecuteSimpleQueryWithOffsetResult(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Codice.CM.Common.Query query,
+            Codice.CM.Common.EnumQueryDirection direction,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("ExecuteSimpleQueryWithOffsetResult");
+        }
+
+        public Object[] ExecuteSimpleQuery(
+            uint orgId,
+            Codice.CM.Common.RepId[] repIds,
+            Codice.CM.Common.Query[] queries,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("ExecuteSimpleQuery");
+        }
+
+        public void ExecuteQuery(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            string query,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("ExecuteQuery");
+        }
+
+        public Codice.CM.Common.RevisionInfo ResolveRevSpec(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Codice.CM.Common.RevSpec spec,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("ResolveRevSpec");
+        }
+
+        public void UpdateObject(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Codice.CM.Common.RepObjectInfo repObjInfo,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("UpdateObject");
+        }
+
+        public Codice.CM.Common.ChangesetInfo GetChangesetInfo(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            long csNumber,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetChangesetInfo");
+        }
+
+        public List<Codice.CM.Common.ChangesetInfo> GetChangesetsInfo(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            List<long> csNumbers,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetChangesetsInfo");
+        }
+
+        public Codice.CM.Common.ChangesetInfo GetChangesetInfo(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            System.Guid csGuid,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetChangesetInfo");
+        }
+
+        public Codice.CM.Common.MergeResult CalculateMerge(
+            uint orgId,
+            Codice.CM.Common.MergeSource mergeSource,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("CalculateMerge");
+        }
+
+        public Codice.CM.Common.Merge.CalculateMergeResult InternalCalculateMergeToForXlink(
+            uint orgId,
+            Codice.CM.Common.MergeSource mergeSource,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("InternalCalculateMergeToForXlink");
+        }
+
+        public Codice.CM.Common.MergeToResult MergeTo(
+            uint orgId,
+            Codice.CM.Common.MergeSource mergeSource,
+            System.String comment,
+            System.Guid triggersGuid,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("MergeTo");
+        }
+
+        public Codice.CM.Common.MergeToResult InternalMergeToWithEncryption(
+            uint orgId,
+            Codice.CM.Common.MergeSource mergeSource,
+            System.String comment,
+            System.Guid triggersGuid,
+            Codice.CM.Common.EncryptionSettings encryptionSettings,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("InternalMergeToWithEncryption");
+        }
+
+        public Codice.CM.Common.AnnotateNode GetAnnotate(
+            uint orgId,
+            Codice.CM.Common.RevisionInfo revInfo,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetAnnotate");
+        }
+
+        public Codice.CM.Common.AnnotateNode GetAnnotateGraphForBranchDifferences(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            long brId,
+            long itemId,
+            long revId,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetAnnotateGraphForBranchDifferences");
+        }
+
+        public Codice.CM.Common.AnnotateNode GetAnnotateGraphForChangesetDifferences(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            long csetId,
+            long itemId,
+            long revId,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetAnnotateGraphForChangesetDifferences");
+        }
+
+        public void ArchiveData(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Codice.CM.Common.ArchiveSegment[] segments,
+            System.Guid volume,
+            System.String comment,
+            System.String baseFileName,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("ArchiveData");
+        }
+
+        public void UnarchiveData(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64[] revIds,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("UnarchiveData");
+        }
+
+        public Codice.CM.Common.ChangesetInfo GetFirstChangesetOnBranch(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            long brId,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetFirstChangesetOnBranch");
+        }
+
+        public Codice.CM.Common.ChangesetInfo GetParentChangesetForBranch(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            long brId,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetParentChangesetForBranch");
+        }
+
+        public Codice.CM.Common.ChangesetInfo GetLastChangesetOnBranch(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 brId,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetLastChangesetOnBranch");
+        }
+
+        public Codice.CM.Common.ChangesetInfo GetNewestChangesetForRepository(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetNewestChangesetForRepository");
+        }
+
+        public Codice.CM.Common.Tree.TreeNode GetChangesetTree(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 csetNumber,
+            System.String cmpath,
+            Codice.CM.Common.TreeOptions options,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetChangesetTree");
+        }
+
+        public Codice.CM.Common.Tree.TreeNode GetChangesetCloakedTree(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 csetNumber,
+            System.String cmpath,
+            Codice.CM.Common.TreeOptions treeOptions,
+            System.Collections.Generic.List<System.String> cloakedRules,
+            System.String mountPath,
+            Codice.CM.Common.CloakedOptions cloakedOptions,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetChangesetCloakedTree");
+        }
+
+        public Codice.CM.Common.Tree.SelectorContent GetLastChangesetTreeOnBranch(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 brId,
+            System.String cmpath,
+            Codice.CM.Common.TreeOptions options,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetLastChangesetTreeOnBranch");
+        }
+
+        public Codice.CM.Common.Tree.SelectorContent GetLastChangesetCloakedTreeOnBranch(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 brId,
+            System.String cmpath,
+            Codice.CM.Common.TreeOptions treeOptions,
+            System.Collections.Generic.List<System.String> cloakedRules,
+            System.String mountPath,
+            Codice.CM.Common.CloakedOptions cloakedOptions,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetLastChangesetCloakedTreeOnBranch");
+        }
+
+        public Codice.CM.Common.Tree.TreeNode GetChangesetTreeForRevision(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 revId,
+            Codice.CM.Common.TreeOptions options,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetChangesetTreeForRevision");
+        }
+
+        public Codice.CM.Common.Tree.TreeNode GetChangesetTreeForRevisionByRevSpec(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            RevSpec revSpec,
+            Codice.CM.Common.TreeOptions options,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetChangesetTreeForRevisionByRevSpec");
+        }
+
+        public Codice.CM.Common.Tree.TreeNode GetChangesetCloakedTreeForRevisionByRevSpec(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Codice.CM.Common.RevSpec revSpec,
+            System.String cmPath,
+            Codice.CM.Common.TreeOptions treeOptions,
+            System.Collections.Generic.List<System.String> cloakedRules,
+            System.String mountPath,
+            Codice.CM.Common.CloakedOptions cloakedOptions,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetChangesetCloakedTreeForRevisionByRevSpec");
+        }
+
+        public Codice.CM.Common.Tree.TreeNode GetPartialChangesetTree(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 csetId,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetPartialChangesetTree");
+        }
+
+        public List<long> GetNewRepositoryIds(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            int size,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetNewRepositoryIds");
+        }
+
+        public Codice.CM.Common.DiffResult Diff(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 srcCsetId,
+            Int64 dstCsetId,
+            Codice.CM.Common.Merge.DiffModifiers flags,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("Diff");
+        }
+
+        public Codice.CM.Common.DiffResult DiffWithChanges(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 srcCsetId,
+            Int64 dstCsetId,
+            Codice.CM.Common.Tree.ChangedNode srcChangedTree,
+            Codice.CM.Common.Tree.ChangedNode dstChangedTree,
+            Codice.CM.Common.Merge.DiffModifiers flags,
+            Codice.CM.Common.MergeCloakedInfo cloakedInfo,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("DiffWithChanges");
+        }
+
+        public Codice.CM.Common.DiffResult SubtreeDiff(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 srcCsetId,
+            Int64 dstCsetId,
+            System.String cmPath,
+            Codice.CM.Common.Merge.DiffModifiers flags,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("SubtreeDiff");
+        }
+
+        public void MoveChangeset(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            long changesetId,
+            long branchId,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("MoveChangeset");
+        }
+
+        public bool DeleteChangeset(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            long changesetId,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("DeleteChangeset");
+        }
+
+        public void ResetRepositoryDateIfEmpty(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            ulong utcTimeTicks,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("ResetRepositoryDateIfEmpty");
+        }
+
+        public IList<Codice.CM.Common.ChangesetInfo> GetChangesetsInfo(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            IList<Guid> csets,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetChangesetsInfo");
+        }
+
+        public IList<Codice.CM.Common.ChangesetInfo > GetNotMergedHeadsOnBranch(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            long brId,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetNotMergedHeadsOnBranch");
+        }
+
+        public IList<Codice.CM.Common.ChangesetInfo > GetUnlinkedFromBaseChangesets(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            IList<long> baseCsets,
+            IList<long> heads,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetUnlinkedFromBaseChangesets");
+        }
+
+        public Codice.CM.Common.ChangesetWalkResult GetUnlinkedFromBaseChangesets(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            IList<long> baseCsets,
+            IList<long> heads,
+            Codice.CM.Common.ChangesetWalkOptions options,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetUnlinkedFromBaseChangesets");
+        }
+
+        public IList<Codice.CM.Common.MergeLink> GetMergeLinks(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            ulong fromUtcTicks,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetMergeLinks");
+        }
+
+        public Codice.CM.Common.Tree.TreeNode GetChangesetTreeForVirtualRevision(
+            uint orgId,
+            Codice.CM.Common.MergeSource mergeSource,
+            long itemId,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetChangesetTreeForVirtualRevision");
+        }
+
+        public Guid[] GetObjectGuids(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            long[] objIds,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetObjectGuids");
+        }
+
+        public Codice.CM.Common.LockRule GetLockRule(
+            uint orgId,
+            string repname,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetLockRule");
+        }
+
+        public void AddLockRule(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            string newRule,
+            bool dryRun,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("AddLockRule");
+        }
+
+        public void LockExtendedItems(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Codice.CM.Common.ExtendedLockRepSource lockSource,
+            Codice.CM.Common.LockOptions options,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("LockExtendedItems");
+        }
+
+        public void EditLockedItems(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 brId,
+            Codice.CM.Common.LockRepItem[] lockItems,
+            Guid wkGuid,
+            Codice.CM.Common.EditLockType editLockType,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("EditLockedItems");
+        }
+
+        public Codice.CM.Common.RevisionMerge[] GetRevisionMerges(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            Int64 objId,
+            Codice.CM.Common.ObjectType type,
+            Codice.CM.Common.MergeChangeType changeType,
+            System.Guid trId,
+            Codice.CM.Common.SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetRevisionMerges");
+        }
+
+        public List<FileWithSize> ListBindingsFiles(
+            uint orgId,
+            RepId repId,
+            System.Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("ListBindingsFiles");
+        }
+
+        public void UploadBindingsFile(
+            uint orgId,
+            RepId repId,
+            ObjectDataInfoWithSize file,
+            System.Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("UploadBindingsFile");
+        }
+
+        public DataPacket DownloadBindingsFiles(
+            uint orgId,
+            RepId repId,
+            List<string> names,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("DownloadBindingsFiles");
+        }
+
+        public Guid RegisterPurgeRequest(
+            uint orgId,
+            Codice.CM.Common.RepId repId,
+            List<Codice.CM.Common.Purge.PurgeFileTypeRequest> fileTypes,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("RegisterPurgeRequest");
+        }
+
+        public bool TryUnregisterPurgeRequest(
+            uint orgId,
+            Guid purgeId,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("TryUnregisterPurgeRequest");
+        }
+
+        public Codice.CM.Common.Purge.PurgeReport GetPurgeReport(
+            uint orgId,
+            Guid purgeId,
+            Codice.CM.Common.Purge.PurgeReportOptions options,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetPurgeReport");
+        }
+
+        public Codice.CM.Common.Purge.PurgeHistoryResult GetPurgeHistory(
+            uint orgId,
+            int start,
+            int limit,
+            Codice.CM.Common.OrderType sort,
+            Codice.CM.Common.Purge.PurgeHistoryOptions options,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetPurgeHistory");
+        }
+
+        public bool TryExecutePurge(
+            uint orgId,
+            Guid purgeId,
+            Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("TryExecutePurge");
+        }
+
+        readonly Store mStore;
+    }
+}

@@ -1,0 +1,215 @@
+// STAND-IN: the repository server's RepositoryHandler (IServerRepositoryHandler) for the stand-in repository server
+// (stubs/RepositoryServer). Members that no job calls yet throw NotSupportedException naming
+// the method; an area implements a member in its own partial file and drops it here.
+using System;
+using Codice.CM.Common;
+using Codice.CM.Interfaces;
+
+namespace Stubs.RepositoryServer
+{
+    partial class RepositoryHandler : IServerRepositoryHandler
+    {
+        public RepositoryHandler(Store store)
+        {
+            mStore = store;
+        }
+
+        public bool CheckRepositoryExists(
+            uint orgId,
+            string repositoryName,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("CheckRepositoryExists");
+        }
+
+        public RepositoryInfo CreateRepository(
+            uint orgId,
+            string repositoryName,
+            RepositoryType type,
+            SEID author,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("CreateRepository");
+        }
+
+        public RepositoryInfo CreateRepositoryWithGuid(
+            uint orgId,
+            string repositoryName,
+            Guid repGuid,
+            RepositoryType type,
+            SEID author,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("CreateRepositoryWithGuid");
+        }
+
+        public void AddRepository(
+            uint orgId,
+            string repositoryDb,
+            string repositoryName,
+            SEID author,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("AddRepository");
+        }
+
+        public void DeleteRepository(
+            uint orgId,
+            RepId repId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("DeleteRepository");
+        }
+
+        public void RenameRepository(
+            uint orgId,
+            RepId repId,
+            string newName,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("RenameRepository");
+        }
+
+        public RepositoryInfo[] GetRepositoryList(
+            uint orgId,
+            RepositoryType type,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetRepositoryList");
+        }
+
+        public RepositoryInfo GetRepositoryInfo(
+            uint orgId,
+            RepId repId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetRepositoryInfo");
+        }
+
+        public RepositoryInfo GetRepositoryInfo(
+            uint orgId,
+            string name,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetRepositoryInfo");
+        }
+
+        public RepositoryInfo GetRepositoryInfo(
+            uint orgId,
+            Guid guid,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetRepositoryInfo");
+        }
+
+        public Codice.Utils.HashAlgorithmType GetRepositoryHashingAlgorithm(
+            uint orgId,
+            RepId repId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetRepositoryHashingAlgorithm");
+        }
+
+        public void SetRepositoryHashingAlgorithm(
+            uint orgId,
+            RepId repId,
+            Codice.Utils.HashAlgorithmType algorithm,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("SetRepositoryHashingAlgorithm");
+        }
+
+        public void RepCommitTransaction(
+            uint orgId,
+            System.Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("RepCommitTransaction");
+        }
+
+        public void RepRollbackTransaction(
+            uint orgId,
+            System.Guid trId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("RepRollbackTransaction");
+        }
+
+        public RepositoryServerInfo GetRepositoryServerInfo(
+            uint orgId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetRepositoryServerInfo");
+        }
+
+        public bool CheckConnection(
+            uint orgId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("CheckConnection");
+        }
+
+        public SEIDWorkingMode GetWorkingMode(
+            uint orgId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("GetWorkingMode");
+        }
+
+        public bool CheckConnection(
+            uint orgId,
+            string repName,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("CheckConnection");
+        }
+
+        public RepositoryInfo UndeleteRepository(
+            uint orgId,
+            Guid guid,
+            string newName,
+            SEID author,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("UndeleteRepository");
+        }
+
+        public System.Collections.IList CheckRepositoryServerDB(
+            uint orgId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("CheckRepositoryServerDB");
+        }
+
+        public System.Collections.IList CheckRepositoryDB(
+            uint orgId,
+            RepId repId,
+            SEID user,
+            string clientMachine)
+        {
+            throw new NotSupportedException("CheckRepositoryDB");
+        }
+
+        readonly Store mStore;
+    }
+}
