@@ -24,6 +24,7 @@ namespace Stubs.RepositoryServer
                 port = GetFreePort();
 
             Store store = new Store(usersAndPasswords);
+            store.ServerName = "localhost:" + port;
             AuthPerCall.SetUsers(store.Users);
 
             StubList stubs = new StubList();

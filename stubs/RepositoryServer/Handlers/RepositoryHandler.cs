@@ -14,26 +14,6 @@ namespace Stubs.RepositoryServer
             mStore = store;
         }
 
-        public bool CheckRepositoryExists(
-            uint orgId,
-            string repositoryName,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CheckRepositoryExists");
-        }
-
-        public RepositoryInfo CreateRepository(
-            uint orgId,
-            string repositoryName,
-            RepositoryType type,
-            SEID author,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CreateRepository");
-        }
-
         public RepositoryInfo CreateRepositoryWithGuid(
             uint orgId,
             string repositoryName,
@@ -55,61 +35,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("AddRepository");
-        }
-
-        public void DeleteRepository(
-            uint orgId,
-            RepId repId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("DeleteRepository");
-        }
-
-        public void RenameRepository(
-            uint orgId,
-            RepId repId,
-            string newName,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("RenameRepository");
-        }
-
-        public RepositoryInfo[] GetRepositoryList(
-            uint orgId,
-            RepositoryType type,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetRepositoryList");
-        }
-
-        public RepositoryInfo GetRepositoryInfo(
-            uint orgId,
-            RepId repId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetRepositoryInfo");
-        }
-
-        public RepositoryInfo GetRepositoryInfo(
-            uint orgId,
-            string name,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetRepositoryInfo");
-        }
-
-        public RepositoryInfo GetRepositoryInfo(
-            uint orgId,
-            Guid guid,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetRepositoryInfo");
         }
 
         public Codice.Utils.HashAlgorithmType GetRepositoryHashingAlgorithm(
@@ -155,31 +80,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetRepositoryServerInfo");
-        }
-
-        public bool CheckConnection(
-            uint orgId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CheckConnection");
-        }
-
-        public SEIDWorkingMode GetWorkingMode(
-            uint orgId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetWorkingMode");
-        }
-
-        public bool CheckConnection(
-            uint orgId,
-            string repName,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CheckConnection");
         }
 
         public RepositoryInfo UndeleteRepository(

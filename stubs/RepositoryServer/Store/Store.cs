@@ -19,6 +19,9 @@ namespace Stubs.RepositoryServer
         // user name -> clear password; AuthPerCall checks each call against it.
         public readonly IDictionary<string, string> Users;
 
+        // host:port, as errors name the server.
+        public string ServerName;
+
         public RepositoryData CreateRepository(string name, RepositoryType type, SEID owner)
         {
             RepositoryData rep = new RepositoryData(
