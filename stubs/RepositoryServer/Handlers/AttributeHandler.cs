@@ -16,65 +16,6 @@ namespace Stubs.RepositoryServer
             mStore = store;
         }
 
-        public AttributeInfo CreateAttribute(
-            uint orgId, RepId repId,
-            AttributeInfo attrInfo,
-            SEID author,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CreateAttribute");
-        }
-
-        public void DeleteAttribute(
-            uint orgId, RepId repId,
-            long attributeId,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("DeleteAttribute");
-        }
-
-        public void RenameAttribute(
-            uint orgId,
-            RepId repId,
-            long attributeId,
-            string newName,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("RenameAttribute");
-        }
-
-        public void AddAttributesToObjects(
-            uint orgId,
-            RepId repId,
-            long attributeId,
-            long[] objectIds,
-            string[] attributeValues,
-            SEID author,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("AddAttributesToObjects");
-        }
-
-        public void DeleteAttributeFromObject(
-            uint orgId,
-            RepId repId,
-            long objectId,
-            long attributeId,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("DeleteAttributeFromObject");
-        }
-
         public AttributeInfo GetAttributeInfo(
             uint orgId,
             RepId repId,
@@ -84,17 +25,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetAttributeInfo");
-        }
-
-        public AttributeInfo GetAttributeInfoByName(
-            uint orgId,
-            RepId repId,
-            string attributeName,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetAttributeInfoByName");
         }
 
         public IList GetAttributeRealizationForObjects(

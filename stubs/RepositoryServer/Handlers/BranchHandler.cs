@@ -17,17 +17,6 @@ namespace Stubs.RepositoryServer
         public Codice.CM.Common.BranchInfo CreateBranch(
             uint orgId,
             Codice.CM.Common.BranchInfo info,
-            Codice.CM.Common.SEID author,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CreateBranch");
-        }
-
-        public Codice.CM.Common.BranchInfo CreateBranch(
-            uint orgId,
-            Codice.CM.Common.BranchInfo info,
             ulong utcTimeTicks,
             Codice.CM.Common.SEID author,
             System.Guid trId,
@@ -47,18 +36,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("CheckBranchExists");
         }
 
-        public void DeleteBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long branchId,
-            Codice.CM.Common.DeleteBranchOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("DeleteBranch");
-        }
-
         public long PromoteBranch(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -70,33 +47,10 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("PromoteBranch");
         }
 
-        public void RenameBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long branchId,
-            string newName,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("RenameBranch");
-        }
-
         public Codice.CM.Common.BranchInfo GetBranchInfo(
             uint orgId,
             Codice.CM.Common.RepId repId,
             System.Guid brGuid,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetBranchInfo");
-        }
-
-        public Codice.CM.Common.BranchInfo GetBranchInfo(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long branchId,
             System.Guid trId,
             Codice.CM.Common.SEID user,
             string clientMachine)
@@ -115,17 +69,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetBranchInfos");
         }
 
-        public Codice.CM.Common.BranchInfo GetBranchInfoByName(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            string branchName,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetBranchInfoByName");
-        }
-
         public Codice.CM.Common.BranchInfo[] GetBranchList(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -134,16 +77,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetBranchList");
-        }
-
-        public Codice.CM.Common.BranchInfo GetMainBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetMainBranch");
         }
 
         public void UpdateBranchHead(
@@ -167,28 +100,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("IsBranchEmpty");
-        }
-
-        public void HideBranches(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            List<long> branchIds,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("HideBranches");
-        }
-
-        public void UnhideBranches(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            List<long> branchIds,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("UnhideBranches");
         }
 
         readonly Store mStore;

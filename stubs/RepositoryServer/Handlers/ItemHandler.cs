@@ -218,17 +218,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetItemInfo");
         }
 
-        public String[] GetLastItemNames(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64[] itemIds,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetLastItemNames");
-        }
-
         public void ChangeRevisionType(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -239,30 +228,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("ChangeRevisionType");
-        }
-
-        public Codice.CM.Common.BranchExplorerData GetBranchExplorer(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long utcStartTicks,
-            long utcEndTicks,
-            Codice.CM.Common.BranchExplorerOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetBranchExplorer");
-        }
-
-        public Object ExecuteSimpleQuery(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Codice.CM.Common.Query query,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("ExecuteSimpleQuery");
         }
 
         public Codice.CM.Common.QueryResultWithOffset ExecuteSimpleQueryWithOffsetResult(
@@ -308,28 +273,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("ResolveRevSpec");
-        }
-
-        public void UpdateObject(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Codice.CM.Common.RepObjectInfo repObjInfo,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("UpdateObject");
-        }
-
-        public Codice.CM.Common.ChangesetInfo GetChangesetInfo(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long csNumber,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetChangesetInfo");
         }
 
         public List<Codice.CM.Common.ChangesetInfo> GetChangesetsInfo(
@@ -469,17 +412,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetFirstChangesetOnBranch");
-        }
-
-        public Codice.CM.Common.ChangesetInfo GetParentChangesetForBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long brId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetParentChangesetForBranch");
         }
 
         public Codice.CM.Common.ChangesetInfo GetLastChangesetOnBranch(
@@ -664,29 +596,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("SubtreeDiff");
-        }
-
-        public void MoveChangeset(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long changesetId,
-            long branchId,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("MoveChangeset");
-        }
-
-        public bool DeleteChangeset(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long changesetId,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("DeleteChangeset");
         }
 
         public void ResetRepositoryDateIfEmpty(

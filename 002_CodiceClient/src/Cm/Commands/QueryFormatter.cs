@@ -95,7 +95,7 @@ namespace Codice.Client.Cm.Commands
                 new List<string> { 
                     "id", "comment", "date", "owner", "name", "repository", "repname", "repserver" });
 
-            mFormatters.Add(EnumQueryObjectType.Attribute,
+            mFormatters.Add(EnumQueryObjectType.AttributeEntity,
                new List<string> {
                    "id", "comment", "date", "owner", "name", "repository", "repname", "repserver" });
 
@@ -125,7 +125,7 @@ namespace Codice.Client.Cm.Commands
                     "baseid", "basecomment", "basedate", "baseowner", "basechangeset", "basebranch",
                     "src", "dst" });
 
-            mFormatters.Add(EnumQueryObjectType.AttributeEntity,
+            mFormatters.Add(EnumQueryObjectType.Attribute,
                 new List<string> { 
                     "id", "comment", "date", "owner", "type", 
                     "srcid", "srccomment", "srcdate", "srcowner", "srcrepid", "srcrepname", "srcrepserver",
@@ -198,7 +198,7 @@ namespace Codice.Client.Cm.Commands
                     return MARKER_FORMAT;
                 case EnumQueryObjectType.Link:
                     return LINKENTITY_FORMAT;
-                case EnumQueryObjectType.Attribute:
+                case EnumQueryObjectType.AttributeEntity:
                     return ATTRIBUTEENTITY_FORMAT;
                 case EnumQueryObjectType.Changeset:
                     return CHANGESET_FORMAT;
@@ -210,7 +210,7 @@ namespace Codice.Client.Cm.Commands
                     return LINK_FORMAT;
                 case EnumQueryObjectType.Merge:
                     return MERGE_FORMAT;
-                case EnumQueryObjectType.AttributeEntity:
+                case EnumQueryObjectType.Attribute:
                     return ATTRIBUTE_FORMAT;
                 case EnumQueryObjectType.RemovedRealization:
                     return REMOVEDREALIZATION_FORMAT;
@@ -275,7 +275,7 @@ namespace Codice.Client.Cm.Commands
                 case EnumQueryObjectType.Link:
                     formatter = new LinkEntityFormatter(repInfo, result, mFields, mDateFormat);
                     break;
-                case EnumQueryObjectType.Attribute:
+                case EnumQueryObjectType.AttributeEntity:
                     formatter = new AttributeEntityFormatter(repInfo, result, mFields, mDateFormat);
                     break;
                 case EnumQueryObjectType.Changeset:
@@ -293,7 +293,7 @@ namespace Codice.Client.Cm.Commands
                 case EnumQueryObjectType.Merge:
                     formatter = new MergeFormatter(repInfo, result, mFields, mDateFormat);
                     break;
-                case EnumQueryObjectType.AttributeEntity:
+                case EnumQueryObjectType.Attribute:
                     formatter =  new AttributeFormatter(repInfo, result, mFields, mDateFormat);
                     break;
                 case EnumQueryObjectType.RemovedRealization:

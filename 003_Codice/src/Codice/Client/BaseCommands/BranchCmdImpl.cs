@@ -604,7 +604,7 @@ namespace Codice.Client.BaseCommands
                         string.Format("br:{0}@{1}", mBranchInfo.BranchName, mRepInfo.GetRepSpec().ToDisplayString()));
 
                 BranchHistoryEntry creationPoint = new BranchHistoryEntry(
-                    parentChangeset, BranchHistoryEntryType.CreationPoint);
+                    parentChangeset, BranchHistoryEntryType.Creation);
 
                 history.AddCreationPoint(creationPoint);
 

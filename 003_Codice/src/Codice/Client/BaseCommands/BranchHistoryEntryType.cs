@@ -3,7 +3,6 @@ namespace Codice.Client.BaseCommands
     public enum BranchHistoryEntryType
     {
         Creation,
-        CreationPoint,
         MergeFrom,
         MergeTo,
         RebaseFrom
