@@ -27,7 +27,7 @@ namespace Codice.Client.Api.Controllers
         [Route("")]
         [HttpGet]
         public ActionResult<List<ApiBranch>> GetAllBranches(
-            [FromRoute] string repName, [FromRoute]string q = null)
+            [FromRoute] string repName, [FromQuery] string q = null)
         {
             // Decode first so a repository name with encoded characters reaches the commands in
             // its plain form.
@@ -60,7 +60,7 @@ namespace Codice.Client.Api.Controllers
         [Route("{*branchName:regex(/changesets$)}")]
         [HttpGet]
         public ActionResult<List<ApiChangeset>> GetBranchChangesets(
-            [FromRoute] string repName, [FromRoute] string branchName, [FromRoute] string q = null)
+            [FromRoute] string repName, [FromRoute] string branchName, [FromQuery] string q = null)
         {
             repName = System.Web.HttpUtility.UrlDecode(repName);
 

@@ -21,7 +21,7 @@ namespace Codice.Client.Api.Controllers
         [Route("")]
         [HttpGet]
         public ActionResult<List<ApiChangeset>> GetAllChangesets(
-            [FromRoute] string repName, [FromRoute] string q = null)
+            [FromRoute] string repName, [FromQuery] string q = null)
         {
             repName = System.Web.HttpUtility.UrlDecode(repName);
 
