@@ -82,50 +82,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("RenameBranch");
         }
 
-        public Codice.CM.Common.BranchInfo GetBranchInfo(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            System.Guid brGuid,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetBranchInfo");
-        }
-
-        public Codice.CM.Common.BranchInfo GetBranchInfo(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long branchId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetBranchInfo");
-        }
-
-        public List<Codice.CM.Common.BranchInfo> GetBranchInfos(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            List<long> branchIds,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetBranchInfos");
-        }
-
-        public Codice.CM.Common.BranchInfo GetBranchInfoByName(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            string branchName,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetBranchInfoByName");
-        }
-
         public Codice.CM.Common.BranchInfo[] GetBranchList(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -134,16 +90,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetBranchList");
-        }
-
-        public Codice.CM.Common.BranchInfo GetMainBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetMainBranch");
         }
 
         public void UpdateBranchHead(

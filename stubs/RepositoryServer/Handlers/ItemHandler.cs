@@ -51,19 +51,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetObjectData");
         }
 
-        public Codice.CM.Common.Serialization.DataPacket GetObjectsData(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64[] revIds,
-            Codice.CM.Common.EnumDataType[] types,
-            UInt64[] segments,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetObjectsData");
-        }
-
         public void SetObjectData(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -77,19 +64,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("SetObjectData");
         }
 
-        public void SetObjectsData(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64[] revId,
-            Codice.CM.Common.BaseObjectDataInfo[] data,
-            UInt64[] segment,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("SetObjectsData");
-        }
-
         public void SetObjectsDataPacket(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -99,17 +73,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("SetObjectsDataPacket");
-        }
-
-        public void RemoveFilesData(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64[] revIds,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("RemoveFilesData");
         }
 
         public Codice.CM.Common.ChildItem[] GetRevisionChildren(
@@ -149,36 +112,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("TryCheckIn");
-        }
-
-        public Codice.CM.Common.CheckInResult CheckInLegacyHashSupport(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 brId,
-            Codice.CM.Common.Tree.ChangedNode changedTree,
-            Codice.CM.Common.CheckinSource ciSource,
-            Codice.CM.Common.CheckinOptions options,
-            Codice.CM.Common.SEID author,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CheckInLegacyHashSupport");
-        }
-
-        public Codice.CM.Common.CheckInResult CheckIn(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 brId,
-            Codice.CM.Common.Tree.ChangedNode changedTree,
-            Codice.CM.Common.CheckinSource ciSource,
-            Codice.CM.Common.CheckinOptions options,
-            Codice.CM.Common.SEID author,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CheckIn");
         }
 
         public Codice.CM.Common.CheckInResult CheckIn(
@@ -321,17 +254,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("UpdateObject");
         }
 
-        public Codice.CM.Common.ChangesetInfo GetChangesetInfo(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long csNumber,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetChangesetInfo");
-        }
-
         public List<Codice.CM.Common.ChangesetInfo> GetChangesetsInfo(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -341,17 +263,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetChangesetsInfo");
-        }
-
-        public Codice.CM.Common.ChangesetInfo GetChangesetInfo(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            System.Guid csGuid,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetChangesetInfo");
         }
 
         public Codice.CM.Common.MergeResult CalculateMerge(
@@ -482,17 +393,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetParentChangesetForBranch");
         }
 
-        public Codice.CM.Common.ChangesetInfo GetLastChangesetOnBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 brId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetLastChangesetOnBranch");
-        }
-
         public Codice.CM.Common.ChangesetInfo GetNewestChangesetForRepository(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -501,64 +401,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetNewestChangesetForRepository");
-        }
-
-        public Codice.CM.Common.Tree.TreeNode GetChangesetTree(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 csetNumber,
-            System.String cmpath,
-            Codice.CM.Common.TreeOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetChangesetTree");
-        }
-
-        public Codice.CM.Common.Tree.TreeNode GetChangesetCloakedTree(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 csetNumber,
-            System.String cmpath,
-            Codice.CM.Common.TreeOptions treeOptions,
-            System.Collections.Generic.List<System.String> cloakedRules,
-            System.String mountPath,
-            Codice.CM.Common.CloakedOptions cloakedOptions,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetChangesetCloakedTree");
-        }
-
-        public Codice.CM.Common.Tree.SelectorContent GetLastChangesetTreeOnBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 brId,
-            System.String cmpath,
-            Codice.CM.Common.TreeOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetLastChangesetTreeOnBranch");
-        }
-
-        public Codice.CM.Common.Tree.SelectorContent GetLastChangesetCloakedTreeOnBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 brId,
-            System.String cmpath,
-            Codice.CM.Common.TreeOptions treeOptions,
-            System.Collections.Generic.List<System.String> cloakedRules,
-            System.String mountPath,
-            Codice.CM.Common.CloakedOptions cloakedOptions,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetLastChangesetCloakedTreeOnBranch");
         }
 
         public Codice.CM.Common.Tree.TreeNode GetChangesetTreeForRevision(
@@ -610,17 +452,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetPartialChangesetTree");
-        }
-
-        public List<long> GetNewRepositoryIds(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            int size,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetNewRepositoryIds");
         }
 
         public Codice.CM.Common.DiffResult Diff(
@@ -778,16 +609,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetObjectGuids");
-        }
-
-        public Codice.CM.Common.LockRule GetLockRule(
-            uint orgId,
-            string repname,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetLockRule");
         }
 
         public void AddLockRule(

@@ -37,15 +37,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("AddRepository");
         }
 
-        public Codice.Utils.HashAlgorithmType GetRepositoryHashingAlgorithm(
-            uint orgId,
-            RepId repId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetRepositoryHashingAlgorithm");
-        }
-
         public void SetRepositoryHashingAlgorithm(
             uint orgId,
             RepId repId,
@@ -54,24 +45,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("SetRepositoryHashingAlgorithm");
-        }
-
-        public void RepCommitTransaction(
-            uint orgId,
-            System.Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("RepCommitTransaction");
-        }
-
-        public void RepRollbackTransaction(
-            uint orgId,
-            System.Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("RepRollbackTransaction");
         }
 
         public RepositoryServerInfo GetRepositoryServerInfo(

@@ -67,18 +67,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetTrigger");
         }
 
-        public TriggerInfo[] GetTriggerList(
-            uint orgId,
-            EnumTriggerType type,
-            EnumTriggerEventType subtype,
-            RepositoryType repositoryType,
-            System.Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetTriggerList");
-        }
-
         public TriggerInfo[] GetFullTriggerList(
             uint orgId,
             RepositoryType repositoryType,

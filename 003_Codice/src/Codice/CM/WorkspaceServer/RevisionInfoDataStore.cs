@@ -36,7 +36,7 @@ namespace Codice.CM.WorkspaceServer
             writer.WriteInt16((short)revInfo.Type);
             writer.WriteInt64(revInfo.UtcTimeStamp.Ticks);
             // Owner is stored as its index in the table written before the tree; a missing owner
-            // gives -1, which the reader cannot index back.
+            // gives -1.
             writer.WriteInt16((short)seids.IndexOf(revInfo.Owner));
         }
         
@@ -118,8 +118,8 @@ namespace Codice.CM.WorkspaceServer
             result.Size = size;
             result.Type = type;
             result.UtcTimeStamp = new DateTime(timeStamp);
-            // A negative or out-of-range index throws here rather than yielding a null owner.
-            result.Owner = seids[seidIndex] as SEID;
+            // The writer stores a missing owner as -1.
+            result.Owner = seidIndex < 0 ? null : seids[seidIndex] as SEID;
 
             if (cache != null
                 && repSpec != null

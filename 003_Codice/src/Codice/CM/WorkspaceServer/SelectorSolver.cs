@@ -30,9 +30,9 @@ namespace Codice.CM.WorkspaceServer
 
             mFlags = flags;
             // Checked once here so the instance overloads can pass the flag on without testing
-            // mFlags again.
-            mbRecursive = (mFlags & Codice.Client.Commands.SelectorFlags.Recursive)
-                            == Codice.Client.Commands.SelectorFlags.Recursive;
+            // mFlags again. The update's metadata is the whole tree.
+            mbRecursive = (mFlags & (Codice.Client.Commands.SelectorFlags.Recursive |
+                            Codice.Client.Commands.SelectorFlags.Metadata)) != 0;
             mSelectorRules = new SelectorRules(selector, mFlags);
 
             // TickCount counts milliseconds even though the local is named in seconds, so the

@@ -1,0 +1,58 @@
+// STAND-IN: the branch lookups of the stand-in repository server that solving a workspace
+// selector, switching and the checkin need: by id, guid and name, and the main branch. An
+// unknown branch answers null, which the client takes as "not found".
+using System;
+using System.Collections.Generic;
+
+using Codice.CM.Common;
+
+namespace Stubs.RepositoryServer
+{
+    partial class BranchHandler
+    {
+        public BranchInfo GetMainBranch(
+            uint orgId, RepId repId, Guid trId, SEID user, string clientMachine)
+        {
+            lock (mStore)
+                return mStore.GetRepository(repId).MainBranch;
+        }
+
+        public BranchInfo GetBranchInfo(
+            uint orgId, RepId repId, Guid brGuid, Guid trId, SEID user, string clientMachine)
+        {
+            lock (mStore)
+                return mStore.GetRepository(repId).FindBranch(brGuid);
+        }
+
+        public BranchInfo GetBranchInfo(
+            uint orgId, RepId repId, long branchId, Guid trId, SEID user, string clientMachine)
+        {
+            lock (mStore)
+                return mStore.GetRepository(repId).FindBranch(branchId);
+        }
+
+        public List<BranchInfo> GetBranchInfos(
+            uint orgId, RepId repId, List<long> branchIds, Guid trId, SEID user, string clientMachine)
+        {
+            lock (mStore)
+            {
+                RepositoryData rep = mStore.GetRepository(repId);
+                List<BranchInfo> result = new List<BranchInfo>();
+                foreach (long id in branchIds)
+                {
+                    BranchInfo branch = rep.FindBranch(id);
+                    if (branch != null)
+                        result.Add(branch);
+                }
+                return result;
+            }
+        }
+
+        public BranchInfo GetBranchInfoByName(
+            uint orgId, RepId repId, string branchName, Guid trId, SEID user, string clientMachine)
+        {
+            lock (mStore)
+                return mStore.GetRepository(repId).FindBranch(branchName);
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using System.IO;
+using Xunit;
+
+using Codice.Tests.Server;
+
+namespace Codice.Tests.Workspace
+{
+    /// <summary>
+    /// cm wk create, add, status, ci and update in a second workspace, against the stand-in
+    /// repository server.
+    /// </summary>
+    [Collection("RepositoryServer")]
+    public class CheckinUpdateTests
+    {
+        public CheckinUpdateTests(RepositoryServerFixture fixture)
+        {
+            mFixture = fixture;
+        }
+
+        [Fact]
+        public void CheckedInFilesReachTheOtherWorkspace()
+        {
+            string wk1 = NewWorkspace(mFixture, "wt_ci", "wk_ci1", true);
+            Directory.CreateDirectory(Path.Combine(wk1, "src"));
+            File.WriteAllText(Path.Combine(wk1, "a.txt"), "hello\n");
+            File.WriteAllText(Path.Combine(wk1, "src", "main.c"), "int main;\n");
+
+            Assert.Equal(0, mFixture.Cm("add", "-R", Path.Combine(wk1, "a.txt"), Path.Combine(wk1, "src")).Item1);
+            Assert.Contains("src/main.c", mFixture.Cm("status", wk1).Item2);
+            (int code, string output) = mFixture.Cm("ci", wk1, "-c", "first");
+            Assert.True(code == 0, output);
+            Assert.Contains("(cs:1 - head)", mFixture.Cm("status", wk1).Item2);
+            Assert.DoesNotContain("a.txt", mFixture.Cm("status", wk1).Item2);
+
+            string wk2 = NewWorkspace(mFixture, "wt_ci", "wk_ci2", false);
+            Assert.Equal(0, mFixture.Cm("update", wk2).Item1);
+            Assert.Equal("int main;\n", File.ReadAllText(Path.Combine(wk2, "src", "main.c")));
+            Assert.Equal("hello\n", File.ReadAllText(Path.Combine(wk2, "a.txt")));
+
+            (code, output) = mFixture.Cm("ci", wk2, "-c", "nothing");
+            Assert.NotEqual(0, code);
+            Assert.Matches("NoChangesInWk|There are no changes in the workspace", output);
+        }
+
+        // A new workspace (and its repository first, if asked) in a scratch folder.
+        internal static string NewWorkspace(RepositoryServerFixture fixture, string rep, string name, bool createRep)
+        {
+            if (createRep)
+                Assert.Equal(0, fixture.Cm("repo", "create", fixture.Address, rep).Item1);
+
+            string path = Directory.CreateTempSubdirectory().FullName;
+            (int code, string output) = fixture.Cm(
+                "wk", "create", name, path, "--repository=" + rep + "@" + fixture.Address);
+            Assert.True(code == 0, output);
+            return path;
+        }
+
+        readonly RepositoryServerFixture mFixture;
+    }
+}
