@@ -17,17 +17,6 @@ namespace Stubs.RepositoryServer
         public Codice.CM.Common.BranchInfo CreateBranch(
             uint orgId,
             Codice.CM.Common.BranchInfo info,
-            Codice.CM.Common.SEID author,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CreateBranch");
-        }
-
-        public Codice.CM.Common.BranchInfo CreateBranch(
-            uint orgId,
-            Codice.CM.Common.BranchInfo info,
             ulong utcTimeTicks,
             Codice.CM.Common.SEID author,
             System.Guid trId,

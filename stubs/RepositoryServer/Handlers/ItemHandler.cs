@@ -16,28 +16,6 @@ namespace Stubs.RepositoryServer
             mStore = store;
         }
 
-        public Codice.CM.Common.RevisionInfo GetRevisionInfo(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long revisionId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetRevisionInfo");
-        }
-
-        public List<Codice.CM.Common.RevisionInfo> GetRevisionsInfo(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            List<long> revisionIds,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetRevisionsInfo");
-        }
-
         public Codice.CM.Common.Serialization.DataPacket GetObjectData(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -73,17 +51,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("SetObjectsDataPacket");
-        }
-
-        public Codice.CM.Common.ChildItem[] GetRevisionChildren(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long directoryRevisionId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetRevisionChildren");
         }
 
         public Codice.CM.Common.Tree.CheckinException[] TryCheckInLegacyHashSupport(
@@ -127,39 +94,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("CheckIn");
-        }
-
-        public Codice.CM.Common.HistoryBase[] GetRevisionHistory(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long itemId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetRevisionHistory");
-        }
-
-        public Codice.CM.Common.ItemInfo GetItemInfo(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long itemId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetItemInfo");
-        }
-
-        public String[] GetLastItemNames(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64[] itemIds,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetLastItemNames");
         }
 
         public void ChangeRevisionType(
@@ -232,17 +166,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("ExecuteQuery");
         }
 
-        public Codice.CM.Common.RevisionInfo ResolveRevSpec(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Codice.CM.Common.RevSpec spec,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("ResolveRevSpec");
-        }
-
         public void UpdateObject(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -310,16 +233,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("InternalMergeToWithEncryption");
         }
 
-        public Codice.CM.Common.AnnotateNode GetAnnotate(
-            uint orgId,
-            Codice.CM.Common.RevisionInfo revInfo,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetAnnotate");
-        }
-
         public Codice.CM.Common.AnnotateNode GetAnnotateGraphForBranchDifferences(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -371,28 +284,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("UnarchiveData");
         }
 
-        public Codice.CM.Common.ChangesetInfo GetFirstChangesetOnBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long brId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetFirstChangesetOnBranch");
-        }
-
-        public Codice.CM.Common.ChangesetInfo GetParentChangesetForBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long brId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetParentChangesetForBranch");
-        }
-
         public Codice.CM.Common.ChangesetInfo GetNewestChangesetForRepository(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -401,46 +292,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetNewestChangesetForRepository");
-        }
-
-        public Codice.CM.Common.Tree.TreeNode GetChangesetTreeForRevision(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 revId,
-            Codice.CM.Common.TreeOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetChangesetTreeForRevision");
-        }
-
-        public Codice.CM.Common.Tree.TreeNode GetChangesetTreeForRevisionByRevSpec(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            RevSpec revSpec,
-            Codice.CM.Common.TreeOptions options,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetChangesetTreeForRevisionByRevSpec");
-        }
-
-        public Codice.CM.Common.Tree.TreeNode GetChangesetCloakedTreeForRevisionByRevSpec(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Codice.CM.Common.RevSpec revSpec,
-            System.String cmPath,
-            Codice.CM.Common.TreeOptions treeOptions,
-            System.Collections.Generic.List<System.String> cloakedRules,
-            System.String mountPath,
-            Codice.CM.Common.CloakedOptions cloakedOptions,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetChangesetCloakedTreeForRevisionByRevSpec");
         }
 
         public Codice.CM.Common.Tree.TreeNode GetPartialChangesetTree(
@@ -452,19 +303,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetPartialChangesetTree");
-        }
-
-        public Codice.CM.Common.DiffResult Diff(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 srcCsetId,
-            Int64 dstCsetId,
-            Codice.CM.Common.Merge.DiffModifiers flags,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("Diff");
         }
 
         public Codice.CM.Common.DiffResult DiffWithChanges(
@@ -481,20 +319,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("DiffWithChanges");
-        }
-
-        public Codice.CM.Common.DiffResult SubtreeDiff(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 srcCsetId,
-            Int64 dstCsetId,
-            System.String cmPath,
-            Codice.CM.Common.Merge.DiffModifiers flags,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("SubtreeDiff");
         }
 
         public void MoveChangeset(
@@ -598,17 +422,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetChangesetTreeForVirtualRevision");
-        }
-
-        public Guid[] GetObjectGuids(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long[] objIds,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetObjectGuids");
         }
 
         public void AddLockRule(

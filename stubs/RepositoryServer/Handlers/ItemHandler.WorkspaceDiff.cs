@@ -1,0 +1,232 @@
+// STAND-IN: the differences and annotations of the stand-in repository server
+// (stubs/RepositoryServer) that diff, patch, log and annotate ask for: the items added, deleted,
+// moved and changed between the trees of two changesets, the changeset a branch starts from,
+// the revision graph of a file, the children of a directory revision, names and guids of objects.
+using System;
+using System.Collections.Generic;
+
+using Codice.CM.Common;
+using Codice.CM.Common.Merge;
+using Codice.CM.Common.Tree;
+
+namespace Stubs.RepositoryServer
+{
+    partial class ItemHandler
+    {
+        public DiffResult Diff(
+            uint orgId, RepId repId, long srcCsetId, long dstCsetId, DiffModifiers flags,
+            Guid trId, SEID user, string clientMachine)
+        {
+            return SubtreeDiff(orgId, repId, srcCsetId, dstCsetId, "/", flags, trId, user, clientMachine);
+        }
+
+        public DiffResult SubtreeDiff(
+            uint orgId, RepId repId, long srcCsetId, long dstCsetId, string cmPath,
+            DiffModifiers flags, Guid trId, SEID user, string clientMachine)
+        {
+            lock (mStore)
+            {
+                RepositoryData rep = mStore.GetRepository(repId);
+                Dictionary<long, Entry> src = Entries(rep, srcCsetId);
+                Dictionary<long, Entry> dst = Entries(rep, dstCsetId);
+                string under = cmPath == "/" ? "/" : cmPath.TrimEnd('/') + "/";
+                bool bDirs = (flags & DiffModifiers.IncludeChangedDirectories) != 0;
+
+                DiffResult result = new DiffResult();
+                result.Diffs = new List<Difference>();
+                foreach (Entry d in dst.Values)
+                {
+                    Entry s;
+                    if (!src.TryGetValue(d.ItemId, out s))
+                    {
+                        if (Under(d.Path, under))
+                            result.Diffs.Add(new DiffChanged(d.Node.RevInfo, d.Node.ItemFSProtection,
+                                d.Path, d.ParentItemId, Difference.DiffNodeStatus.Added));
+                        continue;
+                    }
+
+                    if (!Under(d.Path, under) && !Under(s.Path, under))
+                        continue;
+
+                    if (s.Path != d.Path)
+                        result.Diffs.Add(new DiffMoved(s.Node.RevInfo, d.Node.RevInfo,
+                            d.Node.ItemFSProtection, s.Path, s.ParentItemId, d.Path, d.ParentItemId));
+
+                    if (s.Node.RevInfo.Id != d.Node.RevInfo.Id &&
+                        (bDirs || d.Node.RevInfo.Type != EnumRevisionType.enDirectory))
+                        result.Diffs.Add(new DiffChanged(d.Node.RevInfo, d.Node.ItemFSProtection,
+                            d.Path, d.ParentItemId, Difference.DiffNodeStatus.Changed,
+                            s.Node.RevInfo, s.Node.ItemFSProtection));
+                }
+
+                foreach (Entry s in src.Values)
+                {
+                    if (!dst.ContainsKey(s.ItemId) && Under(s.Path, under))
+                        result.Diffs.Add(new DiffChanged(s.Node.RevInfo, s.Node.ItemFSProtection,
+                            s.Path, s.ParentItemId, Difference.DiffNodeStatus.Deleted));
+                }
+                return result;
+            }
+        }
+
+        // The changeset the branch starts from: the parent of its first changeset, or its head
+        // while it has none of its own.
+        public ChangesetInfo GetParentChangesetForBranch(
+            uint orgId, RepId repId, long brId, Guid trId, SEID user, string clientMachine)
+        {
+            lock (mStore)
+            {
+                RepositoryData rep = mStore.GetRepository(repId);
+                BranchInfo branch = rep.FindBranch(brId);
+                if (branch == null || branch.ParentBranch == -1)
+                    return null;
+
+                ChangesetInfo first = FirstChangeset(rep, brId);
+                return rep.FindChangeset(first != null ? first.ParentId : branch.Changeset);
+            }
+        }
+
+        public ChangesetInfo GetFirstChangesetOnBranch(
+            uint orgId, RepId repId, long brId, Guid trId, SEID user, string clientMachine)
+        {
+            lock (mStore)
+                return FirstChangeset(mStore.GetRepository(repId), brId);
+        }
+
+        // The revision and its ancestors, each with its previous revision.
+        public AnnotateNode GetAnnotate(uint orgId, RevisionInfo revInfo, Guid trId, SEID user, string clientMachine)
+        {
+            lock (mStore)
+            {
+                RepositoryData rep = mStore.GetRepository(revInfo.RepId);
+                AnnotateNode result = null;
+                AnnotateNode last = null;
+                RevisionInfo rev;
+                for (long id = revInfo.Id; rep.Revisions.TryGetValue(id, out rev); id = rev.ParentId)
+                {
+                    AnnotateNode node = new AnnotateNode();
+                    node.RevInfo = rev;
+                    node.Ancestors = new List<AnnotateNode>();
+                    if (last == null)
+                        result = node;
+                    else
+                        last.Ancestors.Add(node);
+                    last = node;
+                }
+                return result;
+            }
+        }
+
+        public ChildItem[] GetRevisionChildren(
+            uint orgId, RepId repId, long directoryRevisionId, Guid trId, SEID user, string clientMachine)
+        {
+            TreeNode dir = GetChangesetTreeForRevision(
+                orgId, repId, directoryRevisionId, TreeOptions.None, trId, user, clientMachine);
+            List<ChildItem> result = new List<ChildItem>();
+            if (dir == null || !dir.HasChildren)
+                return result.ToArray();
+
+            foreach (TreeNode child in dir.Children)
+            {
+                ChildItem item = new ChildItem(child.Name, directoryRevisionId,
+                    child.RevInfo.Id, child.RevInfo.ItemId, child.ItemFSProtection);
+                item.IsDirectory = child.RevInfo.Type == EnumRevisionType.enDirectory;
+                result.Add(item);
+            }
+            return result.ToArray();
+        }
+
+        // The names of the items in the head of /main (their first names if no longer there).
+        public string[] GetLastItemNames(
+            uint orgId, RepId repId, long[] itemIds, Guid trId, SEID user, string clientMachine)
+        {
+            lock (mStore)
+            {
+                RepositoryData rep = mStore.GetRepository(repId);
+                TreeNode head = rep.GetTree(rep.MainBranch.Changeset);
+                string[] result = new string[itemIds.Length];
+                for (int i = 0; i < itemIds.Length; i++)
+                {
+                    TreeNode node = FindItemNode(head, itemIds[i]);
+                    ItemInfo item;
+                    rep.Items.TryGetValue(itemIds[i], out item);
+                    result[i] = node != null ? node.Name : item != null ? item.Name : null;
+                }
+                return result;
+            }
+        }
+
+        public Guid[] GetObjectGuids(
+            uint orgId, RepId repId, long[] objIds, Guid trId, SEID user, string clientMachine)
+        {
+            lock (mStore)
+            {
+                RepositoryData rep = mStore.GetRepository(repId);
+                Guid[] result = new Guid[objIds.Length];
+                for (int i = 0; i < objIds.Length; i++)
+                {
+                    long id = objIds[i];
+                    RepObjectInfo obj = rep.Revisions.TryGetValue(id, out RevisionInfo rev) ? rev :
+                        rep.Items.TryGetValue(id, out ItemInfo item) ? item :
+                        (RepObjectInfo)rep.FindBranch(id) ?? rep.Changesets.Find(c => c.Id == id);
+                    result[i] = obj == null ? Guid.Empty : obj.GUID;
+                }
+                return result;
+            }
+        }
+
+        static ChangesetInfo FirstChangeset(RepositoryData rep, long brId)
+        {
+            ChangesetInfo result = null;
+            foreach (ChangesetInfo cset in rep.Changesets)
+            {
+                if (cset.BranchId == brId && (result == null || cset.ChangesetId < result.ChangesetId))
+                    result = cset;
+            }
+            return result;
+        }
+
+        static bool Under(string path, string under)
+        {
+            return under == "/" || path.StartsWith(under, StringComparison.Ordinal) ||
+                path + "/" == under;
+        }
+
+        // item id -> where it is in the tree of the changeset (the root left out).
+        static Dictionary<long, Entry> Entries(RepositoryData rep, long csetNumber)
+        {
+            TreeNode tree = rep.GetTree(csetNumber);
+            if (tree == null)
+                throw new CmException("CHANGESET_NOT_FOUND", csetNumber.ToString());
+
+            Dictionary<long, Entry> result = new Dictionary<long, Entry>();
+            AddEntries(tree, "", result);
+            return result;
+        }
+
+        static void AddEntries(TreeNode dir, string dirPath, Dictionary<long, Entry> result)
+        {
+            if (!dir.HasChildren)
+                return;
+
+            foreach (TreeNode child in dir.Children)
+            {
+                Entry entry = new Entry();
+                entry.ItemId = child.RevInfo.ItemId;
+                entry.Path = dirPath + "/" + child.Name;
+                entry.Node = child;
+                entry.ParentItemId = dir.RevInfo.ItemId;
+                result[entry.ItemId] = entry;
+                AddEntries(child, entry.Path, result);
+            }
+        }
+
+        class Entry
+        {
+            internal long ItemId;
+            internal string Path;
+            internal TreeNode Node;
+            internal long ParentItemId;
+        }
+    }
+}
