@@ -36,18 +36,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("CheckBranchExists");
         }
 
-        public void DeleteBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long branchId,
-            Codice.CM.Common.DeleteBranchOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("DeleteBranch");
-        }
-
         public long PromoteBranch(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -57,18 +45,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("PromoteBranch");
-        }
-
-        public void RenameBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long branchId,
-            string newName,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("RenameBranch");
         }
 
         public Codice.CM.Common.BranchInfo[] GetBranchList(
@@ -102,28 +78,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("IsBranchEmpty");
-        }
-
-        public void HideBranches(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            List<long> branchIds,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("HideBranches");
-        }
-
-        public void UnhideBranches(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            List<long> branchIds,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("UnhideBranches");
         }
 
         readonly Store mStore;
