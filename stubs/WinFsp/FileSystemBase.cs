@@ -34,18 +34,18 @@ namespace Fsp
         public const UInt32 CleanupSetChangeTime = 0x80;
 
         /// <summary>
-        /// Maps a Win32 error code to an NTSTATUS in the way Windows does for codes with no
-        /// NTSTATUS of their own: facility Win32, severity error.
-        /// </summary>
-        /// <summary>
-        /// The process that made the operation being served. Nothing is ever mounted by this
-        /// stand-in, so no operation is served: 0.
+        /// The process that made the operation being served. This stand-in makes no
+        /// operating-system mount, so no operation comes from another process: 0.
         /// </summary>
         public static Int32 GetOperationProcessId()
         {
             return 0;
         }
 
+        /// <summary>
+        /// Maps a Win32 error code to an NTSTATUS in the way Windows does for codes with no
+        /// NTSTATUS of their own: facility Win32, severity error.
+        /// </summary>
         public static Int32 NtStatusFromWin32(UInt32 error)
         {
             if (error == 0)

@@ -1,6 +1,9 @@
 // Stand-in for Fsp.FileSystemHost of the WinFsp .NET layer (a Windows file-system driver that no
-// registry serves): it holds the volume parameters a file system sets in Init. With no driver
-// on this machine, Mount refuses with STATUS_NOT_SUPPORTED and change notifications go nowhere.
+// registry serves): it holds the volume parameters a file system sets in Init and does for the
+// file system what the host does around a mount: Mount calls Init, records the mount point and
+// calls Mounted; Unmount calls Unmounted. No operating-system mount is made: nothing is served at
+// the mount point, no operation reaches the file system from outside, and change notifications
+// go nowhere.
 using System;
 
 using Fsp.Interop;
@@ -33,11 +36,26 @@ namespace Fsp
 
         public Int32 Mount(String mountPoint)
         {
-            return FileSystemBase.STATUS_NOT_SUPPORTED;
+            Int32 status = CallFileSystem(() => mFileSystem.Init(this));
+            if (status < 0)
+                return status;
+
+            mMountPoint = mountPoint;
+
+            status = CallFileSystem(() => mFileSystem.Mounted(this));
+            if (status < 0)
+                mMountPoint = null;
+
+            return status;
         }
 
         public void Unmount()
         {
+            if (mMountPoint == null)
+                return;
+
+            mMountPoint = null;
+            mFileSystem.Unmounted(this);
         }
 
         public Int32 NotifyBegin(UInt32 timeout)
@@ -59,6 +77,20 @@ namespace Fsp
         {
             Unmount();
         }
+
+        Int32 CallFileSystem(Func<Int32> call)
+        {
+            try
+            {
+                return call();
+            }
+            catch (Exception ex)
+            {
+                return mFileSystem.ExceptionHandler(ex);
+            }
+        }
+
+        String mMountPoint;
 
         readonly FileSystemBase mFileSystem;
     }
