@@ -1945,12 +1945,22 @@ namespace VcsTray.Vfs.Writable.WinFsp
             // since this is not set by the filesystem driver anymore ( host.PersistentAcls = false; )
             // Otherwise the ownership flags too will be ignored
             // and the file will not be able to be moved, in windows explorer, for everyone, even administrator
-            const string sddl = "O:BAG:BAD:P(A;;FA;;;SY)(A;;FA;;;BA)(A;;FA;;;WD)";             
-            var rsd = new RawSecurityDescriptor(sddl);
-            var rsdlen = rsd.BinaryLength;                                  
-            var desc = new byte[rsdlen];
-            rsd.GetBinaryForm(desc, 0);
-            return desc;
+            // "O:BAG:BAD:P(A;;FA;;;SY)(A;;FA;;;BA)(A;;FA;;;WD)" in its self-relative binary form,
+            // written out because the SDDL conversion (RawSecurityDescriptor) is Windows-only.
+            return new byte[]
+            {
+                0x01, 0x00, 0x04, 0x90, 0x14, 0x00, 0x00, 0x00, 0x24, 0x00, 0x00, 0x00, // header
+                0x00, 0x00, 0x00, 0x00, 0x34, 0x00, 0x00, 0x00,
+                0x01, 0x02, 0, 0, 0, 0, 0, 0x05, 0x20, 0, 0, 0, 0x20, 0x02, 0, 0,       // owner BA
+                0x01, 0x02, 0, 0, 0, 0, 0, 0x05, 0x20, 0, 0, 0, 0x20, 0x02, 0, 0,       // group BA
+                0x02, 0x00, 0x48, 0x00, 0x03, 0x00, 0x00, 0x00,                          // DACL, 3 ACEs
+                0x00, 0x00, 0x14, 0x00, 0xFF, 0x01, 0x1F, 0x00,                          // allow FA SY
+                0x01, 0x01, 0, 0, 0, 0, 0, 0x05, 0x12, 0, 0, 0,
+                0x00, 0x00, 0x18, 0x00, 0xFF, 0x01, 0x1F, 0x00,                          // allow FA BA
+                0x01, 0x02, 0, 0, 0, 0, 0, 0x05, 0x20, 0, 0, 0, 0x20, 0x02, 0, 0,
+                0x00, 0x00, 0x14, 0x00, 0xFF, 0x01, 0x1F, 0x00,                          // allow FA WD
+                0x01, 0x01, 0, 0, 0, 0, 0, 0x01, 0, 0, 0, 0,
+            };
         }
 
         static string GetNormalizedPath(string filePath, string normalizedName)
