@@ -7,7 +7,7 @@ namespace VcsTray.Vfs.AlnoVex
     {
         public static string NormalizePath(string path)
         {
-            return path.Replace('/', '\\');
+            return path.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
         }
 
         public static string RelativePathToAbsolutePath(string inPath, string pathRoot)
@@ -19,8 +19,9 @@ namespace VcsTray.Vfs.AlnoVex
         }
 
         /// <summary>
-        /// Strips the root with a case-insensitive match. A path equal to the root maps to "\". The
-        /// root is expected to have no trailing separator, so the result keeps its leading "\".
+        /// Strips the root with a case-insensitive match. A path equal to the root maps to the
+        /// separator ("\" on Windows). The root is expected to have no trailing separator, so the
+        /// result keeps its leading separator, as the file system's paths have it.
         /// </summary>
         public static bool AbsolutePathToWinFspPath(string absPath, string pathRoot, out string winFspPath)
         {
@@ -32,7 +33,7 @@ namespace VcsTray.Vfs.AlnoVex
 
             if (absPath.Length == pathRoot.Length)
             {
-                winFspPath = "\\";
+                winFspPath = Path.DirectorySeparatorChar.ToString();
                 return true;
             }
 
