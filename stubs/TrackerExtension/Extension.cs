@@ -1,0 +1,69 @@
+// Stand-in for an issue-tracker extension: linking tasks to a changeset records the changeset
+// on those issues of the tracker's file (IssueFile). The check-in members are not called by
+// the jobs that use it and refuse.
+using System;
+using System.Collections.Generic;
+
+using Codice.Client.IssueTracker;
+
+namespace TrackerExtension
+{
+    public class Extension : IPlasticIssueTrackerExtension
+    {
+        internal Extension(IssueTrackerConfiguration configuration)
+        {
+            foreach (IssueTrackerConfigurationParameter parameter in configuration.GetAllParameters())
+            {
+                if (string.Equals(parameter.Name, "host", StringComparison.OrdinalIgnoreCase))
+                    mFile = new IssueFile(parameter.Value);
+            }
+        }
+
+        public string GetExtensionName()
+        {
+            return ExtensionFactory.NAME;
+        }
+
+        public void Connect()
+        {
+        }
+
+        public void Disconnect()
+        {
+        }
+
+        public PlasticTask GetTaskForBranch(string fullBranchName)
+        {
+            throw new NotSupportedException("GetTaskForBranch: not in the tracker stand-in");
+        }
+
+        public void LogCheckinResult(PlasticChangeset changeset, List<PlasticTask> tasks)
+        {
+            throw new NotSupportedException("LogCheckinResult: not in the tracker stand-in");
+        }
+
+        public void UpdateLinkedTasksToChangeset(PlasticChangeset changeset, List<string> tasks)
+        {
+            List<string[]> issues = mFile.Read();
+            string link = string.Format("cs:{0}@{1}@{2}",
+                changeset.Id, changeset.Repository, changeset.RepositoryServer);
+
+            for (int i = 0; i < issues.Count; i++)
+            {
+                if (!tasks.Contains(issues[i][IssueFile.KEY]))
+                    continue;
+
+                List<string> issue = new List<string>(issues[i]);
+                if (issue.Count <= IssueFile.LINKS)
+                    issue.Add(link);
+                else if (!issue[IssueFile.LINKS].Split(' ').Contains(link))
+                    issue[IssueFile.LINKS] += " " + link;
+                issues[i] = issue.ToArray();
+            }
+
+            mFile.Write(issues);
+        }
+
+        readonly IssueFile mFile;
+    }
+}
