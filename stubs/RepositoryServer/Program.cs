@@ -1,6 +1,6 @@
 // STAND-IN: the start of the stand-in repository server (stubs/RepositoryServer):
-//   RepositoryServer --port=8087 --user=alice:secret [--user=bob:pass ...]
-// prints the address it listens on and serves until the first line read from its input.
+//   RepositoryServer --port=8087 [--ssl-port=8088] --user=alice:secret [--user=bob:pass ...]
+// prints the addresses it listens on and serves until the first line read from its input.
 using System;
 using System.Collections.Generic;
 
@@ -11,6 +11,7 @@ namespace Stubs.RepositoryServer
         static int Main(string[] args)
         {
             int port = 8087;
+            int sslPort = -1;
             Dictionary<string, string> users = new Dictionary<string, string>();
 
             foreach (string arg in args)
@@ -18,6 +19,12 @@ namespace Stubs.RepositoryServer
                 if (arg.StartsWith("--port="))
                 {
                     port = int.Parse(arg.Substring("--port=".Length));
+                    continue;
+                }
+
+                if (arg.StartsWith("--ssl-port="))
+                {
+                    sslPort = int.Parse(arg.Substring("--ssl-port=".Length));
                     continue;
                 }
 
@@ -30,12 +37,14 @@ namespace Stubs.RepositoryServer
                 }
 
                 Console.Error.WriteLine(
-                    "usage: RepositoryServer --port=N --user=name:password [--user=...]");
+                    "usage: RepositoryServer --port=N [--ssl-port=N] --user=name:password [--user=...]");
                 return 1;
             }
 
-            RepositoryServer server = RepositoryServer.Start(port, users);
+            RepositoryServer server = RepositoryServer.Start(port, users, sslPort);
             Console.WriteLine("Repository server listening on 127.0.0.1:{0}", server.Port);
+            if (sslPort >= 0)
+                Console.WriteLine("Repository server listening with ssl on 127.0.0.1:{0}", server.SslPort);
             Console.ReadLine();
             server.Stop();
             return 0;

@@ -1,7 +1,8 @@
 // STAND-IN: the stand-in repository server (stubs/RepositoryServer), usable in-process: Start
 // registers one handler per IServer*Handler interface with the project's own StubList and serves
 // them with ServerBasedOnTcpSocket on 127.0.0.1 only; Stop ends it. The data stays in memory
-// (Store). The users given are the ones AuthPerCall lets in.
+// (Store). The users given are the ones AuthPerCall lets in. With an ssl port, the same handlers
+// are also served there with a certificate made at start (SetCertificate).
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -17,8 +18,9 @@ namespace Stubs.RepositoryServer
 {
     public class RepositoryServer
     {
-        // port 0 takes a free port.
-        public static RepositoryServer Start(int port, IDictionary<string, string> usersAndPasswords)
+        // port 0 takes a free port; sslPort 0 too, and -1 serves no ssl port.
+        public static RepositoryServer Start(
+            int port, IDictionary<string, string> usersAndPasswords, int sslPort = -1)
         {
             if (port == 0)
                 port = GetFreePort();
@@ -52,24 +54,45 @@ namespace Stubs.RepositoryServer
             server.Start();
             WaitUntilListening(port);
 
-            return new RepositoryServer(server, store, port);
+            IPlasticProtocolServer sslServer = null;
+            if (sslPort >= 0)
+            {
+                if (sslPort == 0)
+                    sslPort = GetFreePort();
+
+                sslServer = new ServerBasedOnTcpSocket(
+                    stubs, FlexibleBufferPool.Shared, null, null,
+                    new IPEndPoint(IPAddress.Loopback, sslPort), null,
+                    true, false, AcceptLoopParams.None);
+                sslServer.SetCertificate(SelfSignedCertificate.Make());
+                sslServer.Start();
+                WaitUntilListening(sslPort);
+            }
+
+            return new RepositoryServer(server, sslServer, store, port, sslPort);
         }
 
         public readonly Store Store;
         public readonly int Port;
+        public readonly int SslPort;
 
         public string Address { get { return "localhost:" + Port; } }
 
         public void Stop()
         {
             mServer.Stop();
+            mSslServer?.Stop();
         }
 
-        RepositoryServer(IPlasticProtocolServer server, Store store, int port)
+        RepositoryServer(
+            IPlasticProtocolServer server, IPlasticProtocolServer sslServer,
+            Store store, int port, int sslPort)
         {
             mServer = server;
+            mSslServer = sslServer;
             Store = store;
             Port = port;
+            SslPort = sslPort;
         }
 
         static int GetFreePort()
@@ -103,5 +126,6 @@ namespace Stubs.RepositoryServer
         }
 
         readonly IPlasticProtocolServer mServer;
+        readonly IPlasticProtocolServer mSslServer;
     }
 }
