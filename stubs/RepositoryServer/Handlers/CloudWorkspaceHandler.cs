@@ -15,17 +15,6 @@ namespace Stubs.RepositoryServer
             mStore = store;
         }
 
-        public Codice.CM.Common.RepId CreateWorkspace(
-            uint orgId,
-            string name,
-            Codice.CM.Common.SEID author,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CreateWorkspace");
-        }
-
         public void DeleteWorkspace(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -69,14 +58,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("DeleteWorkspaceShare");
-        }
-
-        public List<Codice.CM.Common.Workspaces.WorkspaceShareInfo> GetWorkspaceSharesForCallingUser(
-            uint orgId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetWorkspaceSharesForCallingUser");
         }
 
         public Codice.CM.Common.Workspaces.WorkspaceShareInfo GetWorkspaceShareForCallingUser(
