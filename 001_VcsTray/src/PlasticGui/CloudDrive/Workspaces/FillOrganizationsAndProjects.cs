@@ -20,12 +20,13 @@ namespace PlasticGui.CloudDrive.Workspaces
         }
 
         /// <summary>
-        /// The organizations of the response, in name order.
+        /// The organizations of the response as the cloud servers that name them ("org@cloud"),
+        /// in name order.
         /// </summary>
         public static List<string> GetOrganizations(
             IPlasticAPI api, OrganizationsResponse organizationsResponse)
         {
-            List<string> result = new List<string>(organizationsResponse.Organizations);
+            List<string> result = new List<string>(organizationsResponse.CloudServers);
             result.Sort(StringComparer.OrdinalIgnoreCase);
             return result;
         }
