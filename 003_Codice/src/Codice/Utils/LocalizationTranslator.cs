@@ -93,8 +93,7 @@ namespace Codice.Utils
 
         public bool IsEmpty
         {
-            // Returns true only when both dictionaries hold entries, whatever the name suggests.
-            get { return mTranslations.Count > 0 && mEnTranslations.Count > 0; }
+            get { return mTranslations.Count == 0 && mEnTranslations.Count == 0; }
         }
 
         /// <summary>
