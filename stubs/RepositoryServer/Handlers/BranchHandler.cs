@@ -47,28 +47,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("PromoteBranch");
         }
 
-        public Codice.CM.Common.BranchInfo GetBranchInfo(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            System.Guid brGuid,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetBranchInfo");
-        }
-
-        public List<Codice.CM.Common.BranchInfo> GetBranchInfos(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            List<long> branchIds,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetBranchInfos");
-        }
-
         public Codice.CM.Common.BranchInfo[] GetBranchList(
             uint orgId,
             Codice.CM.Common.RepId repId,

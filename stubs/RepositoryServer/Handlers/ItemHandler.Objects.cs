@@ -22,36 +22,6 @@ namespace Stubs.RepositoryServer
             }
         }
 
-        public ChangesetInfo GetChangesetInfo(
-            uint orgId, RepId repId, long csNumber, Guid trId, SEID user, string clientMachine)
-        {
-            lock (mStore)
-                return mStore.GetRepository(repId).FindChangeset(csNumber);
-        }
-
-        public ChangesetInfo GetParentChangesetForBranch(
-            uint orgId, RepId repId, long brId, Guid trId, SEID user, string clientMachine)
-        {
-            lock (mStore)
-            {
-                RepositoryData rep = mStore.GetRepository(repId);
-                BranchInfo branch = rep.FindBranch(brId);
-                return branch == null ? null : rep.GetBaseChangeset(branch);
-            }
-        }
-
-        // The names the items are kept under (the root item is "/"), null for unknown ids.
-        public string[] GetLastItemNames(
-            uint orgId, RepId repId, long[] itemIds, Guid trId, SEID user, string clientMachine)
-        {
-            lock (mStore)
-            {
-                RepositoryData rep = mStore.GetRepository(repId);
-                return Array.ConvertAll(itemIds,
-                    id => rep.Items.TryGetValue(id, out ItemInfo item) ? item.Name : null);
-            }
-        }
-
         public object ExecuteSimpleQuery(
             uint orgId, RepId repId, Query query, Guid trId, SEID user, string clientMachine)
         {

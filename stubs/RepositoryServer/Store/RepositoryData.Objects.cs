@@ -24,21 +24,6 @@ namespace Stubs.RepositoryServer
             return obj;
         }
 
-        public BranchInfo FindBranch(long id)
-        {
-            return Branches.Find(b => b.Id == id);
-        }
-
-        public BranchInfo FindBranch(string name)
-        {
-            return Branches.Find(b => b.Name == name);
-        }
-
-        public ChangesetInfo FindChangeset(long number)
-        {
-            return Changesets.Find(c => c.ChangesetId == number);
-        }
-
         public MarkerInfo FindLabel(string name)
         {
             return Labels.Find(l => l.Name == name);
