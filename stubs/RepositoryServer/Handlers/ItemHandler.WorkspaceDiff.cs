@@ -136,21 +136,26 @@ namespace Stubs.RepositoryServer
             return result.ToArray();
         }
 
-        // The names of the items in the head of /main (their first names if no longer there).
+        // The repository paths of the items in the newest changeset holding them (the client
+        // turns them into workspace paths), null for items in none.
         public string[] GetLastItemNames(
             uint orgId, RepId repId, long[] itemIds, Guid trId, SEID user, string clientMachine)
         {
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
-                TreeNode head = rep.GetTree(rep.MainBranch.Changeset);
+                List<ChangesetInfo> csets = new List<ChangesetInfo>(rep.Changesets);
+                csets.Sort((a, b) => b.ChangesetId.CompareTo(a.ChangesetId));
                 string[] result = new string[itemIds.Length];
                 for (int i = 0; i < itemIds.Length; i++)
                 {
-                    TreeNode node = FindItemNode(head, itemIds[i]);
-                    ItemInfo item;
-                    rep.Items.TryGetValue(itemIds[i], out item);
-                    result[i] = node != null ? node.Name : item != null ? item.Name : null;
+                    TreeNode node, parent;
+                    foreach (ChangesetInfo cset in csets)
+                    {
+                        result[i] = TreePaths.FindItem(rep.GetTree(cset.ChangesetId), itemIds[i], out node, out parent);
+                        if (result[i] != null)
+                            break;
+                    }
                 }
                 return result;
             }
