@@ -1,0 +1,68 @@
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+using Codice.Tests.Server;
+using Codice.Tests.Workspace;
+
+namespace Codice.Tests.Objects
+{
+    /// <summary>
+    /// The automation commands run in a workspace: cm getmainbranch, gettaskbranches,
+    /// branchexplorer (data set and tree dump) and br showmerges.
+    /// </summary>
+    [Collection("RepositoryServer")]
+    public class AutomationTests
+    {
+        public AutomationTests(RepositoryServerFixture fixture)
+        {
+            mFixture = fixture;
+        }
+
+        [Fact]
+        public void AutomationCommandsAnswerForTheWorkspaceRepository()
+        {
+            string wk = CheckinUpdateTests.NewWorkspace(mFixture, "ob_auto", "wk_ob_auto", true);
+            string rep = "rep:ob_auto@" + mFixture.Address;
+            File.WriteAllText(Path.Combine(wk, "a.txt"), "a");
+            Assert.Equal(0, mFixture.Cm("add", Path.Combine(wk, "a.txt")).Item1);
+            Assert.Equal(0, mFixture.Cm("ci", wk, "-c", "a").Item1);
+            Assert.Equal(0, mFixture.Cm("br", "create", "br:/main/task7@ob_auto@" + mFixture.Address).Item1);
+
+            Assert.Equal("/main 1\n", CmIn(wk, "getmainbranch", "--format={name} {changeset}"));
+            Assert.Equal("br:/main/task7@" + rep + "\n", CmIn(wk, "gettaskbranches", "task7"));
+            Assert.Equal("", CmIn(wk, "gettaskbranches", "task8"));
+            Assert.Equal("br:/main@" + rep + "\n", CmIn(wk, "br", "showmerges", "a.txt", "--format=br:{name}@rep:{repname}@{repserver}"));
+            Assert.Equal("The command finished successfully.\n", CmIn(wk, "branchexplorer"));
+
+            string dump = Path.Combine(wk, "..", Path.GetFileName(wk) + ".brex");
+            Assert.Equal("", CmIn(wk, "branchexplorer", "tree", "--outputfile=" + dump));
+            Assert.True(new FileInfo(dump).Length > 0);
+        }
+
+        // The cm program run in a folder, with the fixture's HOME; what it printed.
+        string CmIn(string dir, params string[] args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("dotnet");
+            info.ArgumentList.Add(typeof(Codice.Client.Cm.CommandWithName).Assembly.Location);
+            foreach (string arg in args)
+                info.ArgumentList.Add(arg);
+            info.Environment["HOME"] = mFixture.Home;
+            info.WorkingDirectory = dir;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            info.RedirectStandardInput = true;
+
+            using (Process cm = Process.Start(info))
+            {
+                cm.StandardInput.Close();
+                string output = cm.StandardOutput.ReadToEnd() + cm.StandardError.ReadToEnd();
+                cm.WaitForExit();
+                Assert.True(cm.ExitCode == 0, output);
+                return output;
+            }
+        }
+
+        readonly RepositoryServerFixture mFixture;
+    }
+}
