@@ -29,6 +29,7 @@ namespace Codice.Tests.Objects
                 "where name = '/main/fix3' or name like '%task%' and not name like '%2'", "{name}"));
             Assert.Equal("/main/task1\n", mFixture.Find(rep, "branches",
                 "where parent = 'br:/main' order by branchname desc limit 1 offset 1", "{name}"));
+            Assert.Equal("/main\n", mFixture.Find(rep, "branches", "where changesets >= 'today'", "{name}"));
             Assert.Equal("0 /main\n", mFixture.Find(rep, "changesets",
                 "where branch = '/main' and changesetid between 0 and 5", "{changesetid} {branch}"));
             Assert.Equal("", mFixture.Find(rep, "changesets", "where branch = '/main/task1'", "{id}"));

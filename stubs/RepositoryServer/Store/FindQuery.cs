@@ -63,7 +63,12 @@ namespace Stubs.RepositoryServer
         {
             bool result;
             Predicate pred = cond as Predicate;
-            if (pred != null)
+            if (pred != null && pred.FieldType == EnumQueryAttributeType.BranchChangesets)
+            {
+                // A branch whose changesets' dates meet the condition.
+                result = rep.Changesets.Exists(c => c.BranchId == obj.Id && Matches(c.UtcTimeStamp, pred));
+            }
+            else if (pred != null)
             {
                 result = Matches(Field(rep, obj, pred.FieldType, pred.Object1.SolvedValue), pred);
             }
