@@ -64,7 +64,7 @@ namespace VcsTray.Vfs.AlnoVex
         }
 
         /// <summary>
-        /// Replies with an empty PrefetchHintRequest as the acknowledgement, both for an empty
+        /// Replies with an empty PrefetchHintResponse as the acknowledgement, both for an empty
         /// request list and after prefetching finishes.
         /// </summary>
         private async Task PrefetchHintRequestAsync(ServiceTransaction sTx)
@@ -76,7 +76,7 @@ namespace VcsTray.Vfs.AlnoVex
             // touching the file system.
             if (cmd.Requests.Count == 0)
             {
-                await sTx.Tx.SendAsync(new PrefetchHintRequest()).ConfigureAwait(false);
+                await sTx.Tx.SendAsync(new PrefetchHintResponse()).ConfigureAwait(false);
                 return;
             }
 
@@ -88,7 +88,7 @@ namespace VcsTray.Vfs.AlnoVex
             string rootPath;
             PathUtil.AbsolutePathToWinFspPath(PathUtil.NormalizePath(cmd.PathsRelativeTo), m_Root, out rootPath);
             await m_PlasticFS.PrefetchPathsAsync(rootPath, fetchList).ConfigureAwait(false);
-            await sTx.Tx.SendAsync(new PrefetchHintRequest()).ConfigureAwait(false);
+            await sTx.Tx.SendAsync(new PrefetchHintResponse()).ConfigureAwait(false);
         }
 
         private void Handler_PrefetchHintRequest(ServiceTransaction sTx)
