@@ -22,7 +22,7 @@ namespace Codice.Tests.Vfs
     public class VfsMountTests
     {
         [Fact]
-        public async Task MountStartsTheRouterThatAnswersPingAndContentIds()
+        public async Task MountStartsTheRouterThatAnswersPingContentIdsAndPrefetchHints()
         {
             string root = Directory.CreateTempSubdirectory().FullName;
             Guid wkId = Guid.NewGuid();
@@ -60,6 +60,9 @@ namespace Codice.Tests.Vfs
                         new string[] { "a.txt", Path.Combine(wk, "a.txt") }, wk);
                     string contentId = Convert.ToHexString(Hash);
                     Assert.Equal(new string[] { contentId, contentId }, ids);
+
+                    // The acknowledgement of a prefetch hint is the response its client reads.
+                    await client.PrefetchHintRequestAsync(wk, new string[0]);
                 }
             }
             finally
