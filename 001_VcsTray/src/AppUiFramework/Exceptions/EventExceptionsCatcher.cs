@@ -47,6 +47,10 @@ namespace AppUiFramework.Exceptions
 
         public void UnsetClickEvent(NativeMenuItem menuItem, EventHandler handler)
         {
+            // Menu items that were never built (platform or setup dependent) are null.
+            if (menuItem == null)
+                return;
+
             menuItem.Click -= Unwrap(menuItem, handler);
         }
 
