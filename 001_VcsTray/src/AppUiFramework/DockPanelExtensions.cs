@@ -78,6 +78,9 @@ namespace AppUiFramework
 
             foreach (Control control in array)
             {
+                if (control == null)
+                    continue;
+
                 DockPanel.SetDock(control, dock);
                 panel.Children.Add(control);
             }
