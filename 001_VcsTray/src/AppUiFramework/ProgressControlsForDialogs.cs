@@ -64,8 +64,12 @@ namespace AppUiFramework
 
         void SetEnabled(bool isEnabled)
         {
+            // A control the dialog doesn't build in its current mode is null.
             foreach (Control control in mControlsToDisable)
-                control.IsEnabled = isEnabled;
+            {
+                if (control != null)
+                    control.IsEnabled = isEnabled;
+            }
         }
 
         readonly Control mProgress;
