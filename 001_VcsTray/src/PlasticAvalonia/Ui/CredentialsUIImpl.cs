@@ -2,6 +2,7 @@ using System;
 
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Threading;
 
 using Codice.Client.Common;
 using Codice.Client.Common.Connection;
@@ -27,6 +28,13 @@ namespace PlasticAvalonia.Ui
         AskCredentialsToUser.DialogData AskCredentialsToUser.IGui.AskUserForCredentials(
             string server, SEIDWorkingMode seidWorkingMode)
         {
+            // Asked from worker threads while connecting: the window is built on the UI thread.
+            if (!Dispatcher.UIThread.CheckAccess())
+            {
+                return Dispatcher.UIThread.Invoke(() => ((AskCredentialsToUser.IGui)this)
+                    .AskUserForCredentials(server, seidWorkingMode));
+            }
+
             TextBox user = ControlBuilder.TextBoxes.CreateTextBox();
             TextBox password = ControlBuilder.TextBoxes.CreateTextBox();
             password.PasswordChar = '*';
