@@ -1,3 +1,4 @@
+using Codice.Client.Common;
 using Codice.Client.Common.EventTracking;
 
 using CodiceApp.EventTracking;
@@ -11,6 +12,10 @@ namespace PlasticGui.EventTracking
     {
         public static EventCloudOrganizationInfo Default()
         {
+            // Without a client configuration there is no default server to track against.
+            if (!ClientConfig.Get().IsInitialized())
+                return null;
+
             return GetCloudOrganization.FromDefaultServer();
         }
     }
