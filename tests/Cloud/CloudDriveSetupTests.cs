@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Threading;
+using Xunit;
+
+using Codice.Client.Common;
+using Codice.Client.Common.WebApi;
+using Codice.CM.Common;
+using Codice.Tests.Server;
+using Codice.Utils;
+using PlasticPipe.Certificates;
+using PlasticPipe.Server;
+using Stubs.RepositoryServer;
+using VcsTray.CloudDrive.Welcome.Operations;
+using WebServices;
+
+namespace Codice.Tests.Cloud
+{
+    /// <summary>
+    /// The tray's cloud-drive setup against the stand-ins: browser sign-in at the web services,
+    /// the organization's region, its repository server over ssl (the certificate is asked for),
+    /// then a new workspace on that server. In the RepositoryServer collection, as it sets the
+    /// server's users, the client configuration folder and the connection for the process.
+    /// </summary>
+    [Collection("RepositoryServer")]
+    public class CloudDriveSetupTests
+    {
+        public CloudDriveSetupTests(RepositoryServerFixture fixture)
+        {
+            mFixture = fixture;
+        }
+
+        [Fact]
+        public void SignInLeadsToTheOrganizationAndANewWorkspaceOnItsServerOverSsl()
+        {
+            string config = Directory.CreateTempSubdirectory().FullName;
+            RepositoryServer server = RepositoryServer.Start(
+                0, new Dictionary<string, string> { { "alice", "TOKENalice-1" } }, 0);
+            WebServicesHost web = WebServicesHost.Start(new WebServicesArguments(new[] {
+                "--port=0", "--user=alice:TOKENalice-1",
+                "--organization=acme=localhost:" + server.SslPort }));
+            File.WriteAllLines(Path.Combine(config, "webapi.conf"), new[] {
+                "cloud;" + web.BaseUri, "cloud.cn;" + web.BaseUri, "events;" + web.BaseUri,
+                "unityservices;" + web.BaseUri, "unitycloud;" + web.BaseUri });
+
+            CmConnection previous = CmConnection.Get();
+            CertificatePrompt prompt = new CertificatePrompt();
+            UseConfigFolder(config);
+            CertificateUi.RegisterHandler(prompt);
+            Codice.Client.BaseCommands.ClientHandlers.Register();
+            try
+            {
+                Notify notify = new Notify();
+                new OAuthSignIn().ForWorkspaces(new PlasticWebRestApi(), notify, notify,
+                    CmConnection.Get(), new SignInPage("alice"));
+                Assert.True(notify.Done.Wait(TimeSpan.FromSeconds(60)), notify.Result);
+                Assert.Equal("create workspace alice acme@cloud", notify.Result);
+                Assert.Equal(1, prompt.Asked);
+
+                // As the new-workspace panel does for the organization picked.
+                ClientConfig.InitForCloudDrive("acme@cloud", "alice");
+                notify = new Notify();
+                CreateWorkspace.Run(
+                    new CreateWorkspace.Data("alice", "acme@cloud", null, "docs", null, null,
+                        new List<SEID>()),
+                    CmConnection.Get(), new SaveConfiguration(), notify, notify);
+                Assert.True(notify.Done.Wait(TimeSpan.FromSeconds(60)), notify.Result);
+                Assert.Equal("success", notify.Result);
+
+                lock (server.Store)
+                    Assert.Contains(server.Store.WorkspaceShares,
+                        share => share.Name == "docs" && share.User.Data == "alice");
+                Assert.Contains("acme@cloud", File.ReadAllText(Path.Combine(config, "client.conf")));
+            }
+            finally
+            {
+                CertificateUi.RegisterHandler(null);
+                UseConfigFolder(null);
+                CmConnection.SetForTesting(previous);
+                AuthPerCall.SetUsers(mFixture.Server.Store.Users);
+                web.Stop();
+                server.Stop();
+            }
+        }
+
+        static void UseConfigFolder(string folder)
+        {
+            if (folder == null)
+                UserConfigFolder.ResetCustomUserConfigFolder();
+            else
+                UserConfigFolder.InitializeCustomUserConfigFolder(folder);
+            ConfigFileLocation.CleanForTesting();
+            ClientConfig.Reset();
+            CmConnection.SetForTesting(null);
+        }
+
+        // The user at the browser: signs in on the page the tray opens.
+        class SignInPage : OAuthSignIn.IOpenBrowser
+        {
+            internal SignInPage(string user)
+            {
+                mUser = user;
+            }
+
+            void OAuthSignIn.IOpenBrowser.TryOpen(string url)
+            {
+                new HttpClient().PostAsync(url, new FormUrlEncodedContent(
+                    new Dictionary<string, string> { { "user", mUser } })).Result
+                    .EnsureSuccessStatusCode();
+            }
+
+            readonly string mUser;
+        }
+
+        // The user answering the certificate question: trusts it for this run.
+        class CertificatePrompt : IChannelCertificateUI
+        {
+            internal int Asked;
+
+            CertOperationResult IChannelCertificateUI.AcceptNewServerCertificate(
+                PlasticCertInfo serverCertificate)
+            {
+                Asked++;
+                return CertOperationResult.DoNotAddToStore;
+            }
+
+            CertOperationResult IChannelCertificateUI.AcceptChangedServerCertificate(
+                PlasticCertInfo serverCertificate)
+            {
+                Asked++;
+                return CertOperationResult.DoNotAddToStore;
+            }
+
+            bool IChannelCertificateUI.AcceptInvalidHostname(string certHostname, string serverHostname)
+            {
+                return false;
+            }
+        }
+
+        class Notify : OAuthSignIn.INotify, CreateWorkspace.INotify, PlasticGui.IProgressControls
+        {
+            internal readonly ManualResetEventSlim Done = new ManualResetEventSlim();
+            internal string Result;
+
+            void OAuthSignIn.INotify.CreateUGOSubscriptionNeeded(
+                string user, string accessToken, string authAccessToken) { End("subscription " + user); }
+            void OAuthSignIn.INotify.CreateWorkspaceNeeded(string user, string organization)
+            {
+                End("create workspace " + user + " " + organization);
+            }
+            void OAuthSignIn.INotify.SelectOrganizationNeeded(string user, List<string> organizations)
+            {
+                End("select " + string.Join(",", organizations));
+            }
+            void OAuthSignIn.INotify.Success(string cloudServer) { End("found " + cloudServer); }
+            void OAuthSignIn.INotify.Cancel(string errorMessage) { End("cancel " + errorMessage); }
+            void CreateWorkspace.INotify.Success() { End("success"); }
+            void CreateWorkspace.INotify.Error(string message) { End("error " + message); }
+
+            void PlasticGui.IProgressControls.ShowError(string message) { End("error " + message); }
+            void PlasticGui.IProgressControls.ShowProgress(string message) { }
+            void PlasticGui.IProgressControls.HideProgress() { }
+            void PlasticGui.IProgressControls.ShowNotification(string message) { }
+            void PlasticGui.IProgressControls.ShowWarning(string message) { }
+            void PlasticGui.IProgressControls.ShowSuccess(string message) { }
+
+            void End(string result)
+            {
+                Result = result;
+                Done.Set();
+            }
+        }
+
+        readonly RepositoryServerFixture mFixture;
+    }
+}
