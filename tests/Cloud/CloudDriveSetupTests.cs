@@ -11,7 +11,6 @@ using Codice.CM.Common;
 using Codice.Tests.Server;
 using Codice.Utils;
 using PlasticPipe.Certificates;
-using PlasticPipe.Server;
 using Stubs.RepositoryServer;
 using VcsTray.CloudDrive.Welcome.Operations;
 using WebServices;
@@ -21,25 +20,22 @@ namespace Codice.Tests.Cloud
     /// <summary>
     /// The tray's cloud-drive setup against the stand-ins: browser sign-in at the web services,
     /// the organization's region, its repository server over ssl (the certificate is asked for),
-    /// then a new workspace on that server. In the RepositoryServer collection, as it sets the
-    /// server's users, the client configuration folder and the connection for the process.
+    /// then a new workspace on that server. In the GlobalState collection, as it sets the client
+    /// configuration folder and the connection for the process; its server lets in the user of
+    /// the RepositoryServer collection's server too, since the server's users are the process's.
     /// </summary>
-    [Collection("RepositoryServer")]
+    [Collection("GlobalState")]
     public class CloudDriveSetupTests
     {
-        public CloudDriveSetupTests(RepositoryServerFixture fixture)
-        {
-            mFixture = fixture;
-        }
-
         [Fact]
         public void SignInLeadsToTheOrganizationAndANewWorkspaceOnItsServerOverSsl()
         {
             string config = Directory.CreateTempSubdirectory().FullName;
-            RepositoryServer server = RepositoryServer.Start(
-                0, new Dictionary<string, string> { { "alice", "TOKENalice-1" } }, 0);
+            RepositoryServer server = RepositoryServer.Start(0, new Dictionary<string, string> {
+                { RepositoryServerFixture.User, RepositoryServerFixture.Password },
+                { "carol", "TOKENcarol-1" } }, 0);
             WebServicesHost web = WebServicesHost.Start(new WebServicesArguments(new[] {
-                "--port=0", "--user=alice:TOKENalice-1",
+                "--port=0", "--user=carol:TOKENcarol-1",
                 "--organization=acme=localhost:" + server.SslPort }));
             File.WriteAllLines(Path.Combine(config, "webapi.conf"), new[] {
                 "cloud;" + web.BaseUri, "cloud.cn;" + web.BaseUri, "events;" + web.BaseUri,
@@ -54,16 +50,16 @@ namespace Codice.Tests.Cloud
             {
                 Notify notify = new Notify();
                 new OAuthSignIn().ForWorkspaces(new PlasticWebRestApi(), notify, notify,
-                    CmConnection.Get(), new SignInPage("alice"));
+                    CmConnection.Get(), new SignInPage("carol"));
                 Assert.True(notify.Done.Wait(TimeSpan.FromSeconds(60)), notify.Result);
-                Assert.Equal("create workspace alice acme@cloud", notify.Result);
+                Assert.Equal("create workspace carol acme@cloud", notify.Result);
                 Assert.Equal(1, prompt.Asked);
 
                 // As the new-workspace panel does for the organization picked.
-                ClientConfig.InitForCloudDrive("acme@cloud", "alice");
+                ClientConfig.InitForCloudDrive("acme@cloud", "carol");
                 notify = new Notify();
                 CreateWorkspace.Run(
-                    new CreateWorkspace.Data("alice", "acme@cloud", null, "docs", null, null,
+                    new CreateWorkspace.Data("carol", "acme@cloud", null, "docs", null, null,
                         new List<SEID>()),
                     CmConnection.Get(), new SaveConfiguration(), notify, notify);
                 Assert.True(notify.Done.Wait(TimeSpan.FromSeconds(60)), notify.Result);
@@ -71,7 +67,7 @@ namespace Codice.Tests.Cloud
 
                 lock (server.Store)
                     Assert.Contains(server.Store.WorkspaceShares,
-                        share => share.Name == "docs" && share.User.Data == "alice");
+                        share => share.Name == "docs" && share.User.Data == "carol");
                 Assert.Contains("acme@cloud", File.ReadAllText(Path.Combine(config, "client.conf")));
             }
             finally
@@ -79,7 +75,6 @@ namespace Codice.Tests.Cloud
                 CertificateUi.RegisterHandler(null);
                 UseConfigFolder(null);
                 CmConnection.SetForTesting(previous);
-                AuthPerCall.SetUsers(mFixture.Server.Store.Users);
                 web.Stop();
                 server.Stop();
             }
@@ -172,7 +167,5 @@ namespace Codice.Tests.Cloud
                 Done.Set();
             }
         }
-
-        readonly RepositoryServerFixture mFixture;
     }
 }
