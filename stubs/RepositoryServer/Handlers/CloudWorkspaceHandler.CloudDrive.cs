@@ -31,5 +31,17 @@ namespace Stubs.RepositoryServer
             lock (mStore)
                 return mStore.WorkspaceShares.FindAll(share => share.User.Data == user.Data);
         }
+
+        // The stand-in makes no connections (CreateBelbenexConnection is not served), so a
+        // workspace that exists has none.
+        public List<BelbenexConnectionInfo> GetBelbenexConnections(
+            uint orgId, RepId repId, SEID user, string clientMachine)
+        {
+            lock (mStore)
+            {
+                mStore.GetRepository(repId);
+                return new List<BelbenexConnectionInfo>();
+            }
+        }
     }
 }

@@ -120,15 +120,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("UpdateBelbenexConnectionMetadata");
         }
 
-        public List<Codice.CM.Common.Workspaces.BelbenexConnectionInfo> GetBelbenexConnections(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetBelbenexConnections");
-        }
-
         public Codice.CM.Common.Workspaces.BelbenexConnectionMetadata GetBelbenexConnectionMetadata(
             uint orgId,
             Codice.CM.Common.RepId repId,
