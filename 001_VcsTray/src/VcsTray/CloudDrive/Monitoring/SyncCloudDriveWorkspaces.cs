@@ -545,8 +545,9 @@ namespace VcsTray.CloudDrive.Monitoring
             applyLocalChangesOptions.bIncludeDependencies = true;
             applyLocalChangesOptions.bIgnoreFailedCOs = true;
             applyLocalChangesOptions.Operation = DependenciesOperation.Checkin;
-            // Added items are not in this mask.
-            applyLocalChangesOptions.TypesToApply = ChangeTypes.Changed | ChangeTypes.Moved | ChangeTypes.Deleted;
+            // New files (private) are added, so the check-in below uploads them.
+            applyLocalChangesOptions.TypesToApply =
+                ChangeTypes.Private | ChangeTypes.Changed | ChangeTypes.Moved | ChangeTypes.Deleted;
             applyLocalChangesOptions.MatchingOptions = new MovedMatchingOptions();
             // A moved file may still be matched with up to 0.2 of its content changed. For
             // example, a 100-line text file with 20 edited lines still counts as moved.
