@@ -215,6 +215,47 @@ namespace Stubs.RepositoryServer
             }
         }
 
+        public CheckinException[] TryCheckInLegacyHashSupport(
+            uint orgId, RepId repId, long brId, ChangedNode changedTree, TryCheckinSource tryCiSource,
+            TryCheckinOptions options, Guid trId, SEID user, string clientMachine)
+        {
+            return TryCheckIn(orgId, repId, brId, changedTree, tryCiSource, options, trId, user, clientMachine);
+        }
+
+        // A checkin tried on the head of the branch and dropped: the merge it needs is thrown,
+        // what it can't apply is answered.
+        public CheckinException[] TryCheckIn(
+            uint orgId, RepId repId, long brId, ChangedNode changedTree, TryCheckinSource tryCiSource,
+            TryCheckinOptions options, Guid trId, SEID user, string clientMachine)
+        {
+            lock (mStore)
+            {
+                RepositoryData rep = mStore.GetRepository(repId);
+                BranchInfo branch = rep.FindBranch(brId);
+                if (branch == null)
+                    throw new CmException("BRANCH_NOT_FOUND", brId.ToString());
+                if (tryCiSource.loadedChangesetId != branch.Changeset)
+                    throw new CmMergeNeededException(
+                        "cs:" + branch.Changeset, "cs:" + tryCiSource.loadedChangesetId);
+
+                TreeNode result;
+                try
+                {
+                    new TreeCheckin(rep, branch.Changeset, tryCiSource.loadedChangesetId, -1, brId, user)
+                        .Apply(rep.GetTree(branch.Changeset), changedTree, out result);
+                }
+                catch (CmMergeNeededException)
+                {
+                    throw;
+                }
+                catch (CmException e)
+                {
+                    return new CheckinException[] { new CheckinException(changedTree.ItemId, e) };
+                }
+                return new CheckinException[0];
+            }
+        }
+
         public LockRule GetLockRule(
             uint orgId, string repname, Guid trId, SEID user, string clientMachine)
         {

@@ -53,34 +53,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("SetObjectsDataPacket");
         }
 
-        public Codice.CM.Common.Tree.CheckinException[] TryCheckInLegacyHashSupport(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 brId,
-            Codice.CM.Common.Tree.ChangedNode changedTree,
-            Codice.CM.Common.TryCheckinSource tryCiSource,
-            Codice.CM.Common.TryCheckinOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("TryCheckInLegacyHashSupport");
-        }
-
-        public Codice.CM.Common.Tree.CheckinException[] TryCheckIn(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 brId,
-            Codice.CM.Common.Tree.ChangedNode changedTree,
-            Codice.CM.Common.TryCheckinSource tryCiSource,
-            Codice.CM.Common.TryCheckinOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("TryCheckIn");
-        }
-
         public Codice.CM.Common.CheckInResult CheckIn(
             uint orgId,
             Codice.CM.Common.RepId repId,
