@@ -80,30 +80,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("ChangeRevisionType");
         }
 
-        public Codice.CM.Common.BranchExplorerData GetBranchExplorer(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long utcStartTicks,
-            long utcEndTicks,
-            Codice.CM.Common.BranchExplorerOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetBranchExplorer");
-        }
-
-        public Object ExecuteSimpleQuery(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Codice.CM.Common.Query query,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("ExecuteSimpleQuery");
-        }
-
         public Codice.CM.Common.QueryResultWithOffset ExecuteSimpleQueryWithOffsetResult(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -136,17 +112,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("ExecuteQuery");
-        }
-
-        public void UpdateObject(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Codice.CM.Common.RepObjectInfo repObjInfo,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("UpdateObject");
         }
 
         public List<Codice.CM.Common.ChangesetInfo> GetChangesetsInfo(
@@ -291,29 +256,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("DiffWithChanges");
-        }
-
-        public void MoveChangeset(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long changesetId,
-            long branchId,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("MoveChangeset");
-        }
-
-        public bool DeleteChangeset(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long changesetId,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("DeleteChangeset");
         }
 
         public void ResetRepositoryDateIfEmpty(
