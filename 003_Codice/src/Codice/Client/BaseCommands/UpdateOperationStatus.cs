@@ -2,8 +2,9 @@ namespace Codice.Client.BaseCommands
 {
     /// <summary>
     /// Progress of an update as its notifier reports it: files and bytes to update and updated.
+    /// A value: each notifier keeps its own copy (UpdateNotifier sets fields on a fresh one).
     /// </summary>
-    public class UpdateOperationStatus
+    public struct UpdateOperationStatus
     {
         public long TotalFiles;
         public long UpdatedFiles;
