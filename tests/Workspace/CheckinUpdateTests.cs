@@ -20,7 +20,7 @@ namespace Codice.Tests.Workspace
         [Fact]
         public void CheckedInFilesReachTheOtherWorkspace()
         {
-            string wk1 = NewWorkspace(mFixture, "wt_ci", "wk_ci1", true);
+            string wk1 = WorkspaceRun.NewWorkspace(mFixture, "wt_ci", "wk_ci1", true);
             Directory.CreateDirectory(Path.Combine(wk1, "src"));
             File.WriteAllText(Path.Combine(wk1, "a.txt"), "hello\n");
             File.WriteAllText(Path.Combine(wk1, "src", "main.c"), "int main;\n");
@@ -32,7 +32,7 @@ namespace Codice.Tests.Workspace
             Assert.Contains("(cs:1 - head)", mFixture.Cm("status", wk1).Item2);
             Assert.DoesNotContain("a.txt", mFixture.Cm("status", wk1).Item2);
 
-            string wk2 = NewWorkspace(mFixture, "wt_ci", "wk_ci2", false);
+            string wk2 = WorkspaceRun.NewWorkspace(mFixture, "wt_ci", "wk_ci2", false);
             Assert.Equal(0, mFixture.Cm("update", wk2).Item1);
             Assert.Equal("int main;\n", File.ReadAllText(Path.Combine(wk2, "src", "main.c")));
             Assert.Equal("hello\n", File.ReadAllText(Path.Combine(wk2, "a.txt")));
@@ -40,19 +40,6 @@ namespace Codice.Tests.Workspace
             (code, output) = mFixture.Cm("ci", wk2, "-c", "nothing");
             Assert.NotEqual(0, code);
             Assert.Matches("NoChangesInWk|There are no changes in the workspace", output);
-        }
-
-        // A new workspace (and its repository first, if asked) in a scratch folder.
-        internal static string NewWorkspace(RepositoryServerFixture fixture, string rep, string name, bool createRep)
-        {
-            if (createRep)
-                Assert.Equal(0, fixture.Cm("repo", "create", fixture.Address, rep).Item1);
-
-            string path = Directory.CreateTempSubdirectory().FullName;
-            (int code, string output) = fixture.Cm(
-                "wk", "create", name, path, "--repository=" + rep + "@" + fixture.Address);
-            Assert.True(code == 0, output);
-            return path;
         }
 
         readonly RepositoryServerFixture mFixture;

@@ -1,0 +1,49 @@
+using System.IO;
+using Xunit;
+
+using Codice.Tests.Server;
+
+namespace Codice.Tests.Workspace
+{
+    /// <summary>
+    /// cm partial configure loads only the paths asked for; partial checkin and update exchange
+    /// changes with a full workspace.
+    /// </summary>
+    [Collection("RepositoryServer")]
+    public class PartialTests
+    {
+        public PartialTests(RepositoryServerFixture fixture)
+        {
+            mFixture = fixture;
+        }
+
+        [Fact]
+        public void APartialWorkspaceLoadsChecksInAndUpdatesItsPaths()
+        {
+            string full = WorkspaceRun.NewCheckedInWorkspace(mFixture, "wt_part", "wk_part1");
+            string partial = WorkspaceRun.NewWorkspace(mFixture, "wt_part", "wk_part2", false);
+
+            WorkspaceRun.Ok(mFixture, partial, "partial", "configure", "+/a.txt");
+            Assert.True(File.Exists(Path.Combine(partial, "a.txt")));
+            Assert.False(Directory.Exists(Path.Combine(partial, "src")));
+
+            File.WriteAllText(Path.Combine(partial, "new.txt"), "partial\n");
+            WorkspaceRun.Ok(mFixture, partial, "partial", "add", "new.txt");
+            WorkspaceRun.Ok(mFixture, partial, "partial", "co", "a.txt");
+            File.AppendAllText(Path.Combine(partial, "a.txt"), "from partial\n");
+            WorkspaceRun.Ok(mFixture, partial, "partial", "checkin", "-c", "partial");
+
+            WorkspaceRun.Ok(mFixture, full, "update");
+            Assert.Equal("hello\nworld\nfrom partial\n", File.ReadAllText(Path.Combine(full, "a.txt")));
+            Assert.Equal("partial\n", File.ReadAllText(Path.Combine(full, "new.txt")));
+
+            File.WriteAllText(Path.Combine(full, "a.txt"), "from full\n");
+            WorkspaceRun.Ok(mFixture, full, "ci", "-c", "full", "--applychanged");
+            WorkspaceRun.Ok(mFixture, partial, "partial", "update");
+            Assert.Equal("from full\n", File.ReadAllText(Path.Combine(partial, "a.txt")));
+            Assert.False(Directory.Exists(Path.Combine(partial, "src")));
+        }
+
+        readonly RepositoryServerFixture mFixture;
+    }
+}
