@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -22,7 +21,7 @@ namespace Codice.Tests.Objects
         [Fact]
         public void AutomationCommandsAnswerForTheWorkspaceRepository()
         {
-            string wk = CheckinUpdateTests.NewWorkspace(mFixture, "ob_auto", "wk_ob_auto", true);
+            string wk = WorkspaceRun.NewWorkspace(mFixture, "ob_auto", "wk_ob_auto", true);
             string rep = "rep:ob_auto@" + mFixture.Address;
             File.WriteAllText(Path.Combine(wk, "a.txt"), "a");
             Assert.Equal(0, mFixture.Cm("add", Path.Combine(wk, "a.txt")).Item1);
@@ -40,27 +39,9 @@ namespace Codice.Tests.Objects
             Assert.True(new FileInfo(dump).Length > 0);
         }
 
-        // The cm program run in a folder, with the fixture's HOME; what it printed.
         string CmIn(string dir, params string[] args)
         {
-            ProcessStartInfo info = new ProcessStartInfo("dotnet");
-            info.ArgumentList.Add(typeof(Codice.Client.Cm.CommandWithName).Assembly.Location);
-            foreach (string arg in args)
-                info.ArgumentList.Add(arg);
-            info.Environment["HOME"] = mFixture.Home;
-            info.WorkingDirectory = dir;
-            info.RedirectStandardOutput = true;
-            info.RedirectStandardError = true;
-            info.RedirectStandardInput = true;
-
-            using (Process cm = Process.Start(info))
-            {
-                cm.StandardInput.Close();
-                string output = cm.StandardOutput.ReadToEnd() + cm.StandardError.ReadToEnd();
-                cm.WaitForExit();
-                Assert.True(cm.ExitCode == 0, output);
-                return output;
-            }
+            return WorkspaceRun.Ok(mFixture, dir, args);
         }
 
         readonly RepositoryServerFixture mFixture;
