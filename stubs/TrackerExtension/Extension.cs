@@ -1,6 +1,5 @@
-// Stand-in for an issue-tracker extension: linking tasks to a changeset records the changeset
-// on those issues of the tracker's file (IssueFile). The check-in members are not called by
-// the jobs that use it and refuse.
+// Stand-in for an issue-tracker extension: linking tasks to a changeset (by cm linktask or by a
+// check-in) records the changeset on those issues of the tracker's file (IssueFile).
 using System;
 using System.Collections.Generic;
 
@@ -32,14 +31,28 @@ namespace TrackerExtension
         {
         }
 
+        // The task of a branch is the issue whose key is the branch's last name (/main/PRJ-7).
         public PlasticTask GetTaskForBranch(string fullBranchName)
         {
-            throw new NotSupportedException("GetTaskForBranch: not in the tracker stand-in");
+            string name = fullBranchName.Substring(fullBranchName.LastIndexOf('/') + 1);
+            string[] issue = mFile.Find(mFile.Read(), name);
+
+            if (issue == null)
+                return null;
+
+            PlasticTask task = new PlasticTask();
+            task.Id = issue[IssueFile.KEY];
+            return task;
         }
 
         public void LogCheckinResult(PlasticChangeset changeset, List<PlasticTask> tasks)
         {
-            throw new NotSupportedException("LogCheckinResult: not in the tracker stand-in");
+            List<string> ids = new List<string>();
+
+            foreach (PlasticTask task in tasks)
+                ids.Add(task.Id);
+
+            UpdateLinkedTasksToChangeset(changeset, ids);
         }
 
         public void UpdateLinkedTasksToChangeset(PlasticChangeset changeset, List<string> tasks)
