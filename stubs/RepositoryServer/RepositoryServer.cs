@@ -27,7 +27,7 @@ namespace Stubs.RepositoryServer
 
             Store store = new Store(usersAndPasswords);
             store.ServerName = "localhost:" + port;
-            AuthPerCall.SetUsers(store.Users);
+            AuthPerCall.AddUsers(store.Users);
 
             StubList stubs = new StubList();
             IGetOrganizationId orgId = new OrganizationId();

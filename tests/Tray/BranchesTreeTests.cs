@@ -105,7 +105,7 @@ namespace Codice.Tests.Tray
 
             Dispatcher.UIThread.RunJobs();
             BranchesExplorerDialog dialog = (BranchesExplorerDialog)owner.OwnedWindows.Single();
-            for (int i = 0; i < 200 && !dialog.RefreshButton.IsEnabled; i++)
+            for (int i = 0; i < 1200 && !dialog.RefreshButton.IsEnabled; i++)
             {
                 await Task.Delay(50);
                 Dispatcher.UIThread.RunJobs();

@@ -1,5 +1,6 @@
 // The server's per-call authentication: each call's credentials are checked against the users
-// that the server was started with (SetUsers: user name -> clear password). A user/password call
+// that the server was started with (AddUsers: user name -> clear password; a process that starts
+// several servers adds the users of each). A user/password call
 // passes when the user is known and its one-way ciphered password matches; a single-sign-on call
 // passes when the user is known and its token is the password the server was given for it; every
 // other call is refused. The pre-login calls that a client sends with an empty call context (GetSeid,
@@ -15,9 +16,10 @@ namespace PlasticPipe.Server
 {
     public static class AuthPerCall
     {
-        public static void SetUsers(IDictionary<string, string> usersAndPasswords)
+        public static void AddUsers(IDictionary<string, string> usersAndPasswords)
         {
-            mUsers = usersAndPasswords;
+            lock (mUsers)
+                mUsers.Add(usersAndPasswords);
         }
 
         public static bool RunPlasticProto(
@@ -35,21 +37,35 @@ namespace PlasticPipe.Server
                     && credentials.Mode != SEIDWorkingMode.SSOWorkingMode))
                 throw new CmInvalidCredentialsException();
 
-            string password;
-            IDictionary<string, string> users = mUsers;
-            if (users == null || !users.TryGetValue(credentials.User.Data, out password))
+            bool bKnownUser = false;
+            bool bValidPassword = false;
+            lock (mUsers)
+            {
+                foreach (IDictionary<string, string> users in mUsers)
+                {
+                    string password;
+                    if (!users.TryGetValue(credentials.User.Data, out password))
+                        continue;
+
+                    bKnownUser = true;
+                    bValidPassword |= credentials.Mode == SEIDWorkingMode.SSOWorkingMode
+                        ? credentials.User.Password == password
+                        : credentials.User.Password == CryptoServices.GetOneWayCipherPassword(password, false)
+                            || credentials.User.Password == CryptoServices.GetOneWayCipherPassword(password, true);
+                }
+            }
+
+            if (!bKnownUser)
                 throw new CmUserUnknownException(credentials.User.Data);
 
-            if (credentials.Mode == SEIDWorkingMode.SSOWorkingMode
-                ? credentials.User.Password != password
-                : credentials.User.Password != CryptoServices.GetOneWayCipherPassword(password, false)
-                    && credentials.User.Password != CryptoServices.GetOneWayCipherPassword(password, true))
+            if (!bValidPassword)
                 throw new CmInvalidPasswordException();
 
             methodCall.SetCurrentUserFromSeid(credentials.User);
             return true;
         }
 
-        static IDictionary<string, string> mUsers;
+        static readonly List<IDictionary<string, string>> mUsers =
+            new List<IDictionary<string, string>>();
     }
 }
