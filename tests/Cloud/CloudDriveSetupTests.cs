@@ -10,6 +10,7 @@ using Codice.Client.Common.WebApi;
 using Codice.CM.Common;
 using Codice.Tests.Server;
 using Codice.Utils;
+using PlasticGui.NewVersion;
 using PlasticPipe.Certificates;
 using Stubs.RepositoryServer;
 using VcsTray.CloudDrive.Welcome.Operations;
@@ -20,7 +21,8 @@ namespace Codice.Tests.Cloud
     /// <summary>
     /// The tray's cloud-drive setup against the stand-ins: browser sign-in at the web services,
     /// the organization's region, its repository server over ssl (the certificate is asked for),
-    /// then a new workspace on that server. In the GlobalState collection, as it sets the client
+    /// then a new workspace on that server; and the new-version check against the web services.
+    /// In the GlobalState collection, as it sets the client
     /// configuration folder and the connection for the process; its server lets in the user of
     /// the RepositoryServer collection's server too, since the server's users are the process's.
     /// </summary>
@@ -37,9 +39,7 @@ namespace Codice.Tests.Cloud
             WebServicesHost web = WebServicesHost.Start(new WebServicesArguments(new[] {
                 "--port=0", "--user=carol:TOKENcarol-1",
                 "--organization=acme=localhost:" + server.SslPort }));
-            File.WriteAllLines(Path.Combine(config, "webapi.conf"), new[] {
-                "cloud;" + web.BaseUri, "cloud.cn;" + web.BaseUri, "events;" + web.BaseUri,
-                "unityservices;" + web.BaseUri, "unitycloud;" + web.BaseUri });
+            WriteWebApiConf(config, web.BaseUri);
 
             CmConnection previous = CmConnection.Get();
             CertificatePrompt prompt = new CertificatePrompt();
@@ -78,6 +78,38 @@ namespace Codice.Tests.Cloud
                 web.Stop();
                 server.Stop();
             }
+        }
+
+        [Fact]
+        public void CheckForUpdatesOffersTheVersionTheServicesAnnounce()
+        {
+            string config = Directory.CreateTempSubdirectory().FullName;
+            WebServicesHost web = WebServicesHost.Start(
+                new WebServicesArguments(new[] { "--port=0", "--last-version=99.0.0.1" }));
+            WriteWebApiConf(config, web.BaseUri);
+            UseConfigFolder(config);
+            try
+            {
+                NewVersionUpdater.INewVersionUpdater updater =
+                    new NewVersionUpdater(new PlasticWebRestApi(), null);
+                updater.CheckNow();
+
+                Assert.Equal("99.0.0.1", updater.GetNewVersion().Version);
+                Assert.StartsWith(web.BaseUri + "download/99.0.0.1/cloud/",
+                    updater.GetNewVersion().DownloadLink);
+            }
+            finally
+            {
+                UseConfigFolder(null);
+                web.Stop();
+            }
+        }
+
+        static void WriteWebApiConf(string config, Uri web)
+        {
+            File.WriteAllLines(Path.Combine(config, "webapi.conf"), new[] {
+                "cloud;" + web, "cloud.cn;" + web, "events;" + web,
+                "unityservices;" + web, "unitycloud;" + web });
         }
 
         static void UseConfigFolder(string folder)
