@@ -33,6 +33,5 @@ namespace Stubs.RepositoryServer
                 return result;
             }
         }
-
     }
 }
