@@ -42,6 +42,12 @@ namespace Codice.Tests.Workspace
             Assert.Matches("NoChangesInWk|There are no changes in the workspace", output);
         }
 
+        // Used by tests/Objects.
+        internal static string NewWorkspace(RepositoryServerFixture fixture, string rep, string name, bool createRep)
+        {
+            return WorkspaceRun.NewWorkspace(fixture, rep, name, createRep);
+        }
+
         readonly RepositoryServerFixture mFixture;
     }
 }

@@ -69,8 +69,6 @@ namespace Stubs.RepositoryServer
             }
         }
 
-        // The changeset the branch starts from: the parent of its first changeset, or its head
-        // while it has none of its own.
         public ChangesetInfo GetParentChangesetForBranch(
             uint orgId, RepId repId, long brId, Guid trId, SEID user, string clientMachine)
         {
@@ -78,11 +76,7 @@ namespace Stubs.RepositoryServer
             {
                 RepositoryData rep = mStore.GetRepository(repId);
                 BranchInfo branch = rep.FindBranch(brId);
-                if (branch == null || branch.ParentBranch == -1)
-                    return null;
-
-                ChangesetInfo first = FirstChangeset(rep, brId);
-                return rep.FindChangeset(first != null ? first.ParentId : branch.Changeset);
+                return branch == null ? null : rep.GetBaseChangeset(branch);
             }
         }
 
@@ -170,10 +164,7 @@ namespace Stubs.RepositoryServer
                 Guid[] result = new Guid[objIds.Length];
                 for (int i = 0; i < objIds.Length; i++)
                 {
-                    long id = objIds[i];
-                    RepObjectInfo obj = rep.Revisions.TryGetValue(id, out RevisionInfo rev) ? rev :
-                        rep.Items.TryGetValue(id, out ItemInfo item) ? item :
-                        (RepObjectInfo)rep.FindBranch(id) ?? rep.Changesets.Find(c => c.Id == id);
+                    RepObjectInfo obj = rep.FindObject(objIds[i]);
                     result[i] = obj == null ? Guid.Empty : obj.GUID;
                 }
                 return result;

@@ -1,7 +1,7 @@
 // STAND-IN: the revision calls of the stand-in repository server (stubs/RepositoryServer) that
 // revert, undelete, history, cat and the revision routes make: a revision by id or by spec (an
-// item or a path, in a changeset, a branch head or the head of /main), the tree of a revision
-// in its changeset, an item and the history of an item.
+// item or a path, in a changeset, a label, a branch head or the head of /main), the tree of a
+// revision in its changeset, an item and the history of an item.
 using System;
 using System.Collections.Generic;
 
@@ -144,13 +144,18 @@ namespace Stubs.RepositoryServer
             return node != null ? node.Name : rep.Items[rev.ItemId].Name;
         }
 
-        // The node of a spec: its item or path in its changeset, else in its branch's head,
-        // else in the head of /main.
+        // The node of a spec: its item or path in its changeset or label, else in its branch's
+        // head, else in the head of /main.
         static TreeNode FindNode(RepositoryData rep, RevSpec spec)
         {
             long cset = spec.changesetNumber;
             if (cset == -1 && !string.IsNullOrEmpty(spec.lbName))
-                return null;
+            {
+                MarkerInfo label = rep.FindLabel(spec.lbName);
+                if (label == null)
+                    return null;
+                cset = label.Changeset;
+            }
 
             if (cset == -1)
             {
