@@ -25,7 +25,9 @@ namespace Stubs.RepositoryServer
 
             Store store = new Store(usersAndPasswords);
             store.ServerName = "localhost:" + port;
+            store.ServerInfo.ServerName = store.ServerName;
             AuthPerCall.SetUsers(store.Users);
+            AuthPerCall.SetAccessTokens(store.AccessTokens);
 
             StubList stubs = new StubList();
             IGetOrganizationId orgId = new OrganizationId();

@@ -31,32 +31,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetUtcTimestamp");
         }
 
-        public Codice.CM.Common.Serialization.DataPacket NetworkBenchmarkDownload(
-            uint orgId,
-            int packetSizeInMBytes,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("NetworkBenchmarkDownload");
-        }
-
-        public void NetworkBenchmarkUpload(
-            uint orgId,
-            Codice.CM.Common.Serialization.DataPacket dataPacket,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("NetworkBenchmarkUpload");
-        }
-
-        public Codice.CM.Common.LicenseData GetLicenseData(
-            uint orgId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetLicenseData");
-        }
-
         public void UpdateLicense(
             uint orgId,
             byte[] licenseData,
@@ -85,15 +59,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("InstallServerCertificate");
-        }
-
-        public String ExecuteAdminCommand(
-            uint orgId,
-            string command,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("ExecuteAdminCommand");
         }
 
         public Codice.CM.Common.WebadminAddress GetWebadminPortAndProtocol(

@@ -22,6 +22,7 @@ namespace Stubs.RepositoryServer
         {
             lock (mStore)
             {
+                mStore.CheckWritable();
                 CheckNameIsFree(repositoryName);
                 return mStore.CreateRepository(
                     repositoryName, type, new SEID(user.Data, false)).Info;

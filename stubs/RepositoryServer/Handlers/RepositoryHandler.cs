@@ -74,14 +74,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("RepRollbackTransaction");
         }
 
-        public RepositoryServerInfo GetRepositoryServerInfo(
-            uint orgId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetRepositoryServerInfo");
-        }
-
         public RepositoryInfo UndeleteRepository(
             uint orgId,
             Guid guid,
@@ -91,23 +83,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("UndeleteRepository");
-        }
-
-        public System.Collections.IList CheckRepositoryServerDB(
-            uint orgId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CheckRepositoryServerDB");
-        }
-
-        public System.Collections.IList CheckRepositoryDB(
-            uint orgId,
-            RepId repId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CheckRepositoryDB");
         }
 
         readonly Store mStore;

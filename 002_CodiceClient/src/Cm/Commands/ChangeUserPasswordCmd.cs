@@ -100,6 +100,14 @@ namespace Codice.Client.Cm.Commands
             // password, and cached credentials for that server are dropped so they are not reused.
             CmConnection.Get().GetProfileManager().SaveTemporaryProfile(profile);
 
+            // A saved profile for the server is looked up before the temporary one, so it gets
+            // the new password too.
+            ServerProfile saved;
+            if (CmConnection.Get().GetProfileManager().TryGetPersistentProfileForServer(
+                    profile.Server, out saved))
+                CmConnection.Get().GetProfileManager().SaveProfile(ProfileManager.CreateProfile(
+                    saved.Server, saved.WorkingMode, config.SecurityConfig));
+
             // Remove the stored credentials for the profile's server
             CmConnection.Get().RemoveCredentials(profile.Server);
 

@@ -53,7 +53,7 @@ namespace Codice.Client.Cm.Commands
                 // The config is saved before the token. A token save failure therefore leaves the
                 // config written but still returns 1.
                 ClientConfig.SafeGetToEnsureSave().Save(clientConfigData);
-                SaveAccessTokenIfNecessary(mode, configureClientArgs.Server, configureClientArgs.User, configureClientArgs.Token);
+                SaveAccessTokenIfNecessary(mode, clientConfigData.WorkspaceServer, configureClientArgs.User, configureClientArgs.Token);
             }
             catch (Exception ex)
             {

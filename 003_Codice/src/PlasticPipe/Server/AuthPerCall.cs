@@ -1,8 +1,12 @@
 // The server's per-call authentication: each call's credentials are checked against the users
 // that the server was started with (SetUsers: user name -> clear password). A user/password call
 // passes when the user is known and its one-way ciphered password matches; every other call is
-// refused. The pre-login calls that a client sends with an empty call context (GetSeid,
-// GetWorkingMode) run unauthenticated: their handlers check what they are sent.
+// refused. A call whose password is an access token that the server issued (SetAccessTokens:
+// token -> AccessTokenInfo) passes for the token's owner until the token expires or is revoked,
+// in any working mode; each use is stamped on the token. The pre-login calls that a client
+// sends with an empty call context (GetSeid, GetWorkingMode) run unauthenticated: their
+// handlers check what they are sent.
+using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
@@ -19,6 +23,12 @@ namespace PlasticPipe.Server
             mUsers = usersAndPasswords;
         }
 
+        // The dictionary is locked while it is read or changed.
+        public static void SetAccessTokens(IDictionary<string, AccessTokenInfo> tokens)
+        {
+            mTokens = tokens;
+        }
+
         public static bool RunPlasticProto(
             string organization,
             Credentials credentials,
@@ -28,6 +38,13 @@ namespace PlasticPipe.Server
         {
             if (method == PlasticMethods.GetSeid || method == PlasticMethods.GetWorkingMode)
                 return false;
+
+            if (credentials != null && credentials.User != null
+                && IsValidAccessToken(credentials.User))
+            {
+                methodCall.SetCurrentUserFromSeid(credentials.User);
+                return true;
+            }
 
             if (credentials == null || credentials.User == null
                 || credentials.Mode != SEIDWorkingMode.UPWorkingMode)
@@ -46,6 +63,26 @@ namespace PlasticPipe.Server
             return true;
         }
 
+        static bool IsValidAccessToken(SEID user)
+        {
+            IDictionary<string, AccessTokenInfo> tokens = mTokens;
+            if (tokens == null || user.Password == null)
+                return false;
+
+            lock (tokens)
+            {
+                AccessTokenInfo token;
+                if (!tokens.TryGetValue(user.Password, out token)
+                    || token.Owner.Data != user.Data
+                    || token.ExpirationUtcTimeStamp <= DateTime.UtcNow)
+                    return false;
+
+                token.LastUseUtcTimeStamp = DateTime.UtcNow;
+                return true;
+            }
+        }
+
         static IDictionary<string, string> mUsers;
+        static IDictionary<string, AccessTokenInfo> mTokens;
     }
 }

@@ -120,7 +120,8 @@ namespace Codice.CM.Common.Serialization
                     string.Format("Invalid data packet size: {0}", size));
 
             mSize = size;
-            reader.Read(mBuffer, 0, size);
+            // A network stream answers a read with what has arrived so far.
+            reader.BaseStream.ReadExactly(mBuffer, 0, size);
         }
 
         internal bool IsWriting() { return mSize == -1; }
