@@ -28,8 +28,8 @@ namespace Stubs.RepositoryServer
             Store store = new Store(usersAndPasswords);
             store.ServerName = "localhost:" + port;
             store.ServerInfo.ServerName = store.ServerName;
-            AuthPerCall.SetUsers(store.Users);
-            AuthPerCall.SetAccessTokens(store.AccessTokens);
+            AuthPerCall.AddUsers(store.Users);
+            AuthPerCall.AddAccessTokens(store.AccessTokens);
 
             StubList stubs = new StubList();
             IGetOrganizationId orgId = new OrganizationId();
