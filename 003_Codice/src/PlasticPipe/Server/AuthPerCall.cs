@@ -3,8 +3,12 @@
 // several servers adds the users of each). A user/password call
 // passes when the user is known and its one-way ciphered password matches; a single-sign-on call
 // passes when the user is known and its token is the password the server was given for it; every
-// other call is refused. The pre-login calls that a client sends with an empty call context (GetSeid,
-// GetWorkingMode) run unauthenticated: their handlers check what they are sent.
+// other call is refused. A call whose password is an access token that the server issued
+// (AddAccessTokens: token -> AccessTokenInfo) passes for the token's owner until the token
+// expires or is revoked, in any working mode; each use is stamped on the token. The pre-login
+// calls that a client sends with an empty call context (GetSeid, GetWorkingMode) run
+// unauthenticated: their handlers check what they are sent.
+using System;
 using System.Collections.Generic;
 
 using Codice.CM.Common;
@@ -22,6 +26,13 @@ namespace PlasticPipe.Server
                 mUsers.Add(usersAndPasswords);
         }
 
+        // Each dictionary is locked while it is read or changed.
+        public static void AddAccessTokens(IDictionary<string, AccessTokenInfo> tokens)
+        {
+            lock (mTokens)
+                mTokens.Add(tokens);
+        }
+
         public static bool RunPlasticProto(
             string organization,
             Credentials credentials,
@@ -31,6 +42,13 @@ namespace PlasticPipe.Server
         {
             if (method == PlasticMethods.GetSeid || method == PlasticMethods.GetWorkingMode)
                 return false;
+
+            if (credentials != null && credentials.User != null
+                && IsValidAccessToken(credentials.User))
+            {
+                methodCall.SetCurrentUserFromSeid(credentials.User);
+                return true;
+            }
 
             if (credentials == null || credentials.User == null
                 || (credentials.Mode != SEIDWorkingMode.UPWorkingMode
@@ -65,7 +83,34 @@ namespace PlasticPipe.Server
             return true;
         }
 
+        static bool IsValidAccessToken(SEID user)
+        {
+            if (user.Password == null)
+                return false;
+
+            lock (mTokens)
+            {
+                foreach (IDictionary<string, AccessTokenInfo> tokens in mTokens)
+                {
+                    lock (tokens)
+                    {
+                        AccessTokenInfo token;
+                        if (!tokens.TryGetValue(user.Password, out token)
+                            || token.Owner.Data != user.Data
+                            || token.ExpirationUtcTimeStamp <= DateTime.UtcNow)
+                            continue;
+
+                        token.LastUseUtcTimeStamp = DateTime.UtcNow;
+                        return true;
+                    }
+                }
+            }
+            return false;
+        }
+
         static readonly List<IDictionary<string, string>> mUsers =
             new List<IDictionary<string, string>>();
+        static readonly List<IDictionary<string, AccessTokenInfo>> mTokens =
+            new List<IDictionary<string, AccessTokenInfo>>();
     }
 }
