@@ -205,6 +205,7 @@ namespace Stubs.RepositoryServer
                 cset.bIsComplete = true;
 
                 rep.OnCommit(trId, () => Commit(rep, branch, cset, tree, checkin));
+                rep.OnCommit(trId, () => rep.AddMergeLinks(number, ciSource.pendingMergeLinks));
 
                 CheckInResult ciResult = new CheckInResult();
                 ciResult.Tree = result;

@@ -153,16 +153,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetChangesetsInfo");
         }
 
-        public Codice.CM.Common.MergeResult CalculateMerge(
-            uint orgId,
-            Codice.CM.Common.MergeSource mergeSource,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CalculateMerge");
-        }
-
         public Codice.CM.Common.Merge.CalculateMergeResult InternalCalculateMergeToForXlink(
             uint orgId,
             Codice.CM.Common.MergeSource mergeSource,
@@ -171,18 +161,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("InternalCalculateMergeToForXlink");
-        }
-
-        public Codice.CM.Common.MergeToResult MergeTo(
-            uint orgId,
-            Codice.CM.Common.MergeSource mergeSource,
-            System.String comment,
-            System.Guid triggersGuid,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("MergeTo");
         }
 
         public Codice.CM.Common.MergeToResult InternalMergeToWithEncryption(

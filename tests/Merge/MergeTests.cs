@@ -1,0 +1,85 @@
+using System.IO;
+using Xunit;
+
+using Codice.Tests.Server;
+
+namespace Codice.Tests.Merge
+{
+    /// <summary>
+    /// cm merge from a branch into a workspace (changes to different files, then to the same
+    /// lines), the merge link the checkin records, and a merge-to on the server.
+    /// </summary>
+    [Collection("RepositoryServer")]
+    public class MergeTests
+    {
+        public MergeTests(RepositoryServerFixture fixture)
+        {
+            mFixture = fixture;
+        }
+
+        [Fact]
+        public void MergeIntoTheWorkspaceIsCheckedInWithItsLink()
+        {
+            string wk = MergeCm.NewWorkspace(mFixture, "mg_wk");
+            ChangeOnEachSide(wk, "line1\nline2 task\nline3\n", "c.txt");
+
+            string output = MergeCm.Ok(mFixture, wk, "merge", "br:/main/task1", "--merge");
+            Assert.Contains("Add to apply: /c.txt", output);
+            Assert.Equal("line1\nline2 task\nline3\n", File.ReadAllText(Path.Combine(wk, "a.txt")));
+            Assert.Contains("Merge from cs:2", MergeCm.Ok(mFixture, wk, "status"));
+            MergeCm.Ok(mFixture, wk, "ci", "-c", "merged");
+            Assert.Contains("already merged", MergeCm.Ok(mFixture, wk, "merge", "br:/main/task1"));
+
+            // The same line on both sides: the base is the changeset merged before (cs:2).
+            ChangeOnEachSide(wk, "line1\nline2 again\nline3\n", "d.txt", "line1\nline2 main side\nline3\n");
+            (int code, output) = MergeCm.In(mFixture, wk, "merge", "br:/main/task1", "--merge", "--conflict-markers");
+            Assert.Equal(1, code);
+            Assert.Contains("base cs:2", output);
+            string merged = File.ReadAllText(Path.Combine(wk, "a.txt"));
+            Assert.Contains("line2 main side\n||||||| base", merged);
+            Assert.Contains("=======\nline2 again\n>>>>>>>", merged);
+
+            MergeCm.Write(wk, "a.txt", "line1\nline2 both\nline3\n");
+            MergeCm.Ok(mFixture, wk, "merge", "--mark-resolved", "a.txt");
+            MergeCm.Ok(mFixture, wk, "ci", "-c", "merged again", "--all");
+            Assert.Contains("already merged", MergeCm.Ok(mFixture, wk, "merge", "br:/main/task1"));
+        }
+
+        [Fact]
+        public void MergeToMakesTheChangesetOnTheServer()
+        {
+            string wk = MergeCm.NewWorkspace(mFixture, "mg_to");
+            ChangeOnEachSide(wk, "line1\nline2 task\nline3\n", "c.txt");
+
+            string output = MergeCm.Ok(mFixture, wk, "merge", "br:/main/task1", "--to=br:/main", "--merge");
+            Assert.Contains("Created changeset cs:4@/main", output);
+            MergeCm.Ok(mFixture, wk, "update");
+            Assert.Equal("line1\nline2 task\nline3\n", File.ReadAllText(Path.Combine(wk, "a.txt")));
+            Assert.Equal("b1 main\n", File.ReadAllText(Path.Combine(wk, "b.txt")));
+            Assert.Equal("c\n", File.ReadAllText(Path.Combine(wk, "c.txt")));
+            Assert.Contains("already merged",
+                MergeCm.Ok(mFixture, wk, "merge", "br:/main/task1", "--to=br:/main", "--merge"));
+        }
+
+        // On /main/task1 (made the first time, when mainA is not given): a.txt changed and a new file; on /main: b.txt
+        // changed, or a.txt when mainA is given. The workspace ends on /main.
+        void ChangeOnEachSide(string wk, string taskA, string newFile, string mainA = null)
+        {
+            if (mainA == null)
+                MergeCm.Ok(mFixture, wk, "br", "create", "br:/main/task1");
+            MergeCm.Ok(mFixture, wk, "switch", "br:/main/task1");
+            MergeCm.Write(wk, "a.txt", taskA);
+            MergeCm.Write(wk, newFile, newFile.Substring(0, 1) + "\n");
+            MergeCm.Ok(mFixture, wk, "add", newFile);
+            MergeCm.Ok(mFixture, wk, "ci", "-c", "task", "--all");
+            MergeCm.Ok(mFixture, wk, "switch", "br:/main");
+            if (mainA == null)
+                MergeCm.Write(wk, "b.txt", "b1 main\n");
+            else
+                MergeCm.Write(wk, "a.txt", mainA);
+            MergeCm.Ok(mFixture, wk, "ci", "-c", "main", "--all");
+        }
+
+        readonly RepositoryServerFixture mFixture;
+    }
+}
