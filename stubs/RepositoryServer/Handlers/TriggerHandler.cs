@@ -14,36 +14,6 @@ namespace Stubs.RepositoryServer
             mStore = store;
         }
 
-        public TriggerInfo CreateTrigger(
-            uint orgId,
-            TriggerInfo trigger,
-            System.Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CreateTrigger");
-        }
-
-        public void DeleteTrigger(
-            uint orgId,
-            TriggerInfo trigger,
-            System.Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("DeleteTrigger");
-        }
-
-        public void UpdateTrigger(
-            uint orgId,
-            TriggerInfo trigger,
-            System.Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("UpdateTrigger");
-        }
-
         public TriggerInfo GetTriggerById(
             uint orgId,
             long id,
@@ -52,29 +22,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetTriggerById");
-        }
-
-        public TriggerInfo GetTrigger(
-            uint orgId,
-            EnumTriggerType type,
-            EnumTriggerEventType subtype,
-            int position,
-            RepositoryType repositoryType,
-            System.Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetTrigger");
-        }
-
-        public TriggerInfo[] GetFullTriggerList(
-            uint orgId,
-            RepositoryType repositoryType,
-            System.Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetFullTriggerList");
         }
 
         public void ExecuteAfterTrigger(

@@ -1,0 +1,62 @@
+using System.IO;
+using Xunit;
+
+using Codice.Tests.Server;
+
+namespace Codice.Tests.Merge
+{
+    /// <summary>
+    /// cm trigger create/list/edit/delete against the stand-in server, and a before-checkin
+    /// trigger that the client runs and that refuses a checkin.
+    /// </summary>
+    [Collection("RepositoryServer")]
+    public class TriggerTests
+    {
+        public TriggerTests(RepositoryServerFixture fixture)
+        {
+            mFixture = fixture;
+        }
+
+        [Fact]
+        public void ABeforeCheckinTriggerRunsOnTheClientAndCanRefuse()
+        {
+            string wk = MergeCm.NewWorkspace(mFixture, "tr_wk");
+            string script = Path.Combine(wk, "..", "tr_check_" + Path.GetFileName(wk) + ".sh");
+            File.WriteAllText(script,
+                "#!/bin/sh\ncase \"$PLASTIC_COMMENT\" in *PRJ-*) exit 0;; esac\necho needs a key; exit 1\n");
+            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+            Assert.Contains("position 1", MergeCm.Ok(mFixture, wk, "trigger", "create", "before-clientcheckin", "key", script));
+            Assert.Contains("position 1", MergeCm.Ok(mFixture, wk, "trigger", "create", "before-clientcheckin", "other", "/bin/true", "--position=1"));
+            try
+            {
+                Assert.Matches(@"2 key\s+" + Regex(script), MergeCm.Ok(mFixture, wk, "trigger", "list", "before-clientcheckin"));
+
+                MergeCm.Write(wk, "a.txt", "changed\n");
+                (int code, string output) = MergeCm.In(mFixture, wk, "ci", "-c", "no key", "--all");
+                Assert.NotEqual(0, code);
+                Assert.Contains("needs a key", output);
+                Assert.Contains("Created changeset cs:2", MergeCm.Ok(mFixture, wk, "ci", "-c", "PRJ-1 fix", "--all"));
+
+                MergeCm.Ok(mFixture, wk, "trigger", "edit", "before-clientcheckin", "2", "--position=1", "--name=checked");
+                string list = MergeCm.Ok(mFixture, wk, "trigger", "list");
+                Assert.Matches(@"1 checked\s+\S+ alice\s+before-clientcheckin", list);
+                Assert.Matches(@"2 other\s+/bin/true", list);
+            }
+            finally
+            {
+                MergeCm.In(mFixture, wk, "trigger", "delete", "before-clientcheckin", "2");
+                MergeCm.In(mFixture, wk, "trigger", "delete", "before-clientcheckin", "1");
+            }
+            Assert.DoesNotContain("before-clientcheckin", MergeCm.Ok(mFixture, wk, "trigger", "list"));
+            Assert.NotEqual(0, MergeCm.In(mFixture, wk, "trigger", "delete", "before-clientcheckin", "1").Item1);
+        }
+
+        static string Regex(string text)
+        {
+            return System.Text.RegularExpressions.Regex.Escape(text);
+        }
+
+        readonly RepositoryServerFixture mFixture;
+    }
+}
