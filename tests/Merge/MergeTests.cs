@@ -2,6 +2,7 @@ using System.IO;
 using Xunit;
 
 using Codice.Tests.Server;
+using Codice.Tests.Workspace;
 
 namespace Codice.Tests.Merge
 {
@@ -23,16 +24,16 @@ namespace Codice.Tests.Merge
             string wk = MergeCm.NewWorkspace(mFixture, "mg_wk");
             ChangeOnEachSide(wk, "line1\nline2 task\nline3\n", "c.txt");
 
-            string output = MergeCm.Ok(mFixture, wk, "merge", "br:/main/task1", "--merge");
+            string output = WorkspaceRun.Ok(mFixture, wk, "merge", "br:/main/task1", "--merge");
             Assert.Contains("Add to apply: /c.txt", output);
             Assert.Equal("line1\nline2 task\nline3\n", File.ReadAllText(Path.Combine(wk, "a.txt")));
-            Assert.Contains("Merge from cs:2", MergeCm.Ok(mFixture, wk, "status"));
-            MergeCm.Ok(mFixture, wk, "ci", "-c", "merged");
-            Assert.Contains("already merged", MergeCm.Ok(mFixture, wk, "merge", "br:/main/task1"));
+            Assert.Contains("Merge from cs:2", WorkspaceRun.Ok(mFixture, wk, "status"));
+            WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "merged");
+            Assert.Contains("already merged", WorkspaceRun.Ok(mFixture, wk, "merge", "br:/main/task1"));
 
             // The same line on both sides: the base is the changeset merged before (cs:2).
             ChangeOnEachSide(wk, "line1\nline2 again\nline3\n", "d.txt", "line1\nline2 main side\nline3\n");
-            (int code, output) = MergeCm.In(mFixture, wk, "merge", "br:/main/task1", "--merge", "--conflict-markers");
+            (int code, output) = WorkspaceRun.Cm(mFixture, wk, "merge", "br:/main/task1", "--merge", "--conflict-markers");
             Assert.Equal(1, code);
             Assert.Contains("base cs:2", output);
             string merged = File.ReadAllText(Path.Combine(wk, "a.txt"));
@@ -40,9 +41,9 @@ namespace Codice.Tests.Merge
             Assert.Contains("=======\nline2 again\n>>>>>>>", merged);
 
             MergeCm.Write(wk, "a.txt", "line1\nline2 both\nline3\n");
-            MergeCm.Ok(mFixture, wk, "merge", "--mark-resolved", "a.txt");
-            MergeCm.Ok(mFixture, wk, "ci", "-c", "merged again", "--all");
-            Assert.Contains("already merged", MergeCm.Ok(mFixture, wk, "merge", "br:/main/task1"));
+            WorkspaceRun.Ok(mFixture, wk, "merge", "--mark-resolved", "a.txt");
+            WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "merged again", "--all");
+            Assert.Contains("already merged", WorkspaceRun.Ok(mFixture, wk, "merge", "br:/main/task1"));
         }
 
         [Fact]
@@ -51,14 +52,14 @@ namespace Codice.Tests.Merge
             string wk = MergeCm.NewWorkspace(mFixture, "mg_to");
             ChangeOnEachSide(wk, "line1\nline2 task\nline3\n", "c.txt");
 
-            string output = MergeCm.Ok(mFixture, wk, "merge", "br:/main/task1", "--to=br:/main", "--merge");
+            string output = WorkspaceRun.Ok(mFixture, wk, "merge", "br:/main/task1", "--to=br:/main", "--merge");
             Assert.Contains("Created changeset cs:4@/main", output);
-            MergeCm.Ok(mFixture, wk, "update");
+            WorkspaceRun.Ok(mFixture, wk, "update");
             Assert.Equal("line1\nline2 task\nline3\n", File.ReadAllText(Path.Combine(wk, "a.txt")));
             Assert.Equal("b1 main\n", File.ReadAllText(Path.Combine(wk, "b.txt")));
             Assert.Equal("c\n", File.ReadAllText(Path.Combine(wk, "c.txt")));
             Assert.Contains("already merged",
-                MergeCm.Ok(mFixture, wk, "merge", "br:/main/task1", "--to=br:/main", "--merge"));
+                WorkspaceRun.Ok(mFixture, wk, "merge", "br:/main/task1", "--to=br:/main", "--merge"));
         }
 
         // On /main/task1 (made the first time, when mainA is not given): a.txt changed and a new file; on /main: b.txt
@@ -66,18 +67,18 @@ namespace Codice.Tests.Merge
         void ChangeOnEachSide(string wk, string taskA, string newFile, string mainA = null)
         {
             if (mainA == null)
-                MergeCm.Ok(mFixture, wk, "br", "create", "br:/main/task1");
-            MergeCm.Ok(mFixture, wk, "switch", "br:/main/task1");
+                WorkspaceRun.Ok(mFixture, wk, "br", "create", "br:/main/task1");
+            WorkspaceRun.Ok(mFixture, wk, "switch", "br:/main/task1");
             MergeCm.Write(wk, "a.txt", taskA);
             MergeCm.Write(wk, newFile, newFile.Substring(0, 1) + "\n");
-            MergeCm.Ok(mFixture, wk, "add", newFile);
-            MergeCm.Ok(mFixture, wk, "ci", "-c", "task", "--all");
-            MergeCm.Ok(mFixture, wk, "switch", "br:/main");
+            WorkspaceRun.Ok(mFixture, wk, "add", newFile);
+            WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "task", "--all");
+            WorkspaceRun.Ok(mFixture, wk, "switch", "br:/main");
             if (mainA == null)
                 MergeCm.Write(wk, "b.txt", "b1 main\n");
             else
                 MergeCm.Write(wk, "a.txt", mainA);
-            MergeCm.Ok(mFixture, wk, "ci", "-c", "main", "--all");
+            WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "main", "--all");
         }
 
         readonly RepositoryServerFixture mFixture;

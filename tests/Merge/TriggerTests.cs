@@ -2,6 +2,7 @@ using System.IO;
 using Xunit;
 
 using Codice.Tests.Server;
+using Codice.Tests.Workspace;
 
 namespace Codice.Tests.Merge
 {
@@ -26,30 +27,30 @@ namespace Codice.Tests.Merge
                 "#!/bin/sh\ncase \"$PLASTIC_COMMENT\" in *PRJ-*) exit 0;; esac\necho needs a key; exit 1\n");
             File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
-            Assert.Contains("position 1", MergeCm.Ok(mFixture, wk, "trigger", "create", "before-clientcheckin", "key", script));
-            Assert.Contains("position 1", MergeCm.Ok(mFixture, wk, "trigger", "create", "before-clientcheckin", "other", "/bin/true", "--position=1"));
+            Assert.Contains("position 1", WorkspaceRun.Ok(mFixture, wk, "trigger", "create", "before-clientcheckin", "key", script));
+            Assert.Contains("position 1", WorkspaceRun.Ok(mFixture, wk, "trigger", "create", "before-clientcheckin", "other", "/bin/true", "--position=1"));
             try
             {
-                Assert.Matches(@"2 key\s+" + Regex(script), MergeCm.Ok(mFixture, wk, "trigger", "list", "before-clientcheckin"));
+                Assert.Matches(@"2 key\s+" + Regex(script), WorkspaceRun.Ok(mFixture, wk, "trigger", "list", "before-clientcheckin"));
 
                 MergeCm.Write(wk, "a.txt", "changed\n");
-                (int code, string output) = MergeCm.In(mFixture, wk, "ci", "-c", "no key", "--all");
+                (int code, string output) = WorkspaceRun.Cm(mFixture, wk, "ci", "-c", "no key", "--all");
                 Assert.NotEqual(0, code);
                 Assert.Contains("needs a key", output);
-                Assert.Contains("Created changeset cs:2", MergeCm.Ok(mFixture, wk, "ci", "-c", "PRJ-1 fix", "--all"));
+                Assert.Contains("Created changeset cs:2", WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "PRJ-1 fix", "--all"));
 
-                MergeCm.Ok(mFixture, wk, "trigger", "edit", "before-clientcheckin", "2", "--position=1", "--name=checked");
-                string list = MergeCm.Ok(mFixture, wk, "trigger", "list");
+                WorkspaceRun.Ok(mFixture, wk, "trigger", "edit", "before-clientcheckin", "2", "--position=1", "--name=checked");
+                string list = WorkspaceRun.Ok(mFixture, wk, "trigger", "list");
                 Assert.Matches(@"1 checked\s+\S+ alice\s+before-clientcheckin", list);
                 Assert.Matches(@"2 other\s+/bin/true", list);
             }
             finally
             {
-                MergeCm.In(mFixture, wk, "trigger", "delete", "before-clientcheckin", "2");
-                MergeCm.In(mFixture, wk, "trigger", "delete", "before-clientcheckin", "1");
+                WorkspaceRun.Cm(mFixture, wk, "trigger", "delete", "before-clientcheckin", "2");
+                WorkspaceRun.Cm(mFixture, wk, "trigger", "delete", "before-clientcheckin", "1");
             }
-            Assert.DoesNotContain("before-clientcheckin", MergeCm.Ok(mFixture, wk, "trigger", "list"));
-            Assert.NotEqual(0, MergeCm.In(mFixture, wk, "trigger", "delete", "before-clientcheckin", "1").Item1);
+            Assert.DoesNotContain("before-clientcheckin", WorkspaceRun.Ok(mFixture, wk, "trigger", "list"));
+            Assert.NotEqual(0, WorkspaceRun.Cm(mFixture, wk, "trigger", "delete", "before-clientcheckin", "1").Item1);
         }
 
         static string Regex(string text)

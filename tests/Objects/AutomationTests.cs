@@ -22,7 +22,7 @@ namespace Codice.Tests.Objects
         [Fact]
         public void AutomationCommandsAnswerForTheWorkspaceRepository()
         {
-            string wk = CheckinUpdateTests.NewWorkspace(mFixture, "ob_auto", "wk_ob_auto", true);
+            string wk = WorkspaceRun.NewWorkspace(mFixture, "ob_auto", "wk_ob_auto", true);
             string rep = "rep:ob_auto@" + mFixture.Address;
             File.WriteAllText(Path.Combine(wk, "a.txt"), "a");
             Assert.Equal(0, mFixture.Cm("add", Path.Combine(wk, "a.txt")).Item1);

@@ -22,7 +22,7 @@ namespace Codice.Tests.Objects
         public void ChangesetsAreEditedMovedAndDeleted()
         {
             string rep = "ob_cs@" + mFixture.Address;
-            string wk = CheckinUpdateTests.NewWorkspace(mFixture, "ob_cs", "wk_ob_cs", true);
+            string wk = WorkspaceRun.NewWorkspace(mFixture, "ob_cs", "wk_ob_cs", true);
             foreach (string name in new[] { "a.txt", "b.txt" })
             {
                 File.WriteAllText(Path.Combine(wk, name), name);
