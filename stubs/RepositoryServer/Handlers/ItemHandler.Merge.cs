@@ -65,7 +65,7 @@ namespace Stubs.RepositoryServer
                 rep.Changesets.Add(cset);
                 rep.SetTree(number, tree);
                 branch.Changeset = number;
-                rep.AddMergeLinks(number, new SerializedPendingMergeLinks(new PendingMergeLink[] {
+                rep.AddMergeLinks(number, branch.Id, new SerializedPendingMergeLinks(new PendingMergeLink[] {
                     new PendingMergeLink(result.MergeResult.AncestorCsetIds[0],
                         mergeSource.srcCsetId, MergeTypeTranslator.GetMergeType(mergeSource)) }));
 

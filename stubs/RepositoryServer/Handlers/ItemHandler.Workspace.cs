@@ -205,7 +205,7 @@ namespace Stubs.RepositoryServer
                 cset.bIsComplete = true;
 
                 rep.OnCommit(trId, () => Commit(rep, branch, cset, tree, checkin));
-                rep.OnCommit(trId, () => rep.AddMergeLinks(number, ciSource.pendingMergeLinks));
+                rep.OnCommit(trId, () => rep.AddMergeLinks(number, branch.Id, ciSource.pendingMergeLinks));
 
                 CheckInResult ciResult = new CheckInResult();
                 ciResult.Tree = result;
@@ -260,8 +260,12 @@ namespace Stubs.RepositoryServer
         public LockRule GetLockRule(
             uint orgId, string repname, Guid trId, SEID user, string clientMachine)
         {
-            // No lock rules are kept: nothing is locked on checkout.
-            return null;
+            lock (mStore)
+            {
+                List<string> rules;
+                return mStore.LockRules.TryGetValue(repname, out rules) ?
+                    new LockRule(string.Join("\n", rules), new List<string>()) : null;
+            }
         }
 
         static void Commit(

@@ -328,32 +328,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("AddLockRule");
         }
 
-        public void LockExtendedItems(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Codice.CM.Common.ExtendedLockRepSource lockSource,
-            Codice.CM.Common.LockOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("LockExtendedItems");
-        }
-
-        public void EditLockedItems(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 brId,
-            Codice.CM.Common.LockRepItem[] lockItems,
-            Guid wkGuid,
-            Codice.CM.Common.EditLockType editLockType,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("EditLockedItems");
-        }
-
         public Codice.CM.Common.RevisionMerge[] GetRevisionMerges(
             uint orgId,
             Codice.CM.Common.RepId repId,

@@ -14,38 +14,6 @@ namespace Stubs.RepositoryServer
             mStore = store;
         }
 
-        public void UnLock(
-            uint orgId,
-            Codice.CM.Common.LockItem[] locks,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("UnLock");
-        }
-
-        public List<Codice.CM.Common.LockInfo> ListAllLocks(
-            uint orgId,
-            Codice.CM.Common.ListLockOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("ListAllLocks");
-        }
-
-        public List<Codice.CM.Common.LockInfo> ListLocks(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long workingBranchId,
-            Codice.CM.Common.ListLockOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("ListLocks");
-        }
-
         readonly Store mStore;
     }
 }

@@ -1,7 +1,7 @@
 // STAND-IN: the merge data of one repository of the stand-in repository server
 // (stubs/RepositoryServer): the merge links that checkins recorded (per changeset, what was
 // merged into it) and the changesets each changeset comes from, which merges take their common
-// ancestor from.
+// ancestor from; and the locks on its items.
 using System.Collections.Generic;
 
 using Codice.CM.Common;
@@ -16,7 +16,11 @@ namespace Stubs.RepositoryServer
         public readonly Dictionary<long, List<PendingMergeLink>> MergeLinks =
             new Dictionary<long, List<PendingMergeLink>>();
 
-        public void AddMergeLinks(long csetNumber, SerializedPendingMergeLinks links)
+        public readonly List<LockInfo> Locks = new List<LockInfo>();
+
+        // Records the merges into a new changeset of the branch; a merge from the branch that
+        // retains a lock ends the lock when the branch is the lock's destination.
+        public void AddMergeLinks(long csetNumber, long branchId, SerializedPendingMergeLinks links)
         {
             if (links == null || links.Data == null || links.Data.Length == 0)
                 return;
@@ -25,6 +29,14 @@ namespace Stubs.RepositoryServer
             if (!MergeLinks.TryGetValue(csetNumber, out list))
                 MergeLinks[csetNumber] = list = new List<PendingMergeLink>();
             list.AddRange(links.Data);
+
+            foreach (PendingMergeLink link in links.Data)
+            {
+                ChangesetInfo src = FindChangeset(link.SourceChangesetId);
+                if (link.MergeType == MergeType.Merge && src != null)
+                    Locks.RemoveAll(l => l.Status == LockInfo.LockStatus.Retained &&
+                        l.HolderBranchId == src.BranchId && l.DestinationBranchId == branchId);
+            }
         }
 
         // The changeset, its parents and the sources of the merges into any of them (not
