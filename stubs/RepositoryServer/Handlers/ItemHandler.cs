@@ -16,19 +16,6 @@ namespace Stubs.RepositoryServer
             mStore = store;
         }
 
-        public Codice.CM.Common.Serialization.DataPacket GetObjectData(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 revId,
-            Codice.CM.Common.EnumDataType dataType,
-            UInt64 segment,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetObjectData");
-        }
-
         public void SetObjectData(
             uint orgId,
             Codice.CM.Common.RepId repId,

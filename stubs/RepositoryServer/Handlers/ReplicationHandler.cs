@@ -17,20 +17,6 @@ namespace Stubs.RepositoryServer
             mStore = store;
         }
 
-        public Guid StartGetPackage(
-            uint orgId,
-            RepositoryInfo repInfo,
-            Guid branch,
-            ReplicationParameters replicationParams,
-            int maxPackageVersionSupported,
-            Guid trId,
-            Credentials credentials,
-            string clientMachine,
-            short clientVersion)
-        {
-            throw new NotSupportedException("StartGetPackage");
-        }
-
         public int GetMaxPackageVersionSupported(
             uint orgId,
             Guid trId,
@@ -38,65 +24,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetMaxPackageVersionSupported");
-        }
-
-        public Guid StartImportPackage(
-            uint orgId,
-            RepId repId,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("StartImportPackage");
-        }
-
-        public void ImportPackage(
-            uint orgId,
-            RepId repId,
-            EnumReplicationSEIDTranslationMode translationMode,
-            SEIDTranslationTable translationTable,
-            long timespan,
-            Guid trId,
-            Credentials credentials,
-            string clientMachine,
-            short clientVersion)
-        {
-            throw new NotSupportedException("ImportPackage");
-        }
-
-        public Guid StartFetch(
-            uint orgId,
-            RepositoryInfo srcRepInfo,
-            BranchInfo srcBranchInfo,
-            RepId dstRepId,
-            Credentials srcAuth,
-            FetchOptions options,
-            EnumReplicationSEIDTranslationMode translationMode,
-            SEIDTranslationTable translationTable,
-            Guid trId,
-            Credentials credentials,
-            string clientMachine,
-            short clientVersion)
-        {
-            throw new NotSupportedException("StartFetch");
-        }
-
-        public Guid StartPush(
-            uint orgId,
-            RepId srcRepId,
-            BranchInfo srcBranchInfo,
-            RepositoryInfo dstRepInfo,
-            Credentials dstAuth,
-            bool bFetchAcLs,
-            bool bCheckConflicts,
-            EnumReplicationSEIDTranslationMode translationMode,
-            SEIDTranslationTable translationTable,
-            Guid trId,
-            Credentials credentials,
-            string clientMachine,
-            short clientVersion)
-        {
-            throw new NotSupportedException("StartPush");
         }
 
         public PendingChangesets GetPendingChangesets(
@@ -110,68 +37,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetPendingChangesets");
-        }
-
-        public byte[] GetBigPackage(
-            uint orgId,
-            long offset,
-            int size,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetBigPackage");
-        }
-
-        public void SendBigPackage(
-            uint orgId,
-            long offset,
-            byte[] data,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("SendBigPackage");
-        }
-
-        public ReplicationStatus GetStatus(
-            uint orgId,
-            ReplicationStatus.RequestSource source,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetStatus");
-        }
-
-        public void Cancel(
-            uint orgId,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("Cancel");
-        }
-
-        public void Finish(
-            uint orgId,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("Finish");
-        }
-
-        public void ReplicationSetObjectData(
-            uint orgId,
-            RepId repId,
-            DataPacket data,
-            bool bCheckDataExists,
-            Guid tr,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("ReplicationSetObjectData");
         }
 
         public Guid GetObjectGuid(
@@ -314,16 +179,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetPushedFiles");
-        }
-
-        public void ContactServer(
-            uint orgId,
-            string server,
-            System.Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("ContactServer");
         }
 
         readonly Store mStore;
