@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
@@ -8,11 +9,12 @@ using Xunit;
 using Codice.Client.Common;
 using Codice.Client.Common.WebApi;
 using Codice.CM.Common;
-using Codice.Tests.Server;
 using Codice.Utils;
 using PlasticGui.NewVersion;
 using PlasticPipe.Certificates;
 using Stubs.RepositoryServer;
+using VcsTray.CloudDrive;
+using VcsTray.CloudDrive.Monitoring;
 using VcsTray.CloudDrive.Welcome.Operations;
 using WebServices;
 
@@ -21,10 +23,10 @@ namespace Codice.Tests.Cloud
     /// <summary>
     /// The tray's cloud-drive setup against the stand-ins: browser sign-in at the web services,
     /// the organization's region, its repository server over ssl (the certificate is asked for),
-    /// then a new workspace on that server; and the new-version check against the web services.
+    /// then a new workspace on that server, which the drive's monitor fills with the files put in the
+    /// drive folder; and the new-version check against the web services.
     /// In the GlobalState collection, as it sets the client
-    /// configuration folder and the connection for the process; its server lets in the user of
-    /// the RepositoryServer collection's server too, since the server's users are the process's.
+    /// configuration folder and the connection for the process.
     /// </summary>
     [Collection("GlobalState")]
     public class CloudDriveSetupTests
@@ -33,9 +35,8 @@ namespace Codice.Tests.Cloud
         public void SignInLeadsToTheOrganizationAndANewWorkspaceOnItsServerOverSsl()
         {
             string config = Directory.CreateTempSubdirectory().FullName;
-            RepositoryServer server = RepositoryServer.Start(0, new Dictionary<string, string> {
-                { RepositoryServerFixture.User, RepositoryServerFixture.Password },
-                { "carol", "TOKENcarol-1" } }, 0);
+            RepositoryServer server = RepositoryServer.Start(
+                0, new Dictionary<string, string> { { "carol", "TOKENcarol-1" } }, 0);
             WebServicesHost web = WebServicesHost.Start(new WebServicesArguments(new[] {
                 "--port=0", "--user=carol:TOKENcarol-1",
                 "--organization=acme=localhost:" + server.SslPort }));
@@ -69,6 +70,22 @@ namespace Codice.Tests.Cloud
                     Assert.Contains(server.Store.WorkspaceShares,
                         share => share.Name == "docs" && share.User.Data == "carol");
                 Assert.Contains("acme@cloud", File.ReadAllText(Path.Combine(config, "client.conf")));
+
+                // The drive's monitor makes the workspace in the drive folder, then checks in what
+                // is put there.
+                string drive = Path.Combine(config, "Drive");
+                Notify listener = new Notify();
+                MonitorCloudDrive monitor = new MonitorCloudDrive(
+                    new ConcurrentDictionary<string, WorkspacesServerInfo>(),
+                    TimeSpan.Zero, TimeSpan.Zero, TimeSpan.Zero, new SyncStatus(false), drive,
+                    new PlasticWebRestApi(), listener, listener, new SemaphoreSlim(1),
+                    CancellationToken.None);
+                monitor.ForceSyncAsync().Wait();
+                File.WriteAllText(Path.Combine(drive, "acme@cloud", "docs", "notes.txt"), "hi");
+                monitor.ForceSyncAsync().Wait();
+
+                lock (server.Store)
+                    Assert.Equal(2, server.Store.FindRepository("docs").Changesets.Count);
             }
             finally
             {
@@ -166,7 +183,8 @@ namespace Codice.Tests.Cloud
             }
         }
 
-        class Notify : OAuthSignIn.INotify, CreateWorkspace.INotify, PlasticGui.IProgressControls
+        class Notify : OAuthSignIn.INotify, CreateWorkspace.INotify, PlasticGui.IProgressControls,
+            IOrganizationsUpdateListener, ISyncErrorListener
         {
             internal readonly ManualResetEventSlim Done = new ManualResetEventSlim();
             internal string Result;
@@ -192,6 +210,12 @@ namespace Codice.Tests.Cloud
             void PlasticGui.IProgressControls.ShowNotification(string message) { }
             void PlasticGui.IProgressControls.ShowWarning(string message) { }
             void PlasticGui.IProgressControls.ShowSuccess(string message) { }
+
+            void IOrganizationsUpdateListener.OnOrganizationsUpdated(List<string> organizations) { }
+            System.Threading.Tasks.Task ISyncErrorListener.OnSyncFailedAsync(Exception ex)
+            {
+                throw ex;
+            }
 
             void End(string result)
             {
