@@ -33,6 +33,9 @@ namespace Codice.Tests.Workspace
             Assert.Contains("br:/main#2 big world", annotate);
             Assert.Equal("hello\nworld\n", WorkspaceRun.Ok(mFixture, wk, "cat", "a.txt#cs:1"));
             Assert.Contains("/src/main.c", WorkspaceRun.Ok(mFixture, wk, "ls", "/", "-R", "--tree=cs:1"));
+            string ls = WorkspaceRun.Ok(mFixture, wk, "ls");
+            Assert.Contains("README.md", ls);
+            Assert.DoesNotContain("Private", ls);
 
             string diff = WorkspaceRun.Ok(mFixture, wk, "diff", "cs:1", "cs:2");
             Assert.Contains("C \"a.txt\"", diff);

@@ -101,7 +101,10 @@ namespace Codice.Client.BaseCommands.Ls
             bool bRecursive)
         {
             path = Platform.GetSymLinkPath(path);
-            return mTreeHandler.GetWorkspaceTree(wkInfo, path, bRecursive);
+            // Without recursion the listed directory still comes with its own children.
+            return mTreeHandler.GetWorkspaceTrees(
+                wkInfo, new System.Collections.Generic.List<string> { path },
+                bRecursive ? WorkspaceTreeRecursion.All : WorkspaceTreeRecursion.OnlyChildren)[0];
         }
         #endregion
 
