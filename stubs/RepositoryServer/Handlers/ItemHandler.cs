@@ -16,19 +16,6 @@ namespace Stubs.RepositoryServer
             mStore = store;
         }
 
-        public Codice.CM.Common.Serialization.DataPacket GetObjectData(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 revId,
-            Codice.CM.Common.EnumDataType dataType,
-            UInt64 segment,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetObjectData");
-        }
-
         public void SetObjectData(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -125,16 +112,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetChangesetsInfo");
         }
 
-        public Codice.CM.Common.MergeResult CalculateMerge(
-            uint orgId,
-            Codice.CM.Common.MergeSource mergeSource,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CalculateMerge");
-        }
-
         public Codice.CM.Common.Merge.CalculateMergeResult InternalCalculateMergeToForXlink(
             uint orgId,
             Codice.CM.Common.MergeSource mergeSource,
@@ -143,18 +120,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("InternalCalculateMergeToForXlink");
-        }
-
-        public Codice.CM.Common.MergeToResult MergeTo(
-            uint orgId,
-            Codice.CM.Common.MergeSource mergeSource,
-            System.String comment,
-            System.Guid triggersGuid,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("MergeTo");
         }
 
         public Codice.CM.Common.MergeToResult InternalMergeToWithEncryption(
@@ -348,32 +313,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("AddLockRule");
-        }
-
-        public void LockExtendedItems(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Codice.CM.Common.ExtendedLockRepSource lockSource,
-            Codice.CM.Common.LockOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("LockExtendedItems");
-        }
-
-        public void EditLockedItems(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 brId,
-            Codice.CM.Common.LockRepItem[] lockItems,
-            Guid wkGuid,
-            Codice.CM.Common.EditLockType editLockType,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("EditLockedItems");
         }
 
         public Codice.CM.Common.RevisionMerge[] GetRevisionMerges(

@@ -47,14 +47,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("SetRepositoryHashingAlgorithm");
         }
 
-        public RepositoryServerInfo GetRepositoryServerInfo(
-            uint orgId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetRepositoryServerInfo");
-        }
-
         public RepositoryInfo UndeleteRepository(
             uint orgId,
             Guid guid,
@@ -64,23 +56,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("UndeleteRepository");
-        }
-
-        public System.Collections.IList CheckRepositoryServerDB(
-            uint orgId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CheckRepositoryServerDB");
-        }
-
-        public System.Collections.IList CheckRepositoryDB(
-            uint orgId,
-            RepId repId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CheckRepositoryDB");
         }
 
         readonly Store mStore;
