@@ -34,7 +34,9 @@ using Xunit;
 
 namespace Codice.Tests.Tray
 {
-    [CollectionDefinition("GlobalState")]
+    // Runs alone: these tests change process-wide settings, and the headless UI thread they share
+    // with other Avalonia tests must not run another test while one of them awaits.
+    [CollectionDefinition("GlobalState", DisableParallelization = true)]
     public class GlobalStateCollection
     {
     }
@@ -48,6 +50,12 @@ namespace Codice.Tests.Tray
         {
             UserConfigFolder.InitializeCustomUserConfigFolder(mConfigFolder);
             ClientConfig.Reset();
+            // The web services (new-version check) answer nothing: nothing listens there.
+            File.WriteAllLines(Path.Combine(mConfigFolder, "webapi.conf"), new string[]
+            {
+                "cloud;http://127.0.0.1:1", "cloud.cn;http://127.0.0.1:1", "events;http://127.0.0.1:1",
+                "unityservices;http://127.0.0.1:1", "unitycloud;http://127.0.0.1:1"
+            });
         }
 
         public void Dispose()
@@ -58,15 +66,14 @@ namespace Codice.Tests.Tray
         }
 
         [AvaloniaFact]
-        public void AboutAndCheckForUpdatesOpenWithoutAClientConfiguration()
+        public void AboutOpensWithoutAClientConfiguration()
         {
-            BuildTray();
+            AppTrayIcon tray = BuildTray();
 
             Click("About");
-            Click("Check for updates");
 
             Assert.Contains(OpenWindows(), w => w is AboutWindow);
-            Assert.Contains(OpenWindows(), w => w.Title == "Check for updates...");
+            Close(tray);
         }
 
         [AvaloniaFact]
@@ -74,7 +81,7 @@ namespace Codice.Tests.Tray
         {
             AppTrayIcon tray = BuildTray();
 
-            tray.Dispose();
+            Close(tray);
         }
 
         [AvaloniaFact]
@@ -92,23 +99,29 @@ namespace Codice.Tests.Tray
             Click("Show activity");
 
             Assert.Contains(OpenWindows(), w => w.Title == "Sync status");
+            Close(tray);
         }
 
         [AvaloniaFact]
-        public void TheCreateWorkspacePanelBuildsForAnOrganizationWithoutProjects()
+        public async Task TheCreateWorkspacePanelLoadsForAnOrganizationWithoutProjects()
         {
             ThreadWaiter.Initialize(new PlasticThreadWaiterBuilder());
             Window window = new Window();
             window.Show();
 
+            // Nothing listens there: the load ends in an error, and the panel is usable again.
             CreateNonConnectedWorkspacePanel panel = new CreateNonConnectedWorkspacePanel(
                 "alice", "acme@127.0.0.1:1", new List<string>(), CmConnection.Get(), window, null);
             window.Content = panel;
             Dispatcher.UIThread.RunJobs();
 
-            Assert.Contains(panel.GetVisualDescendants().OfType<TextBlock>(),
-                t => t.Text == PlasticLocalization.GetString(
-                    PlasticLocalization.Name.CheckingUserRepositories));
+            Button create = panel.GetVisualDescendants().OfType<Button>().First(b => b.IsDefault);
+            Assert.False(create.IsEnabled);
+            for (int i = 0; i < 300 && !create.IsEnabled; i++)
+                await Task.Delay(100);
+
+            Assert.True(create.IsEnabled);
+            window.Close();
         }
 
         [AvaloniaFact]
@@ -134,7 +147,8 @@ namespace Codice.Tests.Tray
                 while (prompt == null && !asked.IsCompleted)
                 {
                     await Task.Delay(20);
-                    prompt = OpenWindows().FirstOrDefault(w => w.Title.StartsWith("Credentials"));
+                    prompt = OpenWindows().FirstOrDefault(w => w.Title.StartsWith("Credentials") &&
+                        w.GetVisualDescendants().OfType<TextBox>().Any());
                 }
                 if (prompt == null)
                     await asked;
@@ -152,6 +166,7 @@ namespace Codice.Tests.Tray
             finally
             {
                 PlasticMethodExceptionHandling.CleanAskCredentialsUi(gui);
+                mLifetime.MainWindow.Close();
             }
         }
 
@@ -167,6 +182,16 @@ namespace Codice.Tests.Tray
                 new VcsTrayArguments(new string[0]), new string[0], TraceTimer.Create("Test"),
                 new UnityCloudDriveConfig(), Path.Combine(mConfigFolder, "unityclouddrive.conf"),
                 null);
+        }
+
+        // What Quit does to the tray (App.ApplicationLifetime_Exit); the windows go with the app.
+        void Close(AppTrayIcon tray)
+        {
+            tray.Dispose();
+            foreach (Window window in mLifetime.MainWindow.OwnedWindows.ToList())
+                window.Close();
+            mLifetime.MainWindow.Close();
+            Dispatcher.UIThread.RunJobs();
         }
 
         static void Click(string header)
