@@ -16,54 +16,6 @@ namespace Stubs.RepositoryServer
             mStore = store;
         }
 
-        public Codice.CM.Common.RevisionInfo GetRevisionInfo(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long revisionId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetRevisionInfo");
-        }
-
-        public List<Codice.CM.Common.RevisionInfo> GetRevisionsInfo(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            List<long> revisionIds,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetRevisionsInfo");
-        }
-
-        public Codice.CM.Common.Serialization.DataPacket GetObjectData(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 revId,
-            Codice.CM.Common.EnumDataType dataType,
-            UInt64 segment,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetObjectData");
-        }
-
-        public Codice.CM.Common.Serialization.DataPacket GetObjectsData(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64[] revIds,
-            Codice.CM.Common.EnumDataType[] types,
-            UInt64[] segments,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetObjectsData");
-        }
-
         public void SetObjectData(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -77,19 +29,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("SetObjectData");
         }
 
-        public void SetObjectsData(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64[] revId,
-            Codice.CM.Common.BaseObjectDataInfo[] data,
-            UInt64[] segment,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("SetObjectsData");
-        }
-
         public void SetObjectsDataPacket(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -99,86 +38,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("SetObjectsDataPacket");
-        }
-
-        public void RemoveFilesData(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64[] revIds,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("RemoveFilesData");
-        }
-
-        public Codice.CM.Common.ChildItem[] GetRevisionChildren(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long directoryRevisionId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetRevisionChildren");
-        }
-
-        public Codice.CM.Common.Tree.CheckinException[] TryCheckInLegacyHashSupport(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 brId,
-            Codice.CM.Common.Tree.ChangedNode changedTree,
-            Codice.CM.Common.TryCheckinSource tryCiSource,
-            Codice.CM.Common.TryCheckinOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("TryCheckInLegacyHashSupport");
-        }
-
-        public Codice.CM.Common.Tree.CheckinException[] TryCheckIn(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 brId,
-            Codice.CM.Common.Tree.ChangedNode changedTree,
-            Codice.CM.Common.TryCheckinSource tryCiSource,
-            Codice.CM.Common.TryCheckinOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("TryCheckIn");
-        }
-
-        public Codice.CM.Common.CheckInResult CheckInLegacyHashSupport(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 brId,
-            Codice.CM.Common.Tree.ChangedNode changedTree,
-            Codice.CM.Common.CheckinSource ciSource,
-            Codice.CM.Common.CheckinOptions options,
-            Codice.CM.Common.SEID author,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CheckInLegacyHashSupport");
-        }
-
-        public Codice.CM.Common.CheckInResult CheckIn(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 brId,
-            Codice.CM.Common.Tree.ChangedNode changedTree,
-            Codice.CM.Common.CheckinSource ciSource,
-            Codice.CM.Common.CheckinOptions options,
-            Codice.CM.Common.SEID author,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CheckIn");
         }
 
         public Codice.CM.Common.CheckInResult CheckIn(
@@ -196,39 +55,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("CheckIn");
         }
 
-        public Codice.CM.Common.HistoryBase[] GetRevisionHistory(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long itemId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetRevisionHistory");
-        }
-
-        public Codice.CM.Common.ItemInfo GetItemInfo(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long itemId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetItemInfo");
-        }
-
-        public String[] GetLastItemNames(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64[] itemIds,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetLastItemNames");
-        }
-
         public void ChangeRevisionType(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -239,30 +65,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("ChangeRevisionType");
-        }
-
-        public Codice.CM.Common.BranchExplorerData GetBranchExplorer(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long utcStartTicks,
-            long utcEndTicks,
-            Codice.CM.Common.BranchExplorerOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetBranchExplorer");
-        }
-
-        public Object ExecuteSimpleQuery(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Codice.CM.Common.Query query,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("ExecuteSimpleQuery");
         }
 
         public Codice.CM.Common.QueryResultWithOffset ExecuteSimpleQueryWithOffsetResult(
@@ -299,39 +101,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("ExecuteQuery");
         }
 
-        public Codice.CM.Common.RevisionInfo ResolveRevSpec(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Codice.CM.Common.RevSpec spec,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("ResolveRevSpec");
-        }
-
-        public void UpdateObject(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Codice.CM.Common.RepObjectInfo repObjInfo,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("UpdateObject");
-        }
-
-        public Codice.CM.Common.ChangesetInfo GetChangesetInfo(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long csNumber,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetChangesetInfo");
-        }
-
         public List<Codice.CM.Common.ChangesetInfo> GetChangesetsInfo(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -343,27 +112,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetChangesetsInfo");
         }
 
-        public Codice.CM.Common.ChangesetInfo GetChangesetInfo(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            System.Guid csGuid,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetChangesetInfo");
-        }
-
-        public Codice.CM.Common.MergeResult CalculateMerge(
-            uint orgId,
-            Codice.CM.Common.MergeSource mergeSource,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CalculateMerge");
-        }
-
         public Codice.CM.Common.Merge.CalculateMergeResult InternalCalculateMergeToForXlink(
             uint orgId,
             Codice.CM.Common.MergeSource mergeSource,
@@ -372,18 +120,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("InternalCalculateMergeToForXlink");
-        }
-
-        public Codice.CM.Common.MergeToResult MergeTo(
-            uint orgId,
-            Codice.CM.Common.MergeSource mergeSource,
-            System.String comment,
-            System.Guid triggersGuid,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("MergeTo");
         }
 
         public Codice.CM.Common.MergeToResult InternalMergeToWithEncryption(
@@ -397,16 +133,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("InternalMergeToWithEncryption");
-        }
-
-        public Codice.CM.Common.AnnotateNode GetAnnotate(
-            uint orgId,
-            Codice.CM.Common.RevisionInfo revInfo,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetAnnotate");
         }
 
         public Codice.CM.Common.AnnotateNode GetAnnotateGraphForBranchDifferences(
@@ -460,39 +186,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("UnarchiveData");
         }
 
-        public Codice.CM.Common.ChangesetInfo GetFirstChangesetOnBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long brId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetFirstChangesetOnBranch");
-        }
-
-        public Codice.CM.Common.ChangesetInfo GetParentChangesetForBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long brId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetParentChangesetForBranch");
-        }
-
-        public Codice.CM.Common.ChangesetInfo GetLastChangesetOnBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 brId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetLastChangesetOnBranch");
-        }
-
         public Codice.CM.Common.ChangesetInfo GetNewestChangesetForRepository(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -501,104 +194,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetNewestChangesetForRepository");
-        }
-
-        public Codice.CM.Common.Tree.TreeNode GetChangesetTree(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 csetNumber,
-            System.String cmpath,
-            Codice.CM.Common.TreeOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetChangesetTree");
-        }
-
-        public Codice.CM.Common.Tree.TreeNode GetChangesetCloakedTree(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 csetNumber,
-            System.String cmpath,
-            Codice.CM.Common.TreeOptions treeOptions,
-            System.Collections.Generic.List<System.String> cloakedRules,
-            System.String mountPath,
-            Codice.CM.Common.CloakedOptions cloakedOptions,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetChangesetCloakedTree");
-        }
-
-        public Codice.CM.Common.Tree.SelectorContent GetLastChangesetTreeOnBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 brId,
-            System.String cmpath,
-            Codice.CM.Common.TreeOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetLastChangesetTreeOnBranch");
-        }
-
-        public Codice.CM.Common.Tree.SelectorContent GetLastChangesetCloakedTreeOnBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 brId,
-            System.String cmpath,
-            Codice.CM.Common.TreeOptions treeOptions,
-            System.Collections.Generic.List<System.String> cloakedRules,
-            System.String mountPath,
-            Codice.CM.Common.CloakedOptions cloakedOptions,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetLastChangesetCloakedTreeOnBranch");
-        }
-
-        public Codice.CM.Common.Tree.TreeNode GetChangesetTreeForRevision(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 revId,
-            Codice.CM.Common.TreeOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetChangesetTreeForRevision");
-        }
-
-        public Codice.CM.Common.Tree.TreeNode GetChangesetTreeForRevisionByRevSpec(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            RevSpec revSpec,
-            Codice.CM.Common.TreeOptions options,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetChangesetTreeForRevisionByRevSpec");
-        }
-
-        public Codice.CM.Common.Tree.TreeNode GetChangesetCloakedTreeForRevisionByRevSpec(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Codice.CM.Common.RevSpec revSpec,
-            System.String cmPath,
-            Codice.CM.Common.TreeOptions treeOptions,
-            System.Collections.Generic.List<System.String> cloakedRules,
-            System.String mountPath,
-            Codice.CM.Common.CloakedOptions cloakedOptions,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetChangesetCloakedTreeForRevisionByRevSpec");
         }
 
         public Codice.CM.Common.Tree.TreeNode GetPartialChangesetTree(
@@ -610,30 +205,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetPartialChangesetTree");
-        }
-
-        public List<long> GetNewRepositoryIds(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            int size,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetNewRepositoryIds");
-        }
-
-        public Codice.CM.Common.DiffResult Diff(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 srcCsetId,
-            Int64 dstCsetId,
-            Codice.CM.Common.Merge.DiffModifiers flags,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("Diff");
         }
 
         public Codice.CM.Common.DiffResult DiffWithChanges(
@@ -650,43 +221,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("DiffWithChanges");
-        }
-
-        public Codice.CM.Common.DiffResult SubtreeDiff(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 srcCsetId,
-            Int64 dstCsetId,
-            System.String cmPath,
-            Codice.CM.Common.Merge.DiffModifiers flags,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("SubtreeDiff");
-        }
-
-        public void MoveChangeset(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long changesetId,
-            long branchId,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("MoveChangeset");
-        }
-
-        public bool DeleteChangeset(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long changesetId,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("DeleteChangeset");
         }
 
         public void ResetRepositoryDateIfEmpty(
@@ -769,27 +303,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetChangesetTreeForVirtualRevision");
         }
 
-        public Guid[] GetObjectGuids(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long[] objIds,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetObjectGuids");
-        }
-
-        public Codice.CM.Common.LockRule GetLockRule(
-            uint orgId,
-            string repname,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetLockRule");
-        }
-
         public void AddLockRule(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -800,32 +313,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("AddLockRule");
-        }
-
-        public void LockExtendedItems(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Codice.CM.Common.ExtendedLockRepSource lockSource,
-            Codice.CM.Common.LockOptions options,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("LockExtendedItems");
-        }
-
-        public void EditLockedItems(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 brId,
-            Codice.CM.Common.LockRepItem[] lockItems,
-            Guid wkGuid,
-            Codice.CM.Common.EditLockType editLockType,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("EditLockedItems");
         }
 
         public Codice.CM.Common.RevisionMerge[] GetRevisionMerges(

@@ -37,15 +37,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("AddRepository");
         }
 
-        public Codice.Utils.HashAlgorithmType GetRepositoryHashingAlgorithm(
-            uint orgId,
-            RepId repId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetRepositoryHashingAlgorithm");
-        }
-
         public void SetRepositoryHashingAlgorithm(
             uint orgId,
             RepId repId,
@@ -54,32 +45,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("SetRepositoryHashingAlgorithm");
-        }
-
-        public void RepCommitTransaction(
-            uint orgId,
-            System.Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("RepCommitTransaction");
-        }
-
-        public void RepRollbackTransaction(
-            uint orgId,
-            System.Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("RepRollbackTransaction");
-        }
-
-        public RepositoryServerInfo GetRepositoryServerInfo(
-            uint orgId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetRepositoryServerInfo");
         }
 
         public RepositoryInfo UndeleteRepository(
@@ -91,23 +56,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("UndeleteRepository");
-        }
-
-        public System.Collections.IList CheckRepositoryServerDB(
-            uint orgId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CheckRepositoryServerDB");
-        }
-
-        public System.Collections.IList CheckRepositoryDB(
-            uint orgId,
-            RepId repId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("CheckRepositoryDB");
         }
 
         readonly Store mStore;
