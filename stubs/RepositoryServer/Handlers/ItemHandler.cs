@@ -29,19 +29,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetObjectData");
         }
 
-        public void SetObjectData(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 revId,
-            Codice.CM.Common.BaseObjectDataInfo data,
-            UInt64 segment,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("SetObjectData");
-        }
-
         public void SetObjectsDataPacket(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -194,31 +181,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetAnnotateGraphForChangesetDifferences");
-        }
-
-        public void ArchiveData(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Codice.CM.Common.ArchiveSegment[] segments,
-            System.Guid volume,
-            System.String comment,
-            System.String baseFileName,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("ArchiveData");
-        }
-
-        public void UnarchiveData(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64[] revIds,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("UnarchiveData");
         }
 
         public Codice.CM.Common.ChangesetInfo GetNewestChangesetForRepository(
@@ -419,61 +381,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("DownloadBindingsFiles");
-        }
-
-        public Guid RegisterPurgeRequest(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            List<Codice.CM.Common.Purge.PurgeFileTypeRequest> fileTypes,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("RegisterPurgeRequest");
-        }
-
-        public bool TryUnregisterPurgeRequest(
-            uint orgId,
-            Guid purgeId,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("TryUnregisterPurgeRequest");
-        }
-
-        public Codice.CM.Common.Purge.PurgeReport GetPurgeReport(
-            uint orgId,
-            Guid purgeId,
-            Codice.CM.Common.Purge.PurgeReportOptions options,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetPurgeReport");
-        }
-
-        public Codice.CM.Common.Purge.PurgeHistoryResult GetPurgeHistory(
-            uint orgId,
-            int start,
-            int limit,
-            Codice.CM.Common.OrderType sort,
-            Codice.CM.Common.Purge.PurgeHistoryOptions options,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetPurgeHistory");
-        }
-
-        public bool TryExecutePurge(
-            uint orgId,
-            Guid purgeId,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("TryExecutePurge");
         }
 
         readonly Store mStore;

@@ -1,6 +1,6 @@
 // STAND-IN: the security and administration data of the stand-in repository server
 // (stubs/RepositoryServer): access tokens (shared with AuthPerCall, which lets a token in), the
-// token allowlist, the ACL of each object that has one, the read-only switch.
+// token allowlist, the ACL of each object that has one, the read-only switch, the purges.
 using System.Collections.Generic;
 
 using Codice.CM.Common;
@@ -34,6 +34,9 @@ namespace Stubs.RepositoryServer
         }
 
         public bool IsReadonly;
+
+        // In the order they were registered.
+        public readonly List<PurgeRequest> Purges = new List<PurgeRequest>();
 
         // The refusal of a change while the server is in read-only mode.
         public void CheckWritable()
