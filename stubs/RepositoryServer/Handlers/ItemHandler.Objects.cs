@@ -75,6 +75,11 @@ namespace Stubs.RepositoryServer
         // its branch's head goes back to its parent.
         internal static void DeleteChangeset(RepositoryData rep, long number)
         {
+            if (number < 0)
+            {
+                rep.DeleteShelve(number);
+                return;
+            }
             ChangesetInfo cset = rep.FindChangeset(number);
             if (cset == null)
                 throw new CmException("CANT_LOCATE_CHANGESET_TO_DELETE_IN_DATABASE", number);

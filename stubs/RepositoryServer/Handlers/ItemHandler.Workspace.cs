@@ -174,6 +174,9 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long brId, ChangedNode changedTree, CheckinSource ciSource,
             CheckinOptions options, SEID author, Guid trId, SEID user, string clientMachine)
         {
+            if (brId == -1)
+                return Shelve(repId, changedTree, ciSource, user);
+
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -229,6 +232,9 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long brId, ChangedNode changedTree, TryCheckinSource tryCiSource,
             TryCheckinOptions options, Guid trId, SEID user, string clientMachine)
         {
+            if (brId == -1)
+                return TryShelve(repId, changedTree, tryCiSource, user);
+
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);

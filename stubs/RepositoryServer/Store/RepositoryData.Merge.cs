@@ -1,7 +1,8 @@
 // STAND-IN: the merge data of one repository of the stand-in repository server
 // (stubs/RepositoryServer): the merge links that checkins recorded (per changeset, what was
 // merged into it) and the changesets each changeset comes from, which merges take their common
-// ancestor from; and the locks on its items.
+// ancestor from; the locks on its items; and its shelves (changesets numbered -1, -2, ... whose
+// parent is the changeset the shelved changes were made on).
 using System.Collections.Generic;
 
 using Codice.CM.Common;
@@ -17,6 +18,29 @@ namespace Stubs.RepositoryServer
             new Dictionary<long, List<PendingMergeLink>>();
 
         public readonly List<LockInfo> Locks = new List<LockInfo>();
+        public readonly List<ChangesetInfo> Shelves = new List<ChangesetInfo>();
+
+        public long NewShelveNumber()
+        {
+            return mNextShelveNumber--;
+        }
+
+        public void DeleteShelve(long number)
+        {
+            ChangesetInfo shelve = FindChangeset(number);
+            if (shelve == null)
+                throw new CmException("SHELVE_DOESNTEXIST", -number);
+
+            Shelves.Remove(shelve);
+            foreach (RevisionInfo rev in new List<RevisionInfo>(Revisions.Values))
+            {
+                if (rev.Changeset == number)
+                {
+                    Revisions.Remove(rev.Id);
+                    RevisionData.Remove(rev.Id);
+                }
+            }
+        }
 
         // Records the merges into a new changeset of the branch; a merge from the branch that
         // retains a lock ends the lock when the branch is the lock's destination.
@@ -80,5 +104,7 @@ namespace Stubs.RepositoryServer
             }
             return result;
         }
+
+        long mNextShelveNumber = -1;
     }
 }

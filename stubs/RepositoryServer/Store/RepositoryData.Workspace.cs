@@ -22,7 +22,7 @@ namespace Stubs.RepositoryServer
 
         public ChangesetInfo FindChangeset(long number)
         {
-            return Changesets.Find(c => c.ChangesetId == number);
+            return (number < 0 ? Shelves : Changesets).Find(c => c.ChangesetId == number);
         }
 
         public BranchInfo FindBranch(long id)
