@@ -27,7 +27,9 @@ namespace Stubs.RepositoryServer
 
             Store store = new Store(usersAndPasswords);
             store.ServerName = "localhost:" + port;
-            AuthPerCall.SetUsers(store.Users);
+            store.ServerInfo.ServerName = store.ServerName;
+            AuthPerCall.AddUsers(store.Users);
+            AuthPerCall.AddAccessTokens(store.AccessTokens);
 
             StubList stubs = new StubList();
             IGetOrganizationId orgId = new OrganizationId();
