@@ -136,8 +136,8 @@ namespace Codice.Client.BaseCommands.Import
 
                 // Both trees must be updated together, so that later changes in the same changeset
                 // can find the item.
-                mTreeOps.Add(addInfo.Name, addInfo);
-                mServerTree.Add(addInfo.Name, addInfo);
+                mTreeOps.Add(parentPath, addInfo);
+                mServerTree.Add(parentPath, addInfo);
             }
         }
 

@@ -28,11 +28,7 @@ namespace Codice.Client.BaseCommands.Import
                 if (node.ItemFSProtection == UNDEFINED_FSP)
                     return;
 
-                // The decimal digits are read back as octal. For example, a stored 755 becomes
-                // 493. A digit 8 or 9 throws.
-                int octalProtection = Convert.ToInt32(node.ItemFSProtection.ToString(), OCTAL_BASE);
-
-                node.CheckinData.ItemFSProtection = octalProtection;
+                node.CheckinData.ItemFSProtection = node.ItemFSProtection;
                 return;
             }
 
@@ -44,6 +40,5 @@ namespace Codice.Client.BaseCommands.Import
         }
 
         const int UNDEFINED_FSP = -1;
-        const int OCTAL_BASE = 8;
     }
 }

@@ -319,7 +319,7 @@ namespace Codice.Client.BaseCommands.Sync
         {
             return
                 (headTypeModifiers & P4FileTypeModifier.Exec) == P4FileTypeModifier.Exec ?
-                    555 : 444;
+                    365 : 292; // 0555 : 0444
         }
 
         static bool IsSymlink(P4BaseFileType type)
