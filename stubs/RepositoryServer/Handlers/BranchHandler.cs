@@ -47,16 +47,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("PromoteBranch");
         }
 
-        public Codice.CM.Common.BranchInfo[] GetBranchList(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetBranchList");
-        }
-
         public void UpdateBranchHead(
             uint orgId,
             Codice.CM.Common.RepId repId,

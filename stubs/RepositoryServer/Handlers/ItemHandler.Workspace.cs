@@ -182,12 +182,15 @@ namespace Stubs.RepositoryServer
                     throw new CmException("BRANCH_NOT_FOUND", brId.ToString());
 
                 long head = branch.Changeset;
+                // A branch without changesets of its own takes the parent its first checkin names.
+                if (ciSource.parentCset >= 0 && !rep.Changesets.Exists(c => c.BranchId == branch.Id))
+                    head = ciSource.parentCset;
                 if (ciSource.parentCset >= 0 && ciSource.parentCset != head &&
                     (options & CheckinOptions.SkipCheckMergeNeeded) == 0)
                     throw new CmMergeNeededException("cs:" + head, "cs:" + ciSource.parentCset);
 
-                SEID owner = new SEID(user.Data, false);
-                long number = rep.NewChangesetNumber();
+                SEID owner = new SEID((author ?? user).Data, false);
+                long number = rep.TakeChangesetNumber(ciSource.newCsetId);
                 TreeCheckin checkin = new TreeCheckin(
                     rep, head, ciSource.parentCset, number, branch.Id, owner);
 
@@ -195,7 +198,8 @@ namespace Stubs.RepositoryServer
                 TreeNode tree = checkin.Apply(rep.GetTree(head), changedTree, out result);
 
                 ChangesetInfo cset = new ChangesetInfo();
-                rep.Init(cset, rep.NewObjectId(), Guid.NewGuid(), DateTime.UtcNow);
+                rep.Init(cset, rep.NewObjectId(), Guid.NewGuid(), ciSource.utcTimeTicks > 0
+                    ? new DateTime((long)ciSource.utcTimeTicks, DateTimeKind.Utc) : DateTime.UtcNow);
                 cset.Owner = owner;
                 cset.ChangesetId = number;
                 cset.BranchId = branch.Id;

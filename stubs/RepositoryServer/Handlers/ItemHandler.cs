@@ -303,17 +303,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetUnlinkedFromBaseChangesets");
         }
 
-        public IList<Codice.CM.Common.MergeLink> GetMergeLinks(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            ulong fromUtcTicks,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetMergeLinks");
-        }
-
         public Codice.CM.Common.Tree.TreeNode GetChangesetTreeForVirtualRevision(
             uint orgId,
             Codice.CM.Common.MergeSource mergeSource,
