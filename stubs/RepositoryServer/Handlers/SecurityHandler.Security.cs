@@ -14,6 +14,15 @@ namespace Stubs.RepositoryServer
 {
     partial class SecurityHandler
     {
+        // The stand-in keeps no secured paths, so no tree's security ever changed: 0 ticks, never.
+        public long GetLastTreesSecurityModifiedTime(
+            uint orgId, RepId repId, SEID user, string clientMachine)
+        {
+            lock (mStore)
+                mStore.GetRepository(repId);
+            return 0;
+        }
+
         public SEID GetSEID(uint orgId, string userName, string password, SEID user,
             string clientMachine, short clientBuildNumber)
         {

@@ -163,15 +163,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetAllSecuredPaths");
         }
 
-        public long GetLastTreesSecurityModifiedTime(
-            uint orgId,
-            RepId repId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetLastTreesSecurityModifiedTime");
-        }
-
         readonly Store mStore;
     }
 }
