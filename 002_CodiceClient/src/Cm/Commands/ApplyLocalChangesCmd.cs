@@ -17,7 +17,7 @@ namespace Codice.Client.Cm.Commands
         /// Used when no type of change is requested.
         /// </summary>
         const ChangeTypes DEFAULT_TYPES_TO_APPLY = ChangeTypes.Changed |
-            ChangeTypes.Deleted | ChangeTypes.Moved;
+            ChangeTypes.LocallyDeleted | ChangeTypes.LocallyMoved;
 
         protected override string DoGetDescription()
         {
@@ -47,7 +47,7 @@ namespace Codice.Client.Cm.Commands
             result.TypesToApply = ChangeTypes.None;
 
             if (cla["-a"] != null || cla["--all"] != null)
-                result.TypesToApply |= ChangeTypes.Changed | ChangeTypes.Deleted | ChangeTypes.Moved;
+                result.TypesToApply |= ChangeTypes.Changed | ChangeTypes.LocallyDeleted | ChangeTypes.LocallyMoved;
 
             return result;
         }

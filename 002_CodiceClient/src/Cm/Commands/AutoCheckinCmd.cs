@@ -191,7 +191,7 @@ namespace Codice.Client.Cm.Commands
                     applyOpt.MatchingOptions.AllowedChangesPerUnit = 0.2;
                     applyOpt.MatchingOptions.bTxtMatchingOnlySameExtension = false;
                     applyOpt.MatchingOptions.bBinMatchingOnlySameExtension = false;
-                    applyOpt.TypesToApply = ChangeTypes.Changed | ChangeTypes.Moved | ChangeTypes.Private;
+                    applyOpt.TypesToApply = ChangeTypes.Changed | ChangeTypes.LocallyMoved | ChangeTypes.Private;
                     applyOpt.Operation = DependenciesOperation.Checkin;
 
                     List<string> paths;

@@ -547,7 +547,7 @@ namespace VcsTray.CloudDrive.Monitoring
             applyLocalChangesOptions.Operation = DependenciesOperation.Checkin;
             // New files (private) are added, so the check-in below uploads them.
             applyLocalChangesOptions.TypesToApply =
-                ChangeTypes.Private | ChangeTypes.Changed | ChangeTypes.Moved | ChangeTypes.Deleted;
+                ChangeTypes.Private | ChangeTypes.Changed | ChangeTypes.LocallyMoved | ChangeTypes.LocallyDeleted;
             applyLocalChangesOptions.MatchingOptions = new MovedMatchingOptions();
             // A moved file may still be matched with up to 0.2 of its content changed. For
             // example, a 100-line text file with 20 edited lines still counts as moved.

@@ -1,0 +1,38 @@
+using System.IO;
+using Xunit;
+
+using Codice.Tests.Server;
+using Codice.Tests.Workspace;
+
+namespace Codice.Tests.Fixes
+{
+    /// <summary>
+    /// cm applylocal applies a file deleted and a file moved outside cm, so a plain checkin takes them.
+    /// </summary>
+    [Collection("RepositoryServer")]
+    public class ApplyLocalTests
+    {
+        public ApplyLocalTests(RepositoryServerFixture fixture)
+        {
+            mFixture = fixture;
+        }
+
+        [Fact]
+        public void LocalDeleteAndMoveAreApplied()
+        {
+            string wk = WorkspaceRun.NewCheckedInWorkspace(mFixture, "fx_al", "wk_fx_al");
+            File.Delete(Path.Combine(wk, "a.txt"));
+            File.Move(Path.Combine(wk, "src", "readme.md"), Path.Combine(wk, "README.md"));
+
+            string applied = WorkspaceRun.Ok(mFixture, wk, "applylocal");
+            Assert.Contains("Deleted " + Path.Combine(wk, "a.txt"), applied);
+            Assert.Contains("Moved from " + Path.Combine(wk, "src", "readme.md"), applied);
+
+            string ci = WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "applied");
+            Assert.Contains("Checked in deleted " + Path.Combine(wk, "a.txt"), ci);
+            Assert.Contains("Checked in moved", ci);
+        }
+
+        readonly RepositoryServerFixture mFixture;
+    }
+}
