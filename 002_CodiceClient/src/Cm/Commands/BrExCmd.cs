@@ -78,7 +78,8 @@ namespace Codice.Client.Cm.Commands
 
             // The workspace is only needed for the tree and layout paths, so the plain data set
             // works without one.
-            string workspaceParentPath = GetWorkspacePath(cla);
+            string workspaceParentPath = cla["--wk"] != null ?
+                Client.Common.Platform.GetPath(cla["--wk"]) : GetWorkspacePath(cla);
             WorkspaceInfo wkInfo = GetWorkspaceFromPath(workspaceParentPath, true);
             string outputFile = cla["--outputfile"];
 
