@@ -7,7 +7,8 @@ using Codice.Tests.Workspace;
 namespace Codice.Tests.Fixes
 {
     /// <summary>
-    /// cm applylocal applies a file deleted and a file moved outside cm, so a plain checkin takes them.
+    /// cm applylocal applies a file deleted and a file moved outside cm, so a plain checkin takes
+    /// them; the moved file leaves a directory that is deleted in the same checkin.
     /// </summary>
     [Collection("RepositoryServer")]
     public class ApplyLocalTests
@@ -23,13 +24,15 @@ namespace Codice.Tests.Fixes
             string wk = WorkspaceRun.NewCheckedInWorkspace(mFixture, "fx_al", "wk_fx_al");
             File.Delete(Path.Combine(wk, "a.txt"));
             File.Move(Path.Combine(wk, "src", "readme.md"), Path.Combine(wk, "README.md"));
+            Directory.Delete(Path.Combine(wk, "src"), true);
 
-            string applied = WorkspaceRun.Ok(mFixture, wk, "applylocal");
+            string applied = WorkspaceRun.Ok(mFixture, wk, "applylocal", "--dependencies");
             Assert.Contains("Deleted " + Path.Combine(wk, "a.txt"), applied);
             Assert.Contains("Moved from " + Path.Combine(wk, "src", "readme.md"), applied);
 
             string ci = WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "applied");
             Assert.Contains("Checked in deleted " + Path.Combine(wk, "a.txt"), ci);
+            Assert.Contains("Checked in deleted " + Path.Combine(wk, "src"), ci);
             Assert.Contains("Checked in moved", ci);
         }
 

@@ -33,8 +33,8 @@ namespace Stubs.RepositoryServer
         {
             TreeNode root = TreePaths.Copy(head, false);
             mRoot = root;
-            Detach(changed, TreeNodeStatus.Deleted);
             Detach(changed, TreeNodeStatus.MovedSrc);
+            Detach(changed, TreeNodeStatus.Deleted);
 
             bool bChanged;
             result = Place(null, changed, out bChanged);
