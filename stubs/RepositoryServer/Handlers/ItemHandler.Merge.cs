@@ -32,7 +32,7 @@ namespace Stubs.RepositoryServer
                 RepositoryData rep = mStore.GetRepository(mergeSource.repInfo.Id);
                 BranchInfo branch = rep.FindBranch(mergeSource.dstBrId);
                 if (branch == null)
-                    throw new CmException("BRANCH_NOT_FOUND", mergeSource.dstBrId.ToString());
+                    throw new CmException("BR_NOT_FOUND", mergeSource.dstBrId.ToString());
 
                 mergeSource.dstCsetId = branch.Changeset;
                 MergeToResult result = new MergeToResult();
@@ -42,7 +42,7 @@ namespace Stubs.RepositoryServer
                     result.MergeResult.ResultConflicts.IsEmpty())
                     return result;
                 if (result.MergeResult.ResultConflicts.FileConflicts.Count > 0)
-                    throw new CmException("MERGE_TO_PENDING_FILE_CONFLICTS");
+                    throw new CmException("MERGE_TO_FOUND_CONFLICTS", mergeSource.srcCsetId, branch.Name);
 
                 SEID owner = new SEID(user.Data, false);
                 long number = rep.NewChangesetNumber();
@@ -87,7 +87,7 @@ namespace Stubs.RepositoryServer
             {
                 ChangesetInfo src = rep.FindChangeset(source.srcCsetId);
                 if (src == null)
-                    throw new CmException("CHANGESET_NOT_FOUND", source.srcCsetId.ToString());
+                    throw new CmException("CHANGESET_DOESNTEXIST", source.srcCsetId.ToString());
                 ancestor = src.ParentId;
             }
             else if (ancestor < 0)

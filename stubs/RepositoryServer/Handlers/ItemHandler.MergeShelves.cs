@@ -39,7 +39,7 @@ namespace Stubs.RepositoryServer
                 RepositoryData rep = mStore.GetRepository(repId);
                 ChangesetInfo parent = rep.FindChangeset(ciSource.parentCset);
                 if (parent == null)
-                    throw new CmException("CHANGESET_NOT_FOUND", ciSource.parentCset.ToString());
+                    throw new CmException("CHANGESET_DOESNTEXIST", ciSource.parentCset.ToString());
 
                 SEID owner = new SEID(user.Data, false);
                 long number = rep.NewShelveNumber();

@@ -12,7 +12,7 @@ using Codice.CM.Common.Serialization;
 
 namespace Stubs.RepositoryServer
 {
-    static class FindQuery
+    static partial class FindQuery
     {
         internal static object Execute(RepositoryData rep, Query query)
         {
@@ -32,11 +32,13 @@ namespace Stubs.RepositoryServer
                     return Select(rep, query, rep.Attributes);
                 case EnumQueryObjectType.Attribute:
                     return Select(rep, query, rep.AttributeValues);
-                // The repository keeps no merge links or code review comments yet: none match.
+                // The repository keeps no merge links as realizations yet: none match.
                 case EnumQueryObjectType.Merge:
                     return new List<MergeLinkRealizationInfo>();
+                case EnumQueryObjectType.Review:
+                    return Select(rep, query, rep.Reviews);
                 case EnumQueryObjectType.ChangeReviewComment:
-                    return new List<CodeReviewCommentInfo>();
+                    return Select(rep, query, rep.ReviewComments);
             }
             throw new NotSupportedException("ExecuteSimpleQuery: find " + query.ObjectName);
         }
@@ -175,7 +177,7 @@ namespace Stubs.RepositoryServer
                     return type == EnumQueryAttributeType.AttributeTypeCommon
                         ? found.IdAttribute : (object)found.Value;
             }
-            throw new NotSupportedException("ExecuteSimpleQuery: field " + type);
+            return ReviewField(obj, type);
         }
 
         static ChangesetExtendedInfo ToExtended(RepositoryData rep, ChangesetInfo cset)

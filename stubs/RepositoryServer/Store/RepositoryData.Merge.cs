@@ -2,7 +2,8 @@
 // (stubs/RepositoryServer): the merge links that checkins recorded (per changeset, what was
 // merged into it) and the changesets each changeset comes from, which merges take their common
 // ancestor from; the locks on its items; and its shelves (changesets numbered -1, -2, ... whose
-// parent is the changeset the shelved changes were made on).
+// parent is the changeset the shelved changes were made on); its code reviews and merge requests
+// and their comments.
 using System.Collections.Generic;
 
 using Codice.CM.Common;
@@ -19,6 +20,8 @@ namespace Stubs.RepositoryServer
 
         public readonly List<LockInfo> Locks = new List<LockInfo>();
         public readonly List<ChangesetInfo> Shelves = new List<ChangesetInfo>();
+        public readonly List<ReviewInfo> Reviews = new List<ReviewInfo>();
+        public readonly List<CodeReviewCommentInfo> ReviewComments = new List<CodeReviewCommentInfo>();
 
         public long NewShelveNumber()
         {
