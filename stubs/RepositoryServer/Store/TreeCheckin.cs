@@ -11,7 +11,7 @@ using Codice.CM.Common.Tree;
 
 namespace Stubs.RepositoryServer
 {
-    public class TreeCheckin
+    public partial class TreeCheckin
     {
         public TreeCheckin(
             RepositoryData rep, long headCset, long clientCset, long csetNumber, long branchId, SEID owner)
@@ -65,6 +65,9 @@ namespace Stubs.RepositoryServer
 
         TreeNode Place(TreeNode parent, ChangedNode changed, out bool bParentChanges)
         {
+            if (changed.Xlink != null)
+                return PlaceXlink(parent, changed, out bParentChanges);
+
             TreeNode node = PlaceNode(parent, changed);
             bParentChanges = changed.Status != TreeNodeStatus.Normal;
 

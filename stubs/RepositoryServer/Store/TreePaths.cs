@@ -56,13 +56,17 @@ namespace Stubs.RepositoryServer
             return null;
         }
 
-        // A copy of the nodes (the revisions are shared), without files if onlyDirectories.
+        // A copy of the nodes (the revisions are shared, xlinks stay xlinks), without files if
+        // onlyDirectories.
         public static TreeNode Copy(TreeNode node, bool onlyDirectories)
         {
             if (node == null)
                 return null;
 
-            TreeNode result = new TreeNode(node.Name, node.RevInfo, node.ItemFSProtection);
+            XlinkTreeNode xlink = node as XlinkTreeNode;
+            TreeNode result = xlink != null ?
+                new XlinkTreeNode(xlink.Xlink, node.RevInfo, node.ItemFSProtection) :
+                new TreeNode(node.Name, node.RevInfo, node.ItemFSProtection);
             if (!node.HasChildren)
                 return result;
 

@@ -85,6 +85,12 @@ namespace Codice.CM.Common.Mount
             return mParent.Equals(other.mParent);
         }
 
+        // Equal ids hash alike, so a mount id built again finds its entry in a dictionary.
+        public override int GetHashCode()
+        {
+            return mParent == null ? mId.GetHashCode() : mId.GetHashCode() ^ (31 * mParent.GetHashCode());
+        }
+
         private static bool IsWorkspaceRootId(Guid id)
         {
             return WORKSPACE_ROOT.Id == id;
