@@ -60,6 +60,14 @@ namespace Codice.Tests.Merge
             Assert.Equal("c\n", File.ReadAllText(Path.Combine(wk, "c.txt")));
             Assert.Contains("already merged",
                 WorkspaceRun.Ok(mFixture, wk, "merge", "br:/main/task1", "--to=br:/main", "--merge"));
+
+            // The same line on both sides: the client resolves it (keeping the source) and sends
+            // the result with the merge-to.
+            ChangeOnEachSide(wk, "line1\nline2 again\nline3\n", "d.txt", "line1\nline2 main side\nline3\n");
+            Assert.Contains("Created changeset cs:7@/main", WorkspaceRun.Ok(mFixture, wk,
+                "merge", "br:/main/task1", "--to=br:/main", "--merge", "--keepsource"));
+            WorkspaceRun.Ok(mFixture, wk, "update");
+            Assert.Equal("line1\nline2 again\nline3\n", File.ReadAllText(Path.Combine(wk, "a.txt")));
         }
 
         // On /main/task1 (made the first time, when mainA is not given): a.txt changed and a new file; on /main: b.txt

@@ -41,14 +41,28 @@ namespace Stubs.RepositoryServer
                 if (result.MergeResult.ResultStatus != MergeResultStatus.AncestorCalculated ||
                     result.MergeResult.ResultConflicts.IsEmpty())
                     return result;
-                if (result.MergeResult.ResultConflicts.FileConflicts.Count > 0)
-                    throw new CmException("MERGE_TO_FOUND_CONFLICTS", mergeSource.srcCsetId, branch.Name);
+                // The client resolves file conflicts and sends their results (uploaded first).
+                Dictionary<long, RevisionInfo> solved = new Dictionary<long, RevisionInfo>();
+                if (mergeSource.PreviousSolvedConflicts != null)
+                {
+                    foreach (object conflict in mergeSource.PreviousSolvedConflicts)
+                    {
+                        IntermediateFileConflict fileConflict = conflict as IntermediateFileConflict;
+                        if (fileConflict != null && fileConflict.ResultRevision != null)
+                            solved[fileConflict.ResultRevision.ItemId] = fileConflict.ResultRevision;
+                    }
+                }
+                foreach (FileConflict conflict in result.MergeResult.ResultConflicts.FileConflicts)
+                {
+                    if (!solved.ContainsKey(conflict.Dst.RevInfo.ItemId))
+                        throw new CmException("MERGE_TO_FOUND_CONFLICTS", mergeSource.srcCsetId, branch.Name);
+                }
 
                 SEID owner = new SEID(user.Data, false);
                 long number = rep.NewChangesetNumber();
                 MergeToTree merge = new MergeToTree(rep, number, branch.Id, owner);
                 TreeNode tree = merge.Apply(
-                    rep.GetTree(branch.Changeset), result.MergeResult.ResultConflicts);
+                    rep.GetTree(branch.Changeset), result.MergeResult.ResultConflicts, solved);
 
                 ChangesetInfo cset = new ChangesetInfo();
                 rep.Init(cset, rep.NewObjectId(), Guid.NewGuid(), DateTime.UtcNow);

@@ -1,7 +1,8 @@
 // STAND-IN: a merge-to on the stand-in repository server (stubs/RepositoryServer): the tree of the
 // new changeset of the destination branch, made from the destination head's tree and what the
-// merge brings (adds, deletes, moves, files changed on the source). Files changed on the source
-// and the directories whose children change get new revisions in the new changeset.
+// merge brings (adds, deletes, moves, files changed on the source, the client's results of the
+// file conflicts). Changed files and the directories whose children change get new revisions in
+// the new changeset.
 using System;
 using System.Collections.Generic;
 
@@ -23,7 +24,7 @@ namespace Stubs.RepositoryServer
 
         public readonly List<RevisionInfo> NewRevisions = new List<RevisionInfo>();
 
-        public TreeNode Apply(TreeNode head, MergeTreeResult merge)
+        public TreeNode Apply(TreeNode head, MergeTreeResult merge, Dictionary<long, RevisionInfo> solved)
         {
             mRoot = TreePaths.Copy(head, false);
 
@@ -49,6 +50,15 @@ namespace Stubs.RepositoryServer
             {
                 TreeNode node = Find((long)changed.Src.ItemId);
                 node.RevInfo = NewRevision(changed.Src.RevInfo, node.RevInfo.Id);
+                mTouched.Add(node);
+            }
+
+            foreach (RevisionInfo result in solved.Values)
+            {
+                TreeNode node = Find(result.ItemId);
+                if (node.RevInfo.Id == result.Id)
+                    continue;
+                node.RevInfo = NewRevision(result, node.RevInfo.Id);
                 mTouched.Add(node);
             }
 
