@@ -11,6 +11,7 @@ namespace Codice.Tests.Api
     /// <summary>
     /// cm api --port=N serves the REST API on 127.0.0.1:N until a line is read from the console.
     /// </summary>
+    [Collection("GlobalState")]
     public class CmApiStartTests
     {
         [Fact]

@@ -25,6 +25,7 @@ using Xunit;
 
 namespace Codice.Tests.Tray
 {
+    [Collection("GlobalState")]
     public class BranchesTreeTests
     {
         public static AppBuilder BuildAvaloniaApp()

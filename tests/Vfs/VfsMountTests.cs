@@ -19,6 +19,7 @@ using WorkspaceContent = VcsTray.Vfs.Writable.Tree.WorkspaceContent;
 
 namespace Codice.Tests.Vfs
 {
+    [Collection("GlobalState")]
     public class VfsMountTests
     {
         [Fact]
