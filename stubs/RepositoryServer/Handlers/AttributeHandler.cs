@@ -27,29 +27,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetAttributeInfo");
         }
 
-        public IList GetAttributeRealizationForObjects(
-            uint orgId,
-            RepId repId,
-            IList objIds,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetAttributeRealizationForObjects");
-        }
-
-        public IList<AttributeRealizationInfo> GetAttributeRealizationForObjects(
-            uint orgId,
-            RepId repId,
-            string attribute,
-            IList<long> objIds,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetAttributeRealizationForObjects");
-        }
-
         public IList GetValuesForAttribute(
             uint orgId,
             RepId repId,

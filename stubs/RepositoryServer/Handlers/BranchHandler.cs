@@ -47,18 +47,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("PromoteBranch");
         }
 
-        public void UpdateBranchHead(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long branchId,
-            long changesetId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("UpdateBranchHead");
-        }
-
         public bool IsBranchEmpty(
             uint orgId,
             Codice.CM.Common.RepId repId,

@@ -196,17 +196,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetNewestChangesetForRepository");
         }
 
-        public Codice.CM.Common.Tree.TreeNode GetPartialChangesetTree(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 csetId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetPartialChangesetTree");
-        }
-
         public Codice.CM.Common.DiffResult DiffWithChanges(
             uint orgId,
             Codice.CM.Common.RepId repId,
@@ -243,29 +232,6 @@ namespace Stubs.RepositoryServer
             string clientMachine)
         {
             throw new NotSupportedException("GetChangesetsInfo");
-        }
-
-        public IList<Codice.CM.Common.ChangesetInfo > GetNotMergedHeadsOnBranch(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            long brId,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetNotMergedHeadsOnBranch");
-        }
-
-        public IList<Codice.CM.Common.ChangesetInfo > GetUnlinkedFromBaseChangesets(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            IList<long> baseCsets,
-            IList<long> heads,
-            Guid trId,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("GetUnlinkedFromBaseChangesets");
         }
 
         public Codice.CM.Common.ChangesetWalkResult GetUnlinkedFromBaseChangesets(
