@@ -1,17 +1,19 @@
 // STAND-IN: the replication package of the stand-in repository server (stubs/RepositoryServer):
-// the metadata of a set of changesets (a branch with every changeset its trees come from, or the
-// whole repository), as StartGetPackage hands it out and ImportPackage/StartFetch/StartPush take
-// it in. The header, the index and the revision list are laid out as the client's package reader
-// reads them (the client appends the revision data after the metadata); the other sections are
-// the stand-in's own: branches, items, changesets, each changeset's tree, and the GUID and owner
-// of each object. Importing maps every object by its GUID (the root changeset and root item of
-// any repository stand for each other) and adds the changesets the destination lacks.
+// the metadata of a set of changesets (a branch with every changeset its trees and merges come
+// from, or the whole repository), as StartGetPackage hands it out and ImportPackage/StartFetch/
+// StartPush take it in. The header, the index and the revision list are laid out as the
+// client's package reader reads them (the client appends the revision data after the metadata);
+// the other sections are the stand-in's own: branches, items, changesets, each changeset's tree,
+// the GUID and owner of each object, and the merge links. Importing maps every object by its GUID
+// (the root changeset and root item of any repository stand for each other) and adds the
+// changesets the destination lacks.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Merge;
 using Codice.CM.Common.Replication;
 using Codice.CM.Common.Serialization;
 using Codice.CM.Common.Serialization.Replication;
@@ -26,6 +28,9 @@ namespace Stubs.RepositoryServer
         public readonly List<ChangesetInfo> Changesets = new List<ChangesetInfo>();
         public readonly List<RevisionInfo> Revisions = new List<RevisionInfo>();
         public readonly Dictionary<long, TreeNode> Trees = new Dictionary<long, TreeNode>();
+        // changeset -> the merge links its checkin recorded.
+        public readonly Dictionary<long, List<PendingMergeLink>> MergeLinks =
+            new Dictionary<long, List<PendingMergeLink>>();
 
         // The changesets of the branch (all of them for none) and those their trees come from.
         public static ReplicationPackage Collect(RepositoryData rep, BranchInfo branch)
@@ -48,6 +53,13 @@ namespace Stubs.RepositoryServer
                 result.Changesets.Add(cset);
                 result.Trees[cset.ChangesetId] = rep.GetTree(cset.ChangesetId);
                 pending.Push(cset.ParentId);
+                List<PendingMergeLink> links;
+                if (rep.MergeLinks.TryGetValue(cset.ChangesetId, out links))
+                {
+                    result.MergeLinks[cset.ChangesetId] = links;
+                    foreach (PendingMergeLink link in links)
+                        pending.Push(link.SourceChangesetId);
+                }
                 TreePaths.Walk(rep.GetTree(cset.ChangesetId), "/", (path, node) =>
                 {
                     pending.Push(node.RevInfo.Changeset);
@@ -132,6 +144,20 @@ namespace Stubs.RepositoryServer
                 writer.WriteString(obj.Owner == null ? string.Empty : obj.Owner.Data);
             }
 
+            index[(int)ObjectIndex.LinkReals] = stream.Position;
+            writer.WriteUInt32((uint)MergeLinks.Count);
+            foreach (KeyValuePair<long, List<PendingMergeLink>> links in MergeLinks)
+            {
+                writer.WriteInt64(links.Key);
+                writer.WriteUInt32((uint)links.Value.Count);
+                foreach (PendingMergeLink link in links.Value)
+                {
+                    writer.WriteInt64(link.SourceChangesetId);
+                    writer.WriteInt64(link.BaseChangesetId);
+                    writer.WriteByte((byte)link.MergeType);
+                }
+            }
+
             long size = stream.Position;
             stream.Position = sizePosition;
             writer.WriteUInt32((uint)size);
@@ -199,6 +225,20 @@ namespace Stubs.RepositoryServer
                 obj.GUID = SerializedObjectManager.DeserializeGUID(reader);
                 obj.Owner = new SEID(reader.ReadString(), false);
             }
+
+            count = reader.ReadUInt32();
+            for (uint i = 0; i < count; i++)
+            {
+                List<PendingMergeLink> links = result.MergeLinks[reader.ReadInt64()] =
+                    new List<PendingMergeLink>();
+                uint linkCount = reader.ReadUInt32();
+                for (uint l = 0; l < linkCount; l++)
+                {
+                    long source = reader.ReadInt64();
+                    long baseCset = reader.ReadInt64();
+                    links.Add(new PendingMergeLink(baseCset, source, (MergeType)reader.ReadByte()));
+                }
+            }
             return result;
         }
 
@@ -214,7 +254,6 @@ namespace Stubs.RepositoryServer
             Dictionary<long, long> items = new Dictionary<long, long>();
             Dictionary<long, RevisionInfo> revs = new Dictionary<long, RevisionInfo>();
             Dictionary<long, long> csets = new Dictionary<long, long>();
-            HashSet<long> newCsets = new HashSet<long>();
 
             Dictionary<Guid, RevisionInfo> revsByGuid = new Dictionary<Guid, RevisionInfo>();
             foreach (RevisionInfo rev in rep.Revisions.Values)
@@ -264,7 +303,6 @@ namespace Stubs.RepositoryServer
                 cset.ParentId = csets[srcCset.ParentId];
                 cset.bIsComplete = true;
                 csets[srcCset.ChangesetId] = cset.ChangesetId;
-                newCsets.Add(srcCset.ChangesetId);
 
                 TreeNode tree = CopyTree(Trees[srcCset.ChangesetId], node =>
                 {
@@ -294,6 +332,20 @@ namespace Stubs.RepositoryServer
                 rep.Changesets.Add(cset);
                 rep.SetTree(cset.ChangesetId, tree);
                 info.CreatedChangesets++;
+
+                List<PendingMergeLink> links;
+                if (!MergeLinks.TryGetValue(srcCset.ChangesetId, out links))
+                    continue;
+                List<PendingMergeLink> mapped = new List<PendingMergeLink>();
+                foreach (PendingMergeLink link in links)
+                {
+                    long baseCset;
+                    if (!csets.TryGetValue(link.BaseChangesetId, out baseCset))
+                        baseCset = -1;
+                    mapped.Add(new PendingMergeLink(baseCset, csets[link.SourceChangesetId], link.MergeType));
+                }
+                rep.MergeLinks[cset.ChangesetId] = mapped;
+                info.CreatedLinkReals += mapped.Count;
             }
 
             foreach (BranchInfo srcBranch in Branches)
@@ -301,8 +353,12 @@ namespace Stubs.RepositoryServer
                 BranchInfo branch = branches[srcBranch.Id];
                 if (srcBranch.ParentBranch >= 0 && branches.ContainsKey(srcBranch.ParentBranch))
                     branch.ParentBranch = branches[srcBranch.ParentBranch].Id;
-                if (newCsets.Contains(srcBranch.Changeset))
-                    branch.Changeset = csets[srcBranch.Changeset];
+                // The branch's newest changeset: the package may end before the source's head.
+                foreach (ChangesetInfo cset in rep.Changesets)
+                {
+                    if (cset.BranchId == branch.Id && cset.ChangesetId > branch.Changeset)
+                        branch.Changeset = cset.ChangesetId;
+                }
             }
             return info;
         }
