@@ -130,16 +130,16 @@ namespace Codice.Tests.Replication
             WorkspaceRun.Ok(mFixture, wk, "update");
             Assert.Equal("from git\n", File.ReadAllText(Path.Combine(wk, "g.txt")));
 
-            File.WriteAllText(Path.Combine(wk, "p.txt"), "from plastic\n");
+            File.WriteAllText(Path.Combine(wk, "p.txt"), "from cm\n");
             WorkspaceRun.Ok(mFixture, wk, "add", "p.txt");
-            WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "made in plastic");
+            WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "made in cm");
             Ok("sync", "rp_git@" + mFixture.Address, "git", gitPath);
             using (Repository git = new Repository(gitPath))
             {
                 Commit head = git.Branches["master"].Tip;
-                Assert.Equal("made in plastic", head.MessageShort);
+                Assert.Equal("made in cm", head.MessageShort);
                 Assert.Equal("made in git", Parent(head));
-                Assert.Equal("from plastic\n", ((Blob)head["p.txt"].Target).GetContentText());
+                Assert.Equal("from cm\n", ((Blob)head["p.txt"].Target).GetContentText());
             }
         }
 
