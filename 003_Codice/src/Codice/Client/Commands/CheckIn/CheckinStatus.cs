@@ -1,3 +1,4 @@
+using Codice.Client.BaseCommands;
 using Codice.CM.Common;
 
 namespace Codice.Client.Commands.CheckIn
@@ -11,12 +12,17 @@ namespace Codice.Client.Commands.CheckIn
         public CurrentUploadBlock CurrentCheckinBlock;
 
         /// <summary>
-        /// Derived classes can override this to give other text. By default it returns the enum
-        /// member's name.
+        /// Derived classes can override this to give other text. By default it returns the
+        /// stage's message text.
         /// </summary>
         public virtual string StatusString
         {
-            get { return mStatus.ToString();  }
+            get
+            {
+                return BaseCommandsLocalization.GetString(mStatus == EnumCheckinStatus.WaitingForUpload ?
+                    BaseCommandsLocalization.Name.CheckinStatusUploading :
+                    BaseCommandsLocalization.Name.CheckinStatusStarting);
+            }
         }
 
         public EnumCheckinStatus Status
