@@ -35,7 +35,10 @@ namespace Stubs.RepositoryServer
             SEID user,
             string clientMachine)
         {
-            throw new NotSupportedException("CreateMarker");
+            // fast-import's label: the date and author that the imported tag names
+            MarkerInfo label = CreateMarker(orgId, repId, mkInfo, author, trId, author, clientMachine);
+            label.UtcTimeStamp = new DateTime((long)utcTimeTicks, DateTimeKind.Utc);
+            return label;
         }
 
         readonly Store mStore;
