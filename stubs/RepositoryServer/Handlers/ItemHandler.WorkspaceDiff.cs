@@ -1,6 +1,7 @@
 // STAND-IN: the differences and annotations of the stand-in repository server
 // (stubs/RepositoryServer) that diff, patch, log and annotate ask for: the items added, deleted,
-// moved and changed between the trees of two changesets, the changeset a branch starts from,
+// moved and changed between the trees of two changesets (or a workspace's pending changes, which
+// update and switch rebase onto the changeset they go to), the changeset a branch starts from,
 // the revision graph of a file, the children of a directory revision, names and guids of objects.
 using System;
 using System.Collections.Generic;
@@ -66,6 +67,53 @@ namespace Stubs.RepositoryServer
                             s.Path, s.ParentItemId, Difference.DiffNodeStatus.Deleted));
                 }
                 return result;
+            }
+        }
+
+        // The pending changes of a workspace on the destination changeset (dstChangedTree), as
+        // differences on the source changeset's tree: what update and switch rebase them with.
+        public DiffResult DiffWithChanges(
+            uint orgId, RepId repId, long srcCsetId, long dstCsetId, ChangedNode srcChangedTree,
+            ChangedNode dstChangedTree, DiffModifiers flags, MergeCloakedInfo cloakedInfo,
+            Guid trId, SEID user, string clientMachine)
+        {
+            if (dstChangedTree == null)
+                return Diff(orgId, repId, srcCsetId, dstCsetId, flags, trId, user, clientMachine);
+
+            lock (mStore)
+            {
+                DiffResult result = new DiffResult();
+                result.Diffs = new List<Difference>();
+                AddChanges(dstChangedTree, "", Entries(mStore.GetRepository(repId), srcCsetId), result.Diffs);
+                return result;
+            }
+        }
+
+        static void AddChanges(ChangedNode dir, string dirPath, Dictionary<long, Entry> src, List<Difference> diffs)
+        {
+            if (!dir.HasChildren)
+                return;
+
+            foreach (ChangedNode node in dir.Children)
+            {
+                string path = dirPath + "/" + node.Name;
+                Entry s;
+                bool bInSrc = src.TryGetValue(node.RevInfo.ItemId, out s);
+                if (node.Added || (node.Copied && !bInSrc))
+                    diffs.Add(new DiffChanged(node.RevInfo, node.ItemFSProtection, path,
+                        dir.RevInfo.ItemId, Difference.DiffNodeStatus.Added));
+                else if (node.Deleted && bInSrc)
+                    diffs.Add(new DiffChanged(s.Node.RevInfo, s.Node.ItemFSProtection, s.Path,
+                        s.ParentItemId, Difference.DiffNodeStatus.Deleted));
+                else if (node.MovedDst && bInSrc)
+                    diffs.Add(new DiffMoved(s.Node.RevInfo, node.RevInfo, node.ItemFSProtection,
+                        s.Path, s.ParentItemId, path, dir.RevInfo.ItemId));
+
+                if (bInSrc && !node.Deleted && !node.MovedSrc &&
+                    (node.CheckedOut || (node.Copied && node.RevInfo.Id != s.Node.RevInfo.Id)))
+                    diffs.Add(new DiffChanged(node.RevInfo, node.ItemFSProtection, path, dir.RevInfo.ItemId,
+                        Difference.DiffNodeStatus.Changed, s.Node.RevInfo, s.Node.ItemFSProtection));
+                AddChanges(node, path, src, diffs);
             }
         }
 

@@ -158,22 +158,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetNewestChangesetForRepository");
         }
 
-        public Codice.CM.Common.DiffResult DiffWithChanges(
-            uint orgId,
-            Codice.CM.Common.RepId repId,
-            Int64 srcCsetId,
-            Int64 dstCsetId,
-            Codice.CM.Common.Tree.ChangedNode srcChangedTree,
-            Codice.CM.Common.Tree.ChangedNode dstChangedTree,
-            Codice.CM.Common.Merge.DiffModifiers flags,
-            Codice.CM.Common.MergeCloakedInfo cloakedInfo,
-            System.Guid trId,
-            Codice.CM.Common.SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("DiffWithChanges");
-        }
-
         public void ResetRepositoryDateIfEmpty(
             uint orgId,
             Codice.CM.Common.RepId repId,
