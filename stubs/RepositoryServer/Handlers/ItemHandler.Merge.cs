@@ -124,7 +124,7 @@ namespace Stubs.RepositoryServer
 
             result.ResultStatus = MergeResultStatus.AncestorCalculated;
             Classify(Entries(rep, ancestor), Entries(rep, source.srcCsetId),
-                Entries(rep, source.dstCsetId), result.ResultConflicts);
+                WithCheckouts(Entries(rep, source.dstCsetId), source.wkChanges), result.ResultConflicts);
             return result;
         }
 
@@ -156,7 +156,7 @@ namespace Stubs.RepositoryServer
                     continue;
 
                 DiffChanged srcChange = Changed(s, Difference.DiffNodeStatus.Changed, a);
-                if (d.Node.RevInfo.Id == a.Node.RevInfo.Id)
+                if (d.Node.RevInfo.Id == a.Node.RevInfo.Id && !(d.Node is ChangedNode))
                 {
                     result.FilesModifiedOnSource.Add(new FileConflict(srcChange, null));
                     continue;

@@ -117,6 +117,23 @@ namespace Stubs.RepositoryServer
             }
         }
 
+        // The destination's entries with the files checked out in the workspace (wkChanges) as
+        // their nodes: a file changed there and on the source is a file conflict.
+        static Dictionary<long, Entry> WithCheckouts(Dictionary<long, Entry> dst, ChangedNode wkChanges)
+        {
+            if (wkChanges == null || !wkChanges.HasChildren)
+                return dst;
+
+            foreach (ChangedNode node in wkChanges.Children)
+            {
+                Entry d;
+                if (node.CheckedOut && !node.IsDirectory() && dst.TryGetValue(node.RevInfo.ItemId, out d))
+                    d.Node = node;
+                WithCheckouts(dst, node);
+            }
+            return dst;
+        }
+
         public ChangesetInfo GetParentChangesetForBranch(
             uint orgId, RepId repId, long brId, Guid trId, SEID user, string clientMachine)
         {
