@@ -25,17 +25,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetLinkInfo");
         }
 
-        public LinkInfo GetLinkInfoByName(
-          uint orgId,
-          RepId repId,
-          System.String linkName,
-          System.Guid trId,
-          SEID user,
-          string clientMachine)
-        {
-            throw new NotSupportedException("GetLinkInfoByName");
-        }
-
         public LinkInfo[] GetLinkList(
           uint orgId,
           RepId repId,

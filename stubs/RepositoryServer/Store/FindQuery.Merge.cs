@@ -1,13 +1,47 @@
 // STAND-IN: the fields of code reviews and their comments that find queries of the stand-in
-// repository server (stubs/RepositoryServer) compare (FindQuery).
+// repository server (stubs/RepositoryServer) compare (FindQuery), and the merges they find: the
+// merge links that checkins recorded, numbered in the order of their changesets.
 using System;
+using System.Collections.Generic;
 
 using Codice.CM.Common;
+using Codice.CM.Common.Merge;
 
 namespace Stubs.RepositoryServer
 {
     static partial class FindQuery
     {
+        // The link type of each MergeType, in its order.
+        internal static readonly string[] MergeLinkNames = { InternalNames.MergeLink, InternalNames.CherryPickLink,
+            InternalNames.IntervalCherryPickLink, InternalNames.CherryPickSubtractiveLink,
+            InternalNames.IntervalCherryPickSubtractiveLink };
+
+        // Each merge from its source changeset (and base) into the changeset that recorded it, with
+        // that changeset's owner and date.
+        static List<MergeLinkRealizationInfo> MergeRealizations(RepositoryData rep)
+        {
+            List<long> numbers = new List<long>(rep.MergeLinks.Keys);
+            numbers.Sort();
+            List<MergeLinkRealizationInfo> result = new List<MergeLinkRealizationInfo>();
+            foreach (long number in numbers)
+            {
+                ChangesetInfo dst = rep.FindChangeset(number);
+                foreach (PendingMergeLink link in rep.MergeLinks[number])
+                {
+                    MergeLinkRealizationInfo merge = new MergeLinkRealizationInfo();
+                    rep.Init(merge, result.Count + 1, Guid.Empty, dst.UtcTimeStamp);
+                    merge.Owner = dst.Owner;
+                    merge.IdLink = (long)link.MergeType;
+                    merge.LinkName = MergeLinkNames[(int)link.MergeType];
+                    merge.SourceObject = rep.FindChangeset(link.SourceChangesetId);
+                    merge.DestinationObject = dst;
+                    merge.BaseObject = rep.FindChangeset(link.BaseChangesetId);
+                    result.Add(merge);
+                }
+            }
+            return result;
+        }
+
         static object ReviewField(RepObjectInfo obj, EnumQueryAttributeType type)
         {
             ReviewInfo review = obj as ReviewInfo;

@@ -32,9 +32,8 @@ namespace Stubs.RepositoryServer
                     return Select(rep, query, rep.Attributes);
                 case EnumQueryObjectType.Attribute:
                     return Select(rep, query, rep.AttributeValues);
-                // The repository keeps no merge links as realizations yet: none match.
                 case EnumQueryObjectType.Merge:
-                    return new List<MergeLinkRealizationInfo>();
+                    return Select(rep, query, MergeRealizations(rep));
                 case EnumQueryObjectType.Review:
                     return Select(rep, query, rep.Reviews);
                 case EnumQueryObjectType.ChangeReviewComment:
@@ -137,6 +136,7 @@ namespace Stubs.RepositoryServer
             MarkerInfo label = obj as MarkerInfo;
             RevisionInfo rev = obj as RevisionInfo;
             AttributeRealizationInfo attValue = obj as AttributeRealizationInfo;
+            MergeLinkRealizationInfo merge = obj as MergeLinkRealizationInfo;
             switch (type)
             {
                 case EnumQueryAttributeType.Id: return obj.Id;
@@ -161,6 +161,11 @@ namespace Stubs.RepositoryServer
                 case EnumQueryAttributeType.RevisionItem:
                 case EnumQueryAttributeType.RevisionItemId: return rev.ItemId;
                 case EnumQueryAttributeType.RevisionParent: return rev.ParentId;
+                case EnumQueryAttributeType.MergeSrcBranch: return ((ChangesetInfo)merge.SourceObject).BranchId;
+                case EnumQueryAttributeType.MergeDstBranch: return ((ChangesetInfo)merge.DestinationObject).BranchId;
+                case EnumQueryAttributeType.MergeSrcChangeset: return ((ChangesetInfo)merge.SourceObject).ChangesetId;
+                case EnumQueryAttributeType.MergeDstChangeset: return ((ChangesetInfo)merge.DestinationObject).ChangesetId;
+                case EnumQueryAttributeType.LinkType: return merge.IdLink;
                 case EnumQueryAttributeType.AttributeEntityName: return ((AttributeInfo)obj).Name;
                 case EnumQueryAttributeType.AttributeType: return attValue.IdAttribute;
                 case EnumQueryAttributeType.AttributeSrcObj: return attValue.SourceObject.Id;
