@@ -127,7 +127,8 @@ namespace VcsTray.CloudDrive
         {
             return ((WelcomeWindow.IStartCloudDrive)this).WithInfoAsync(
                 args,
-                ClientConfig.Get().GetDefaultServer(),
+                // Without a client configuration there is no default server.
+                ClientConfig.Get().IsInitialized() ? ClientConfig.Get().GetDefaultServer() : null,
                 configFilePath,
                 mConfig.CloudDrivePath,
                 appTrayIcon);
