@@ -30,6 +30,8 @@ namespace Codice.Tests.Fixes2
         public CloudDriveAutoStartTests()
         {
             UserConfigFolder.InitializeCustomUserConfigFolder(mConfigFolder);
+            // Config file paths are cached with the first folder seen: this test's, then the next's.
+            ConfigFileLocation.CleanForTesting();
             ClientConfig.Reset();
             File.WriteAllLines(Path.Combine(mConfigFolder, "webapi.conf"), new string[]
             {
@@ -41,6 +43,7 @@ namespace Codice.Tests.Fixes2
         public void Dispose()
         {
             UserConfigFolder.ResetCustomUserConfigFolder();
+            ConfigFileLocation.CleanForTesting();
             ClientConfig.Reset();
             Directory.Delete(mConfigFolder, true);
         }
