@@ -14,6 +14,9 @@ namespace Codice.Tests.IssueTracker
             string home = Directory.CreateTempSubdirectory().FullName;
             string issues = Path.Combine(home, "issues.tsv");
             File.WriteAllText(issues, "PRJ-1\tLogin fails\tOpen\nPRJ-2\tCrash\tOpen\nOTH-1\tOther\tOpen\n");
+            // A configured client: the tracker's --password is no login to the repository server.
+            CmProgram.Run(home, home, "configure", "--language=en", "--workingmode=UPWorkingMode",
+                "--user=alice", "--password=secret", "--server=localhost", "--port=8087");
 
             Assert.Equal((0, "Open"), Status(home, issues, "get", "PRJ-1"));
             Assert.Equal((0, ""), Status(home, issues, "update", "PRJ-1", "Fixed"));

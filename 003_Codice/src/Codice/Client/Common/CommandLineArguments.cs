@@ -29,7 +29,10 @@ namespace Codice.Client.Common
             "location",
             "configure",
             "cfg",
-            "help"
+            "help",
+            // the tracker's own --user/--password, not a login to the repository server
+            "issuetracker",
+            "it"
         };
 
         public class WildcardArgument
