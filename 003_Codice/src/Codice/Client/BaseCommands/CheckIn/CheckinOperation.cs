@@ -114,6 +114,7 @@ namespace Codice.Client.BaseCommands.CheckIn
                         checkinParams.comment, result);
                 }
 
+                mStatus = EnumCheckinStatus.Finished;
                 return result;
             }
             finally

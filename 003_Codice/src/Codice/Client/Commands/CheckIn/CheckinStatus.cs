@@ -19,6 +19,9 @@ namespace Codice.Client.Commands.CheckIn
         {
             get
             {
+                if (mStatus == EnumCheckinStatus.Finished)
+                    return BaseCommandsLocalization.GetString(BaseCommandsLocalization.Name.CheckinStatusFinished);
+
                 return BaseCommandsLocalization.GetString(mStatus == EnumCheckinStatus.WaitingForUpload ?
                     BaseCommandsLocalization.Name.CheckinStatusUploading :
                     BaseCommandsLocalization.Name.CheckinStatusStarting);

@@ -3,6 +3,7 @@ namespace Codice.Client.Commands.CheckIn
     public enum EnumCheckinStatus
     {
         Started,
-        WaitingForUpload
+        WaitingForUpload,
+        Finished
     }
 }
