@@ -1,7 +1,7 @@
 // STAND-IN: a checkin on the stand-in repository server (stubs/RepositoryServer): the tree of the
 // new changeset, made from the branch head's tree and the changed tree that the client sent
 // (added, changed, deleted, moved and copied items). A file gets a new revision when its content
-// came with it; a directory when its list of children changes. The result tree holds the nodes
+// came with it; a directory when anything below it changes (its children's revisions). The result tree holds the nodes
 // of the changed tree with their revisions, as the client applies it to its workspace.
 using System;
 using System.Collections.Generic;
@@ -90,7 +90,10 @@ namespace Stubs.RepositoryServer
             }
 
             if (NeedsNewRevision(node, changed, bChildrenChange))
+            {
                 node.RevInfo = NewRevision(node.RevInfo, changed);
+                bParentChanges = true;
+            }
 
             TreeNode result = new TreeNode(changed.Name, node.RevInfo, node.ItemFSProtection);
             foreach (TreeNode child in resultChildren)
