@@ -27,7 +27,7 @@ namespace Codice.Tests.Objects
         public void BranchChangesetAndLabelRoutesWorkOnTheServersObjects()
         {
             Assert.Equal(0, mFixture.Cm("repo", "create", mFixture.Address, "ob_rest").Item1);
-            int port = FreePort();
+            int port = RepositoryServerFixture.FreePort();
             using (Process api = StartApi(port))
             using (HttpClient http = new HttpClient())
             {
@@ -68,25 +68,10 @@ namespace Codice.Tests.Objects
 
         Process StartApi(int port)
         {
-            ProcessStartInfo info = new ProcessStartInfo("dotnet");
-            info.ArgumentList.Add(typeof(Codice.Client.Cm.CommandWithName).Assembly.Location);
-            info.ArgumentList.Add("api");
-            info.ArgumentList.Add("--port=" + port);
-            info.Environment["HOME"] = mFixture.Home;
-            info.RedirectStandardInput = true;
-            info.RedirectStandardOutput = true;
-            Process api = Process.Start(info);
+            Process api = mFixture.Start(mFixture.Home, null, "api", "--port=" + port);
             api.BeginOutputReadLine();
+            api.BeginErrorReadLine();
             return api;
-        }
-
-        static int FreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         static HttpResponseMessage Retry(Func<HttpResponseMessage> request)

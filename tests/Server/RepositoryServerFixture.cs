@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 using Stubs.RepositoryServer;
@@ -49,16 +51,14 @@ namespace Codice.Tests.Server
         // Runs the cm program with the given HOME; answers its exit code and what it printed.
         public (int, string) CmAs(string home, params string[] args)
         {
-            ProcessStartInfo info = new ProcessStartInfo("dotnet");
-            info.ArgumentList.Add(typeof(Codice.Client.Cm.CommandWithName).Assembly.Location);
-            foreach (string arg in args)
-                info.ArgumentList.Add(arg);
-            info.Environment["HOME"] = home;
-            info.RedirectStandardOutput = true;
-            info.RedirectStandardError = true;
-            info.RedirectStandardInput = true;
+            return CmIn(home, null, args);
+        }
 
-            using (Process cm = Process.Start(info))
+        // The same in a folder (null: the current one), for the commands that work on the
+        // workspace they are run in.
+        public (int, string) CmIn(string home, string dir, params string[] args)
+        {
+            using (Process cm = Start(home, dir, args))
             {
                 cm.StandardInput.Close();
                 System.Threading.Tasks.Task<string> error = cm.StandardError.ReadToEndAsync();
@@ -66,6 +66,31 @@ namespace Codice.Tests.Server
                 cm.WaitForExit();
                 return (cm.ExitCode, output + error.Result);
             }
+        }
+
+        // Starts the cm program with its input, output and error redirected.
+        public Process Start(string home, string dir, params string[] args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("dotnet");
+            info.ArgumentList.Add(typeof(Codice.Client.Cm.CommandWithName).Assembly.Location);
+            foreach (string arg in args)
+                info.ArgumentList.Add(arg);
+            info.Environment["HOME"] = home;
+            if (dir != null)
+                info.WorkingDirectory = dir;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            info.RedirectStandardInput = true;
+            return Process.Start(info);
+        }
+
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public void Dispose()

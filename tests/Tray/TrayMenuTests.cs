@@ -115,8 +115,8 @@ namespace Codice.Tests.Tray
             window.Content = panel;
             Dispatcher.UIThread.RunJobs();
 
+            // The load may already have failed here: only its end is waited for.
             Button create = panel.GetVisualDescendants().OfType<Button>().First(b => b.IsDefault);
-            Assert.False(create.IsEnabled);
             for (int i = 0; i < 300 && !create.IsEnabled; i++)
                 await Task.Delay(100);
 

@@ -34,8 +34,8 @@ namespace Codice.Tests.Workspace
             WorkspaceRun.NewWorkspace(mFixture, "wt_api", "wk_api2", false);
             File.WriteAllText(Path.Combine(wk, "b.txt"), "from api\n");
 
-            int port = FreePort();
-            using (Process api = WorkspaceRun.Start(mFixture, wk, "api", "--port=" + port))
+            int port = RepositoryServerFixture.FreePort();
+            using (Process api = mFixture.Start(mFixture.Home, wk, "api", "--port=" + port))
             {
                 string root = "http://127.0.0.1:" + port + "/api/v1/";
                 try
@@ -108,15 +108,6 @@ namespace Codice.Tests.Workspace
             for (int i = 0; i < 100 && !done(); i++)
                 Thread.Sleep(200);
             Assert.True(done());
-        }
-
-        static int FreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         static readonly HttpClient mClient = new HttpClient();

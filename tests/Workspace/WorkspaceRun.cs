@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -14,14 +13,7 @@ namespace Codice.Tests.Workspace
     {
         internal static (int, string) Cm(RepositoryServerFixture fixture, string dir, params string[] args)
         {
-            using (Process cm = Start(fixture, dir, args))
-            {
-                cm.StandardInput.Close();
-                System.Threading.Tasks.Task<string> error = cm.StandardError.ReadToEndAsync();
-                string output = cm.StandardOutput.ReadToEnd();
-                cm.WaitForExit();
-                return (cm.ExitCode, output + error.Result);
-            }
+            return fixture.CmIn(fixture.Home, dir, args);
         }
 
         internal static string Ok(RepositoryServerFixture fixture, string dir, params string[] args)
@@ -29,20 +21,6 @@ namespace Codice.Tests.Workspace
             (int code, string output) = Cm(fixture, dir, args);
             Assert.True(code == 0, string.Join(" ", args) + ": " + output);
             return output;
-        }
-
-        internal static Process Start(RepositoryServerFixture fixture, string dir, params string[] args)
-        {
-            ProcessStartInfo info = new ProcessStartInfo("dotnet");
-            info.ArgumentList.Add(typeof(Codice.Client.Cm.CommandWithName).Assembly.Location);
-            foreach (string arg in args)
-                info.ArgumentList.Add(arg);
-            info.Environment["HOME"] = fixture.Home;
-            info.WorkingDirectory = dir;
-            info.RedirectStandardOutput = true;
-            info.RedirectStandardError = true;
-            info.RedirectStandardInput = true;
-            return Process.Start(info);
         }
 
         // A new workspace (and its repository first, if asked) in a scratch folder.
