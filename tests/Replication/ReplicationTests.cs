@@ -43,8 +43,10 @@ namespace Codice.Tests.Replication
         {
             string wk = WorkspaceRun.NewCheckedInWorkspace(mFixture, "rp_a", "rp_a_wk");
             Ok("repo", "create", mOther, "rp_a");
+            Ok("lb", "create", "lb:BL1@rp_a@" + mFixture.Address, "cs:1@rp_a@" + mFixture.Address);
 
             Assert.Contains("Changesets 1", Ok("push", "br:/main@rp_a@" + mFixture.Address, "rp_a@" + mOther));
+            Assert.Equal("hello\nworld\n", Ok("cat", "serverpath:/a.txt#lb:BL1@rp_a@" + mOther));
             // What the other side holds already is not sent again.
             Assert.Contains("Changesets 0", Ok("push", "br:/main@rp_a@" + mFixture.Address, "rp_a@" + mOther));
 

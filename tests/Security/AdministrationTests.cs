@@ -77,6 +77,8 @@ namespace Codice.Tests.Security
         {
             Assert.Contains("is not in read-only mode",
                 SecurityRun.Ok(mFixture, "admin", "readonly", "status"));
+            string wk = WorkspaceRun.NewCheckedInWorkspace(mFixture, "ro_wk_rep", "ro_wk");
+            File.WriteAllText(Path.Combine(wk, "a.txt"), "changed\n");
             try
             {
                 SecurityRun.Ok(mFixture, "admin", "readonly", "enter", mFixture.Address);
@@ -84,6 +86,10 @@ namespace Codice.Tests.Security
                     SecurityRun.Ok(mFixture, "admin", "readonly", "status"));
                 (int code, string output) = mFixture.Cm("repo", "create", mFixture.Address, "ro_rep");
                 Assert.Equal(1, code);
+                Assert.Contains("The server is in read-only mode.", output);
+                (code, output) = WorkspaceRun.Cm(mFixture, wk, "ci", "-c", "ro", "--applychanged");
+                Assert.Contains("The server is in read-only mode.", output);
+                (code, output) = WorkspaceRun.Cm(mFixture, wk, "br", "create", "br:/main/ro");
                 Assert.Contains("The server is in read-only mode.", output);
             }
             finally

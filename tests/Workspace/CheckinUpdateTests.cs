@@ -42,6 +42,23 @@ namespace Codice.Tests.Workspace
             Assert.Matches("NoChangesInWk|There are no changes in the workspace", output);
         }
 
+        [Fact]
+        public void ACheckinOfAFileChangedSinceItsBaseIsRefused()
+        {
+            string full = WorkspaceRun.NewCheckedInWorkspace(mFixture, "wt_base", "wk_base1");
+            string partial = WorkspaceRun.NewWorkspace(mFixture, "wt_base", "wk_base2", false);
+            WorkspaceRun.Ok(mFixture, partial, "partial", "configure", "+/a.txt");
+            WorkspaceRun.Ok(mFixture, full, "co", "a.txt");
+            File.WriteAllText(Path.Combine(full, "a.txt"), "from full\n");
+            WorkspaceRun.Ok(mFixture, full, "ci", "-c", "full");
+
+            WorkspaceRun.Ok(mFixture, partial, "co", "a.txt");
+            File.WriteAllText(Path.Combine(partial, "a.txt"), "on the old base\n");
+            (int code, string output) = WorkspaceRun.Cm(mFixture, partial, "ci", "-c", "old");
+            Assert.NotEqual(0, code);
+            Assert.Contains("Changeset 2 needs a merge with changeset 1", output);
+        }
+
         // Used by tests/Objects.
         internal static string NewWorkspace(RepositoryServerFixture fixture, string rep, string name, bool createRep)
         {

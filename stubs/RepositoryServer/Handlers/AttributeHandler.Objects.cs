@@ -13,6 +13,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, AttributeInfo attrInfo, SEID author,
             Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -28,6 +29,7 @@ namespace Stubs.RepositoryServer
         public void DeleteAttribute(
             uint orgId, RepId repId, long attributeId, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -40,6 +42,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long attributeId, string newName,
             Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -58,6 +61,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long attributeId, long[] objectIds, string[] attributeValues,
             SEID author, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -87,6 +91,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long objectId, long attributeId,
             Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);

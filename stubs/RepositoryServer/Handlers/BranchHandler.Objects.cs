@@ -13,6 +13,7 @@ namespace Stubs.RepositoryServer
         public BranchInfo CreateBranch(
             uint orgId, BranchInfo info, SEID author, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(info.RepId);
@@ -46,6 +47,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long branchId, DeleteBranchOptions options,
             Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -71,6 +73,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long branchId, string newName,
             Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -112,6 +115,7 @@ namespace Stubs.RepositoryServer
         public void HideBranches(
             uint orgId, RepId repId, List<long> branchIds, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -123,6 +127,7 @@ namespace Stubs.RepositoryServer
         public void UnhideBranches(
             uint orgId, RepId repId, List<long> branchIds, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);

@@ -18,6 +18,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long branchId, long changesetId, Guid trId, SEID user,
             string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);

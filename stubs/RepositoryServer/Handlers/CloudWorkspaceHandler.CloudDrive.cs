@@ -12,6 +12,7 @@ namespace Stubs.RepositoryServer
         public RepId CreateWorkspace(
             uint orgId, string name, SEID author, System.Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 if (mStore.FindRepository(name) != null)

@@ -27,6 +27,7 @@ namespace Stubs.RepositoryServer
             uint orgId, MergeSource mergeSource, string comment, Guid triggersGuid,
             Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(mergeSource.repInfo.Id);

@@ -19,6 +19,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, ExtendedLockRepSource lockSource, LockOptions options,
             Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -51,6 +52,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long brId, LockRepItem[] lockItems, Guid wkGuid,
             EditLockType editLockType, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);

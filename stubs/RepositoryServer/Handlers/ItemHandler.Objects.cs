@@ -13,6 +13,7 @@ namespace Stubs.RepositoryServer
         public void UpdateObject(
             uint orgId, RepId repId, RepObjectInfo repObjInfo, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepObjectInfo obj = mStore.GetRepository(repId).FindObject(repObjInfo.Id);
@@ -35,6 +36,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long changesetId, long branchId,
             Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -66,6 +68,7 @@ namespace Stubs.RepositoryServer
         public bool DeleteChangeset(
             uint orgId, RepId repId, long changesetId, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
                 DeleteChangeset(mStore.GetRepository(repId), changesetId);
             return true;

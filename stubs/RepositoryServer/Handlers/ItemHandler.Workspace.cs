@@ -174,6 +174,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long brId, ChangedNode changedTree, CheckinSource ciSource,
             CheckinOptions options, SEID author, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             if (brId == -1)
                 return Shelve(repId, changedTree, ciSource, user);
 
@@ -196,6 +197,7 @@ namespace Stubs.RepositoryServer
                 long number = rep.TakeChangesetNumber(ciSource.newCsetId);
                 TreeCheckin checkin = new TreeCheckin(
                     rep, head, ciSource.parentCset, number, branch.Id, owner);
+                checkin.CheckBaseRevisions = (options & CheckinOptions.SkipCheckMergeNeeded) == 0;
 
                 TreeNode result;
                 TreeNode tree = checkin.Apply(rep.GetTree(head), changedTree, out result);

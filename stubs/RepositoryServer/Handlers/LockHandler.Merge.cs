@@ -11,6 +11,7 @@ namespace Stubs.RepositoryServer
     {
         public void UnLock(uint orgId, LockItem[] locks, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 foreach (RepositoryData rep in mStore.GetRepositories())

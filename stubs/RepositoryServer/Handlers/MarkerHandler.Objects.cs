@@ -13,6 +13,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, MarkerInfo mkInfo, SEID author,
             Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -31,6 +32,7 @@ namespace Stubs.RepositoryServer
         public void DeleteMarker(
             uint orgId, RepId repId, long markerId, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -43,6 +45,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long markerId, string newName,
             Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -56,6 +59,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long markerId, long csetId,
             Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);

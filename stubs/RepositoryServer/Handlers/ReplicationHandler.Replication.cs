@@ -52,6 +52,7 @@ namespace Stubs.RepositoryServer
         public Guid StartImportPackage(
             uint orgId, RepId repId, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 mStore.GetRepository(repId);
@@ -126,6 +127,7 @@ namespace Stubs.RepositoryServer
             SEIDTranslationTable translationTable, Guid trId, Credentials credentials,
             string clientMachine, short clientVersion)
         {
+            mStore.CheckWritable();
             ReplicationJob job = new ReplicationJob();
             lock (mStore)
                 mStore.GetRepository(dstRepId);

@@ -31,6 +31,7 @@ namespace Stubs.RepositoryServer
 
         public void DeleteRepository(uint orgId, RepId repId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
                 mStore.DeleteRepository(mStore.GetRepository(repId));
         }
@@ -38,6 +39,7 @@ namespace Stubs.RepositoryServer
         public void RenameRepository(
             uint orgId, RepId repId, string newName, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);

@@ -15,6 +15,7 @@ namespace Stubs.RepositoryServer
         public ReviewInfo CreateReview(
             uint orgId, RepId repId, ReviewInfo rwInfo, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -37,6 +38,7 @@ namespace Stubs.RepositoryServer
         public void DeleteReview(
             uint orgId, RepId repId, long reviewId, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -48,6 +50,7 @@ namespace Stubs.RepositoryServer
         public void EditReviewTitle(
             uint orgId, RepId repId, long reviewId, string title, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
                 Modified(Review(mStore.GetRepository(repId), reviewId)).Title = title;
         }
@@ -56,6 +59,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long reviewId, MergeRequestStatus status, long mergeChangesetId,
             Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
                 Modified(Review(mStore.GetRepository(repId), reviewId)).MergeRequestStatus = status;
         }
@@ -64,6 +68,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long reviewId, long mergeDestinationBranchId,
             Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -77,6 +82,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long reviewId, string comment, CodeReviewCommentType type,
             long revisionId, string locationSpec, long changesetId, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -90,6 +96,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long parentCommentId, string comment, CodeReviewCommentType type,
             Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -103,6 +110,7 @@ namespace Stubs.RepositoryServer
         public ReviewCommentInfo EditComment(
             uint orgId, RepId repId, ReviewCommentInfo editedComment, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 CodeReviewCommentInfo comment = Comment(mStore.GetRepository(repId), editedComment.Id);
@@ -116,6 +124,7 @@ namespace Stubs.RepositoryServer
         public void DeleteComment(
             uint orgId, RepId repId, long commentId, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 RepositoryData rep = mStore.GetRepository(repId);
@@ -134,6 +143,7 @@ namespace Stubs.RepositoryServer
         public CodeReviewerInfo AddReviewer(
             uint orgId, RepId repId, long reviewId, SEID reviewer, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 ReviewInfo review = Review(mStore.GetRepository(repId), reviewId);
@@ -150,6 +160,7 @@ namespace Stubs.RepositoryServer
         public void RemoveReviewer(
             uint orgId, RepId repId, long reviewId, SEID reviewer, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 ReviewInfo review = Review(mStore.GetRepository(repId), reviewId);
@@ -162,6 +173,7 @@ namespace Stubs.RepositoryServer
             uint orgId, RepId repId, long reviewId, SEID reviewer, CodeReviewStatus status,
             string statusChangeComment, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 ReviewInfo review = Review(mStore.GetRepository(repId), reviewId);

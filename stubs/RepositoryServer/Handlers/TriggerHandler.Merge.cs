@@ -14,6 +14,7 @@ namespace Stubs.RepositoryServer
         public TriggerInfo CreateTrigger(
             uint orgId, TriggerInfo trigger, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 long id = 0;
@@ -29,6 +30,7 @@ namespace Stubs.RepositoryServer
         public void DeleteTrigger(
             uint orgId, TriggerInfo trigger, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             // The client names the trigger by its kind and position.
             if (trigger.RepositoryType == RepositoryType.Unknown)
                 trigger.RepositoryType = RepositoryType.VCS;
@@ -44,6 +46,7 @@ namespace Stubs.RepositoryServer
         public void UpdateTrigger(
             uint orgId, TriggerInfo trigger, Guid trId, SEID user, string clientMachine)
         {
+            mStore.CheckWritable();
             lock (mStore)
             {
                 TriggerInfo stored = mStore.Triggers.Find(t => t.Id == trigger.Id);

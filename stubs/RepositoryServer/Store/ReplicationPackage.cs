@@ -3,10 +3,10 @@
 // from, or the whole repository), as StartGetPackage hands it out and ImportPackage/StartFetch/
 // StartPush take it in. The header, the index and the revision list are laid out as the
 // client's package reader reads them (the client appends the revision data after the metadata);
-// the other sections are the stand-in's own: branches, items, changesets, each changeset's tree,
-// the GUID and owner of each object, and the merge links. Importing maps every object by its GUID
-// (the root changeset and root item of any repository stand for each other) and adds the
-// changesets the destination lacks.
+// the other sections are the stand-in's own: branches, items, changesets, the labels on them,
+// each changeset's tree, the GUID and owner of each object, and the merge links. Importing maps
+// every object by its GUID (the root changeset and root item of any repository stand for each
+// other) and adds the changesets and labels the destination lacks.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -26,6 +26,7 @@ namespace Stubs.RepositoryServer
         public readonly List<BranchInfo> Branches = new List<BranchInfo>();
         public readonly List<ItemInfo> Items = new List<ItemInfo>();
         public readonly List<ChangesetInfo> Changesets = new List<ChangesetInfo>();
+        public readonly List<MarkerInfo> Labels = new List<MarkerInfo>();
         public readonly List<RevisionInfo> Revisions = new List<RevisionInfo>();
         public readonly Dictionary<long, TreeNode> Trees = new Dictionary<long, TreeNode>();
         // changeset -> the merge links its checkin recorded.
@@ -69,6 +70,7 @@ namespace Stubs.RepositoryServer
             }
 
             result.Changesets.Sort((a, b) => a.ChangesetId.CompareTo(b.ChangesetId));
+            result.Labels.AddRange(rep.Labels.FindAll(l => result.Trees.ContainsKey(l.Changeset)));
             foreach (ChangesetInfo cset in result.Changesets)
             {
                 BranchInfo br = rep.FindBranch(cset.BranchId);
@@ -122,6 +124,11 @@ namespace Stubs.RepositoryServer
             foreach (ChangesetInfo cset in Changesets)
                 mSer.SerializeChangesetInfo(cset, writer);
 
+            index[(int)ObjectIndex.Labels] = stream.Position;
+            writer.WriteUInt32((uint)Labels.Count);
+            foreach (MarkerInfo label in Labels)
+                mSer.SerializeMarkerInfo(label, writer);
+
             index[(int)ObjectIndex.TreeNodes] = stream.Position;
             writer.WriteUInt32((uint)Changesets.Count);
             foreach (ChangesetInfo cset in Changesets)
@@ -135,6 +142,7 @@ namespace Stubs.RepositoryServer
             objects.AddRange(Items);
             objects.AddRange(Revisions);
             objects.AddRange(Changesets);
+            objects.AddRange(Labels);
             index[(int)ObjectIndex.ReplicatedObjects] = stream.Position;
             writer.WriteUInt32((uint)objects.Count);
             foreach (RepObjectInfo obj in objects)
@@ -201,6 +209,9 @@ namespace Stubs.RepositoryServer
             count = reader.ReadUInt32();
             for (uint i = 0; i < count; i++)
                 result.Changesets.Add((ChangesetInfo)result.mSer.DeserializeChangesetInfo(reader));
+            count = reader.ReadUInt32();
+            for (uint i = 0; i < count; i++)
+                result.Labels.Add((MarkerInfo)result.mSer.DeserializeMarkerInfo(reader));
 
             Dictionary<long, RevisionInfo> revs = new Dictionary<long, RevisionInfo>();
             foreach (RevisionInfo rev in result.Revisions)
@@ -217,6 +228,7 @@ namespace Stubs.RepositoryServer
             objects.AddRange(result.Items);
             objects.AddRange(result.Revisions);
             objects.AddRange(result.Changesets);
+            objects.AddRange(result.Labels);
             count = reader.ReadUInt32();
             for (int i = 0; i < count; i++)
             {
@@ -346,6 +358,20 @@ namespace Stubs.RepositoryServer
                 }
                 rep.MergeLinks[cset.ChangesetId] = mapped;
                 info.CreatedLinkReals += mapped.Count;
+            }
+
+            foreach (MarkerInfo srcLabel in Labels)
+            {
+                if (rep.Labels.Exists(l => l.GUID == srcLabel.GUID))
+                    continue;
+                MarkerInfo label = new MarkerInfo();
+                rep.Init(label, rep.NewObjectId(), srcLabel.GUID, srcLabel.UtcTimeStamp);
+                label.Owner = srcLabel.Owner;
+                label.Name = srcLabel.Name;
+                label.Comment = srcLabel.Comment;
+                label.Changeset = csets[srcLabel.Changeset];
+                rep.Labels.Add(label);
+                info.CreatedLabels++;
             }
 
             foreach (BranchInfo srcBranch in Branches)

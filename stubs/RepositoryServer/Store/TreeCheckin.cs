@@ -28,6 +28,9 @@ namespace Stubs.RepositoryServer
         public readonly List<ItemInfo> NewItems = new List<ItemInfo>();
         // new revision id -> the revision whose data it has (copies that uploaded nothing).
         public readonly Dictionary<long, long> DataOf = new Dictionary<long, long>();
+        // A file changed on a revision that is no longer the head's needs a merge (not for shelves
+        // or imports).
+        public bool CheckBaseRevisions;
 
         public TreeNode Apply(TreeNode head, ChangedNode changed, out TreeNode result)
         {
@@ -133,6 +136,8 @@ namespace Stubs.RepositoryServer
                     node = FindChild(parent, changed.RevInfo.ItemId);
                     if (node == null)
                         throw MergeNeeded();
+                    if (CheckBaseRevisions && !changed.IsDirectory() && node.RevInfo.Id != changed.RevInfo.Id)
+                        throw new CmMergeNeededException("cs:" + mHead, "cs:" + changed.RevInfo.Changeset);
                     return node;
             }
         }
