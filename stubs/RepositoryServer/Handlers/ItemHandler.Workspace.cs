@@ -80,7 +80,8 @@ namespace Stubs.RepositoryServer
                 SelectorContent result = new SelectorContent();
                 result.ChangesetId = branch.Changeset;
                 result.Tree = GetTree(rep, branch.Changeset, cmpath, options);
-                return result;
+                // None for a path the branch doesn't hold.
+                return result.Tree == null ? null : result;
             }
         }
 

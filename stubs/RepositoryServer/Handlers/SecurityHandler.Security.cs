@@ -1,8 +1,8 @@
 // STAND-IN: the security calls of the stand-in repository server (stubs/RepositoryServer): users
-// and their names, passwords, access tokens and their allowlist, owners and ACLs. An object's ACL
-// holds its own entries and inherits the ACL of its parent (repository object -> repository ->
-// server) unless the inheritance was cut or set to another object. The licence server stand-in
-// always refuses: activating, deactivating and listing licensed users.
+// and their names, passwords, administrators, access tokens and their allowlist, owners and
+// ACLs. An object's ACL holds its own entries and inherits the ACL of its parent (repository
+// object -> repository -> server) unless the inheritance was cut or set to another object. The
+// licence server stand-in always refuses: activating, deactivating and listing licensed users.
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
@@ -190,16 +190,37 @@ namespace Stubs.RepositoryServer
             }
         }
 
+        // The owner's token, or another user's for an administrator (cm accesstoken admin revoke).
         public void RevokeAccessToken(uint orgId, Guid accessTokenId, SEID user,
             string clientMachine)
         {
             lock (mStore)
             {
                 mStore.CheckWritable();
-                string secret = FindOwnToken(accessTokenId, user);
+                string secret = FindOwnToken(accessTokenId, IsAdministrator(user) ? null : user);
                 lock (mStore.AccessTokens)
                     mStore.AccessTokens.Remove(secret);
             }
+        }
+
+        public bool IsAdministrator(uint orgId, SEID seid, SEID user, string clientMachine)
+        {
+            lock (mStore)
+                return IsAdministrator(seid);
+        }
+
+        // The server's owner, or a user whom the server's ACL grants changing permissions.
+        bool IsAdministrator(SEID seid)
+        {
+            if (mStore.ServerInfo.Owner != null && mStore.ServerInfo.Owner.Data == seid.Data)
+                return true;
+            Permission perm = new Permission();
+            foreach (AclEntry entry in OwnAcl(mStore.ServerInfo).Entries)
+            {
+                if (entry.Seid.Data == seid.Data || entry.Seid.Equals(SEIDConsts.EVERYBODY_SEID))
+                    perm.Merge(entry.Perm);
+            }
+            return mStore.Users.ContainsKey(seid.Data) && perm.Check(Permissions.chgperm);
         }
 
         public void AddSeidsToAccessTokenAllowlist(uint orgId, List<SEID> seids, SEID user,
@@ -446,13 +467,14 @@ namespace Stubs.RepositoryServer
                 info.Id, info.Name, mStore.ServerName, info.GUID, info.Type, info.Owner);
         }
 
+        // The secret of the token of that id that the user owns (of anybody's for a null user).
         string FindOwnToken(Guid id, SEID user)
         {
             lock (mStore.AccessTokens)
             {
                 foreach (KeyValuePair<string, AccessTokenInfo> pair in mStore.AccessTokens)
                 {
-                    if (pair.Value.Id == id && pair.Value.Owner.Data == user.Data)
+                    if (pair.Value.Id == id && (user == null || pair.Value.Owner.Data == user.Data))
                         return pair.Key;
                 }
             }

@@ -66,15 +66,6 @@ namespace Stubs.RepositoryServer
             throw new NotSupportedException("GetMaxUserNumber");
         }
 
-        public bool IsAdministrator(
-            uint orgId,
-            SEID seid,
-            SEID user,
-            string clientMachine)
-        {
-            throw new NotSupportedException("IsAdministrator");
-        }
-
         public OidcSignInInfo GetOidcSignInUrl(
             uint orgId,
             System.Guid state,

@@ -38,6 +38,10 @@ namespace Stubs.RepositoryServer
                     return Select(rep, query, rep.Reviews);
                 case EnumQueryObjectType.ChangeReviewComment:
                     return Select(rep, query, rep.ReviewComments);
+                case EnumQueryObjectType.ReviewComment:
+                    return Select(rep, query, rep.ReviewComments).ConvertAll(c => ToReviewComment(rep, c));
+                case EnumQueryObjectType.Shelve:
+                    return Select(rep, query, rep.Shelves);
             }
             throw new NotSupportedException("ExecuteSimpleQuery: find " + query.ObjectName);
         }
@@ -151,6 +155,7 @@ namespace Stubs.RepositoryServer
                 case EnumQueryAttributeType.ChangesetId: return cset.ChangesetId;
                 case EnumQueryAttributeType.ChangesetBranch: return cset.BranchId;
                 case EnumQueryAttributeType.ChangesetParent: return cset.ParentId;
+                case EnumQueryAttributeType.ShelveId: return cset.ChangesetId;
                 case EnumQueryAttributeType.MarkerName: return label.Name;
                 case EnumQueryAttributeType.MarkerChangeset: return label.Changeset;
                 case EnumQueryAttributeType.MarkerBranch: return rep.FindChangeset(label.Changeset).BranchId;
@@ -197,6 +202,18 @@ namespace Stubs.RepositoryServer
             result.ParentId = cset.ParentId;
             result.bIsComplete = cset.bIsComplete;
             result.BranchName = rep.FindBranch(cset.BranchId).Name;
+            return result;
+        }
+
+        static ReviewCommentInfo ToReviewComment(RepositoryData rep, CodeReviewCommentInfo comment)
+        {
+            ReviewCommentInfo result = new ReviewCommentInfo();
+            rep.Init(result, comment.Id, comment.GUID, comment.UtcTimeStamp);
+            result.Owner = comment.Owner;
+            result.Comment = comment.Comment;
+            result.ReviewId = comment.ReviewId;
+            result.RevisionId = comment.RevisionId;
+            result.LocationSpec = comment.LocationSpec;
             return result;
         }
 
