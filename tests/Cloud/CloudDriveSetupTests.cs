@@ -9,6 +9,7 @@ using Xunit;
 using Codice.Client.Common;
 using Codice.Client.Common.WebApi;
 using Codice.CM.Common;
+using Codice.CM.Common.Workspaces;
 using Codice.Utils;
 using PlasticGui.NewVersion;
 using PlasticPipe.Certificates;
@@ -86,6 +87,46 @@ namespace Codice.Tests.Cloud
 
                 lock (server.Store)
                     Assert.Equal(2, server.Store.FindRepository("docs").Changesets.Count);
+            }
+            finally
+            {
+                CertificateUi.RegisterHandler(null);
+                UseConfigFolder(null);
+                CmConnection.SetForTesting(previous);
+                web.Stop();
+                server.Stop();
+            }
+        }
+
+        [Fact]
+        public void SignInWithoutAClientConfigurationFindsTheUsersWorkspaceAndMakesTheConfiguration()
+        {
+            string config = Directory.CreateTempSubdirectory().FullName;
+            RepositoryServer server = RepositoryServer.Start(
+                0, new Dictionary<string, string> { { "dave", "TOKENdave-1" } }, 0);
+            // The workspace that an earlier setup on another machine made for the user.
+            lock (server.Store)
+                server.Store.WorkspaceShares.Add(new WorkspaceShareInfo(server.Store.CreateRepository(
+                    "docs", RepositoryType.WorkspaceStorage, new SEID("dave", false)).Info.Id,
+                    "docs", new SEID("dave", false)));
+            WebServicesHost web = WebServicesHost.Start(new WebServicesArguments(new[] {
+                "--port=0", "--user=dave:TOKENdave-1",
+                "--organization=globex=localhost:" + server.SslPort }));
+            WriteWebApiConf(config, web.BaseUri);
+
+            CmConnection previous = CmConnection.Get();
+            UseConfigFolder(config);
+            CertificateUi.RegisterHandler(new CertificatePrompt());
+            Codice.Client.BaseCommands.ClientHandlers.Register();
+            try
+            {
+                Notify notify = new Notify();
+                new OAuthSignIn().ForWorkspaces(new PlasticWebRestApi(), notify, notify,
+                    CmConnection.Get(), new SignInPage("dave"));
+                Assert.True(notify.Done.Wait(TimeSpan.FromSeconds(60)), notify.Result);
+                Assert.Equal("found globex@cloud", notify.Result);
+                Assert.Contains("<WorkspaceServer>globex@cloud</WorkspaceServer>",
+                    File.ReadAllText(Path.Combine(config, "client.conf")));
             }
             finally
             {
