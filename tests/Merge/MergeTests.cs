@@ -8,7 +8,8 @@ namespace Codice.Tests.Merge
 {
     /// <summary>
     /// cm merge from a branch into a workspace (changes to different files, then to the same
-    /// lines), the merge link the checkin records, and a merge-to on the server.
+    /// lines), the merge link the checkin records, a merge-to on the server, and a file changed
+    /// in different lines on both sides (merged by the default text merge tool).
     /// </summary>
     [Collection("RepositoryServer")]
     public class MergeTests
@@ -68,6 +69,18 @@ namespace Codice.Tests.Merge
                 "merge", "br:/main/task1", "--to=br:/main", "--merge", "--keepsource"));
             WorkspaceRun.Ok(mFixture, wk, "update");
             Assert.Equal("line1\nline2 again\nline3\n", File.ReadAllText(Path.Combine(wk, "a.txt")));
+        }
+
+        [Fact]
+        public void MergeOfDifferentLinesOfOneFileRunsTheTextMergeTool()
+        {
+            // The default text merge tool is the stand-in of stubs/MergeTool, built beside cm.
+            string wk = MergeCm.NewWorkspace(mFixture, "mg_tool");
+            WorkspaceRun.Ok(mFixture, wk, "br", "create", "br:/main/task1");
+            ChangeOnEachSide(wk, "line1 task\nline2\nline3\n", "c.txt", "line1\nline2\nline3 main\n");
+
+            WorkspaceRun.Ok(mFixture, wk, "merge", "br:/main/task1", "--merge");
+            Assert.Equal("line1 task\nline2\nline3 main\n", File.ReadAllText(Path.Combine(wk, "a.txt")));
         }
 
         // On /main/task1 (made the first time, when mainA is not given): a.txt changed and a new file; on /main: b.txt
