@@ -177,7 +177,7 @@ public partial class CommonTypesLocalization
     dictionary.Add(CommonTypesLocalization.Name.CmdItemDoesNotExist, "{0} does not exist.");
     dictionary.Add(CommonTypesLocalization.Name.CommentOutOfDate, "The review comment being edited does not exist anymore. Please refresh your comments view.");
     dictionary.Add(CommonTypesLocalization.Name.CommentTooLong, "Comment size is too long. Its current length is {0}, whereas the maximum allowed length is {1}");
-    dictionary.Add(CommonTypesLocalization.Name.CommitFailedAndRollback, "The operation can\'t be commited, and it was cancelled.");
+    dictionary.Add(CommonTypesLocalization.Name.CommitFailedAndRollback, "The operation can\'t be commited, and it was cancelled: {0}");
     dictionary.Add(CommonTypesLocalization.Name.CommonAncestorSameItem, "Common Ancestor can only be calculated from revisions of the same item.");
     dictionary.Add(CommonTypesLocalization.Name.CommonAncestorSameRev, "Can\'t calculate common ancestor of the same revision.");
     dictionary.Add(CommonTypesLocalization.Name.ConfiguringLanguage, "Configuring language. These are the available languages.");
@@ -312,7 +312,7 @@ public partial class CommonTypesLocalization
     dictionary.Add(CommonTypesLocalization.Name.ItemCantBeFoundOnDir, "The item {0} couldn\'t be found in the directory.");
     dictionary.Add(CommonTypesLocalization.Name.ItemExists, "The item {0} already exists!");
     dictionary.Add(CommonTypesLocalization.Name.ItemHandlerNotFound, "Couldn\'t get ItemHandler from server {0}.");
-    dictionary.Add(CommonTypesLocalization.Name.ItemIsnotInWk, "The item is not in a workspace.");
+    dictionary.Add(CommonTypesLocalization.Name.ItemIsnotInWk, "The item {0} is not in a workspace.");
     // Three arguments: the item and two paths, each path wrapped in quotes.
     dictionary.Add(CommonTypesLocalization.Name.ItemLoadedTwiceOnTree, "The item {0} is loaded twice at \'{1}\' and \'{2}\'. Please remove one of them.");
     dictionary.Add(CommonTypesLocalization.Name.ItemLockOutOfDate, "Cannot checkout \'{0}\' because you don\'t have the latest version. You will need to undo your changes to update to latest and lock. If you really need to preserve your changes, back them up manually. Please remember to lock this file in the future before making changes.");

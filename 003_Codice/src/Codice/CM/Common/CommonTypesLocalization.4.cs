@@ -1326,6 +1326,8 @@ namespace Codice.CM.Common {
             /// without changing this line.
             /// </summary>
             CannotUpdateReviewStatus,
+            
+            BisyncCsetNotFoundWithGuid,
         }
     }
 }

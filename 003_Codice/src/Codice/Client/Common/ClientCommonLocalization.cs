@@ -346,7 +346,7 @@ namespace Codice.Client.Common
             MkworkspaceDynamicAlreadyExists = 321,
             WkDynamicSingleNotMountedYet = 322,
             WkDynamicMultipleNotMountedYet = 323,
-            IsNotWk = 324,
+            IsnotWk = 324,
             CmdPatchFileNotFound = 325,
             /// <summary>
             /// These underscore names cannot be produced by ConvertLegacyResxKeyToName, because
@@ -359,6 +359,8 @@ namespace Codice.Client.Common
             Seconds = 330,
             Minutes = 331,
             Hours = 332,
+            CantUnarchiveNotArchivedRevision = 333,
+            CmdGenericItemdoesnotexist = 334,
         }
 
         /// <summary>
