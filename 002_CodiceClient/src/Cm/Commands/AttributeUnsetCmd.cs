@@ -37,7 +37,7 @@ namespace Codice.Client.Cm.Commands
                 return 1;
             }
 
-            // First argument is the object to unset the attribute on, second the attribute spec.
+            // First argument is the attribute spec, second the object to unset the attribute on.
             string repSpec = cla.ReadArgument();
             if (repSpec == null)
             {
