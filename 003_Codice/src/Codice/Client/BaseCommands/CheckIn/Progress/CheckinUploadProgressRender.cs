@@ -2,6 +2,7 @@ using System;
 using System.IO;
 
 using Codice.Client.Commands;
+using Codice.Client.Common;
 
 namespace Codice.Client.BaseCommands.CheckIn.Progress
 {
@@ -47,23 +48,24 @@ namespace Codice.Client.BaseCommands.CheckIn.Progress
         }
 
         /// <summary>
-        /// What is being uploaded now: the thread count of a parallel upload, the number of
-        /// files of a block, or the workspace-relative path of a single file. Empty when nothing
-        /// is being uploaded.
+        /// What is being uploaded now, its texts' placeholders filled: the thread count of a
+        /// parallel upload, the number of files of a block, or the workspace-relative path and the
+        /// size of a single file. Empty when nothing is being uploaded.
         /// </summary>
         public string GetCurrentFileInfo(CurrentUploadBlock block, string wkPath)
         {
             if (block.IsMultiThreadUpload())
-                return mParallelMsg + " " + mParallelUploadNumThreadsMsg + " " +
-                    block.GetMultiThreadUploadThreads();
+                return mParallelMsg + ": " + string.Format(
+                    mParallelUploadNumThreadsMsg, block.GetMultiThreadUploadThreads());
 
             if (block.FileCount > 1)
-                return mUploadingFilesMsg + " " + block.FileCount;
+                return string.Format(mUploadingFilesMsg, block.FileCount);
 
             if (string.IsNullOrEmpty(block.Path))
                 return string.Empty;
 
-            return mUploadingFileDataMsg + " " + GetRelativePath(block.Path, wkPath);
+            return string.Format(mUploadingFileDataMsg, GetRelativePath(block.Path, wkPath),
+                SizeConverter.ConvertToSizeString(block.FileSize));
         }
 
         /// <summary>
