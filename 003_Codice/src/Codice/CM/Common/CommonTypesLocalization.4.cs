@@ -1326,7 +1326,7 @@ namespace Codice.CM.Common {
             /// without changing this line.
             /// </summary>
             CannotUpdateReviewStatus,
-            
+
             BisyncCsetNotFoundWithGuid,
         }
     }
