@@ -47,6 +47,9 @@ namespace Codice.CM.PlasticCacheServer
                 WalkServer(lru, string.Empty, serverPath, cancellationToken);
             }
 
+            if (cancellationToken.IsCancellationRequested)
+                return;
+
             mLog.InfoFormat(
                 "Disk walk completed in {0} ms. {1:f2} Gb in total ({2} entries)",
                 Environment.TickCount - startTime,
