@@ -160,14 +160,17 @@ namespace Codice.CM.PlasticCacheServer
 
             // This is a snapshot, so entries used after it are detected by their changed time
             // below.
-            var candidates = mData.Values.OrderBy(e => e.LastUtcUseTicks).ToList();
+            var candidates = mData.Values
+                .Select(e => new { Entry = e, Ticks = e.LastUtcUseTicks })
+                .OrderBy(c => c.Ticks).ToList();
 
             long utcNowTicks = DateTime.UtcNow.Ticks;
             long totalFreed = 0;
             var freed = new List<Entry>();
 
-            foreach (Entry candidate in candidates)
+            foreach (var snapshot in candidates)
             {
+                Entry candidate = snapshot.Entry;
                 Entry removedEntry;
 
                 if (!mData.TryRemove(candidate.Key, out removedEntry))
@@ -179,7 +182,7 @@ namespace Codice.CM.PlasticCacheServer
 
                 // Use can still bump the time after the removal. Freed entries are returned so
                 // their files can be deleted.
-                if (removedEntry.LastUtcUseTicks != candidate.LastUtcUseTicks)
+                if (removedEntry.LastUtcUseTicks != snapshot.Ticks)
                 {
                     // If it's different it means that someone used the file between
                     // the creation of the candidate list and the current iteration.
