@@ -98,10 +98,6 @@ namespace Codice.CM.Server
 
                 return DateTime.MinValue;
             }
-            finally
-            {
-                reader.Close();
-            }
         }
 
         static void WriteDateTime(FileStream stream, DateTime utcNow, string filePath)
@@ -121,7 +117,7 @@ namespace Codice.CM.Server
             }
             finally
             {
-                writer.Close();
+                writer.Flush();
             }
         }
 
