@@ -646,7 +646,7 @@ namespace PlasticAvalonia.WorkspaceWindow.Views.QueryViews
                     BuildPlasticTableComparer<object>.Build(
                         PlasticTableColumn.Type.String,
                         (r) => string.Join(string.Empty,
-                            GetReviewers(getRepositorySpec.Get(), (ReviewInfo)r))));
+                            GetReviewers(getRepositorySpec.Get(), (ReviewInfo)RepObjectInfoView.GetRepObjectInfo(r)))));
 
                 return result;
             }
