@@ -279,10 +279,11 @@ namespace VcsTray.CloudDrive.Monitoring
                 if (!usedWebApiTokens.Add(webApiToken))
                     continue;
 
-                if (!TryGetCloudServers(webApiToken, restApi, out accountCloudServers))
+                if (!TryGetCloudServers(webApiToken, restApi, out HashSet<string> profileCloudServers))
                     continue;
 
                 validProfile = profile;
+                accountCloudServers = profileCloudServers;
             }
 
             if (cancellationToken.IsCancellationRequested)
