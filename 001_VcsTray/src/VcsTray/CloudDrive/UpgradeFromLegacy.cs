@@ -66,7 +66,7 @@ namespace VcsTray.CloudDrive
             // On failure the moved-aside copy's folder is removed as well, so no leftover folder
             // with a unique suffix stays behind.
             mLog.Debug("Upgrade cannot be completed and the workspace is deleted.");
-            cloudDriveWkHandler.DeleteCloudDriveWorkspace(legacyWkInfo, false);
+            cloudDriveWkHandler.DeleteCloudDriveWorkspace(oldWkInfo, false);
             SafeDirectoryDeleteRecursive.Delete(oldWkInfo.ClientPath);
 
             return false;
