@@ -129,9 +129,11 @@ namespace VcsTray
                     continue;
                 }
 
-                // A bare "--configfolder" with no '=' splits to itself and would match here.
-                // ReadArgumentValue would then throw IndexOutOfRangeException, because no
-                // IsKeyValueArgument guard precedes it.
+                // A bare "--configfolder" with no '=' is skipped here, since ReadArgumentValue
+                // needs an '=' to be present.
+                if (!IsKeyValueArgument(args[i]))
+                    continue;
+
                 string key = ReadArgumentKey(args[i]);
 
                 if (key != CONFIG_FOLDER_ARG)
