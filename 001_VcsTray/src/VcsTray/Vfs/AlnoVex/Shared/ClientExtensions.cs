@@ -251,6 +251,8 @@ namespace VcsTray.Vfs.AlnoVex.Shared
         public static async Task<string[]> GetContentIDsAsync(this VirtualClient client, string[] filenames, string pathsRelativeTo = null, int requestsPerSegment = 2)
         {
             var results = new List<string>(filenames.Length);
+            if (filenames.Length == 0)
+                return results.ToArray();
             var tx = await client.CreateTransactionAsync(CancellationToken.None).ConfigureAwait(false);
 
             // Ceiling division; for example, 5 names with 2 per segment gives 3 segments of 2, 2
@@ -265,8 +267,8 @@ namespace VcsTray.Vfs.AlnoVex.Shared
                 var req = new ContentIdRequest();
                 req.PathsRelativeTo = pathsRelativeTo == null ? string.Empty : pathsRelativeTo;
                 req.Requests.AddRange(new ArraySegment<string>(filenames, offset, requestsInSegment));
-                // Only the last segment is final; an empty filenames array sends nothing and the
-                // read loop below waits on a transaction that was never sent.
+                // Only the last segment is final; an empty filenames array returns before any
+                // transaction is created.
                 bool continues = !(i == totalSegmentCount - 1);
                 await tx.SendAsync(req, continues, CancellationToken.None).ConfigureAwait(false);
             }
