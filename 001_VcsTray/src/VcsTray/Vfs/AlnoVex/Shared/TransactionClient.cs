@@ -284,7 +284,7 @@ namespace VcsTray.Vfs.AlnoVex.Shared
             m_Stream = client.GetStream();
 
             //If the read thread exits because an error is found, clean up the client
-            m_ReadTask = ReadTask(m_Stream, eitherToken.Token).ContinueWith(x => DisposeTcpClient());
+            m_ReadTask = ReadTask(m_Stream, eitherToken.Token).ContinueWith(x => { DisposeTcpClient(); return x; }).Unwrap();
 
         }
 
