@@ -11,6 +11,13 @@ namespace VcsTray.Vfs.Install
             using (RegistryKey uninstallKey =
                    Registry.LocalMachine.OpenSubKey(REG_64BIT_UNINSTALL))
             {
+                if (uninstallKey == null)
+                {
+                    version = 0;
+                    uninstallString = null;
+                    return false;
+                }
+
                 foreach (var subKeyName in uninstallKey.GetSubKeyNames())
                 {
                     using (RegistryKey productKey = uninstallKey.OpenSubKey(subKeyName))
