@@ -72,7 +72,7 @@ namespace VcsTray.Vfs.Ml
         private BindedItemsCollection()
         {
             mItemLocationCache = new ItemLocationCache();
-            mBindings = new HashSet<BindedItems>();
+            mBindings = new HashSet<BindedItems>(new BindedItemsEqualityComparer());
         }
 
         private BindedItemsCollection(
