@@ -357,13 +357,13 @@ namespace VcsTray.Vfs.Ml
         {
             while (true)
             {
+                DownloadRequest[] copiedRequests = null;
+
                 try
                 {
-                    DownloadRequest[] copiedRequests;
-
                     lock (mSyncLock)
                     {
-                        if (mRequests.Count == 0)
+                        if (mRequests.Count == 0 && !mbIsFinished)
                         {
                             // Wait can also be woken by Stop or fail to find new work, which is
                             // why the finish flag and the count are checked again afterwards.
@@ -434,6 +434,17 @@ namespace VcsTray.Vfs.Ml
                         ex.Message);
                     mLog.DebugFormat("StackTrace:{0}{1}",
                         Environment.NewLine, ex.StackTrace);
+
+                    if (copiedRequests != null)
+                    {
+                        lock (mSyncLock)
+                        {
+                            foreach (DownloadRequest request in copiedRequests)
+                            {
+                                mRequests.Remove(request);
+                            }
+                        }
+                    }
                 }
             }
         }
