@@ -1112,7 +1112,7 @@ namespace VcsTray.Vfs.Writable
                 moveDestination.Path);
 
             // Only a move that keeps the same name counts.
-            if (!PathHelper.IsSameName(newName, moveDestination.Node.Name))
+            if (!PathHelper.IsSameName(newName, node.Name))
                 return true;
 
             Node newParent = WalkTree.Find(root, parentPath);
