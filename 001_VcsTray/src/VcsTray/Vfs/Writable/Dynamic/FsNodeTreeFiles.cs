@@ -177,14 +177,17 @@ namespace VcsTray.Vfs.Writable.Dynamic
             }
             catch
             {
-                // The entry is dropped entirely, not just decremented, so any other opener that
-                // shares it loses its registration. Neither the dynamic id nor the partial local
-                // file is released here.
+                // The counter is decremented, and the entry is dropped only when no other opener
+                // shares it. Neither the dynamic id nor the partial local file is released here.
                 lock (mSyncLock)
                 {
                     // if there was a problem rollback counter
-                    mFileByNodeId.Remove(fsNodeTreeFile.Node.GetNodeId());
-                    mFileByRequest.Remove(fsNodeTreeFile.Request);
+                    fsNodeTreeFile.CountReferences--;
+                    if (fsNodeTreeFile.CountReferences < 1)
+                    {
+                        mFileByNodeId.Remove(fsNodeTreeFile.Node.GetNodeId());
+                        mFileByRequest.Remove(fsNodeTreeFile.Request);
+                    }
                 }
                 throw;
             }
@@ -267,7 +270,7 @@ namespace VcsTray.Vfs.Writable.Dynamic
 
         internal void DeleteAll(WorkspaceLocalFiles localFiles)
         {
-            // This clears only mFileByNodeId and leaves mFileByRequest untouched.
+            // This clears both mFileByNodeId and mFileByRequest.
             lock (mSyncLock)
             {
                 foreach (FsNodeTreeFile fsNodeTreeFile in mFileByNodeId.Values)
@@ -276,6 +279,7 @@ namespace VcsTray.Vfs.Writable.Dynamic
                     DynamicNodeId.ReturnDynamicNodeId(fsNodeTreeFile.Node.GetNodeId());
                 }
                 mFileByNodeId.Clear();
+                mFileByRequest.Clear();
             }
         }
 

@@ -112,13 +112,17 @@ namespace VcsTray.Vfs.Writable.Dynamic
             }
             catch
             {
-                // The whole entry is removed, not decremented. The dynamic id is not returned
-                // here.
+                // The counter is decremented, and the entry is dropped only when no other opener
+                // shares it. The dynamic id is not returned here.
                 lock (mSyncLock)
                 {
                     // if there was a problem rollback counter
-                    mFileByNodeId.Remove(hashFile.Node.GetNodeId());
-                    mFileByRequest.Remove(hashFile.Request);
+                    hashFile.CountReferences--;
+                    if (hashFile.CountReferences < 1)
+                    {
+                        mFileByNodeId.Remove(hashFile.Node.GetNodeId());
+                        mFileByRequest.Remove(hashFile.Request);
+                    }
                 }
                 throw;
             }
@@ -198,7 +202,7 @@ namespace VcsTray.Vfs.Writable.Dynamic
 
         internal void DeleteAll(WorkspaceLocalFiles localFiles)
         {
-            // Only mFileByNodeId is cleared. mFileByRequest keeps its entries.
+            // This clears both mFileByNodeId and mFileByRequest.
             lock (mSyncLock)
             {
                 foreach (HashFile hashFile in mFileByNodeId.Values)
@@ -207,6 +211,7 @@ namespace VcsTray.Vfs.Writable.Dynamic
                     DynamicNodeId.ReturnDynamicNodeId(hashFile.Node.GetNodeId());
                 }
                 mFileByNodeId.Clear();
+                mFileByRequest.Clear();
             }
         }
 
