@@ -182,8 +182,9 @@ namespace VcsTray.Vfs.Writable.Dynamic
                     localFiles.Delete(file.Node.GetNodeId());
                     DynamicNodeId.ReturnDynamicNodeId(file.Node.GetNodeId());
                 }
-                // Only the by-node-id map is cleared here. The by-request map keeps its entries.
+                // Both maps are cleared here.
                 mFileByNodeId.Clear();
+                mFileByRequest.Clear();
             }
         }
 
