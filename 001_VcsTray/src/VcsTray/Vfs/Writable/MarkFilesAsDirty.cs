@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 using Codice.Client.Commands;
 using Codice.CM.Common.Mount;
@@ -124,9 +125,14 @@ namespace VcsTray.Vfs.Writable
                         case Difference.DiffNodeStatus.Moved:
                             DiffMoved diffMoved = (DiffMoved)difference;
 
-                            // Moved items are looked up by item id in the old tree; moved xlinks
-                            // are not looked for in the Xlinks index.
-                            Node nodeMoved = indexById.Items[(long)difference.ItemId];
+                            // Moved items are looked up by item id in the old tree; a moved
+                            // xlink is not in Items, so it is looked for in the Xlinks index by
+                            // the item id of its revision.
+                            long movedItemId = (long)difference.ItemId;
+                            Node nodeMoved = indexById.Items.TryGetValue(movedItemId, out Node movedItem) ?
+                                movedItem :
+                                indexById.Xlinks.Values.First(
+                                    x => x.ControlledInfo.RevInfo.ItemId == movedItemId);
 
                             // A moved directory is expanded into a rename for each descendant, so
                             // every cached path under it is moved as well.
