@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 
 using Codice.Client.Common;
@@ -215,12 +216,12 @@ namespace VcsTray.Vfs.Writable
             ConcurrentDictionary<string, SpecialEditMovedCandidates.Candidate> sourceByDestination,
             ConcurrentDictionary<string, SpecialEditMovedCandidates.Candidate> destinationBySource)
         {
-            // Every 100000 ms (100 s) it checks whether the candidate was touched in the last
-            // second. If not, the candidate is removed; otherwise the check is rescheduled. A
+            // Every 100000 ms (100 s) it checks whether the candidate was touched during that
+            // period. If not, the candidate is removed; otherwise the check is rescheduled. A
             // candidate that is accessed often can therefore live indefinitely.
             Task.Delay(100000).ContinueWith(t =>
             {
-                if (candidate.GetElapsedTimeSinceLastAccess().TotalSeconds > 1.0)
+                if (candidate.GetElapsedTimeSinceLastAccess().TotalMilliseconds >= 100000)
                 {
                     RemoveCandidate(candidate, sourceByDestination, destinationBySource);
                     return;
@@ -238,10 +239,10 @@ namespace VcsTray.Vfs.Writable
             // The candidate may be being used in parallel. For instance, uploading it to the server.
             // Removing is not enough, because the work that is still in progress may need to
             // TryAdd a new one - so we would get duplicates (#25025 & #64658@br:/main)
-            SpecialEditMovedCandidates.Candidate dummyValue;
-            // The source entry is removed by key without checking which candidate it holds. A
-            // newer candidate that replaced this one under the same source would be removed too.
-            destinationBySource.TryRemove(candidate.Source, out dummyValue);
+            // The source entry is removed only while it still holds this candidate, so a
+            // newer candidate that replaced this one under the same source is kept.
+            ((ICollection<KeyValuePair<string, SpecialEditMovedCandidates.Candidate>>)destinationBySource).Remove(
+                new KeyValuePair<string, SpecialEditMovedCandidates.Candidate>(candidate.Source, candidate));
             RemoveCandaditeByDestination(candidate, sourceByDestination);
         }
 
@@ -256,8 +257,8 @@ namespace VcsTray.Vfs.Writable
             if (dstPath == null)
                 return; // This may happen if we got a move in an invalid direction. No entry is added.
 
-            SpecialEditMovedCandidates.Candidate dummyValue;
-            sourceByDestination.TryRemove(dstPath, out dummyValue);
+            ((ICollection<KeyValuePair<string, SpecialEditMovedCandidates.Candidate>>)sourceByDestination).Remove(
+                new KeyValuePair<string, SpecialEditMovedCandidates.Candidate>(dstPath, candidate));
         }
 
         /// <summary>
