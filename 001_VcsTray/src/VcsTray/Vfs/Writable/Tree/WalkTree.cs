@@ -319,7 +319,8 @@ namespace VcsTray.Vfs.Writable.Tree
             if (root == null)
                 return null;
 
-            string[] nodesName = mountPointWithPath.MountPath.Split('/');
+            string[] nodesName = mountPointWithPath.MountPath.Split(
+                '/', StringSplitOptions.RemoveEmptyEntries);
             List<MountPointWithPath> result = new List<MountPointWithPath>();
 
             Node node = root;
