@@ -310,6 +310,11 @@ namespace VcsTray.Vfs.Writable.Virtual
                 // completion even if this throws.
                 fileDownloader.DownloadAll();
             }
+            catch (Exception ex)
+            {
+                mLog.ErrorFormat(
+                    "Error downloading the controlled files: {0}", ex.Message);
+            }
             finally
             {
                 mbDownloadComplete = true;
