@@ -16,7 +16,7 @@ namespace VcsTray.Vfs.Writable.WinFsp
         void MarkFilesAsDirty.IMarkFilesAsDirtyOperations.MarkAsCreatedPath(
             string relativePath, bool isDir)
         {
-            lock (mNotifyData)
+            lock (mNotifyDataLock)
             {
                 mNotifyData.Add(new NotifyData(
                     relativePath, NotifyType.Created, isDir));
@@ -26,7 +26,7 @@ namespace VcsTray.Vfs.Writable.WinFsp
         void MarkFilesAsDirty.IMarkFilesAsDirtyOperations.MarkAsDeletedPath(
             string relativePath, bool isDir)
         {
-            lock (mNotifyData)
+            lock (mNotifyDataLock)
             {
                 mNotifyData.Add(new NotifyData(
                     relativePath, NotifyType.Deleted, isDir));
@@ -36,7 +36,7 @@ namespace VcsTray.Vfs.Writable.WinFsp
         void MarkFilesAsDirty.IMarkFilesAsDirtyOperations.MarkAsUpdatedPath(
             string relativePath, bool isDir)
         {
-            lock (mNotifyData)
+            lock (mNotifyDataLock)
             {
                 mNotifyData.Add(new NotifyData(
                     relativePath, NotifyType.Changed, isDir));
@@ -46,7 +46,7 @@ namespace VcsTray.Vfs.Writable.WinFsp
         void MarkFilesAsDirty.IMarkFilesAsDirtyOperations.MarkAsRenamedPath(
             string relativeOldPath, string relativeNewPath, bool isDir)
         {
-            lock (mNotifyData)
+            lock (mNotifyDataLock)
             {
                 // Old and new path are added under one lock so the pair stays adjacent, with no
                 // other entry between them.
@@ -60,7 +60,7 @@ namespace VcsTray.Vfs.Writable.WinFsp
         void MarkFilesAsDirty.IMarkFilesAsDirtyOperations.Flush()
         {
             List<NotifyData> notifyData;
-            lock (mNotifyData)
+            lock (mNotifyDataLock)
             {
                 // Nothing queued: the host is not called at all.
                 if (mNotifyData.Count == 0)
@@ -77,5 +77,6 @@ namespace VcsTray.Vfs.Writable.WinFsp
 
         readonly NotifyEventsWinFsp mNotifyEventsWinFsp;
         volatile List<NotifyData> mNotifyData = new List<NotifyData>();
+        readonly object mNotifyDataLock = new object();
     }
 }
