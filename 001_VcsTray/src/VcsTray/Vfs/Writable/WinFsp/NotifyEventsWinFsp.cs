@@ -43,20 +43,27 @@ namespace VcsTray.Vfs.Writable.WinFsp
 
                 List<NotifyInfo> notifyInfo = new List<NotifyInfo>();
 
-                // One NotifyData can expand to one or two NotifyInfo entries, so the array may be
-                // longer than the input.
-                foreach (NotifyData item in data)
-                    AddTransformNotifyData(item, notifyInfo);
+                try
+                {
+                    // One NotifyData can expand to one or two NotifyInfo entries, so the array may be
+                    // longer than the input.
+                    foreach (NotifyData item in data)
+                        AddTransformNotifyData(item, notifyInfo);
 
-                // All entries go to the host in a single call between NotifyBegin and NotifyEnd.
-                result = mHost.Notify(notifyInfo.ToArray());
+                    // All entries go to the host in a single call between NotifyBegin and NotifyEnd.
+                    result = mHost.Notify(notifyInfo.ToArray());
+                }
+                catch
+                {
+                    mHost.NotifyEnd();
+                    throw;
+                }
 
                 if (result != STATUS_SUCCESS)
                 {
                     mLog.WarnFormat(
                         "FileSystemHost.Notify() returned {0}",
                         result);
-                    return;
                 }
 
                 result = mHost.NotifyEnd();
