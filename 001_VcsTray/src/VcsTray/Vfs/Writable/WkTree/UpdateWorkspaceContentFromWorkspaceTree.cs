@@ -287,11 +287,12 @@ namespace VcsTray.Vfs.Writable.WkTree
 
                 node.UpdateWriteLocalInfo(fileLocalInfo.UtcTimestamp, fileLocalInfo.Size);
 
-                // The next check reads prevControlled without a null test. When a file is not new
+                // The next check skips a node with no previous controlled info. When a file is not new
                 // and its recorded local timestamp is newer than both the previous one and the
                 // node's last write time, it gets the new size and timestamp. A previous checkout
                 // is dropped before the node is queued for a content update.
-                if (prevControlled.IsCheckedOut &&
+                if (prevControlled != null &&
+                    prevControlled.IsCheckedOut &&
                     DiscardLocalCheckout(
                         repSpec,
                         revInfo,
