@@ -179,7 +179,7 @@ namespace VcsTray
 
             // The dialogs are closed one by one before Shutdown, so each Closed handler runs and
             // clears its field.
-            mAppWindow.Close();
+            mAppWindow?.Close();
             mWelcomeWindow?.Close();
             mActivityDialog?.Close();
             mAboutWindow?.Close();
