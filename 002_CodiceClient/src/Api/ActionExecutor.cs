@@ -61,6 +61,7 @@ namespace Codice.Client.Api
             object wkLock = GetWorkspaceLock(wkId);
 
             lock (wkLock)
+            lock (mGlobalLock)
             {
                 IOperationWatcher cmdNotifier;
                 if (!mWatchers.TryGetValue(wkId, out cmdNotifier))
@@ -75,6 +76,7 @@ namespace Codice.Client.Api
             object wkLock = GetWorkspaceLock(wkId);
 
             lock (wkLock)
+            lock (mGlobalLock)
             {
                 Exception cmdException;
                 if (!mCmdExceptions.TryGetValue(wkId, out cmdException))
@@ -113,7 +115,10 @@ namespace Codice.Client.Api
         private void SetWatcher(
             Guid wkId, IOperationWatcher watcher)
         {
-            mWatchers[wkId] = watcher;
+            lock (mGlobalLock)
+            {
+                mWatchers[wkId] = watcher;
+            }
 
             // The base commands get the notifier of the most recent watcher, whichever workspace
             // it came from.
@@ -141,7 +146,10 @@ namespace Codice.Client.Api
 
         private void SetException(Guid wkId, Exception exception)
         {
-            mCmdExceptions[wkId] = exception;
+            lock (mGlobalLock)
+            {
+                mCmdExceptions[wkId] = exception;
+            }
         }
 
         Dictionary<Guid, IOperationWatcher> mWatchers;
