@@ -233,13 +233,14 @@ namespace Codice.Client.Api.Controllers
         }
 
         /// <summary>
-        /// This test is case-sensitive and needs a leading space, so "on repository" at the very
+        /// This test ignores case and needs a leading space, so "on repository" at the very
         /// start of the query does not match.
         /// </summary>
         static bool IsRepositoryKeywordPresent(string query)
         {
-            return query.Contains(" on repository")
-                || query.Contains(" on repositories");
+            string lowerQuery = query.ToLowerInvariant();
+            return lowerQuery.Contains(" on repository")
+                || lowerQuery.Contains(" on repositories");
         }
     }
 }
