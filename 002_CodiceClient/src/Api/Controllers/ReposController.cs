@@ -92,7 +92,7 @@ namespace Codice.Client.Api.Controllers
 
             // The repository is looked up first and its returned Name is used for removal; if the
             // lookup returns null this dereference throws.
-            ApiRepository repository = Get(repName);
+            ApiRepository repository = mBaseCommands.GetRepository(repName, mUnityOrgResolver);
 
             mBaseCommands.RemoveRepository(repository.Name, mUnityOrgResolver);
 
