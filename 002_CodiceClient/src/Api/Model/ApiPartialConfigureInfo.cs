@@ -33,7 +33,8 @@ namespace Codice.Client.Api.Model
             /// The action is read and written as "Load" or "Unload" text, not as a number.
             /// </summary>
             [Required]
-            [JsonConverter(typeof(StringEnumConverter))]
+            [JsonConverter(typeof(JsonStringEnumConverter))]
+            [Newtonsoft.Json.JsonConverter(typeof(StringEnumConverter))]
             public PartialConfigureAction Action { get; set; }
         }
     }
