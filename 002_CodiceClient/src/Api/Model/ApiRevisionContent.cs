@@ -96,20 +96,23 @@ namespace Codice.Client.Api.Model
 
         public void BuildContentsUri(HttpRequest request)
         {
-            if (!IsDownloadable() || !RevisionId.HasValue)
-                return;
+            BuildContentsUri(request, Repository);
+        }
 
-            // Repository must be set; child entries built without it would fail here.
-            Content = string.Format(
-                "{0}://{1}/api/v1/repos/{2}/revisions/{3}/blob",
-                request.Scheme, request.Host, Repository.Name, RevisionId);
+        private void BuildContentsUri(HttpRequest request, ApiRepository repository)
+        {
+            // Child entries have no Repository of their own, so the parent's is passed down.
+            if (IsDownloadable() && RevisionId.HasValue)
+                Content = string.Format(
+                    "{0}://{1}/api/v1/repos/{2}/revisions/{3}/blob",
+                    request.Scheme, request.Host, repository.Name, RevisionId);
 
-            // Recursion into Items is reached only when this entry is downloadable.
+            // Recursion into Items happens for every entry that has children.
             if (Items == null || Items.Count == 0)
                 return;
 
             foreach (ApiRevisionContent childContent in Items)
-                childContent.BuildContentsUri(request);
+                childContent.BuildContentsUri(request, repository);
         }
 
         public bool IsFile()
@@ -134,8 +137,8 @@ namespace Codice.Client.Api.Model
             Codice.CM.Common.Tree.TreeNode node,
             bool bExpandChildren)
         {
-            // node.RevInfo is read here, before the later check for a null RevInfo.
-            RevisionId = node.RevInfo.Id;
+            // node.RevInfo may be null here; the later check marks such nodes unknown.
+            RevisionId = node.RevInfo?.Id;
 
             if (XlinkTreeNode.IsXlinkNode(node))
             {
