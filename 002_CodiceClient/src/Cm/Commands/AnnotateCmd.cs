@@ -199,7 +199,9 @@ namespace Codice.Client.Cm.Commands
                 notifier.NotifyMessage(string.Format(format,
                     anResult.Owner, anResult.RevSpec, anResult.Content, anResult.Date,
                     anResult.Comment, anResult.Changeset, anResult.LineNumber, anResult.Id,
-                    anResult.ParentId, anResult.RepSpec.ToDisplayString(), anResult.Branch, anResult.IsMergeRev));
+                    anResult.ParentId,
+                    anResult.RepSpec == null ? string.Empty : anResult.RepSpec.ToDisplayString(),
+                    anResult.Branch, anResult.IsMergeRev));
             }
         }
 
