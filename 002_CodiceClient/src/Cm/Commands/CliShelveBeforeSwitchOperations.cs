@@ -82,7 +82,7 @@ namespace Codice.Client.Cm.Commands
             // CheckinShelveOnly makes this produce a shelve rather than a changeset, and
             // KeepItemsLocked keeps locks held across the switch.
             parameters.flags =
-                Commands.CheckIn.CheckinFlags.CheckinNotRecursive |
+                Commands.CheckIn.CheckinFlags.Recurse |
                 Commands.CheckIn.CheckinFlags.KeepItemsLocked |
                 Commands.CheckIn.CheckinFlags.CheckinShelveOnly;
             parameters.paths = paths.ToArray();
