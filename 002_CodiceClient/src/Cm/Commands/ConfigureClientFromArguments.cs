@@ -47,8 +47,8 @@ namespace Codice.Client.Cm.Commands
             {
                 // The working mode was already validated case-insensitively above; this parse is
                 // only for choosing the token-save path.
-                SEIDWorkingMode mode = EnumNet35.Parse<SEIDWorkingMode>(
-                    configureClientArgs.WorkingMode);
+                SEIDWorkingMode mode = (SEIDWorkingMode)Enum.Parse(typeof(SEIDWorkingMode),
+                    configureClientArgs.WorkingMode, true);
 
                 // The config is saved before the token. A token save failure therefore leaves the
                 // config written but still returns 1.
