@@ -110,6 +110,13 @@ namespace Codice.Client.Cm.Commands.Merge
                 if (!xlinkConflict.IsResolved())
                     continue;
 
+                int xlinkConflictsCount = CountUnsolvedDirectoryConflicts(xlinkConflict.XlinkMergeResult);
+                if (conflictIndex - baseIndex >= xlinkConflictsCount)
+                {
+                    baseIndex += xlinkConflictsCount;
+                    continue;
+                }
+
                 MergeResult xlinkMerge = DoResolveConflict(
                     wkInfo,
                     mergeCmdImpl,
@@ -137,6 +144,24 @@ namespace Codice.Client.Cm.Commands.Merge
             }
 
             throw new CmClientException("WRONG_CONFLICT_TO_RESOLVE", conflictIndex);
+        }
+
+        static int CountUnsolvedDirectoryConflicts(MergeResult mergeResult)
+        {
+            if (mergeResult == null || mergeResult.ResultConflicts == null)
+                return 0;
+
+            int count = mergeResult.ResultConflicts.GetUnsolvedDirectoryConflicts().Count;
+
+            foreach (ClientWritableXlinkConflict xlinkConflict in mergeResult.ResultConflicts.WritableXlinkConflicts)
+            {
+                if (!xlinkConflict.IsResolved())
+                    continue;
+
+                count += CountUnsolvedDirectoryConflicts(xlinkConflict.XlinkMergeResult);
+            }
+
+            return count;
         }
 
         static MergeResult UpdateMergeResultIfNeeded(
