@@ -95,7 +95,7 @@ namespace Codice.Client.Cm.Commands
                 return 1;
             }
 
-            string passwordOrToken = cla["--password"] ?? cla["--token"];
+            string passwordOrToken = string.IsNullOrEmpty(cla["--password"]) ? cla["--token"] : cla["--password"];
 
             // Optional overrides for the token, cloud region and org configuration files are
             // applied before the profile is saved.
