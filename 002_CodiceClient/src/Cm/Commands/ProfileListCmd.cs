@@ -142,7 +142,7 @@ namespace Codice.Client.Cm.Commands
             {
                 return formatStr
                     .Replace("{" + TAB_KEYWORD + "}", "\t")
-                    .Replace("{" + NEW_LINE_KEYWORD, Environment.NewLine)
+                    .Replace("{" + NEW_LINE_KEYWORD + "}", Environment.NewLine)
                     .Replace("{" + PROFILE_INDEX_KEYWORD, "{" + 0)
                     .Replace("{" + PROFILE_NAME_KEYWORK, "{" + 1)
                     .Replace("{" + PROFILE_SERVER_KEYWORD, "{" + 2)
