@@ -45,7 +45,7 @@ namespace Codice.Client.Cm.Commands
             for (int i = 0; i < seids.Count; i++)
             {
                 table.AddRow(
-                    names[i],
+                    Markup.Escape(names[i]),
                     seids[i].IsGroup ? groupStr : userStr);
             }
 

@@ -168,7 +168,7 @@ namespace Codice.Client.Cm.Commands.WkStatus.Printers
                         table.AddRow(
                             chInfo.TypeVerbose,
                             chInfo.PrintableSize,
-                            chInfo.Path);
+                            Markup.Escape(chInfo.Path));
                         continue;
                     }
 
@@ -178,7 +178,7 @@ namespace Codice.Client.Cm.Commands.WkStatus.Printers
                             chInfo.TypeVerbose,
                             chInfo.PrintableSize,
                             chInfo.Similarity,
-                            chInfo.PrintableMovedPath);
+                            Markup.Escape(chInfo.PrintableMovedPath));
                         continue;
                     }
 
@@ -186,7 +186,7 @@ namespace Codice.Client.Cm.Commands.WkStatus.Printers
                         chInfo.TypeVerbose,
                         chInfo.PrintableSize,
                         chInfo.PrintableLastModified,
-                        chInfo.Path);
+                        Markup.Escape(chInfo.Path));
                 }
 
                 printGroup.AddNode(table);
@@ -212,7 +212,7 @@ namespace Codice.Client.Cm.Commands.WkStatus.Printers
             table.HideHeaders();
 
             foreach (string filePath in conflictMarkersFiles)
-                table.AddRow(filePath);
+                table.AddRow(Markup.Escape(filePath));
 
             printGroup.AddNode(table);
         }
@@ -241,7 +241,7 @@ namespace Codice.Client.Cm.Commands.WkStatus.Printers
             {
                 foreach (PendingMergeLink pendingMergeLink in pair.Value)
                 {
-                    table.AddRow(PendingMergeLinkPrinter.GetText(pair.Key.RepSpec, pendingMergeLink));
+                    table.AddRow(Markup.Escape(PendingMergeLinkPrinter.GetText(pair.Key.RepSpec, pendingMergeLink)));
                 }
             }
 
