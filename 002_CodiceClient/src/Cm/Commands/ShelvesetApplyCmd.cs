@@ -143,6 +143,7 @@ namespace Codice.Client.Cm.Commands
             List<string> resultOptions = new List<string> {
                 "--preview",
                 "--dontcheckout",
+                "--mount",
             };
 
             KnownCommandOptions.MergeEncoding.Add(resultOptions);
