@@ -82,6 +82,7 @@ namespace Codice.Client.Cm.Commands
                 foreach (AclInfo inherit in info.Inheritance)
                     CalcAclInfo(
                         inherit, server, wkInfo, true, unityOrgResolver);
+                mAclInfo = info;
             }
         }
 
