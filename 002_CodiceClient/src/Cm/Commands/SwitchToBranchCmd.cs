@@ -353,8 +353,9 @@ namespace Codice.Client.Cm.Commands
                     targetRepInfo, csBrInfo.Name, csInfo.ChangesetId.ToString());
             }
 
-            // This call is not wrapped like the label and changeset lookups, so a parse or resolve
-            // failure here propagates instead of falling through to the next kind.
+            // This call is not wrapped like the label and changeset lookups: any name parses as a
+            // branch spec and a missing branch gives null, so only a repository or server failure
+            // throws here, and it is reported as it is.
             BranchInfo brInfo = GetBranchInfo(
                 switchOptions.ObjectName, ref targetRepInfo, unityOrgResolver);
 
@@ -389,10 +390,9 @@ namespace Codice.Client.Cm.Commands
                 throw new CmException("DOES_NOT_EXIST", switchOptions.ObjectName);
             }
 
-            // This uses the original repInfo rather than targetRepInfo, unlike the --changeset
-            // branch above, so a changeset from another repository is looked up against the
-            // workspace repository.
-            BranchInfo csBranch = GetBranchInfo(repInfo, cs.BranchId);
+            // This uses targetRepInfo, like the --changeset branch above, so a changeset from
+            // another repository is looked up against its own repository.
+            BranchInfo csBranch = GetBranchInfo(targetRepInfo, cs.BranchId);
 
             if (csBranch == null)
             {
