@@ -403,13 +403,13 @@ namespace Codice.Client.Cm.Commands
                 PathHelper.GetPathComparer());
 
             foreach (string item in items)
-                uniqueItems.Add(item, true);
+                uniqueItems[item] = true;
 
             Dictionary<string, bool> uniqueDirectories = new Dictionary<string, bool>(
                 PathHelper.GetPathComparer());
 
             foreach (string directory in directories)
-                uniqueDirectories.Add(directory, true);
+                uniqueDirectories[directory] = true;
 
             if (!isRecursive)
             {
