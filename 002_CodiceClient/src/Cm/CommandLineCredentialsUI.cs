@@ -103,6 +103,9 @@ namespace Codice.Client.Cm
 
             AuthProvider selectedProvider = ChooseProvider(server, getAuthProvidersNotification);
 
+            if (selectedProvider == null)
+                return DialogData.Failure(workingMode);
+
             // A basic on-premise provider drops back to the password prompt against that
             // provider's server instead of the requested server.
             if (selectedProvider.Type == AuthProvider.ProviderType.BasicOnPremise)
@@ -160,8 +163,8 @@ namespace Codice.Client.Cm
             foreach (AuthProvider provider in providers)
                 Console.WriteLine("{0} - {1}", count++, provider.ProviderName);
 
-            // Keeps asking until the input parses as an index in the range 0..Count-1; for 3
-            // providers the valid answers are 0, 1 and 2.
+            // Keeps asking until the input parses as an index in the range 0..Count-1 (for 3
+            // providers the valid answers are 0, 1 and 2) or the input ends, which gives null.
             while (true)
             {
                 Console.Write(
@@ -170,6 +173,9 @@ namespace Codice.Client.Cm
                     count - 1);
 
                 string sResult = Console.ReadLine();
+
+                if (sResult == null)
+                    return null;
 
                 if (!int.TryParse(sResult, out int iResult))
                     continue;

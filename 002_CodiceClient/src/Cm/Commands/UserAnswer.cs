@@ -32,11 +32,14 @@ namespace Codice.Client.Cm.Commands
         {
             Answer result = Answer.NotValid;
 
-            // Repeats with no retry limit until the reply is valid.
+            // Repeats with no retry limit until the reply is valid or the input ends.
             do
             {
                 mPrinter.WriteLine(message);
-                result = GetAnswer(mReader.ReadLine());
+                string line = mReader.ReadLine();
+                if (line == null)
+                    return Answer.NotValid;
+                result = GetAnswer(line);
             } while (result == Answer.NotValid);
 
             return result;
