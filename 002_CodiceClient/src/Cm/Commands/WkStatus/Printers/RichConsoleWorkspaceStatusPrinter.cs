@@ -14,7 +14,8 @@ namespace Codice.Client.Cm.Commands.WkStatus.Printers
 {
     /// <summary>
     /// Console printer that builds one Spectre.Console tree holding pending merges, conflict-marker
-    /// files and grouped changes, and writes it in a single call.
+    /// files and grouped changes, and writes it in a single call. Changelist changes are written
+    /// in their own tree right after each changelist header.
     /// </summary>
     internal class RichConsoleWorkspaceStatusPrinter : IWorkspaceStatusPrinter
     {
@@ -88,12 +89,16 @@ namespace Codice.Client.Cm.Commands.WkStatus.Printers
                 {
                     PrintChangeListHeader.Print(changeList, notifier);
 
+                    Tree changeListRoot = new Tree("");
+
                     PrintGroupedChangesTable(
                         changeList.Changes,
                         output.ChangesMergeSearcher,
                         printerParams,
                         wkPath,
-                        root);
+                        changeListRoot);
+
+                    AnsiConsole.Write(changeListRoot);
                 }
 
                 return;
@@ -135,10 +140,9 @@ namespace Codice.Client.Cm.Commands.WkStatus.Printers
                         mergesSearcher,
                         printableChGroup.GetAllowedChangeTypesInThisGroup());
 
-                // This returns rather than continues, so an empty converted list also skips all
-                // later groups of the same changes.
+                // An empty converted list skips only this group; later groups are still printed.
                 if (statusChangeInfoList.Count == 0)
-                    return;
+                    continue;
 
                 // Size and date strings are formatted across the whole group so the columns line
                 // up within one table.
