@@ -116,7 +116,7 @@ namespace Codice.Client.Cm.Commands
 
             // An empty --selector value is not skipped here. It still reaches ReadSelector, which
             // then opens the interactive editor.
-            if (!string.IsNullOrEmpty(selectorFile))
+            if (selectorFile != null)
             {
                 selector = ReadSelector(this, selectorFile);
 
