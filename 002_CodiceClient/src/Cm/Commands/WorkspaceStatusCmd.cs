@@ -148,7 +148,7 @@ namespace Codice.Client.Cm.Commands
                 
             // Changelist grouping needs result, but GetUserOptions enables it alongside changes.
             // --head, --selector and --cset force bNoChanges, which leaves result null here.
-            if (userOptions.bWithChangelists)
+            if (userOptions.bWithChangelists && result != null)
             {
                 // This finder is reused by the merges searcher below so it is not built twice.
                 mergesFinder = GetChangedItemsMergesFinder(userOptions.wkInfo);
