@@ -53,9 +53,12 @@ namespace Codice.Client.Cm
                 string[] arguments = ArgumentsParser.ParseArguments(commandExecuted);
 
                 // Whitespace-only input parses to one empty argument and is ignored. The file is
-                // not cleared on this path.
+                // cleared on this path.
                 if (arguments.Length == 1 && arguments[0] == string.Empty)
+                {
+                    CleanFileWithRetries(mCommunicationFile);
                     continue;
+                }
 
                 CommandLineArguments cla = new CommandLineArguments(arguments);
 
