@@ -185,10 +185,12 @@ namespace Codice.Client.Cm
 
                     // "scd" changes the shell's working directory; a missing directory is silently
                     // ignored. Any line beginning with these letters is taken here, and a bare
-                    // "scd" makes args[1] throw.
+                    // "scd" is ignored as well.
                     if (commandLine.StartsWith("scd")) //Set current working directory
                     {
                         string[] args = ArgumentsParser.ParseArguments(commandLine);
+                        if (args.Length < 2)
+                            continue;
                         string directory = args[1].Trim();
 
                         if (Directory.Exists(directory))
