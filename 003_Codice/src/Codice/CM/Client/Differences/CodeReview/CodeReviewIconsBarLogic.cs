@@ -158,7 +158,7 @@ namespace Codice.CM.Client.Differences.CodeReview
 
         public void OnMouseUp()
         {
-            if (mNewCommentDraw == null)
+            if (mNewCommentDraw == null || !mNewCommentDraw.IsClicked)
                 return;
 
             // The line is captured before the veto check. mNewCommentDraw stays set when the
