@@ -932,8 +932,8 @@ namespace Codice.CM.Client.Differences
 
         /// <summary>
         /// A step to diagonal+1 means the base moved ahead alone, which is a deletion. Any other
-        /// step is an insertion. Diagonals here are raw base - compare values, so the rule holds
-        /// for both senses.
+        /// step is an insertion. Diagonals here are raw base - compare values, so in reverse sense
+        /// a step to diagonal+1 means the compare moved back alone, which is an insertion.
         /// </summary>
         private bool IsAddDifference(DifferenceTreeNodeWithParent parentNode,
                                      DifferenceTreeNodeWithParent currentNode)
@@ -942,9 +942,9 @@ namespace Codice.CM.Client.Differences
             int currentDiagonal = currentNode.BaseIndex - currentNode.CompareIndex;
             if (currentDiagonal == parentDiagonal + 1)
             {
-                return false;
+                return mSense == -1;
             }
-            return true;
+            return mSense == 1;
         }
 
         private void InsertAddDifference(DifferenceTreeNodeWithParent parentNode,
