@@ -1119,9 +1119,15 @@ namespace Codice.CM.Client.Differences
                     block, targetBlock, tBlock, bSource,
                     numAllowedDifferences, moveCandidate);
 
+                // A budget of 0 is left by both a 0 and a 1 differences candidate.
+                bool bExactCandidate = numAllowedDifferences == 0 &&
+                    IsExactMoveCandidate(tBlock, tBlockDst, moveCandidate);
+                if (numAllowedDifferences == 0 && !bExactCandidate)
+                    movBlock.numDiffs = 1;
+
                 // Avoid to look for a better block if we find a 0 differences candidate.
                 // It's no going to be a better candidate.
-                if (numAllowedDifferences == 0)
+                if (bExactCandidate)
                     break;
             }
 
@@ -1144,6 +1150,20 @@ namespace Codice.CM.Client.Differences
 
             reverseMovBlock.numDiffs = movBlock.numDiffs;
             reverseMovBlock.Move = movBlock.Move;
+        }
+
+        private static bool IsExactMoveCandidate(
+            TextBlock sourceBlock, TextBlock targetBlock, DifferenceRange candidate)
+        {
+            IDiffComparable candidateBlock = targetBlock;
+            if (candidate.StartLine != targetBlock.AbsoluteStartLine ||
+                candidate.EndLine != targetBlock.AbsoluteEndLine)
+            {
+                candidateBlock = targetBlock.BuildSubTextBlock(
+                    candidate.StartLine - targetBlock.AbsoluteStartLine,
+                    candidate.EndLine - candidate.StartLine + 1);
+            }
+            return GetNumDifferences(sourceBlock, candidateBlock, 0) == 0;
         }
 
         private static MoveInfo BuildMoveInfo(
