@@ -210,9 +210,9 @@ namespace Codice.CM.Client.Differences
 
                 for (; i < linesToRemove; i++)
                 {
-                    // initialPosition grows past the lines it removes; only the first removal
-                    // falls at the range's first leftover line.
-                    mLines.RemoveAt(initialPosition++);
+                    // initialPosition stays put, because each removal shifts the next leftover
+                    // line down into it.
+                    mLines.RemoveAt(initialPosition);
                 }
 
             }
@@ -428,6 +428,13 @@ namespace Codice.CM.Client.Differences
                     }
 
                     int utf16ReadedByte = br.ReadByte();
+                    if (utf16ReadedByte > 0 && IsUtf16LittleEndian())
+                    {
+                        AppendByteToLine(
+                            (byte)utf16ReadedByte, linePosition++, ref lineBuffer);
+                        return linePosition;
+                    }
+
                     if (utf16ReadedByte == 0)
                     {
                         AppendByteToLine(
@@ -458,6 +465,12 @@ namespace Codice.CM.Client.Differences
                     {
                         AddLine(new TextLine(lineBuffer, linePosition, mComparisonMethod, mEncoding));
                         return -1;
+                    }
+
+                    if (secondEolByte != 0 && linePosition % 2 == 1 && IsUtf16LittleEndian())
+                    {
+                        AppendByteToLine((byte)secondEolByte, linePosition++, ref lineBuffer);
+                        return linePosition;
                     }
                     
                     if (secondEolByte == '\n') // win
@@ -543,6 +556,11 @@ namespace Codice.CM.Client.Differences
             Array.Copy(initialArray, returnArray, initialArray.Length);
 
             return returnArray;
+        }
+
+        private bool IsUtf16LittleEndian()
+        {
+            return mEncoding != null && mEncoding.CodePage == Encoding.Unicode.CodePage;
         }
 
         /// <summary>
