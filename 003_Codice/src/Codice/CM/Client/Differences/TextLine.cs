@@ -39,12 +39,12 @@ namespace Codice.CM.Client.Differences
         }
 
         /// <summary>
-        /// Hashes the raw content, but Equals compares the comparison-method hash, so lines that
-        /// are equal can still have different hash codes.
+        /// Hashes the comparison-method content, as Equals does, so lines that are equal have
+        /// the same hash code.
         /// </summary>
         public override int GetHashCode()
         {
-            return Content.GetHashCode();
+            return GetComparisonHashCode();
         }
 
         public static bool HasEol(string line)
