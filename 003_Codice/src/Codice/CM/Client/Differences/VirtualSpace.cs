@@ -147,6 +147,8 @@ namespace Codice.CM.Client.Differences
             // one; the measurer only compares it with the current longest.
             int longLength = GetLongestLineIndex();
 
+            mLongestLine = null;
+
             // Passing false defers the LongestLineChanged event to the single raise below, so it
             // fires once per full recalculation even when nothing changed.
             CalculateLongestLine(Content.GetString(longLength), false);
