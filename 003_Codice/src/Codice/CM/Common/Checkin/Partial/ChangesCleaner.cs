@@ -264,7 +264,7 @@ namespace Codice.CM.Common.Checkin.Partial
         static bool NeedRestoreOriginalRevision(
             T chg, IResultFinder resultFinder)
         {
-            if (!chg.CheckedOut && !chg.Deleted)
+            if (!chg.CheckedOut)
                 return false;
 
             // An xlink restores its revision only when it holds no remaining changes.
