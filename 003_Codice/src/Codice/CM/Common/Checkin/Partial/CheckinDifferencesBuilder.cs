@@ -230,9 +230,12 @@ namespace Codice.CM.Common.Checkin.Partial
                 if (!chg.Normal || !chg.CheckedOut)
                     return;
 
+                X wkXlink;
+                wkXlinkByMountId.TryGetValue(mountId, out wkXlink);
+
                 //use workspace xlink here to avoid showing the xlink changes several times
                 diffTree.Changed.Add(new DiffXlinkChanged(
-                    wkXlinkByMountId[mountId], itemFSProtection,
+                    wkXlink != null ? (Xlink)wkXlink : chg.Xlink, itemFSProtection,
                     cmPath, parentItemId, DiffNodeStatus.CHANGED, chg.Xlink,
                     -1));
                 return;
