@@ -98,7 +98,7 @@ namespace Codice.CM.Common.Checkin.Partial
 
         /// <summary>
         /// The server revision for the added path replaces the entry under its server item id and
-        /// is stored under the local item id. The FS protection stays keyed by the server item id.
+        /// is stored under the local item id. The FS protection is moved to the local item id too.
         /// </summary>
         static void TranslateAddedItemId(T addedChg,
             TreeNode resultCiTree, IResultFinder finder, ISolveNodeCmPath solveCmPath)
@@ -115,7 +115,7 @@ namespace Codice.CM.Common.Checkin.Partial
             finder.UpdateResultRevision(addedChg.RevInfo.ItemId, workspaceNode.RevInfo);
             finder.RemoveResultFsProtection(workspaceNode.RevInfo.ItemId);
             finder.UpdateResultFsProtection(
-                workspaceNode.RevInfo.ItemId, workspaceNode.ItemFSProtection);
+                addedChg.RevInfo.ItemId, workspaceNode.ItemFSProtection);
         }
 
         /// <summary>
