@@ -91,7 +91,7 @@ namespace Codice.CM.Common.Checkin.Partial.ConflictCheckers
 
                 // Same item and exact same name means head already has this move; if only the case
                 // differs, the rename is still needed, so None.
-                if (PathChecker.IsCaseSensitiveSameName(moved.SrcPath, moved.DstPath))
+                if (PathChecker.IsCaseSensitiveSameName(headDestinationChild.Name, moved.DstPath))
                     return ConflictType.AlreadyMoved;
 
                 return ConflictType.None;
