@@ -356,8 +356,14 @@ namespace Codice.CM.Common.Checkin.Partial
                 if (XlinkTreeNode.IsXlinkNode(node))
                     continue;
 
+                bool isWChanged = node is ChangedNode;
                 foreach (TreeNode child in node.Children)
+                {
+                    if (isWChanged && !IsLoadedChild(child))
+                        continue;
+
                     pendings.Enqueue(child);
+                }
             }
         }
 
