@@ -125,7 +125,7 @@ namespace Codice.CM.Common.Checkin.Partial.SameData
             HashInfo wkContentHash;
             // With no hash on the checkin data there is nothing to compare, so the item is kept as
             // changed.
-            if (chg.CheckinData.Hash.IsEmpty)
+            if (chg.CheckinData == null || chg.CheckinData.Hash.IsEmpty)
                 return false;
 
             if (chg.RevInfo.Hash.Equals(chg.CheckinData.Hash))
