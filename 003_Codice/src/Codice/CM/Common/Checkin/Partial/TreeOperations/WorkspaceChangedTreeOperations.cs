@@ -116,6 +116,7 @@ namespace Codice.CM.Common.Checkin.Partial.TreeOperations
             if (srcParent != dstParent)
             {
                 srcParent.RemoveChild(srcNode);
+                srcNode.Name = dstName;
                 dstParent.AddChild(srcNode);
 
                 mFinderUpdater.UpdateItem(dstParent.ItemId, srcNode.ItemId, srcNode);
