@@ -256,6 +256,8 @@ namespace Codice.CM.Common
 				clonedCtx.mVersion = ctx.mVersion;
 				clonedCtx.mFullVersion = ctx.mFullVersion;
 				clonedCtx.mOrganization = ctx.mOrganization;
+				clonedCtx.mImportAuthor = ctx.mImportAuthor;
+				clonedCtx.mImportAuthorSeid = ctx.mImportAuthorSeid;
 
 				return clonedCtx;
 			}
