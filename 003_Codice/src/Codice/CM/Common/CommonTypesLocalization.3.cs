@@ -436,7 +436,7 @@ namespace Codice.CM.Common
             dictionary.Add(CommonTypesLocalization.Name.NoDatabaseConfiguration, "No hay configuración de base de datos para el proveedor solicitado: {0}.");
             dictionary.Add(CommonTypesLocalization.Name.NoDomainControllerInAdworkingmode, "No se ha podido encontrar un controlador de dominio para la sesión {0}. Posiblemente esta cuenta no está configurada para trabajar bajo un directorio activo. Cambie su configuración a LDAPWorkingMode para conectar con un directorio activo.");
             dictionary.Add(CommonTypesLocalization.Name.NoPreviousRevisionAvailable, "No hay revisión previa para el elemento indicado.");
-            dictionary.Add(CommonTypesLocalization.Name.NoRepForClientSpec, "No se ha podido encontrar el repositorio para el objeto '{0}'. El comando debe incluir una especificación de objeto completa (incluyendo el repositorio) como '{2}' o se tiene que ejecutar desde el interior de un espacio de trabajo.");
+            dictionary.Add(CommonTypesLocalization.Name.NoRepForClientSpec, "No se ha podido encontrar el repositorio para el objeto '{0}'. El comando debe incluir una especificación de objeto completa (incluyendo el repositorio) como '{1}' o se tiene que ejecutar desde el interior de un espacio de trabajo.");
             dictionary.Add(CommonTypesLocalization.Name.NoRootRevision, "No se ha podido encontrar la revision raíz. Id: {0}.");
             dictionary.Add(CommonTypesLocalization.Name.NoRowsInQuery, "No se ha encontrado ningún valor para la consulta efectuada");
             dictionary.Add(CommonTypesLocalization.Name.NoSelectorOnWks, "El selector está vacío.");
