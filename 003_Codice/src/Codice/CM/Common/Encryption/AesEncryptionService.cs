@@ -128,7 +128,14 @@ namespace Codice.CM.Common.Encryption
             byte[] encrypted = GetDecryptionBuffer(size);
             try
             {
-                reader.Read(encrypted, 0, size);
+                int totalRead = 0;
+                while (totalRead < size)
+                {
+                    int read = reader.Read(encrypted, totalRead, size - totalRead);
+                    if (read <= 0)
+                        throw new EndOfStreamException();
+                    totalRead += read;
+                }
                 return Decrypt(encrypted, size, encryption, decryptedDataBuffer);
             }
             finally
