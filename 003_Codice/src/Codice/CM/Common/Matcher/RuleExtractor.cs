@@ -281,6 +281,7 @@ namespace Codice.CM.Common.Matcher
 
             // **/somedir/
             if (rule.Length > 5 && 
+                rule[2] == DIR_SEPARATOR &&
                 rule[rule.Length - 1] == DIR_SEPARATOR &&
                 pathValidator.IsValidName(rule, 3, rule.Length - 4))
             {
