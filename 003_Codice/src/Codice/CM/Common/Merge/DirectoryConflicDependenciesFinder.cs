@@ -92,7 +92,8 @@ namespace Codice.CM.Common.Merge
         }
         /// <summary>
         /// This is a breadth-first search. Each missing parent found is queued again, so its own
-        /// missing parent is found too, and Contains stops the same parent from being added twice.
+        /// missing parent is found too. A parent found again is moved to the end of the list, so it
+        /// is never added twice and always stays after its children.
         /// </summary>
         static void FillDependencies(
             Queue<Difference> candiates, List<DiffChanged> addDependencies,
@@ -110,7 +111,7 @@ namespace Codice.CM.Common.Merge
                 if (missingParent == null)
                     continue;
                 if (dependencies.Added.Contains(missingParent))
-                    continue;
+                    dependencies.Added.Remove(missingParent);
                 dependencies.Added.Add(missingParent);
                 candiates.Enqueue(missingParent);
             }
