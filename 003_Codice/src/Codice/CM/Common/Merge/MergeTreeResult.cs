@@ -224,11 +224,11 @@ namespace Codice.CM.Common.Merge
 
         /// <summary>
         /// GetAllDirectoryConflicts already contains the read-only and writable xlink conflicts,
-        /// and their counts are added again here.
+        /// so their counts are not added again here.
         /// </summary>
         public int Count()
         {
-            return GetAllDirectoryConflicts().Count + mFileConflicts.Count + mReadonlyXlinkConflicts.Count + mWritableXlinkConflicts.Count;
+            return GetAllDirectoryConflicts().Count + mFileConflicts.Count;
         }
 
         /// <summary>
