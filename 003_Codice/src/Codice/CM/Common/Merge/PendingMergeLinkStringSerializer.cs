@@ -34,10 +34,10 @@ namespace Codice.CM.Common.Merge
         {
             if (IsInterval(mergeLink))
             {
-                // Interval links carry both the base and the source changeset. The base part uses
-                // "@{4}" without the "repserver:" prefix, while the source part keeps it.
+                // Interval links carry both the base and the source changeset. Both parts use
+                // the "repserver:" prefix.
                 return string.Format(
-                    "mergetype:{0},base:{1}@rep:{3}@{4},source:{2}@rep:{3}@repserver:{4}",
+                    "mergetype:{0},base:{1}@rep:{3}@repserver:{4},source:{2}@rep:{3}@repserver:{4}",
                     GetMergeTypeString(mergeLink.MergeType),
                     mergeLink.BaseChangesetId,
                     mergeLink.SourceChangesetId,
