@@ -102,9 +102,9 @@ namespace Codice.CM.Common
         /// </returns>
         public override int GetHashCode()
         {
-            // Built from the raw server string, while Equals may treat different server strings as
-            // the same server; equal specs can then hash differently.
-            return (Name + Server).GetHashCode();
+            // Built from the name only, since Equals may treat different server strings as
+            // the same server.
+            return (Name ?? string.Empty).GetHashCode();
         }
 
         bool IsSameServer(string server)
