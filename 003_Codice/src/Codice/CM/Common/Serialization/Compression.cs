@@ -120,10 +120,12 @@ namespace Codice.CM.Common.Serialization
 
                     if (err != Codice.CM.Common.Zlib.Types.ZLibError.Z_BUF_ERROR)
                     {
-                        log.ErrorFormat("Error {0} while uncompressing, continuing.", err);
-                        // Any zlib error other than a full buffer still returns true, and outData
-                        // then holds whatever was produced.
-                        return true;
+                        log.ErrorFormat("Error {0} while uncompressing.", err);
+                        // Any zlib error other than a full buffer returns the pooled buffer and
+                        // throws, since outData would only hold partial output.
+                        FlexibleBufferPool.Shared.ReturnBuffer(outData);
+                        throw new InvalidDataException(
+                            string.Format("Error {0} while uncompressing.", err));
                     }
 
                     outLen *= 2;
