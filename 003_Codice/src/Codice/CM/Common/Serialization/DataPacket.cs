@@ -90,6 +90,7 @@ namespace Codice.CM.Common.Serialization
             {
                 FlexibleBufferPool.Shared.ReturnBuffer(mBuffer);
                 mBuffer = null;
+                mBufferAllocated = false;
             }
         }
 
@@ -103,6 +104,7 @@ namespace Codice.CM.Common.Serialization
 
         public void InitFromBuffer(byte[] buffer)
         {
+            ReleaseBuffer();
             mBuffer = buffer;
             mSize = buffer.Length;
         }
