@@ -16,10 +16,10 @@ namespace Codice.CM.Common.Serialization
             SerializedObjectManager serializator,
             ChangesetExtendedInfo csetExtendedInfo)
         {
-            // Writes nothing for null although the count still includes it; the reader will read a
-            // record for every counted entry.
+            // A null entry still counts, so an empty record is written in its place; the reader
+            // reads a record for every counted entry.
             if(csetExtendedInfo == null)
-                return;
+                csetExtendedInfo = new ChangesetExtendedInfo();
 
             serializator.SerializeChangesetInfo(csetExtendedInfo, bw);
 

@@ -16,10 +16,11 @@ namespace Codice.CM.Common.Serialization
             SerializedObjectManager serializator,
             MarkerExtendedInfo markerExtendedInfo)
         {
-            // Writes nothing for a null element, yet the count already included it; the reader
-            // still expects a full record per counted element.
+            // A null element still counts, so an empty record (with an empty name, since a null
+            // string can't be written) is written in its place; the reader expects a full record
+            // per counted element.
             if (markerExtendedInfo == null)
-                return;
+                markerExtendedInfo = new MarkerExtendedInfo() { Name = String.Empty };
 
             serializator.SerializeMarkerInfo(markerExtendedInfo, bw);
 
