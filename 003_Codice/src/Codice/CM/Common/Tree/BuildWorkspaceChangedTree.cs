@@ -35,9 +35,9 @@ namespace Codice.CM.Common.Tree
             List<string> cmPathsCopy = new List<string>(cmPaths);
             cmPathsCopy.Sort();
 
-            // This checks the unsorted cmPaths[0], not the sorted copy, so the whole tree is
-            // cloned only when "/" is the first path given.
-            if (bRecursive && cmPaths[0] == "/")
+            // The sorted copy puts "/" first when present, so the whole tree is cloned whenever
+            // "/" is among the paths given.
+            if (bRecursive && cmPathsCopy[0] == "/")
                 return CloneTree.CloneFullTree(changedTree);
 
             // In recursive mode a path under another selected path is already covered when its
@@ -527,9 +527,8 @@ namespace Codice.CM.Common.Tree
                         resultTree))
                     continue;
 
-                // The cleanup is given the node from the changed tree rather than its copy in the
-                // result.
-                CleanNotValidNode(pathNode, resultTree);
+                // The cleanup is given the copy of the node in the result.
+                CleanNotValidNode(resultParent, resultTree);
                 return null;
             }
 
