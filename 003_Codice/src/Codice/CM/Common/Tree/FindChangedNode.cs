@@ -117,9 +117,9 @@ namespace Codice.CM.Common.Tree
 
             foreach (var rangeChunk in cmPath.Split('/'))
             {
-                // An empty chunk, such as the one before the leading slash, has its End at zero
-                // and names no child.
-                if (rangeChunk.End.Value == 0)
+                // An empty chunk, such as the one before the leading slash or after a trailing or
+                // doubled slash, names no child.
+                if (cmPath[rangeChunk].IsEmpty)
                     continue;
 
                 currentNode = GetChildByName(
