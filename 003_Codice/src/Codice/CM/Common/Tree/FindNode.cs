@@ -29,7 +29,7 @@ namespace Codice.CM.Common.Tree
             foreach (var rangeChunk in cmPath.Split('/'))
             {
                 // Skips empty segments, including the one before the leading slash.
-                if (rangeChunk.End.Value == 0)
+                if (cmPath[rangeChunk].IsEmpty)
                     continue;
 
                 currentNode = currentNode.GetChildByName(
