@@ -359,12 +359,12 @@ namespace Codice.CM.Common.UndoCheckOut
         {
             T currentSrcParent = srcParent;
             T toUnco = null;
-            while (parentCache.TryGetParent(currentSrcParent, out currentSrcParent))
+            while (currentSrcParent.Deleted)
             {
-                if (!currentSrcParent.Deleted)
-                    break;
-
                 toUnco = currentSrcParent;
+
+                if (!parentCache.TryGetParent(currentSrcParent, out currentSrcParent))
+                    break;
             }
 
             if (toUnco == null)
