@@ -57,12 +57,12 @@ namespace Codice.CM.Common.Update.Partial
                 HashSet<object> selectedItems = itemsCache.GetSelectedItemsByMount(
                     diffs.Mount.Id);
 
-                // Nothing is selected in this mount, so its changes are discarded, but Added is
-                // kept.
+                // Nothing is selected in this mount, so its changes are discarded.
                 if (selectedItems == null)
                 {
                     bAnyDiscard = true;
 
+                    diffs.Added.Clear();
                     diffs.Changed.Clear();
                     diffs.Deleted.Clear();
                     diffs.Moved.Clear();
