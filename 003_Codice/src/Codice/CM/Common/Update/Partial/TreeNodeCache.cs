@@ -49,8 +49,8 @@ namespace Codice.CM.Common.Update.Partial
                 node = parent;
                 // The tree root has no parent, so its name is never added: a node two levels down
                 // gives "/a/b", not "/root/a/b".
-                if (!mParentsCache.TryGetParent(node, out parent) ||
-                    XlinkTreeNode.IsXlinkNode(parent))
+                if (XlinkTreeNode.IsXlinkNode(node) ||
+                    !mParentsCache.TryGetParent(node, out parent))
                 {
                     break;
                 }
