@@ -45,7 +45,7 @@ namespace Codice.CM.Common
         {
             // A drive root such as "C:\\" is trimmed to "C:" so the separator after it is skipped
             // only once.
-            if (parentPath.Length == 3 && parentPath[2] == '\\')
+            if (parentPath.Length == 3 && parentPath[2] == directorySeparator)
                 parentPath = parentPath.Substring(0, parentPath.Length - 1);
 
             if (parentPath == directorySeparator.ToString())
