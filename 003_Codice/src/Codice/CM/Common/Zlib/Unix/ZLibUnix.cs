@@ -12,7 +12,7 @@ namespace Codice.CM.Common.Zlib.Unix
     public class ZLibUnix : IZLibCompression
     {
         [DllImport("z", EntryPoint = "zlibVersion")]
-        private static extern string zlibVersion();
+        private static extern IntPtr zlibVersion();
 
         [DllImport("z", EntryPoint = "compress")]
         private static extern ZLibError compress(
@@ -27,6 +27,21 @@ namespace Codice.CM.Common.Zlib.Unix
             ref int destLength,
             byte[] source,
             int sourceLength,
+            ZLibCompressionLevel level);
+
+        [DllImport("z", EntryPoint = "compress")]
+        private static extern ZLibError compress64(
+            byte[] dest,
+            ref long destLength,
+            byte[] source,
+            long sourceLength);
+
+        [DllImport("z", EntryPoint = "compress2")]
+        private static extern ZLibError compress2_64(
+            byte[] dest,
+            ref long destLength,
+            byte[] source,
+            long sourceLength,
             ZLibCompressionLevel level);
 
         [DllImport("z", EntryPoint = "uncompress")]
@@ -45,7 +60,7 @@ namespace Codice.CM.Common.Zlib.Unix
 
         public string ZlibVersion()
         {
-            return zlibVersion();
+            return Marshal.PtrToStringAnsi(zlibVersion());
         }
 
         /// <summary>
@@ -58,6 +73,16 @@ namespace Codice.CM.Common.Zlib.Unix
             byte[] source,
             int sourceLength)
         {
+            if (use_64bit_signature)
+            {
+                long destinationLength64 = destLength;
+
+                ZLibError result64 = compress64(dest, ref destinationLength64, source, sourceLength);
+
+                destLength = (int)destinationLength64;
+                return result64;
+            }
+
             int destinationLength = destLength;
 
             ZLibError result = compress(dest, ref destinationLength, source, sourceLength);
@@ -73,6 +98,16 @@ namespace Codice.CM.Common.Zlib.Unix
            int sourceLength,
            ZLibCompressionLevel level)
         {
+            if (use_64bit_signature)
+            {
+                long destinationLength64 = destLength;
+
+                ZLibError result64 = compress2_64(dest, ref destinationLength64, source, sourceLength, level);
+
+                destLength = (int)destinationLength64;
+                return result64;
+            }
+
             int destinationLength = destLength;
 
             ZLibError result = compress2(dest, ref destinationLength, source, sourceLength, level);
