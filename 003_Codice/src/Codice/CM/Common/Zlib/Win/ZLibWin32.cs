@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 using Codice.CM.Common.Zlib.Types;
@@ -14,7 +15,7 @@ namespace Codice.CM.Common.Zlib.Win
 
         public string ZlibVersion()
         {
-            return zlibVersion();
+            return Marshal.PtrToStringAnsi(zlibVersionPtr());
         }
 
         public ZLibError Compress(byte[] dest, ref int destLength, byte[] source, int sourceLength)
@@ -38,6 +39,9 @@ namespace Codice.CM.Common.Zlib.Win
         /// </summary>
         [DllImport(ZLIB_DLL)]
         static extern string zlibVersion();
+
+        [DllImport(ZLIB_DLL, EntryPoint = "zlibVersion")]
+        static extern IntPtr zlibVersionPtr();
 
         /// <summary>
         /// int lengths map to zlib's uLong on Windows, where both are 32 bits.
