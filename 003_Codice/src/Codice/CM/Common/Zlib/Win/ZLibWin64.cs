@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 using Codice.CM.Common.Zlib.Types;
@@ -16,7 +17,7 @@ namespace Codice.CM.Common.Zlib.Win
 
         public string ZlibVersion()
         {
-            return zlibVersion();
+            return Marshal.PtrToStringAnsi(zlibVersionPtr());
         }
 
         public ZLibError Compress(byte[] dest, ref int destLength, byte[] source, int sourceLength)
@@ -36,6 +37,9 @@ namespace Codice.CM.Common.Zlib.Win
 
         [DllImport(ZLIB_DLL)]
         static extern string zlibVersion();
+
+        [DllImport(ZLIB_DLL, EntryPoint = "zlibVersion")]
+        static extern IntPtr zlibVersionPtr();
 
         /// <summary>
         /// int lengths map to uLong, which stays 32 bits on 64-bit Windows, so this signature
