@@ -159,7 +159,7 @@ namespace Codice.CM.Triggers
 
             // Encoded as ISO-8859-1, so characters outside Latin-1 will not round-trip.
             string encodedAuthentication = Convert.ToBase64String(
-                    Encoding.GetEncoding("ISO-8859-1").GetBytes(credentialsString));
+                    Encoding.GetEncoding("ISO-8859-1").GetBytes(Uri.UnescapeDataString(credentialsString)));
 
             webrequest.Headers.Add(AUTHORIZATION, BASIC + encodedAuthentication);
         }

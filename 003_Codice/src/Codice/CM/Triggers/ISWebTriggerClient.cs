@@ -91,7 +91,7 @@ namespace Codice.CM.Triggers
 
             // Latin-1 encoding maps each character up to U+00FF to one byte; for "a:b" the header
             // is "Basic YTpi".
-            var byteArray = Encoding.GetEncoding("ISO-8859-1").GetBytes(userInfo);
+            var byteArray = Encoding.GetEncoding("ISO-8859-1").GetBytes(Uri.UnescapeDataString(userInfo));
 
             authorization = "Basic " + Convert.ToBase64String(byteArray);
             return true;

@@ -482,7 +482,7 @@ namespace Codice.CM.Triggers
             // The user info is encoded as Latin-1 before base64, as Basic authentication
             // credentials usually are.
             return "Basic " + Convert.ToBase64String(
-                System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes(userInfo));
+                System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes(Uri.UnescapeDataString(userInfo)));
         }
 
         /// <summary>
