@@ -101,12 +101,13 @@ namespace Codice.CM.Triggers
         {
             DiscordMessage discordMessage = new DiscordMessage();
 
-            TriggersMessageDetails messageDetails =
-                FormatWebTriggerMessage.MessageDetailsList[humanReadableMessage.Action];
+            TriggersMessageDetails messageDetails;
+            bool hasDetails = FormatWebTriggerMessage.MessageDetailsList.TryGetValue(
+                humanReadableMessage.Action, out messageDetails);
 
             // The title is capped at 2000 characters, and after-action messages use "New" while
             // pre-action ones use "Next".
-            discordMessage.Content = FormatWebTriggerMessage.GetTitle(humanReadableMessage,
+            discordMessage.Content = !hasDetails ? string.Empty : FormatWebTriggerMessage.GetTitle(humanReadableMessage,
                 humanReadableMessage.IsAfterAction ? NEW : NEXT, MAX_MESSAGE_SIZE);
 
             string footerText = humanReadableMessage.Repository + "@" + humanReadableMessage.Server;
@@ -114,7 +115,7 @@ namespace Codice.CM.Triggers
             Embeds embed = new Embeds
             {
                 Color = COLOR,
-                Description = FormatWebTriggerMessage.GetDescription(humanReadableMessage, messageDetails),
+                Description = !hasDetails ? string.Empty : FormatWebTriggerMessage.GetDescription(humanReadableMessage, messageDetails),
                 Title = humanReadableMessage.Author,
                 FooterSection = footerText.Length == 1
                     ? null
@@ -129,7 +130,7 @@ namespace Codice.CM.Triggers
             // The link is appended in angle brackets but is skipped for deletions.
             if (humanReadableMessage.IsAfterAction &&
                 !string.IsNullOrEmpty(humanReadableMessage.PlasticLink) &&
-                !messageDetails.IsDeleted)
+                hasDetails && !messageDetails.IsDeleted)
             {
                 discordMessage.Embeds[0].Description +=
                     "\n <" + humanReadableMessage.PlasticLink + ">";
