@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace Codice.CM.Triggers
 {
     /// <summary>
-    /// Per-operation data shared by every trigger in one run. Input may be narrowed in place by
-    /// filtering, so later triggers see the reduced list.
+    /// Per-operation data shared by every trigger in one run. Each trigger's filter narrows its
+    /// own copy of Input, so later triggers see the whole list.
     /// </summary>
     public sealed class TriggerExecutionBlock
     {
@@ -35,8 +35,8 @@ namespace Codice.CM.Triggers
         public readonly object RawInput;
 
         /// <summary>
-        /// Input lines the filter matches against; replaced by the matching subset when a filter
-        /// keeps some of them.
+        /// Input lines the filter matches against; a trigger gets the matching subset when its
+        /// filter keeps some of them.
         /// </summary>
         public readonly List<string> Input = new List<string>();
         public readonly Dictionary<string, string> Variables = new Dictionary<string, string>();

@@ -55,7 +55,9 @@ namespace Codice.CM.Triggers
         {
             foreach (TriggerInfo trigger in triggers)
             {
-                if (!FilterInput(trigger.Filter, block.Input, block.TriggerFilter, 
+                List<string> input = new List<string>(block.Input);
+
+                if (!FilterInput(trigger.Filter, input, block.TriggerFilter, 
                     block.ProjectGuid, block.RepositoryName, block.RepositoryGuid))
                 {
                     continue;
@@ -63,7 +65,7 @@ namespace Codice.CM.Triggers
 
                 TriggerProcess.ExecuteTrigger(eventtype, trigger,
                     block.RawInput,
-                    block.Input, block.Variables, block.TriggerVariables, 
+                    input, block.Variables, block.TriggerVariables, 
                     bFailOnMissing, timeoutMilliseconds, runBy, getWebTriggerClient, humanReadableMessage);
             }
         }
@@ -186,10 +188,9 @@ namespace Codice.CM.Triggers
             /// </summary>
             internal static string ToRegEx(string input)
             {
-                return input
-                    .Replace(".", "\\.")
-                    .Replace("*", ".*")
-                    .Replace("?", ".");
+                return Regex.Escape(input)
+                    .Replace("\\*", ".*")
+                    .Replace("\\?", ".");
             }
         }
     }
