@@ -126,7 +126,10 @@ namespace Codice.CM.Triggers
         {
             // The request is built once and reused, so every attempt carries the same delivery id,
             // body and signature.
-            RequestInfo requestInfo = BuildRequestInfo(
+            RequestInfo requestInfo;
+            try
+            {
+                requestInfo = BuildRequestInfo(
                 config,
                 environmentVariables,
                 plasticVariables,
@@ -134,6 +137,12 @@ namespace Codice.CM.Triggers
                 inputLines,
                 humanReadableMessage,
                 bufferPool);
+            }
+            catch (Exception e)
+            {
+                mLog.ErrorFormat("Web trigger: failed to build request: {0}", e.Message);
+                return;
+            }
 
             int attempt = 1;
             while (true)
