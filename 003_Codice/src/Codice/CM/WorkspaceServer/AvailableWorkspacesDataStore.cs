@@ -229,8 +229,8 @@ namespace Codice.CM.WorkspaceServer
             {
                 while ((line = reader.ReadLine()) != null)
                 {
-                    // Parsed as Standard so that a line without a type column stays without one
-                    // when the matching entry is re-serialized.
+                    // Parsed as Standard so that a line without a type column is taken as a
+                    // Standard workspace when the matching entry is re-serialized.
                     WorkspaceInfo wkInfo = Serialization.Deserialize(line, WorkspaceInfo.WorkspaceType.Standard);
 
                     if (wkInfo == null)
@@ -242,8 +242,8 @@ namespace Codice.CM.WorkspaceServer
                         continue;
                     }
 
-                    // A matching line is rebuilt from parsed fields, so its type column is written
-                    // only when it is not Standard.
+                    // A matching line is rebuilt from parsed fields, with its type column always
+                    // written.
                     lines.Add(Serialization.SerializeWithInitialTreeSpec(wkInfo, initialTreeSpec));
                 }
             }
@@ -417,10 +417,14 @@ namespace Codice.CM.WorkspaceServer
             internal static string SerializeWithInitialTreeSpec(
                 WorkspaceInfo wkInfo, string initialTreeSpec)
             {
-                // Always written with Standard as the default, so a Standard workspace gets three
-                // columns plus the spec, and DeserializeInitialTreeSpec would then see four
-                // columns and find no spec.
-                return Serialize(wkInfo, WorkspaceInfo.WorkspaceType.Standard) + SEPARATOR + initialTreeSpec;
+                // The type column is always written, so the spec lands in the fifth column where
+                // DeserializeInitialTreeSpec expects it.
+                string serialized = Serialize(wkInfo, WorkspaceInfo.WorkspaceType.Standard);
+
+                if (wkInfo.Type == WorkspaceInfo.WorkspaceType.Standard)
+                    serialized += SEPARATOR + wkInfo.Type.ToString();
+
+                return serialized + SEPARATOR + initialTreeSpec;
             }
 
             const string COMMENT = "//";
