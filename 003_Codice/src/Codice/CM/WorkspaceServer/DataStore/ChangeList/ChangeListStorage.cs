@@ -246,7 +246,8 @@ namespace Codice.CM.WorkspaceServer.DataStore.ChangeList
             if (!changeList.IsNew)
                 return false;
 
-            return changeList.PerMountPointChanges.Count == 0;
+            return changeList.PerMountPointChanges == null
+                || changeList.PerMountPointChanges.Count == 0;
         }
 
         ChangeListType GetChangeListType(string type)
