@@ -169,7 +169,7 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
             // info.
             if (!LegacyWorkspaceTreeOptions.IsLocalInfoEnabled(options))
             {
-                if (revInfo == null || revInfo.Type == EnumRevisionType.enDirectory)
+                if (localInfo == null || revInfo == null || revInfo.Type == EnumRevisionType.enDirectory)
                 {
                     localInfo = null;
                 } else
