@@ -95,9 +95,9 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
             }
             finally
             {
-                // Closing the writer may also close the underlying stream; callers here issue no
-                // further file calls after it.
-                writer.Close();
+                // The writer is flushed but not closed, so the shared stream stays open for the
+                // following file calls.
+                writer.Flush();
             }
         }
 
