@@ -23,7 +23,7 @@ namespace Codice.CM.WorkspaceServer
                 // FileShare.None makes a second opener fail, which is what signals the lock is
                 // taken by another handle or process.
                 mLockFile = new FileStream(mLockPath, FileMode.OpenOrCreate,
-                    FileAccess.Write, FileShare.None);
+                    FileAccess.Write, FileShare.None, 4096, FileOptions.DeleteOnClose);
             }
             catch ( Exception )
             {
@@ -38,11 +38,10 @@ namespace Codice.CM.WorkspaceServer
                 throw new Exception(
                     string.Format("File '{0}' was not locked", mLockPath));
 
+            // The file is removed by the handle itself when it closes, so no later delete can
+            // touch a file another holder has created since.
             mLockFile.Close();
             mLockFile = null;
-            // The file is deleted after closing, so another process may create it again in
-            // between.
-            File.Delete(mLockPath);
         }
 
         readonly string mLockPath;
