@@ -358,8 +358,11 @@ namespace Codice.CM.WorkspaceServer.Lock
                 }
             }
 
-            // Unlike the out-of-date filter, this succeeds even when nothing was removed. The
-            // retry then sends the same items again.
+            // Like the out-of-date filter, this fails when nothing was removed, so the caller
+            // rethrows instead of sending the same items again.
+            if (lockedItems.Count == lockInfo.LockItems.Length)
+                return false;
+
             lockInfo.LockItems = lockedItems.ToArray();
 
             return true;
