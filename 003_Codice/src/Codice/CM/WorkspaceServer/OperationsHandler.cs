@@ -715,6 +715,9 @@ namespace Codice.CM.WorkspaceServer
             IWorkingBranchIdResolver coBrResolver =
                 WorkingBranchResolverProvider.GetWorkingBranchResolver(wkInfo);
 
+            TransactionManager.Get().CreateWorkspaceTransaction(
+                wkInfo, LockingOperationType.Checkout);
+
             try
             {
                 WorkspaceTree wkTree = WorkspaceTreeCache.GetWorkspaceTree(wkInfo);
@@ -745,8 +748,8 @@ namespace Codice.CM.WorkspaceServer
             }
             catch (Exception e)
             {
-                // Any failure rolls back and is reported as a skipped error for wkPath. Nothing is
-                // thrown to the caller.
+                // Any failure after the transaction is created rolls back and is reported as a
+                // skipped error for wkPath. Such failures are not thrown to the caller.
                 TransactionManager.Get().RollbackWorkspaceTransaction(wkInfo);
                 result.SkippedErrors.Add(new ItemError(wkPath, e));
             }
@@ -937,9 +940,13 @@ namespace Codice.CM.WorkspaceServer
                     if (!IsOptionEnabled(OpCheckoutOptions.IgnoreFailed, options))
                         throw;
 
-                    // With IgnoreFailed, an xlink check failure is recorded, but the child stays
-                    // in the set and is still passed to CheckoutChildrenOnWk.
+                    // With IgnoreFailed, an xlink check failure is recorded and the child is
+                    // removed from the set passed to CheckoutChildrenOnWk.
                     coResult.SkippedErrors.Add(new ItemError(childPath, e));
+
+                    if (skippedItems == null)
+                        skippedItems = new List<string>();
+                    skippedItems.Add(childName);
                 }
             }
 
