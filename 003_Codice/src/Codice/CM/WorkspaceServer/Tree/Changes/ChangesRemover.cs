@@ -182,6 +182,9 @@ namespace Codice.CM.WorkspaceServer.Tree.Changes
         TreeChangedNode GetCheckedInXlinkChangedChild(
             TreeChangedNode wkNode, TreeChangedNode ciChild)
         {
+            if (wkNode == null || !wkNode.HasChildren)
+                return null;
+
             foreach (TreeChangedNode child in wkNode.Children)
             {
                 if (!child.Xlinked)
