@@ -35,9 +35,8 @@ namespace Codice.CM.WorkspaceServer.Tree.GameUI
                 GetTargetTree(
                     wkInfo, mountId, repInfo, changeset, "/");
 
-            // Expansion starts from the workspace root mount id even when another mount was
-            // requested.
-            ExpandXlinks(wkInfo, MountPointId.WORKSPACE_ROOT, targetTreeContent.XlinkNodes);
+            // Expansion starts from the requested mount id.
+            ExpandXlinks(wkInfo, mountId, targetTreeContent.XlinkNodes);
 
             GameUITreeContent result = new GameUITreeContent();
             result.RootRepInfo = repInfo;
