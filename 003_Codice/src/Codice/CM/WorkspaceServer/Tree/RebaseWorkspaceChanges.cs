@@ -178,7 +178,7 @@ namespace Codice.CM.WorkspaceServer.Tree
                          dependentDiffMoved.RevInfo,
                          dependentDiffMoved.ItemFSProtection,
                          diffMoved.SrcPath,
-                         dependentDiffMoved.SrcParentItemId,
+                         diffMoved.SrcParentItemId,
                          dependentDiffMoved.DstPath,
                          dependentDiffMoved.DstParentItemId);
 
