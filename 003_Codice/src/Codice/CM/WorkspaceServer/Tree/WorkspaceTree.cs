@@ -623,7 +623,8 @@ namespace Codice.CM.WorkspaceServer.Tree
                     return null;
 
                 string itemPath = foundNode == mRootNode ?
-                    mWkInfo.ClientPath : Path.Combine(dir, foundNode.Name);
+                    mWkInfo.ClientPath :
+                    foundNode == parentNode ? dir : Path.Combine(dir, foundNode.Name);
 
                 return WorkspaceNodeCloner.CloneNode(foundNode, itemPath);
             }
