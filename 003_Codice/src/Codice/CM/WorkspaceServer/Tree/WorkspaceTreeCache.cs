@@ -36,7 +36,7 @@ namespace Codice.CM.WorkspaceServer.Tree
 
         public static void RemoveWorkspaceTree(WorkspaceInfo wkInfo)
         {
-            if (wkInfo == null)
+            if (wkInfo == null || wkInfo.ClientPath == null)
                 return;
 
             lock (mSyncLock)
@@ -72,7 +72,7 @@ namespace Codice.CM.WorkspaceServer.Tree
 
             lock (mSyncLock)
             {
-                if (!mWorkspaceTrees.TryGetValue(wkInfo.ClientPath, out tree))
+                if (wkInfo.ClientPath == null || !mWorkspaceTrees.TryGetValue(wkInfo.ClientPath, out tree))
                     return;
 
                 mWorkspaceTrees.Remove(wkInfo.ClientPath);
