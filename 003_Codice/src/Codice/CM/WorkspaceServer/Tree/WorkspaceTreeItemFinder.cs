@@ -435,8 +435,9 @@ namespace Codice.CM.WorkspaceServer.Tree
                 }
             }
 
-            // Assumes every non-xlink node below the root has revision info.
-            mountCache[node.RevInfo.ItemId] = node;
+            // Nodes without revision info have no item id to key on.
+            if (node.RevInfo != null)
+                mountCache[node.RevInfo.ItemId] = node;
 
             if (!node.HasChildren)
                 return;
