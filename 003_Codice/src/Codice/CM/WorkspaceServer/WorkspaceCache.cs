@@ -74,16 +74,16 @@ namespace Codice.CM.WorkspaceServer
         {
             UpdateWorkspaces(false);
 
-            // Dynamic workspaces are not looked up in the cache and have no per-workspace file
-            // saved at the end; only the passed object is updated.
-            if (!wkInfo.IsDynamic)
-            {
-                WorkspaceInfo inCacheWk = FindById(wkInfo.Id, mCache);
-                // A standard workspace missing from the list is left unchanged and nothing is
-                // saved.
-                if (inCacheWk == null)
-                    return;
+            // Dynamic workspaces have no per-workspace file saved at the end; their list entry,
+            // when present, is updated along with the passed object.
+            WorkspaceInfo inCacheWk = FindById(wkInfo.Id, mCache);
+            // A standard workspace missing from the list is left unchanged and nothing is
+            // saved.
+            if (inCacheWk == null && !wkInfo.IsDynamic)
+                return;
 
+            if (inCacheWk != null)
+            {
                 inCacheWk.Name = newName;
                 inCacheWk.ClientPath = newPath;
             }
