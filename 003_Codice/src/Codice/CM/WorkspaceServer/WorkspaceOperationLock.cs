@@ -46,12 +46,17 @@ namespace Codice.CM.WorkspaceServer
         {
             try
             {
-                // The operation file is deleted before the lock file, so it never outlives the
-                // lock.
-                if (File.Exists(mOperationNamePath))
-                    File.Delete(mOperationNamePath);
-
-                mFileLock.Unlock();
+                // The operation file is deleted before the lock file; the lock is released even
+                // if that delete fails.
+                try
+                {
+                    if (File.Exists(mOperationNamePath))
+                        File.Delete(mOperationNamePath);
+                }
+                finally
+                {
+                    mFileLock.Unlock();
+                }
             }
             catch (Exception ex)
             {
