@@ -34,7 +34,7 @@ namespace Codice.CM.WorkspaceServer
                 return wkInfo;
 
             // If setting the selector fails the new registration is rolled back, including
-            // metadata, and the original error is rethrown.
+            // metadata unless the workspace was reused from disk, and the original error is rethrown.
             try
             {
                 string txtSel = GetDefaultOrFirstSelector();
@@ -45,7 +45,7 @@ namespace Codice.CM.WorkspaceServer
             }
             catch
             {
-                TryDeleteWorkspace(wkInfo, workspacesCache);
+                TryDeleteWorkspace(wkInfo, wasExistingWorkspace, workspacesCache);
                 throw;
             }
         }
@@ -242,11 +242,12 @@ namespace Codice.CM.WorkspaceServer
             return selectorString;
         }
 
-        static void TryDeleteWorkspace(WorkspaceInfo wkInfo, WorkspaceCache workspacesCache)
+        static void TryDeleteWorkspace(
+            WorkspaceInfo wkInfo, bool bKeepMetadata, WorkspaceCache workspacesCache)
         {
             try
             {
-                DeleteWorkspace(wkInfo, false, workspacesCache);
+                DeleteWorkspace(wkInfo, bKeepMetadata, workspacesCache);
             }
             catch (Exception e)
             {
