@@ -178,11 +178,10 @@ namespace Codice.CM.WorkspaceServer
 
             const int BUFFER_SIZE_IN_BYTES = 80 * 1024;
 
-            // OpenOrCreate does not truncate, so a shorter new tree would leave stale trailing
-            // bytes after it.
+            // Create truncates, so a shorter new tree leaves no stale trailing bytes after it.
             FileStream fs = new FileStream(
                 wkPlasticDir,
-                FileMode.OpenOrCreate,
+                FileMode.Create,
                 FileAccess.Write,
                 FileShare.Write,
                 BUFFER_SIZE_IN_BYTES);

@@ -320,9 +320,8 @@ namespace Codice.CM.WorkspaceServer
         }
 
         /// <summary>
-        /// Writes straight to the final file with no temporary copy. OpenOrCreate does not
-        /// truncate, so when the new content is shorter than the old file, the old bytes past the
-        /// end remain.
+        /// Writes straight to the final file with no temporary copy. Create truncates the old
+        /// file, so no old bytes remain past the end of the new content.
         /// </summary>
         internal static void SaveWorkspaceContentForDynamicWk(
             string wkTreeFile,
@@ -337,7 +336,7 @@ namespace Codice.CM.WorkspaceServer
                 return;
 
             using (FileStream file = new FileStream(
-                wkTreeFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Write, 81920))
+                wkTreeFile, FileMode.Create, FileAccess.Write, FileShare.Write, 81920))
             {
                 try
                 {
