@@ -492,7 +492,7 @@ namespace Codice.Client.BaseCommands.Annotate
 
             for (int i = 0; i < ancestorLines; i++)
             {
-                if (i == diffPosition && diffType != DifferenceType.Unchanged)
+                if (i == diffPosition && diffType != DifferenceType.Unchanged && diffType != DifferenceType.Added)
                 {
                     // This ancestor line does not survive unchanged, so it traces to no annotated
                     // line.
