@@ -226,7 +226,7 @@ namespace Codice.Client.BaseCommands
                 return AnnotateOperation.Run(
                     revInfo, extension, localPath, repSpec,
                     comparisonString, encodingString, bEnableStats, null,
-                    CmConnection.Get().GetItemHandler(repSpec.Server),
+                    repSpec == null ? null : CmConnection.Get().GetItemHandler(repSpec.Server),
                     mCmdNotifier);
             }
             catch (CmException ex)
