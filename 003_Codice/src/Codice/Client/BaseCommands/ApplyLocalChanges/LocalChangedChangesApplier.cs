@@ -68,9 +68,9 @@ namespace Codice.Client.BaseCommands.ApplyLocalChanges
                 wkInfo, pathsToCheckout, mCoOptions, mOpHandler);
             mLog.InfoFormat("Apply changed (wk) in {0} ms", Environment.TickCount - timer);
 
-            // In undo mode the after-trigger still runs if anything was checked out. Otherwise it
+            // In undo mode the after-trigger is skipped too. Otherwise it
             // always runs, even with no nodes.
-            if (!bSkipTriggersExecution || result.WkNodes.Count > 0)
+            if (!bSkipTriggersExecution)
             {
                 TriggerManager.RunCheckOutTriggers(
                     wkInfo, EnumTriggerType.clientcheckout,
