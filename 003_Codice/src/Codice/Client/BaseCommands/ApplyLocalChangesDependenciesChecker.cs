@@ -51,7 +51,7 @@ namespace Codice.Client.BaseCommands
 
         bool IsMoveDependency(ChangeInfo change, ChangeInfo candidate)
         {
-            if (change.OldPath != null &&
+            if (candidate.OldPath != null &&
                 Codice.Client.Common.PathHelper.IsSameCleanPath(candidate.OldPath, change.Path))
             {
                 return true;
