@@ -107,6 +107,6 @@ namespace Codice.Client.BaseCommands
         /// -p1 strips the leading "a/" or "b/" directory written by the diff side, which matches
         /// the layout made by CreatePatchCmdImpl.
         /// </summary>
-        static string PATCH_ARGUMENTS = "-p1 -f -i {0} --binary";
+        static string PATCH_ARGUMENTS = "-p1 -f -i \"{0}\" --binary";
     }
 }
