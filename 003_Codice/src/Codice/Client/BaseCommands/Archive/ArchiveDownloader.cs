@@ -35,9 +35,9 @@ namespace Codice.Client.BaseCommands.Archive
 
         internal List<DownloadedSegment> GetDownloadedSegments()
         {
-            // This locks the list itself, but AddDownloadedSegment locks mDownloadSegmentsLock.
-            // Both locks are needed before the two paths exclude each other.
-            lock (mDownloadedSegments)
+            // This locks mDownloadSegmentsLock, the same lock AddDownloadedSegment takes.
+            // So the copy and the adds exclude each other.
+            lock (mDownloadSegmentsLock)
             {
                 return new List<DownloadedSegment>(mDownloadedSegments);
             }
