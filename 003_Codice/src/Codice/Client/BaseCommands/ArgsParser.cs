@@ -35,6 +35,13 @@ namespace Codice.Client.BaseCommands
         {
             input = input.Trim();
 
+            if (input.Length == 0)
+            {
+                program = string.Empty;
+                args = string.Empty;
+                return;
+            }
+
             char style = ' ';
             int first = 0;
             char start = GetStartChar(input);
