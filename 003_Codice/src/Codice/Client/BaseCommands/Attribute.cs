@@ -106,7 +106,8 @@ namespace Codice.Client.BaseCommands
             }
 
             attInfo.Comment = newComment;
-            CmConnection.Get().GetItemHandler(repInfo.Server).UpdateObject(repInfo.Id, attInfo);
+            RepositoryInfo attRepInfo = resolver.GetRepInfo(attSpec.repSpec);
+            CmConnection.Get().GetItemHandler(attRepInfo.Server).UpdateObject(attRepInfo.Id, attInfo);
         }
 
         public static void Unset(RepositoryInfo repInfo, string attributeSpec,
