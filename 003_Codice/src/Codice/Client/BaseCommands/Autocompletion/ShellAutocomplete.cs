@@ -146,7 +146,7 @@ namespace Codice.Client.BaseCommands.Autocompletion
 
             // A trailing space means the command word is finished, so nothing is offered for the
             // next word.
-            if (lineTillCaret[lineTillCaret.Length - 1] == ' ')
+            if (lineTillCaret[lineTillCaret.Length - 1] == ' ' && GetWords(lineTillCaret).Length > 0)
                 return new List<string>(0);
 
             string[] words = GetWords(lineTillCaret);
