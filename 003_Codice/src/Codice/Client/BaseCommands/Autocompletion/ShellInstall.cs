@@ -141,6 +141,7 @@ namespace Codice.Client.BaseCommands.Autocompletion
                     return;
                 }
 
+                Directory.CreateDirectory(Path.GetDirectoryName(targetProfile));
                 File.AppendAllText(targetProfile, SCRIPT);
                 Console.WriteLine(
                     "{1} modified." +
