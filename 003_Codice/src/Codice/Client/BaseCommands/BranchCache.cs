@@ -67,7 +67,9 @@ namespace Codice.Client.BaseCommands
 
         public static void InvalidateAll()
         {
-            Get().mBranches.Clear();
+            BranchCache cache = Get();
+            lock (cache.mBranches)
+                cache.mBranches.Clear();
         }
 
         /// <summary>
@@ -86,9 +88,11 @@ namespace Codice.Client.BaseCommands
             {
                 foreach (var brId in brIds)
                 {
-                    string cacheKey = cacheKeysDictionary[brId];
+                    string cacheKey;
+                    if (!cacheKeysDictionary.TryGetValue(brId, out cacheKey))
+                        continue;
                     BranchInfo cachedBranchInfo;
-                    if (!mBranches.TryGetValue(cacheKey, out cachedBranchInfo))
+                    if (!mBranches.TryGetValue(cacheKey, out cachedBranchInfo) || cachedBranchInfo == null)
                         continue;
 
                     cachedBranches.Add(cachedBranchInfo);
@@ -123,8 +127,8 @@ namespace Codice.Client.BaseCommands
                         continue;
 
                     cachedBranches.Add(fetchedBranch);
-                    // An entry may hold null after a failed DoGetBranch. That null is returned
-                    // from the first lock as a list item, and only a fetch overwrites it.
+                    // An entry may hold null after a failed DoGetBranch. That null is skipped
+                    // in the first lock, so the id is fetched and a fetch overwrites it.
                     mBranches[cacheKey] = fetchedBranch;
                 }
             }
@@ -166,7 +170,7 @@ namespace Codice.Client.BaseCommands
                     // try to ask for cs:X@repname and X is the csetid in a different
                     // registered repository with the same name.
 
-                    if (!CmSocketError.IsSocketException(e))
+                    if (CmSocketError.IsSocketException(e))
                         throw;
 
                     mBranches.Add(hash, null);
@@ -176,11 +180,13 @@ namespace Codice.Client.BaseCommands
         }
 
         /// <summary>
-        /// Runs without the lock that the read paths take.
+        /// Takes the same lock that the read paths take.
         /// </summary>
         void DoInvalidateBranchEntry(RepositoryInfo repInfo, BranchInfo brInfo)
         {
-            mBranches.Remove(BuildHash(repInfo.Name, repInfo.Server, brInfo.Id));
+            string hash = BuildHash(repInfo.Name, repInfo.Server, brInfo.Id);
+            lock (mBranches)
+                mBranches.Remove(hash);
         }
 
         string BuildHash(string name, string server, long brId)
