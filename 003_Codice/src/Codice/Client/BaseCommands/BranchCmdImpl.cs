@@ -180,7 +180,7 @@ namespace Codice.Client.BaseCommands
                 throw new CmException("BR_NOT_FOUND", branchSpec);
 
             IBranchHandler handler = CmConnection.Get().GetBranchHandler(
-                repInfo.Server);
+                resRepInfo.Server);
 
             // The parent changeset must be fetched before the delete, because the branch's data is
             // not read again once the delete has run. It is only fetched when the workspace is on
@@ -188,8 +188,8 @@ namespace Codice.Client.BaseCommands
             ChangesetInfo csetToUpdate = NeedsToUpdateSelector(
                 wkInfo, branchInfoToDelete.Name) ?
                 CmConnection.Get().GetItemHandler(
-                    repInfo.Server).GetParentChangesetForBranch(
-                        repInfo.Id, branchInfoToDelete.BranchId) : null;
+                    resRepInfo.Server).GetParentChangesetForBranch(
+                        resRepInfo.Id, branchInfoToDelete.BranchId) : null;
 
             handler.DeleteBranch(resRepInfo.Id, 
                 branchInfoToDelete.BranchId, options);
@@ -198,7 +198,7 @@ namespace Codice.Client.BaseCommands
                 return;
 
             BranchInfo parentBranchInfo = handler.GetBranchInfo(
-                repInfo.Id, branchInfoToDelete.ParentBranchId);
+                resRepInfo.Id, branchInfoToDelete.ParentBranchId);
 
             // The workspace was on the deleted branch or one of its children, so its selector is
             // moved to the branch's creation changeset on the parent branch.
