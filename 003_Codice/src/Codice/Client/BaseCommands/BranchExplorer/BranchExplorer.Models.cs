@@ -51,9 +51,9 @@ namespace Codice.Client.BaseCommands.BranchExplorer {
                     y.ConnectionChangeset.TimeStamp);
             }
 
-            // Equal root timestamps never return 0, even when both roots are the same changeset.
+            // Equal root timestamps are ordered by root Id; the same root changeset returns 0.
             if (x.Root.TimeStamp == y.Root.TimeStamp)
-                return x.Root.Id < y.Root.Id ? -1 : 1;
+                return x.Root.Id.CompareTo(y.Root.Id);
 
             return DateTime.Compare(x.Root.TimeStamp, y.Root.TimeStamp);
 
