@@ -100,13 +100,12 @@ namespace Codice.Client.BaseCommands.BranchExplorer.ExplorerTree
             /// <summary>
             /// A null interval writes only one empty guid, while a real one writes two. The reader
             /// stops after the first guid when it is empty, so both sides stay aligned. A real
-            /// interval whose initial changeset is null also writes an empty first guid, followed
-            /// by a second guid the reader will not consume.
+            /// interval whose initial changeset is null is written like a null interval.
             /// </summary>
             static void SerializeChangesetInterval(BrExChangesetInterval csetInterval, 
                 PlasticBinaryWriter bw)
             {
-                if (csetInterval == null)
+                if (csetInterval == null || csetInterval.InitialChangeset == null)
                 {
                     SerializedObjectManager.SerializeGUID(Guid.Empty, bw);
                     return;
@@ -557,7 +556,7 @@ namespace Codice.Client.BaseCommands.BranchExplorer.ExplorerTree
                     indexedChangesets.Get(endDateCsetGuid);
 
                 return SubBranchContainer.ContainerSerializationBuilder.Build(
-                    subBranches.AsReadOnly(),
+                    subBranches == null ? null : subBranches.AsReadOnly(),
                     firstDateChangeset,
                     lastDateChangeset);
             }
