@@ -117,7 +117,7 @@ namespace Codice.Client.BaseCommands.BranchExplorer.ExplorerTree
 
                 // GetNextDepth also advances mCurrentDepth, so later branches keep getting higher
                 // depths.
-                int depth = subBranches.Count == 0 ? 1 : GetNextDepth();
+                int depth = subBranches.Count == 0 ? (mCurrentDepth = 1) : GetNextDepth();
 
                 subBranchesFromRoot = WalkSubBrachesFromRoot(root, depth);
                 subBranches.AddRange(subBranchesFromRoot);
