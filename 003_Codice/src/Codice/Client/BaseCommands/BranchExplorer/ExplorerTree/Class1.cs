@@ -23,9 +23,8 @@ namespace Codice.Client.BaseCommands.BranchExplorer.ExplorerTree
             mLabels = labels;
             mLinks = links;
 
-            // The sort index is taken once here; FilterBranches later removes changesets from the
-            // list but never rebuilds it, so GetCsetSortIndex can hold stale positions after
-            // filtering. Duplicate changesets in the list make Dictionary.Add throw.
+            // The sort index is taken here and rebuilt by FilterBranches after it removes
+            // changesets from the list. Duplicate changesets in the list make Dictionary.Add throw.
             mSortedChangesetsIndexCache = BuildIndexCache(sortedChangesets);
             mReplicationSources = BuildReplicationSources(mSortedChangesets);
         }
@@ -284,6 +283,8 @@ namespace Codice.Client.BaseCommands.BranchExplorer.ExplorerTree
 
             BrExTreeBuilder.RemoveFilteredChangesets(
                 mIndexedChangesets, mSortedChangesets, filterResult.ChangesetsToRemove);
+
+            mSortedChangesetsIndexCache = BuildIndexCache(mSortedChangesets);
 
             if (!bRecalculateRelevants)
                 return;
