@@ -16,8 +16,7 @@ namespace Codice.Client.BaseCommands.Changelist
         }
 
         /// <summary>
-        /// Returns every stored list name, sorted ignoring case in the current culture, without
-        /// filtering by type.
+        /// Returns the user-defined list names, sorted ignoring case in the current culture.
         /// </summary>
         public List<string> GetUserDefinedChangeLists(WorkspaceInfo wkInfo)
         {
@@ -28,6 +27,9 @@ namespace Codice.Client.BaseCommands.Changelist
 
             foreach(ChangeListStoreInfo changelistStoreInfo in changeListInfos)
             {
+                if (changelistStoreInfo.ChangeListInfo.Type != ChangeListType.UserDefined)
+                    continue;
+
                 uiChangelists.Add(changelistStoreInfo.ChangeListInfo.Name);
             }
 
