@@ -598,6 +598,9 @@ namespace Codice.Client.BaseCommands
                 RepositoryInfo repInfo = XlinkResolver.Get().GetRepositoryInfo(
                     csDiff.Xlink, diff.Mount.RepSpec);
 
+                if (repInfo == null)
+                    continue;
+
                 IItemHandler itemHandler = itemHandlerProvider.GetItemHandler(repInfo.Server);
                 ChangesetInfo csInfo = itemHandler.GetChangesetInfo(
                     repInfo.Id, csDiff.Xlink.ChangesetGuid);
@@ -929,7 +932,10 @@ namespace Codice.Client.BaseCommands
                 return brXlink.RepSpec == null;
             }
 
-            // brXlink.RepSpec may be null here, since only csXlink.RepSpec was checked.
+            // A spec on one side never matches a missing spec on the other.
+            if (brXlink.RepSpec == null)
+                return false;
+
             if (!csXlink.RelativeRepository &&
                 !csXlink.RepSpec.Name.Equals(brXlink.RepSpec.Name))
             {
