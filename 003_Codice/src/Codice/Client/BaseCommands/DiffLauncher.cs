@@ -37,7 +37,8 @@ namespace Codice.Client.BaseCommands
 
             // Temp files are deleted only when the tool is waited on, because a tool that is not
             // awaited may still be reading them.
-            if (bShowDialog)
+            if (bShowDialog && !SpreadsheetCompare.ShouldUseDefaultXlsxTool(
+                    ClientConfig.Get().GetClientConfigData().DiffTools, info.Type, info.Left.file))
             {
                 DeleteTmpFileIfExists(info.Left);
                 DeleteTmpFileIfExists(info.Right);
