@@ -43,7 +43,7 @@ namespace Codice.Client.BaseCommands.Differences
         {
             List<ChildItem> children = DoGetChildren(currentWkInfo, member);
 
-            if (bConvertToClientXlinks)
+            if (bConvertToClientXlinks && member != null)
                 ConvertToClientXlinks(member.repInfo, children);
 
             if (children != null || children.Count > 1)
