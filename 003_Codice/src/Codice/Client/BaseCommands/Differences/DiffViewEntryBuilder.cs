@@ -231,6 +231,12 @@ namespace Codice.Client.BaseCommands.Differences
                 !entry.Left.Revision.Hash.Equals(entry.Right.Revision.Hash))
                 return true;
 
+            CodeReviewXlinkData leftXlink = entry.Left as CodeReviewXlinkData;
+            CodeReviewXlinkData rightXlink = entry.Right as CodeReviewXlinkData;
+            if (leftXlink != null && rightXlink != null &&
+                !object.Equals(leftXlink.XlinkData, rightXlink.XlinkData))
+                return true;
+
             return false;
         }
 
