@@ -329,11 +329,13 @@ namespace Codice.Client.BaseCommands
                     }
 
                     // Runs only after every walker has finished, so dirWithChanges now holds
-                    // everything the walk recorded. Pop returns items in the reverse order of
-                    // Push. A directory is marked DirWithChanges only if one of its children was
-                    // recorded in dirWithChanges before this directory is popped.
-                    ProcessDirInfo processDirInfo;
-                    while (pendingDirsToProcess.TryPop(out processDirInfo))
+                    // everything the walk recorded. Items are handled longest path first, so a
+                    // child is always handled before its parent. A directory is marked
+                    // DirWithChanges only if one of its children was recorded in dirWithChanges
+                    // before this directory is handled.
+                    List<ProcessDirInfo> pendingDirs = pendingDirsToProcess
+                        .OrderByDescending(d => d.Path.Length).ToList();
+                    foreach (ProcessDirInfo processDirInfo in pendingDirs)
                     {
                         ProcessPendingDir(
                             processDirInfo.Path, processDirInfo.FsNode, processDirInfo.WkNode, processDirInfo.ChgNode,
