@@ -67,7 +67,8 @@ namespace Codice.Client.BaseCommands.Download
                             // Canceled segments still count toward the total. Otherwise no segment
                             // would reach totalSegments, and the file would never be closed or
                             // released.
-                            segmentInfo.SegmentCounter.IncrementDownloaded();
+                            bIsLastSegment =
+                                (segmentInfo.SegmentCounter.IncrementDownloaded() == totalSegments);
                             return;
                         }
 
@@ -169,6 +170,8 @@ namespace Codice.Client.BaseCommands.Download
 
             bool bIsMissing = false;
 
+            bool bRetried = false;
+
             try
             {
                 try
@@ -223,6 +226,7 @@ namespace Codice.Client.BaseCommands.Download
                         if (HandleEncryptionException.IsEncryptionException(ex) &&
                             HandleEncryptionException.TryHandle(mServer, mCancelToken, mPacketDownloader))
                         {
+                            bRetried = true;
                             ((IDownloader)this).DownloadRawFile(info);
                             return;
                         }
@@ -240,11 +244,12 @@ namespace Codice.Client.BaseCommands.Download
                 }
                 finally
                 {
-                    info.Writer.Close();
+                    if (!bRetried)
+                        info.Writer.Close();
 
                     // Cancellation skips AfterFilesDownloaded, but the file is still added to the
                     // downloaded list in the outer finally block.
-                    if (!bIsCanceled)
+                    if (!bIsCanceled && !bRetried)
                         AfterFilesDownloaded(new DownloadFileInfo[]{ info.File });
                 }
 
@@ -261,9 +266,12 @@ namespace Codice.Client.BaseCommands.Download
             {
                 // A missing file was already reported by AddMissing, so it must not appear in both
                 // lists.
-                if (!bIsMissing)
-                    mDownloaded.AddDownloaded(info.File);
-                info.Writer.ReleaseLock();
+                if (!bRetried)
+                {
+                    if (!bIsMissing)
+                        mDownloaded.AddDownloaded(info.File);
+                    info.Writer.ReleaseLock();
+                }
             }
         }
 
