@@ -292,7 +292,7 @@ namespace Codice.Client.BaseCommands.FastExport
 
             foreach (FastExportCmdImpl.Merge merge in merges)
             {
-                long markId = mMarks.GetCsetMark(merge.SrcCset);
+                long markId = mMarks.GetExistingCsetMark(merge.SrcCset);
 
                 // A merge source with no usable mark is logged and left out, so the commit keeps
                 // its other parents.
@@ -493,6 +493,11 @@ namespace Codice.Client.BaseCommands.FastExport
                 }
 
                 return markId;
+            }
+
+            internal long GetExistingCsetMark(FastExportCmdImpl.FastExportChangeset csInfo)
+            {
+                return mCsetMap.GetMarkFromCsetId(csInfo.ChangesetId);
             }
 
             internal long GetExistingRevMark(long objId)
