@@ -240,7 +240,7 @@ namespace Codice.Client.BaseCommands.FastImport
 
                     // Same revision as the one already loaded: upload is already disabled and
                     // nothing else changes.
-                    if (loaded.RevInfo.Id == mergeNode.RevInfo.Id)
+                    if (loaded.RevInfo != null && loaded.RevInfo.Id == mergeNode.RevInfo.Id)
                     {
                         mLog.InfoFormat(
                             "Copy merge of {0} is discarded because revisions match. Cset mark: {1}, merge from cs:{2}",
