@@ -118,9 +118,13 @@ namespace Codice.Client.BaseCommands.FastImport
             int nReadBytes = 0;
             while (nReadBytes < count)
             {
+                if (Eof)
+                    break;
+
                 int nBytesToBeRead = count - nReadBytes;
                 long nBytes = mPosInBuffer + nBytesToBeRead < mBuffer.Length ?
                     nBytesToBeRead : mBuffer.Length - mPosInBuffer;
+                nBytes = Math.Min(nBytes, mFileSize - mVirtualPosInFile);
 
                 if (nBytes > 0)
                 {
@@ -267,8 +271,10 @@ namespace Codice.Client.BaseCommands.FastImport
                 int iSizeToRead = left < mCopyStreamBuffer.Length ?
                     (int)left : mCopyStreamBuffer.Length;
 
-                // A zero-byte read before size is reached makes this loop spin forever.
+                // A zero-byte read before size is reached ends the copy early.
                 int readBytes = input.Read(mCopyStreamBuffer, 0, iSizeToRead);
+                if (readBytes <= 0)
+                    break;
 
                 output.Write(mCopyStreamBuffer, 0, readBytes);
                 copied += readBytes;
