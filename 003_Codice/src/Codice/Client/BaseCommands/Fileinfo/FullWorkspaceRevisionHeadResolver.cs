@@ -50,10 +50,9 @@ namespace Codice.Client.BaseCommands.Fileinfo
             List<ClientDiff> changes = GetDifferences();
             foreach (ClientDiff clientDiff in changes)
             {
-                // Deleted and moved entries are skipped, so such items report their current
+                // Deleted entries are skipped, so such items report their current
                 // revision as head.
-                if (clientDiff.Diff.Status == Difference.DiffNodeStatus.Deleted
-                    || clientDiff.Diff.Status == Difference.DiffNodeStatus.Moved)
+                if (clientDiff.Diff.Status == Difference.DiffNodeStatus.Deleted)
                     continue;
 
                 if (clientDiff.Diff.RevInfo == null)
