@@ -89,9 +89,8 @@ namespace Codice.Client.BaseCommands
             // Every occurrence of the workspace path is removed, not only a leading one.
             // Backslashes become "/", so C:\wk\src\a.c under C:\wk gives "/src/a.c".
             string completeFilterPath = path.Replace(workspacePath, "").Replace("\\", "/");
-            // Indexing the first character throws when the path equals the workspace path, because
-            // the result is then empty.
-            if (completeFilterPath[0] != '/')
+            // When the path equals the workspace path the result is empty, and it becomes "/".
+            if (completeFilterPath.Length == 0 || completeFilterPath[0] != '/')
             {
                 completeFilterPath = ('/' + completeFilterPath);
             }
