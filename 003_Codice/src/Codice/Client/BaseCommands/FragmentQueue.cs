@@ -101,10 +101,11 @@ namespace Codice.Client.BaseCommands
             {
                 lock (mSyncLock)
                 {
-                    // Waits until a block's worth of bytes is reserved or the queue is finished.
+                    // Waits until a fragment is queued and a block's worth of bytes is reserved, or
+                    // the queue is finished.
                     // Queued bytes, which include reservations not yet added, stand in for the
                     // available data.
-                    while (!mbIsFinished && mEnqueueSem.GetCurrentSize() < blockSize)
+                    while (!mbIsFinished && (mQueue.Count == 0 || mEnqueueSem.GetCurrentSize() < blockSize))
                     {
                         if (mbIsDisabled)
                             return null;
