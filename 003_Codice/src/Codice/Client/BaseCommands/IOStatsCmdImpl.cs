@@ -85,11 +85,13 @@ namespace Codice.Client.BaseCommands
             // MB with 4 MB packets gives 4 packets and a 2 MB remainder.
             int packetsToDownload = mParameters.NumOfMBytesToTransfer / mParameters.PacketSizeInMBytes;
             int leftOver = mParameters.NumOfMBytesToTransfer % mParameters.PacketSizeInMBytes;
-            // When the total equals one packet, the remainder is set to the whole size. For
-            // example, 4 MB with 4 MB packets downloads 4 MB twice, while the reported amount
-            // stays 4 MB.
+            // When the total equals one packet, the remainder is set to the whole size and no
+            // whole packet is sent. For example, 4 MB with 4 MB packets downloads 4 MB once.
             if (packetsToDownload == 1 && leftOver == 0)
+            {
+                packetsToDownload = 0;
                 leftOver = mParameters.NumOfMBytesToTransfer;
+            }
 
             // Environment.TickCount is in milliseconds and wraps about every 24.9 days. A zero
             // elapsed time gives an infinite speed.
@@ -138,7 +140,10 @@ namespace Codice.Client.BaseCommands
             int packetsToUpload = mParameters.NumOfMBytesToTransfer / mParameters.PacketSizeInMBytes;
             int leftOver = mParameters.NumOfMBytesToTransfer % mParameters.PacketSizeInMBytes;
             if (packetsToUpload == 1 && leftOver == 0)
+            {
+                packetsToUpload = 0;
                 leftOver = mParameters.NumOfMBytesToTransfer;
+            }
 
             // Both packets are built before the clock starts, so building them is not counted in
             // the upload time.
