@@ -83,8 +83,17 @@ namespace Codice.Client.BaseCommands.Import
 
         public string PathCombine(string path1, string path2)
         {
-            // This uses the platform separator, unlike the '/' this class reports elsewhere.
-            return Path.Combine(path1, path2);
+            // This uses the same '/' separator this class reports elsewhere.
+            if (string.IsNullOrEmpty(path1))
+                return path2;
+
+            if (string.IsNullOrEmpty(path2))
+                return path1;
+
+            if (path1.EndsWith("/"))
+                return path1 + path2;
+
+            return path1 + "/" + path2;
         }
 
         public string GetFileName(string path)
