@@ -325,8 +325,7 @@ namespace Codice.Client.BaseCommands.Import
 
         /// <summary>
         /// Renames the source's last name part to a unique temporary name, then requeues the move
-        /// from that new source. Replace acts on every occurrence of the name in the path, not only
-        /// the last one.
+        /// from that new source. Only the last name part of the path is changed.
         /// </summary>
         void ProcessTmpMoved(Commit.Renamed renamed)
         {
@@ -335,7 +334,8 @@ namespace Codice.Client.BaseCommands.Import
 
             string oldSrcPath = renamed.SrcPath;
 
-            renamed.SrcPath = renamed.SrcPath.Replace(srcName, tmpMove);
+            renamed.SrcPath = WorkspacePath.CombineCmPath(
+                WorkspacePath.GetParentDirectory(oldSrcPath, '/'), tmpMove);
             mTreeOps.Move(oldSrcPath, renamed.SrcPath);
             mServerTree.Move(oldSrcPath, renamed.SrcPath, mCsetId);
 
