@@ -215,6 +215,7 @@ namespace Codice.Client.BaseCommands.LayoutFilters
             System.Guid guid, long branchId,
             bool isWorkingBranch, System.DateTime? initDate, System.DateTime? lastChangesetDate)
         {
+            IsSelected = true;
             FullName = fullBranchName;
             DisplayName = reducedBranchName;
             Guid = guid;
