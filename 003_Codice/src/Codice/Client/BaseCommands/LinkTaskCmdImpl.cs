@@ -157,8 +157,8 @@ namespace Codice.Client.BaseCommands
         }
 
         /// <summary>
-        /// Builds the changeset descriptor for the tracker from the spec's number and the current
-        /// repository, not the repository named in the spec.
+        /// Builds the changeset descriptor for the tracker from the spec's number and the given
+        /// repository.
         /// </summary>
         PlasticChangeset GetPlasticChangesetFromSpec(
             string changesetSpec, RepositoryInfo repInfo,
@@ -199,8 +199,12 @@ namespace Codice.Client.BaseCommands
                 if (issueTracker.Extension == null)
                     return;
 
+                RepositoryInfo repInfo = null;
+                CheckChangesetSpec(
+                    currentRepInfo, out repInfo, changesetspec, unityOrgResolver);
+
                 PlasticChangeset changeset = GetPlasticChangesetFromSpec(
-                    changesetspec, currentRepInfo, unityOrgResolver);
+                    changesetspec, repInfo, unityOrgResolver);
 
                 List<string> taskIds = new List<string>();
 
