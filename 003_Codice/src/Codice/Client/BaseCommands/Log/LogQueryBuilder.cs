@@ -23,7 +23,7 @@ namespace Codice.Client.BaseCommands.Log
             query.Append("find changeset where");
 
             AddChangesetsRangeFilter(query, fromCs, toCs, options);
-            if (OnlyChangesetBranch(options)) {
+            if (OnlyChangesetBranch(options) && (fromCs != null || toCs != null)) {
                 // Scopes the query to the branch of toCs, or of fromCs when toCs is null. fromCs
                 // must then be non-null.
                 query.AppendFormat(" and branch = {0}",
