@@ -1577,10 +1577,10 @@ namespace Codice.Client.BaseCommands.Merge
                             diff.ItemId, -1);
                     }
 
-                    // When only discarded diffs are left, the result is empty, so those diffs are
-                    // not saved as processed.
+                    // When only discarded diffs are left, there is nothing to set on disk, and
+                    // those diffs are returned so they are saved as processed.
                     if (pathsToSetFsProt.Count == 0)
-                        return new List<DiffChanged>();
+                        return fsProtEntriesToUse;
 
                     string[] setItemFsProtections = pathsToSetFsProt.ToArray();
 
