@@ -261,7 +261,7 @@ namespace Codice.Client.BaseCommands.Merge.ApplyMergeOperations
             List<Difference> opsToUndo,
             UpdateProgress updateProgress)
         {
-            // This path only undoes; the conflict's own apply and undo lists are not used.
+            // This path only restores; the conflict's own apply and undo lists are not used.
             if (NeedMoveAPreviouslyDeletedItem(deletedRestorer, conflict))
             {
                 // This happens when in the source branches a folder inside another folder
@@ -269,7 +269,7 @@ namespace Codice.Client.BaseCommands.Merge.ApplyMergeOperations
                 // the conflict is MoveSourceDeleteConflict in MoveDelete state. If the user
                 // chooses to solve the conflict using the folder delete as resolution, we
                 // need to restore from our cache the deleted folder to "undo" the move.
-                opsToUndo.Add(GetDeleteToRestore(deletedRestorer, conflict));
+                opsToApply.Add(GetDeleteToRestore(deletedRestorer, conflict));
                 return;
             }
 
