@@ -33,6 +33,11 @@ namespace Codice.Tests.Tray
             });
             Assert.False(incomplete.HasToAddCredentials);
             Assert.True(incomplete.HasToForceSync());
+
+            // A config folder option without its value is no folder, and the start goes on.
+            Assert.Null(VcsTrayArguments.GetConfigFolderArgument(new string[] { "--configfolder" }));
+            Assert.Equal("/tmp/cfg", VcsTrayArguments.GetConfigFolderArgument(
+                new string[] { "--configfolder", "--configfolder=/tmp/cfg" }));
         }
 
         [Fact]
