@@ -1,9 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 
+using Codice.Client.Commands;
+using Codice.Client.Commands.Xlinks;
 using Codice.Client.Common;
 using Codice.CM.Common;
+using Codice.CM.Common.Merge;
+using Codice.CM.Common.Mount;
 using Codice.Utils;
 using VcsTray.Vfs;
 using VcsTray.Vfs.AlnoVex.Shared;
@@ -75,6 +80,40 @@ namespace Codice.Tests.Vfs
             // Unmounted took the router's .virtual file away.
             Assert.False(File.Exists(dotVirtualFile));
             Directory.Delete(root, true);
+        }
+
+        [Fact]
+        public void UpdateThatMovesAnXlinkRenamesItsFolder()
+        {
+            DateTime now = DateTime.Now;
+            RepositorySpec repSpec = RepositorySpec.BuildFromNameAndResolvedServer("docs", "localhost:8087");
+            RevisionInfo xlinkRev = new RevisionInfo { Id = 12, ItemId = 5, Type = EnumRevisionType.enDirectory };
+
+            Node oldTree = new Node(0);
+            oldTree.InitControlled(now, FileAttributes.Directory, 0, repSpec,
+                new RevisionInfo { Id = 10, ItemId = 1, Type = EnumRevisionType.enDirectory }, null, -1);
+            oldTree.CreateChild("lib".AsSpan()).InitControlled(now, FileAttributes.Directory, 0, repSpec,
+                xlinkRev, new ClientXlink { GUID = Guid.NewGuid(), RepSpec = repSpec, ChangesetId = 3 }, -1);
+
+            Notifications sink = new Notifications();
+            MarkFilesAsDirty.Update(oldTree, oldTree, new List<ClientDiff>
+            {
+                new ClientDiff(MountPointWithPath.BuildWorkspaceRootMountPoint(repSpec),
+                    new DiffMoved(xlinkRev, -1, "/lib", 1, "/ext", 1), null)
+            }, sink);
+
+            Assert.Equal(new string[] { "lib>ext", "flush" }, sink.Calls.ToArray());
+        }
+
+        class Notifications : MarkFilesAsDirty.IMarkFilesAsDirtyOperations
+        {
+            internal readonly List<string> Calls = new List<string>();
+
+            public void MarkAsCreatedPath(string relativePath, bool isDir) { Calls.Add("+" + relativePath); }
+            public void MarkAsDeletedPath(string relativePath, bool isDir) { Calls.Add("-" + relativePath); }
+            public void MarkAsUpdatedPath(string relativePath, bool isDir) { Calls.Add("*" + relativePath); }
+            public void MarkAsRenamedPath(string oldPath, string newPath, bool isDir) { Calls.Add(oldPath + ">" + newPath); }
+            public void Flush() { Calls.Add("flush"); }
         }
 
         static WorkspaceContent SmallestContent()
