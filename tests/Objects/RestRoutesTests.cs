@@ -66,6 +66,26 @@ namespace Codice.Tests.Objects
             }
         }
 
+        [Fact]
+        public void TheFilesOfAListedDirectoryHaveTheirContentLinks()
+        {
+            Codice.Tests.Workspace.WorkspaceRun.NewCheckedInWorkspace(mFixture, "ob_rest_dir", "wk_rest_dir");
+            int port = RepositoryServerFixture.FreePort();
+            using (Process api = StartApi(port))
+            using (HttpClient http = new HttpClient())
+            {
+                HttpResponseMessage response = Retry(() => http.GetAsync("http://127.0.0.1:" + port +
+                    "/api/v1/repos/ob_rest_dir@" + mFixture.Address + "/changesets/1/contents/src").Result);
+                string body = response.Content.ReadAsStringAsync().Result;
+                Assert.True(response.IsSuccessStatusCode, body);
+                Assert.Matches("\"name\":\"main.c\"[^}]*\"content\":\"http://127.0.0.1:" + port +
+                    "/api/v1/repos/ob_rest_dir/revisions/\\d+/blob\"", body);
+
+                api.StandardInput.WriteLine();
+                Assert.True(api.WaitForExit(20000));
+            }
+        }
+
         Process StartApi(int port)
         {
             Process api = mFixture.Start(mFixture.Home, null, "api", "--port=" + port);
