@@ -79,6 +79,35 @@ namespace Codice.Tests.Pipe
         }
 
         [Fact]
+        public void LabelQueryResultWithAMissingEntryKeepsTheEntriesAfterIt()
+        {
+            Codice.CM.Common.MarkerExtendedInfo label = new Codice.CM.Common.MarkerExtendedInfo();
+            label.Id = 7;
+            label.Name = "BL001";
+            label.Changeset = 3;
+            label.BranchName = "/main";
+            label.BranchId = 2;
+
+            MemoryStream stream = new MemoryStream();
+            PlasticBinaryWriter writer = new PlasticBinaryWriter(stream);
+            new MarkerExtendedInfoArray(new System.Collections.ArrayList { null, label })
+                .Serialize(writer);
+            writer.Flush();
+
+            stream.Position = 0;
+            MarkerExtendedInfoArray received = new MarkerExtendedInfoArray(null);
+            received.Deserialize(new PlasticBinaryReader(stream));
+
+            Assert.Equal(2, received.Data.Count);
+            Codice.CM.Common.MarkerExtendedInfo second =
+                (Codice.CM.Common.MarkerExtendedInfo)received.Data[1];
+            Assert.Equal("BL001", second.Name);
+            Assert.Equal(3, second.Changeset);
+            Assert.Equal("/main", second.BranchName);
+            Assert.Equal(stream.Length, stream.Position);
+        }
+
+        [Fact]
         public void EveryVersion0MethodConvertsBothWays()
         {
             foreach (PlasticMethodsVersion0 v0 in System.Enum.GetValues<PlasticMethodsVersion0>())
