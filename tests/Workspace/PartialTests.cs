@@ -44,6 +44,23 @@ namespace Codice.Tests.Workspace
             Assert.False(Directory.Exists(Path.Combine(partial, "src")));
         }
 
+        [Fact]
+        public void APartialCheckinOfAMoveThatHeadAlreadyHasIsReported()
+        {
+            string full = WorkspaceRun.NewCheckedInWorkspace(mFixture, "wt_part_mv", "wk_part_mv1");
+            string partial = WorkspaceRun.NewWorkspace(mFixture, "wt_part_mv", "wk_part_mv2", false);
+            WorkspaceRun.Ok(mFixture, partial, "partial", "configure", "+/a.txt");
+
+            WorkspaceRun.Ok(mFixture, full, "mv", "a.txt", "b.txt");
+            WorkspaceRun.Ok(mFixture, full, "ci", "-c", "moved in full");
+
+            WorkspaceRun.Ok(mFixture, partial, "partial", "mv", "a.txt", "b.txt");
+            (int code, string output) = WorkspaceRun.Cm(
+                mFixture, partial, "partial", "checkin", "-c", "same move");
+            Assert.NotEqual(0, code);
+            Assert.Contains("already loaded in the destination", output);
+        }
+
         readonly RepositoryServerFixture mFixture;
     }
 }
