@@ -53,6 +53,45 @@ namespace Codice.Tests.Merge
             Assert.NotEqual(0, WorkspaceRun.Cm(mFixture, wk, "trigger", "delete", "before-clientcheckin", "1").Item1);
         }
 
+        [Fact]
+        public void AFilteredTriggerDoesNotNarrowTheInputOfTheNextOne()
+        {
+            string wk = MergeCm.NewWorkspace(mFixture, "tr_in");
+            string dir = Path.Combine(wk, "..", "tr_in_" + Path.GetFileName(wk));
+            Directory.CreateDirectory(dir);
+            string first = Script(dir, "first");
+            string second = Script(dir, "second");
+
+            WorkspaceRun.Ok(mFixture, wk, "trigger", "create", "before-clientcheckin", "txt", first, "--filter=*a.txt");
+            WorkspaceRun.Ok(mFixture, wk, "trigger", "create", "before-clientcheckin", "all", second);
+            try
+            {
+                MergeCm.Write(wk, "a.txt", "changed\n");
+                MergeCm.Write(wk, "b.txt", "changed\n");
+                WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "both", "--all");
+
+                string firstInput = File.ReadAllText(first + ".in");
+                Assert.Contains("a.txt", firstInput);
+                Assert.DoesNotContain("b.txt", firstInput);
+                string secondInput = File.ReadAllText(second + ".in");
+                Assert.Contains("a.txt", secondInput);
+                Assert.Contains("b.txt", secondInput);
+            }
+            finally
+            {
+                WorkspaceRun.Cm(mFixture, wk, "trigger", "delete", "before-clientcheckin", "2");
+                WorkspaceRun.Cm(mFixture, wk, "trigger", "delete", "before-clientcheckin", "1");
+            }
+        }
+
+        static string Script(string dir, string name)
+        {
+            string script = Path.Combine(dir, name + ".sh");
+            File.WriteAllText(script, "#!/bin/sh\ncat > \"" + script + ".in\"\n");
+            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            return script;
+        }
+
         static string Regex(string text)
         {
             return System.Text.RegularExpressions.Regex.Escape(text);
