@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 
 using Codice.CM.Client.Differences;
 using Codice.CM.Client.Differences.Merge;
@@ -52,11 +53,30 @@ namespace Codice.Tests.CM
             Assert.EndsWith("c\n", marked);
         }
 
+        [Fact]
+        public void Utf16CharactersHoldingAnEndOfLineByteStayInTheirLine()
+        {
+            string result = Merge(
+                "\u010Aa\nb\nc\u010D\n",
+                "\u010Aa\nB\nc\u010D\n",
+                "\u010Aa\nb\nc\u010D\nd\n",
+                Encoding.Unicode, out bool merged);
+
+            Assert.True(merged);
+            Assert.Equal("\u010Aa\nB\nc\u010D\nd\n", result);
+        }
+
         string Merge(string baseText, string srcText, string dstText, out bool merged)
         {
-            File.WriteAllText(mBase, baseText);
-            File.WriteAllText(mSrc, srcText);
-            File.WriteAllText(mDst, dstText);
+            return Merge(baseText, srcText, dstText, new UTF8Encoding(false), out merged);
+        }
+
+        string Merge(
+            string baseText, string srcText, string dstText, Encoding encoding, out bool merged)
+        {
+            File.WriteAllText(mBase, baseText, encoding);
+            File.WriteAllText(mSrc, srcText, encoding);
+            File.WriteAllText(mDst, dstText, encoding);
 
             merged = Automatic3WayMerge.Merge(
                 mBase, mSrc, mDst, mResult, ComparisonMethodTypes.NotIgnore);
