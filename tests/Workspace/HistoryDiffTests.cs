@@ -50,6 +50,22 @@ namespace Codice.Tests.Workspace
             Assert.Equal("C \"README.md\"", WorkspaceRun.Ok(mFixture, wk, "diff", "br:/main/task1").Trim());
         }
 
+        [Fact]
+        public void AnnotateKeepsTheLinesAroundAnInsertedLine()
+        {
+            string wk = WorkspaceRun.NewCheckedInWorkspace(mFixture, "wt_annins", "wk_annins");
+            File.WriteAllText(Path.Combine(wk, "a.txt"), "hello\nbig\nworld\n");
+            WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "second", "--applychanged");
+            File.WriteAllText(Path.Combine(wk, "a.txt"), "hello\nbig\nnew\nworld\n");
+            WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "third", "--applychanged");
+
+            string annotate = WorkspaceRun.Ok(mFixture, wk, "annotate", "a.txt");
+            Assert.Contains("br:/main#1 hello", annotate);
+            Assert.Contains("br:/main#2 big", annotate);
+            Assert.Contains("br:/main#3 new", annotate);
+            Assert.Contains("br:/main#1 world", annotate);
+        }
+
         readonly RepositoryServerFixture mFixture;
     }
 }
