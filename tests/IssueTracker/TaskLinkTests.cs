@@ -38,6 +38,11 @@ namespace Codice.Tests.IssueTracker
             Assert.Equal((0, ""), CmProgram.Run(home, wk, "linktask", "--changesetlist", "PRJ-2", "jira"));
             Assert.Contains("PRJ-1\tLogin fails\tOpen\tcs:0@it_link@" + server, File.ReadAllText(issues));
 
+            // A changeset of another repository is recorded with that repository.
+            Assert.Equal(0, CmProgram.Run(home, home, "repo", "create", server, "it_link_other").Item1);
+            Assert.Equal((0, ""), CmProgram.Run(home, wk, "linktask", "cs:0@it_link_other@" + server, "jira", "PRJ-2"));
+            Assert.Contains("PRJ-2\tCrash\tOpen\tcs:0@it_link_other@" + server, File.ReadAllText(issues));
+
             // The branch prefix "task" comes from the extension's configuration: task7 is 7.
             foreach (string branch in new[] { "task7", "task17", "fix7" })
                 Assert.Equal(0, CmProgram.Run(home, wk, "branch", "create", "br:/main/" + branch).Item1);
