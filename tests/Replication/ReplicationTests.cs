@@ -106,6 +106,23 @@ namespace Codice.Tests.Replication
         }
 
         [Fact]
+        public void FastImportMovesAFileUnderItsOwnName()
+        {
+            // data/a becomes the folder of data/a/b: its temporary name changes only its last part.
+            string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "rp_mv.fe");
+            File.WriteAllText(file,
+                "blob\nmark :1\ndata 5\ntext\n\n" +
+                "commit refs/heads/main\nmark :2\nauthor a <a> 1700000000 +0000\n" +
+                "committer a <a> 1700000000 +0000\ndata 5\nfirst\nM 100644 :1 data/a\n\n" +
+                "commit refs/heads/main\nmark :3\nauthor a <a> 1700000100 +0000\n" +
+                "committer a <a> 1700000100 +0000\ndata 6\nsecond\nfrom :2\nR data/a data/a/b\n\n");
+
+            Ok("fast-import", "rp_mv@" + mFixture.Address, file);
+
+            Assert.Equal("text\n", Ok("cat", "serverpath:/data/a/b#cs:2@rp_mv@" + mFixture.Address));
+        }
+
+        [Fact]
         public void SyncWithAGitRepositoryBothWays()
         {
             string wk = WorkspaceRun.NewCheckedInWorkspace(mFixture, "rp_git", "rp_git_wk");
