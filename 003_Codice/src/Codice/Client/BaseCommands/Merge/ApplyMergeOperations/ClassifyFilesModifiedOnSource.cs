@@ -113,9 +113,9 @@ namespace Codice.Client.BaseCommands.Merge.ApplyMergeOperations
                 return;
             }
 
-            // Unless promotion checks are skipped or the workspace is dynamic, the file is always
+            // When promotion checks are skipped or the workspace is dynamic, the file is always
             // copied; otherwise it is copied only when not locally modified.
-            if (!resolutionOptions.SkipPromotedCheck && !wkInfo.IsDynamic
+            if (resolutionOptions.SkipPromotedCheck || wkInfo.IsDynamic
                 || !IsCopiedLocallyModified(wkInfo, wkPath, treeHandler, timers))
             {
                 processedFileConflicts.Add(fileConflict);
