@@ -96,6 +96,11 @@ namespace Codice.Client.BaseCommands.Merge.ApplyMergeOperations
             // Nodes that could not be locked are not copied into the workspace. They are also not
             // recorded as changes or added to progress.
             List<WorkspaceTreeNode> filteredWkNodes = ExcludeNodesFromList(wkNodes, notLockedNodes);
+            if (!IsEmptyList(failedRevInfos))
+            {
+                HashSet<RevisionInfo> failedSet = new HashSet<RevisionInfo>(failedRevInfos);
+                filteredWkNodes = filteredWkNodes.Where(n => !failedSet.Contains(n.RevInfo)).ToList();
+            }
 
             progressNotifier.SetProgress(new ProgressEventArgs(
                 BaseCommandsLocalization.GetString(
@@ -277,11 +282,11 @@ namespace Codice.Client.BaseCommands.Merge.ApplyMergeOperations
             List<ItemError> errors,
             out List<WorkspaceTreeNode> notLockedNodes)
         {
-            // DontCheckout reports every node as not locked and returns an empty locked list.
-            // ProcessCopies then drops all of these nodes before updating the workspace.
+            // DontCheckout locks nothing and returns an empty locked list. No node is excluded,
+            // so ProcessCopies still copies all of them into the workspace.
             if (IsOptionSet(options, MergeDownloadOptions.DontCheckout))
             {
-                notLockedNodes = wkNodes;
+                notLockedNodes = null;
                 return new List<WorkspaceTreeNode>(0);
             }
             else
