@@ -305,9 +305,9 @@ namespace Codice.Client.BaseCommands.Merge
             string sourceKeep;
             string destinationKeep;
 
-            // The action texts for delete/change are chosen by Src.Status, with one pair of texts
-            // for an added source and another pair for everything else.
-            if (conflict.Src.Status == Difference.DiffNodeStatus.Added)
+            // The action texts for delete/change are chosen by Dst.Status, with one pair of texts
+            // for an added destination and another pair for everything else.
+            if (conflict.Dst.Status == Difference.DiffNodeStatus.Added)
             {
                 sourceKeep = BaseCommandsLocalization.GetString(
                     BaseCommandsLocalization.Name.DeleteChangeConflictActions11);
