@@ -68,9 +68,6 @@ namespace Codice.Client.BaseCommands.Merge
             FilterWritableConflictsMerges(
                 mount, merges.WritableXlinkConflicts, mountPathsToApply);
 
-            if (mountPathsToApply.Count == 0)
-                return;
-
             HashSet<string> pathsToApply = GetRelativePathsToApply(
                 mount, mountPathsToApply);
 
