@@ -318,13 +318,15 @@ namespace Codice.Client.BaseCommands.Merge.FsLock
         //          file watcher are opened for files (move fails) and folders (doesn't fail)
         static bool IsDirectoryLocked(string path)
         {
+            bool bMovedAway = false;
             try
             {
                 string findTmpPathPath = GetTmpPath(path, true);
-                // Renames the folder away and back. A failure on either rename, with the folder
-                // still present, means it is held open. If the second rename fails, the folder is
-                // left under the temporary name.
+                // Renames the folder away and back. A failure on the first rename, with the folder
+                // still present, or on the second rename, means it is held open. If the second
+                // rename fails, the folder is left under the temporary name.
                 Directory.Move(path, findTmpPathPath);
+                bMovedAway = true;
                 Directory.Move(findTmpPathPath, path);
                 return false;
             }
@@ -332,10 +334,10 @@ namespace Codice.Client.BaseCommands.Merge.FsLock
             {
                 // If the directory does not exist we cannot know
                 // if it is locked or not
-                if (!Directory.Exists(path))
+                if (!bMovedAway && !Directory.Exists(path))
                     return false;
 
-                if (ex is IOException || ex is UnauthorizedAccessException)
+                if (bMovedAway || ex is IOException || ex is UnauthorizedAccessException)
                 {
                     mLog.DebugFormat("The directory '{0}' is locked. Error: {1}",
                         path, ex.Message);
