@@ -76,7 +76,7 @@ namespace Codice.Client.BaseCommands.Merge.IncomingChanges
                 TreeChangedNode changedXlinkNode = BuildChangedXlinkNode(child, wkXlink);
                 parent.AddChild(changedXlinkNode);
 
-                if (!child.HasChildren)
+                if (!child.HasChildren || wkXlink == null)
                     continue;
 
                 // The detached node becomes the root of the child mount, so its name, link and
