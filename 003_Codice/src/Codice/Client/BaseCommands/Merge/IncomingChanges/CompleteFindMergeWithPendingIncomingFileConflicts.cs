@@ -115,6 +115,9 @@ namespace Codice.Client.BaseCommands.Merge.IncomingChanges
         {
             FileConflictsPerMount fileConflictsPerMount;
 
+            if (mergeResult == null)
+                return;
+
             if (allConflicts.TryGetValue(mountId, out fileConflictsPerMount))
             {
                 allConflicts.Remove(mountId);
@@ -126,6 +129,9 @@ namespace Codice.Client.BaseCommands.Merge.IncomingChanges
                     fileConflictsPerMount.FileConflicts,
                     mergeResult.ResultConflicts.FileConflicts);
             }
+
+            if (mergeResult.ResultConflicts == null)
+                return;
 
             // Recurses with the child mount id built from the link GUID and this mount id,
             // matching how the stored mount ids are built.
