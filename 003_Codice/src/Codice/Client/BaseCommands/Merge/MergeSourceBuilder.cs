@@ -76,6 +76,9 @@ namespace Codice.Client.BaseCommands.Merge
             // the ancestor is worked out here.
             result.mergeOptions |= MergeOptions.Interval;
 
+            if (result.ancestorCsetId != -1)
+                return;
+
             // Calculate ancestor changeset for ranged merges when the user does not pass it
             ChangesetInfo ancestorAux = CmConnection.Get().GetItemHandler(result.repInfo.Server).
                 GetParentChangesetForBranch(result.repInfo.Id, srcBranch.Id);
@@ -88,7 +91,7 @@ namespace Codice.Client.BaseCommands.Merge
                     GetFirstChangesetOnBranch(result.repInfo.Id, srcBranch.Id);
             }
 
-            // Replaces any ancestor the caller passed in.
+            // Used only when the caller passed no ancestor.
             result.ancestorCsetId = ancestorAux.ChangesetId;
         }
 
