@@ -88,7 +88,7 @@ namespace Codice.Client.BaseCommands.Merge.MergeTo
             Xlink result = srcXlink.CloneXlink();
             result.ExpansionRules = expansionRules;
             // We force zero so the added dir will be downloaded
-            result.ChangesetGuid = new System.Guid("0497ef04-4c81-4090-8458-649885400c84");
+            result.ChangesetGuid = System.Guid.Empty;
             return result;
         }
     }
