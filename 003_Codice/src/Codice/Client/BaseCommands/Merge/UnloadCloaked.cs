@@ -54,9 +54,8 @@ namespace Codice.Client.BaseCommands.Merge
 
             itemsToUnload.AddRange(merges.AddsToApply.Cast<Difference>());
 
-            // With nothing added there is nothing to unload, and the xlink conflicts below are
-            // skipped too.
-            if (itemsToUnload.Count == 0)
+            // With nothing added and no writable xlink conflicts there is nothing to unload.
+            if (itemsToUnload.Count == 0 && merges.WritableXlinkConflicts.Count == 0)
                 return;
 
             MountPointWithPath mountNode = wkTreeHandler.GetMountPointFromId(
