@@ -281,9 +281,10 @@ namespace Codice.Client.BaseCommands
             WorkspaceTreeNode srcNode = GetWorkspaceTreeNodeFromPath(wkInfo, src);
             CmAssert.CheckCmNull(srcNode, "CANT_LOCATE_REVISION_FOR_ITEM", src);
 
-            // A case-only rename on a case-insensitive filesystem needs only the disk rename; the
-            // workspace entry is left as it is.
-            if (PathHelper.IsCaseInsensitiveFs() && srcNode.Name == dst)
+            // A case-only rename on a case-insensitive filesystem whose workspace entry already
+            // has the new name needs only the disk rename; the workspace entry is left as it is.
+            if (PathHelper.IsCaseInsensitiveFsSameName(src, dst) &&
+                srcNode.Name == Path.GetFileName(dst))
             {
                 if (wkInfo.IsDynamic || src.Equals(dst))
                     throw new CmException("CMD_CANT_MOVE_SAME_PATH", dst);
