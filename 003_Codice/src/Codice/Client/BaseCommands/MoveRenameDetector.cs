@@ -240,7 +240,7 @@ namespace Codice.Client.BaseCommands
             string movedItem = shortlist[shortlist.Length - 1];
             int index = longlist.Length - 2;
 
-            for (int i = shortlist.Length - 2; i > 0; i--)
+            for (int i = shortlist.Length - 2; i >= 0; i--)
             {
                 if (!shortlist[i].Equals(longlist[index]))
                     return movedItem;
