@@ -82,7 +82,7 @@ namespace Codice.Client.BaseCommands
 
         public DateTime GetSymlinkLastWriteTime(string path)
         {
-            return UnixFileSystem.GetLastWriteTimeUtc(path);
+            return UnixFileSystem.GetLastWriteTimeUtc(path).ToLocalTime();
         }
 
         /// <summary>
