@@ -993,7 +993,7 @@ public class QueryParser : Parser
     		c = condition_pos();
     		PopFollow();
 
-    		cond = c; if (NOT791 != null) cond.IsNegated = true;
+    		cond = c; if (NOT791 != null && cond != null) cond.IsNegated = true;
 
     		}
 
@@ -1069,7 +1069,7 @@ public class QueryParser : Parser
     		        PopFollow();
 
     		        Match(input,RPAREN,Follow._RPAREN_in_condition_pos592); 
-    		        cond = conditions792; cond.IsParented = true;
+    		        cond = conditions792; if (cond != null) cond.IsParented = true;
 
     		        }
     		        break;
@@ -1126,7 +1126,7 @@ public class QueryParser : Parser
     		predicate_exp794 = predicate_exp();
     		PopFollow();
 
-    		pred = predicate_exp794; pred.FieldName = (ID793!=null?ID793.Text:null);
+    		pred = predicate_exp794; if (pred != null) pred.FieldName = (ID793!=null?ID793.Text:null);
 
     		}
 
