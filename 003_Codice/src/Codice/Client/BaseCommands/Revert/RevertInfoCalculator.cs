@@ -226,10 +226,10 @@ namespace Codice.Client.BaseCommands.Revert
                     xlinkResolver.GetClientXlink(
                         loadedXlink, mountRevertInfo.Mount.RepSpec);
 
-                // targetClientXlink.Writable is always true here, since read-only xlinks returned
-                // earlier.
-                loadedChildXlinkTree = targetClientXlink.Writable ?
-                    xlinkResolver.GetXlinkTree(targetChildRepInfo, loadedClientXlink) : null;
+                // A read-only loaded xlink is not traversed, so there is no loaded tree to compare.
+                loadedChildXlinkTree = loadedClientXlink.Writable ?
+                    xlinkResolver.GetXlinkTree(
+                        xlinkResolver.GetRepositoryInfo(loadedClientXlink), loadedClientXlink) : null;
             }
 
             TreeNode targetChildXlinkTree = xlinkResolver.GetXlinkTree(targetChildRepInfo, targetClientXlink);
