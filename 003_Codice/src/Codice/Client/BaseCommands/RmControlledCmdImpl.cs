@@ -77,6 +77,13 @@ namespace Codice.Client.BaseCommands
                     List<ItemError> cloakedItems;
                     FilterCloaked(wkInfo, resultPaths, options, out cloakedItems);
                     privatePaths.AddRange(cloakedItems);
+                    if (resultPaths.Count == 0)
+                    {
+                        bIsItemRemovedFromDisk = true;
+                        if (!existingTransaction)
+                            transactionManager.RollbackMainWorkspaceTransaction(wkInfo);
+                        return;
+                    }
                 }
 
                 bool bDontThrowOnError = ContainsOption(options, DeleteModifiers.DontThrowOnError);
@@ -86,11 +93,25 @@ namespace Codice.Client.BaseCommands
                     List<ItemError> checkoutErrors;
                     CheckoutParents(wkInfo, resultPaths, bDontThrowOnError, out checkoutErrors);
                     privatePaths.AddRange(checkoutErrors);
+                    if (resultPaths.Count == 0)
+                    {
+                        bIsItemRemovedFromDisk = true;
+                        if (!existingTransaction)
+                            transactionManager.RollbackMainWorkspaceTransaction(wkInfo);
+                        return;
+                    }
                 }
 
                 List<ItemError> rmFromWorkspaceErrors;
                 RemoveItemsFromWorkspace(wkInfo, resultPaths, bDontThrowOnError, out rmFromWorkspaceErrors);
                 privatePaths.AddRange(rmFromWorkspaceErrors);
+                if (resultPaths.Count == 0)
+                {
+                    bIsItemRemovedFromDisk = true;
+                    if (!existingTransaction)
+                        transactionManager.RollbackMainWorkspaceTransaction(wkInfo);
+                    return;
+                }
 
                 if (!ContainsOption(options, DeleteModifiers.DeleteOnDisk) && wkInfo.IsDynamic)
                     DownloadPrivateContentForDynamicWorkspaces(wkInfo, resultPaths);
@@ -226,6 +247,7 @@ namespace Codice.Client.BaseCommands
                     List<ItemError> cloakedItems;
                     FilterCloaked(wkInfo, paths, options, out cloakedItems);
                     resultErrors.AddRange(cloakedItems);
+                    wkNodes = wkNodes.Where(n => paths.Contains(n.Name)).ToList();
                     if (paths.Count == 0)
                     {
                         if (!existingTransaction)
@@ -522,7 +544,7 @@ namespace Codice.Client.BaseCommands
         }
 
         /// <summary>
-        /// Only the first path is requested. The request is written to the workspace config file,
+        /// Every path is requested. The request is written to the workspace config file,
         /// and the method polls every 500 ms until the file has been emptied, which is taken as
         /// completion. There is no timeout.
         /// </summary>
@@ -535,13 +557,13 @@ namespace Codice.Client.BaseCommands
             string filePath = WorkspaceConfigFile.GetWkConfigFile(
                 wkInfo, "vfs_download_files");
 
-            string fileToDownload = WorkspacePath.ClientToCM(
-                pathsToDelete[0], wkInfo.ClientPath);
+            List<string> filesToDownload = pathsToDelete.Select(
+                p => WorkspacePath.ClientToCM(p, wkInfo.ClientPath)).ToList();
             using (FileStream requestFile = new FileStream(
                 filePath, FileMode.Open, FileAccess.ReadWrite))
             {
                 SerializeDownloadFilesRequest.Serialize(requestFile,
-                    new List<string> { fileToDownload });
+                    filesToDownload);
             }
 
             while (true)
