@@ -66,7 +66,17 @@ namespace Codice.Client.BaseCommands
                 }
 
                 foreach (string subdir in subdirs)
+                {
+                    // Links are removed themselves and never walked into.
+                    if (IsReparsePoint(subdir))
+                    {
+                        try { Directory.Delete(subdir, /*recursive*/false); }
+                        catch { }
+                        continue;
+                    }
+
                     dirQueue.Enqueue(subdir);
+                }
 
                 // Children are pushed after their parent, so popping the stack removes children
                 // before parents.
@@ -94,6 +104,18 @@ namespace Codice.Client.BaseCommands
             catch
             {
                 return false;
+            }
+        }
+
+        static bool IsReparsePoint(string path)
+        {
+            try
+            {
+                return (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0;
+            }
+            catch
+            {
+                return true;
             }
         }
 
