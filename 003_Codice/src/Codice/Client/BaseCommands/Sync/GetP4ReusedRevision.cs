@@ -449,8 +449,9 @@ namespace Codice.Client.BaseCommands.Sync
                     continue;
 
                 // Matches whole path segments only, so a move of "/a" does not rewrite "/ab/x". If
-                // the path equals SrcPath exactly, indexing past its end throws.
-                if (result[diffMoved.SrcPath.Length] != '/')
+                // the path equals SrcPath exactly, it is left as it is.
+                if (result.Length <= diffMoved.SrcPath.Length ||
+                    result[diffMoved.SrcPath.Length] != '/')
                     continue;
 
                 // Found moved directory.
