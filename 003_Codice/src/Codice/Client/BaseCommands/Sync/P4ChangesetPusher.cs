@@ -347,7 +347,8 @@ namespace Codice.Client.BaseCommands.Sync
                 revisionStorage,
                 p4Params);
 
-            syncStorage.SaveChangesetMapping(baseCset, newP4branchChangeslistId);
+            if (newP4branchChangeslistId != -1)
+                syncStorage.SaveChangesetMapping(baseCset, newP4branchChangeslistId);
             syncStorage.SaveBranchMapping(branch.Id, p4BranchPath, baseCset);
 
             if (bBypassMetadataToCommentP4Client || newP4branchChangeslistId == -1)
