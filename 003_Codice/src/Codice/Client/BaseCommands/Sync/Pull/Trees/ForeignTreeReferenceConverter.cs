@@ -19,7 +19,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees
 
             // Children of an xlink node are still converted even though the node itself becomes a
             // foreign xlink.
-            if (!tree.HasChildren)
+            if (result == null || !tree.HasChildren)
                 return result;
 
             foreach (TreeNode nodeChild in tree.Children)
@@ -27,8 +27,7 @@ namespace Codice.Client.BaseCommands.Sync.Pull.Trees
                 // Recursion depth equals tree depth.
                 TreeForeignNode child = Convert(nodeChild, revTranslator, xlinkTranslator);
 
-                // A null xlink conversion is skipped, but a null result for the root is still
-                // dereferenced when adding children.
+                // A null xlink conversion is skipped.
                 if (child == null)
                     continue;
 
