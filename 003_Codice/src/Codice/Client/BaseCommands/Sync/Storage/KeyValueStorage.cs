@@ -145,6 +145,9 @@ namespace Codice.Client.BaseCommands.Sync.Storage
                     mCache[key] = value;
                 }
             }
+
+            foreach (KeyValuePair<TKey, TValue> entry in mEntriesToWrite)
+                mCache[entry.Key] = entry.Value;
         }
 
         void WriteNewEntries()
