@@ -161,9 +161,10 @@ namespace Codice.Client.BaseCommands.Sync.Storage
             IList<ChangesetInfo> changesets = PlasticOperations.GetChangesets(repInfo);
             foreach (ChangesetInfo changeset in changesets)
             {
-                // Changeset 0 is skipped because its attribute value holds the repository
+                // Changeset 0 is skipped when its attribute value holds the repository
                 // settings.
-                if (changeset.ChangesetId == 0)
+                if (changeset.ChangesetId == 0 && allMappings.ContainsKey(changeset.Id)
+                    && IsSettingsValue(type, allMappings[changeset.Id].Value))
                     continue;
 
                 AttributeRealizationInfo attributeRealization = null;
