@@ -38,7 +38,7 @@ namespace Codice.Client.BaseCommands.Sync
         {
             // Strips the main-branch prefix and its slash, or otherwise just the leading slash;
             // e.g. "/main/a/b" with "/main" gives "a/b", and then "a-b".
-            string p4BranchName = branchName.StartsWith(mainBranchName) ?
+            string p4BranchName = branchName.StartsWith(mainBranchName + "/") ?
                 branchName.Substring(mainBranchName.Length + 1) : branchName.Substring(1);
 
             p4BranchName = p4BranchName.Replace("[hash]", "#");
