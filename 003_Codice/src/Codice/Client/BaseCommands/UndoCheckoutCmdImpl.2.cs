@@ -411,7 +411,8 @@ namespace Codice.Client.BaseCommands
                     walkInfo.Flags, null);
 
                 newWalkInfo.UnlockInfo = walkInfo.UnlockInfo;
-                newWalkInfo.PendingMoves = null;
+                newWalkInfo.PendingMoves = walkInfo.PendingMoves;
+                newWalkInfo.PendingMoveOriginalPaths = walkInfo.PendingMoveOriginalPaths;
 
                 newWalkInfo.Flags = walkInfo.Flags & (~UndoCheckoutModifiers.KeepLocalChanges);
 
