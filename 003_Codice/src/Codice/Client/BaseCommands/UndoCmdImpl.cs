@@ -392,7 +392,8 @@ namespace Codice.Client.BaseCommands
 
             if (IsFlagSet(options.Flags, UndoFlags.Added))
             {
-                statusOptions |= Codice.Client.Commands.WorkspaceStatusOptions.FindAdded;
+                statusOptions |= Codice.Client.Commands.WorkspaceStatusOptions.FindAdded |
+                    Codice.Client.Commands.WorkspaceStatusOptions.FindCopied;
             }
 
             if (IsFlagSet(options.Flags, UndoFlags.Changed))
