@@ -36,7 +36,7 @@ namespace Codice.Client.BaseCommands.Update
         void DoUpdateUnresolvedNode(UpdateNode node)
         {
             if (node.WkNode != null)
-                node.TreeNode.RevInfo = node.TreeNode.RevInfo;
+                node.TreeNode.RevInfo = node.WkNode.RevInfo;
 
             // An unresolved link may carry no revision info; placeholder values with id 0 and
             // parent and branch -1 let it be stored.
