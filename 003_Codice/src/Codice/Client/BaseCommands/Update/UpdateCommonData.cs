@@ -164,9 +164,8 @@ namespace Codice.Client.BaseCommands.Update
 
                 string newFolderPath = mUnloaded[originalFolderPath];
 
-                // Replace changes every occurrence of the folder text in the path, not only the
-                // leading one.
-                return originalPath.Replace(originalFolderPath, newFolderPath);
+                // Only the leading folder prefix is replaced by its new location.
+                return newFolderPath + originalPath.Substring(originalFolderPath.Length);
             }
 
             return null;
