@@ -124,6 +124,8 @@ namespace Codice.Client.BaseCommands.Update
             FileLocalInfo localInfo)
         {
             WorkspaceTreeNode wkNode = UpdateWorkspaceNodeInUpdateTreeOnly(node, localInfo);
+            if (wkNode == null)
+                return null;
             UpdateWorkspaceNodeInWorkspace(node.Path, wkNode);
             return wkNode;
         }
@@ -350,7 +352,11 @@ namespace Codice.Client.BaseCommands.Update
 
             WorkspaceTreeNode oldWkParentNode = oldWkNode.Parent;
             if (oldWkParentNode == null)
+            {
+                WorkspaceTreeNode.Raw.SetName(newWkNode, oldWkNode.Name);
+                mRoot = newWkNode;
                 return;
+            }
 
             WorkspaceNodeOperations.ReplaceChild(
                 oldWkNode, newWkNode);
@@ -365,7 +371,7 @@ namespace Codice.Client.BaseCommands.Update
             if (newPath.Equals(oldPath))
                 return false;
 
-            if (oldPath.StartsWith(newPath + Path.DirectorySeparatorChar))
+            if (newPath.StartsWith(oldPath + Path.DirectorySeparatorChar))
             {
                 throw new CmException("CMD_CANT_MOVE_DST_IS_SUBFOLDER_SRC",
                     oldPath, newPath);
