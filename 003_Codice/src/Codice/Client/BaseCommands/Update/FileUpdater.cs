@@ -190,7 +190,7 @@ namespace Codice.Client.BaseCommands.Update
                 node.WkNode.RevInfo.Hash.Equals(node.TreeNode.RevInfo.Hash))
             {
                 mUpdateData.MessageManager.NotifyXmlUpdatedItemIfNecessary(
-                    node.Path, node.WkNode.RevInfo, UpdatedItem.Type.Changed);
+                    node.Path, node.TreeNode.RevInfo, UpdatedItem.Type.Changed);
 
                 return;
             }
@@ -199,7 +199,7 @@ namespace Codice.Client.BaseCommands.Update
                 !node.WkNode.RevInfo.Hash.Equals(node.TreeNode.RevInfo.Hash))
             {
                 mUpdateData.MessageManager.NotifyXmlUpdatedItemIfNecessary(
-                    node.Path, node.WkNode.RevInfo, UpdatedItem.Type.Changed);
+                    node.Path, node.TreeNode.RevInfo, UpdatedItem.Type.Changed);
 
                 return;
             }

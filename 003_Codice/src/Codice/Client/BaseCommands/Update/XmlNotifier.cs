@@ -38,7 +38,7 @@ namespace Codice.Client.BaseCommands.Update
             else
             {
                 messageManager.NotifyXmlUpdatedItemIfNecessary(
-                    node.Path, node.WkNode.RevInfo, UpdatedItem.Type.Changed);
+                    node.Path, node.TreeNode.RevInfo, UpdatedItem.Type.Changed);
             }
         }
     }
