@@ -98,7 +98,7 @@ namespace Codice.Client.Common
                 return string.Empty;
 
             // Strips only a pair that wraps the whole value, so an inner quote stays.
-            if (str.IndexOf('"') == 0 && str.LastIndexOf('"') == str.Length - 1)
+            if (str.Length >= 2 && str.IndexOf('"') == 0 && str.LastIndexOf('"') == str.Length - 1)
             {
                 str = str.Substring(1);
                 str = str.Substring(0, str.Length - 1);
