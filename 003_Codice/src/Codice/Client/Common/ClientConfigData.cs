@@ -42,10 +42,10 @@ namespace Codice.Client.Common
         public int CheckinQueuesSize = 50;
 
         /// <summary>
-        /// The attribute says 2 but the field starts at 6. XmlSerializer leaves out a value only
-        /// when it equals the DefaultValue, so 6 is always written and 2 is never written.
+        /// The attribute and the field both say 6. XmlSerializer leaves out a value only when it
+        /// equals the DefaultValue, so 6 is left out and every other value is written.
         /// </summary>
-        [DefaultValue(2)]
+        [DefaultValue(6)]
         public short DownloadPoolSize = 6;
 
         [DefaultValue(4)]
@@ -175,9 +175,9 @@ namespace Codice.Client.Common
         /// <summary>
         /// This is "yes" on every platform except Windows NT. On Windows it is "yes" only when the
         /// major version is at least 10 and the build is at least 14972. Because the DefaultValue
-        /// is "yes", a "no" is written to the file and a "yes" is left out.
+        /// is null, both "yes" and "no" are written to the file.
         /// </summary>
-        [DefaultValue("yes")]
+        [DefaultValue(null)]
         public string EnableSymlinkSupportOnWindows =
             Environment.OSVersion.Platform != PlatformID.Win32NT ||
             (Environment.OSVersion.Version.Build >= 14972 && Environment.OSVersion.Version.Major >= 10) ?
