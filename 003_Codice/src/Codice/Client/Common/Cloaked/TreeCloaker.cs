@@ -181,10 +181,10 @@ namespace Codice.Client.Common.Cloaked
             string[] xlinkRelativePathLvls)
         {
             // Returns the chain from the tree node down to the xlink's direct parent. Example:
-            // levels [a, b, x] under "/" give "/", "/a", "/a/b". The last level, the xlink itself,
+            // levels [a, b, x] under "/" give "", "/a", "/a/b". The last level, the xlink itself,
             // is not walked.
             List<DirInfo> parents = new List<DirInfo>();
-            parents.Add(new DirInfo(treeCmPath, tree));
+            parents.Add(new DirInfo(IsRootDir(treeCmPath) ? "" : treeCmPath, tree));
 
             string runningTreeCmPath = treeCmPath == "/" ?
                 string.Empty : treeCmPath;
