@@ -700,6 +700,9 @@ namespace Codice.Client.Common
         {
             ServerProfile profile = mProfileManager.GetProfileForServer(server);
 
+            if (profile == null && GetUserInfo() == null)
+                return EmptyCreds.Get(SEIDWorkingMode.NameIDWorkingMode).User;
+
             return profile == null ?
                 GetUserInfo().GetCurrentSEID() :
                 mCredentialsCache.GetCredentialsFromProfile(
