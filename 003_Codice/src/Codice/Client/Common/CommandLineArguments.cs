@@ -88,6 +88,9 @@ namespace Codice.Client.Common
             // Index 0: the GUI gets no command word to skip, so every argument is parsed.
             CommandLineArguments cla = new CommandLineArguments(args, 0);
             cla.mTranslatePlasticNetworkProtocolArguments = true;
+            cla.mOptions = new StringDictionary();
+            cla.mComment = string.Empty;
+            cla.ParseArguments();
             return cla;
         }
 
