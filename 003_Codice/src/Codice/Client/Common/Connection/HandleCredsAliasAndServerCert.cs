@@ -537,6 +537,8 @@ namespace Codice.Client.Common.Connection
 
                 serverAliases.DeactivateAlias(currentServerAliasInUse);
 
+                CmCallContext.Current.SetOrganization(plasticServer.Organization);
+
                 return methodInvoker.InvokeMethodOnNewServer(
                     plasticServer, creds, out ex);
             }
