@@ -408,10 +408,13 @@ namespace Codice.Client.Common.Connection
                     UiCredentialsResponse recent = null;
                     foreach (UiCredentialsResponse each in mCredentialsResponses)
                     {
-                        // Entries older than two seconds are purged on each lookup, but an expired
-                        // entry seen in the same pass can still be returned as the match.
+                        // Entries older than two seconds are purged on each lookup and are never
+                        // returned as the match.
                         if ((now - each.When).TotalSeconds > 2)
+                        {
                             toRemove.Add(each);
+                            continue;
+                        }
 
                         // The last matching entry wins, so the newest answer for a server is the
                         // one returned.
