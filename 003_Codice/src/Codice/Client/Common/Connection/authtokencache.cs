@@ -536,13 +536,19 @@ namespace Codice.Client.Common.Connection
 
             List<GetCredentials.AuthTokenEntry> oldValues = new List<GetCredentials.AuthTokenEntry>(mTokenList);
 
+            // An unreadable file keeps the current list and write time, so the next operation
+            // tries to load it again.
+            List<GetCredentials.AuthTokenEntry> loadedValues = null;
+            if (bExist && !Store.TryReadFromFile(mAuthTokenCacheFile, out loadedValues))
+                return;
+
             // A deleted file clears the list, so tokens removed by other processes disappear here
             // too.
             mTokenList.Clear();
 
             // if not exist we clear the token list because it means that the file has been deleted
             if (bExist)
-                mTokenList.AddRange(Store.FromFile(mAuthTokenCacheFile));
+                mTokenList.AddRange(loadedValues);
 
             mLastWriteTime = lastWriteTime;
 
@@ -584,33 +590,38 @@ namespace Codice.Client.Common.Connection
                 return FromFile(file);
             }
 
-            public static List<GetCredentials.AuthTokenEntry> FromFile(string filePath)
+            internal static bool TryReadFromFile(
+                string filePath, out List<GetCredentials.AuthTokenEntry> authTokens)
             {
-                List<GetCredentials.AuthTokenEntry> authTokens = new List<GetCredentials.AuthTokenEntry>();
-
                 try
                 {
                     // Opened without blocking writers so other processes can keep saving while
                     // this one reads.
                     using (StreamReader reader = FileOperations.OpenTextWithoutBlockingWriters(filePath))
-                    {
                         authTokens = Read.FromTextReader(filePath, reader);
-                        return authTokens;
-                    }
+                    return true;
                 }
                 catch (Exception ex)
                 {
                     mLog.WarnFormat(
                         "Can't read token config from file {0}. {1}",
                         filePath, ex.Message);
-                    // An unreadable file reads as empty and is only logged, so callers cannot tell
-                    // it apart from a file with no tokens.
-                    return new List<GetCredentials.AuthTokenEntry>();
+                    authTokens = null;
+                    return false;
                 }
-                finally
-                {
-                    mLog.DebugFormat("Read tokens from [{0}]. Count: [{1}]", filePath, authTokens.Count);
-                }
+            }
+
+            public static List<GetCredentials.AuthTokenEntry> FromFile(string filePath)
+            {
+                List<GetCredentials.AuthTokenEntry> authTokens;
+
+                // An unreadable file reads as empty and is only logged, so callers cannot tell
+                // it apart from a file with no tokens.
+                if (!TryReadFromFile(filePath, out authTokens))
+                    authTokens = new List<GetCredentials.AuthTokenEntry>();
+
+                mLog.DebugFormat("Read tokens from [{0}]. Count: [{1}]", filePath, authTokens.Count);
+                return authTokens;
             }
 
             public static void ToFile(string filePath, List<GetCredentials.AuthTokenEntry> list)
@@ -667,8 +678,7 @@ namespace Codice.Client.Common.Connection
                     {
                         count++;
 
-                        // seiddata is omitted when empty, but such a line is rejected on reading
-                        // because all four keys are required.
+                        // seiddata is omitted when empty; on reading it then defaults to empty.
                         if (string.IsNullOrEmpty(authToken.SeidData))
                         {
                             textWriter.WriteLine("server={0} user={1} token={2}",
@@ -769,16 +779,15 @@ namespace Codice.Client.Common.Connection
                             return null;
                         }
 
-                        // Keys are case-insensitive; a repeated key makes Add throw, which
-                        // FromFile catches, discarding the whole file.
-                        dictionaryOfKeysValues.Add(key.ToLower(), value);
+                        // Keys are case-insensitive; a repeated key keeps its last value.
+                        dictionaryOfKeysValues[key.ToLower()] = value;
                     }
 
-                    // Every key, seiddata included, must be present or the line is dropped with a
+                    // Every key except seiddata must be present or the line is dropped with a
                     // warning.
                     foreach (string key in authKeysNames)
                     {
-                        if (!dictionaryOfKeysValues.ContainsKey(key))
+                        if (key != KEY_TOKEN_FILE_SEID && !dictionaryOfKeysValues.ContainsKey(key))
                         {
                             mLog.WarnFormat(
                                 "Can't parse {0}. Line '{1}'. The following key is not defined: {2}",
@@ -791,7 +800,9 @@ namespace Codice.Client.Common.Connection
                         dictionaryOfKeysValues[KEY_TOKEN_FILE_SERVER],
                         dictionaryOfKeysValues[KEY_TOKEN_FILE_USER],
                         dictionaryOfKeysValues[KEY_TOKEN_FILE_TOKEN],
-                        dictionaryOfKeysValues[KEY_TOKEN_FILE_SEID]);
+                        dictionaryOfKeysValues.ContainsKey(KEY_TOKEN_FILE_SEID)
+                            ? dictionaryOfKeysValues[KEY_TOKEN_FILE_SEID]
+                            : string.Empty);
                 }
 
                 const string KEY_TOKEN_FILE_SERVER = "server";
