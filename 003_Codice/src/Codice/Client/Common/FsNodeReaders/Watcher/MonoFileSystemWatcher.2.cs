@@ -804,7 +804,7 @@ namespace Codice.Client.Common.FsNodeReaders.Watcher
         /// <summary>
         /// Creates and deletes a uniquely named file in the watched folder to produce a change
         /// notification that releases a monitor thread blocked in ReadDirectoryChangesW. This needs
-        /// write access to the folder and throws if the folder is gone.
+        /// write access to the folder; if the folder is gone or unwritable the step is skipped.
         /// </summary>
         private void FinishMonitorThread()
         {
@@ -812,8 +812,17 @@ namespace Codice.Client.Common.FsNodeReaders.Watcher
             // the mono runtime changes so we can safely kill the monitor thread
             string tempFilePath = Path.Combine(directory, Guid.NewGuid().ToString());
 
-            File.Create(tempFilePath).Dispose();
-            File.Delete(tempFilePath);
+            try
+            {
+                File.Create(tempFilePath).Dispose();
+                File.Delete(tempFilePath);
+            }
+            catch (IOException)
+            {
+            }
+            catch (UnauthorizedAccessException)
+            {
+            }
         }
 
         /// <summary>
