@@ -47,9 +47,9 @@ namespace Codice.Client.Common.ProcessTree
 
             List<int> result = new List<int>();
 
-            // Walks up until a platform lookup yields null. This relies on the top of the chain
-            // reporting no parent.
-            while (parentPid != null)
+            // Walks up until a platform lookup yields null or an already visited id comes back
+            // (the top of the chain may report itself as its own parent).
+            while (parentPid != null && !result.Contains(parentPid.Value))
             {
                 result.Add(parentPid.Value);
                 parentPid = ParentProcessPid.Get(parentPid.Value);
