@@ -20,12 +20,8 @@ namespace Codice.Client.Common.Specs.Generators
             if (!TryParseSpec(spec, bForcePreffix, out repServer))
                 return null;
 
-            // Without a resolver no spec is built and null is returned.
-            if (unityOrgResolver != null)
-                return RepositoryServerSpec.BuildFromResolvedServer(
-                    ResolveServer.FromUserInput(repServer, unityOrgResolver));
-
-            return null;
+            return RepositoryServerSpec.BuildFromResolvedServer(
+                ResolveServer.FromUserInput(repServer, unityOrgResolver));
         }
 
         private static bool TryParseSpec(
