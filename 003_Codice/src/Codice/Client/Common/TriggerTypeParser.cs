@@ -77,12 +77,6 @@ namespace Codice.Client.Common
                 subtype = (EnumTriggerEventType)
                     Enum.Parse(typeof(EnumTriggerEventType), strsubtype, true);
 
-                // Merge with after is the default given on a parse failure, so it is reported as a
-                // failed match and never as a real trigger.
-                if (type == EnumTriggerType.merge &&
-                    subtype == EnumTriggerEventType.after)
-                    return false;
-
                 return true;
             }
             catch
