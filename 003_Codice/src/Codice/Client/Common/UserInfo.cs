@@ -524,8 +524,11 @@ namespace Codice.Client.Common
                 // Assumes the retriever returns one name per requested SEID, in the same order; a
                 // shorter list throws ArgumentOutOfRangeException here after earlier entries were
                 // already cached.
-                resolvedUsers[unknowSeidsIndexes[i]] = new ResolvedUser(unknowSeids[i], names[i]);
-                cache.SetSeid(names[i], unknowSeids[i]);
+                string name = string.IsNullOrEmpty(names[i]) ?
+                    unknowSeids[i].Data : names[i];
+
+                resolvedUsers[unknowSeidsIndexes[i]] = new ResolvedUser(unknowSeids[i], name);
+                cache.SetSeid(name, unknowSeids[i]);
             }
 
             return new List<ResolvedUser>(resolvedUsers);
