@@ -244,10 +244,14 @@ namespace Codice.Client.Common.WebApi
                 platform);
             try
             {
+                string authToken = mTokenForGettingCloudOrganizationsAndDatacenters;
+                if (String.IsNullOrEmpty(authToken))
+                    authToken = CmConnection.Get().BuildWebApiTokenForCloudEditionDefaultUser();
+
                 return Internal.MakeApiRequest<CloudOrganizationHelpActionsResponse>(
                     endpoint,
                     HttpMethod.Get,
-                    BuildBasicAuthHeader(mTokenForGettingCloudOrganizationsAndDatacenters));
+                    BuildBasicAuthHeader(authToken));
             }
             catch (Exception ex)
             {
