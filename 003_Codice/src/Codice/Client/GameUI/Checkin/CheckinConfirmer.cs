@@ -80,9 +80,14 @@ namespace Codice.Client.GameUI.Checkin
                     checkInResult = ConfirmCheckinOnServer(
                         dedicatedServer, ciTree, comment);
 
-                    // A null result returns with no commit or rollback of either transaction.
+                    // A null result rolls back both transactions and returns.
                     if (checkInResult == null)
+                    {
+                        TransactionManager.Get().RollbackServerTransaction(dedicatedServer);
+                        if (!ciTree.IsShelve)
+                            TransactionManager.Get().RollbackWorkspaceTransaction(mWkInfo);
                         return;
+                    }
 
                     // A shelve only needs the xlink target updated and the server transaction
                     // committed; workspace metadata and file protection stay untouched.
