@@ -235,11 +235,10 @@ namespace Codice.Client.GameUI.Checkin
                 LocalFsFiller.FillFsInfo(
                     mWkInfo, filteredChgTreeToCi, bIgnoreErrors, ignoredErrors);
 
-                // CleanSameData is given the unfiltered changedTreeToCi, not the filtered tree
-                // built on the previous lines, so its result is derived from the full change tree
-                // on every pass.
+                // CleanSameData is given the filtered tree built on the previous lines, so its
+                // result excludes the changes ignored so far on every pass.
                 filteredChgTreeToCi = CleanSameData(
-                    changedTreeToCi, wkXlinks, readonlySetter);
+                    filteredChgTreeToCi, wkXlinks, readonlySetter);
 
                 if (filteredChgTreeToCi == null)
                     return null;
