@@ -50,7 +50,8 @@ namespace Codice.Client.GameUI.Shelve
 
                 // Error paths are reported relative to the workspace root.
                 return itemErrors.Select(e => new ErrorMessage(
-                    WorkspacePath.GetWorkspaceRelativePath(wkInfo.ClientPath, e.Path), e.Error.Message)).ToList();
+                    WorkspacePath.GetWorkspaceRelativePathFromCmPath(
+                        e.Path, System.IO.Path.DirectorySeparatorChar), e.Error.Message)).ToList();
             }
             finally
             {
