@@ -173,7 +173,9 @@ namespace Codice.Client.GameUI.Status
                 WalkPrivateChildren(
                     pathWithMount.Mount,
                     pathWithMount.Path,
-                    fsReader.GetNodesHashed(pathWithMount.Path),
+                    fsReader.GetNodesHashed(pathWithMount.Path)
+                        ?? new Dictionary<string, FsNode>(
+                            PathHelper.GetPathComparer()),
                     ignoredFilter,
                     statusCache,
                     pendingPrivatedDirs);
