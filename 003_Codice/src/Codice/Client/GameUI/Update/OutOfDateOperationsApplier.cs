@@ -159,6 +159,7 @@ namespace Codice.Client.GameUI.Update
             MergePathResolver pathResolver)
         {
             string srcWkPath = null;
+            string dstWkPath = null;
             try
             {
                 string srcCmPath = pathResolver.GetMovedSrcPath(moved);
@@ -166,7 +167,7 @@ namespace Codice.Client.GameUI.Update
 
                 srcWkPath = GetWorkspacePath(srcCmPath);
 
-                string dstWkPath = GetWorkspacePath(dstCmPath);
+                dstWkPath = GetWorkspacePath(dstCmPath);
 
                 DoMoveItem(srcWkPath, dstWkPath);
                 mProgress.AddMovedPath(srcWkPath, dstWkPath, moved.IsDirectory);
@@ -183,9 +184,11 @@ namespace Codice.Client.GameUI.Update
             }
             finally
             {
-                // The source entry is invalidated because the item no longer sits at that path
-                // after the move; srcWkPath is null if the source path could not be resolved.
+                // The source and destination entries are invalidated because the item no longer
+                // sits at the source path after the move and now sits at the destination;
+                // srcWkPath or dstWkPath is null if that path could not be resolved.
                 mFsNodesCache.InvalidateFSEntry(srcWkPath);
+                mFsNodesCache.InvalidateFSEntry(dstWkPath);
                 mProgress.AddAppliedOperation();
             }
         }
