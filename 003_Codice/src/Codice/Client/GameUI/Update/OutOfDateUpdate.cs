@@ -99,6 +99,9 @@ namespace Codice.Client.GameUI.Update
                     UpdateItemsByMount(
                         outOfDateItemsByMount, wkTreeHandler);
 
+                    if (mProgress.IsCanceled)
+                        return updatedItemsByMounts;
+
                     updatedItemsByMounts.Add(outOfDateItemsByMount);
 
                     // A full update does not record fully loaded directories; only partial updates
