@@ -40,7 +40,7 @@ namespace Codice.Client.GameUI.Update
 
             var utcTimeStamp = BaseServices.AdjustFile(
                 info.outputfile,
-                file.RevInfo.UtcTimeStamp,
+                file != null ? file.RevInfo.UtcTimeStamp : default,
                 info.bCalculateFileInfo,
                 file != null ? file.ItemFSProtection : -1,
                 writable);
