@@ -41,7 +41,8 @@ namespace Codice.Foreign
                 return emptyBlobId;
             }
 
-            using (var inputStream = new FileStream(inputPath, FileMode.Open))
+            using (var inputStream = new FileStream(
+                inputPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 // The buffer is MAX_OBJECT_SIZE plus 4 MB, so a small file always fits in one
                 // read.
