@@ -329,14 +329,15 @@ namespace Codice.Foreign
 
         void SetFileContents(ForeignChangeData change, string dstPath)
         {
-            // Missing content is only logged; the file is still added or edited with whatever is
-            // on disk.
+            // Missing content is logged and stops staging of the changeset.
             if (!File.Exists(change.DataPath))
             {
                 mLog.ErrorFormat(
                     "Contents of path [{0}] not found: [{1}].",
                     change.Path, change.DataPath);
-                return;
+                throw new FileNotFoundException(
+                    string.Format("Contents of path [{0}] not found.", change.Path),
+                    change.DataPath);
             }
 
             SyncDiskWorkbench.MoveContentsFile(change.DataPath, dstPath);
