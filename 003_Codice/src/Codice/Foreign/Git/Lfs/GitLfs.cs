@@ -204,6 +204,14 @@ namespace Codice.Foreign.Git.Lfs
         {
             for (var i = 0; i < blobUrls.Count; i++)
             {
+                if (blobUrls[i].Error != null)
+                {
+                    mLog.ErrorFormat(
+                        "LFS Blob {0} cannot be uploaded. Error ({1}): {2}",
+                        blobUrls[i].Oid, blobUrls[i].Error.HttpStatusCode, blobUrls[i].Error.Message);
+                    throw BuildLfsExceptionFromBlobError(blobUrls[i]);
+                }
+
                 if (blobUrls[i].Actions == null)
                     continue;
 
@@ -392,7 +400,7 @@ namespace Codice.Foreign.Git.Lfs
             {
                 using (var responseStream = resp.GetResponseStream())
                 {
-                    using (FileStream fileStream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write))
+                    using (FileStream fileStream = new FileStream(path, FileMode.Create, FileAccess.Write))
                         WriteToFile(responseStream, fileStream, size);
                 }
             }
@@ -548,6 +556,10 @@ namespace Codice.Foreign.Git.Lfs
                     moreToDo = totalBytesWriteen < size && numBytesRead != 0;
                 }
                 while (moreToDo);
+
+                if (totalBytesWriteen < size)
+                    throw new IOException(string.Format(
+                        "Expected {0} bytes but only {1} were received.", size, totalBytesWriteen));
             }
             finally
             {
