@@ -13,6 +13,7 @@ namespace Codice.Foreign.Git.Lfs
                 return;
 
             mExtensions.Clear();
+            mFileNames.Clear();
 
             string[] lines = File.ReadAllLines(filePath);
 
