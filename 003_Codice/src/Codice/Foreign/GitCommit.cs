@@ -16,7 +16,7 @@ namespace Codice.Foreign
         /// Uses the author time, not the committer time; throws after Clear because the author is
         /// then null.
         /// </summary>
-        public long UtcTicks { get { return mAuthor.Timestamp.DateTime.ToUniversalTime().Ticks; } }
+        public long UtcTicks { get { return mAuthor.Timestamp.UtcDateTime.Ticks; } }
         /// <summary>
         /// Null until AddMerge is first called, so callers must check before enumerating.
         /// </summary>
