@@ -82,7 +82,7 @@ namespace Codice.Foreign.P4.Tasks.CommandLine
 
             Match match = Regex.Match(
                 processResult.Output,
-                "net.parallel.max:(?<Threads>\\d*)\\s.*");
+                "net.parallel.max:\\s*(?<Threads>\\d+).*");
 
             if (!match.Success)
                 return -1;

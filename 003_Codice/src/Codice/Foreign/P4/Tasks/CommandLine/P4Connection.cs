@@ -67,7 +67,7 @@ namespace Codice.Foreign.P4.Tasks.CommandLine
             if (!bSucceeded)
                 return result;
 
-            string pattern = @"net.parallel.max:(?<Threads>\d*)\s.*";
+            string pattern = @"net.parallel.max:\s*(?<Threads>\d+).*";
             Match match = Regex.Match(output, pattern);
             if (!match.Success)
                 return result;
