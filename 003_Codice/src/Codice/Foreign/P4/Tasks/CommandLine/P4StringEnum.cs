@@ -170,9 +170,18 @@ namespace Codice.Foreign.P4.Tasks.CommandLine
         /// <returns>If the string was parsed successfully, true is returned; otherwise, false.</returns>
         public static bool TryParse(string str, ref P4StringEnum<T> val)
         {
-            T enumValue = (T)System.Enum.Parse(typeof(T), str);
-            val = new P4StringEnum<T>(enumValue);
-            return val != null;
+            if (string.IsNullOrEmpty(str)) return false;
+
+            try
+            {
+                T enumValue = (T)System.Enum.Parse(typeof(T), str);
+                val = new P4StringEnum<T>(enumValue);
+                return val != null;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         /// <summary>
