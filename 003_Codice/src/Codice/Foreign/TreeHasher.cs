@@ -146,9 +146,9 @@ namespace Codice.Foreign
             {
                 string name = string.IsNullOrEmpty(blobNode.Name) ? "unknown_name" : blobNode.Name;
                 mLog.ErrorFormat("The blob with name '{0}' cannot be processed. " +
-                                 "Returning an empty blob. Error: {1}", name, ex.Message);
+                                 "Error: {1}", name, ex.Message);
                 mLog.DebugFormat("Stack trace:{0}{1}", Environment.NewLine, ex.StackTrace);
-                return mBlobBuilder.BuildEmptyBlob();
+                throw;
             }
         }
 
