@@ -327,9 +327,8 @@ namespace Codice.Utils.Buffers
 
             lock (mSyncLock)
             {
-                // The size argument is not used for the lookup; this reads the pool at
-                // mMaxBufferSize.
-                if (!mPoolsBySize.TryGetValue(mMaxBufferSize, out pool))
+                // Looks up the pool configured for the given size.
+                if (!mPoolsBySize.TryGetValue(size, out pool))
                     return false;
             }
 
