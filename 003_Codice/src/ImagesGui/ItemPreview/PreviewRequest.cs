@@ -62,7 +62,15 @@ namespace ImagesGui.ItemPreview
             {
                 // The temp file is disposed before the provider is notified. The preview must
                 // already hold everything it needs, because FileSource may no longer exist.
-                mDescriptor.Dispose();
+                try
+                {
+                    mDescriptor.Dispose();
+                }
+                catch (Exception disposeEx)
+                {
+                    mLog.DebugFormat("Exception thrown when disposing the following preview: {0} -> {1}{2}{3}",
+                        mDescriptor.FileSource, disposeEx.Message, Environment.NewLine, disposeEx.StackTrace);
+                }
 
                 // Runs on success and on failure. Preview is null when the descriptor had no
                 // FileSource.
