@@ -122,14 +122,23 @@ namespace PlasticPipe.Certificates
         }
 
         /// <summary>
-        /// The CurrentUser store is checked first; a failure reading LocalMachine is logged and
+        /// The CurrentUser store is checked first; a failure reading either store is logged and
         /// counted as not installed instead of being thrown.
         /// </summary>
         static bool IsCertificateInstalled(PlasticCertInfo cert, string storeName)
         {
             X509Store store = new X509Store(storeName, StoreLocation.CurrentUser);
-            if (IsCertificateInstalled(cert, store))
-                return true;
+            try
+            {
+                if (IsCertificateInstalled(cert, store))
+                    return true;
+            }
+            catch (CryptographicException ex)
+            {
+                ValidatorLogger.Log.DebugFormat(
+                    "IsCertificateInstalled. The store '{0}' at '{1}' cannot be open. Error: {2}",
+                    storeName, StoreLocation.CurrentUser, ex.Message);
+            }
 
             try
             {
