@@ -91,6 +91,8 @@ namespace PlasticPipe.PlasticProtocol.Client
                 return StartSsl.Start(server, s, bCheckCertificateRevocation);
             });
 
+            byte clientProtocolVersion = conn.ProtocolVersion;
+
             NegotiateServerCommands(inUseConnections, server, conn, lz4BufferPool, bCheckCertificateRevocation);
 
             // Version negotiation runs only if the version is still above 0 after the server
@@ -98,7 +100,7 @@ namespace PlasticPipe.PlasticProtocol.Client
             if (conn.ProtocolVersion > 0)
             {
                 conn.ProtocolVersion = NegotiateProtocolVersion(
-                    server, conn.GetReader(), conn.GetWriter(), conn.ProtocolVersion);
+                    server, conn.GetReader(), conn.GetWriter(), clientProtocolVersion);
             }
 
             NegotiateClientCommands(server, bRetryWriteMethod, conn.GetReader(), conn.GetWriter());
