@@ -111,8 +111,11 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
             }
             catch (MethodVersion.MethodVersionNotSupportedException ex)
             {
-                // Unlike the tree-based overload, this retries even when the server reports 0, so
-                // the options may be sent to a server that cannot use them.
+                // As in the tree-based overload, version 0 cannot carry the options, so the retry
+                // happens at 0 only when options is None.
+                if (ex.MaxVersionSupported == 0 && options != CheckinOptions.None)
+                    throw;
+
                 msg.Version = ex.MaxVersionSupported;
                 // A fresh response object, so nothing read during the failed call can leak into
                 // the result.
