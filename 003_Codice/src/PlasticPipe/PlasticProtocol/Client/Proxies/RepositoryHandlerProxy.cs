@@ -249,8 +249,11 @@ namespace PlasticPipe.PlasticProtocol.Client.Proxies
                 try
                 {
                     // Unknown is not VCS, so this goes out as version 1; a server that rejects it
-                    // is asked again with VCS at version 0, which returns only VCS repositories.
+                    // answers with an empty list, so an empty result is asked again with VCS at
+                    // version 0, which returns only VCS repositories.
                     repsInfo = ((IRepositoryHandler)this).GetRepositoryList(RepositoryType.Unknown);
+                    if (repsInfo.Length == 0)
+                        repsInfo = ((IRepositoryHandler)this).GetRepositoryList(RepositoryType.VCS);
                 }
                 catch (MethodVersionNotSupportedException)
                 {
