@@ -688,6 +688,8 @@ Codice.CM.Common.SEID ISecurityHandler.GetOwner(Codice.CM.Common.ObjectInfo obj
                     throw new Codice.CM.Common.CmException(
                         e, "ACCESS_TOKENS_ADMIN_LISTALL_NOT_SUPPORTED_BY_SERVER", this.mServer.OriginalUrl);
                 }
+
+                throw;
             }
 
             return response.AccessTokenInfoList;
