@@ -25,7 +25,8 @@ namespace PlasticPipe.PlasticProtocol.Messages
             // This flag tells the reader whether a description string follows.
             writer.WriteBool(Description != null);
 
-            writer.WriteString(Description);
+            if (Description != null)
+                writer.WriteString(Description);
 
             // Version zero stops here, so a lifetime is never sent to a peer that only reads
             // version zero.
