@@ -387,14 +387,14 @@ namespace PlasticPipe.PlasticProtocol.Messages
         /// <returns>True if it's a Gluon TryCheckin and false if not</returns>
         static bool IsIsGluonTryCheckin(Codice.CM.Common.Serialization.SerializedPendingMergeLinks mergeLinks)
         {
-            // Matches only when the dummy link is the sole entry. If real links were also
-            // appended, they are sent unchanged and no flag is detected.
+            // Matches when the dummy link is the last entry, since it is appended after any
+            // real links.
             if (mergeLinks == null ||
                 mergeLinks.Data == null ||
-                mergeLinks.Data.Length != 1)
+                mergeLinks.Data.Length == 0)
                 return false;
 
-            PendingMergeLink mergeLink = mergeLinks.Data[0];
+            PendingMergeLink mergeLink = mergeLinks.Data[mergeLinks.Data.Length - 1];
 
             return mergeLink.MergeType == MergeType.IntervalCherrypickSubtractive &&
                 mergeLink.SourceChangesetId == -1 &&
@@ -441,7 +441,9 @@ namespace PlasticPipe.PlasticProtocol.Messages
             Options |= Codice.CM.Common.TryCheckinOptions.IsGluonTryCheckin;
             // Removes the marker so that later code never sees the dummy link as a real pending
             // merge.
-            TryCiSource.pendingMergeLinks = new Codice.CM.Common.Serialization.SerializedPendingMergeLinks(new PendingMergeLink[] { });
+            List<PendingMergeLink> realMergeLinks = new List<PendingMergeLink>(TryCiSource.pendingMergeLinks.Data);
+            realMergeLinks.RemoveAt(realMergeLinks.Count - 1);
+            TryCiSource.pendingMergeLinks = new Codice.CM.Common.Serialization.SerializedPendingMergeLinks(realMergeLinks.ToArray());
         }
 
         /// <summary>
