@@ -613,7 +613,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 SerializeHashInfo.Options hashInfoSerializationOptions,
                 PlasticBinaryWriter writer)
             {
-                if (hsArray == null)
+                if (hsArray == null || hsArray.Length == 0)
                 {
                     writer.WriteInt32(0);
 
