@@ -104,6 +104,10 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
         {
             foreach (ReviewInfo reviewInfo in reviewInfos)
             {
+                if (reviewInfo == null)
+                    continue;
+
+                if (reviewInfo.Reviewers != null)
                 foreach (CodeReviewerInfo reviewerInfo in reviewInfo.Reviewers)
                 {
                     SerializeSeids.IndexSeid(
