@@ -1263,6 +1263,8 @@ namespace PlasticPipe.PlasticProtocol.Server
 
                         int readBytesBeforeCallContext = mReader.GetReadBytes();
 
+                        bool bCallContextPending = mInitialCmCallContext == null;
+
                         // A false result means a version-mismatch error was already answered and
                         // the pending input discarded; the connection keeps listening for the
                         // client's next attempt instead of closing.
@@ -1290,10 +1292,10 @@ namespace PlasticPipe.PlasticProtocol.Server
                         bool bSuccessfulMethodCallResponseSent;
                         PlasticMethods method;
 
-                        // Allow and deny rules are checked only once, on the first request, using
-                        // the initial call context; a rejected connection is closed without any
+                        // Allow and deny rules are checked only once, when the initial call context
+                        // is accepted; a rejected connection is closed without any
                         // response.
-                        if (bFirstRequest)
+                        if (bCallContextPending)
                         {
                             string clientAddress = GetClientAddress(GetClientIp());
 
