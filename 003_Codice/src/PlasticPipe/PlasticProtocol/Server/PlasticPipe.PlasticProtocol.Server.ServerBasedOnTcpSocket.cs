@@ -83,9 +83,13 @@ public class ServerBasedOnTcpSocket : IPlasticProtocolServer
 	{
 		mLog.InfoFormat("Port: {0}. Stopping", mBindEndPoint.Port);
 		StopServer();
-		if (!(mListener == null))
+		TcpListener listener = mListener;
+		if (!(listener == null))
 		{
-			mListener.Stop();
+			listener.Stop();
+		}
+		if (mThread != null && mThread != Thread.CurrentThread)
+		{
 			mThread.Join();
 		}
 	}
@@ -116,6 +120,11 @@ public class ServerBasedOnTcpSocket : IPlasticProtocolServer
 					return;
 				}
 				mListener = StartListening(mBindEndPoint, mRejectRemoteRequests, mReuseAddress);
+				if (IsServerStopped())
+				{
+					TryStopTcpListener(mListener);
+					break;
+				}
 				if (mRejectRemoteRequests)
 				{
 					EnableTcpFastPath.Enable(mListener.Server);
