@@ -314,9 +314,9 @@ namespace PlasticPipe.Server
 
         static int SecondsBetween(DateTime one, DateTime two)
         {
-            // Rounded, not truncated. For example, 0.6 s apart in different seconds counts as 1
-            // unit, but 0.4 s apart counts as 0 and no slot advances.
-            return (int)Math.Round((two - one).TotalSeconds);
+            // Counts wall-clock second boundaries crossed, so two times in adjacent seconds count
+            // as 1 unit however close together they are.
+            return (int)(two.Ticks / TimeSpan.TicksPerSecond - one.Ticks / TimeSpan.TicksPerSecond);
         }
 
         static bool SameMinute(DateTime one, DateTime two)
@@ -330,7 +330,7 @@ namespace PlasticPipe.Server
 
         static int MinutesBetween(DateTime one, DateTime two)
         {
-            return (int)Math.Round((two - one).TotalMinutes);
+            return (int)(two.Ticks / TimeSpan.TicksPerMinute - one.Ticks / TimeSpan.TicksPerMinute);
         }
 
         static Dictionary<PlasticMethods, int> GetPlasticMethodsIndex()
@@ -428,15 +428,16 @@ namespace PlasticPipe.Server
                 int unitsBetween = mUnitsBetweenFunc(mPrevTime, utcNow);
                 mPrevTime = utcNow;
 
-                // A gap longer than the whole window clears everything. Only the first column is
-                // zeroed, because the other columns are cleared later as the ring wraps.
+                // A gap longer than the whole window clears everything. Every column is zeroed so
+                // later advances never subtract stale slot values.
                 if (unitsBetween > mTrack.GetLength(1))
                 {
                     mColumn = 0;
                     for (int i = 0; i < mTrack.GetLength(0); i++)
                     {
                         mTotals[i] = 0;
-                        mTrack[i, mColumn] = 0;
+                        for (int c = 0; c < mTrack.GetLength(1); c++)
+                            mTrack[i, c] = 0;
                     }
                     return;
                 }
