@@ -84,17 +84,21 @@ public class TokenStreamWithHiddenTokens : ITokenStream, IIntStream
         if (i < 0)
             return ((IIntStream)mInnerStream).LA(i);
 
-        // Hidden tokens at the lookahead position are consumed from the inner stream. Asking for
-        // lookahead therefore advances the stream past them for good.
-        while (true)
-        {
-            int tokenType = ((IIntStream)mInnerStream).LA(i);
-
-            if (!mHiddenTokenIds.Contains(tokenType))
-                return tokenType;
-
+        // Hidden tokens at the front of the stream are consumed from the inner stream. Asking for
+        // lookahead therefore advances the stream past them for good. Hidden tokens further ahead
+        // are stepped over without being consumed.
+        while (mHiddenTokenIds.Contains(((IIntStream)mInnerStream).LA(1)))
             ((IIntStream)mInnerStream).Consume();
+
+        int position = 0;
+        for (int seen = 0; seen < i; seen++)
+        {
+            position++;
+            while (mHiddenTokenIds.Contains(((IIntStream)mInnerStream).LA(position)))
+                position++;
         }
+
+        return ((IIntStream)mInnerStream).LA(position);
     }
 
     IToken ITokenStream.LT(int k)
@@ -102,16 +106,19 @@ public class TokenStreamWithHiddenTokens : ITokenStream, IIntStream
         if (k < 0)
             return mInnerStream.LT(k);
 
-        // Same skipping as LA. The hidden tokens are consumed, not only stepped over.
-        while (true)
-        {
-            IToken token = mInnerStream.LT(k);
-
-            if (!mHiddenTokenIds.Contains(token.Type))
-                return token;
-
+        // Same skipping as LA. Hidden tokens at the front are consumed, later ones only stepped over.
+        while (mHiddenTokenIds.Contains(mInnerStream.LT(1).Type))
             ((IIntStream)mInnerStream).Consume();
+
+        int position = 0;
+        for (int seen = 0; seen < k; seen++)
+        {
+            position++;
+            while (mHiddenTokenIds.Contains(mInnerStream.LT(position).Type))
+                position++;
         }
+
+        return mInnerStream.LT(position);
     }
 
     int IIntStream.Mark()
