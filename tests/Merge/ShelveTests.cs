@@ -42,6 +42,20 @@ namespace Codice.Tests.Merge
             Assert.Contains("shelve 1 does not exist", output);
         }
 
+        [Fact]
+        public void AShelveAppliedWithoutCheckoutRecordsItsRevisions()
+        {
+            string wk = MergeCm.NewWorkspace(mFixture, "sh_nocheckout");
+            MergeCm.Write(wk, "a.txt", "shelved\n");
+            WorkspaceRun.Ok(mFixture, wk, "shelveset", "create", "-c", "wip", "--all");
+            WorkspaceRun.Ok(mFixture, wk, "undo", "-r", ".");
+
+            WorkspaceRun.Ok(mFixture, wk, "shelveset", "apply", "sh:1", "--dontcheckout");
+            Assert.Equal("shelved\n", File.ReadAllText(Path.Combine(wk, "a.txt")));
+            // The workspace records the shelved revision, as it does when applied with checkout.
+            Assert.Contains("Replaced", WorkspaceRun.Ok(mFixture, wk, "status"));
+        }
+
         readonly RepositoryServerFixture mFixture;
     }
 }
