@@ -83,6 +83,18 @@ namespace Codice.Tests.Merge
             Assert.Equal("line1 task\nline2\nline3 main\n", File.ReadAllText(Path.Combine(wk, "a.txt")));
         }
 
+        [Fact]
+        public void MergeOfAFileChangedOnlyOnTheSourceKeepsTheLocalChange()
+        {
+            string wk = MergeCm.NewWorkspace(mFixture, "mg_local");
+            ChangeOnEachSide(wk, "line1\nline2 task\nline3\n", "c.txt");
+            MergeCm.Write(wk, "a.txt", "line1 local\nline2\nline3\n");
+
+            string output = WorkspaceRun.Ok(mFixture, wk, "merge", "br:/main/task1", "--merge");
+            Assert.Contains("The copy-merge of /a.txt was promoted to a merge.", output);
+            Assert.Contains("line1 local", File.ReadAllText(Path.Combine(wk, "a.txt")));
+        }
+
         // On /main/task1 (made the first time, when mainA is not given): a.txt changed and a new file; on /main: b.txt
         // changed, or a.txt when mainA is given. The workspace ends on /main.
         void ChangeOnEachSide(string wk, string taskA, string newFile, string mainA = null)
