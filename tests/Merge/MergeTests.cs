@@ -95,6 +95,23 @@ namespace Codice.Tests.Merge
             Assert.Contains("line1 local", File.ReadAllText(Path.Combine(wk, "a.txt")));
         }
 
+        [Fact]
+        public void ACherrypickOfABranchStartsAtTheIntervalOrigin()
+        {
+            string wk = MergeCm.NewWorkspace(mFixture, "mg_origin");
+            ChangeOnEachSide(wk, "line1\nline2 task\nline3\n", "c.txt");
+            WorkspaceRun.Ok(mFixture, wk, "switch", "br:/main/task1");
+            MergeCm.Write(wk, "e.txt", "e\n");
+            WorkspaceRun.Ok(mFixture, wk, "add", "e.txt");
+            WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "task again");
+            WorkspaceRun.Ok(mFixture, wk, "switch", "br:/main");
+
+            WorkspaceRun.Ok(mFixture, wk, "merge", "br:/main/task1", "--cherrypicking", "--interval-origin=cs:2", "--merge");
+            Assert.Equal("e\n", File.ReadAllText(Path.Combine(wk, "e.txt")));
+            Assert.False(File.Exists(Path.Combine(wk, "c.txt")));
+            Assert.Equal("line1\nline2\nline3\n", File.ReadAllText(Path.Combine(wk, "a.txt")));
+        }
+
         // On /main/task1 (made the first time, when mainA is not given): a.txt changed and a new file; on /main: b.txt
         // changed, or a.txt when mainA is given. The workspace ends on /main.
         void ChangeOnEachSide(string wk, string taskA, string newFile, string mainA = null)
