@@ -108,6 +108,35 @@ namespace Codice.Tests.Pipe
         }
 
         [Fact]
+        public void Version0GluonTryCheckinKeepsItsFlagAndItsRealMergeLinks()
+        {
+            TryCheckInMessage sent = new TryCheckInMessage();
+            sent.Version = 0;
+            sent.RepId = new Codice.CM.Common.RepId(1);
+            sent.TryCiSource = new Codice.CM.Common.TryCheckinSource();
+            sent.TryCiSource.pendingMergeLinks = new SerializedPendingMergeLinks(
+                new Codice.CM.Common.Merge.PendingMergeLink[] {
+                    new Codice.CM.Common.Merge.PendingMergeLink(
+                        2, 5, Codice.CM.Common.MergeType.Merge) });
+            sent.TryCiSource.comment = "ci";
+            sent.Options = Codice.CM.Common.TryCheckinOptions.IsGluonTryCheckin;
+
+            MemoryStream stream = new MemoryStream();
+            PlasticBinaryWriter writer = new PlasticBinaryWriter(stream);
+            ((INetworkMessage)sent).Serialize(writer);
+            writer.Flush();
+
+            stream.Position = 0;
+            TryCheckInMessage received = new TryCheckInMessage();
+            ((INetworkMessage)received).Deserialize(new PlasticBinaryReader(stream));
+
+            Assert.Equal(Codice.CM.Common.TryCheckinOptions.IsGluonTryCheckin, received.Options);
+            Codice.CM.Common.Merge.PendingMergeLink link =
+                Assert.Single(received.TryCiSource.pendingMergeLinks.Data);
+            Assert.Equal(5, link.SourceChangesetId);
+        }
+
+        [Fact]
         public void EveryVersion0MethodConvertsBothWays()
         {
             foreach (PlasticMethodsVersion0 v0 in System.Enum.GetValues<PlasticMethodsVersion0>())
