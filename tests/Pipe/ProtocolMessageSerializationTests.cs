@@ -137,6 +137,23 @@ namespace Codice.Tests.Pipe
         }
 
         [Fact]
+        public void EmptyHistoryIsReadToItsEnd()
+        {
+            HistoryBaseArrayResponseMessage sent = new HistoryBaseArrayResponseMessage();
+            sent.History = new Codice.CM.Common.HistoryBase[0];
+
+            MemoryStream stream = new MemoryStream();
+            PlasticBinaryWriter writer = new PlasticBinaryWriter(stream);
+            ((INetworkMessage)sent).Serialize(writer);
+            writer.Flush();
+
+            stream.Position = 0;
+            ((INetworkMessage)new HistoryBaseArrayResponseMessage()).Deserialize(
+                new PlasticBinaryReader(stream));
+            Assert.Equal(stream.Length, stream.Position);
+        }
+
+        [Fact]
         public void EveryVersion0MethodConvertsBothWays()
         {
             foreach (PlasticMethodsVersion0 v0 in System.Enum.GetValues<PlasticMethodsVersion0>())
