@@ -45,6 +45,18 @@ namespace Codice.Tests.Workspace
             Assert.False(File.Exists(Path.Combine(other, "src", "readme.md")));
         }
 
+        [Fact]
+        public void RmOfACloakedFolderAndAFileDeletesTheFileOnly()
+        {
+            string wk = WorkspaceRun.NewCheckedInWorkspace(mFixture, "wt_cloak", "wk_cloak");
+            File.WriteAllText(Path.Combine(wk, "cloaked.conf"), "/src\n");
+
+            WorkspaceRun.Cm(mFixture, wk, "rm", "src", "a.txt");
+
+            Assert.False(File.Exists(Path.Combine(wk, "a.txt")));
+            Assert.True(File.Exists(Path.Combine(wk, "src", "main.c")));
+        }
+
         readonly RepositoryServerFixture mFixture;
     }
 }
