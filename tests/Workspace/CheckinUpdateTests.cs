@@ -59,6 +59,21 @@ namespace Codice.Tests.Workspace
             Assert.Contains("Changeset 2 needs a merge with changeset 1", output);
         }
 
+        [Fact]
+        public void UpdateXmlReportsTheNewRevisionOfAChangedFile()
+        {
+            string wk = WorkspaceRun.NewCheckedInWorkspace(mFixture, "wt_xml", "wk_xml1");
+            string other = WorkspaceRun.NewWorkspace(mFixture, "wt_xml", "wk_xml2", false);
+            WorkspaceRun.Ok(mFixture, other, "update");
+            WorkspaceRun.Ok(mFixture, wk, "co", "a.txt");
+            File.WriteAllText(Path.Combine(wk, "a.txt"), "v2\n");
+            WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "v2");
+
+            string xml = WorkspaceRun.Ok(mFixture, other, "update", "--xml");
+            Assert.Contains("<Changeset>2</Changeset>", xml);
+            Assert.DoesNotContain("<Changeset>1</Changeset>", xml);
+        }
+
         // Used by tests/Objects.
         internal static string NewWorkspace(RepositoryServerFixture fixture, string rep, string name, bool createRep)
         {
