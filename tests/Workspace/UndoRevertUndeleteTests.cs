@@ -46,6 +46,22 @@ namespace Codice.Tests.Workspace
             Assert.Equal("readme\n", File.ReadAllText(Path.Combine(other, "src", "readme.md")));
         }
 
+        [Fact]
+        public void UndoAddedUndoesAFileCopiedByAMerge()
+        {
+            string wk = WorkspaceRun.NewCheckedInWorkspace(mFixture, "wt_undocp", "wk_undocp");
+            WorkspaceRun.Ok(mFixture, wk, "br", "create", "main/task1");
+            WorkspaceRun.Ok(mFixture, wk, "switch", "main/task1");
+            File.WriteAllText(Path.Combine(wk, "new.txt"), "new\n");
+            WorkspaceRun.Ok(mFixture, wk, "add", "new.txt");
+            WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "new");
+            WorkspaceRun.Ok(mFixture, wk, "switch", "main");
+            WorkspaceRun.Ok(mFixture, wk, "merge", "main/task1", "--merge");
+
+            WorkspaceRun.Ok(mFixture, wk, "undo", "--added");
+            Assert.DoesNotContain("new.txt", WorkspaceRun.Ok(mFixture, wk, "status"));
+        }
+
         readonly RepositoryServerFixture mFixture;
     }
 }
