@@ -84,6 +84,20 @@ namespace Codice.Tests.Merge
             }
         }
 
+        [Fact]
+        public void AnAfterMergeTriggerCanBeCreatedAndListed()
+        {
+            Assert.Contains("position 1", mFixture.Cm("trigger", "create", "after-merge", "merged", "/bin/true").Item2);
+            try
+            {
+                Assert.Matches(@"1 merged\s+/bin/true\s+alice\s+after-merge", mFixture.Cm("trigger", "list").Item2);
+            }
+            finally
+            {
+                mFixture.Cm("trigger", "delete", "after-merge", "1");
+            }
+        }
+
         static string Script(string dir, string name)
         {
             string script = Path.Combine(dir, name + ".sh");
