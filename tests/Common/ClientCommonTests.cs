@@ -1,10 +1,12 @@
 using System;
+using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 
 using Codice.Client.Common;
 using Codice.Client.Common.Authentication;
+using Codice.Client.Common.Connection;
 using Codice.Client.Common.Threading;
 using Codice.Client.Common.WebApi;
 using Codice.Client.Common.WebApi.Responses;
@@ -79,6 +81,19 @@ namespace Codice.Tests.Common
             Assert.True(fromState.TryGetFromState(out credentials));
             Assert.Equal("ana", credentials.User.Data);
             Assert.Equal(SEIDWorkingMode.SSOWorkingMode, credentials.Mode);
+        }
+
+        [Fact]
+        public void ATokenWithoutSeidDataIsReadBackFromTheTokensFile()
+        {
+            string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "tokens.conf");
+            GetCredentials.IAuthTokenCache writer = AuthTokenCache.CreateFromFile(file, null, new PlasticPipe.BuildPlasticServer());
+            writer.SetToken("localhost:8087", "ana", "TOKENabc", string.Empty);
+
+            GetCredentials.IAuthTokenCache reader = AuthTokenCache.CreateFromFile(file, null, new PlasticPipe.BuildPlasticServer());
+            string token, seidData;
+            Assert.True(reader.TryGetToken("localhost:8087", "ana", out token, out seidData));
+            Assert.Equal("TOKENabc", token);
         }
 
         public class RestApiProxy : DispatchProxy
