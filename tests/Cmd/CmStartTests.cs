@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.IO;
 using Xunit;
 
+using Codice.Tests.IssueTracker;
+
 namespace Codice.Tests.Cmd
 {
     /// <summary>
@@ -30,6 +32,22 @@ namespace Codice.Tests.Cmd
                 Assert.Contains("Essential commands:", output);
                 Assert.Matches(@"(?m)^checkin\s+ci\s+Stores changes in the repository\.", output);
             }
+        }
+
+        [Fact]
+        public void ConfigureAgainKeepsADownloadPoolSizeOfTwo()
+        {
+            string home = Directory.CreateTempSubdirectory().FullName;
+            string[] configure = { "configure", "--language=en", "--workingmode=UPWorkingMode",
+                "--user=alice", "--password=secret", "--server=localhost", "--port=8087" };
+            Assert.Equal(0, CmProgram.Run(home, home, configure).Item1);
+
+            string conf = Path.Combine(home, ".plastic4", "client.conf");
+            File.WriteAllText(conf, File.ReadAllText(conf).Replace("</ClientConfigData>",
+                "<DownloadPoolSize>2</DownloadPoolSize></ClientConfigData>"));
+            Assert.Equal(0, CmProgram.Run(home, home, configure).Item1);
+
+            Assert.Contains("<DownloadPoolSize>2</DownloadPoolSize>", File.ReadAllText(conf));
         }
     }
 }
