@@ -61,6 +61,26 @@ namespace Codice.Tests.Workspace
             Assert.Contains("already loaded in the destination", output);
         }
 
+        [Fact]
+        public void APartialShelveApplyReportsTheItemThatCannotBeApplied()
+        {
+            string wk = WorkspaceRun.NewCheckedInWorkspace(mFixture, "wt_part_sh", "wk_part_sh1");
+            string partial = WorkspaceRun.NewWorkspace(mFixture, "wt_part_sh", "wk_part_sh2", false);
+            WorkspaceRun.Ok(mFixture, partial, "partial", "configure", "+/a.txt");
+            Directory.CreateDirectory(Path.Combine(partial, "d"));
+            File.WriteAllText(Path.Combine(partial, "d", "x.txt"), "x\n");
+            WorkspaceRun.Ok(mFixture, partial, "partial", "add", "-R", "d");
+            WorkspaceRun.Ok(mFixture, partial, "partial", "shelveset", "create", "-c", "wip");
+
+            string other = WorkspaceRun.NewWorkspace(mFixture, "wt_part_sh", "wk_part_sh3", false);
+            WorkspaceRun.Ok(mFixture, other, "partial", "configure", "+/a.txt");
+            File.WriteAllText(Path.Combine(other, "d"), "private\n");
+            (int code, string output) = WorkspaceRun.Cm(
+                mFixture, other, "partial", "shelveset", "apply", "sh:1");
+            Assert.NotEqual(0, code);
+            Assert.Contains("already exists", output);
+        }
+
         readonly RepositoryServerFixture mFixture;
     }
 }
