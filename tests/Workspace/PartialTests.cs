@@ -62,6 +62,22 @@ namespace Codice.Tests.Workspace
         }
 
         [Fact]
+        public void APartialUpdateMovesAFileOverAPrivateOneAndUpdatesItsContent()
+        {
+            string full = WorkspaceRun.NewCheckedInWorkspace(mFixture, "wt_part_up", "wk_part_up1");
+            string partial = WorkspaceRun.NewWorkspace(mFixture, "wt_part_up", "wk_part_up2", false);
+            WorkspaceRun.Ok(mFixture, partial, "partial", "configure", "+/a.txt");
+
+            WorkspaceRun.Ok(mFixture, full, "mv", "a.txt", "b.txt");
+            File.WriteAllText(Path.Combine(full, "b.txt"), "moved and changed\n");
+            WorkspaceRun.Ok(mFixture, full, "ci", "-c", "moved", "--all");
+
+            File.WriteAllText(Path.Combine(partial, "b.txt"), "private\n");
+            WorkspaceRun.Ok(mFixture, partial, "partial", "update");
+            Assert.Equal("moved and changed\n", File.ReadAllText(Path.Combine(partial, "b.txt")));
+        }
+
+        [Fact]
         public void APartialShelveApplyReportsTheItemThatCannotBeApplied()
         {
             string wk = WorkspaceRun.NewCheckedInWorkspace(mFixture, "wt_part_sh", "wk_part_sh1");
