@@ -57,7 +57,7 @@ namespace Codice.Foreign
                 output.WriteBytes(shaIdBytes, 0, shaIdBytes.Length);
             }
 
-            length = (int)output.GetWrittenBytes();
+            length = output.GetWrittenBytes();
 
             return mBuffer;
         }

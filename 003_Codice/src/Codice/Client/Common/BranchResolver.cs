@@ -257,7 +257,7 @@ namespace Codice.Client.Common
         static IBranchHandlerProvider GetBranchHandlerProvider()
         {
             return mBranchHandlerProvider == null ?
-                (IBranchHandlerProvider)CmConnection.Get() :
+                CmConnection.Get() :
                 mBranchHandlerProvider;
         }
 

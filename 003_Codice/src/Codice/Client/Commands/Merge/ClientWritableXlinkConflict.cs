@@ -36,7 +36,7 @@ namespace Codice.Client.Commands.Merge
             if (!conflict.IsResolved())
                 return new WritableXlinkConflict(conflict.Src, conflict.Dst);
 
-            DiffXlinkChanged resultDiff = (DiffXlinkChanged)conflict.ResultDiff;
+            DiffXlinkChanged resultDiff = conflict.ResultDiff;
 
             WritableXlinkConflict commonConflict = new WritableXlinkConflict(
                 resultDiff ?? conflict.Src,

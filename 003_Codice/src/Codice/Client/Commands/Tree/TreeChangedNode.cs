@@ -32,7 +32,7 @@ namespace Codice.Client.Commands.Tree
         }
 
         public TreeChangedNode (ClientXlink xlink)
-            : base ((Xlink)xlink)
+            : base (xlink)
         {
         }
 

@@ -55,7 +55,7 @@ namespace Codice.Client.Commands.Xlinks
         public static ClientXlink Clone(Xlink xlink)
         {
             ClientXlink dstObject = new ClientXlink();
-            ((Xlink)xlink).Copy(dstObject);
+            xlink.Copy(dstObject);
             return dstObject;
         }
 

@@ -184,7 +184,7 @@ namespace Codice.Client.GameUI.Checkin
                         IssueTrackerExtensionCache.GetIssueTracker(GlobalConfig.Instance, mWkInfo),
                         BuildOperationExtensionResult(ciTree),
                         comment,
-                        (List<PlasticTask>)null,
+                        null,
                         out logCheckinInIssueTrackerErrorMessage);
 
                     ExecuteCheckinTriggersForTree(

@@ -911,7 +911,7 @@ namespace Codice.Client.Common.FsNodeReaders.Watcher
                 }
             }
 
-            internal static readonly WaitForChangedResult TimedOutResult = new WaitForChangedResult((WatcherChangeTypes)0, null, true);
+            internal static readonly WaitForChangedResult TimedOutResult = new WaitForChangedResult(0, null, true);
         }
 
         #endregion
