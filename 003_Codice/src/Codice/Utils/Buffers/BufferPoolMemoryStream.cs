@@ -132,29 +132,29 @@ namespace Codice.Utils.Buffers
             if (buffer.Length - offset < count)
                 throw BuildInvalidBufferOffsetLengthError();
 
-            // num is how many bytes are left after the position, and it is negative once the
-            // position has moved past Length.
-            int num = mLength - mPosition;
+            // bytesToRead is how many bytes are left after the position, and it is negative once
+            // the position has moved past Length.
+            int bytesToRead = mLength - mPosition;
 
-            if (num > count)
-                num = count;
+            if (bytesToRead > count)
+                bytesToRead = count;
 
             // A position at or beyond the end, or a count of zero, reads nothing and leaves the
             // position where it is.
-            if (num <= 0)
+            if (bytesToRead <= 0)
                 return 0;
 
             // Here a call to System.Buffer.BlockCopy or Array.Copy method is expensive
-            if (num > 32)
-                Buffer.BlockCopy(mBuffer, mPosition, buffer, offset, num);
+            if (bytesToRead > 32)
+                Buffer.BlockCopy(mBuffer, mPosition, buffer, offset, bytesToRead);
             else
-                CustomCopy(mBuffer, mPosition, buffer, offset, num);
+                CustomCopy(mBuffer, mPosition, buffer, offset, bytesToRead);
 
             // The position only moves by the number of bytes actually copied, so a short read at
             // the end of the stream leaves it exactly at Length.
-            mPosition += num;
+            mPosition += bytesToRead;
 
-            return num;
+            return bytesToRead;
         }
 
         /// <summary>
@@ -202,21 +202,21 @@ namespace Codice.Utils.Buffers
                 case SeekOrigin.Current:
                     // offset is cast to int, so for example Position 10 with offset -4 gives 6;
                     // results below zero throw before anything changes.
-                    int num = mPosition + (int)offset;
+                    int positionFromCurrent = mPosition + (int)offset;
 
-                    if (num < 0)
+                    if (positionFromCurrent < 0)
                         throw BuildIoSeekBeforeBeginError();
 
-                    mPosition = num;
+                    mPosition = positionFromCurrent;
                     return mPosition;
 
                 case SeekOrigin.End:
-                    int num2 = mLength + (int)offset;
+                    int positionFromEnd = mLength + (int)offset;
 
-                    if (num2 < 0)
+                    if (positionFromEnd < 0)
                         throw BuildIoSeekBeforeBeginError();
 
-                    mPosition = num2;
+                    mPosition = positionFromEnd;
                     return mPosition;
 
                 default:
@@ -282,24 +282,24 @@ namespace Codice.Utils.Buffers
             if (buffer.Length - offset < count)
                 throw BuildInvalidBufferOffsetLengthError();
 
-            // An int overflow here makes num negative, and that is reported as a stream that is
-            // too long.
-            int num = mPosition + count;
+            // An int overflow here makes newPosition negative, and that is reported as a stream
+            // that is too long.
+            int newPosition = mPosition + count;
 
-            if (num < 0)
+            if (newPosition < 0)
                 throw BuildStreamTooLongError();
 
-            if (num > mLength)
+            if (newPosition > mLength)
             {
-                if (num > mBuffer.Length)
-                    ExtendBuffer(num);
+                if (newPosition > mBuffer.Length)
+                    ExtendBuffer(newPosition);
 
                 // When the position was moved past Length, the gap is zeroed first so the bytes
                 // skipped over read as zeros and not as stale pool data.
                 if (mLength < mPosition)
                     Array.Clear(mBuffer, mLength, mPosition - mLength);
 
-                mLength = num;
+                mLength = newPosition;
             }
 
             // Here a call to System.Buffer.BlockCopy or Array.Copy method is expensive
@@ -310,7 +310,7 @@ namespace Codice.Utils.Buffers
 
             // The position moves only after the copy, so an exception thrown by the grow step
             // leaves both length and position unchanged.
-            mPosition = num;
+            mPosition = newPosition;
         }
 
         /// <summary>
