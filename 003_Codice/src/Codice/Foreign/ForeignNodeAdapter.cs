@@ -266,8 +266,7 @@ namespace Codice.Foreign
         {
             try
             {
-                bool exists = entry.Target != null;
-                return exists;
+                return entry.Target != null;
             }
             catch
             {

@@ -38,9 +38,7 @@ namespace Codice.Client.Common
         public static ServerProfile CreateProfile(string serverName,
             SEIDWorkingMode serverWorkingMode, string securityConfig)
         {
-            ServerProfile profile = new ServerProfile(serverName, serverWorkingMode, securityConfig);
-
-            return profile;
+            return new ServerProfile(serverName, serverWorkingMode, securityConfig);
         }
 
         /// <summary>

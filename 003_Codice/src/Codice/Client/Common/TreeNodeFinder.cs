@@ -106,8 +106,7 @@ namespace Codice.Client.Common
 
         public Commands.WkTree.WorkspaceTreeNode FindChild(string childNameToFind)
         {
-            Commands.WkTree.WorkspaceTreeNode foundChild = GetFromCache(childNameToFind);
-            return foundChild;
+            return GetFromCache(childNameToFind);
         }
 
         public void ClearCache()

@@ -48,8 +48,7 @@ namespace Codice.Client.Commands.Xlinks
         /// </summary>
         public List<WorkspaceXlink> GetXLinksList()
         {
-            List<WorkspaceXlink> xlinkList = new List<WorkspaceXlink>(mWorkspaceXlinkByPath.Values);
-            return xlinkList;
+            return new List<WorkspaceXlink>(mWorkspaceXlinkByPath.Values);
         }
 
         public Dictionary<MountPointId, WorkspaceXlink> GetWorkspaceXlinkByMountIdCopy()

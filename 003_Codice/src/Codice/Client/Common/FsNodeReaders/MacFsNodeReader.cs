@@ -10,9 +10,7 @@ namespace Codice.Client.Common.FsNodeReaders
     {
         IReadOnlyList<FsNode> FsReader.IFsNodeReader.GetDirectoryChildren(string directory)
         {
-            var result = UnixFsNodeReader.GetDirectoryChildren(directory);
-
-            return result;
+            return UnixFsNodeReader.GetDirectoryChildren(directory);
         }
     }
 

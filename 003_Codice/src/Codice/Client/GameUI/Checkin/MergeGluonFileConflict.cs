@@ -163,8 +163,7 @@ namespace Codice.Client.GameUI.Checkin
 
         static MergeProgressEventArgs BuildMergeEventArgs()
         {
-            MergeProgressEventArgs args = new MergeProgressEventArgs();
-            return args;
+            return new MergeProgressEventArgs();
         }
 
         static MergeResolutionOptions BuildDefaultMergeResolutionOptions(
