@@ -9,7 +9,7 @@ namespace Codice.Foreign
     internal class BytesConverter
     {
         byte[] mReverseHexBytes;
-        byte[] mShaBuffer = new byte[20];
+        byte[] mShaBuffer = new byte[GitConstants.SHA_BYTE_LENGTH];
 
         internal BytesConverter()
         {
@@ -18,7 +18,7 @@ namespace Codice.Foreign
 
         internal byte[] GetBytesFromSha(string sha)
         {
-            if (sha.Length != 40)
+            if (sha.Length != GitConstants.SHA_STRING_LENGTH)
                 throw new ForeignSCMLocalizableException("BisyncShaNotValid");
 
             // The same 20-byte array is returned on every call. Callers must copy or use it before

@@ -70,7 +70,7 @@ namespace Codice.Foreign
         {
             if (rev != null)
             {
-                if (rev.Length != 40)
+                if (rev.Length != GitConstants.SHA_STRING_LENGTH)
                     throw new Exception("the sha is not valid");
             }
 
@@ -154,7 +154,7 @@ namespace Codice.Foreign
         /// </summary>
         internal void UpdateRevision(string rev)
         {
-            if (rev.Length != 40)
+            if (rev.Length != GitConstants.SHA_STRING_LENGTH)
                 throw new Exception("the sha is not valid");
 
             mRevision = rev;
