@@ -355,7 +355,7 @@ namespace Codice.Client.Common.FsNodeReaders.Watcher
                     do
                     {
                         int nextEntryOffset, actionMarshal, nameLength;
-                        string name2;
+                        string name;
 
                         // Record layout: NextEntryOffset at +0, Action at +4, FileNameLength in
                         // bytes at +8, UTF-16 name at +12. Example: nameLength 10 gives a 5-char
@@ -365,7 +365,7 @@ namespace Codice.Client.Common.FsNodeReaders.Watcher
                             nextEntryOffset = *(int*)(curr + pos);
                             actionMarshal = *(int*)(curr + pos + 4);
                             nameLength = *(int*)(curr + pos + 8);
-                            name2 = new string((char*)(curr + pos + 12), 0, nameLength / 2);
+                            name = new string((char*)(curr + pos + 12), 0, nameLength / 2);
                         }
 
                         // oldName carries the pending old half of a rename across records; every
@@ -373,19 +373,19 @@ namespace Codice.Client.Common.FsNodeReaders.Watcher
                         if (actionMarshal == Direct.FILE_ACTION_RENAMED_OLD_NAME)
                         {
                             // store and wait for the new name
-                            oldName = name2;
+                            oldName = name;
                         } else if (actionMarshal == Direct.FILE_ACTION_RENAMED_NEW_NAME)
                         {
                             // got the new name, notify
                             if (oldName != null)
                             {
-                                NotifyRenameEventArgs(WatcherChangeTypes.Renamed, name2, oldName);
+                                NotifyRenameEventArgs(WatcherChangeTypes.Renamed, name, oldName);
                                 oldName = null;
                             }
                             else
                             {
                                 // could not have the old name
-                                NotifyRenameEventArgs(WatcherChangeTypes.Renamed, name2, oldName);
+                                NotifyRenameEventArgs(WatcherChangeTypes.Renamed, name, oldName);
                                 oldName = null;
                             }
                         } else
@@ -399,7 +399,7 @@ namespace Codice.Client.Common.FsNodeReaders.Watcher
                                 oldName = null;
                             }
 
-                            NotifyFileSystemEventArgs(actionMarshal, name2);
+                            NotifyFileSystemEventArgs(actionMarshal, name);
                         }
 
                         pos += nextEntryOffset;
