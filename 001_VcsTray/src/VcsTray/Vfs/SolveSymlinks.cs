@@ -47,7 +47,7 @@ namespace VcsTray.Vfs
 
                 string nextPath;
                 if (!TrySolveFirstLink(
-                        (ISymlinkFileSystem)fileSystem,
+                        fileSystem,
                         drivePath,
                         fsRootedPath,
                         firstComponentIndex - drivePath.Length,

@@ -40,7 +40,7 @@ namespace VcsTray.Vfs.Writable
         {
             if (!mContent.HasChangesTree())
                 mContent.InitializeChangesTree(
-                    (TreeChangedNode)BuildTreeChangedNodeFromTreeNode(mContent.GetTree()));
+                    BuildTreeChangedNodeFromTreeNode(mContent.GetTree()));
 
             return mContent.GetChangesTree();
         }

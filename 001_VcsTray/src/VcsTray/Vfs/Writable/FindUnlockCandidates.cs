@@ -105,7 +105,7 @@ namespace VcsTray.Vfs.Writable
                             continue;
 
                         pendingMounts.Enqueue(new SubTreeInfo(
-                            ((Xlink)chdNode.ClientXLink).RepSpec,
+                            chdNode.ClientXLink.RepSpec,
                             "",
                             chdNode));
                         continue;

@@ -31,7 +31,7 @@ namespace VcsTray.Vfs.AlnoVex.Shared
 		{
 			List<byte> bytes = new List<byte>(Encoding.ASCII.GetBytes(s));
 			while (bytes.Count < size)
-				bytes.Add((byte)(0));
+				bytes.Add(0);
 
 			return bytes.ToArray();
 		}

@@ -417,7 +417,7 @@ namespace VcsTray.Vfs.AlnoVex.Shared
             // their sends began.
             lock (this)
             {
-                retTask = m_Stream.WriteAsync(segBytes, 0, (int)segBytes.Length, token);
+                retTask = m_Stream.WriteAsync(segBytes, 0, segBytes.Length, token);
             }
             
             //Transactions created from remote requests are removed once their final message is sent

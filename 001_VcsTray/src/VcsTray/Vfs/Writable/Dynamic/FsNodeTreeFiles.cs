@@ -296,7 +296,7 @@ namespace VcsTray.Vfs.Writable.Dynamic
                 FileMode.Create,
                 FileAccess.ReadWrite))
             {
-                fs.WriteByte((byte)0);
+                fs.WriteByte(0);
                 SerializeFsNodeTree(targetNode, fs);
                 fs.Flush();
                 return fs.Length;

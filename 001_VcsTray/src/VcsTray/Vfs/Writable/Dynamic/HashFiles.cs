@@ -381,7 +381,7 @@ namespace VcsTray.Vfs.Writable.Dynamic
         {
             // Leading format byte 0, then the algorithm byte. When no hash could be computed
             // (None), the file is only these two bytes, which is shorter than the advertised size.
-            fs.WriteByte((byte)0);
+            fs.WriteByte(0);
             fs.WriteByte((byte)hashInfo.HashAlgorithm);
 
             if (hashInfo.HashAlgorithm == HashAlgorithmType.None)

@@ -213,7 +213,7 @@ namespace VcsTray.Vfs.Writable.Dynamic
             using (FileStream fileStream = new FileStream(
                        path, FileMode.Create, FileAccess.ReadWrite))
             {
-                fileStream.WriteByte((byte)0);
+                fileStream.WriteByte(0);
                 fileStream.WriteByte((byte)fileState);
             }
         }

@@ -677,7 +677,7 @@ namespace VcsTray.Vfs.Writable.Tree
 
                     RevisionInfoDataStore.WriteRevisionInfoV10(writer, controlled.RevInfo, seids);
 
-                    writer.WriteInt32((int)controlled.FsProtection);
+                    writer.WriteInt32(controlled.FsProtection);
 
                     // Plain controlled nodes carry no xlink. Only the two xlink types go on to
                     // write the xlink data.
@@ -1079,7 +1079,7 @@ namespace VcsTray.Vfs.Writable.Tree
 
                 if (children == null)
                 {
-                    writer.WriteUInt32((uint)0);
+                    writer.WriteUInt32(0);
                     return;
                 }
 

@@ -434,8 +434,8 @@ namespace VcsTray.Vfs.Writable.WinFsp
             if (controlled == null || controlled.IsCheckedOut) return FileStatus.Modified;
             string fileContent = mFileCache.GetFilePath(
                 controlled.RepSpec.Server,
-                ((ObjectInRepInfo)controlled.RevInfo).RepId,
-                ((ObjectInRepInfo)controlled.RevInfo).Id);
+                controlled.RevInfo.RepId,
+                controlled.RevInfo.Id);
             // A controlled file counts as Local only once its revision content is in the shared
             // cache; otherwise it is still Virtual.
             return File.Exists(fileContent) ? FileStatus.Local : FileStatus.Virtual;
@@ -1719,8 +1719,8 @@ namespace VcsTray.Vfs.Writable.WinFsp
             // We cannot omit any of these calls since the expected behavior is a bit different in each platform
             // For NTFS the reparse point is removed AND the underlying file is changed to non-tagged (ie its attributes are changed)
 
-            uint reparseTag = (uint)(node.IsJunctionMountPoint() ?
-                (uint)ReparseTag.Junction : (uint)ReparseTag.Symlink);
+            uint reparseTag = node.IsJunctionMountPoint() ?
+                (uint)ReparseTag.Junction : (uint)ReparseTag.Symlink;
 
             // The header must carry the tag that matches the node's kind, so a request meant for a
             // different reparse type is refused and the attributes stay unchanged.

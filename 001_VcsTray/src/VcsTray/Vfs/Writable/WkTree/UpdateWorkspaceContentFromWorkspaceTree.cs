@@ -662,7 +662,7 @@ namespace VcsTray.Vfs.Writable.WkTree
                 dataOffset += RAW_WK_TREE_NODE_V10_SIZE;
 
                 RawRepository rawRepository =
-                    repositories[(int)rwkNode.RepositoryIndex];
+                    repositories[rwkNode.RepositoryIndex];
 
                 RevisionInfo revInfo = ReadWorkspaceTree.Version10.BuildRevisionInfo(
                     rawRepository.Id, rwkNode, seids);
@@ -760,7 +760,7 @@ namespace VcsTray.Vfs.Writable.WkTree
                         parentsCache.Add(child, parent.Parent);
 
                         RawRepository childRawRepository =
-                            repositories[(int)rwkChild.RepositoryIndex];
+                            repositories[rwkChild.RepositoryIndex];
 
                         RevisionInfo childRevInfo = ReadWorkspaceTree.Version10.BuildRevisionInfo(
                             childRawRepository.Id, rwkChild, seids);
@@ -893,7 +893,7 @@ namespace VcsTray.Vfs.Writable.WkTree
                 dataOffset += RAW_WK_TREE_NODE_V11_SIZE;
 
                 RawRepository rawRepository =
-                    repositories[(int)rwkNode.RepositoryIndex];
+                    repositories[rwkNode.RepositoryIndex];
 
                 RevisionInfo revInfo = ReadWorkspaceTree.Version11.BuildRevisionInfo(
                     rawRepository.Id, rwkNode, seids);
@@ -979,7 +979,7 @@ namespace VcsTray.Vfs.Writable.WkTree
                         parentsCache.Add(child, parent.Parent);
 
                         RawRepository childRawRepository =
-                            repositories[(int)rwkChild.RepositoryIndex];
+                            repositories[rwkChild.RepositoryIndex];
 
                         RevisionInfo childRevInfo = ReadWorkspaceTree.Version11.BuildRevisionInfo(
                             childRawRepository.Id, rwkChild, seids);
@@ -1097,7 +1097,7 @@ namespace VcsTray.Vfs.Writable.WkTree
                 dataOffset += RAW_WK_TREE_NODE_V9_SIZE;
 
                 RawRepository rawRepository =
-                    repositories[(int)rwkNode.RepositoryIndex];
+                    repositories[rwkNode.RepositoryIndex];
 
                 RevisionInfo revInfo = ReadWorkspaceTree.Version9.BuildRevisionInfo(
                     rawRepository.Id, rwkNode, seids);
@@ -1183,7 +1183,7 @@ namespace VcsTray.Vfs.Writable.WkTree
                         parentsCache.Add(child, parent.Parent);
 
                         RawRepository childRawRepository =
-                            repositories[(int)rwkChild.RepositoryIndex];
+                            repositories[rwkChild.RepositoryIndex];
 
                         RevisionInfo childRevInfo = ReadWorkspaceTree.Version9.BuildRevisionInfo(
                             childRawRepository.Id, rwkChild, seids);
