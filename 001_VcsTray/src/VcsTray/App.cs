@@ -313,8 +313,8 @@ namespace VcsTray
         {
             try
             {
-                ((IClassicDesktopStyleApplicationLifetime)GetDesktopApplicationLifetime(
-                    this)).Exit -= ApplicationLifetime_Exit;
+                GetDesktopApplicationLifetime(
+                    this).Exit -= ApplicationLifetime_Exit;
 
                 if (PlatformSettings != null)
                     PlatformSettings.ColorValuesChanged -= OnSystemThemeChanged;

@@ -254,9 +254,9 @@ namespace VcsTray.CloudDrive
             /// </summary>
             internal bool IsEmpty()
             {
-                return (object)CheckinOperation == (object)Empty.CheckinOperation
-                    && (object)CheckinProgress == (object)Empty.CheckinProgress
-                    && (object)ProgressData == (object)Empty.ProgressData;
+                return CheckinOperation == Empty.CheckinOperation
+                    && CheckinProgress == Empty.CheckinProgress
+                    && ProgressData == Empty.ProgressData;
             }
 
             internal static readonly UploadStatus Empty = new UploadStatus(null, null, null);

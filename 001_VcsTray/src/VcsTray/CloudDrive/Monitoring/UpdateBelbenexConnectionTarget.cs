@@ -132,7 +132,7 @@ namespace VcsTray.CloudDrive.Monitoring
         {
             SpecGenerator specGenerator = new();
             RepositorySpec repSpec = specGenerator.GenRepositorySpec(
-                bForcePreffix: false, repositorySelector.name, (IUnityOrgResolver)null);
+                bForcePreffix: false, repositorySelector.name, null);
 
             if (repSpec == null)
                 throw new Exception(
@@ -282,7 +282,7 @@ namespace VcsTray.CloudDrive.Monitoring
         {
             BranchInfo brInfo = CmConnection.Get()
                 .GetBranchHandler(server)
-                .GetBranchInfo(repId, (long)brId);
+                .GetBranchInfo(repId, brId);
 
             if (brInfo == null)
                 throw new CmException("DOES_NOT_EXIST", new object[] { $"Branch {brId}" });
@@ -301,7 +301,7 @@ namespace VcsTray.CloudDrive.Monitoring
         {
             Codice.CM.Common.ChangesetInfo csetInfo = CmConnection.Get()
                 .GetItemHandler(server)
-                .GetChangesetInfo(repId, (long)csetId);
+                .GetChangesetInfo(repId, csetId);
 
             if (csetInfo == null)
                 throw new CmException("DOES_NOT_EXIST", new object[] { $"Changeset {csetId}" });
@@ -320,7 +320,7 @@ namespace VcsTray.CloudDrive.Monitoring
         {
             MarkerInfo labelInfo = CmConnection.Get()
                 .GetMarkerHandler(server)
-                .GetMarkerInfo(repId, (long)labelId);
+                .GetMarkerInfo(repId, labelId);
 
             if (labelInfo == null)
                 throw new CmException("DOES_NOT_EXIST", new object[] { $"Label {labelId}" });

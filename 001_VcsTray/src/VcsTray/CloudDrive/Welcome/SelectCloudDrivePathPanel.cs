@@ -126,7 +126,7 @@ namespace VcsTray.CloudDrive.Welcome
             out Button okButton,
             out Button cancelButton)
         {
-            ((DockPanel)this).AddChildren(
+            this.AddChildren(
                 CreateHeaderPanel(),
                 null,
                 CreatePathPanel(

@@ -103,7 +103,7 @@ namespace VcsTray.TrayApp.Activity
 
             // An out-of-range block percentage, such as one from a zero block size, falls back to
             // 1.
-            mCurrentBlockProgressBar.Value = (double)(IsValidValue(percent) ? percent : 1);
+            mCurrentBlockProgressBar.Value = IsValidValue(percent) ? percent : 1;
 
             mCurrentBlockProgressField.Text = mProgressRender.GetCurrentBlockUploadSize(
                uploadStatus.CheckinProgress.CurrentCheckinBlock,

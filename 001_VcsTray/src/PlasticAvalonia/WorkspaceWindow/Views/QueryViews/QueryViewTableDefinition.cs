@@ -528,14 +528,14 @@ namespace PlasticAvalonia.WorkspaceWindow.Views.QueryViews
 
             static string GetName(object objectInfo)
             {
-                // The object is cast to MarkerExtendedInfo and then viewed as a MarkerInfo, so a
-                // label row has to be a MarkerExtendedInfo.
-                return ((MarkerInfo)(MarkerExtendedInfo)RepObjectInfoView.GetRepObjectInfo(objectInfo)).Name;
+                // The object is cast to MarkerExtendedInfo, so a label row has to be a
+                // MarkerExtendedInfo.
+                return ((MarkerExtendedInfo)RepObjectInfoView.GetRepObjectInfo(objectInfo)).Name;
             }
 
             static long GetChangeset(object objectInfo)
             {
-                return ((MarkerInfo)(MarkerExtendedInfo)RepObjectInfoView.GetRepObjectInfo(objectInfo)).Changeset;
+                return ((MarkerExtendedInfo)RepObjectInfoView.GetRepObjectInfo(objectInfo)).Changeset;
             }
 
             static string GetBranch(object objectInfo)
