@@ -253,12 +253,12 @@ namespace VcsTray.Vfs.Gui
             DockPanel.SetDock(headerPanel, Dock.Top);
 
             // Fixed 8-unit gap between the header and the content.
-            Control spacingBetweenHeaderAndContent = new Border { Height = 8 };
+            Control spacingBetweenHeaderAndContent = new Border { Height = Measures.CONTENT_TOP_MARGIN };
             DockPanel.SetDock(spacingBetweenHeaderAndContent, Dock.Top);
 
             mNotificationContentPanel = new DockPanel
             {
-                Margin = new Thickness(8, 0, 0, 0)
+                Margin = new Thickness(Measures.CONTENT_LEFT_MARGIN, 0, 0, 0)
             };
 
             result.Children.Add(headerPanel);

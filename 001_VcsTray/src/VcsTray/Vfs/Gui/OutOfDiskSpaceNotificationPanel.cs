@@ -152,14 +152,14 @@ namespace VcsTray.Vfs.Gui
 
             Avalonia.Controls.Image icon = ControlBuilder.Images.CreateImage(
                 PlasticImages.GetImage(PlasticImages.Name.DialogStatusInfo),
-                22, 22);
-            icon.Margin = new Thickness(8, 0, 0, 0);
+                Measures.ICON_SIZE, Measures.ICON_SIZE);
+            icon.Margin = new Thickness(Measures.ICON_LEFT_MARGIN, 0, 0, 0);
 
             TextBlock title = ControlBuilder.TextBlocks.CreateTextBlock(
                 Localization.Get().GetString(Localization.Name.OutOfDiskSpaceTitle));
             title.FontWeight = FontWeight.SemiBold;
             title.VerticalAlignment = VerticalAlignment.Center;
-            title.Margin = new Thickness(8, 0);
+            title.Margin = new Thickness(Measures.TITLE_LEFT_MARGIN, 0);
 
             dockPanel.AddChildren<Control>(null, new Control[] { icon, title });
 
