@@ -1,5 +1,4 @@
-// Written for 001 (VcsTray): QueryPanel runs its query on Enter; the first commit does not have
-// this helper.
+// QueryPanel runs its query on Enter.
 using Avalonia.Input;
 
 namespace AppUiFramework

@@ -1,6 +1,5 @@
-// Written for 001 (VcsTray): SyncIssuePanel looks up the ListBoxItem that holds it with
-// VisualTreeFinder.FindParent; the first commit does not have the class. It walks up the visual
-// tree with Avalonia's own helpers.
+// SyncIssuePanel looks up the ListBoxItem that holds it with VisualTreeFinder.FindParent. It walks
+// up the visual tree with Avalonia's own helpers.
 using Avalonia;
 using Avalonia.VisualTree;
 

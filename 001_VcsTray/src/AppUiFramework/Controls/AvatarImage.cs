@@ -1,6 +1,5 @@
-// Written for 001 (VcsTray): CollaboratorsPanel shows each collaborator with an AvatarImage, which
-// the first commit does not have. It draws a disc in a colour picked from the user name, with the
-// name's initials on it (no picture is fetched from anywhere).
+// CollaboratorsPanel shows each collaborator with an AvatarImage. It draws a disc in a colour
+// picked from the user name, with the name's initials on it (no picture is fetched from anywhere).
 using System;
 using System.Globalization;
 using System.Linq;

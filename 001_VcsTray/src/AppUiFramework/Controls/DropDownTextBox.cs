@@ -1,5 +1,5 @@
-// Written for 001 (VcsTray): QueryPanel edits its query in a text box whose drop-down lists the
-// query history; the first commit does not have this control. Picking an entry puts it in the box.
+// QueryPanel edits its query in a text box whose drop-down lists the query history. Picking an
+// entry puts it in the box.
 using System;
 using System.Collections.Generic;
 

@@ -1,5 +1,4 @@
-// Written for 001 (VcsTray): the query views read the object shown at a row of a TreeDataGrid;
-// the first commit does not have this helper.
+// The query views read the object shown at a row of a TreeDataGrid.
 using Avalonia.Controls;
 
 namespace AppUiFramework.DataGrid

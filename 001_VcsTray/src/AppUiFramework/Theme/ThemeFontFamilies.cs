@@ -1,5 +1,5 @@
-// Written for 001 (VcsTray): DownloadNewVersionBar asks ThemeFontFamilies for the font of its
-// tooltip; the first commit does not have the class. It names the theme's font families.
+// DownloadNewVersionBar asks ThemeFontFamilies for the font of its tooltip. It names the theme's
+// font families.
 using Avalonia.Media;
 
 namespace AppUiFramework.Theme

@@ -1,5 +1,5 @@
-// Written for 001 (VcsTray): the query views restyle realized cells in place when the highlighted
-// row changes; the first commit does not have the style-to-text mapping they use.
+// The query views restyle realized cells in place when the highlighted row changes; this is the
+// style-to-text mapping they use.
 using Avalonia.Media;
 
 using AppUiFramework.Theme;

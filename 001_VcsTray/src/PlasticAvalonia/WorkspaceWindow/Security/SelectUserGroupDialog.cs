@@ -1,6 +1,6 @@
-// Written for 001 (VcsTray): CollaboratorsPanel picks a collaborator with
-// SelectUserGroupDialog.SelectUser, which the first commit does not have. The dialog lists the
-// users of the organization's server (filtered as the user types) and hands back the chosen one.
+// CollaboratorsPanel picks a collaborator with SelectUserGroupDialog.SelectUser. The dialog lists
+// the users of the organization's server (filtered as the user types) and hands back the chosen
+// one.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,5 @@
-// Written for 001 (VcsTray): the query views show branch names of rows that only hold a branch
-// id; the first commit does not have this cache. It keeps the lookups of one BranchResolver.
+// The query views show branch names of rows that only hold a branch id. This cache keeps the
+// lookups of one BranchResolver.
 using Codice.Client.Common;
 using Codice.CM.Common;
 

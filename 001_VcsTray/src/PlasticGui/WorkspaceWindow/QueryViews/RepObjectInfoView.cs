@@ -1,5 +1,5 @@
-// Written for 001 (VcsTray): the query views (changesets, labels, code reviews, attributes,
-// shelves, deleted items) turn each row into column texts; the first commit does not have this.
+// The query views (changesets, labels, code reviews, attributes, shelves, deleted items) turn each
+// row into column texts.
 using System.Collections.Generic;
 
 using Codice.CM.Common;

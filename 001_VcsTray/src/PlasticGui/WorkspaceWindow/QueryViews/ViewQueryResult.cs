@@ -1,5 +1,4 @@
-// Written for 001 (VcsTray): rows of a query over several repositories carry the repository they
-// came from; the first commit does not have this type.
+// Rows of a query over several repositories carry the repository they came from.
 using Codice.CM.Common;
 
 namespace PlasticGui.WorkspaceWindow.QueryViews

@@ -1,7 +1,6 @@
-// Written for 001 (VcsTray): QueryPanel keeps, per workspace and view, the history of the queries
-// run and the default query; the first commit does not have the store. It lives in the file
-// viewqueries.conf of the user's config folder, one line per entry:
-// <workspace path> TAB <view> TAB D|H TAB <query>, the history most recent first.
+// QueryPanel keeps, per workspace and view, the history of the queries run and the default query.
+// It lives in the file viewqueries.conf of the user's config folder, one line per entry: <workspace
+// path> TAB <view> TAB D|H TAB <query>, the history most recent first.
 using System;
 using System.Collections.Generic;
 using System.IO;

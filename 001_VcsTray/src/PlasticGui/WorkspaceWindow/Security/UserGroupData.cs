@@ -1,5 +1,5 @@
-// Written for 001 (VcsTray): SelectUserGroupDialog answers CollaboratorsPanel with a UserGroupData,
-// which the first commit does not have: whether a user was chosen, and which.
+// SelectUserGroupDialog answers CollaboratorsPanel with a UserGroupData: whether a user was chosen,
+// and which.
 using Codice.CM.Common;
 
 namespace PlasticGui.WorkspaceWindow.Security

@@ -1,6 +1,6 @@
-// Written for 001 (VcsTray): the first commit calls these converters from UpdateBelbenexConnectionTrees
-// but does not hold them. They turn the connection's trees (TreeNode, WorkspaceTreeChangedNode) into
-// the forms the workspace data store saves (WorkspaceTreeNode, TreeChangedNode) and back.
+// UpdateBelbenexConnectionTrees calls these converters. They turn the connection's trees (TreeNode,
+// WorkspaceTreeChangedNode) into the forms the workspace data store saves (WorkspaceTreeNode,
+// TreeChangedNode) and back.
 using System.Collections.Generic;
 
 using Codice.Client.Commands.Tree;

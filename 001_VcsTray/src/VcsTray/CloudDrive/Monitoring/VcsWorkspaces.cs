@@ -1,8 +1,8 @@
-// Written for 001 (VcsTray): the Belbenex connection code registers the workspaces it writes for
-// the version control client with VcsWorkspaces, which the first commit does not have. The client
-// lists its workspaces in plastic.workspaces, found where VcsConfigFileLocation looks for its
-// config files; each workspace keeps its plastic.workspace in its own config folder
-// (VcsWorkspaceFiles). Reading and writing the list is left to 003's WorkspaceDataStore.
+// The Belbenex connection code registers the workspaces it writes for the version control client
+// with VcsWorkspaces. The client lists its workspaces in plastic.workspaces, found where
+// VcsConfigFileLocation looks for its config files; each workspace keeps its plastic.workspace in
+// its own config folder (VcsWorkspaceFiles). Reading and writing the list is left to 003's
+// WorkspaceDataStore.
 using System;
 using System.Collections.Generic;
 using System.IO;

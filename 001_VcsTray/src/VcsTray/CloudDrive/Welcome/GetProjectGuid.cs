@@ -1,6 +1,6 @@
-// Written for 001 (VcsTray): CollaboratorsPanel asks GetProjectGuid for the project it adds
-// collaborators to; the first commit does not have the class. A cloud project is a repository of
-// type Project in the organization's server, as 003's TriggerManager resolves it.
+// CollaboratorsPanel asks GetProjectGuid for the project it adds collaborators to. A cloud project
+// is a repository of type Project in the organization's server, as 003's TriggerManager resolves
+// it.
 using System;
 
 using Codice.CM.Common;

@@ -1,5 +1,4 @@
-// Written for 001 (VcsTray): BuildPlasticFsDrive sizes the shared file cache with
-// CachedFileDataInfo.ONE_GIBIBYTE, which the first commit does not have.
+// BuildPlasticFsDrive sizes the shared file cache with CachedFileDataInfo.ONE_GIBIBYTE.
 namespace VcsTray.Vfs.Writable.SharedCache
 {
     internal static class CachedFileDataInfo

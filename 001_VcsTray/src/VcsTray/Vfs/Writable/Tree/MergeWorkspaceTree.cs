@@ -1,8 +1,8 @@
-// Written for 001 (VcsTray): ChangeSelector switches a dynamic workspace to another selector with
-// MergeWorkspaceTree.MergeNewSelectorTree, which the first commit does not have. The new tree is
-// built from the selector's content, as a new workspace's is, and the local work of the current
-// tree is carried over into it: private files and folders (the .plastic folder among them) and
-// checked-out items, which stay as they are on disk.
+// ChangeSelector switches a dynamic workspace to another selector with
+// MergeWorkspaceTree.MergeNewSelectorTree. The new tree is built from the selector's content, as a
+// new workspace's is, and the local work of the current tree is carried over into it: private files
+// and folders (the .plastic folder among them) and checked-out items, which stay as they are on
+// disk.
 using System;
 using System.Collections.Generic;
 

@@ -1,6 +1,6 @@
-// Written for 001 (VcsTray): BuildFileSystemComponents builds the workspace's config folder
-// (.plastic) and its virtual files with DotPlastic, which the first commit does not have. The file
-// names are the ones BuildFileSystemComponents looks up again when it loads saved content.
+// BuildFileSystemComponents builds the workspace's config folder (.plastic) and its virtual files
+// with DotPlastic. The file names are the ones BuildFileSystemComponents looks up again when it
+// loads saved content.
 using System;
 using System.IO;
 

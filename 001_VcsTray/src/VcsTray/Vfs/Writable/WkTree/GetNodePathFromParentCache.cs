@@ -1,7 +1,6 @@
-// Written for 001 (VcsTray): MarkUpdatedNodesAsDirty turns the nodes that a workspace tree update
-// touched into paths with GetNodePathFromParentCache, which the first commit does not have. The
-// cache is the one UpdateWorkspaceContentFromWorkspaceTree fills: each node reached maps to its
-// parent, and the root is not in it.
+// MarkUpdatedNodesAsDirty turns the nodes that a workspace tree update touched into paths with
+// GetNodePathFromParentCache. The cache is the one UpdateWorkspaceContentFromWorkspaceTree fills:
+// each node reached maps to its parent, and the root is not in it.
 using System.Collections.Generic;
 using System.Text;
 

@@ -1,8 +1,8 @@
-// Written for 001 (VcsTray): the first commit calls SerializeWorkspaceContentAsWorkspaceTree from
-// PlasticWkTree but has no file for it. It writes the in-memory workspace content (the Node tree)
-// as a plastic.wktree file by turning the controlled part of the tree into the WorkspaceTreeNode
-// tree that 003's writers (WriteWorkspaceTree for versions 9 to 11, WriteLegacyWorkspaceTree for
-// version 8) already know how to store. It is the inverse of UpdateWorkspaceContentFromWorkspaceTree.
+// PlasticWkTree calls SerializeWorkspaceContentAsWorkspaceTree. It writes the in-memory workspace
+// content (the Node tree) as a plastic.wktree file by turning the controlled part of the tree into
+// the WorkspaceTreeNode tree that 003's writers (WriteWorkspaceTree for versions 9 to 11,
+// WriteLegacyWorkspaceTree for version 8) already know how to store. It is the inverse of
+// UpdateWorkspaceContentFromWorkspaceTree.
 using System.Collections.Generic;
 using System.IO;
 

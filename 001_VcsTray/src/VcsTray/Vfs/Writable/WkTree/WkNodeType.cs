@@ -1,6 +1,6 @@
-// Written for 001 (VcsTray): UpdateWorkspaceContentFromWorkspaceTree compares the node type byte of
-// each plastic.wktree row with WkNodeType, which the first commit does not have. The values are
-// the ones 003's writer stores (WriteWorkspaceTree.GetNodeType, EnumWorkspaceTreeNodeType).
+// UpdateWorkspaceContentFromWorkspaceTree compares the node type byte of each plastic.wktree row
+// with WkNodeType. The values are the ones 003's writer stores (WriteWorkspaceTree.GetNodeType,
+// EnumWorkspaceTreeNodeType).
 using Codice.CM.WorkspaceServer.DataStore.WkTree;
 
 namespace VcsTray.Vfs.Writable.WkTree
