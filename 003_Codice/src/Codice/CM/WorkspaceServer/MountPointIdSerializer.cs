@@ -37,13 +37,13 @@ namespace Codice.CM.WorkspaceServer
         {
             if (mountId == null)
             {
-                writer.WriteUInt16((UInt16)0);
+                writer.WriteUInt16(0);
                 return;
             }
 
             if (mountId.IsRoot)
             {
-                writer.WriteUInt16((UInt16)1);
+                writer.WriteUInt16(1);
                 SerializedObjectManager.SerializeGUID(mountId.Id, writer);
                 return;
             }

@@ -269,7 +269,7 @@ namespace Codice.CM.WorkspaceServer
 
                     ciRes = itemHandler.CheckIn(
                         ciData.RepInfo.Id, ciData.BrId,
-                        (ChangedNode)ciData.ChangedTree, ciSource, 0);
+                        ciData.ChangedTree, ciSource, 0);
 
                     // Only the checkin server is recorded here. After-triggers run later, and only
                     // once both transactions have been committed.
@@ -643,7 +643,7 @@ namespace Codice.CM.WorkspaceServer
                 // stores, locks and triggers are left untouched.
                 shResult = itemHandler.CheckIn(
                     ciData.RepInfo.Id, -1,
-                    (ChangedNode)ciData.ChangedTree, ciSource, 0);
+                    ciData.ChangedTree, ciSource, 0);
 
                 ciResult.CreatedChangesetId = shResult.CreatedChangesetId;
                 ciResult.CreatedChangeset += shResult.CreatedChangesets;

@@ -96,7 +96,7 @@ namespace Codice.CM.WorkspaceServer
 
             mParser = new SelectorParser(mTokenStreamWithHiddenTokens);
 
-            mTree = (CommonTree)mParser.selector().Tree;
+            mTree = mParser.selector().Tree;
 
             // Any parse error aborts construction, so a SwitchSelector that exists always holds a
             // parsed tree.

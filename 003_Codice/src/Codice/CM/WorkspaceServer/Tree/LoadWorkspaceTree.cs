@@ -8,8 +8,6 @@ using Codice.Client.Commands.WkTree;
 using Codice.Client.Common;
 using Codice.Client.Common.GameUI;
 
-using GameXlink = Codice.CM.Common.Tree.Xlink;
-
 namespace Codice.CM.WorkspaceServer.Tree
 {
     using Client = Codice.Client;
@@ -104,7 +102,7 @@ namespace Codice.CM.WorkspaceServer.Tree
                     if (XlinkWorkspaceTreeNode.IsXlinkWkNode(wkChild))
                     {
                         newChild = new XlinkTreeNode(
-                            newChild, (GameXlink)((XlinkWorkspaceTreeNode)wkChild).Xlink);
+                            newChild, ((XlinkWorkspaceTreeNode)wkChild).Xlink);
                     }
 
                     // Children come from an existing tree, so name checks are skipped.

@@ -455,7 +455,7 @@ namespace Codice.CM.WorkspaceServer.Tree
 
         protected void MarkXlinkAsCheckedIn(string cmpath)
         {
-            TreeChangedNode chnode = (TreeChangedNode)ProcessTreeForNode(cmpath);
+            TreeChangedNode chnode = ProcessTreeForNode(cmpath);
 
             CmAssert.AssertTrue(chnode.Xlinked, "Only an xlinked changed node can be set as checked-in");
 

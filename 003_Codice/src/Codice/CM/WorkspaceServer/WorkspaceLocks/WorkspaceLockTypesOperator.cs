@@ -19,14 +19,14 @@ namespace Codice.CM.WorkspaceServer.WorkspaceLocks
             WorkspaceLockTypes types, WorkspaceLockTypes newTypes)
         {
             // Types in newTypes not yet held; for example held A|B and requested B|C gives C.
-            return (WorkspaceLockTypes)(newTypes & ~types);
+            return newTypes & ~types;
         }
 
         internal static WorkspaceLockTypes RemoveTypes(
             WorkspaceLockTypes types, WorkspaceLockTypes typesToRemove)
         {
             // Clears the given bits; removing types not held leaves the value unchanged.
-            return (WorkspaceLockTypes)(types & ~typesToRemove);
+            return types & ~typesToRemove;
         }
 
         internal static WorkspaceLockTypes AddTypes(

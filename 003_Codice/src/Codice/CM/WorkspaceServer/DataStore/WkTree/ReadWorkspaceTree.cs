@@ -173,7 +173,7 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
             xlink.Name = name;
             // RootIndex points into the xlink roots section, which is null when the header has no
             // such section.
-            xlink.Root = xlinkRoots[(int)rawXlinkInfo.RootIndex];
+            xlink.Root = xlinkRoots[rawXlinkInfo.RootIndex];
             xlink.ChangesetGuid = BuildGuid(rawXlinkInfo.ChangesetGuid);
             xlink.ChangesetId = rawXlinkInfo.ChangesetId;
             xlink.RepSpec = repSpec;
@@ -414,8 +414,8 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
                             // reverse of directories, where it follows the row.
                             int xlinkChildren = ReadWorkspaceTree.ReadInt(dataPtr, ref dataOffset);
 
-                            RawRepository rawRepository = repositories[(int)node.RepositoryIndex];
-                            string name = names[(int)node.NameIndex];
+                            RawRepository rawRepository = repositories[node.RepositoryIndex];
+                            string name = names[node.NameIndex];
 
                             ClientXlink xlink = ReadWorkspaceTree.ReadXlink(
                                 rawRepository.Spec,
@@ -476,9 +476,9 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
                 IWorkspaceRevisionInfoCache revisionCache,
                 int fileIndex)
             {
-                RawRepository rawRepository = repositories[(int)node.RepositoryIndex];
+                RawRepository rawRepository = repositories[node.RepositoryIndex];
                 RevisionInfo revInfo = GetRevisionInfo(node, rawRepository, seids, revisionCache);
-                string name = names[(int)node.NameIndex];
+                string name = names[node.NameIndex];
 
                 return new WorkspaceTreeNode(
                     rawRepository.Spec,
@@ -549,7 +549,7 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
                 result.Changeset = node.RevisionChangesetId;
                 result.BranchId = node.RevisionBranchId;
                 result.UtcTimeStamp = new DateTime(node.RevisionDateTimeUtcTicks, DateTimeKind.Utc);
-                result.Owner = seids[(int)node.RevisionSeidDataIndex];
+                result.Owner = seids[node.RevisionSeidDataIndex];
                 result.GUID = RowGuid.FromRowField(node.RevisionGuid);
 
                 return result;
@@ -732,8 +732,8 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
                         {
                             int xlinkChildren = ReadWorkspaceTree.ReadInt(dataPtr, ref dataOffset);
 
-                            RawRepository rawRepository = repositories[(int)node.RepositoryIndex];
-                            string name = names[(int)node.NameIndex];
+                            RawRepository rawRepository = repositories[node.RepositoryIndex];
+                            string name = names[node.NameIndex];
 
                             ClientXlink xlink = ReadWorkspaceTree.ReadXlink(
                                 rawRepository.Spec,
@@ -791,9 +791,9 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
                 IWorkspaceRevisionInfoCache revisionCache,
                 int fileIndex)
             {
-                RawRepository rawRepository = repositories[(int)node.RepositoryIndex];
+                RawRepository rawRepository = repositories[node.RepositoryIndex];
                 RevisionInfo revInfo = GetRevisionInfo(node, rawRepository, seids, revisionCache);
-                string name = names[(int)node.NameIndex];
+                string name = names[node.NameIndex];
 
                 return new WorkspaceTreeNode(
                     rawRepository.Spec,
@@ -864,7 +864,7 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
                 result.Changeset = node.RevisionChangesetId;
                 result.BranchId = node.RevisionBranchId;
                 result.UtcTimeStamp = new DateTime(node.RevisionDateTimeUtcTicks, DateTimeKind.Utc);
-                result.Owner = seids[(int)node.RevisionSeidDataIndex];
+                result.Owner = seids[node.RevisionSeidDataIndex];
                 result.GUID = RowGuid.FromRowField(node.RevisionGuid);
 
                 return result;
@@ -1047,8 +1047,8 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
                         {
                             int xlinkChildren = ReadWorkspaceTree.ReadInt(dataPtr, ref dataOffset);
 
-                            RawRepository rawRepository = repositories[(int)node.RepositoryIndex];
-                            string name = names[(int)node.NameIndex];
+                            RawRepository rawRepository = repositories[node.RepositoryIndex];
+                            string name = names[node.NameIndex];
 
                             ClientXlink xlink = ReadWorkspaceTree.ReadXlink(
                                 rawRepository.Spec,
@@ -1104,9 +1104,9 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
                 IWorkspaceRevisionInfoCache revisionCache,
                 int fileIndex)
             {
-                RawRepository rawRepository = repositories[(int)node.RepositoryIndex];
+                RawRepository rawRepository = repositories[node.RepositoryIndex];
                 RevisionInfo revInfo = GetRevisionInfo(node, rawRepository, seids, revisionCache);
-                string name = names[(int)node.NameIndex];
+                string name = names[node.NameIndex];
 
                 return new WorkspaceTreeNode(
                     rawRepository.Spec,
@@ -1177,7 +1177,7 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
                 result.Changeset = node.RevisionChangesetId;
                 result.BranchId = node.RevisionBranchId;
                 result.UtcTimeStamp = new DateTime(node.RevisionDateTimeUtcTicks, DateTimeKind.Utc);
-                result.Owner = seids[(int)node.RevisionSeidDataIndex];
+                result.Owner = seids[node.RevisionSeidDataIndex];
 
                 return result;
             }
