@@ -45,10 +45,10 @@ namespace Codice.CM.Common.Serialization
 
                 // The output is 4 header bytes followed by destLen compressed bytes.
                 byte[] res = new byte[destLen + COMPRESSION_HEADER_LEN];
-                res[0] = (byte)17;
-                res[1] = (byte)16;
-                res[2] = (byte)17;
-                res[3] = (byte)16;
+                res[0] = 17;
+                res[1] = 16;
+                res[2] = 17;
+                res[3] = 16;
                 Array.Copy(compressed, 0, res, COMPRESSION_HEADER_LEN, destLen);
                 return res;
             }

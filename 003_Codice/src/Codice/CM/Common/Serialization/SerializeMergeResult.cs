@@ -581,7 +581,7 @@ namespace Codice.CM.Common.Serialization
             // earlier items get resolved again.
             foreach (T difference in differences)
             {
-                Codice.CM.Common.Merge.Difference diff = (Codice.CM.Common.Merge.Difference)difference;
+                Codice.CM.Common.Merge.Difference diff = difference;
                 SerializeSeids.ResolveDifferenceSeidFields(diff, seids);
             }
 

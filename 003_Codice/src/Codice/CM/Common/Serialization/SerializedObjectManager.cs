@@ -405,8 +405,8 @@ namespace Codice.CM.Common.Serialization
                 return;
 
             writer.WriteString(brInfo.Name);
-            writer.WriteInt64((Int64)brInfo.ParentBranch);
-            writer.WriteInt64((Int64)brInfo.Changeset);
+            writer.WriteInt64(brInfo.ParentBranch);
+            writer.WriteInt64(brInfo.Changeset);
         }
 
         internal Object DeserializeBranchInfo(PlasticBinaryReader reader)

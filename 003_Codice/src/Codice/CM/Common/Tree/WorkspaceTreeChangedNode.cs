@@ -78,7 +78,7 @@ namespace Codice.CM.Common.Tree
         {
             node.mReplacedRevInfo = mReplacedRevInfo;
             node.mReplacedItemFsProtection = mReplacedItemFsProtection;
-            base.CloneWithoutReferencesTo((ChangedNode)node);
+            base.CloneWithoutReferencesTo(node);
         }
 
         /// <summary>

@@ -78,7 +78,7 @@ namespace Codice.CM.Client.Differences.Graphic
 
             // The allowed error rate is the complement of the similarity, e.g. 80% similarity
             // gives 0.2.
-            mErrorRateAllowed = (double)((100 - mSimilarPercent) / 100.0);
+            mErrorRateAllowed = (100 - mSimilarPercent) / 100.0;
 
             mMinLines = minLines;
             mbAllowMoveDetection = bAllowed;

@@ -231,7 +231,7 @@ namespace Codice.CM.Common.Checkin.Partial
             TreeNodeStatus status = chg.Status;
             chg.Reset();
 
-            if (bKeepCheckedout || IsChangedDirectoryCheckoutNeeded.IsNeeded((ChangedNode)chg))
+            if (bKeepCheckedout || IsChangedDirectoryCheckoutNeeded.IsNeeded(chg))
                 chg.CheckedOut = true;
 
             // A moved destination turned normal also drops its source node and cache entry, since

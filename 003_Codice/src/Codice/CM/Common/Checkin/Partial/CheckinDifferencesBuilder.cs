@@ -235,7 +235,7 @@ namespace Codice.CM.Common.Checkin.Partial
 
                 //use workspace xlink here to avoid showing the xlink changes several times
                 diffTree.Changed.Add(new DiffXlinkChanged(
-                    wkXlink != null ? (Xlink)wkXlink : chg.Xlink, itemFSProtection,
+                    wkXlink != null ? wkXlink : chg.Xlink, itemFSProtection,
                     cmPath, parentItemId, DiffNodeStatus.CHANGED, chg.Xlink,
                     -1));
                 return;
