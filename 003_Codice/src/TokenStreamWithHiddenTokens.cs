@@ -54,22 +54,22 @@ public class TokenStreamWithHiddenTokens : ITokenStream, IIntStream
 
     int IIntStream.Index
     {
-        get { return ((IIntStream)mInnerStream).Index; }
+        get { return mInnerStream.Index; }
     }
 
     int IIntStream.Count
     {
-        get { return ((IIntStream)mInnerStream).Count; }
+        get { return mInnerStream.Count; }
     }
 
     string IIntStream.SourceName
     {
-        get { return ((IIntStream)mInnerStream).SourceName; }
+        get { return mInnerStream.SourceName; }
     }
 
     void IIntStream.Consume()
     {
-        ((IIntStream)mInnerStream).Consume();
+        mInnerStream.Consume();
     }
 
     IToken ITokenStream.Get(int i)
@@ -82,23 +82,23 @@ public class TokenStreamWithHiddenTokens : ITokenStream, IIntStream
         // Negative offsets look back at tokens already consumed, so hidden tokens are not skipped
         // there.
         if (i < 0)
-            return ((IIntStream)mInnerStream).LA(i);
+            return mInnerStream.LA(i);
 
         // Hidden tokens at the front of the stream are consumed from the inner stream. Asking for
         // lookahead therefore advances the stream past them for good. Hidden tokens further ahead
         // are stepped over without being consumed.
-        while (mHiddenTokenIds.Contains(((IIntStream)mInnerStream).LA(1)))
-            ((IIntStream)mInnerStream).Consume();
+        while (mHiddenTokenIds.Contains(mInnerStream.LA(1)))
+            mInnerStream.Consume();
 
         int position = 0;
         for (int seen = 0; seen < i; seen++)
         {
             position++;
-            while (mHiddenTokenIds.Contains(((IIntStream)mInnerStream).LA(position)))
+            while (mHiddenTokenIds.Contains(mInnerStream.LA(position)))
                 position++;
         }
 
-        return ((IIntStream)mInnerStream).LA(position);
+        return mInnerStream.LA(position);
     }
 
     IToken ITokenStream.LT(int k)
@@ -108,7 +108,7 @@ public class TokenStreamWithHiddenTokens : ITokenStream, IIntStream
 
         // Same skipping as LA. Hidden tokens at the front are consumed, later ones only stepped over.
         while (mHiddenTokenIds.Contains(mInnerStream.LT(1).Type))
-            ((IIntStream)mInnerStream).Consume();
+            mInnerStream.Consume();
 
         int position = 0;
         for (int seen = 0; seen < k; seen++)
@@ -123,27 +123,27 @@ public class TokenStreamWithHiddenTokens : ITokenStream, IIntStream
 
     int IIntStream.Mark()
     {
-        return ((IIntStream)mInnerStream).Mark();
+        return mInnerStream.Mark();
     }
 
     void IIntStream.Release(int marker)
     {
-        ((IIntStream)mInnerStream).Release(marker);
+        mInnerStream.Release(marker);
     }
 
     void IIntStream.Rewind(int marker)
     {
-        ((IIntStream)mInnerStream).Rewind(marker);
+        mInnerStream.Rewind(marker);
     }
 
     void IIntStream.Rewind()
     {
-        ((IIntStream)mInnerStream).Rewind();
+        mInnerStream.Rewind();
     }
 
     void IIntStream.Seek(int index)
     {
-        ((IIntStream)mInnerStream).Seek(index);
+        mInnerStream.Seek(index);
     }
 
     string ITokenStream.ToString(int start, int stop)
