@@ -96,7 +96,7 @@ namespace Codice.CM.Common.Serialization
                 // The header is removed in place by shifting the payload to the start of data, so
                 // the caller's array is modified.
                 dataLen -= COMPRESSION_HEADER_LEN;
-                Buffer.BlockCopy(data, 4, data, 0, dataLen);
+                Buffer.BlockCopy(data, COMPRESSION_HEADER_LEN, data, 0, dataLen);
             }
 
             // Starts with a pooled 5 MiB buffer. Each Z_BUF_ERROR returns it to the pool and takes
