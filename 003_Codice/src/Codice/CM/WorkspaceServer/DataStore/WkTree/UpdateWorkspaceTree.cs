@@ -90,7 +90,7 @@ namespace Codice.CM.WorkspaceServer.DataStore.WkTree
 
             try
             {
-                file.Seek(25, SeekOrigin.Begin);
+                file.Seek(HEADERS_START_OFFSET, SeekOrigin.Begin);
                 writer.WriteInt32(loadedChangesetId);
             }
             finally
