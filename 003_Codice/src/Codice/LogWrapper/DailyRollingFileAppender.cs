@@ -1,13 +1,12 @@
-using builtin = System.Buffers;
-using builtin1 = System.Collections.Generic;
-using builtin2 = System.Diagnostics;
-using builtin3 = System.IO;
-using builtin3_Compression = System.IO.Compression;
 using log4net.Appender;
 using log4net.Core;
 using System;
+using System.Buffers;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Reflection;
 using System.Threading;
 
@@ -364,25 +363,25 @@ namespace Codice.LogWrapper
 
         private static void Compress(string filePath, CancellationToken cancellationToken)
         {
-            if (!builtin3.File.Exists(filePath))
+            if (!System.IO.File.Exists(filePath))
                 return;
 
             // Compression writes to a .tmp file and then renames it, so a half-written archive
             // never appears under the final .gz name. A leftover .tmp from an interrupted run is
             // discarded first.
             var gzippedTmpPath = filePath + COMPRESSED_EXTENSION + ".tmp";
-            if (builtin3.File.Exists(gzippedTmpPath))
-                builtin3.File.Delete(gzippedTmpPath);
+            if (System.IO.File.Exists(gzippedTmpPath))
+                System.IO.File.Delete(gzippedTmpPath);
 
             var gzippedFilePath = filePath + COMPRESSED_EXTENSION;
-            if (builtin3.File.Exists(gzippedFilePath))
+            if (System.IO.File.Exists(gzippedFilePath))
                 return;
 
             using (var sourceStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
             using (var destinationStream = new FileStream(gzippedTmpPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-            using (var gzipStream = new builtin3_Compression.GZipStream(destinationStream, builtin3_Compression.CompressionLevel.Optimal))
+            using (var gzipStream = new GZipStream(destinationStream, CompressionLevel.Optimal))
             {
-                byte[] pooledBuffer = builtin.ArrayPool<byte>.Shared.Rent(4 * 1024 * 1024); // 4 MBs
+                byte[] pooledBuffer = ArrayPool<byte>.Shared.Rent(4 * 1024 * 1024); // 4 MBs
 
                 try
                 {
@@ -397,14 +396,14 @@ namespace Codice.LogWrapper
                 }
                 finally
                 {
-                    builtin.ArrayPool<byte>.Shared.Return(pooledBuffer);
+                    ArrayPool<byte>.Shared.Return(pooledBuffer);
                 }
             }
 
             // The source is deleted only after the rename succeeds. An exception before this point
             // leaves the original log in place.
-            builtin3.File.Move(gzippedTmpPath, gzippedFilePath);
-            builtin3.File.Delete(filePath);
+            System.IO.File.Move(gzippedTmpPath, gzippedFilePath);
+            System.IO.File.Delete(filePath);
         }
 
         private void DeleteFile(FileInfo file)
@@ -430,7 +429,7 @@ namespace Codice.LogWrapper
 
         private static string CalculatePidPrefixAndSuffix(string baseFileName, string extension)
         {
-            var pid = builtin2.Process.GetCurrentProcess().Id.ToString();
+            var pid = Process.GetCurrentProcess().Id.ToString();
             // Only the first occurrence of the current process id in the base name is replaced
             // with "*". For example, base "cm-1234" in process 1234 gives the pattern "cm-*.*", so
             // logs from earlier processes are cleaned up too.
@@ -467,7 +466,7 @@ namespace Codice.LogWrapper
         }
 
         const string COMPRESSED_EXTENSION = ".gz";
-        readonly builtin1.Queue<string> mFilesToCompress = new builtin1.Queue<string>();
+        readonly Queue<string> mFilesToCompress = new Queue<string>();
         string mFileBeingCompressed = null;
         readonly object mSyncLock = new object();
         readonly CancellationTokenSource mCancellationTokenSource = new CancellationTokenSource();
