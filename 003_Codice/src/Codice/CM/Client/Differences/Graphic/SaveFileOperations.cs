@@ -27,10 +27,10 @@ namespace Codice.CM.Client.Differences.Graphic
             Encoding encoding)
         {
             SetWritable(fileName);
-            Encoding encoding2 = encoding ?? EncodingManager.DefaultEncoding;
+            Encoding writerEncoding = encoding ?? EncodingManager.DefaultEncoding;
 
             using (StreamWriter writer = 
-                new StreamWriter(fileName, false, encoding2))
+                new StreamWriter(fileName, false, writerEncoding))
             {
                 writer.Write(fileContent);
             }
@@ -57,10 +57,10 @@ namespace Codice.CM.Client.Differences.Graphic
             List<int> removedLines)
         {
             SetWritable(fileName);
-            Encoding encoding2 = encoding ?? EncodingManager.DefaultEncoding;
+            Encoding writerEncoding = encoding ?? EncodingManager.DefaultEncoding;
 
             using (StreamWriter writer =
-                new StreamWriter(fileName, false, encoding2))
+                new StreamWriter(fileName, false, writerEncoding))
             {
                 for (int i = 0; i < ranges.Count; i++)
                 {
