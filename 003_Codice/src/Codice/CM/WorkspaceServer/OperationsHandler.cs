@@ -243,7 +243,7 @@ namespace Codice.CM.WorkspaceServer
                 .GetDedicatedServer(ciData.RepInfo.Server);
             // These flags record which merge stores have already been cleaned. On failure, only
             // the stores that were actually cleaned are restored.
-            bool wascheckin_BuildMergesToCheckinDataCleaned = false;
+            bool mergesToCheckinCleaned = false;
             bool mergesChangesCleaned = false;
 
             // This stays null until the conflict-marker ids have been read. Restoring on failure
@@ -313,7 +313,7 @@ namespace Codice.CM.WorkspaceServer
                     // Each merge store is cleaned and then immediately flagged. A failure in a
                     // later step can then restore exactly what has been removed so far.
                     MergesToCheckinDataStore.CleanMount(ciData.WkInfo, ciData.Mount.Mount);
-                    wascheckin_BuildMergesToCheckinDataCleaned = true;
+                    mergesToCheckinCleaned = true;
 
                     MergesChangesDataStore.CleanMount(ciData.WkInfo, ciData.Mount.Id);
                     mergesChangesCleaned = true;
@@ -357,7 +357,7 @@ namespace Codice.CM.WorkspaceServer
                 ciResult.CiError = ex;
                 TryRollbackWorkspaceTransaction(ciData.WkInfo);
 
-                if (wascheckin_BuildMergesToCheckinDataCleaned)
+                if (mergesToCheckinCleaned)
                     TryRestoreMergesToCheckin(ciData);
 
                 if (mergesChangesCleaned)
