@@ -243,7 +243,7 @@ namespace Codice.CM.WorkspaceServer
                 .GetDedicatedServer(ciData.RepInfo.Server);
             // These flags record which merge stores have already been cleaned. On failure, only
             // the stores that were actually cleaned are restored.
-            bool wascheckin_BuildMergesToCheckinDataCleaned = false;
+            bool mergesToCheckinCleaned = false;
             bool mergesChangesCleaned = false;
 
             // This stays null until the conflict-marker ids have been read. Restoring on failure
@@ -269,7 +269,7 @@ namespace Codice.CM.WorkspaceServer
 
                     ciRes = itemHandler.CheckIn(
                         ciData.RepInfo.Id, ciData.BrId,
-                        (ChangedNode)ciData.ChangedTree, ciSource, 0);
+                        ciData.ChangedTree, ciSource, 0);
 
                     // Only the checkin server is recorded here. After-triggers run later, and only
                     // once both transactions have been committed.
@@ -313,7 +313,7 @@ namespace Codice.CM.WorkspaceServer
                     // Each merge store is cleaned and then immediately flagged. A failure in a
                     // later step can then restore exactly what has been removed so far.
                     MergesToCheckinDataStore.CleanMount(ciData.WkInfo, ciData.Mount.Mount);
-                    wascheckin_BuildMergesToCheckinDataCleaned = true;
+                    mergesToCheckinCleaned = true;
 
                     MergesChangesDataStore.CleanMount(ciData.WkInfo, ciData.Mount.Id);
                     mergesChangesCleaned = true;
@@ -357,7 +357,7 @@ namespace Codice.CM.WorkspaceServer
                 ciResult.CiError = ex;
                 TryRollbackWorkspaceTransaction(ciData.WkInfo);
 
-                if (wascheckin_BuildMergesToCheckinDataCleaned)
+                if (mergesToCheckinCleaned)
                     TryRestoreMergesToCheckin(ciData);
 
                 if (mergesChangesCleaned)
@@ -643,7 +643,7 @@ namespace Codice.CM.WorkspaceServer
                 // stores, locks and triggers are left untouched.
                 shResult = itemHandler.CheckIn(
                     ciData.RepInfo.Id, -1,
-                    (ChangedNode)ciData.ChangedTree, ciSource, 0);
+                    ciData.ChangedTree, ciSource, 0);
 
                 ciResult.CreatedChangesetId = shResult.CreatedChangesetId;
                 ciResult.CreatedChangeset += shResult.CreatedChangesets;

@@ -45,10 +45,10 @@ namespace Codice.CM.Common.Serialization
 
                 // The output is 4 header bytes followed by destLen compressed bytes.
                 byte[] res = new byte[destLen + COMPRESSION_HEADER_LEN];
-                res[0] = (byte)17;
-                res[1] = (byte)16;
-                res[2] = (byte)17;
-                res[3] = (byte)16;
+                res[0] = 17;
+                res[1] = 16;
+                res[2] = 17;
+                res[3] = 16;
                 Array.Copy(compressed, 0, res, COMPRESSION_HEADER_LEN, destLen);
                 return res;
             }
@@ -96,7 +96,7 @@ namespace Codice.CM.Common.Serialization
                 // The header is removed in place by shifting the payload to the start of data, so
                 // the caller's array is modified.
                 dataLen -= COMPRESSION_HEADER_LEN;
-                Buffer.BlockCopy(data, 4, data, 0, dataLen);
+                Buffer.BlockCopy(data, COMPRESSION_HEADER_LEN, data, 0, dataLen);
             }
 
             // Starts with a pooled 5 MiB buffer. Each Z_BUF_ERROR returns it to the pool and takes
