@@ -100,7 +100,7 @@ namespace Codice.Client.BaseCommands
         public WkCheckoutResult CheckOut(WorkspaceInfo wkInfo, string[] paths, bool processSymlinks)
         {
             // Keeps the same path as the author overload with no author.
-            return CheckOut(wkInfo, paths, (SEID)null, processSymlinks);
+            return CheckOut(wkInfo, paths, null, processSymlinks);
         }
 
 
@@ -143,7 +143,7 @@ namespace Codice.Client.BaseCommands
             CheckoutModifiers options)
         {
             // Same as the author overload with no author.
-            return CheckOut(wkInfo, paths, (SEID)null, options);
+            return CheckOut(wkInfo, paths, null, options);
         }
 
 

@@ -110,7 +110,7 @@ namespace Codice.Client.BaseCommands
 
             // The branch info is read again after the rename so the caller gets the server's
             // updated record and not the stale name.
-            branchInfoToRename = (BranchInfo)
+            branchInfoToRename =
                 handler.GetBranchInfo(
                     resRepInfo.Id, branchInfoToRename.Id);
 

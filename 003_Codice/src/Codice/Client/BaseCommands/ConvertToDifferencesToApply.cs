@@ -345,7 +345,7 @@ namespace Codice.Client.BaseCommands
             if (deleted.IsXlink)
             {
                 return new DiffXlinkChanged(
-                    (Xlink)deleted.ClientXLink,
+                    deleted.ClientXLink,
                     -1,
                     mount.GetRelativeCmPath(cmPath),
                     GetParentItemIdFromCmPath(

@@ -307,7 +307,7 @@ namespace Codice.Client.BaseCommands
 
             lock (mLock)
             {
-                mLastPercent = (long)percent;
+                mLastPercent = percent;
             }
         }
 
@@ -558,7 +558,7 @@ namespace Codice.Client.BaseCommands
             int nObjSize = baseSize + data.Data.Length;
 
             writer.WriteInt32(nObjSize);
-            writer.WriteUInt32((UInt32)1);
+            writer.WriteUInt32(1);
 
             writer.WriteInt16(1); // version
             writer.WriteInt64(objId);
@@ -566,7 +566,7 @@ namespace Codice.Client.BaseCommands
             writer.WriteInt16(segment);
             writer.WriteBool(data.bLastSegment);
 
-            writer.WriteInt32((int)data.Data.Length);
+            writer.WriteInt32(data.Data.Length);
             writer.WriteBytes(data.Data);
         }
 

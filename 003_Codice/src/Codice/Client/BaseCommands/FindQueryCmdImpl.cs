@@ -13,7 +13,7 @@ namespace Codice.Client.BaseCommands
 {
     public class FindQueryCmdImpl : CmdImpl
     {
-        public FindQueryCmdImpl() : this((WorkspaceInfo)null, null, null)
+        public FindQueryCmdImpl() : this(null, null, null)
         {
         }
 

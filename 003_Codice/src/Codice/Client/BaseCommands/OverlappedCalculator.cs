@@ -93,14 +93,10 @@ namespace Codice.Client.BaseCommands
             }
         }
 
-        /// <summary>
-        /// The cast assumes the workspace tree handler also implements
-        /// IWorkspaceLoadedChangesetFinder, and throws InvalidCastException otherwise.
-        /// </summary>
         public static long GetLoadedChangeset(WorkspaceInfo wkInfo)
         {
             IWorkspaceLoadedChangesetFinder changesetFinder =
-                (IWorkspaceLoadedChangesetFinder)CmConnection.Get().GetWorkspaceTreeHandler();
+                CmConnection.Get().GetWorkspaceTreeHandler();
 
             return changesetFinder.GetLoadedChangeset(wkInfo);
         }

@@ -321,7 +321,7 @@ namespace Codice.Client.BaseCommands
                 contentTree.RootRepInfo.GetRepSpec(),
                 localTree,
                 contentTree.Tree,
-                (WorkspaceTreeChangedNode)changedTree,
+                changedTree,
                 GetFullyCheckedDirectories(wkInfo, selectedItems),
                 mProgress.ErrorMessages,
                 involvedChangedItems,

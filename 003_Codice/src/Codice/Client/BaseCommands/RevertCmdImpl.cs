@@ -220,8 +220,8 @@ namespace Codice.Client.BaseCommands
                 return false;
 
             // A copied file that has no workspace tree node is treated as not revertible.
-            WorkspaceTreeNode wkTreeNode = ((IWorkspaceWkNodeFinder)
-                CmConnection.Get().GetWorkspaceTreeHandler()).
+            WorkspaceTreeNode wkTreeNode =
+                CmConnection.Get().GetWorkspaceTreeHandler().
                     GetWorkspaceTree(wkInfo, filePath, false);
 
             // it does not matter it is in the repo or not as it is copied

@@ -192,7 +192,7 @@ namespace Codice.Client.BaseCommands
                 CmConnection.Get().GetWorkspaceTreeHandler();
 
             WorkspaceTreeNode rootNode =
-                ((IWorkspaceWkNodeFinder)wkTreeHandler).GetWorkspaceTree(
+                wkTreeHandler.GetWorkspaceTree(
                     wkInfo, wkInfo.ClientPath, true);
 
             return new WorkspacePathResolver(rootNode, wkInfo.ClientPath);

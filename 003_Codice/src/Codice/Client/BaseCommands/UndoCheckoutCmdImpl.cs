@@ -660,7 +660,7 @@ namespace Codice.Client.BaseCommands
 
                  if (deleted.Xlinked)
                      serverNode = new XlinkTreeNode(serverNode,
-                                     (Xlink)deleted.ClientXLink);
+                                     deleted.ClientXLink);
             }
 
             // An item already present in the workspace tree is skipped; this happens when a move

@@ -28,7 +28,7 @@ namespace Codice.Client.BaseCommands
 
             IReviewHandler reviewHandler = CmConnection.Get().GetReviewHandler(repInfo.Server);
 
-            foreach (object obj in (IList)result.Result[0])
+            foreach (object obj in result.Result[0])
             {
                 CodeReviewCommentInfo changeRequest = obj as CodeReviewCommentInfo;
 

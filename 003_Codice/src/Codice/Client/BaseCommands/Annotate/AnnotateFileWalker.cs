@@ -324,7 +324,7 @@ namespace Codice.Client.BaseCommands.Annotate
                 terminalRevs.Add(node.RevInfo, linesPositionsMapping);
 
                 if (node.RevInfo.ParentId == -1)
-                    root = (RevisionInfo)node.RevInfo;
+                    root = node.RevInfo;
 
                 return;
             }

@@ -188,7 +188,7 @@ namespace  Codice.Client.BaseCommands.Annotate
                 return;
 
             AnnotateNode lastRevNode =
-                ((ICollection)orderedNodes).Count > 0 ?
+                orderedNodes.Count > 0 ?
                 orderedNodes[0] as AnnotateNode : null;
 
             // Directories are not given a local node; only file annotation includes the working

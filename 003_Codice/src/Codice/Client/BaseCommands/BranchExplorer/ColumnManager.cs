@@ -119,17 +119,17 @@ namespace Codice.Client.BaseCommands.BranchExplorer
 
         public int Width(int columnIndex)
         {
-            return (int)mWidths[columnIndex];
+            return mWidths[columnIndex];
         }
 
         public int Left(int columnIndex)
         {
-            return (int)mLefts[columnIndex];
+            return mLefts[columnIndex];
         }
 
         public int Right(int columnIndex)
         {
-            return (int)mLefts[columnIndex] + (int)mWidths[columnIndex];
+            return mLefts[columnIndex] + mWidths[columnIndex];
         }
 
         /// <summary>
@@ -138,7 +138,7 @@ namespace Codice.Client.BaseCommands.BranchExplorer
         /// </summary>
         public int Width(int startcolumn, int endcolumn)
         {
-            return (int)mLefts[endcolumn] - (int)mLefts[startcolumn] + (int)mWidths[endcolumn];
+            return mLefts[endcolumn] - mLefts[startcolumn] + mWidths[endcolumn];
         }
 
         public int Top(int rowIndex)

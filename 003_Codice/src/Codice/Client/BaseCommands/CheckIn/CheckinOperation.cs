@@ -193,7 +193,7 @@ namespace Codice.Client.BaseCommands.CheckIn
                 .TryCheckIn(
                     ciData.RepInfo.Id,
                     ciData.WorkingBrId,
-                    (ChangedNode)ciData.ChangedTree,
+                    ciData.ChangedTree,
                     source,
                     TryCheckinOptions.SkipCheckMergeNeeded);
 

@@ -472,7 +472,7 @@ namespace Codice.Client.BaseCommands.FastExport
                 }
                 else
                 {
-                    mark_id = (long)mRevMarks[id];
+                    mark_id = mRevMarks[id];
                 }
 
                 return mark_id;

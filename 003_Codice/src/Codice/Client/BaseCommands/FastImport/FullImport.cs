@@ -258,7 +258,7 @@ namespace Codice.Client.BaseCommands.FastImport
             ImportFillCheckinDataFields.Fill(mTreeOps.GetInternalChangesTree());
 
             return mCheckinImporter.PerformCheckin(csource,
-                (ChangedNode)mTreeOps.GetInternalChangesTree(), c.CsetMark.ToString(), mBranchOperations.GetBranch(c),
+                mTreeOps.GetInternalChangesTree(), c.CsetMark.ToString(), mBranchOperations.GetBranch(c),
                 c.Author, c.Committer);
         }
 

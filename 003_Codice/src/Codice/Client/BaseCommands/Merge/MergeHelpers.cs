@@ -189,10 +189,8 @@ namespace Codice.Client.BaseCommands.Merge
         {
             mOpChecker = mTreeHandler.GetWorkspaceTreeOperationsChecker(mWkInfo, mMount);
 
-            // The cast requires the operations checker returned by the tree handler to also
-            // implement MergePathResolver.IPathFinder; otherwise this throws InvalidCastException.
             mPathResolver = MergePathResolverBuilder.BuildPathResolver(
-                mMount, (MergePathResolver.IPathFinder)mOpChecker);
+                mMount, mOpChecker);
         }
 
         protected override void FinalizeApplication()

@@ -332,7 +332,7 @@ namespace Codice.Client.BaseCommands.Merge
 
             foreach (T differenceObj in differencesList)
             {
-                Difference difference = (Difference)differenceObj;
+                Difference difference = differenceObj;
 
                 if (!MergeProgressContains.Difference(progress, difference))
                     return false;
@@ -350,7 +350,7 @@ namespace Codice.Client.BaseCommands.Merge
 
             foreach (T differenceObj in differences)
             {
-                Difference difference = (Difference)differenceObj;
+                Difference difference = differenceObj;
 
                 if (difference == null)
                     continue;

@@ -59,7 +59,7 @@ namespace Codice.Client.BaseCommands.Merge
 
             // Apply the moves with the op handler:
             mPathResolver = MergePathResolverBuilder.BuildPathResolver(
-                mMount, (MergePathResolver.IPathFinder)mOpChecker);
+                mMount, mOpChecker);
         }
 
         protected override void FinalizeApplication()

@@ -35,7 +35,7 @@ namespace Codice.Client.BaseCommands.Replication
                 return new ReplicationLogEntryInfo[0];
 
             System.Collections.ICollection resultEntries =
-                (System.Collections.ICollection)queryResult.Result[0];
+                queryResult.Result[0];
 
             List<ReplicationLogEntryInfo> entries = new List<ReplicationLogEntryInfo>(resultEntries.Count);
             foreach (ReplicationLogEntryInfo entry in resultEntries)

@@ -125,7 +125,7 @@ namespace Codice.Client.BaseCommands.Sync
             source.pendingMergeLinks = new SerializedPendingMergeLinks(new PendingMergeLink[] { });
             // Check-in data must be filled into the changes tree before PerformCheckin reads it.
             ImportFillCheckinDataFields.Fill(mTreeOps.GetInternalChangesTree());
-            CheckInResult ciResult = mCheckinImporter.PerformCheckin(source, (ChangedNode)mTreeOps.GetInternalChangesTree(),
+            CheckInResult ciResult = mCheckinImporter.PerformCheckin(source, mTreeOps.GetInternalChangesTree(),
                 c.Revision.ToString(), mLocalBranchInfo.Id, c.Author);
             SyncTimer.Get().UpdateTimer(SyncTimer.SyncTimerTypes.CheckInChanges, initialTime);
 

@@ -382,7 +382,7 @@ namespace Codice.Client.BaseCommands.Sync
                 GetTimestamp(c), parentCset, pendingLinks);
 
             CheckInResult ciResult = mPlasticOperations.Checkin(
-                ciSource, (ChangedNode)plasticTrees.ChgTree, c.Revision,
+                ciSource, plasticTrees.ChgTree, c.Revision,
                 GetBranchId(c, parentCset), GetOwner(c));
 
             SyncTimer.Get().UpdateTimer(

@@ -322,7 +322,7 @@ namespace Codice.Client.BaseCommands.BranchExplorer.ExplorerData
             where T : BrExObject
         {
             foreach(T obj in list)
-                BrExObject.BrExTreeObjFiller.SetIsRemote((BrExObject)obj, value);
+                BrExObject.BrExTreeObjFiller.SetIsRemote(obj, value);
         }
 
         class BrExBranchDateComparer : IComparer<BrExBranch>

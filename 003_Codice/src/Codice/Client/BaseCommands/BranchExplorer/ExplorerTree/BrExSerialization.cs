@@ -736,7 +736,7 @@ namespace Codice.Client.BaseCommands.BranchExplorer.ExplorerTree
                     Guid linkGuid =
                         SerializedObjectManager.DeserializeGUID(br);
 
-                    output.Add((BrExLink)indexedLinks.Get(linkGuid));
+                    output.Add(indexedLinks.Get(linkGuid));
                 }
 
                 return output;

@@ -254,8 +254,8 @@ namespace Codice.Client.BaseCommands.Merge.IncomingChanges
         {
             // The value -1 stands for no file-system protection.
             return new DiffXlinkChanged(
-                (Codice.CM.Common.Tree.Xlink)xlink,
-                (int)-1, //protection
+                xlink,
+                -1, //protection
                 cmPath,
                 parentItemId,
                 Codice.CM.Common.Merge.Difference.DiffNodeStatus.Added);
