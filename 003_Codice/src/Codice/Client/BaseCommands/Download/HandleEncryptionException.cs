@@ -33,15 +33,15 @@ namespace Codice.Client.BaseCommands.Download
         internal static bool TryHandle(
             string server, CancelToken cancelToken, StandardDataPacketDownloader packetDownloader)
         {
-            PlasticPipe.BuildPlasticServer server380 = CmConnection.Get().GetBuildPlasticServer();
+            PlasticPipe.BuildPlasticServer buildPlasticServer = CmConnection.Get().GetBuildPlasticServer();
 
-            if (!ClientEncryptionServiceProvider.ResetEncryptionConfiguration(server, cancelToken, server380))
+            if (!ClientEncryptionServiceProvider.ResetEncryptionConfiguration(server, cancelToken, buildPlasticServer))
                 return false;
 
             // Encryption is requested here unconditionally, because the failure already shows the
             // data is encrypted.
             IDataDecryptor decryptor = ClientEncryptionServiceProvider.GetEncryptionService(
-                server, true, server380);
+                server, true, buildPlasticServer);
 
             if (decryptor == null)
                 return false;
