@@ -6,9 +6,8 @@ namespace Codice.Client.BaseCommands
     {
         public static long ConvertToBytes(long sizeInMBytes)
         {
-            long value = sizeInMBytes;
             // Multiplies in long, so sizes up to the 4096 MB maximum do not overflow.
-            return value * 1024 * 1024;
+            return sizeInMBytes * 1024 * 1024;
         }
 
         public static long ConvertToMegaBytes(long sizeInBytes)

@@ -32,10 +32,9 @@ namespace Codice.Client.BaseCommands.Upload
                 hashedFragments, compressedFragments,
                 progress);
 
-            int numberOfCompressors = numberOfAllowedCompressors;
             // Each thread reports to the barrier once, so the thread count must equal the
             // barrier's count.
-            for (int i = 0; i < numberOfCompressors; i++)
+            for (int i = 0; i < numberOfAllowedCompressors; i++)
                 ThreadPool.QueueUserWorkItem(compressors.FileCompressorThread);
 
             return compressors;
