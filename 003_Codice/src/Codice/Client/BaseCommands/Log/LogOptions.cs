@@ -4,7 +4,7 @@ namespace Codice.Client.BaseCommands.Log
 {
     /// <summary>
     /// Bit flags of the log command; combine with bitwise or. None is zero, so it enables
-    /// nothing. (Log/LogOptions.cs holds the log's output classes, so this file has another name.)
+    /// nothing.
     /// </summary>
     [Flags]
     public enum LogOptions
