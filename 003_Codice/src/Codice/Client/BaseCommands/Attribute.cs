@@ -13,7 +13,8 @@ namespace Codice.Client.BaseCommands
         {
             // Names are limited to 100 characters and must pass the object-name rules; Rename
             // applies the same checks.
-            ArgumentsCheck.CheckFieldSize(attributeName, LocalizedField.GetAttNameField(), 100);
+            ArgumentsCheck.CheckFieldSize(attributeName, LocalizedField.GetAttNameField(),
+                ArgumentsCheck.DB_SIZE_NAME_FIELD);
             ArgumentsCheck.CheckObjectName(attributeName, LocalizedField.GetAttNameField());
 
             var attInfo = new AttributeInfo();
@@ -82,7 +83,8 @@ namespace Codice.Client.BaseCommands
 
         public static void Rename(RepositoryInfo repInfo, long attId, string newName)
         {
-            ArgumentsCheck.CheckFieldSize(newName, LocalizedField.GetAttNameField(), 100);
+            ArgumentsCheck.CheckFieldSize(newName, LocalizedField.GetAttNameField(),
+                ArgumentsCheck.DB_SIZE_NAME_FIELD);
             ArgumentsCheck.CheckObjectName(newName, LocalizedField.GetAttNameField());
             CmConnection.Get().GetAttributeHandler(repInfo.Server).RenameAttribute(repInfo.Id, attId, newName);
         }

@@ -375,7 +375,8 @@ namespace Codice.Client.BaseCommands
         {
             ArgumentsCheck.CheckFieldEmpty(branchName, LocalizedField.GetBrNameField());
             // Branch names are limited to 100 characters.
-            ArgumentsCheck.CheckFieldSize(branchName, LocalizedField.GetBrNameField(), 100);
+            ArgumentsCheck.CheckFieldSize(branchName, LocalizedField.GetBrNameField(),
+                ArgumentsCheck.DB_SIZE_NAME_FIELD);
             ArgumentsCheck.CheckObjectName(branchName, LocalizedField.GetBrNameField());
         }
 

@@ -203,7 +203,7 @@ namespace Codice.Client.BaseCommands
             ArgumentsCheck.CheckFieldSize(
                 wkName,
                 LocalizedField.GetWkNameField(),
-                100);
+                ArgumentsCheck.DB_SIZE_NAME_FIELD);
 
             ArgumentsCheck.CheckObjectName(
                 wkName, LocalizedField.GetWkNameField());
@@ -211,7 +211,7 @@ namespace Codice.Client.BaseCommands
             ArgumentsCheck.CheckFieldSize(
                 wkPath,
                 LocalizedField.GetWkPathField(),
-                1000);
+                ArgumentsCheck.DB_SIZE_PATH_FIELD);
         }
 
         static readonly ILog mLog = LogManager.GetLogger("MkWkCmdImpl");

@@ -29,7 +29,7 @@ namespace Codice.Client.BaseCommands
             ArgumentsCheck.CheckFieldSize(
                 dst,
                 LocalizedField.GetDestinationField(),
-                1000
+                ArgumentsCheck.DB_SIZE_PATH_FIELD
             );
 
             // Taken before the symlink resolution below, so it compares the paths exactly as the

@@ -63,7 +63,7 @@ namespace Codice.Client.BaseCommands.Acl
         {
             Common.ArgumentsCheck.CheckFieldSize(path,
                 Common.LocalizedField.GetItemPathField(),
-                1000);
+                Common.ArgumentsCheck.DB_SIZE_PATH_FIELD);
             Common.ArgumentsCheck.CheckSecuredPathName(path);
 
             Common.ArgumentsCheck.CheckFieldSize(tag,
