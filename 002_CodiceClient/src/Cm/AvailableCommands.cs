@@ -215,24 +215,24 @@ namespace Codice.Client.Cm
             return command + spaces;
         }
 
-        static void GetMaxCommandLengths(ref int num1, ref int num2, List<CommandWithName> commands)
+        static void GetMaxCommandLengths(ref int maxLongName, ref int maxShortName, List<CommandWithName> commands)
         {
             foreach (CommandWithName command in commands)
             {
-                if (command.LongCommandName.Length > num1)
+                if (command.LongCommandName.Length > maxLongName)
                 {
-                    num1 = command.LongCommandName.Length;
+                    maxLongName = command.LongCommandName.Length;
                 }
 
-                if (command.ShortCommandName.Length > num2)
+                if (command.ShortCommandName.Length > maxShortName)
                 {
-                    num2 = command.ShortCommandName.Length;
+                    maxShortName = command.ShortCommandName.Length;
                 }
             }
 
             var shortName = CmLocalization.GetString(CmLocalization.Name.ShortName);
-            if(shortName.Length > num2)
-                num2 = shortName.Length;
+            if(shortName.Length > maxShortName)
+                maxShortName = shortName.Length;
         }
 
         /// <summary>
