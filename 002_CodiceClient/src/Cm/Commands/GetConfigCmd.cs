@@ -62,7 +62,7 @@ namespace Codice.Client.Cm.Commands
             if (subCommand != null)
                 return subCommand.Execute(cla);
 
-            ICmdNotifier notifier = (ICmdNotifier)this;
+            ICmdNotifier notifier = this;
             string error;
             if (!CheckCommandOptions.Check(cla, null, out error))
             {

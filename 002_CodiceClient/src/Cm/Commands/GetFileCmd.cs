@@ -33,7 +33,7 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            ICmdNotifier notifier = (ICmdNotifier)this;
+            ICmdNotifier notifier = this;
 
             string[] availableOptions = { "--file", "--raw", "--debug", "--symlink" };
             string error;

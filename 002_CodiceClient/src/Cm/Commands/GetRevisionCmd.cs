@@ -29,7 +29,7 @@ namespace Codice.Client.Cm.Commands
 
         public override int Execute(CommandLineArguments cla)
         {
-            ICmdNotifier notifier = (ICmdNotifier)this;
+            ICmdNotifier notifier = this;
 
             string error;
             if (!CheckCommandOptions.Check(

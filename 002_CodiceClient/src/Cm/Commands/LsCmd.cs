@@ -533,8 +533,7 @@ namespace Codice.Client.Cm.Commands
         static class TreeContentGetBranches
         {
             /// <summary>
-            /// root gives the repository of the top of the tree. The cast assumes treeContent is a
-            /// SelectorContent.
+            /// root gives the repository of the top of the tree.
             /// </summary>
             internal static List<BranchInfoRetriever.LoadInfo> FromTree(
                 string root,
@@ -546,7 +545,7 @@ namespace Codice.Client.Cm.Commands
                 var result = new BranchInfoRetriever.BranchIds();
 
                 RepositoryInfo repInfo = treeContent.GetRepositoryInfo(root);
-                Walk(result, repInfo.GetRepSpec(), ((SelectorContent)treeContent).Tree);
+                Walk(result, repInfo.GetRepSpec(), treeContent.Tree);
 
                 return result.ToLoadInfo();
             }

@@ -426,7 +426,7 @@ namespace Codice.Client.Cm.Commands {
       // contributorOverrides.
       MergeResolutionOptions resolutionOptions = new MergeResolutionOptions(
         mUserOptions.mergeResolutionType,
-        (Dictionary<FileConflict, string>)null,
+        null,
         mUserOptions.contributor,
         contributorOverrides,
         string.Empty,
@@ -531,7 +531,7 @@ namespace Codice.Client.Cm.Commands {
         if (node == null || node.RevInfo == null)
           return false;
 
-        MountPointWithPath mount = ((IWorkspaceMountFinder)wkTreeHandler)
+        MountPointWithPath mount = wkTreeHandler
           .GetMountPointFromPath(wkInfo, fullPath);
 
         if (mount == null)
@@ -855,7 +855,7 @@ namespace Codice.Client.Cm.Commands {
     {
       IWorkspaceTreeHandler wkTreeHandler = CmConnection.Get().GetWorkspaceTreeHandler();
 
-      mergeSource.dstCsetId = ((IWorkspaceLoadedChangesetFinder)wkTreeHandler)
+      mergeSource.dstCsetId = wkTreeHandler
         .GetLoadedChangeset(wkInfo, mount);
     }
 

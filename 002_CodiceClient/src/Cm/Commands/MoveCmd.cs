@@ -185,7 +185,7 @@ namespace Codice.Client.Cm.Commands
 
             IWorkspaceTreeHandler wkTreeHandler = CmConnection.Get().GetWorkspaceTreeHandler();
 
-            WorkspaceTreeNode symlinkNode = ((IWorkspaceWkNodeFinder)wkTreeHandler).GetWorkspaceTree(
+            WorkspaceTreeNode symlinkNode = wkTreeHandler.GetWorkspaceTree(
                 wkInfo, path, false);
 
             // Size and hash are carried over from the old node and only the write time is read
