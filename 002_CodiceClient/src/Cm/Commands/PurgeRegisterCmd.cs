@@ -98,9 +98,8 @@ namespace Codice.Client.Cm.Commands
         /// </summary>
         static bool TryValidateRequests(List<PurgeFileTypeRequest> requests, out string errorMessage)
         {
-            foreach (PurgeFileTypeRequest purgeRequest in requests)
+            foreach (PurgeFileTypeRequest request in requests)
             {
-                PurgeFileTypeRequest request = purgeRequest;
                 if (!request.Extension.StartsWith("."))
                 {
                     errorMessage = BaseCommandsLocalization.GetString(

@@ -330,9 +330,7 @@ namespace Codice.Client.Cm.Commands
             {
                 // Values are inserted positionally. For example, "{id, -8} {date}" becomes "{1,
                 // -8} {0}" with mFields ["id","date"].
-                string formatToUse = mFormat;
-
-                string msg = string.Format(formatToUse, ScapeSolvedFields(solvedFields[i]));
+                string msg = string.Format(mFormat, ScapeSolvedFields(solvedFields[i]));
                 Dump(msg);
             }
         }

@@ -99,9 +99,7 @@ namespace Codice.Client.Cm.Commands
             /// </summary>
             static char GetFirstLetter(string str)
             {
-                string text = str;
-                    
-                foreach (char c in text)
+                foreach (char c in str)
                 {
                     if (!Char.IsLetter(c))
                         continue;
