@@ -361,9 +361,8 @@ namespace Codice.Client.Cm.Commands
                 LaunchUpdate(
                     notifier, null, path, updateFlags, cla, UnityOrgResolver);
 
-            // Same value as MERGE_NEEDED_ERROR_CODE.
             if (updateResult == null)
-                return 2;
+                return MERGE_NEEDED_ERROR_CODE;
 
             if (!updateResult.HasErrors())
                 return 0;
