@@ -133,7 +133,7 @@ namespace Codice.Client.Api.Operations
 
             // The three encoding and comparison settings are empty strings, and the other options
             // are passed through from the user options.
-            MergeResolutionOptions options1 = new MergeResolutionOptions(
+            MergeResolutionOptions resolutionOptions = new MergeResolutionOptions(
                 options.mergeResolutionType,
                 options.contributor,
                 options.bSkipPromotedCheck,
@@ -156,7 +156,7 @@ namespace Codice.Client.Api.Operations
                 new MergeSolvedFileConflicts(),
                 null,
                 solvedMergeConflicts,
-                options1,
+                resolutionOptions,
                 MergeFileCheckoutMode.None,
                 new List<ItemError>());
 

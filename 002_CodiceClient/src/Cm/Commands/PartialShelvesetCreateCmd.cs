@@ -68,11 +68,11 @@ namespace Codice.Client.Cm.Commands
             List<string> paths = PartialCheckinArguments.ReadPathsFromArguments(
                 cla, bSymlink, out bool bApplyChanges);
 
-            ApplyLocalChangesOptions options1 = ApplyLocalChangesOptionsFromArguments.Get(
+            ApplyLocalChangesOptions applyLocalChangesOptions = ApplyLocalChangesOptionsFromArguments.Get(
                 bApplyChanges, bSymlink, cla);
             // Lock failures are always ignored here; such paths are dropped from the shelve below
             // instead of aborting.
-            options1.bIgnoreFailedLocks = true;
+            applyLocalChangesOptions.bIgnoreFailedLocks = true;
 
             // The workspace is taken from the first path, so the argument reader must return at
             // least one path.
@@ -85,7 +85,7 @@ namespace Codice.Client.Cm.Commands
             // Local changes are applied before shelving; a failure returns 1 without starting
             // progress output.
             if (!checkinCmdImpl.ApplyChanged(
-                options1, paths,
+                applyLocalChangesOptions, paths,
                 out ignoredErrors))
                 return 1;
 
