@@ -100,7 +100,7 @@ namespace Codice.Client.Cm.Commands
             CodeReviewStatus newCodeReviewStatus = string.IsNullOrEmpty(newCodeReviewStatusString) ? (CodeReviewStatus)0
                 : (CodeReviewStatus)GetCodeReviewStatusId(newCodeReviewStatusString);
 
-            MergeRequestStatus newMergeRequestStatus = string.IsNullOrEmpty(newMergeRequestStatusString) ? (MergeRequestStatus)0
+            MergeRequestStatus newMergeRequestStatus = string.IsNullOrEmpty(newMergeRequestStatusString) ? MergeRequestStatus.None
                 : GetMergeRequestStatus(newMergeRequestStatusString);
 
             long mergeChangesetId = GetMergeChangesetId(newMergeRequestStatus,
@@ -125,7 +125,7 @@ namespace Codice.Client.Cm.Commands
                 codeReviewCmdImpl.AddOrUpdateAssignee(repInfo, reviewInfo.Id, newAssignee, newCodeReviewStatus);
 
             // Zero means no merge request status was given, so merge state is left as is.
-            if (newMergeRequestStatus != 0)
+            if (newMergeRequestStatus != MergeRequestStatus.None)
                 codeReviewCmdImpl.EditMergeRequestStatus(repInfo, reviewInfo.Id, newMergeRequestStatus, mergeChangesetId);
 
             if (newDestinationBranchSpec != null)
@@ -881,7 +881,7 @@ namespace Codice.Client.Cm.Commands
                 return MergeRequestStatus.Open;
 
             MergeRequestStatus status;
-            if (Enum.TryParse(value, true, out status) && status != 0)
+            if (Enum.TryParse(value, true, out status) && status != MergeRequestStatus.None)
                 return status;
 
             throw new CmClientException(
@@ -920,7 +920,7 @@ namespace Codice.Client.Cm.Commands
             List<string> names = new List<string>();
             foreach (MergeRequestStatus status in Enum.GetValues(typeof(MergeRequestStatus)))
             {
-                if (status == 0)
+                if (status == MergeRequestStatus.None)
                     continue;
 
                 names.Add(Enum.GetName(typeof(MergeRequestStatus), status));
