@@ -2,9 +2,8 @@ using System.IO;
 using Xunit;
 
 using Codice.Tests.Server;
-using Codice.Tests.Workspace;
 
-namespace Codice.Tests.Fixes2
+namespace Codice.Tests.Workspace
 {
     /// <summary>
     /// cm update in a workspace with a checked-out file: the update runs as a merge of the
@@ -21,12 +20,12 @@ namespace Codice.Tests.Fixes2
         [Fact]
         public void UpdateKeepsTheCheckedOutFile()
         {
-            string wk1 = WorkspaceRun.NewWorkspace(mFixture, "f2_upd", "f2_upd1", true);
+            string wk1 = WorkspaceRun.NewWorkspace(mFixture, "wt_upd", "wk_upd1", true);
             File.WriteAllText(Path.Combine(wk1, "a.txt"), "a\n");
             File.WriteAllText(Path.Combine(wk1, "b.txt"), "b\n");
             WorkspaceRun.Ok(mFixture, wk1, "add", "a.txt", "b.txt");
             WorkspaceRun.Ok(mFixture, wk1, "ci", "-c", "first");
-            string wk2 = WorkspaceRun.NewWorkspace(mFixture, "f2_upd", "f2_upd2", false);
+            string wk2 = WorkspaceRun.NewWorkspace(mFixture, "wt_upd", "wk_upd2", false);
             WorkspaceRun.Ok(mFixture, wk2, "update");
 
             WorkspaceRun.Ok(mFixture, wk1, "co", "a.txt");

@@ -2,9 +2,8 @@ using System.IO;
 using Xunit;
 
 using Codice.Tests.Server;
-using Codice.Tests.Workspace;
 
-namespace Codice.Tests.Fixes
+namespace Codice.Tests.Workspace
 {
     /// <summary>
     /// cm applylocal applies a file deleted and a file moved outside cm, so a plain checkin takes
@@ -21,7 +20,7 @@ namespace Codice.Tests.Fixes
         [Fact]
         public void LocalDeleteAndMoveAreApplied()
         {
-            string wk = WorkspaceRun.NewCheckedInWorkspace(mFixture, "fx_al", "wk_fx_al");
+            string wk = WorkspaceRun.NewCheckedInWorkspace(mFixture, "wt_applylocal", "wk_applylocal");
             File.Delete(Path.Combine(wk, "a.txt"));
             File.Move(Path.Combine(wk, "src", "readme.md"), Path.Combine(wk, "README.md"));
             Directory.Delete(Path.Combine(wk, "src"), true);

@@ -1,10 +1,9 @@
 using Xunit;
 
-using Codice.Tests.Merge;
 using Codice.Tests.Server;
 using Codice.Tests.Workspace;
 
-namespace Codice.Tests.Fixes2
+namespace Codice.Tests.Merge
 {
     /// <summary>
     /// cm find merge after a merge checked in: the server answers the merge links it recorded.
@@ -20,7 +19,7 @@ namespace Codice.Tests.Fixes2
         [Fact]
         public void FindMergeListsTheCheckedInMerge()
         {
-            string wk = MergeCm.NewWorkspace(mFixture, "f2_fm");
+            string wk = MergeCm.NewWorkspace(mFixture, "mg_findmerge");
             WorkspaceRun.Ok(mFixture, wk, "br", "create", "br:/main/task1");
             WorkspaceRun.Ok(mFixture, wk, "switch", "br:/main/task1");
             MergeCm.Write(wk, "a.txt", "task\n");

@@ -20,7 +20,7 @@ using VcsTray.CloudDrive;
 using VcsTray.TrayApp;
 using Xunit;
 
-namespace Codice.Tests.Fixes2
+namespace Codice.Tests.Tray
 {
     // The tray's auto-start of the cloud drive (token file and cloud-drive configuration) for a
     // user without client.conf.
