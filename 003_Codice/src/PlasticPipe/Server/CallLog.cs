@@ -334,7 +334,7 @@ namespace PlasticPipe.Server
             if (cmCallContext == null)
             {
                 methodCall.SetOrganization(null, 0);
-                methodCall.SetCurrentUserFromSeid((Codice.CM.Common.SEID)null);
+                methodCall.SetCurrentUserFromSeid(null);
                 return;
             }
 
@@ -343,7 +343,7 @@ namespace PlasticPipe.Server
 
             methodCall.SetCurrentUserFromSeid(
                 cmCallContext.UserCredentials == null
-                ? (Codice.CM.Common.SEID)null
+                ? null
                 : cmCallContext.UserCredentials.User);
         }
 

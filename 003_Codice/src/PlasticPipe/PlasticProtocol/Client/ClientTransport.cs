@@ -1259,7 +1259,7 @@ namespace PlasticPipe.PlasticProtocol.Client
             // Any first byte other than 40 means the server will not run the Active Directory
             // handshake; the byte read is handed back as the response code, so the caller does not
             // read another one.
-            if (readByte != (byte)40)
+            if (readByte != 40)
             {
                 mLog.Error("Failed to negotiate Active Directory authentication with the server");
                 return false;

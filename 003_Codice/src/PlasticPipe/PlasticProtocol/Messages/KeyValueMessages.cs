@@ -30,7 +30,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = (byte)MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             Organization = reader.ReadString();
             NamespaceName = reader.ReadString();
@@ -77,7 +77,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = (byte)MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             Organization = reader.ReadString();
             NamespaceName = reader.ReadString();
@@ -129,7 +129,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = (byte)MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             MaxResponseVersion = reader.ReadByte();
 
@@ -175,7 +175,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = (byte)MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             MaxResponseVersion = reader.ReadByte();
 
@@ -217,7 +217,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = (byte)MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             MaxResponseVersion = reader.ReadByte();
 
@@ -257,7 +257,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = (byte)MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             MaxResponseVersion = reader.ReadByte();
 
@@ -285,7 +285,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = (byte)MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             Values = SerializeValueInfoList.Deserialize(reader);
         }
@@ -343,7 +343,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = (byte)MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             MaxResponseVersion = reader.ReadByte();
 
@@ -400,7 +400,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = (byte)MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             MaxResponseVersion = reader.ReadByte();
 
@@ -438,7 +438,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = (byte)MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             Values = SerializeValueInfoList.Deserialize(reader);
 
@@ -467,7 +467,7 @@ namespace PlasticPipe.PlasticProtocol.Messages
 
         public void Deserialize(PlasticBinaryReader reader)
         {
-            Version = (byte)MethodVersion.DeserializeCheckVersionZero(reader);
+            Version = MethodVersion.DeserializeCheckVersionZero(reader);
 
             var valueCount = reader.ReadInt32();
 

@@ -28,7 +28,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             // empty list and returns null.
             if (args == null)
             {
-                writer.WriteInt16((short)0);
+                writer.WriteInt16(0);
                 return;
             }
 

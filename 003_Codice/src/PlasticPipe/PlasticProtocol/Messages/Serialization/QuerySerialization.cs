@@ -43,10 +43,9 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             if (version == 0)
                 return;
 
-            // Limit and Offset are sent as unsigned 32-bit values. A negative value would arrive
-            // as a large positive one.
-            writer.WriteUInt32((uint)q.Limit);
-            writer.WriteUInt32((uint)q.Offset);
+            // Limit and Offset are sent as unsigned 32-bit values.
+            writer.WriteUInt32(q.Limit);
+            writer.WriteUInt32(q.Offset);
             writer.WriteString(q.OrderByFieldName == null ? string.Empty : q.OrderByFieldName);
             writer.WriteByte((byte)q.OrderByFieldType);
             writer.WriteByte((byte)q.OrderByType);
