@@ -1080,7 +1080,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             // The manager writes its null marker through SerializeRepObjectInfo, and an Id of -5
             // is read back here as "no object". Nothing else was written for a null element, so
             // returning now keeps the stream aligned.
-            if (result.Id == -5)
+            if (result.Id == SerializedObjectManager.ID_FOR_NULL_OBJECT)
                 return null;
 
             result.IdLink = reader.ReadInt64();
@@ -1130,7 +1130,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
             manager.DeserializeRepObjectInfo(result, reader);
 
-            if (result.Id == -5)
+            if (result.Id == SerializedObjectManager.ID_FOR_NULL_OBJECT)
                 return null;
 
             result.IdLink = reader.ReadInt64();
@@ -1180,7 +1180,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
             manager.DeserializeRepObjectInfo(result, reader);
 
-            if (result.Id == -5)
+            if (result.Id == SerializedObjectManager.ID_FOR_NULL_OBJECT)
                 return null;
 
             result.ItemId = reader.ReadInt64();
@@ -1221,7 +1221,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
             manager.DeserializeRepObjectInfo(result, reader);
 
-            if (result.Id == -5)
+            if (result.Id == SerializedObjectManager.ID_FOR_NULL_OBJECT)
                 return null;
 
             result.ItemId = reader.ReadInt64();
