@@ -43,10 +43,9 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             if (version == 0)
                 return;
 
-            // Limit and Offset are sent as unsigned 32-bit values. A negative value would arrive
-            // as a large positive one.
-            writer.WriteUInt32((uint)q.Limit);
-            writer.WriteUInt32((uint)q.Offset);
+            // Limit and Offset are sent as unsigned 32-bit values.
+            writer.WriteUInt32(q.Limit);
+            writer.WriteUInt32(q.Offset);
             writer.WriteString(q.OrderByFieldName == null ? string.Empty : q.OrderByFieldName);
             writer.WriteByte((byte)q.OrderByFieldType);
             writer.WriteByte((byte)q.OrderByType);
@@ -1081,7 +1080,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
             // The manager writes its null marker through SerializeRepObjectInfo, and an Id of -5
             // is read back here as "no object". Nothing else was written for a null element, so
             // returning now keeps the stream aligned.
-            if (result.Id == -5)
+            if (result.Id == SerializedObjectManager.ID_FOR_NULL_OBJECT)
                 return null;
 
             result.IdLink = reader.ReadInt64();
@@ -1131,7 +1130,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
             manager.DeserializeRepObjectInfo(result, reader);
 
-            if (result.Id == -5)
+            if (result.Id == SerializedObjectManager.ID_FOR_NULL_OBJECT)
                 return null;
 
             result.IdLink = reader.ReadInt64();
@@ -1181,7 +1180,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
             manager.DeserializeRepObjectInfo(result, reader);
 
-            if (result.Id == -5)
+            if (result.Id == SerializedObjectManager.ID_FOR_NULL_OBJECT)
                 return null;
 
             result.ItemId = reader.ReadInt64();
@@ -1222,7 +1221,7 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
             manager.DeserializeRepObjectInfo(result, reader);
 
-            if (result.Id == -5)
+            if (result.Id == SerializedObjectManager.ID_FOR_NULL_OBJECT)
                 return null;
 
             result.ItemId = reader.ReadInt64();
