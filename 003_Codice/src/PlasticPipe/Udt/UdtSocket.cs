@@ -1,5 +1,5 @@
 // STAND-IN: the UDT transport library (a reliable stream protocol over UDP) that the "udt" and
-// "sudt" endpoints use is not part of the first commit. This stand-in offers the calls that
+// "sudt" endpoints use is not part of this program. This stand-in offers the calls that
 // ConnectionCreator, ServerBasedOnUdtSocket, UdtServerSocket, UdtNetworkStream and
 // SocketSettings make, and carries them over a plain TCP socket: the program's own client and
 // server talk to each other through it, but it does not speak UDT to other peers.
