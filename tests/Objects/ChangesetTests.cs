@@ -45,6 +45,21 @@ namespace Codice.Tests.Objects
             Assert.Equal("/main 1\n/main/moved 1\n", mFixture.Find(rep, "branches", "", "{name} {changeset}"));
         }
 
+        [Fact]
+        public void DeletingTheWorkspaceHeadByGuidUpdatesTheWorkspace()
+        {
+            string rep = "ob_csg@" + mFixture.Address;
+            string wk = WorkspaceRun.NewCheckedInWorkspace(mFixture, "ob_csg", "wk_ob_csg");
+            File.WriteAllText(Path.Combine(wk, "b.txt"), "b");
+            WorkspaceRun.Ok(mFixture, wk, "add", "b.txt");
+            WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "b");
+
+            string guid = mFixture.Find(rep, "changesets", "where changesetid = 2", "{guid}").Trim();
+            WorkspaceRun.Ok(mFixture, wk, "cset", "delete", "cs:" + guid);
+            Assert.Equal("0\n1\n", mFixture.Find(rep, "changesets", "", "{changesetid}"));
+            Assert.False(File.Exists(Path.Combine(wk, "b.txt")));
+        }
+
         void Cm(params string[] args)
         {
             (int code, string output) = mFixture.Cm(args);

@@ -57,8 +57,8 @@ namespace Codice.Client.Cm.Commands
             RepositoryInfo targetRepo = new SpecResolver(GetCurrentRepository()).GetRepInfo(
                 targetCsetSpec.repSpec);
 
-            var targetCset = CmConnection.Get().GetItemHandler(targetRepo.Server).
-                GetChangesetInfo(targetRepo.Id, targetCsetSpec.csNumber);
+            var targetCset = new SpecResolver(GetCurrentRepository()).ResolveChangesetSpec(
+                targetCsetSpec);
 
             if (targetCset == null)
             {
