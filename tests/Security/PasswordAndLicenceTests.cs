@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
 using Codice.Tests.Server;
+using Stubs.RepositoryServer;
 
 namespace Codice.Tests.Security
 {
@@ -58,6 +60,20 @@ namespace Codice.Tests.Security
             (code, output) = mFixture.Cm("deactivateuser", "alice");
             Assert.Equal(1, code);
             Assert.Contains("The user alice is not an active user.", output);
+
+            // The user is looked up on the server named by --server, not on the default one.
+            RepositoryServer other = RepositoryServer.Start(0, new Dictionary<string, string>
+                { { RepositoryServerFixture.User, RepositoryServerFixture.Password }, { "lcdave", "x" } });
+            try
+            {
+                (code, output) = mFixture.Cm("activateuser", "lcdave",
+                    "--server=" + other.Address, "-wks=" + mFixture.Address);
+                Assert.Contains("The maximum number of licensed users has been exceeded.", output);
+            }
+            finally
+            {
+                other.Stop();
+            }
         }
 
         readonly RepositoryServerFixture mFixture;

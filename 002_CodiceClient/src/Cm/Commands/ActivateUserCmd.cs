@@ -69,10 +69,9 @@ namespace Codice.Client.Cm.Commands
         {
             try
             {
-                // The name is resolved on the default server, even when "--server" picks another
-                // server for activation.
-                SEID userSEID = UserInfo.Get().GetSeidFromNameOnDefaultServer(
-                    userName, false);
+                // The name is resolved on the server that activates the user.
+                SEID userSEID = UserInfo.Get().GetSeidFromNameOnServer(
+                    server, userName, false);
 
                 if (userSEID == null)
                 {
