@@ -105,6 +105,24 @@ namespace Codice.Tests.Vfs
             Assert.Equal(new string[] { "lib>ext", "flush" }, sink.Calls.ToArray());
         }
 
+        [Fact]
+        public void CheckedInFilesAreReadOnlyAndCheckedOutFilesAndDirectoriesAreNot()
+        {
+            RepositorySpec repSpec = RepositorySpec.BuildFromNameAndResolvedServer("docs", "localhost:8087");
+
+            uint Attributes(long revId, long changeset, EnumRevisionType type)
+            {
+                Node node = new Node(0);
+                node.InitControlled(DateTime.Now, FileAttributes.Archive, 5, repSpec,
+                    new RevisionInfo { Id = revId, Changeset = changeset, Type = type }, null, -1);
+                return node.GetFileInfo().FileAttributes & (uint)FileAttributes.ReadOnly;
+            }
+
+            Assert.Equal((uint)FileAttributes.ReadOnly, Attributes(11, 1, EnumRevisionType.enTextFile));
+            Assert.Equal(0u, Attributes(-11, -1, EnumRevisionType.enTextFile));
+            Assert.Equal(0u, Attributes(10, 1, EnumRevisionType.enDirectory));
+        }
+
         class Notifications : MarkFilesAsDirty.IMarkFilesAsDirtyOperations
         {
             internal readonly List<string> Calls = new List<string>();

@@ -147,7 +147,7 @@ namespace VcsTray.Vfs.Writable.Tree
         {
             // A checked-in file revision is shown read-only. Checked-out revisions and directories
             // keep the attributes they were given.
-            if (revInfo != null && revInfo.CheckedOut && revInfo.Type != EnumRevisionType.enDirectory)
+            if (revInfo != null && !revInfo.CheckedOut && revInfo.Type != EnumRevisionType.enDirectory)
             {
                 attr |= FileAttributes.ReadOnly;
             }
