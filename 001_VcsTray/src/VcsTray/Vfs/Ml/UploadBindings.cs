@@ -54,7 +54,7 @@ namespace VcsTray.Vfs.Ml
             {
                 using (var fileStream = File.OpenRead(filePath))
                 {
-                    return fileStream.Read(buffer, 0, bufferSize);
+                    return fileStream.ReadAtLeast(buffer.AsSpan(0, bufferSize), bufferSize, false);
                 }
             }
             catch (Exception e)
