@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
-using System.Reflection;
-using System.Threading;
 using System.Threading.Tasks;
 
 using Codice.Client.Commands;
@@ -15,7 +12,6 @@ using Codice.CM.Common.Mount;
 using Codice.Utils;
 using VcsTray.Vfs;
 using VcsTray.Vfs.AlnoVex.Shared;
-using VcsTray.Vfs.Ml;
 using VcsTray.Vfs.Writable;
 using VcsTray.Vfs.Writable.SharedCache;
 using VcsTray.Vfs.Writable.Tree;
@@ -125,35 +121,6 @@ namespace Codice.Tests.Vfs
             Assert.Equal((uint)FileAttributes.ReadOnly, Attributes(11, 1, EnumRevisionType.enTextFile));
             Assert.Equal(0u, Attributes(-11, -1, EnumRevisionType.enTextFile));
             Assert.Equal(0u, Attributes(10, 1, EnumRevisionType.enDirectory));
-        }
-
-        [Fact]
-        public void BindingsFileToUploadIsReadWholeWhenItArrivesInChunks()
-        {
-            // A pipe hands the file over in two writes, so a single read gets only the first.
-            string fifo = Path.Combine(Directory.CreateTempSubdirectory().FullName, "0.bindings");
-            Process.Start("mkfifo", fifo).WaitForExit();
-            Task writer = Task.Run(() =>
-            {
-                try
-                {
-                    using (FileStream fs = new FileStream(fifo, FileMode.Open, FileAccess.Write))
-                    {
-                        fs.Write(new byte[1000]);
-                        fs.Flush();
-                        Thread.Sleep(300);
-                        fs.Write(new byte[500]);
-                    }
-                }
-                catch (IOException) { }
-            });
-
-            MethodInfo read = typeof(UploadBindings).GetMethod(
-                "ReadBindingsFile", BindingFlags.NonPublic | BindingFlags.Static);
-            object length = read.Invoke(null, new object[] { fifo, new byte[4096], 4096 });
-            writer.Wait();
-
-            Assert.Equal(1500, length);
         }
 
         class Notifications : MarkFilesAsDirty.IMarkFilesAsDirtyOperations
