@@ -95,10 +95,13 @@ namespace Codice.Tests.Merge
             Assert.Contains("line1 local", File.ReadAllText(Path.Combine(wk, "a.txt")));
         }
 
-        [Fact]
-        public void ACherrypickOfABranchStartsAtTheIntervalOrigin()
+        // A forced merge with an interval origin is an interval cherry-pick too.
+        [Theory]
+        [InlineData("--cherrypicking")]
+        [InlineData("--forced")]
+        public void ACherrypickOfABranchStartsAtTheIntervalOrigin(string option)
         {
-            string wk = MergeCm.NewWorkspace(mFixture, "mg_origin");
+            string wk = MergeCm.NewWorkspace(mFixture, "mg_origin" + option.Substring(2));
             ChangeOnEachSide(wk, "line1\nline2 task\nline3\n", "c.txt");
             WorkspaceRun.Ok(mFixture, wk, "switch", "br:/main/task1");
             MergeCm.Write(wk, "e.txt", "e\n");
@@ -106,7 +109,7 @@ namespace Codice.Tests.Merge
             WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "task again");
             WorkspaceRun.Ok(mFixture, wk, "switch", "br:/main");
 
-            WorkspaceRun.Ok(mFixture, wk, "merge", "br:/main/task1", "--cherrypicking", "--interval-origin=cs:2", "--merge");
+            WorkspaceRun.Ok(mFixture, wk, "merge", "br:/main/task1", option, "--interval-origin=cs:2", "--merge");
             Assert.Equal("e\n", File.ReadAllText(Path.Combine(wk, "e.txt")));
             Assert.False(File.Exists(Path.Combine(wk, "c.txt")));
             Assert.Equal("line1\nline2\nline3\n", File.ReadAllText(Path.Combine(wk, "a.txt")));

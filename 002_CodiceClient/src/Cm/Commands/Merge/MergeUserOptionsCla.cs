@@ -175,12 +175,6 @@ namespace Codice.Client.Cm.Commands.Merge
                 result.mergeResolutionType = "forced";
             }
 
-            bool bAnyPick = result.bCherryPicking || result.bSubtractive;
-
-            // --forced is accepted only for cherry-pick or subtractive merges.
-            if (result.bForced && !bAnyPick)
-                return null;
-
             // An empty ancestor with the MANUAL strategy is rejected. A null ancestor is not.
             if (result.ancestor == string.Empty &&
                 result.strategy == MergeStrategy.Manual)
@@ -193,6 +187,13 @@ namespace Codice.Client.Cm.Commands.Merge
                 result.bCherryPicking = true;
                 result.bInterval = true;
             }
+
+            bool bAnyPick = result.bCherryPicking || result.bSubtractive;
+
+            // --forced is accepted only for cherry-pick or subtractive merges, so it is checked
+            // after a given ancestor has made this an interval cherry-pick.
+            if (result.bForced && !bAnyPick)
+                return null;
 
             return result;
         }
