@@ -164,9 +164,15 @@ namespace Codice.Client.Cm.Commands
                 break;
             }
 
-            // An unsupported mode from the prompt ends with exit code 0 and no profile saved.
+            // An unsupported mode from the prompt gets the same error as in option mode, and no
+            // profile is saved.
             if (!IsAny(credentials.Mode, SupportedWorkingModes))
-                return 0;
+            {
+                notifier.NotifyError(
+                    BaseCommandsLocalization.GetString(
+                        BaseCommandsLocalization.Name.UnsupportedWorkingMode, credentials.Mode.ToString()));
+                return 1;
+            }
 
             // For token-based modes the secret comes from the credentials object; for password
             // mode it is the password typed at the prompt.
