@@ -3,7 +3,8 @@ using Xunit;
 namespace Codice.Tests.Server
 {
     /// <summary>
-    /// cm repo create / list / rename / delete against the stand-in repository server.
+    /// cm repo create / list / rename / delete against the stand-in repository server, and a
+    /// query sent to one of its repositories.
     /// </summary>
     [Collection("RepositoryServer")]
     public class RepositoryTests
@@ -48,6 +49,17 @@ namespace Codice.Tests.Server
             Assert.Equal(1, code);
             Assert.Contains("Invalid password.", output);
             Assert.DoesNotContain("rt_dup", output);
+        }
+
+        [Fact]
+        public void AQueryWithAWildcardReachesTheServer()
+        {
+            Assert.Equal(0, mFixture.Cm("repo", "create", mFixture.Address, "rt_q").Item1);
+
+            // The stand-in runs no query, so its refusal shows that the query was sent.
+            (int code, string output) = mFixture.Cm("query", "select * from branch", "--repository=rt_q@" + mFixture.Address);
+            Assert.Equal(1, code);
+            Assert.Contains("ExecuteQuery", output);
         }
 
         readonly RepositoryServerFixture mFixture;

@@ -80,6 +80,9 @@ namespace Codice.Client.Cm.Commands
 
             string strQuery = string.Empty;
 
+            // Wildcards are kept literal, so "select * from ..." is not taken for file names.
+            cla.DontExpandWildcards();
+
             // All positional arguments are joined with no separator, so a query split by the shell
             // loses the spaces between its parts.
             string strArgument = null;
