@@ -374,8 +374,7 @@ namespace Codice.Client.BaseCommands
             if (IsCancelled())
                 return false;
 
-            // Iterates the same DiscardedChangedsWarnings list as ProcessSameContentChanges.
-            foreach (Difference warning in mergeResult.ResultConflicts.DiscardedChangedsWarnings)
+            foreach (Difference warning in mergeResult.ResultConflicts.DiscardedFSProtectionsWarnings)
             {
                 ProcessSameChange(
                     pathResolver, repSpec,

@@ -59,13 +59,13 @@ namespace Codice.Client.BaseCommands
             bool bIsDirectory,
             FastUpdateApplierResult updResult)
         {
-            // The node is read before any deletion and is passed on so DeleteOnDisk and the change
-            // check use the tree's recorded local info.
-            WorkspaceTreeNode wkNode = mWkTreeHandler.GetWorkspaceTree(
-                mWkInfo, path, bIsDirectory);
-
             try
             {
+                // The node is read before any deletion and is passed on so DeleteOnDisk and the
+                // change check use the tree's recorded local info.
+                WorkspaceTreeNode wkNode = mWkTreeHandler.GetWorkspaceTree(
+                    mWkInfo, path, bIsDirectory);
+
                 // A locally modified file is kept and reported instead of being deleted, so user
                 // edits are not lost.
                 if (IsChanged(path, bIsDirectory, wkNode, mWkInfo.IsDynamic))
