@@ -3,12 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 
 using Codice.Client.BaseCommands.Merge;
+using Codice.Client.BaseCommands.Merge.MergeTo;
 using Codice.Client.BaseCommands.Merge.MergeTo.FileConflictsResolution;
 using Codice.Client.Commands;
 using Codice.Client.Common;
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Mount;
+using Codice.CM.Common.Serialization;
 using Xunit;
 
 namespace Codice.Tests.BaseCommands
@@ -66,6 +68,29 @@ namespace Codice.Tests.BaseCommands
                 File.Delete(resultFile);
                 File.Delete(resolutionsFile);
             }
+        }
+
+        [Fact]
+        public void CleaningUpKeepsTheDestinationOfAResultIdenticalToIt()
+        {
+            // Nothing listens at this server: removing any data there fails.
+            MergeSource mergeSource = new MergeSource();
+            mergeSource.repInfo = new RepositoryInfo(
+                new RepId(1), "code", "127.0.0.1:1", Guid.NewGuid(), RepositoryType.VCS);
+
+            // As the applier builds it for a result with the destination's content: a clone of
+            // the destination revision, not uploaded.
+            FileConflict conflict = Conflict("/src/a.c", 10);
+            conflict.Dst.RevInfo.Id = 20;
+            conflict.Dst.RevInfo.Size = 5;
+            IntermediateFileConflict intermediate = new IntermediateFileConflict(conflict);
+            intermediate.SetResultRevision(RevisionInfoCloner.CloneRevision(conflict.Dst.RevInfo));
+            MergeConflictArray solvedConflicts = new MergeConflictArray();
+            solvedConflicts.Add(intermediate);
+
+            Assert.Null(Record.Exception(() =>
+                MergeToFileConflictCleaner.DeleteMergeToFileConflictsServerData(
+                    mergeSource, solvedConflicts)));
         }
 
         static FileConflict Conflict(string path, long itemId)

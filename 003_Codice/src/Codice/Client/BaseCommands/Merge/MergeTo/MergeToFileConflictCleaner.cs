@@ -70,6 +70,12 @@ namespace Codice.Client.BaseCommands.Merge.MergeTo
 
             foreach (IntermediateFileConflict intermediateFileConflict in solvedFileConflicts)
             {
+                // A result identical to the destination was not uploaded: it keeps the
+                // destination revision's id, whose stored content must stay.
+                if (intermediateFileConflict.ResultRevision.Id ==
+                        intermediateFileConflict.Dst.RevInfo.Id)
+                    continue;
+
                 dataInfoToDelete.Add(new UploadedDataCleaner.DataInfo(
                     intermediateFileConflict.ResultRevision.Id,
                     intermediateFileConflict.ResultRevision.Size));
