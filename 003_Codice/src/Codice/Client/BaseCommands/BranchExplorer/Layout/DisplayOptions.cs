@@ -18,11 +18,11 @@ namespace Codice.Client.BaseCommands.BranchExplorer.Layout
             }
             set
             {
-                // With no filter yet, the default filter is stored but the given name is not
-                // applied to it. Only the change is raised.
+                // With no filter yet, the default filter is stored with the given name.
                 if (mDateFilter == null)
                 {
                     mDateFilter = DateFilter.OneMonthAgo;
+                    mDateFilter.FilterName = value;
                     OnPropertyChanged(DisplayOption.PersistOptions, value);
                     return;
                 }
@@ -115,11 +115,12 @@ namespace Codice.Client.BaseCommands.BranchExplorer.Layout
             }
             set
             {
-                // As with DateFilterName, a first StartDate set stores the default filter but
-                // leaves the given date unapplied.
+                // As with DateFilterName, a first StartDate set stores the default filter with
+                // the given date.
                 if (mDateFilter == null)
                 {
                     mDateFilter = DateFilter.OneMonthAgo;
+                    mDateFilter.StartDate = value;
                     OnPropertyChanged(DisplayOption.StartDate, value);
                     return;
                 }
