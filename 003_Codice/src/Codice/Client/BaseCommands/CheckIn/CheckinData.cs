@@ -152,15 +152,16 @@ namespace Codice.Client.BaseCommands.CheckIn
             mbShelve = CheckinGenericOperation.IsFlagActive(
                 checkinParams.flags, CheckinFlags.Shelve);
 
+            // Set before ProcessChanges, whose xlink children copy both flags.
+            mbFullCheckin = CheckinGenericOperation.IsFlagActive(
+                checkinParams.flags, CheckinFlags.Full);
+
             long timeStart = Environment.TickCount;
 
             ProcessChanges(checkinParams, addLocalChangesToChangedTree);
 
             mLog.InfoFormat("Changes processed (CheckinData) in {0} ms.",
                 Environment.TickCount - timeStart);
-
-            mbFullCheckin = CheckinGenericOperation.IsFlagActive(
-                checkinParams.flags, CheckinFlags.Full);
         }
 
         private void FixPaths(
