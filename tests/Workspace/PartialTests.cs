@@ -97,6 +97,38 @@ namespace Codice.Tests.Workspace
             Assert.Contains("already exists", output);
         }
 
+        [Fact]
+        public void AChangeBroughtOverAPartialSwitchWinsItsConflict()
+        {
+            string full = WorkspaceRun.NewCheckedInWorkspace(mFixture, "wt_part_sw", "wk_part_sw1");
+            WorkspaceRun.Ok(mFixture, full, "br", "create", "/main/b");
+            WorkspaceRun.Ok(mFixture, full, "switch", "/main/b");
+            File.WriteAllText(Path.Combine(full, "a.txt"), "on b\n");
+            WorkspaceRun.Ok(mFixture, full, "ci", "-c", "on b", "--applychanged");
+
+            string home = mFixture.ConfigureHome(RepositoryServerFixture.User, RepositoryServerFixture.Password);
+            string conf = Path.Combine(home, ".plastic4", "client.conf");
+            File.WriteAllText(conf, File.ReadAllText(conf).Replace("</ClientConfigData>",
+                "<PendingChangesOnSwitchAction>Shelve</PendingChangesOnSwitchAction></ClientConfigData>"));
+            string partial = Directory.CreateTempSubdirectory().FullName;
+            Assert.Equal(0, mFixture.CmAs(home, "wk", "create", "wk_part_sw2", partial, "--repository=wt_part_sw@" + mFixture.Address).Item1);
+            Assert.Equal(0, mFixture.CmIn(home, partial, "partial", "configure", "+/a.txt").Item1);
+            Assert.Equal(0, mFixture.CmIn(home, partial, "partial", "co", "a.txt").Item1);
+            File.WriteAllText(Path.Combine(partial, "a.txt"), "mine\n");
+            // An earlier shelve of the same change takes sh:1.
+            Assert.Equal(0, mFixture.CmIn(home, partial, "partial", "shelveset", "create", "-c", "wip").Item1);
+
+            using (System.Diagnostics.Process cm = mFixture.Start(home, partial, "partial", "switch", "br:/main/b"))
+            {
+                cm.StandardInput.WriteLine("2");
+                cm.StandardInput.Close();
+                string output = cm.StandardOutput.ReadToEnd() + cm.StandardError.ReadToEnd();
+                cm.WaitForExit();
+                Assert.True(cm.ExitCode == 0, output);
+            }
+            Assert.Equal("mine\n", File.ReadAllText(Path.Combine(partial, "a.txt")));
+        }
+
         readonly RepositoryServerFixture mFixture;
     }
 }

@@ -31,11 +31,11 @@ namespace Codice.Client.BaseCommands
             ChangesetInfo changeset = CmConnection.Get().GetItemHandler(
                 repInfo.Server).GetChangesetInfo(repInfo.Id, shelvesetId);
 
-            // Conflicts are resolved without asking, keeping the destination contributor.
+            // Conflicts are resolved without asking, keeping the shelved (source) contributor.
             MergeResolutionOptions mergeOptions =
                 new MergeResolutionOptions(
                     "Forced",
-                    MergeContributorType.KeepDestination,
+                    MergeContributorType.KeepSource,
                     false, false);
 
             List<ErrorMessage> errors = cmdImpl.Apply(
