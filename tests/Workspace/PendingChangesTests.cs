@@ -57,6 +57,18 @@ namespace Codice.Tests.Workspace
             Assert.True(File.Exists(Path.Combine(wk, "src", "main.c")));
         }
 
+        [Fact]
+        public void AFileRewrittenInAFolderMovedOnDiskShowsItsNewSize()
+        {
+            string wk = WorkspaceRun.NewCheckedInWorkspace(mFixture, "wt_dirmv", "wk_dirmv");
+            Directory.Move(Path.Combine(wk, "src"), Path.Combine(wk, "core"));
+            File.WriteAllText(Path.Combine(wk, "core", "main.c"), "something else entirely\n");
+
+            string status = WorkspaceRun.Ok(mFixture, wk, "status", "-p=50");
+            Assert.Contains("src -> core", status);
+            Assert.Contains("24 bytes", System.Array.Find(status.Split('\n'), l => l.Contains("core/main.c")));
+        }
+
         readonly RepositoryServerFixture mFixture;
     }
 }

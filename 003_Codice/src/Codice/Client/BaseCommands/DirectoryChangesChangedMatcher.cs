@@ -345,8 +345,11 @@ namespace Codice.Client.BaseCommands
                 }
 
                 // The private entry is dropped and its data is merged into the locally deleted
-                // change.
+                // change before its change type is worked out from it.
                 changes.RemoveAt(i);
+
+                locallyDeletedMatched.Path = privateChange.Path;
+                locallyDeletedMatched.LocalInfo = privateChange.LocalInfo;
 
                 locallyDeletedMatched.ChangeTypes =
                     locallyDeletedMatched.ChangeTypes.RemoveTypes(
@@ -359,8 +362,6 @@ namespace Codice.Client.BaseCommands
                 if (!locallyDeletedMatched.ChangeTypes.IsEmpty())
                     continue;
 
-                locallyDeletedMatched.Path = privateChange.Path;
-                locallyDeletedMatched.LocalInfo = privateChange.LocalInfo;
                 matchedChanges.Add(locallyDeletedMatched);
             }
 
