@@ -4,10 +4,6 @@ namespace Codice.Client.BaseCommands.Download
 {
     internal static class DownloadMissingFileErrorMessageBuilder
     {
-        /// <summary>
-        /// This uses the same localized text as GetNoReplicationSourceError, so both errors read
-        /// the same.
-        /// </summary>
         internal static string GetNotFoundOnSourceError(
             string server,
             string repName,
@@ -20,7 +16,7 @@ namespace Codice.Client.BaseCommands.Download
                 requestedRevId,
                 path,
                 BaseCommandsLocalization.GetString(
-                    BaseCommandsLocalization.Name.DownloadMissingFileWithoutReplicationSource));
+                    BaseCommandsLocalization.Name.DownloadMissingFileNotFoundOnSource));
         }
 
         internal static string GetNoReplicationSourceError(
