@@ -2,8 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 
 using Codice.Foreign;
+using Codice.Foreign.Git.Lfs;
 using LibGit2Sharp;
 using Xunit;
 
@@ -83,6 +87,59 @@ namespace Codice.Tests.Foreign
                 Assert.Equal("cs:1", pushed.Message);
                 Assert.Equal("pushed", ((Blob)pushed["a.txt"].Target).GetContentText());
             }
+        }
+
+        [Fact]
+        public void LfsCredentialsGoToTheLfsServerButNotToAStorageHostOfTheBatchResponse()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+
+            string lfsServer = "http://127.0.0.1:" + port;
+            string storageHost = "http://localhost:" + port;
+            Dictionary<string, string> authorizationByPath = new Dictionary<string, string>();
+
+            using (HttpListener listener = new HttpListener())
+            {
+                listener.Prefixes.Add(lfsServer + "/");
+                listener.Prefixes.Add(storageHost + "/");
+                listener.Start();
+                Task serving = Task.Run(() =>
+                {
+                    for (int i = 0; i < 3; i++)
+                    {
+                        HttpListenerContext context = listener.GetContext();
+                        string path = context.Request.Url.AbsolutePath;
+                        authorizationByPath[path] = context.Request.Headers["Authorization"];
+                        string body = path != "/lfs/objects/batch" ? "abc" :
+                            "{\"objects\":[" +
+                            "{\"oid\":\"1\",\"size\":3,\"actions\":{\"download\":{\"href\":\"" + lfsServer + "/blob1\"}}}," +
+                            "{\"oid\":\"2\",\"size\":3,\"actions\":{\"download\":{\"href\":\"" + storageHost + "/blob2\"}}}]}";
+                        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(body);
+                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        context.Response.Close();
+                    }
+                });
+
+                Directory.CreateDirectory(mWorkPath);
+                GitLfs lfs = new GitLfs(lfsServer + "/repo.git", "alice", "secret", GitLfs.CommandType.Pull);
+                lfs.UpdateGitLfsConfigUrl(lfsServer + "/lfs");
+                lfs.DownloadBlobs(new List<BlobRequest>()
+                {
+                    new BlobRequest() { Oid = "1", Size = 3, Path = Path.Combine(mWorkPath, "1") },
+                    new BlobRequest() { Oid = "2", Size = 3, Path = Path.Combine(mWorkPath, "2") },
+                });
+                Assert.True(serving.Wait(10000));
+            }
+
+            string credentials = "Basic " + Convert.ToBase64String(
+                System.Text.Encoding.UTF8.GetBytes("alice:secret"));
+            Assert.Equal(credentials, authorizationByPath["/lfs/objects/batch"]);
+            Assert.Equal(credentials, authorizationByPath["/blob1"]);
+            Assert.Null(authorizationByPath["/blob2"]);
+            Assert.Equal("abc", File.ReadAllText(Path.Combine(mWorkPath, "2")));
         }
 
         public void Dispose()

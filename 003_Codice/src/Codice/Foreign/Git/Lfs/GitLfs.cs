@@ -132,7 +132,7 @@ namespace Codice.Foreign.Git.Lfs
             }
 
             var paths = GetResponsePaths(requests, responses);
-            DownloadBlobsFromStorage(responses, paths, mGitAuthenticationToken);
+            DownloadBlobsFromStorage(responses, paths, mGitAuthenticationToken, mGitLfsUrl);
         }
 
         public void UploadBlobs(List<BlobRequest> requests)
@@ -153,7 +153,7 @@ namespace Codice.Foreign.Git.Lfs
             UploadBlobsToStorage(responses, paths);
         }
 
-        static void DownloadBlobsFromStorage(List<BlobResponse> blobUrls, List<string> paths, string gitAuthenticationToken)
+        static void DownloadBlobsFromStorage(List<BlobResponse> blobUrls, List<string> paths, string gitAuthenticationToken, string gitLfsUrl)
         {
             for (var i = 0; i < blobUrls.Count; i++)
             {
@@ -172,9 +172,22 @@ namespace Codice.Foreign.Git.Lfs
                 }
 
                 RunStorageRequestWithRetries(
-                    () => DoDownloadBlob(blob.Actions.Download, paths[i], blob.Size, gitAuthenticationToken),
+                    () => DoDownloadBlob(blob.Actions.Download, paths[i], blob.Size,
+                        IsSameServer(blob.Actions.Download.Href, gitLfsUrl) ? gitAuthenticationToken : null),
                     "download", blobUrls[i].Actions.Download.Href);
             }
+        }
+
+        static bool IsSameServer(string url, string otherUrl)
+        {
+            Uri uri;
+            Uri otherUri;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out uri) ||
+                !Uri.TryCreate(otherUrl, UriKind.Absolute, out otherUri))
+                return false;
+
+            return Uri.Compare(uri, otherUri, UriComponents.SchemeAndServer,
+                UriFormat.SafeUnescaped, StringComparison.OrdinalIgnoreCase) == 0;
         }
 
         static Exception BuildLfsExceptionFromBlobError(BlobResponse blob)
@@ -393,7 +406,9 @@ namespace Codice.Foreign.Git.Lfs
             request.Method = "GET";
             request.UserAgent = USER_AGENT;
             request.Timeout = GetTimeoutMillisecondsFromSize(size);
-            request.Headers[HttpRequestHeader.Authorization] = gitAuthenticationToken;
+            // The credentials go only to the LFS server they belong to, not to a storage host.
+            if (gitAuthenticationToken != null)
+                request.Headers[HttpRequestHeader.Authorization] = gitAuthenticationToken;
             CopyHeadersFromResponseToRequest(download, request);
 
             using (var resp = request.GetResponse() as HttpWebResponse)
@@ -442,6 +457,9 @@ namespace Codice.Foreign.Git.Lfs
                     throw;
 
                 if (!string.IsNullOrEmpty(request.Headers[HttpRequestHeader.Authorization]))
+                    throw;
+
+                if (!IsSameServer(verifyAction.Href, mGitLfsUrl))
                     throw;
 
                 if (IsSshUri(mRepoUrl) && mGitAuthenticationExpiresForSsh <= DateTime.Now)
