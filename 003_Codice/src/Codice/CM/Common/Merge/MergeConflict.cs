@@ -205,26 +205,27 @@ namespace Codice.CM.Common.Merge
         }
 
         /// <summary>
-        /// When the source was chosen nothing is discarded; otherwise the source change is returned
-        /// as discarded.
+        /// When the source was chosen nothing is discarded; otherwise the destination change, which
+        /// keeping the source would undo, is returned as discarded.
         /// </summary>
         public Difference GetDiscardedOperationToUndo()
         {
             if (mOpToApply == mSrcDiff)
                 return null;
 
-            return mSrcDiff;
+            return mDstDiff;
         }
 
         /// <summary>
-        /// Returns the destination change as the discarded one unless the source was chosen.
+        /// Returns the source change, which keeping the source would apply, as the discarded one
+        /// unless the source was chosen.
         /// </summary>
         public Difference GetDiscardedOperationToApply()
         {
             if (mOpToApply == mSrcDiff)
                 return null;
 
-            return mDstDiff;
+            return mSrcDiff;
         }
 
         /// <summary>
