@@ -40,9 +40,9 @@ namespace Codice.CM.Common.Tree
 
                     queue.Enqueue(child);
 
-                    // Children of unchanged parents are checked again later, deepest first.
+                    // Unchanged children are checked again later, deepest first.
                     // Removing their descendants can leave them unneeded.
-                    if (!parent.Normal)
+                    if (!child.Normal)
                         continue;
 
                     obsoleteStack.Push(new NodeWithParent<T>(child, parent));
