@@ -62,6 +62,28 @@ namespace Codice.Tests.Workspace
         }
 
         [Fact]
+        public void APartialUpdateAddsANewItemAtTheNameThatALocalMoveLeft()
+        {
+            // a.txt alone, so that loading it loads its whole parent and head's new items come in.
+            string full = WorkspaceRun.NewWorkspace(mFixture, "wt_part_ms", "wk_part_ms1", true);
+            File.WriteAllText(Path.Combine(full, "a.txt"), "old\n");
+            WorkspaceRun.Ok(mFixture, full, "add", "a.txt");
+            WorkspaceRun.Ok(mFixture, full, "ci", "-c", "first");
+            string partial = WorkspaceRun.NewWorkspace(mFixture, "wt_part_ms", "wk_part_ms2", false);
+            WorkspaceRun.Ok(mFixture, partial, "partial", "configure", "+/a.txt");
+
+            WorkspaceRun.Ok(mFixture, full, "mv", "a.txt", "y.txt");
+            File.WriteAllText(Path.Combine(full, "a.txt"), "new\n");
+            WorkspaceRun.Ok(mFixture, full, "add", "a.txt");
+            WorkspaceRun.Ok(mFixture, full, "ci", "-c", "moved and new");
+
+            WorkspaceRun.Ok(mFixture, partial, "partial", "mv", "a.txt", "z.txt");
+            string output = WorkspaceRun.Cm(mFixture, partial, "partial", "update").Item2;
+            Assert.DoesNotContain("existing change at 'a.txt'", output);
+            Assert.Equal("new\n", File.ReadAllText(Path.Combine(partial, "a.txt")));
+        }
+
+        [Fact]
         public void APartialUpdateMovesAFileOverAPrivateOneAndUpdatesItsContent()
         {
             string full = WorkspaceRun.NewCheckedInWorkspace(mFixture, "wt_part_up", "wk_part_up1");

@@ -104,6 +104,9 @@ namespace Codice.CM.Common.Update.Partial
                 return false;
             }
             
+            if (changedChild.MovedSrc)
+                return false;
+
             if (!AreSameItems(headChild, changedChild))
             {
                 ReportIssueWithChangedNode(changedChild,
@@ -111,9 +114,6 @@ namespace Codice.CM.Common.Update.Partial
 
                 return true;
             }
-
-            if (changedChild.MovedSrc)
-                return false;
 
             if (AreDifferentRevisions(headChild, changedChild))
             {
