@@ -59,6 +59,28 @@ namespace Codice.Tests.Merge
             Assert.DoesNotContain("pic.psd", WorkspaceRun.Ok(mFixture, wk, "lock", "list", "--anystatus"));
         }
 
+        [Fact]
+        public void AMergeChecksOutAFileConflictThatTheServerFindsNothingToLockFor()
+        {
+            string wk = MergeCm.NewWorkspace(mFixture, "lk_mg");
+            // A rule naming the local path: the merge takes a.txt as lockable, the server's
+            // filter of repository paths does not.
+            lock (mFixture.Server.Store)
+                mFixture.Server.Store.AddLockRule("lk_mg:" + Path.Combine(wk, "a.txt"));
+            WorkspaceRun.Ok(mFixture, wk, "br", "create", "br:/main/task");
+            WorkspaceRun.Ok(mFixture, wk, "switch", "br:/main/task");
+            WorkspaceRun.Ok(mFixture, wk, "co", "a.txt");
+            MergeCm.Write(wk, "a.txt", "line1 task\nline2\nline3\n");
+            WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "task");
+            WorkspaceRun.Ok(mFixture, wk, "switch", "br:/main");
+            WorkspaceRun.Ok(mFixture, wk, "co", "a.txt");
+            MergeCm.Write(wk, "a.txt", "line1\nline2\nline3 main side\n");
+            WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "main");
+
+            WorkspaceRun.Ok(mFixture, wk, "merge", "br:/main/task", "--merge", "--conflict-markers");
+            Assert.Equal("line1 task\nline2\nline3 main side\n", File.ReadAllText(Path.Combine(wk, "a.txt")));
+        }
+
         readonly RepositoryServerFixture mFixture;
     }
 }

@@ -72,8 +72,10 @@ namespace Codice.CM.WorkspaceServer.Lock
                 new List<ExtendedLockRepItem> { lockRepItem },
                 modifiableXlinkCache);
 
-            // GetLockInfo can return null when nothing needs locking, and this call does not check
-            // for it.
+            // GetLockInfo returns null when nothing needs locking.
+            if (lockInfo == null)
+                return;
+
             LockItems(wkInfo, lockInfo, LockOptions.FileConflict);
         }
 
