@@ -4,6 +4,7 @@ using System.Text;
 using Codice.CM.Common.Serialization;
 using Codice.Utils;
 using PlasticPipe.PlasticProtocol.Messages;
+using PlasticPipe.PlasticProtocol.Messages.Serialization;
 using Xunit;
 
 namespace Codice.Tests.Pipe
@@ -151,6 +152,24 @@ namespace Codice.Tests.Pipe
             ((INetworkMessage)new HistoryBaseArrayResponseMessage()).Deserialize(
                 new PlasticBinaryReader(stream));
             Assert.Equal(stream.Length, stream.Position);
+        }
+
+        [Fact]
+        public void PathSecurityErrorIsReadBackAsItsOwnType()
+        {
+            MemoryStream stream = new MemoryStream();
+            PlasticBinaryWriter writer = new PlasticBinaryWriter(stream);
+            ExceptionSerialization.SerializeException(
+                new Codice.CM.Common.CmPathSecurityException(
+                    "ci", "/src", new Codice.CM.Common.RepId(4)), writer);
+            writer.Flush();
+
+            stream.Position = 0;
+            Codice.CM.Common.CmPathSecurityException received =
+                Assert.IsType<Codice.CM.Common.CmPathSecurityException>(
+                    ExceptionSerialization.DeserializeException(new PlasticBinaryReader(stream)));
+            Assert.Equal("/src", received.SOTDescription);
+            Assert.Equal(4u, received.RepId.Id);
         }
 
         [Fact]

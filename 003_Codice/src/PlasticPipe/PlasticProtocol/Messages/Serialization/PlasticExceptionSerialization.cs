@@ -356,8 +356,8 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
 
         /// <summary>
         /// Uses the same wire layout as CmSecurityAclException. Deserialize rebuilds a
-        /// CmSecurityAclException, so the receiver gets the ACL type rather than
-        /// CmPathSecurityException.
+        /// CmPathSecurityException, whose constructor sets the key message itself, so the one read
+        /// from the wire is not used.
         /// </summary>
         static class CmPathSecurityExceptionSerializer
         {
@@ -376,8 +376,8 @@ namespace PlasticPipe.PlasticProtocol.Messages.Serialization
                 uint repId = reader.ReadUInt32();
                 uint deprecatedModuleId = reader.ReadUInt32();
 
-                return new CmSecurityAclException(
-                    keyMessage, permissions, sot, new RepId(repId, deprecatedModuleId));
+                return new CmPathSecurityException(
+                    permissions, sot, new RepId(repId, deprecatedModuleId));
             }
         }
 
