@@ -225,8 +225,8 @@ namespace Codice.Client.BaseCommands
         ///<summary>
         ///Retrieve a revision info object
         ///</summary>
-        ///<param name="repInfo">Obtain a revision from this repository. Optional (use null)
-        ///if we want to use the current repository</param>
+        ///<param name="repInfo">Obtain a revision from this repository. There is no current
+        ///repository to fall back on: a null repository returns null</param>
         ///<param name="revId">Revision to obtain</param>
         public RevisionInfo GetRevision(RepositoryInfo repInfo, long revId)
         {

@@ -41,10 +41,8 @@ namespace Codice.Client.BaseCommands
             if (includeDeleted)
                 options |= WorkspaceStatusOptions.FindLocallyDeleted;
 
-            // Manually moved files are requested with the same flag as deleted ones, so either
-            // argument turns it on.
             if (includeManuallyMoved)
-                options |= WorkspaceStatusOptions.FindLocallyDeleted;
+                options |= WorkspaceStatusOptions.CalculateLocalMoves;
 
             if (includeHidden)
                 options |= WorkspaceStatusOptions.ShowHiddenChanges;

@@ -737,8 +737,8 @@ namespace Codice.Client.BaseCommands.Update
             // If "reconcile path" encounters a filesystem node with the same name as 
             // the tree node but a different case, we should still try to rename it.
             string newPath = Path.Combine(parentNode.Path, child.Name);
-            // wkNode.Name was updated above, so this is taken after UpdateNodeName.
-            string oldPath = Path.Combine(parentNode.Path, wkNode.Name);
+            // wkNode.Name was updated above, so the old path takes the name found on disk.
+            string oldPath = Path.Combine(parentNode.Path, diskNode.Name);
 
             try
             {
