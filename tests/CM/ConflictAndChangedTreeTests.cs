@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 using Codice.CM.Common;
 using Codice.CM.Common.Merge;
 using Codice.CM.Common.Tree;
@@ -37,6 +40,21 @@ namespace Codice.Tests.CM
 
             Assert.Same(changed, root.GetChild(0));
             Assert.False(changed.HasChildren);
+        }
+
+        [Fact]
+        public void ADirectoryAndAFileInsideItAreBothFound()
+        {
+            ChangedNode root = Node("", 1, TreeNodeStatus.Normal);
+            ChangedNode dir = Node("d", 2, TreeNodeStatus.Added);
+            ChangedNode file = Node("f.txt", 3, TreeNodeStatus.Added);
+            root.AddChild(dir);
+            dir.AddChild(file);
+
+            IList<ChangedNode> found = FindChangedNode.GetAlternativesForCmPaths(
+                new[] { "/d", "/d/f.txt" }, root, StringComparer.Ordinal);
+
+            Assert.Equal(new[] { dir, file }, found);
         }
 
         static ChangedNode Node(string name, long itemId, TreeNodeStatus status)

@@ -181,8 +181,8 @@ namespace Codice.CM.Common.Tree
 
         /// <summary>
         /// Breadth-first walk pairing each changed node with the matching node of the name tree; a
-        /// changed node is collected when its name-tree node is a leaf, that is when a whole path
-        /// has been consumed.
+        /// changed node is collected when its name-tree node ends a requested path, that is when a
+        /// whole path has been consumed.
         /// </summary>
         static IList<T> GetAlternatives<T>(PathTreeNode pathsTree, T chgTree)
             where T : ChangedNode
@@ -195,13 +195,13 @@ namespace Codice.CM.Common.Tree
 
             result = new List<T>();
 
-            // A leaf root means no path had any segments, so the tree root itself is the only
-            // match.
-            if (pathsTree.IsLeaf)
-            {
+            // A root that ends a path means a path had no segments, so the tree root itself
+            // matches; a leaf root is then the only match.
+            if (pathsTree.IsPathEnd)
                 result.Add(chgTree);
+
+            if (pathsTree.IsLeaf)
                 return result;
-            }
 
             openPaths = new Queue<PathCandidate<T>>();
             openPaths.Enqueue(new PathCandidate<T>(chgTree, pathsTree));
@@ -230,13 +230,13 @@ namespace Codice.CM.Common.Tree
                 if (!candidate.PathNode.IsInValidPath(childChgNode.Name, out childPath))
                     continue;
 
-                // A leaf means this name ends a requested path, so its subtree is not searched any
-                // further.
-                if (childPath.IsLeaf)
-                {
+                // A name that ends a requested path is collected; its subtree is searched further
+                // only when a longer requested path goes through it.
+                if (childPath.IsPathEnd)
                     result.Add(childChgNode);
+
+                if (childPath.IsLeaf)
                     continue;
-                }
 
                 openPaths.Enqueue(new PathCandidate<T>(childChgNode, childPath));
             }
@@ -255,11 +255,14 @@ namespace Codice.CM.Common.Tree
             {
                 currentParent = currentParent.AddChild(chunk, pathComparer);
             }
+
+            currentParent.IsPathEnd = true;
         }
 
         /// <summary>
-        /// Trie of path segments whose child keys use the caller's comparer; a node with no
-        /// children marks the end of a path.
+        /// Trie of path segments whose child keys use the caller's comparer; IsPathEnd marks the
+        /// node where a path ends, which may still have children when one path is a prefix of
+        /// another.
         /// </summary>
         class PathTreeNode
         {
@@ -301,6 +304,8 @@ namespace Codice.CM.Common.Tree
 
                 return mChildren.TryGetValue(name, out childPathNode);
             }
+
+            internal bool IsPathEnd;
 
             Dictionary<string, PathTreeNode> mChildren;
         };
