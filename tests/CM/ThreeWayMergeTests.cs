@@ -66,6 +66,27 @@ namespace Codice.Tests.CM
             Assert.Equal("\u010Aa\nB\nc\u010D\nd\n", result);
         }
 
+        [Fact]
+        public void ALineInsertedInABufferTakesThatBuffersLineEnding()
+        {
+            VirtualSpace unix = new VirtualSpace();
+            unix.Content = Lines("a\n", "b\n");
+            VirtualSpace dos = new VirtualSpace();
+            dos.Content = Lines("x\r\n");
+
+            unix.InsertLine(1, "c");
+
+            Assert.Equal("c\n", unix.GetRawContent(1));
+        }
+
+        static TextFile Lines(params string[] lines)
+        {
+            TextFile result = new TextFile(Encoding.UTF8);
+            foreach (string line in lines)
+                result.AddLine(line);
+            return result;
+        }
+
         string Merge(string baseText, string srcText, string dstText, out bool merged)
         {
             return Merge(baseText, srcText, dstText, new UTF8Encoding(false), out merged);

@@ -239,7 +239,7 @@ namespace Codice.CM.Client.Differences
 
         /// <summary>
         /// Stripping line ends happens before tab expansion and, as a side effect, records the
-        /// ending in the shared static LastLineEnd.
+        /// ending in this buffer's LastLineEnd.
         /// </summary>
         string ProcessLineForDisplay(string source)
         {
@@ -437,14 +437,14 @@ namespace Codice.CM.Client.Differences
             return GetContent(line).Length;
         }
 
-        protected static string StripNewLineChars(string source)
+        protected string StripNewLineChars(string source)
         {
             string lineWithoutEnds = source.TrimEnd(new char[] { '\r', '\n' });
 
             if (source.Length != lineWithoutEnds.Length)
             {
-                // LastLineEnd is static, so every instance shares the most recently seen ending,
-                // and it is reused when lines are inserted or replaced.
+                // LastLineEnd belongs to this buffer and holds its most recently seen ending,
+                // which is reused when lines are inserted or replaced.
                 LastLineEnd = source.Substring(lineWithoutEnds.Length);
             }
 
@@ -585,7 +585,7 @@ namespace Codice.CM.Client.Differences
         string mLongestLine = null;
         IStringMeasurer mStringMeasurer = null;
 
-        public static string LastLineEnd = "\r\n";
+        public string LastLineEnd = "\r\n";
 
         public EventHandler LongestLineChanged;
     }
