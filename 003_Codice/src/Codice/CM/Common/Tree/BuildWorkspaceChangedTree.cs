@@ -803,7 +803,8 @@ namespace Codice.CM.Common.Tree
         }
 
         /// <summary>
-        /// Compares on whole path segments, so "/ab" is not inside "/a" but "/a/b" is.
+        /// Compares on whole path segments, so "/ab" is not inside "/a" but "/a/b" is, and every
+        /// path is inside "/".
         /// </summary>
         static bool IsContainedOn(
             string path, string basePath,
@@ -814,7 +815,7 @@ namespace Codice.CM.Common.Tree
                 return pathComparer.Equals(path, basePath);
 
             return path.StartsWith(basePath, pathComparison) &&
-                path[basePath.Length] == '/';
+                (basePath == "/" || path[basePath.Length] == '/');
         }
 
         static readonly ILog mLog = LogManager.GetLogger("BuildChangesTreeForPath");
