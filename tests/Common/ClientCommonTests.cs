@@ -96,6 +96,42 @@ namespace Codice.Tests.Common
             Assert.Equal("TOKENabc", token);
         }
 
+        [Fact]
+        public void ASecondStartWaitsForTheFirstSearchToStop()
+        {
+            for (int i = 0; i < 5; i++)
+            {
+                OverlapProvider provider = new OverlapProvider();
+                Searcher searcher = new Searcher();
+                searcher.SetSearchProvider(provider);
+
+                searcher.Start("first");
+                searcher.Start("second");
+
+                Assert.True(SpinWait.SpinUntil(() => provider.Finished == 2, 5000));
+                Assert.Equal(1, provider.MaxRunning);
+            }
+        }
+
+        class OverlapProvider : ISearchProvider
+        {
+            internal int MaxRunning;
+            internal int Finished;
+            int mRunning;
+
+            public void StartSearch(string searchPattern, ISearchNotifier searchNotifier)
+            {
+                int running = Interlocked.Increment(ref mRunning);
+                lock (this)
+                    MaxRunning = Math.Max(MaxRunning, running);
+
+                SpinWait.SpinUntil(searchNotifier.IsCancelled, 100);
+
+                Interlocked.Decrement(ref mRunning);
+                Interlocked.Increment(ref Finished);
+            }
+        }
+
         public class RestApiProxy : DispatchProxy
         {
             internal static OAuthTokenResponse Response;

@@ -78,6 +78,9 @@ namespace Codice.Client.Common
         mSearchResults.Clear();
       }
 
+      // Reset before queuing, so a Start or Stop right after this one waits for the new search.
+      ResetEventReset();
+
       ThreadPool.QueueUserWorkItem(DoSearch);
     }
 
@@ -97,10 +100,6 @@ namespace Codice.Client.Common
 
     void DoSearch(object state)
     {
-      // The event is reset on the worker thread, so a Stop issued before this point may find it
-      // still set and not wait.
-      ResetEventReset();
-
       SetIsRunning(true);
       try
       {
