@@ -40,8 +40,12 @@ namespace Codice.Utils
             mCommand = command;
             mProcess = GetCommonProcess(command, path);
 
-            // With no output wanted, nothing is redirected and no reader threads are created, so
-            // both thread fields stay null.
+            // Stdin is redirected only when there is text to send, so the child never sits on an
+            // open but empty stdin.
+            mProcess.StartInfo.RedirectStandardInput = HasInput();
+
+            // With no output wanted, output is not redirected and no reader threads are created,
+            // so both thread fields stay null.
             if (mbNoOutput)
                 return;
 
@@ -49,10 +53,6 @@ namespace Codice.Utils
 
             mProcess.StartInfo.RedirectStandardOutput = true;
             mProcess.StartInfo.RedirectStandardError = true;
-
-            // Stdin is redirected only when there is text to send, so the child never sits on an
-            // open but empty stdin.
-            mProcess.StartInfo.RedirectStandardInput = HasInput();
 
             Encoding outputEncoding = CmdRunnerEncoding.Default;
             mProcess.StartInfo.StandardOutputEncoding = outputEncoding;
