@@ -42,13 +42,14 @@ namespace Codice.Utils
             if (url == null || url == string.Empty)
                 return url;
 
-            url = url.Replace("%25", "%");
             // Replace is ordinal and case-sensitive, so only the exact casing in the table
             // decodes: "%2C" and "%3c" decode, but "%2c" doesn't.
             foreach (string c in mCharsToEscapeUrl.Keys)
             {
                 url = url.Replace(mCharsToEscapeUrl[c], c);
             }
+            // Percent goes last, so a restored "%2C" that was text in the original stays as it is.
+            url = url.Replace("%25", "%");
 
             return url;
         }
