@@ -201,9 +201,9 @@ namespace Codice.Utils
                                     currentKey,
                                     sb,
                                     bLogExceptions);
-                                sb.Length = 0;
                             }
 
+                            sb.Length = 0;
                             currentKey = GetKey(line);
                         }
 
