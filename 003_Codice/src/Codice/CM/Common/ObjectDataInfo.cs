@@ -223,9 +223,9 @@ namespace Codice.CM.Common
         {
             public override int Compare(ChildItem x, ChildItem y)
             {
-                // Culture-sensitive comparison, so the sort order and therefore the hash can vary
-                // with the current culture.
-                return string.Compare(x.Name, y.Name);
+                // Invariant culture, so the sort order and therefore the hash are the same under
+                // any current culture.
+                return string.Compare(x.Name, y.Name, StringComparison.InvariantCulture);
             }
         }
 
