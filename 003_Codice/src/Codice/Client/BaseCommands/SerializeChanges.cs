@@ -190,15 +190,15 @@ namespace Codice.Client.BaseCommands
                     SEID seid = change.RevInfo.Owner;
                     if (seid != null && !seids.Contains(seid))
                         seids.Add(seid);
+                }
 
-                    // The replaced revision's owner is collected only when RevInfo is present. The
-                    // serializer writes ReplacedRevInfo independently of RevInfo.
-                    if (change.ReplacedRevInfo != null)
-                    {
-                        SEID replaceSeid = change.ReplacedRevInfo.Owner;
-                        if (replaceSeid != null && !seids.Contains(replaceSeid))
-                            seids.Add(replaceSeid);
-                    }
+                // The serializer writes ReplacedRevInfo independently of RevInfo, so its owner is
+                // collected on its own.
+                if (change.ReplacedRevInfo != null)
+                {
+                    SEID replaceSeid = change.ReplacedRevInfo.Owner;
+                    if (replaceSeid != null && !seids.Contains(replaceSeid))
+                        seids.Add(replaceSeid);
                 }
             }
         }
