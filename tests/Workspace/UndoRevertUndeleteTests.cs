@@ -47,6 +47,22 @@ namespace Codice.Tests.Workspace
         }
 
         [Fact]
+        public void UndeleteOfAnItemStillLoadedIsRefusedBesideAnXlink()
+        {
+            WorkspaceRun.NewWorkspace(mFixture, "wt_undel_lib", "wk_undel_lib", true);
+            string wk = WorkspaceRun.NewCheckedInWorkspace(mFixture, "wt_undel_app", "wk_undel_app");
+            // An xlink named after the first folder of the workspace's own path on disk.
+            string firstFolder = wk.Split('/', System.StringSplitOptions.RemoveEmptyEntries)[0];
+            WorkspaceRun.Ok(mFixture, wk, "xlink", firstFolder, "/", "cs:0@wt_undel_lib@" + mFixture.Address);
+            WorkspaceRun.Ok(mFixture, wk, "ci", "-c", "xlink", "--all");
+            WorkspaceRun.Ok(mFixture, wk, "update");
+
+            (int code, string output) = WorkspaceRun.Cm(mFixture, wk, "undelete", "rev:serverpath:/a.txt#cs:1", "b.txt");
+            Assert.True(code != 0, output);
+            Assert.False(File.Exists(Path.Combine(wk, "b.txt")));
+        }
+
+        [Fact]
         public void UndoAddedUndoesAFileCopiedByAMerge()
         {
             string wk = WorkspaceRun.NewCheckedInWorkspace(mFixture, "wt_undocp", "wk_undocp");

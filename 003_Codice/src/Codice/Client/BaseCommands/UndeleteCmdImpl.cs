@@ -220,10 +220,10 @@ namespace Codice.Client.BaseCommands
             return treeNodeToUndelete;
         }
 
-        MountPointWithPath GetMountPoint(string cmpath)
+        MountPointWithPath GetMountPoint(string path)
         {
-            return mWorkspaceTreeHandler.GetMountPointFromCmPath(
-                mWkInfo, cmpath);
+            return mWorkspaceTreeHandler.GetMountPointFromPath(
+                mWkInfo, path);
         }
 
         /// <summary>
