@@ -163,6 +163,36 @@ namespace Codice.Tests.Cloud
             }
         }
 
+        [Fact]
+        public void AConnectionGoneFromTheServerTakesOnlyItsMetadataNotTheDrivesFiles()
+        {
+            string config = Directory.CreateTempSubdirectory().FullName;
+            UseConfigFolder(config);
+            try
+            {
+                string drive = Directory.CreateDirectory(Path.Combine(config, "Drive", "docs")).FullName;
+                WorkspaceInfo driveWk = new WorkspaceInfo(
+                    "docs", drive, Guid.NewGuid(), WorkspaceInfo.WorkspaceType.CloudDrive);
+                Codice.CM.WorkspaceServer.WorkspaceConfigFile.InitWkConfigPath(driveWk);
+                BelbenexConnectionSnapshot.Store.Save(driveWk, new BelbenexConnectionSnapshot(
+                    Guid.NewGuid(), "game", "/game", new FileStamp(), "acme@cloud", new RepId(1, 1), 1,
+                    default, new FileStamp(), 1, new FileStamp(), new FileStamp()));
+                Directory.CreateDirectory(Path.Combine(drive, "game", ".plastic"));
+                File.WriteAllText(Path.Combine(drive, "game", ".plastic", "plastic.selector"), "s");
+                File.WriteAllText(Path.Combine(drive, "game", "notes.txt"), "hi");
+
+                UpdateBelbenexConnection.DeleteBelbenexConnectionMetadata(driveWk, "/game");
+
+                Assert.True(File.Exists(Path.Combine(drive, "game", "notes.txt")));
+                Assert.False(Directory.Exists(Path.Combine(drive, "game", ".plastic")));
+                Assert.Null(BelbenexConnectionSnapshot.Store.Read(driveWk));
+            }
+            finally
+            {
+                UseConfigFolder(null);
+            }
+        }
+
         static void WriteWebApiConf(string config, Uri web)
         {
             File.WriteAllLines(Path.Combine(config, "webapi.conf"), new[] {

@@ -40,7 +40,7 @@ namespace VcsTray.CloudDrive.Monitoring
                 if (localSnapshot == null)
                     return false;
 
-                DeleteBelbenexConnectionMetadata(driveWkInfo);
+                DeleteBelbenexConnectionMetadata(driveWkInfo, localSnapshot.Path);
                 return true;
             }
 
@@ -115,7 +115,7 @@ namespace VcsTray.CloudDrive.Monitoring
             // removed.
             if (serverConnectionMetadata == null)
             {
-                DeleteBelbenexConnectionMetadata(driveWkInfo);
+                DeleteBelbenexConnectionMetadata(driveWkInfo, serverBelbenexConnection.Path);
                 updatedLocalSnapshot = null;
                 return localSnapshot != null;
             }
@@ -341,16 +341,21 @@ namespace VcsTray.CloudDrive.Monitoring
         }
 
         /// <summary>
-        /// Unregisters the workspace, removes the stored snapshot and deletes the workspace folder
-        /// recursively; the whole drive client path is removed.
+        /// Unregisters the BELBENEX workspace at belbenexCmPath inside the drive, removes the stored
+        /// snapshot and deletes that workspace's config folder; the files in the drive stay.
         /// </summary>
-        internal static void DeleteBelbenexConnectionMetadata(WorkspaceInfo driveWkInfo)
+        internal static void DeleteBelbenexConnectionMetadata(
+            WorkspaceInfo driveWkInfo, string belbenexCmPath)
         {
-            VcsWorkspaces.UnregisterVcsWorkspace(driveWkInfo.ClientPath);
+            string belbenexWkPath = WorkspacePath.GetWorkspacePathFromCmPath(
+                driveWkInfo.ClientPath, belbenexCmPath, Path.DirectorySeparatorChar);
+
+            VcsWorkspaces.UnregisterVcsWorkspace(belbenexWkPath);
 
             BelbenexConnectionSnapshot.Store.Delete(driveWkInfo);
 
-            SafeDirectoryDeleteRecursive.Delete(driveWkInfo.ClientPath);
+            SafeDirectoryDeleteRecursive.Delete(
+                Path.Combine(belbenexWkPath, VcsWorkspaceFiles.GetWkConfigDir()));
         }
 
         /// <summary>

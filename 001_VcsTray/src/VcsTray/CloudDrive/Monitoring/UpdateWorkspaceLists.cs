@@ -585,7 +585,8 @@ namespace VcsTray.CloudDrive.Monitoring
             ICloudDriveWorkspaceHandler workspaceHandler, SyncStatus syncStatus)
         {
             if (driveWk.BelbenexConnectionSnapshot != null)
-                UpdateBelbenexConnection.DeleteBelbenexConnectionMetadata(driveWk.WorkspaceInfo);
+                UpdateBelbenexConnection.DeleteBelbenexConnectionMetadata(
+                    driveWk.WorkspaceInfo, driveWk.BelbenexConnectionSnapshot.Path);
 
             FullUpdateFlagStorage.Disable(driveWk.WorkspaceInfo);
 
