@@ -153,6 +153,7 @@ namespace VcsTray.Vfs.AlnoVex.Shared
     internal class TransactionSession : IDisposable
     {
         private NetworkStream m_Stream;
+        private Task m_LastWrite = Task.CompletedTask;
         private TcpClient m_TcpClient;
 
         public int ActivityCounter => m_ActivityCounter;
@@ -413,11 +414,13 @@ namespace VcsTray.Vfs.AlnoVex.Shared
 
             //This lock holds write ordering in-place
             Task retTask;
-            // The lock only covers starting each WriteAsync, keeping whole frames in the order
-            // their sends began.
+            // Each WriteAsync starts only once the one before it has finished, so whole frames go
+            // out one after another, in the order their sends began.
             lock (this)
             {
-                retTask = m_Stream.WriteAsync(segBytes, 0, segBytes.Length, token);
+                retTask = m_LastWrite = m_LastWrite.ContinueWith(
+                    _ => m_Stream.WriteAsync(segBytes, 0, segBytes.Length, token),
+                    TaskScheduler.Default).Unwrap();
             }
             
             //Transactions created from remote requests are removed once their final message is sent
